@@ -1,0 +1,8 @@
+using Avalonia.Controls;
+using Avalonia.Markup.Xaml;
+
+namespace PelviTro.Desktop.Views;
+
+public partial class SetupWizardView : UserControl
+{
+}

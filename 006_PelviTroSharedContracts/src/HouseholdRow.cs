@@ -1,0 +1,8 @@
+namespace PelviTro.Shared.Contracts;
+
+/// <summary>
+/// One household row for the insights daily summary (plan 09 P9.3). The
+/// client renders these in the "Top households this period" list and
+/// links each row at <c>/insights/top-households/{Id}</c> for drill-down.
+/// </summary>
+public sealed record HouseholdRow(Guid Id, string Name);
