@@ -61,8 +61,9 @@ public static class CashboxXReadDocument
 
         foreach (var m in s.Movements)
         {
-            // Any kind other than PaidIn is printed as money out.
-            bool paidIn = m.Kind == CashMovementKind.PaidIn;
+            // Kind carries the domain's CashMovementKind as an int: In (0) is money in, any other
+            // kind is printed as money out.
+            bool paidIn = m.Kind == 0;
             pdf.TableRow(new[]
             {
                 new PdfCell(m.At.ToString("HH:mm", CultureInfo.InvariantCulture), x1, timeW, PdfAlign.Left),

@@ -65,7 +65,7 @@ public static class InvoiceReceiptDocument
         }
         if (!string.IsNullOrWhiteSpace(d.ClinicNui))
             pdf.Text($"{t.Nui}: {d.ClinicNui}", 9.5, false, PdfAlign.Left, PdfColor.Gray);
-        pdf.Rule(thickness: 0.7, gap: 4);
+        pdf.Rule(thickness: 0.7, padding: 4);
 
         // ---- bill-to block ----
         pdf.Space(6);
@@ -106,8 +106,8 @@ public static class InvoiceReceiptDocument
             header.Add(new(t.ColTotal, totalX, totalW, PdfAlign.Right));
             return header.ToArray();
         }
-        pdf.TableRow(HeaderCells(), 9.5, bold: true, fill: PdfColor.Gray);
-        pdf.Rule(thickness: 0.7, gap: 4);
+        pdf.TableRow(HeaderCells(), 9.5, bold: true, color: PdfColor.Gray);
+        pdf.Rule(thickness: 0.7, padding: 4);
         foreach (var l in d.Lines)
         {
             var cells = new List<PdfCell> { new(l.Description, itemX, itemW, PdfAlign.Left) };
@@ -117,7 +117,7 @@ public static class InvoiceReceiptDocument
             cells.Add(new(Eur(l.LineTotal), totalX, totalW, PdfAlign.Right));
             pdf.TableRow(cells.ToArray(), 10.5);
         }
-        pdf.Rule(thickness: 0.7, gap: 4);
+        pdf.Rule(thickness: 0.7, padding: 4);
         // The ex-VAT note is shown only when VAT is enabled and unit prices are visible. It is
         // independent of whether the VAT column itself is shown.
         if (vatEnabled && tpl.ShowUnitPrice && !string.IsNullOrWhiteSpace(t.ExVatNote))
@@ -143,10 +143,10 @@ public static class InvoiceReceiptDocument
         pdf.Space(2);
         pdf.Row(t.Grand, Eur(d.Grand), 13, true, accent, accent);
         if (d.Credited > 0)
-            pdf.Row(t.Credit, "-" + Eur(d.Credited), 11, fill: PdfColor.Gray, valueFill: PdfColor.Gray);
-        pdf.Row(t.Paid, Eur(d.Paid), 11, fill: PdfColor.Gray, valueFill: PdfColor.Gray);
+            pdf.Row(t.Credit, "-" + Eur(d.Credited), 11, leftColor: PdfColor.Gray, rightColor: PdfColor.Gray);
+        pdf.Row(t.Paid, Eur(d.Paid), 11, leftColor: PdfColor.Gray, rightColor: PdfColor.Gray);
         if (d.Refunded > 0)
-            pdf.Row(t.Refunded, "-" + Eur(d.Refunded), 11, fill: PdfColor.Gray, valueFill: PdfColor.Gray);
+            pdf.Row(t.Refunded, "-" + Eur(d.Refunded), 11, leftColor: PdfColor.Gray, rightColor: PdfColor.Gray);
         // Balance is what the grand total still owes after credits and net payments. Refunds
         // reduce what counts as paid. Example: grand 100, credited 10, paid 80, refunded 5 gives
         // 100 - 10 - (80 - 5) = 15.
@@ -167,14 +167,14 @@ public static class InvoiceReceiptDocument
         if (tpl.ShowBankAccounts && banks != null && banks.Count > 0)
         {
             pdf.Space(14);
-            pdf.Rule(thickness: 0.7, gap: 4);
-            pdf.Text(t.BankHeading, 10, true, fill: accent);
+            pdf.Rule(thickness: 0.7, padding: 4);
+            pdf.Text(t.BankHeading, 10, true, color: accent);
             foreach (var b in banks)
             {
                 // Blank fields are dropped, so a bank line has no empty segments between the
                 // separators.
                 var parts = new[] { b.Label, b.BankName, b.Iban }.Where(x => !string.IsNullOrWhiteSpace(x));
-                pdf.Text(string.Join("  ·  ", parts), 10, fill: PdfColor.Gray);
+                pdf.Text(string.Join("  ·  ", parts), 10, color: PdfColor.Gray);
             }
         }
 
@@ -207,7 +207,7 @@ public static class InvoiceReceiptDocument
     }
 
     private static void Totals(PdfBuilder pdf, string label, string value) =>
-        pdf.Row(label, value, 10.5, fill: PdfColor.Gray);
+        pdf.Row(label, value, 10.5, leftColor: PdfColor.Gray);
 
     /// <summary>
     /// Only 8 and 18 get their own label. Any other rate, negative values included, is shown as

@@ -49,7 +49,8 @@ public static class PrescriptionDocument
         foreach (var ln in d.Lines)
         {
             n++;
-            pdf.Text($"{n}.  {ln.DrugName}", 12, true, space: 6);
+            pdf.Text($"{n}.  {ln.DrugName}", 12, true);
+            pdf.Space(6);
 
             var details = DetailLine(ln, t.QtyFormat);
             // A line with every detail blank prints as the drug name alone, with no empty grey row
