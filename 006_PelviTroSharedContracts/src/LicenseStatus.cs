@@ -18,4 +18,7 @@ public enum LicenseStatus
 
     /// <summary>The cached license failed validation.</summary>
     Invalid,
+
+    /// <summary>No license yet, but still within the install's unlicensed grace window.</summary>
+    UnlicensedGrace,
 }

@@ -66,7 +66,7 @@ public sealed class AccessPolicy : IAccessPolicy
         {
             // This runs only after no Deny matched, so an Allow at a broad scope cannot beat a
             // Deny at a narrower one covering the same target.
-            if (o.Effect == OverrideEffect.Allow
+            if (o.Effect == OverrideEffect.Grant
                 && string.Equals(o.Permission, permission, StringComparison.Ordinal)
                 && !IsExpired(o.ExpiresAt, now)
                 && o.Scope.Covers(scope))

@@ -3,11 +3,6 @@ namespace PelviTro.Domain.Access;
 /// <summary>
 /// A module may be exercised only if the clinic's License entitles it at that scope.
 /// </summary>
-public interface IModuleEntitlement
-{
-    bool IsEntitled(AccessScope scope, string module);
-}
-
 public sealed class ModuleEntitlement : IModuleEntitlement
 {
     private readonly bool _entitled;

@@ -1,5 +1,3 @@
-using PelviTro.Shared.Contracts.Prescriptions;
-
 namespace PelviTro.Domain.Prescriptions
 {
     /// <summary>Ciddilik mənbəyi: interaksiya / allergiya / doz cədvəli.</summary>

@@ -1,12 +1,10 @@
 namespace PelviTro.Domain.Scheduling;
 
-/// <summary>
-/// Default is the result when no keyword group matches. Recall, Cosmetic, Filling and Default all
-/// get 45 minutes.
-/// </summary>
-public enum AppointmentKind { Consult, Recall, Crown, Endo, Surgery, Cosmetic, Filling, Default }
-
 /// <summary>Keyword heuristics lifted from the legacy WinForms VisitKind/VisitDurationMinutes.</summary>
+/// <remarks>
+/// <see cref="AppointmentKind.Default"/> is the result when no keyword group matches. Recall, Cosmetic,
+/// Filling and Default all get 45 minutes.
+/// </remarks>
 public static class AppointmentKindClassifier
 {
     public static AppointmentKind Classify(string? reason)

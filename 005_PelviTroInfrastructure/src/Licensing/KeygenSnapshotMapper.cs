@@ -44,10 +44,10 @@ public static class KeygenSnapshotMapper
         var expiresUtcDate = DateOnly.FromDateTime(dataset.Expiry.UtcDateTime);
         var graceUtcDate = DateOnly.FromDateTime(wall.UtcDateTime);
 
-        // Both bounds are inclusive: exactly at expiry is still Active, exactly at the grace end
+        // Both bounds are inclusive: exactly at expiry is still Valid, exactly at the grace end
         // is still Grace.
         var status =
-            now <= dataset.Expiry ? LicenseStatus.Active :
+            now <= dataset.Expiry ? LicenseStatus.Valid :
             now <= wall ? LicenseStatus.Grace :
             LicenseStatus.Expired;
 

@@ -16,7 +16,7 @@ public sealed class LicenseEvaluator : ILicenseState
     public LicenseSnapshot Evaluate(string? blob, DateTimeOffset now)
     {
         if (string.IsNullOrWhiteSpace(blob))
-            return new LicenseSnapshot(LicenseStatus.NoLicense, null, null, null);
+            return new LicenseSnapshot(LicenseStatus.Unlicensed, null, null, null);
 
         if (!LicenseCodec.TryVerify(blob, out var payload) || payload is null)
             return new LicenseSnapshot(LicenseStatus.Invalid, null, null, null);
@@ -25,7 +25,7 @@ public sealed class LicenseEvaluator : ILicenseState
         if (_installClinicId != Guid.Empty && payload.ClinicId != _installClinicId)
             return new LicenseSnapshot(LicenseStatus.Invalid, payload, null, null);
 
-        // ValidUntil is the last valid moment; the following GraceDays days are Grace, then Blocked.
+        // ValidUntil is the last valid moment; the following GraceDays days are Grace, then Expired.
         if (payload.IssuedAt > now + ClockRollbackTolerance)
             return new LicenseSnapshot(LicenseStatus.Invalid, payload, null, null); // issued "in the future" = corrupt/forged
 
@@ -35,11 +35,11 @@ public sealed class LicenseEvaluator : ILicenseState
         var validUntil = DateOnly.FromDateTime(payload.ValidUntil.UtcDateTime);
         var graceUntil = DateOnly.FromDateTime(graceEnd.UtcDateTime);
 
-        // Both boundaries are inclusive: ValidUntil 1 March with GraceDays 7 stays Active through
-        // 1 March, Grace through 8 March, then Blocked.
-        var status = now <= payload.ValidUntil ? LicenseStatus.Active
+        // Both boundaries are inclusive: ValidUntil 1 March with GraceDays 7 stays Valid through
+        // 1 March, Grace through 8 March, then Expired.
+        var status = now <= payload.ValidUntil ? LicenseStatus.Valid
             : now <= graceEnd ? LicenseStatus.Grace
-            : LicenseStatus.Blocked;
+            : LicenseStatus.Expired;
 
         return new LicenseSnapshot(status, payload, validUntil, graceUntil);
     }
