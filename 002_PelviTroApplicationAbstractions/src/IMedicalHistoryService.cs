@@ -3,7 +3,7 @@ namespace PelviTro.Application.Abstractions;
 
 public interface IMedicalHistoryService
 {
-    Task<MedicalHistoryData> GetAsync(Guid patientId, CancellationToken ct = default);
+    Task<MedicalHistoryData?> GetAsync(Guid patientId, CancellationToken ct = default);
     /// <summary>
     /// `reviewedBy` records who confirmed the history on this save.
     /// </summary>

@@ -141,7 +141,7 @@ public sealed class RemoteJoinService : IRemoteJoinService
                 // The cloud user id becomes the local login's id, with the same password, so the
                 // account can sign in locally; a missing role becomes an empty role key.
                 await _userManagement.UpsertLocalLoginAsync(cloudUid,
-                    login: username, displayName: connected.DisplayName ?? username,
+                    username: username, displayName: connected.DisplayName ?? username,
                     roleKey: connected.RoleKey ?? "", password, ct);
             }
             catch { /* best-effort */ }

@@ -2,12 +2,12 @@ using System.Globalization;
 
 namespace PelviTro.Application.Imports;
 
-/// <summary>Columns: SKU, Name, Unit, Price, VatRate, Cost.</summary>
+/// <summary>Columns: SKU, Name, Unit, Qty, ReorderLevel, Cost.</summary>
 public static class MaterialCsvParser
 {
     /// <summary>
-    /// Rows missing a parseable price, SKU or name are dropped silently, so a header row falls out
-    /// because its Price cell isn't a number.
+    /// Rows missing a parseable quantity, SKU or name are dropped silently, so a header row falls out
+    /// because its Qty cell isn't a number.
     /// </summary>
     public static IReadOnlyList<MaterialCsvRow> Parse(string csv)
     {
@@ -22,13 +22,13 @@ public static class MaterialCsvParser
             }
 
             var cells = CsvLine.Split(line);
-            if (cells.Count < 4 || !TryDec(cells[3], out var price))
+            if (cells.Count < 4 || !TryDec(cells[3], out var qty))
             {
                 continue;
             }
 
-            // A missing or unparseable VatRate or Cost becomes 0 rather than rejecting the row.
-            var vat = cells.Count > 4 && TryDec(cells[4], out var v) ? v : 0m;
+            // A missing or unparseable ReorderLevel or Cost becomes 0 rather than rejecting the row.
+            var reorder = cells.Count > 4 && TryDec(cells[4], out var v) ? v : 0m;
             var cost = cells.Count > 5 && TryDec(cells[5], out var c) ? c : 0m;
             var sku = cells[0].Trim();
             var name = cells[1].Trim();
@@ -37,7 +37,7 @@ public static class MaterialCsvParser
                 continue;
             }
 
-            rows.Add(new MaterialCsvRow(sku, name, cells[2].Trim(), price, vat, cost));
+            rows.Add(new MaterialCsvRow(sku, name, cells[2].Trim(), qty, reorder, cost));
         }
 
         return rows;

@@ -4,7 +4,7 @@ using PelviTro.Shared.Contracts;
 
 namespace PelviTro.Application.Imports;
 
-/// <summary>Columns: FirstName, LastName, Phone, Email, DateOfBirth, Identity (header row skipped if it looks like one).</summary>
+/// <summary>Columns: FirstName, LastName, Phone, NationalId, BirthDate, Allergies (header row skipped if it looks like one).</summary>
 public static class PatientCsvParser
 {
     /// <summary>
@@ -53,14 +53,14 @@ public static class PatientCsvParser
                 continue;
             }
 
-            // Phone defaults to an empty string, unlike Email and Identity, which become null when
+            // Phone defaults to an empty string, unlike NationalId and Allergies, which become null when
             // blank.
             var phone = cells.Count > 2 ? cells[2].Trim() : string.Empty;
-            var email = cells.Count > 3 && cells[3].Trim().Length > 0 ? cells[3].Trim() : null;
+            var nationalId = cells.Count > 3 && cells[3].Trim().Length > 0 ? cells[3].Trim() : null;
             // An unparseable date of birth becomes null and the row is still kept.
             DateOnly? dob = cells.Count > 4 && DateOnly.TryParse(cells[4].Trim(), CultureInfo.InvariantCulture, DateTimeStyles.None, out var d) ? d : null;
-            var identity = cells.Count > 5 && cells[5].Trim().Length > 0 ? cells[5].Trim() : null;
-            rows.Add(new CreatePatientInput(firstName, lastName, phone, email, dob, identity));
+            var allergies = cells.Count > 5 && cells[5].Trim().Length > 0 ? cells[5].Trim() : null;
+            rows.Add(new CreatePatientInput(firstName, lastName, phone, nationalId, dob, allergies));
         }
 
         return rows;
