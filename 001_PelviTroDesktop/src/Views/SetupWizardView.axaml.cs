@@ -5,4 +5,8 @@ namespace PelviTro.Desktop.Views;
 
 public partial class SetupWizardView : UserControl
 {
+    public SetupWizardView()
+    {
+        AvaloniaXamlLoader.Load(this);
+    }
 }

@@ -1,0 +1,15 @@
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.DependencyInjection;
+using PelviTro.Desktop.Composition;
+
+namespace PelviTro.Desktop;
+
+internal partial class Program
+{
+    /// <summary>ADR-0007: brings local.db up to this build's schema before the UI starts.</summary>
+    internal static void ApplyDatabaseMigrations()
+    {
+        using var scope = DesktopServices.Provider.CreateScope();
+        scope.ServiceProvider.GetRequiredService<DbContext>().Database.Migrate();
+    }
+}
