@@ -1,6 +1,6 @@
 namespace PelviTro.Domain.Billing;
 
 /// <summary>
-/// PartlyPaid sits between Issued and Paid as payments accumulate.
+/// PartiallyPaid sits between Issued and FullyPaid as payments accumulate.
 /// </summary>
-public enum InvoiceStatus { Issued, PartlyPaid, Paid, Voided }
+public enum InvoiceStatus { Issued, PartiallyPaid, FullyPaid, Voided }

@@ -1,6 +1,6 @@
 namespace PelviTro.Domain.Billing;
 
 /// <summary>
-/// Inclusive prices already contain tax; Exclusive prices have tax added.
+/// IncludesVat prices already contain tax; ExcludesVat prices have tax added.
 /// </summary>
-public enum PricingMode { Exclusive, Inclusive }
+public enum PricingMode { ExcludesVat, IncludesVat }

@@ -5,4 +5,4 @@ namespace PelviTro.Domain.Cashbox;
 /// </summary>
 public enum CashMovementKind { In, Out }
 
-public enum CashboxStatus { Open, Closed }
+public enum CashboxSessionStatus { Open, ZClosed }

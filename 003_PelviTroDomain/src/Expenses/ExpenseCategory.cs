@@ -13,4 +13,5 @@ public enum ExpenseCategory
     Lab,
     Marketing,
     Other,
+    Maintenance,
 }

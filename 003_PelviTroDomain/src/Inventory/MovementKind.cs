@@ -1,4 +1,5 @@
 namespace PelviTro.Domain.Inventory;
 
-/// <summary>The kind of a stock movement. A dose <see cref="Consume"/> is tied to a prescription.</summary>
-public enum MovementKind { Receive, Consume, Adjust }
+/// <summary>The kind of a stock movement. A dose <see cref="Consumption"/> is tied to a prescription;
+/// <see cref="ConsumeMaterial"/> is material used by a billed service on a visit.</summary>
+public enum MovementKind { Receipt, Consumption, Adjustment, ConsumeMaterial }

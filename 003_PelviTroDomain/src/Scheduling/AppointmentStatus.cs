@@ -1,6 +1,6 @@
 namespace PelviTro.Domain.Scheduling;
 
-/// <summary>Lifecycle of a booked appointment. Booked → CheckedIn → InChair → Done, or NoShow / Cancelled.</summary>
+/// <summary>Lifecycle of a booked appointment. Booked → CheckedIn → InChair → Completed, or NoShow / Cancelled.</summary>
 public enum AppointmentStatus
 {
     Booked,
@@ -10,7 +10,7 @@ public enum AppointmentStatus
     Confirmed,
     CheckedIn,
     InChair,
-    Done,
+    Completed,
     NoShow,
     Cancelled,
 }

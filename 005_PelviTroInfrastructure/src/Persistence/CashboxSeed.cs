@@ -26,7 +26,7 @@ public static class CashboxSeed
             OpeningFloat = 200m,
             OpenedAt = opened,
             LocationId = location?.Id,
-            Status = CashboxStatus.Open,
+            Status = CashboxSessionStatus.Open,
             Movements =
             {
                 new CashMovement { At = opened.AddHours(1), Kind = CashMovementKind.In,  Amount = 50m, Reason = "Shtesë kusuri" },

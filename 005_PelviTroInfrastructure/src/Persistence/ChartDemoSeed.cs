@@ -34,7 +34,7 @@ public static class ChartDemoSeed
         // All three span rows share one bridge id, which ties the abutments and the pontic into a
         // single bridge.
         foreach (var (code, cond) in BridgeSpan)
-            db.ChartEntries.Add(new ToothChartEntry(code, cond, ChartLayer.Charting, ToothSurface.None, set, ver++, bridgeId)
+            db.ChartEntries.Add(new ToothChartEntry(code, cond, ChartLayer.Existing, ToothSurface.None, set, ver++, bridgeId)
             {
                 PatientId = patient.Id,
             });
@@ -47,14 +47,14 @@ public static class ChartDemoSeed
     // A mix of charting + plan + existing pieces across both arches.
     private static readonly (string Code, ToothCondition Condition, ChartLayer Layer, ToothSurface Surface)[] Baseline =
     {
-        ("16", ToothCondition.Caries, ChartLayer.Charting, ToothSurface.Mesial),
-        ("26", ToothCondition.Filled, ChartLayer.Charting, ToothSurface.None),
-        ("36", ToothCondition.Crown, ChartLayer.Plan, ToothSurface.Mesial | ToothSurface.Occlusal),
-        ("46", ToothCondition.Extraction, ChartLayer.Charting, ToothSurface.None),
-        ("21", ToothCondition.Implant, ChartLayer.Charting, ToothSurface.Mesial),
-        ("24", ToothCondition.RootCanal, ChartLayer.Charting, ToothSurface.None),
-        ("23", ToothCondition.Missing, ChartLayer.Charting, ToothSurface.None),
-        ("38", ToothCondition.Decay, ChartLayer.Plan, ToothSurface.None),
+        ("16", ToothCondition.Caries, ChartLayer.Existing, ToothSurface.Mesial),
+        ("26", ToothCondition.Filling, ChartLayer.Existing, ToothSurface.None),
+        ("36", ToothCondition.Crown, ChartLayer.Planned, ToothSurface.Mesial | ToothSurface.Occlusal),
+        ("46", ToothCondition.ToExtract, ChartLayer.Existing, ToothSurface.None),
+        ("21", ToothCondition.Implant, ChartLayer.Existing, ToothSurface.Mesial),
+        ("24", ToothCondition.RootCanal, ChartLayer.Existing, ToothSurface.None),
+        ("23", ToothCondition.Missing, ChartLayer.Existing, ToothSurface.None),
+        ("38", ToothCondition.Caries, ChartLayer.Planned, ToothSurface.None),
     };
 
     // Abutments on 35 and 33, a pontic on 34.

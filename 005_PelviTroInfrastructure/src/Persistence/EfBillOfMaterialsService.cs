@@ -84,7 +84,7 @@ public sealed class EfBillOfMaterialsService : IBillOfMaterialsService
         // Idempotency: a retry/double-call must not consume twice. So: if ANY sale movement for this visit is
         // already present, this is a repeat — return an inert result without writing.
         var alreadyConsumed = await _db.StockMovements.AnyAsync(
-            m => m.VisitId == visitId && m.Kind == MovementKind.Sale, cancellationToken);
+            m => m.VisitId == visitId && m.Kind == MovementKind.ConsumeMaterial, cancellationToken);
         if (alreadyConsumed)
         {
             return new BomConsumeResult(false, 0, Array.Empty<string>());
@@ -155,7 +155,7 @@ public sealed class EfBillOfMaterialsService : IBillOfMaterialsService
                     {
                         MaterialId = material.Id,
                         At = _clock.GetUtcNow(),
-                        Kind = MovementKind.Sale,
+                        Kind = MovementKind.ConsumeMaterial,
                         Qty = seg.Qty,
                         UnitCost = unitCost,
                         StockLotId = seg.Lot?.Id,

@@ -18,7 +18,7 @@ public sealed class EfCashboxService(PelviTroDbContext db, TimeProvider clock, I
         // Open sessions are loaded first and then matched on LocationId in memory. A null location
         // counts as its own location, so only one open session without a location is allowed.
         var alreadyOpen = (await db.CashboxSessions
-            .Where(s => s.Status == CashboxStatus.Open)
+            .Where(s => s.Status == CashboxSessionStatus.Open)
             .ToListAsync(cancellationToken))
             .Any(s => s.LocationId == locationId);
         if (alreadyOpen)
@@ -31,7 +31,7 @@ public sealed class EfCashboxService(PelviTroDbContext db, TimeProvider clock, I
             LocationId = locationId,
             OpenedAt = clock.GetUtcNow(),
             OpeningFloat = Round(openingFloat),
-            Status = CashboxStatus.Open,
+            Status = CashboxSessionStatus.Open,
         };
         db.CashboxSessions.Add(session);
         await db.SaveChangesAsync(cancellationToken);
@@ -50,7 +50,7 @@ public sealed class EfCashboxService(PelviTroDbContext db, TimeProvider clock, I
         // session is loaded.
         if (periodLocks is not null) await periodLocks.EnsureOpenAsync(clock.GetUtcNow(), cancellationToken);
         var session = await db.CashboxSessions.FirstAsync(s => s.Id == sessionId, cancellationToken);
-        if (session.Status != CashboxStatus.Open)
+        if (session.Status != CashboxSessionStatus.Open)
         {
             throw new InvalidOperationException("Cannot add a cash movement to a Z-closed cashbox session.");
         }
@@ -76,7 +76,7 @@ public sealed class EfCashboxService(PelviTroDbContext db, TimeProvider clock, I
         var session = await db.CashboxSessions
             .Include(s => s.Movements)
             .FirstAsync(s => s.Id == sessionId, cancellationToken);
-        if (session.Status != CashboxStatus.Open)
+        if (session.Status != CashboxSessionStatus.Open)
         {
             throw new InvalidOperationException("This cashbox session has already been Z-closed.");
         }
@@ -118,7 +118,7 @@ public sealed class EfCashboxService(PelviTroDbContext db, TimeProvider clock, I
         session.ExpectedTotal = expected;
         session.CountedTotal = counted;
         session.Variance = variance;
-        session.Status = CashboxStatus.ZClosed;
+        session.Status = CashboxSessionStatus.ZClosed;
         session.ZNumber = zNumber;
 
         await db.SaveChangesAsync(cancellationToken);

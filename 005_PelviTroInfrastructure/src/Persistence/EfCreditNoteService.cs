@@ -57,7 +57,7 @@ public sealed class EfCreditNoteService : ICreditNoteService
 
         var invoice = await _db.Invoices.FirstAsync(i => i.Id == invoiceId, ct);
 
-        if (invoice.Status == InvoiceStatus.Void)
+        if (invoice.Status == InvoiceStatus.Voided)
         {
             throw new InvalidOperationException($"Invoice {invoice.Number} is voided — nothing to credit.");
         }
@@ -111,7 +111,7 @@ public sealed class EfCreditNoteService : ICreditNoteService
         }
 
         var invoice = await _db.Invoices.FirstAsync(i => i.Id == invoiceId, ct);
-        if (invoice.Status == InvoiceStatus.Void)
+        if (invoice.Status == InvoiceStatus.Voided)
         {
             throw new InvalidOperationException($"Invoice {invoice.Number} is voided — nothing to refund.");
         }
@@ -158,7 +158,7 @@ public sealed class EfCreditNoteService : ICreditNoteService
                 {
                     SessionId = session.Id,
                     At = _clock.GetUtcNow(),
-                    Kind = Domain.Cashbox.CashMovementKind.Refund,
+                    Kind = Domain.Cashbox.CashMovementKind.Out,
                     Amount = amount,
                     Reason = $"Rimbursim faturë {invoice.Number}",
                 });

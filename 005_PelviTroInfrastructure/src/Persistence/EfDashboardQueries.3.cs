@@ -24,7 +24,7 @@ public sealed partial class EfDashboardQueries : IDashboardQueries
         // Rows are filtered in the database by their Ymd columns; the month and day buckets below
         // use DateOf on the timestamps in memory.
         var invoices = await _db.Invoices.AsNoTracking()
-            .Where(i => i.Status != InvoiceStatus.Cancelled
+            .Where(i => i.Status != InvoiceStatus.Voided
                 && (locationId == null || i.LocationId == locationId)
                 && i.IssuedYmd >= fromYmd && i.IssuedYmd <= toYmd)
             .Select(i => new { i.IssuedAt, Grand = i.Grand })

@@ -32,7 +32,7 @@ public sealed partial class EfDashboardQueries : IDashboardQueries
                 // Lines are loaded with the invoices because the grouping runs in memory after the
                 // query.
                 var invoices = await _db.Invoices.AsNoTracking()
-                    .Include(i => i.Lines).Where(i => i.Status != InvoiceStatus.Void)
+                    .Include(i => i.Lines).Where(i => i.Status != InvoiceStatus.Voided)
                     .Where(i => locationId == null || i.LocationId == locationId)
                     .Where(i => i.IssuedYmd >= fromYmd && i.IssuedYmd <= toYmd).ToListAsync(ct);
                 // Lines with the same description merge into one row regardless of invoice; only

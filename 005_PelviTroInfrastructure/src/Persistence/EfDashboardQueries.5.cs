@@ -27,7 +27,7 @@ public sealed partial class EfDashboardQueries : IDashboardQueries
         var toYmd = PelviTroDbContext.Ymd(today);
 
         var invoices = await _db.Invoices.AsNoTracking()
-            .Where(i => i.Status != InvoiceStatus.Void && (locationId == null || i.LocationId == locationId))
+            .Where(i => i.Status != InvoiceStatus.Voided && (locationId == null || i.LocationId == locationId))
             .Where(i => i.IssuedYmd >= fromYmd && i.IssuedYmd <= toYmd).ToListAsync(ct);
         // Credit notes, refunds and payments carry no location of their own, so a location filter
         // goes through the invoice each one belongs to.

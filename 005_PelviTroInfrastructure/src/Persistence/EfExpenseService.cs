@@ -63,7 +63,7 @@ public sealed class EfExpenseService : IExpenseService
                 {
                     SessionId = session.Id,
                     At = _clock.GetUtcNow(),
-                    Kind = CashMovementKind.Expense,
+                    Kind = CashMovementKind.Out,
                     Amount = rounded,
                     Reason = string.IsNullOrWhiteSpace(description) ? "Shpenzim" : $"Shpenzim: {description}",
                 });

@@ -133,7 +133,7 @@ public sealed class EfInventoryQueries : IInventoryQueries
         // IssuedYmd narrows the query in the database. The UTC date of IssuedAt is checked again
         // below, so a line counts only when both fall in the month.
         var monthInvoices = await _db.Invoices.AsNoTracking()
-            .Where(i => i.Status != BillingInvoiceStatus.Void
+            .Where(i => i.Status != InvoiceStatus.Voided
                    && i.IssuedYmd >= fromYmd && i.IssuedYmd <= toYmd)
             .Include(i => i.Lines)
             .ToListAsync(cancellationToken);

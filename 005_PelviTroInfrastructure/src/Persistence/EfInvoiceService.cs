@@ -50,7 +50,7 @@ public sealed class EfInvoiceService : IInvoiceService
         // every line falls back to its own TaxTreatment; with it on, the regime policy decides the effective treatment.
         // The calls below pass the *effective* TaxTreatment per line.
         var businessSettings = await _db.ClinicSettings.AsNoTracking().FirstOrDefaultAsync(cancellationToken);
-        var regime = businessSettings?.VatRegime ?? VatRegime.Off;
+        var regime = businessSettings?.VatRegime ?? VatRegime.NotRegistered;
         // A missing settings row means regime Off and prices entered excluding VAT.
         var mode = businessSettings?.PricesIncludeVat == true ? PricingMode.IncludesVat : PricingMode.ExcludesVat;
         // Effective treatments are computed once and reused for both the totals and the stored

@@ -29,7 +29,7 @@ public sealed class EfLabService : ILabService
             PatientId = patientId,
             Description = description,
             Vendor = vendor,
-            Status = LabCaseStatus.Pending,
+            Status = LabCaseStatus.Draft,
         };
         _db.LabCases.Add(labCase);
         await _db.SaveChangesAsync(cancellationToken);

@@ -67,7 +67,7 @@ public sealed class EfLicenseService(
         }
         var tenant = await db.Tenants.FirstOrDefaultAsync(t => t.Id == grant.TenantId, ct);
         // A refused activation writes nothing, so the grant keeps its earlier stamps.
-        if (tenant is null || tenant.Status == TenantStatus.Cancelled)
+        if (tenant is null || tenant.Status == TenantStatus.Churned)
         {
             return null;
         }
@@ -85,7 +85,7 @@ public sealed class EfLicenseService(
         }
         var tenant = await db.Tenants.FirstOrDefaultAsync(t => t.Id == grant.TenantId, ct);
         // Cancelled or archived tenants get no blob, and the grant is left untouched.
-        if (tenant is null || tenant.Status is TenantStatus.Cancelled or TenantStatus.Archived)
+        if (tenant is null || tenant.Status == TenantStatus.Churned)
         {
             return null;
         }
@@ -117,7 +117,7 @@ public sealed class EfLicenseService(
             return null;
         }
         var tenant = await db.Tenants.FirstOrDefaultAsync(t => t.Id == grant.TenantId, ct);
-        if (tenant is null || tenant.Status is TenantStatus.Cancelled or TenantStatus.Archived)
+        if (tenant is null || tenant.Status == TenantStatus.Churned)
         {
             return null;
         }

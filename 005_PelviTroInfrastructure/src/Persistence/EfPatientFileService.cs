@@ -110,10 +110,10 @@ public sealed class EfPatientFileService : IPatientFileService
         var ext = Path.GetExtension(fileName).TrimStart('.').ToLowerInvariant();
         return ext switch
         {
-            "dcm" or "rvg" => PatientFileKind.Xray,
+            "dcm" or "rvg" => PatientFileKind.XRay,
             "jpg" or "jpeg" or "png" or "webp" or "heic" => PatientFileKind.Photo,
             "stl" or "ply" or "obj" => PatientFileKind.Scan,
-            _ => PatientFileKind.Other,
+            _ => PatientFileKind.Document,
         };
     }
 }

@@ -283,7 +283,7 @@ public sealed class EfPatientRepository(PelviTroDbContext db) : IPatientReposito
         var invoices = await ByIdChunksAsync(
             patientIds as IReadOnlyList<Guid> ?? patientIds.ToList(),
             chunk => db.Invoices.AsNoTracking()
-                .Where(i => i.Status != InvoiceStatus.Void && chunk.Contains(i.PatientId))
+                .Where(i => i.Status != InvoiceStatus.Voided && chunk.Contains(i.PatientId))
                 .Select(i => new InvoiceLite(i.Id, i.PatientId, i.Grand)), ct);
         if (invoices.Count == 0) return EmptyBalances;
 

@@ -44,7 +44,7 @@ public sealed class EfPaymentService : IPaymentService
         _db.Payments.Add(new Payment { InvoiceId = invoiceId, Amount = amount, Method = method, PaidAt = _clock.GetUtcNow(), SessionId = cashSessionId });
         // Overpayment still counts as Paid; the status is set from the sum alone and never returns
         // to an unpaid state here.
-        invoice.Status = paidTotal >= invoice.Grand ? InvoiceStatus.Paid : InvoiceStatus.PartialPaid;
+        invoice.Status = paidTotal >= invoice.Grand ? InvoiceStatus.FullyPaid : InvoiceStatus.PartiallyPaid;
         // The payment record and the invoice status change are saved together.
         await _db.SaveChangesAsync(cancellationToken);
         // The audit entry is written after the save, so a failing audit write leaves the payment

@@ -68,7 +68,7 @@ public sealed class EfPlatformQueries : IPlatformQueries
             ActiveTenants: tenants.Count(t => t.Status == TenantStatus.Active),
             TrialTenants: tenants.Count(t => t.Status == TenantStatus.Trial),
             SuspendedTenants: tenants.Count(t => t.Status == TenantStatus.Suspended),
-            ClosedTenants: tenants.Count(t => t.Status == TenantStatus.Closed),
+            ClosedTenants: tenants.Count(t => t.Status == TenantStatus.Churned),
             TotalTenants: tenants.Count,
             ByPlan: byPlan);
     }

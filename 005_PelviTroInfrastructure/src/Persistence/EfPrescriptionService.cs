@@ -75,7 +75,7 @@ public sealed class EfPrescriptionService : IPrescriptionService
             Diagnosis = Trim(input.Diagnosis), Notes = Trim(input.Notes),
             // Arsyeja ruhet vetëm kur ka pasur një konflikt për t'u anashkaluar.
             AllergyOverrideReason = (conflicts.Count > 0 || interactions.Count > 0) ? overrideReason : null,
-            Status = PrescriptionStatus.Draft,
+            Status = PrescriptionStatus.Issued,
             Items = lines.Select((l, idx) => new PrescriptionItem
             {
                 LineNo = idx, DrugName = l.DrugName.Trim(), Dosage = Trim(l.Dosage), Frequency = Trim(l.Frequency),

@@ -26,7 +26,7 @@ public sealed class EfRecallService(PelviTroDbContext db, ICommsService comms, T
 
         return recalls
             // Only pending or reminded recalls that have fallen due surface as due work.
-            .Where(r => r.DueOn <= asOf && r.Status is RecallStatus.Pending or RecallStatus.Reminded)
+            .Where(r => r.DueOn <= asOf && r.Status is RecallStatus.Due or RecallStatus.Reminded)
             .Select(r => new DueRecall(
                 r.PatientId,
                 names.TryGetValue(r.PatientId, out var n) && !string.IsNullOrWhiteSpace(n) ? n : "—",
@@ -82,7 +82,7 @@ public sealed class EfRecallService(PelviTroDbContext db, ICommsService comms, T
         // The audited dispatch path is keyed by PatientId, one call per recall, so a
         // patient with several due recalls gets one reminder each.
         var all = await db.PatientRecalls.ToListAsync(cancellationToken);
-        var due = all.Where(r => r.DueOn <= asOf && r.Status == RecallStatus.Pending).ToList();
+        var due = all.Where(r => r.DueOn <= asOf && r.Status == RecallStatus.Due).ToList();
         if (due.Count == 0) return 0;
 
         var patients = await db.Patients.AsNoTracking().ToListAsync(cancellationToken);
@@ -136,7 +136,7 @@ public sealed class EfRecallService(PelviTroDbContext db, ICommsService comms, T
                 .OrderBy(a => a.Start)
                 .ToList();
             if (working.Count == 0) continue;
-            var booking = working.FirstOrDefault(a => a.Status == AppointmentStatus.Attended);
+            var booking = working.FirstOrDefault(a => a.Status == AppointmentStatus.Completed);
 
             if (booking is not null && recall.Status != RecallStatus.Converted)
             {
@@ -165,7 +165,7 @@ public sealed class EfRecallService(PelviTroDbContext db, ICommsService comms, T
     public async Task<RecallConversion> ConversionAsync(CancellationToken cancellationToken = default)
     {
         var recalls = await db.PatientRecalls.AsNoTracking().ToListAsync(cancellationToken);
-        var reminded = recalls.Count(r => r.Status != RecallStatus.Pending);
+        var reminded = recalls.Count(r => r.Status != RecallStatus.Due);
         var booked = recalls.Count(r => r.Status == RecallStatus.Booked);
         var converted = recalls.Count(r => r.Status == RecallStatus.Converted);
         var worked = booked + converted;

@@ -21,7 +21,7 @@ public sealed class EfReportingService : IReportingService
         // Only statutory documents count: voided invoices carry no
         // receivable and issue no credit note (VoidInvoice).
         var rows = await _db.Invoices.AsNoTracking()
-            .Where(i => i.Status != InvoiceStatus.Void
+            .Where(i => i.Status != InvoiceStatus.Voided
                         && (locationId == null || i.LocationId == locationId)
                         && i.IssuedYmd >= fromYmd && i.IssuedYmd <= toYmd)
             .Select(i => new
@@ -154,7 +154,7 @@ public sealed class EfReportingService : IReportingService
 
         // Non-void invoices in the window, optionally scoped to a branch.
         var invoices = await _db.Invoices.AsNoTracking()
-            .Where(i => i.Status != InvoiceStatus.Void
+            .Where(i => i.Status != InvoiceStatus.Voided
                         && (locationId == null || i.LocationId == locationId)
                         && i.IssuedYmd >= fromYmd && i.IssuedYmd <= toYmd)
             .ToListAsync(cancellationToken);

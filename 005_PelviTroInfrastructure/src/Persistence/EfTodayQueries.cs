@@ -35,7 +35,7 @@ public sealed class EfTodayQueries : ITodayQueries
         // invoices belonging to these patients, then outstanding by (re)computation
         var invs = patientIds.Count == 0
             ? new List<Invoice>()
-            : await _db.Invoices.AsNoTracking().Where(i => patientIds.Contains(i.PatientId) && i.Status != InvoiceStatus.Void).ToListAsync(ct);
+            : await _db.Invoices.AsNoTracking().Where(i => patientIds.Contains(i.PatientId) && i.Status != InvoiceStatus.Voided).ToListAsync(ct);
         var invoiceIds = invs.Select(i => i.Id).ToHashSet();
         var paidByInvoice = invoiceIds.Count == 0
             ? new Dictionary<Guid, decimal>()
@@ -69,10 +69,10 @@ public sealed class EfTodayQueries : ITodayQueries
 
         int Count(params AppointmentStatus[] s) => appts0.Count(a => s.Contains(a.Status));
         // Upcoming combines Scheduled and Confirmed.
-        var upcoming = Count(AppointmentStatus.Scheduled, AppointmentStatus.Confirmed);
+        var upcoming = Count(AppointmentStatus.Booked, AppointmentStatus.Confirmed);
         var awaiting = Count(AppointmentStatus.CheckedIn);
         var completed = Count(AppointmentStatus.Completed);
-        var inProgress = Count(AppointmentStatus.InProgress);
+        var inProgress = Count(AppointmentStatus.InChair);
         var noShow = Count(AppointmentStatus.NoShow);
         // Only positive balances are summed, so a patient in credit never lowers the total;
         // patientIds is distinct, so each patient counts once.

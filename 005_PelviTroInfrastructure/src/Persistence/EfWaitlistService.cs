@@ -59,7 +59,7 @@ public sealed class EfWaitlistService : IWaitlistService
         var entry = new WaitlistEntry
         {
             Name = name,
-            Kind = walkIn ? WaitlistKind.WalkIn : WaitlistKind.Requested,
+            Kind = walkIn ? WaitlistKind.WalkIn : WaitlistKind.Standby,
             IsUrgent = urgent,
             Note = note,
             PatientId = patientId,

@@ -24,26 +24,26 @@ public static class ExpenseSeed
             today.AddDays(-daysAgo) is var d && d < monthStart ? monthStart : d;
 
         db.Expenses.AddRange(
-            new Expense { Date = monthStart, Category = ExpenseCategory.Qira,
+            new Expense { Date = monthStart, Category = ExpenseCategory.Rent,
                 Description = "Qiraja mujore e klinikës", Amount = 1200.00m,
                 VendorName = "Prona Center" },
-            new Expense { Date = Recent(12), Category = ExpenseCategory.Paga,
+            new Expense { Date = Recent(12), Category = ExpenseCategory.Salaries,
                 Description = "Pagat e stafit", Amount = 3800.00m },
-            new Expense { Date = Recent(10), Category = ExpenseCategory.Materiale,
+            new Expense { Date = Recent(10), Category = ExpenseCategory.Supplies,
                 Description = "Materiale konsumi dentar", Amount = 640.50m,
                 VendorName = "DentalDepo" },
-            new Expense { Date = Recent(8), Category = ExpenseCategory.Materiale,
+            new Expense { Date = Recent(8), Category = ExpenseCategory.Supplies,
                 Description = "Doreza dhe maska", Amount = 215.75m,
                 VendorName = "MediShop" },
-            new Expense { Date = Recent(6), Category = ExpenseCategory.Utilitete,
+            new Expense { Date = Recent(6), Category = ExpenseCategory.Utilities,
                 Description = "Rryma dhe uji", Amount = 180.25m,
                 VendorName = "KEDS" },
-            new Expense { Date = Recent(4), Category = ExpenseCategory.Laboratorike,
+            new Expense { Date = Recent(4), Category = ExpenseCategory.Lab,
                 Description = "Punime laboratorike", Amount = 520.00m,
                 VendorName = "Lab Prima" },
             new Expense { Date = Recent(2), Category = ExpenseCategory.Marketing,
                 Description = "Reklamë në rrjete sociale", Amount = 150.00m },
-            new Expense { Date = Recent(0), Category = ExpenseCategory.Mirembajtje,
+            new Expense { Date = Recent(0), Category = ExpenseCategory.Maintenance,
                 Description = "Mirëmbajtje pajisjesh", Amount = 95.40m });
 
         db.SaveChanges();

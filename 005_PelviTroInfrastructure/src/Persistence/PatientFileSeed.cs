@@ -45,7 +45,7 @@ public static class PatientFileSeed
 
         // FileOf sets SizeBytes to kb×1024. The next line replaces that with the exact byte count
         // so it matches the blob on disk.
-        var periapical = FileOf(arta.Id, "rtg-periapikale-36.png", PatientFileKind.Radiograph, xraySize, 21, "36", radiopaque, now);
+        var periapical = FileOf(arta.Id, "rtg-periapikale-36.png", PatientFileKind.XRay, xraySize, 21, "36", radiopaque, now);
         periapical.SizeBytes = xray.Length;
         // Both PNG rows share the same bitmap bytes, so they also share the same size.
         var photo = FileOf(arta.Id, "foto-intraorale-11.png", PatientFileKind.Photo, xraySize, 21, "11", null, now);
@@ -64,10 +64,10 @@ public static class PatientFileSeed
         // endpoints have no file to serve.
         var rows = new List<PatientFile>
         {
-            FileOf(arta.Id, "opg-panoramike.dcm", PatientFileKind.Radiograph, 4200, 92, null, null, now),
+            FileOf(arta.Id, "opg-panoramike.dcm", PatientFileKind.XRay, 4200, 92, null, null, now),
             FileOf(arta.Id, "foto-intraorale-para.jpg", PatientFileKind.Photo, 1830, 92, null, null, now),
             FileOf(arta.Id, "plani-i-trajtimit.pdf", PatientFileKind.Document, 210, 92, null, null, now),
-            FileOf(arta.Id, "rvg-dhembi-36.rvg", PatientFileKind.Radiograph, 950, 21, "36", null, now),
+            FileOf(arta.Id, "rvg-dhembi-36.rvg", PatientFileKind.XRay, 950, 21, "36", null, now),
             periapical,
             photo,
         };
@@ -76,8 +76,8 @@ public static class PatientFileSeed
         if (driton is not null)
         {
             // Driton — a 3D jaw scan and a radiograph of 11 (35 days ago).
-            rows.Add(FileOf(driton.Id, "skanim-3d-nofulla.stl", PatientFileKind.Scan3D, 18300, 35, null, null, now));
-            rows.Add(FileOf(driton.Id, "rvg-dhembi-11.rvg", PatientFileKind.Radiograph, 880, 35, "11", null, now));
+            rows.Add(FileOf(driton.Id, "skanim-3d-nofulla.stl", PatientFileKind.Scan, 18300, 35, null, null, now));
+            rows.Add(FileOf(driton.Id, "rvg-dhembi-11.rvg", PatientFileKind.XRay, 880, 35, "11", null, now));
         }
 
         // Every row is inserted in one batch and one save.

@@ -38,18 +38,18 @@ public static class ReportsDemoSeed
 
         var invs = new List<Invoice>
         {
-            Invoice(Id(0),  $"{now.Year}-0001",  Recent( 6, 9),  240.00m, InvoiceStatus.Paid,
+            Invoice(Id(0),  $"{now.Year}-0001",  Recent( 6, 9),  240.00m, InvoiceStatus.FullyPaid,
                     Line(1, "Kurorë metal-qeramikë", 240.00m, 1)),
-            Invoice(Id(1),  $"{now.Year}-0002",  Recent( 4, 11), 150.00m, InvoiceStatus.Sent,
+            Invoice(Id(1),  $"{now.Year}-0002",  Recent( 4, 11), 150.00m, InvoiceStatus.Issued,
                     Line(1, "Mbushje kompozite", 45.00m, 2),
                     Line(2, "Pastrim & lustrim", 60.00m, 1)),
-            Invoice(Id(2),  $"{now.Year}-0003",  Recent( 2, 10), 480.00m, InvoiceStatus.Draft,
+            Invoice(Id(2),  $"{now.Year}-0003",  Recent( 2, 10), 480.00m, InvoiceStatus.Issued,
                     Line(1, "Trajtim kanali", 180.00m, 1),
                     Line(2, "Kurorë metal-qeramikë", 240.00m, 1),
                     Line(3, "Anestezi lokale", 60.00m, 1)),
-            Invoice(Id(3),  $"{now.Year}-0004",  Recent( 0, 13), 90.00m,  InvoiceStatus.Paid,
+            Invoice(Id(3),  $"{now.Year}-0004",  Recent( 0, 13), 90.00m,  InvoiceStatus.FullyPaid,
                     Line(1, "Kontroll + pastrim", 90.00m, 1)),
-            Invoice(Id(4),  $"{now.Year}-0000",  now.AddDays(-92), 380.00m, InvoiceStatus.Draft,
+            Invoice(Id(4),  $"{now.Year}-0000",  now.AddDays(-92), 380.00m, InvoiceStatus.Issued,
                     Line(1, "Protezë e pjesshme", 380.00m, 1)),
         };
 

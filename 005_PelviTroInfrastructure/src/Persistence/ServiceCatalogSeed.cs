@@ -48,22 +48,22 @@ public static class ServiceCatalogSeed
         ("Surgery", "Wisdom tooth", "SURG-WT", 90, TaxTreatment.Exempt, 60, true),
         ("Surgery", "Local anesthesia", "ANES-LOC", 6, TaxTreatment.Exempt, 0, false),
 
-        ("Cosmetics", "Teeth whitening (cosmetic)", "COSM-WH", 120, TaxTreatment.Standard, 45, false),
-        ("Cosmetics", "Composite veneer", "COSM-CV", 90, TaxTreatment.Standard, 45, true),
-        ("Cosmetics", "E.max veneer", "COSM-EV", 200, TaxTreatment.Standard, 60, true),
+        ("Cosmetics", "Teeth whitening (cosmetic)", "COSM-WH", 120, TaxTreatment.Standard18, 45, false),
+        ("Cosmetics", "Composite veneer", "COSM-CV", 90, TaxTreatment.Standard18, 45, true),
+        ("Cosmetics", "E.max veneer", "COSM-EV", 200, TaxTreatment.Standard18, 60, true),
 
         ("Ortho", "Braces consultation", "ORTH-BC", 20, TaxTreatment.Exempt, 20, false),
-        ("Ortho", "Aligners (per arch)", "ORTH-AL", 900, TaxTreatment.Standard, 30, false),
-        ("Ortho", "Retainer", "ORTH-RE", 80, TaxTreatment.Standard, 20, false),
+        ("Ortho", "Aligners (per arch)", "ORTH-AL", 900, TaxTreatment.Standard18, 30, false),
+        ("Ortho", "Retainer", "ORTH-RE", 80, TaxTreatment.Standard18, 20, false),
 
         ("Diagnosis", "Consultation", "DIAG-CO", 15, TaxTreatment.Exempt, 20, false),
         ("Diagnosis", "PA radiograph", "DIAG-PA", 8, TaxTreatment.Exempt, 10, false),
         ("Diagnosis", "Panoramic", "DIAG-PX", 20, TaxTreatment.Exempt, 15, false),
 
         ("Pedo", "Fissure sealant", "PEDO-FS", 20, TaxTreatment.Exempt, 20, true),
-        ("Pedo", "Fluoride application", "PEDO-FL", 15, TaxTreatment.Reduced, 15, false),
-        ("Pedo", "Fluoride gel (take-home)", "PROP-FL", 15, TaxTreatment.Reduced, 0, false),
-        ("Pedo", "Electric toothbrush", "RETL-TB", 45, TaxTreatment.Standard, 0, false),
+        ("Pedo", "Fluoride application", "PEDO-FL", 15, TaxTreatment.Reduced8, 15, false),
+        ("Pedo", "Fluoride gel (take-home)", "PROP-FL", 15, TaxTreatment.Reduced8, 0, false),
+        ("Pedo", "Electric toothbrush", "RETL-TB", 45, TaxTreatment.Standard18, 0, false),
     };
 
     public static void Seed(PelviTroDbContext db)

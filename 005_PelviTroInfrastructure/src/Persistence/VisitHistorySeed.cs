@@ -18,15 +18,15 @@ public static class VisitHistorySeed
     [
         new Demo("Arta",
                  "Ekzaminim + higjienë. Karies në 36 (mezio-okluzal); mbushje kompozite në 46 (okluzale).",
-                 [("36", ToothCondition.Decayed, ToothSurface.Mesial | ToothSurface.Occlusal),
-                  ("46", ToothCondition.Filled, ToothSurface.Occlusal)]),
+                 [("36", ToothCondition.Caries, ToothSurface.Mesial | ToothSurface.Occlusal),
+                  ("46", ToothCondition.Filling, ToothSurface.Occlusal)]),
         new Demo("Vlora",
                  "Kontroll rutinë. Mbushje kompozite në 16 (okluzale); kurorë metal-qeramikë në 26.",
-                 [("16", ToothCondition.Filled, ToothSurface.Occlusal),
-                  ("26", ToothCondition.Crowned, ToothSurface.None)]),
+                 [("16", ToothCondition.Filling, ToothSurface.Occlusal),
+                  ("26", ToothCondition.Crown, ToothSurface.None)]),
         new Demo("Driton",
                  "Endodonti në 11. Kurorë e planifikuar.",
-                 [("11", ToothCondition.Filled, ToothSurface.Incisal)]),
+                 [("11", ToothCondition.Filling, ToothSurface.Occlusal)]),
     ];
 
     private sealed record Demo(string FirstName, string Note, (string Fdi, ToothCondition Condition, ToothSurface Surface)[] Chart);
@@ -89,7 +89,7 @@ public static class VisitHistorySeed
             // This visit's own session marks on the chart.
             foreach (var (fdi, condition, surface) in demo.Chart)
             {
-                db.ChartEntries.Add(new ToothChartEntry(fdi, condition, ChartLayer.Treatment, surface, when, chartSeq++)
+                db.ChartEntries.Add(new ToothChartEntry(fdi, condition, ChartLayer.Completed, surface, when, chartSeq++)
                 {
                     PatientId = patient.Id,
                     VisitId = visit.Id,

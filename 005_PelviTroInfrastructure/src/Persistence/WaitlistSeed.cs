@@ -15,9 +15,9 @@ public static class WaitlistSeed
         // Creation times spread over the last 40 minutes give a stable arrival order, oldest
         // first: 40, 25, then 10 minutes ago.
         db.Waitlist.AddRange(
-            new WaitlistEntry { Name = "Fatime Lika", Kind = WaitlistKind.Dental, IsUrgent = true, Note = "Dhimbje dhembi", CreatedAt = now.AddMinutes(-40) },
-            new WaitlistEntry { Name = "Genc Mala", Kind = WaitlistKind.General, Note = "Pastrim", CreatedAt = now.AddMinutes(-25) },
-            new WaitlistEntry { Name = "Kreshnik Beqa", Kind = WaitlistKind.Dental, Note = "Mbushje e thyer", CreatedAt = now.AddMinutes(-10) });
+            new WaitlistEntry { Name = "Fatime Lika", Kind = WaitlistKind.WalkIn, IsUrgent = true, Note = "Dhimbje dhembi", CreatedAt = now.AddMinutes(-40) },
+            new WaitlistEntry { Name = "Genc Mala", Kind = WaitlistKind.WalkIn, Note = "Pastrim", CreatedAt = now.AddMinutes(-25) },
+            new WaitlistEntry { Name = "Kreshnik Beqa", Kind = WaitlistKind.WalkIn, Note = "Mbushje e thyer", CreatedAt = now.AddMinutes(-10) });
         db.SaveChanges();
     }
 }
