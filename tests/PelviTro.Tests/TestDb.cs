@@ -1,0 +1,28 @@
+using Microsoft.Data.Sqlite;
+using Microsoft.EntityFrameworkCore;
+using PelviTro.Infrastructure.Persistence;
+
+namespace PelviTro.Tests;
+
+/// <summary>A real SQLite file per test, brought to the current schema by the migration.</summary>
+public sealed class TestDb : IDisposable
+{
+    public string Path { get; } = System.IO.Path.Combine(System.IO.Path.GetTempPath(), $"pelvitro-test-{Guid.NewGuid():N}.db");
+    public ClinicContext Clinic { get; } = new();
+
+    public TestDb()
+    {
+        using var db = Open();
+        db.Database.Migrate();
+    }
+
+    public PelviTroDbContext Open() =>
+        new(new DbContextOptionsBuilder<PelviTroDbContext>().UseSqlite($"Data Source={Path}").Options, Clinic);
+
+    public void Dispose()
+    {
+        SqliteConnection.ClearAllPools();
+        foreach (var f in new[] { Path, Path + "-wal", Path + "-shm" })
+            if (File.Exists(f)) File.Delete(f);
+    }
+}
