@@ -18,7 +18,7 @@ public static class ClinicSettingsSeed
             Address = "Rr. Shembull 1, Prishtinë 10000", Phone = "+383 38 000 000", Email = "info@demo-oral-care.example",
             Iban = "XK05 1000 0000 0000 0000", Bank = "Banka Kombëtare e Kosovës",
             InvoiceFooter = "Faleminderit që zgjodhët Demo Oral Care.",
-            DefaultVatRate = 18m, VatRegime = VatRegime.Registered,
+            DefaultVatRate = 18, VatRegime = VatRegime.Registered,
             DefaultTaxTreatment = TaxTreatment.Exempt, Currency = "EUR",
         });
         // Saved on its own so later seeds that read the clinic settings can find them.
