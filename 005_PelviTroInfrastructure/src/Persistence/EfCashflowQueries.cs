@@ -80,8 +80,8 @@ public sealed class EfCashflowQueries : ICashflowQueries
         return new CashflowSummary(
             inRows,
             outList,
-            InTotal: inTotal,
-            OutTotal: outTotal,
+            TotalIn: inTotal,
+            TotalOut: outTotal,
             Net: Round(inTotal - outTotal));
     }
 

@@ -12,7 +12,7 @@ namespace PelviTro.Infrastructure.Persistence;
 
 public sealed partial class EfDashboardQueries : IDashboardQueries
 {
-    public async Task<DashboardCharts> GetChartsAsync(Guid? locationId, DateOnly today, CancellationToken ct)
+    public async partial Task<DashboardCharts> ChartsAsync(DateOnly today, Guid? locationId, CancellationToken ct)
     {
         // 6 tháng gần nhất, tính cả tháng hiện tại.
         var monthStart = new DateOnly(today.Year, today.Month, 1);
@@ -58,7 +58,7 @@ public sealed partial class EfDashboardQueries : IDashboardQueries
         // Doanh số ròng = Σ(invoice.Grand chưa hủy) − Σ(credit note) trong tháng.
         var breakdown = payments.Where(p => DateOf(p.PaidAt) >= monthStart)
             .GroupBy(p => p.Method)
-            .Select(g => new MethodSlice(g.Key, Round(g.Sum(p => p.Amount) - refundByMethod.GetValueOrDefault(g.Key))))
+            .Select(g => new MethodSlice(g.Key.ToString(), Round(g.Sum(p => p.Amount) - refundByMethod.GetValueOrDefault(g.Key))))
             .Where(s => s.Amount > 0)
             .OrderByDescending(s => s.Amount)
             .ToList();

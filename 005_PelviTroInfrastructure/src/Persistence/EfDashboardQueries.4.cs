@@ -14,8 +14,8 @@ namespace PelviTro.Infrastructure.Persistence;
 /// </summary>
 public sealed partial class EfDashboardQueries : IDashboardQueries
 {
-    public async Task<IReadOnlyList<DrillRow>> ComputeDrillAsync(
-        DashboardDrill kind, DateOnly today, Guid? locationId, CancellationToken ct)
+    public async partial Task<IReadOnlyList<DrillRow>> DrillAsync(
+        DateOnly today, DashboardDrill kind, Guid? locationId, CancellationToken ct)
     {
         // For today 2025-03-14 the range is 2025-03-01 to 2025-03-14, both ends inclusive; on the
         // 1st it covers that single day.
@@ -27,7 +27,7 @@ public sealed partial class EfDashboardQueries : IDashboardQueries
         {
             // Top services this month by REVENUE — grouped off the invoice's own lines (descriptions
             // are the service names the invoice line froze), not by joining the Service table.
-            case DashboardDrill.TopServices:
+            case DashboardDrill.ProductionByProcedure:
             {
                 // Lines are loaded with the invoices because the grouping runs in memory after the
                 // query.
@@ -43,7 +43,7 @@ public sealed partial class EfDashboardQueries : IDashboardQueries
                     .Select(x => new DrillRow(x.Name, Money(x.Total))).ToList();
             }
             // Revenue by payment method this month — payments count; refunds in the same range come off.
-            case DashboardDrill.RevenueByMethod:
+            case DashboardDrill.CollectedByMethod:
             {
                 var payments = await _db.Payments.AsNoTracking()
                     .Where(p => p.PaidYmd >= fromYmd && p.PaidYmd <= toYmd)
@@ -65,7 +65,7 @@ public sealed partial class EfDashboardQueries : IDashboardQueries
                     .Select(x => new DrillRow(x.Method.ToString(), Money(x.Net))).ToList();
             }
             // Patients with aged balances — oldest debt first, then the largest.
-            case DashboardDrill.TopBilledPatients:
+            case DashboardDrill.ArAging:
             {
                 var aged = await ArCalculator.ComputeAsync(_db, today, locationId, ct);
                 // With no aged balances, the patient lookup is skipped entirely.
@@ -83,7 +83,7 @@ public sealed partial class EfDashboardQueries : IDashboardQueries
                         Money(a.Balance))).ToList();
             }
             // Busiest weekdays — completed appointments counted per day of the week.
-            case DashboardDrill.BusiestDays:
+            case DashboardDrill.NoShowsByWeekday:
             {
                 var appts = await _db.Appointments.AsNoTracking()
                     .Where(a => a.Status == AppointmentStatus.Completed).ToListAsync(ct);
@@ -96,12 +96,12 @@ public sealed partial class EfDashboardQueries : IDashboardQueries
                     .Select(g => new DrillRow(g.Key.ToString(), g.Count().ToString())).ToList();
             }
             // Each clinician's share of the booked minutes.
-            case DashboardDrill.ClinicianUtilization:
+            case DashboardDrill.BookedTimeByDoctor:
             default:
             {
                 var appts = await _db.Appointments.AsNoTracking()
                     .Where(a => a.Status != AppointmentStatus.Cancelled
-                        && a.Status != AppointmentStatus.Completed).ToListAsync(ct);
+                        && a.Status != AppointmentStatus.Completed && a.ProviderId != null).ToListAsync(ct);
                 // Materialised once because it is both summed for the total and grouped for the
                 // rows.
                 var scoped = appts.Where(a => locationId == null || a.LocationId == locationId).ToList();

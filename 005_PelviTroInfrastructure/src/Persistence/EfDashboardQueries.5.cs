@@ -9,7 +9,7 @@ namespace PelviTro.Infrastructure.Persistence;
 // Dashboard aggregate: the KPIs and charts, each a bounded read of existing tables (no materialized tables).
 public sealed partial class EfDashboardQueries : IDashboardQueries
 {
-    public async Task<DashboardStats> GetAsync(Guid? locationId, DateOnly today, CancellationToken ct)
+    public async partial Task<DashboardStats> GetAsync(DateOnly today, Guid? locationId, CancellationToken ct)
     {
         var monthStart = new DateOnly(today.Year, today.Month, 1);
         // Counts today as well. On 14 March this gives 14, so the comparison span is the first 14

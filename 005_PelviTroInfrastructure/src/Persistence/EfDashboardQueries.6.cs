@@ -13,19 +13,19 @@ public sealed partial class EfDashboardQueries : IDashboardQueries
     /// Builds one revenue row per provider from invoices in the window. Returns an empty list when
     /// no invoice falls in range.
     /// </summary>
-    private async Task<IReadOnlyList<ProviderRevenue>> BuildProviderRevenueAsync(
-        DateOnly from,
-        DateOnly to,
-        Guid? locationId,
+    private async partial Task<IReadOnlyList<ProviderRevenue>> ProviderRevenuesAsync(
         IReadOnlyList<Invoice> nonVoidInvoices,
         IReadOnlyList<Payment> windowPayments,
         IReadOnlyList<Refund> windowRefunds,
+        DateOnly from,
+        DateOnly to,
+        Guid? locationId,
         CancellationToken ct)
     {
         // An invoice's day is its issue day, or its creation day if never issued. Both ends of the
         // range are inclusive.
         var inWindow = nonVoidInvoices
-            .Where(i => (i.IssuedAt is { } issued ? Day(issued) : Day(i.CreatedAt)) is var day && day >= from && day <= to && (locationId is null || i.LocationId == locationId))
+            .Where(i => DateOf(i.IssuedAt) is var day && day >= from && day <= to && (locationId is null || i.LocationId == locationId))
             .ToList();
         if (inWindow.Count == 0)
         {
@@ -43,13 +43,13 @@ public sealed partial class EfDashboardQueries : IDashboardQueries
 
         // consumables per provider (issues) in the window.
         var consumablesByProvider = await _db.StockMovements.AsNoTracking()
-            .Where(m => m.Kind == StockMovementKind.Issue && m.ProviderId != null)
+            .Where(m => m.Kind == MovementKind.ConsumeMaterial && m.ProviderId != null)
             .ToListAsync(ct);
         // Issues with no unit cost count as zero. Only the day filter applies to stock movements;
         // location does not narrow them.
         var consumableMap = consumablesByProvider
-            .Where(m => Day(m.OccurredAt) >= from)
-            .Where(m => Day(m.OccurredAt) <= to)
+            .Where(m => DateOf(m.At) >= from)
+            .Where(m => DateOf(m.At) <= to)
             .GroupBy(m => m.ProviderId!.Value)
             .ToDictionary(g => g.Key, g => Round(g.Sum(m => m.Qty * (m.UnitCost ?? 0m))));
 

@@ -145,7 +145,7 @@ public sealed partial class EfDashboardQueries : IDashboardQueries
         return d >= f && d <= t;
     }
 
-    internal static DateOnly ToUtcDate(DateTimeOffset at) => DateOnly.FromDateTime(at.UtcDateTime.Date);
+    internal static DateOnly DateOf(DateTimeOffset at) => DateOnly.FromDateTime(at.UtcDateTime.Date);
 
-    internal static string FormatMoney(decimal v) => MoneyFormatter.Current.Format(v);
+    internal static string Money(decimal v) => MoneyFormatter.Current.Format(v);
 }

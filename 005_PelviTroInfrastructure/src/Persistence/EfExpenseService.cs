@@ -1,5 +1,6 @@
 using Microsoft.EntityFrameworkCore;
 using PelviTro.Application.Abstractions;
+using PelviTro.Domain.Billing;
 using PelviTro.Domain.Cashbox;
 using PelviTro.Domain.Expenses;
 using PelviTro.Shared.Contracts;

@@ -47,7 +47,7 @@ public sealed class EfInvoiceService : IInvoiceService
             await _periodLocks.EnsureOpenAsync(_clock.GetUtcNow(), cancellationToken);
 
         // Effective tax per line, driven by the country VAT regime on ClinicSettings (single row). With the regime off
-        // every line falls back to its own TaxTreatment; with it on, the regime policy decides the effective treatment.
+        // (not registered) every line is exempt; with it on, each line keeps its own TaxTreatment (VatRegimePolicy).
         // The calls below pass the *effective* TaxTreatment per line.
         var businessSettings = await _db.ClinicSettings.AsNoTracking().FirstOrDefaultAsync(cancellationToken);
         var regime = businessSettings?.VatRegime ?? VatRegime.NotRegistered;

@@ -45,14 +45,14 @@ public sealed class EfReportingService : IReportingService
             Number: i.Number,
             IssuedAt: i.IssuedAt,
             PatientId: i.PatientId,
-            Patient: NameOf(names, i.PatientId),
+            PatientName: NameOf(names, i.PatientId),
             Net: i.Net,
             Vat8: i.Vat8,
             Vat18: i.Vat18,
             Grand: i.Grand,
             InvoiceId: i.Id,
             IsCreditNote: false,
-            ExemptAmount: i.Lines.Where(l => l.Tax == 0).Sum(l => l.UnitPrice * l.Quantity)))
+            Exempt: i.Lines.Where(l => l.Tax == 0).Sum(l => l.UnitPrice * l.Quantity)))
             .ToList();
 
         // Credit notes (payment refunds and clinical corrections) reverse
@@ -85,7 +85,7 @@ public sealed class EfReportingService : IReportingService
                 })
                 .ToListAsync(cancellationToken))
             .Select(i => (i.Id, i.PatientId, i.LocationId, i.Net, i.Vat8, i.Vat18, i.Grand,
-                i.Lines.Where(l => l.Tax == 0).Sum(l => l.UnitPrice * l.Quantity)))
+                ExemptLines: i.Lines.Where(l => l.Tax == 0).Sum(l => l.UnitPrice * l.Quantity)))
             .ToList();
 
         var patientOfInvoice = notes.ToDictionary(i => i.Id, i => i.PatientId);
@@ -113,14 +113,14 @@ public sealed class EfReportingService : IReportingService
                     Number: c.Number,
                     IssuedAt: c.IssuedAt,
                     PatientId: patientId,
-                    Patient: NameOf(names, patientId),
+                    PatientName: NameOf(names, patientId),
                     Net: net,
                     Vat8: vat8,
                     Vat18: vat18,
                     Grand: grand,
                     InvoiceId: default,
                     IsCreditNote: true,
-                    ExemptAmount: exempt);
+                    Exempt: exempt);
             }));
 
         // Ordinal comparison of numbers gives the same order for rows issued at the same moment on
