@@ -19,4 +19,13 @@ public enum ModuleAvailability
 
     /// <summary>The module is outside the tenant's plan.</summary>
     OutsidePlan,
+
+    /// <summary>Locked by an operator licence; not a user-facing switch.</summary>
+    ProvisioningLock,
+
+    /// <summary>Switched on by the cloud.</summary>
+    CloudEnabled,
+
+    /// <summary>Forced on in a debug build.</summary>
+    DebugForced,
 }

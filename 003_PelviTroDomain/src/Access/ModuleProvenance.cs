@@ -17,4 +17,7 @@ public enum ModuleProvenance
     /// Checked first, so it wins over any disable switch.
     /// </summary>
     OutsideCeiling,   // the module isn't in the ceiling (in no profile)
+    OperatorLicensed, // locked by an operator licence
+    CloudEnabled,     // switched on by the cloud
+    DebugForced,      // forced on in a debug build
 }

@@ -37,4 +37,10 @@ public sealed class LicenseGrant : Entity
     /// <summary>Integrity digest over a canonical serialisation of the OTHER columns; the signed
     /// blob stays the undisputed record.</summary>
     public string KeyHash { get; set; } = string.Empty;
+
+    /// <summary>Seat cap for the grant; null when uncapped.</summary>
+    public int? MaxSeats { get; set; }
+
+    /// <summary>The platform user who issued the grant, if known.</summary>
+    public Guid? IssuedById { get; set; }
 }

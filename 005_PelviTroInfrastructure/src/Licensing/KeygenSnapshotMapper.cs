@@ -60,12 +60,12 @@ public static class KeygenSnapshotMapper
         Guid.TryParse(dataset.LicenseId, out var id); // empty when not a Guid
 
         return new LicensePayload(
-            Id: id,
-            CustomerId: Guid.Empty,
-            Plan: string.IsNullOrWhiteSpace(dataset.PlanKey) ? "keygen" : dataset.PlanKey,
+            TenantId: id,
+            ClinicId: Guid.Empty,
+            PlanKey: string.IsNullOrWhiteSpace(dataset.PlanKey) ? "keygen" : dataset.PlanKey,
             Modules: dataset.Modules.ToArray(),
-            IssuedUtc: dataset.Issued,
-            ExpiresUtc: dataset.Expiry,
+            IssuedAt: dataset.Issued,
+            ValidUntil: dataset.Expiry,
             GraceDays: graceDays
         );
     }

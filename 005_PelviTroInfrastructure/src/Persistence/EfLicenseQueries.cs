@@ -39,9 +39,9 @@ public sealed class EfLicenseQueries : ILicenseQueries
                 tenantNames.GetValueOrDefault(g.TenantId, ""),
                 g.ClinicId,
                 g.ClinicId is { } cid ? clinicNames.GetValueOrDefault(cid) : null,
-                g.ActivationHash,
+                g.KeyHash,
                 g.IssuedAt,
-                g.ValidFrom, g.ValidTo,
+                g.LastRenewedAt, g.ValidUntil,
                 g.GraceDays, g.MaxSeats,
                 g.IssuedById))
             .ToList();

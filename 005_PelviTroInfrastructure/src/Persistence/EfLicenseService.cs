@@ -43,7 +43,7 @@ public sealed class EfLicenseService(
         var code = GenerateCode();
         db.LicenseGrants.Add(new LicenseGrant
         {
-            TenantId = clinic.TenantId, ClinicId = clinicId, KeyHash = Hash(code),
+            TenantId = clinic.TenantId, ClinicId = clinicId, KeyHash = Hash(code), IssuedById = platformUserId,
             IssuedAt = now, ValidUntil = now.AddDays(OnpremLeaseDays),
             GraceDays = TrialLeaseDays, Revoked = false, LastRenewedAt = null,
         });

@@ -8,7 +8,7 @@ using PelviTro.Shared.Contracts;
 namespace PelviTro.Infrastructure.Persistence;
 
 /// <summary>
-/// EF-backed module on/off. Operator lock => <c>ProvisioningLock</c>; cloud kill => greyed <c>CloudKilled</c>;
+/// EF-backed module on/off. Operator lock => <c>ProvisioningLock</c>; platform kill => greyed <c>ManagedByPlatform</c>;
 /// other provenances resolve to <c>CloudEnabled</c>, <c>DebugForced</c> or <c>Available</c>.
 /// </summary>
 public sealed class EfModuleSettingsService : IModuleSettingsService
@@ -28,9 +28,12 @@ public sealed class EfModuleSettingsService : IModuleSettingsService
             var availability = provenance switch
             {
                 ModuleProvenance.OperatorLicensed => ModuleAvailability.ProvisioningLock,
-                ModuleProvenance.CloudKilled => ModuleAvailability.CloudKilled,
+                ModuleProvenance.PlatformDisabled => ModuleAvailability.ManagedByPlatform,
                 ModuleProvenance.CloudEnabled => ModuleAvailability.CloudEnabled,
                 ModuleProvenance.DebugForced => ModuleAvailability.DebugForced,
+                ModuleProvenance.LocalDisabled => ModuleAvailability.LocallyDisabled,
+                ModuleProvenance.RegimeDisabled => ModuleAvailability.RegimeDisabled,
+                ModuleProvenance.OutsideCeiling => ModuleAvailability.OutsidePlan,
                 _ => ModuleAvailability.Available,
             };
             // Locked comes only from an operator licence; whether the switch is usable comes

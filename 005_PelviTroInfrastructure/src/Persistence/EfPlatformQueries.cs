@@ -65,11 +65,11 @@ public sealed class EfPlatformQueries : IPlatformQueries
 
         return new PlatformMetrics(
             Mrr: mrr,
-            ActiveTenants: tenants.Count(t => t.Status == TenantStatus.Active),
-            TrialTenants: tenants.Count(t => t.Status == TenantStatus.Trial),
-            SuspendedTenants: tenants.Count(t => t.Status == TenantStatus.Suspended),
-            ClosedTenants: tenants.Count(t => t.Status == TenantStatus.Churned),
-            TotalTenants: tenants.Count,
+            Active: tenants.Count(t => t.Status == TenantStatus.Active),
+            Trial: tenants.Count(t => t.Status == TenantStatus.Trial),
+            Suspended: tenants.Count(t => t.Status == TenantStatus.Suspended),
+            Churned: tenants.Count(t => t.Status == TenantStatus.Churned),
+            Total: tenants.Count,
             ByPlan: byPlan);
     }
 

@@ -7,7 +7,7 @@ using PelviTro.Infrastructure.Persistence;
 
 #nullable disable
 
-namespace PelviTro.Infrastructure.Persistence.Migrations
+namespace PelviTro.Infrastructure.src.Persistence.Migrations
 {
     [DbContext(typeof(PelviTroDbContext))]
     partial class PelviTroDbContextModelSnapshot : ModelSnapshot
@@ -2338,6 +2338,9 @@ namespace PelviTro.Infrastructure.Persistence.Migrations
                     b.Property<DateTimeOffset>("IssuedAt")
                         .HasColumnType("TEXT");
 
+                    b.Property<Guid?>("IssuedById")
+                        .HasColumnType("TEXT");
+
                     b.Property<string>("KeyHash")
                         .IsRequired()
                         .HasMaxLength(64)
@@ -2345,6 +2348,9 @@ namespace PelviTro.Infrastructure.Persistence.Migrations
 
                     b.Property<DateTimeOffset?>("LastRenewedAt")
                         .HasColumnType("TEXT");
+
+                    b.Property<int?>("MaxSeats")
+                        .HasColumnType("INTEGER");
 
                     b.Property<bool>("Revoked")
                         .HasColumnType("INTEGER");

@@ -8,10 +8,10 @@ using PelviTro.Infrastructure.Persistence;
 
 #nullable disable
 
-namespace PelviTro.Infrastructure.Persistence.Migrations
+namespace PelviTro.Infrastructure.src.Persistence.Migrations
 {
     [DbContext(typeof(PelviTroDbContext))]
-    [Migration("20261214002314_Initial")]
+    [Migration("20261214002935_Initial")]
     partial class Initial
     {
         /// <inheritdoc />
@@ -2341,6 +2341,9 @@ namespace PelviTro.Infrastructure.Persistence.Migrations
                     b.Property<DateTimeOffset>("IssuedAt")
                         .HasColumnType("TEXT");
 
+                    b.Property<Guid?>("IssuedById")
+                        .HasColumnType("TEXT");
+
                     b.Property<string>("KeyHash")
                         .IsRequired()
                         .HasMaxLength(64)
@@ -2348,6 +2351,9 @@ namespace PelviTro.Infrastructure.Persistence.Migrations
 
                     b.Property<DateTimeOffset?>("LastRenewedAt")
                         .HasColumnType("TEXT");
+
+                    b.Property<int?>("MaxSeats")
+                        .HasColumnType("INTEGER");
 
                     b.Property<bool>("Revoked")
                         .HasColumnType("INTEGER");

@@ -3,7 +3,7 @@ using Microsoft.EntityFrameworkCore.Migrations;
 
 #nullable disable
 
-namespace PelviTro.Infrastructure.Persistence.Migrations
+namespace PelviTro.Infrastructure.src.Persistence.Migrations
 {
     /// <inheritdoc />
     public partial class Initial : Migration
@@ -485,6 +485,8 @@ namespace PelviTro.Infrastructure.Persistence.Migrations
                     LastRenewedAt = table.Column<DateTimeOffset>(type: "TEXT", nullable: true),
                     Revoked = table.Column<bool>(type: "INTEGER", nullable: false),
                     KeyHash = table.Column<string>(type: "TEXT", maxLength: 64, nullable: false),
+                    MaxSeats = table.Column<int>(type: "INTEGER", nullable: true),
+                    IssuedById = table.Column<Guid>(type: "TEXT", nullable: true),
                     Version = table.Column<long>(type: "INTEGER", nullable: false),
                     IsDeleted = table.Column<bool>(type: "INTEGER", nullable: false)
                 },
