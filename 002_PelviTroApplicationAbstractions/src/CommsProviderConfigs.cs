@@ -13,10 +13,14 @@ public sealed record SmtpConfig(
 
 /// <summary>
 /// Twilio SMS settings; the account sid is both the URL path part and the basic-auth user.
+/// BaseUrl is the API host, Twilio's own unless pointed elsewhere (a local stand-in).
 /// </summary>
-public sealed record TwilioSmsConfig(string AccountSid, string AuthToken, string FromNumber);
+public sealed record TwilioSmsConfig(string AccountSid, string AuthToken, string FromNumber,
+    string BaseUrl = "https://api.twilio.com");
 
 /// <summary>
 /// WhatsApp Cloud settings; the access token is sent as a bearer token.
+/// BaseUrl is the Graph API host, Meta's own unless pointed elsewhere (a local stand-in).
 /// </summary>
-public sealed record WhatsAppConfig(string PhoneNumberId, string AccessToken);
+public sealed record WhatsAppConfig(string PhoneNumberId, string AccessToken,
+    string BaseUrl = "https://graph.facebook.com");

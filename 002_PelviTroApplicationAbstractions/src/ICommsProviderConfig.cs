@@ -12,11 +12,11 @@ namespace PelviTro.Application.Abstractions;
 public interface ICommsProviderConfig
 {
     /// <summary>The e-mail (SMTP) provider config.</summary>
-    Task<SmtpConfig> EmailSmtpAsync(CancellationToken ct = default);
+    Task<SmtpConfig?> EmailSmtpAsync(CancellationToken ct = default);
 
     /// <summary>The SMS (Twilio) provider config.</summary>
-    Task<TwilioSmsConfig> TwilioSmsAsync(CancellationToken ct = default);
+    Task<TwilioSmsConfig?> TwilioSmsAsync(CancellationToken ct = default);
 
     /// <summary>The WhatsApp Cloud provider config.</summary>
-    Task<WhatsAppConfig> WhatsAppAsync(CancellationToken ct = default);
+    Task<WhatsAppConfig?> WhatsAppAsync(CancellationToken ct = default);
 }

@@ -5,7 +5,7 @@ namespace PelviTro.Application.Abstractions;
 public interface ISyncPusher
 {
     // Probe for the sync-server version/build.
-    Task<SyncVersionInfo> GetServerVersionAsync(string baseUrl, CancellationToken ct = default);
+    Task<SyncVersionInfo?> GetServerVersionAsync(string baseUrl, CancellationToken ct = default);
 
     /// <summary>
     /// Signs in and obtains the refresh token that the other calls need.

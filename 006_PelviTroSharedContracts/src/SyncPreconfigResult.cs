@@ -7,10 +7,10 @@ namespace PelviTro.Shared.Contracts;
 public sealed record SyncPreconfigResult(
     bool Ok,
     bool Available,
-    string ClinicLegalName,
-    string VatNumber,
-    string FiscalNumber,
+    string? ClinicLegalName,
+    string? VatNumber,
+    string? FiscalNumber,
     int? VatRegime,
-    string Currency,
-    string NewRefreshToken,
+    string? Currency,
+    string? NewRefreshToken,
     string? Error = null);

@@ -256,13 +256,13 @@ public sealed class HttpSyncPusher : ISyncPusher
                 U(baseUrl, "/auth/refresh"), new { refreshToken }, ct);
             if (!refreshResp.IsSuccessStatusCode)
             {
-                return new SyncSeatResult(false, false, false, null, 0, 0,
+                return new SyncSeatResult(false, false, null, null, 0, 0, null,
                     $"refresh: {(int)refreshResp.StatusCode}");
             }
             var tokens = await refreshResp.Content.ReadFromJsonAsync<TokenPair>(ct);
             if (tokens?.Token is not { Length: > 0 })
             {
-                return new SyncSeatResult(false, false, false, null, 0, 0, "refresh: no access token in response");
+                return new SyncSeatResult(false, false, null, null, 0, 0, null, "refresh: no access token in response");
             }
 
             using var req = new HttpRequestMessage(HttpMethod.Post, U(baseUrl, "/api/sync/seat"))
@@ -282,14 +282,14 @@ public sealed class HttpSyncPusher : ISyncPusher
             // The first flag is true whenever the round trip happened, even if refused. Only the
             // exception path reports false there. A denied seat is a valid answer, not a transport
             // failure.
-            return new SyncSeatResult(true, granted, granted,
-                body?.Code, body?.SeatsUsed ?? 0, body?.SeatsTotal ?? 0,
+            return new SyncSeatResult(true, granted,
+                body?.Code, body?.MachineId, body?.SeatsUsed ?? 0, body?.SeatsTotal ?? 0, tokens.RefreshToken,
                 granted ? null : body?.Code ?? $"seat check: {(int)resp.StatusCode}");
         }
         catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or UriFormatException
                                    or InvalidOperationException)
         {
-            return new SyncSeatResult(false, false, false, null, 0, 0, ex.Message);
+            return new SyncSeatResult(false, false, null, null, 0, 0, null, ex.Message);
         }
     }
 

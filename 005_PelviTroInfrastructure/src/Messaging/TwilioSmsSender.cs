@@ -35,7 +35,7 @@ public sealed class TwilioSmsSender : IMessageSender
 
         // The account sid appears both in the path and as the basic-auth user; both come from the
         // same config.
-        var url = $"https://api.twilio.com/2010-04-01/Accounts/{config.AccountSid}/Messages.json";
+        var url = $"{config.BaseUrl.TrimEnd('/')}/2010-04-01/Accounts/{config.AccountSid}/Messages.json";
         var request = new HttpMessageRequest(
             url,
             HttpBodyKind.Form,

@@ -43,7 +43,7 @@ public sealed class WhatsAppCloudSender : IMessageSender
         if (config is null)
             return MessageSendResult.Rejected("whatsapp-not-configured");
 
-        var url = $"https://graph.facebook.com/v21.0/{config.PhoneNumberId}/messages";
+        var url = $"{config.BaseUrl.TrimEnd('/')}/v21.0/{config.PhoneNumberId}/messages";
         // Property names are written in snake_case here because the serializer keeps
         // anonymous-type names as written; "text.body" carries the body unchanged.
         var payload = System.Text.Json.JsonSerializer.Serialize(new

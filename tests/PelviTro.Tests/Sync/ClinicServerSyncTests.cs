@@ -1,0 +1,129 @@
+using Microsoft.EntityFrameworkCore;
+using PelviTro.Application;
+using PelviTro.Application.Abstractions;
+using PelviTro.Domain.Identity;
+using PelviTro.Domain.Patients;
+using PelviTro.Domain.Tenancy;
+using PelviTro.Infrastructure.Http;
+using PelviTro.Infrastructure.Persistence;
+using PelviTro.Shared.Contracts;
+using PelviTro.Stubs.ClinicServer;
+using Xunit;
+
+namespace PelviTro.Tests.Sync;
+
+public class ClinicServerSyncTests
+{
+    private const string Password = "owner-pass-1";
+    private static readonly HttpSyncPusher Pusher = new();
+
+    /// <summary>Checks a seeded clinic user; stands in for EfUserAuthenticator until that is merged.</summary>
+    private sealed class SeededUsers(PelviTroDbContext db) : IUserAuthenticator
+    {
+        public async Task<AuthenticatedUser?> AuthenticateAsync(string username, string password, CancellationToken ct = default)
+        {
+            var u = await db.Users.AsNoTracking().FirstOrDefaultAsync(x => x.Username == username && x.IsActive, ct);
+            return u is not null && new Pbkdf2PasswordHasher().Verify(password, u.PasswordHash)
+                ? new AuthenticatedUser(u.Id, u.Username, u.DisplayName, u.RoleKey, u.ClinicId, false) : null;
+        }
+    }
+
+    /// <summary>The workstation's sync connection and cursor, in memory.</summary>
+    private sealed class MemoryState : IClinicStateStore
+    {
+        public string? Token;
+        public bool Onboarded;
+        public long Pulled;
+        public Task<ClinicState> GetAsync(CancellationToken ct = default) => Task.FromResult(new ClinicState(0, null, Onboarded, Pulled));
+        public Task SetSyncedAsync(long seq, DateTimeOffset at, CancellationToken ct = default) => Task.CompletedTask;
+        public Task SetOnboardingCompleteAsync(CancellationToken ct = default) { Onboarded = true; return Task.CompletedTask; }
+        public Task<SyncConnection> GetSyncConnectionAsync(CancellationToken ct = default) => Task.FromResult(new SyncConnection("", Token ?? ""));
+        public Task SetSyncConnectionAsync(string url, string refreshToken, CancellationToken ct = default) { Token = refreshToken; return Task.CompletedTask; }
+        public Task SetPulledAsync(long seq, CancellationToken ct = default) { Pulled = seq; return Task.CompletedTask; }
+        public Task SetAutoSyncAsync(bool enabled, CancellationToken ct = default) => Task.CompletedTask;
+    }
+
+    private static TestDb Workstation(Guid clinicId)
+    {
+        var t = new TestDb();
+        t.Clinic.CurrentClinicId = clinicId;
+        return t;
+    }
+
+    private static Task<RemoteJoinResult> Join(TestDb t, PelviTroDbContext applyDb, MemoryState state, Uri server, string fingerprint) =>
+        new RemoteJoinService(Pusher, state, new SyncApplier(applyDb, t.Clinic), "1.0.0", fingerprint, fingerprint)
+            .JoinAsync(server.ToString(), "owner", Password);
+
+    [Fact]
+    public async Task Join_push_pull_and_token_rotation_through_the_clinic_server()
+    {
+        var clinicId = Guid.NewGuid();
+        using var server = Workstation(clinicId);
+        using (var db = server.Open())
+        {
+            db.Users.Add(new ClinicUser { Username = "owner", DisplayName = "Owner", RoleKey = "owner", PasswordHash = new Pbkdf2PasswordHasher().Hash(Password) });
+            db.ClinicSettings.Add(new ClinicSettings { DisplayName = "Klinika", LegalName = "Klinika Dentare SHPK", Currency = "ALL" });
+            db.SaveChanges();
+        }
+        await using var s = await ClinicServerStandIn.StartAsync(server.Path, clinicId, db => new SeededUsers(db), seats: 2);
+
+        // Workstation A joins (seat, first pull), then pushes a patient it created.
+        using var a = Workstation(clinicId);
+        using var applyA = a.Open();
+        var stateA = new MemoryState();
+        var joinA = await Join(a, applyA, stateA, s.BaseAddress, "fp-a");
+        Assert.True(joinA.Ok, joinA.Error);
+        Assert.True(stateA.Onboarded);
+        using (var db = a.Open())
+        {
+            db.JournalChanges = true;
+            db.Patients.Add(new Patient { Code = "P-001", FirstName = "Ana", LastName = "Hoxha", Phone = "+355691234567" });
+            db.SaveChanges();
+        }
+        using var readA = a.Open();
+        var push = await Pusher.PushAsync(s.BaseAddress.ToString(), stateA.Token!, await new EfChangeLog(readA).SinceAsync(0));
+        Assert.True(push.Ok, push.Error);
+        Assert.Equal(1, push.Applied);
+
+        // Each refresh rotates: the token A pushed with is spent, its successor works.
+        var stale = await Pusher.PullAsync(s.BaseAddress.ToString(), stateA.Token!, 0);
+        Assert.Equal((false, "refresh: 401"), (stale.Ok, stale.Error));
+        var profile = await Pusher.GetPreconfigProfileAsync(s.BaseAddress.ToString(), push.NewRefreshToken!);
+        Assert.Equal((true, true, "Klinika Dentare SHPK", "ALL"), (profile.Ok, profile.Available, profile.ClinicLegalName, profile.Currency));
+
+        // Workstation B joins and pulls A's patient into its own database.
+        using var b = Workstation(clinicId);
+        using var applyB = b.Open();
+        var joinB = await Join(b, applyB, new MemoryState(), s.BaseAddress, "fp-b");
+        Assert.True(joinB.Ok, joinB.Error);
+        Assert.Equal(1, joinB.PulledApplied);
+        using var readB = b.Open();
+        var pulled = readB.Patients.Single();
+        Assert.Equal(("P-001", "Ana Hoxha"), (pulled.Code, pulled.FullName));
+
+        // Both seats are taken: a third workstation is refused and not connected.
+        using var c = Workstation(clinicId);
+        using var applyC = c.Open();
+        var stateC = new MemoryState();
+        var joinC = await Join(c, applyC, stateC, s.BaseAddress, "fp-c");
+        Assert.Equal((false, true, 2, 2), (joinC.Ok, joinC.SeatDenied, joinC.SeatsUsed, joinC.SeatsTotal));
+        Assert.Null(stateC.Token);
+    }
+
+    [Fact]
+    public async Task A_server_on_another_schema_version_is_refused_before_sign_in()
+    {
+        var clinicId = Guid.NewGuid();
+        using var server = Workstation(clinicId);
+        var newer = new SyncVersionInfo("9.0.0", SyncProtocol.SchemaVersion + 1, SyncProtocol.ProtocolVersion);
+        await using var s = await ClinicServerStandIn.StartAsync(server.Path, clinicId, db => new SeededUsers(db), newer);
+
+        using var a = Workstation(clinicId);
+        using var applyA = a.Open();
+        var state = new MemoryState();
+        var join = await Join(a, applyA, state, s.BaseAddress, "fp-a");
+
+        Assert.Equal((false, true, SyncCompatibility.ServerNewer, false), (join.Ok, join.Test.Reachable, join.Test.Compatibility, join.Test.CredentialsOk));
+        Assert.Null(state.Token);
+    }
+}
