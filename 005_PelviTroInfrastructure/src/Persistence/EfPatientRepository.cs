@@ -149,9 +149,11 @@ public sealed class EfPatientRepository(PelviTroDbContext db) : IPatientReposito
 
     public async Task<Guid> CreateAsync(CreatePatientInput input, CancellationToken cancellationToken = default)
     {
-        // Codes never get reused: derive the next number from the highest existing code.
+        // Codes never get reused: derive the next number from the highest existing code,
+        // tombstoned (merged) patients included, since their codes still hold the unique index.
         var sequence = NextSequence(
-            await db.Patients.Select(p => p.Code).ToListAsync(cancellationToken));
+            await db.Patients.IgnoreQueryFilters().Where(p => p.ClinicId == db.CurrentClinicId)
+                .Select(p => p.Code).ToListAsync(cancellationToken));
 
         var patient = new Patient
         {

@@ -105,8 +105,10 @@ public sealed class EfVisitDraftService : IVisitDraftService
         // Checked first so nothing is read or changed when no invoice service is configured.
         if (_invoices is null) throw new InvalidOperationException("Reopen requires an invoice service.");
 
-        var draft = await _db.VisitDrafts.FirstOrDefaultAsync(
-            x => x.PatientId == patientId && x.Status == VisitStatus.Completed, ct);
+        // The most recent completed visit, ordered in memory like ListCompletedAsync.
+        var draft = (await _db.VisitDrafts.Where(
+                x => x.PatientId == patientId && x.Status == VisitStatus.Completed).ToListAsync(ct))
+            .OrderByDescending(d => d.CompletedAt ?? d.UpdatedAt).FirstOrDefault();
         // Returns null when the patient has no completed visit, or when that visit has no invoice
         // to void.
         if (draft?.InvoiceId is not { } invoiceId) return null;
