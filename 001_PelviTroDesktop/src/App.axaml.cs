@@ -4,6 +4,7 @@ using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Markup.Xaml;
 using Avalonia.Threading;
 using Microsoft.Extensions.DependencyInjection;
+using PelviTro.Application;
 using PelviTro.Application.Abstractions;
 using PelviTro.Desktop.Composition;
 using PelviTro.Desktop.Localization;
@@ -35,7 +36,7 @@ public partial class App : Avalonia.Application
             desktop.ShutdownMode = ShutdownMode.OnMainWindowClose;
             desktop.Exit += (_, _) => _session?.Dispose();
             SingleInstance.Activated += () => Dispatcher.UIThread.Post(BringForward);
-            _session = DesktopServices.Provider.CreateScope();
+            NewSession();
             if (IsFirstRun()) ShowSetup();
             else ShowLogin();
         }
@@ -43,6 +44,13 @@ public partial class App : Avalonia.Application
     }
 
     private IServiceProvider Services => _session!.ServiceProvider;
+
+    /// <summary>Each window works on its own scope (its own PelviTroDbContext).</summary>
+    private void NewSession()
+    {
+        _session?.Dispose();
+        _session = DesktopServices.Provider.CreateScope();
+    }
 
     private bool IsFirstRun() => SetupState.IsFirstRun(Services.GetRequiredService<PelviTroDbContext>());
 
@@ -63,6 +71,8 @@ public partial class App : Avalonia.Application
 
     private void ShowLogin()
     {
+        SignOutSession();
+        NewSession();
         var vm = new LoginViewModel(Services.GetRequiredService<IUserAuthenticator>(),
             Services.GetRequiredService<ILocalizationService>());
         vm.LoggedIn += user => _ = ShowShellAsync(user);
@@ -71,12 +81,37 @@ public partial class App : Avalonia.Application
 
     private async Task ShowShellAsync(AuthenticatedUser user)
     {
+        // The clinic filter, the audit actor and the current user follow the signed-in user.
+        DesktopServices.Provider.GetRequiredService<ClinicContext>().CurrentClinicId = user.ClinicId;
+        DesktopServices.Provider.GetRequiredService<AuditActor>().Set(user.DisplayName);
+        DesktopServices.Provider.GetRequiredService<CurrentUser>().Set(user.UserId);
+        NewSession();
+        var settings = Services.GetRequiredService<IClinicSettingsService>();
+        await Services.GetRequiredService<LicenseStateHolder>().RefreshAsync(settings,
+            Services.GetRequiredService<ILicenseState>(), Services.GetRequiredService<TimeProvider>().GetUtcNow());
+        _ = new MoneyFormatter((await settings.GetAsync()).Currency);
         var locations = Services.GetRequiredService<LocationContext>();
         locations.SetLocations(await Services.GetRequiredService<ILocationService>().ListAsync());
         var vm = new ShellViewModel(user, Services.GetRequiredService<ILocalizationService>(),
-            Services.GetRequiredService<IUserAccountService>(), locations);
+            Services.GetRequiredService<IUserAccountService>(), locations, CreateScreen);
         vm.SignedOut += ShowLogin;
         SwitchTo(new CompactShellWindow { DataContext = vm });
+    }
+
+    /// <summary>
+    /// The screen a nav row opens, from the session's services; null (the placeholder screen) where
+    /// the row's screen is not in the build yet.
+    /// </summary>
+    private object? CreateScreen(NavItemViewModel item) => item.Id switch
+    {
+        _ => null,
+    };
+
+    /// <summary>Forgets the signed-in user: no clinic rows are visible until the next sign-in.</summary>
+    private static void SignOutSession()
+    {
+        DesktopServices.Provider.GetRequiredService<ClinicContext>().CurrentClinicId = null;
+        DesktopServices.Provider.GetRequiredService<CurrentUser>().Clear();
     }
 
     /// <summary>Shows <paramref name="window"/> as the main window and closes the previous one.</summary>

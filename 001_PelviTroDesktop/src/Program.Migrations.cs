@@ -7,9 +7,9 @@ namespace PelviTro.Desktop;
 internal partial class Program
 {
     /// <summary>ADR-0007: brings local.db up to this build's schema before the UI starts.</summary>
-    internal static void ApplyDatabaseMigrations()
+    internal static void ApplyDatabaseMigrations(IServiceProvider? services = null)
     {
-        using var scope = DesktopServices.Provider.CreateScope();
+        using var scope = (services ?? DesktopServices.Provider).CreateScope();
         scope.ServiceProvider.GetRequiredService<DbContext>().Database.Migrate();
     }
 }

@@ -25,6 +25,10 @@ internal partial class Program
         // migrates it further. No-op on a plain (non-update) launch. Synchronous; never throws.
         BackupService.BackupBeforeApply(Path.Combine(AppPaths.DataDirectory, BackupService.DbFileName));
 
+        // A restore staged in Settings → Data swaps the chosen snapshot in now, while no
+        // connection to the database is open yet.
+        SqliteBackupService.ApplyPendingRestore(AppPaths.DatabasePath);
+
         // Startup-time schema guard: refuse to run against a database
         // that's NEWER than this executable understands instead of
         // silently treating unknown columns as missing. No-op on a

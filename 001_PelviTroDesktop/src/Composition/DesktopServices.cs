@@ -1,5 +1,7 @@
+using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using PelviTro.Application.Abstractions;
+using PelviTro.Application.Licensing;
 using PelviTro.Desktop.Localization;
 using PelviTro.Infrastructure.Messaging;
 using PelviTro.Infrastructure.Persistence;
@@ -9,7 +11,7 @@ namespace PelviTro.Desktop.Composition;
 /// <summary>
 /// The composition root: every service the desktop program resolves is registered here.
 /// </summary>
-public static class DesktopServices
+public static partial class DesktopServices
 {
     private static ServiceProvider? _provider;
 
@@ -31,38 +33,110 @@ public static class DesktopServices
         services.AddSingleton(LocalizationService.Instance);
         services.AddSingleton<ILocalizationService>(sp => sp.GetRequiredService<LocalizationService>());
         services.AddSingleton<LicenseStateHolder>();
-        // Waits for LocationItem (006), like LocationContext.cs itself:
-        // services.AddSingleton<LocationContext>();
+        services.AddSingleton<LocationContext>();
         services.AddSingleton<DensityContext>();
+        // The signed-in user: audit entries and invoices name them.
+        services.AddSingleton<AuditActor>();
+        services.AddSingleton<CurrentUser>();
 
         // Infrastructure that compiles today.
         services.AddSingleton<IHttpMessageTransport>(_ => new HttpMessageTransport());
+        services.AddSingleton<ISmtpTransport, SystemNetSmtpTransport>();
         services.AddSingleton<ILicenseSigningKey>(_ => new EnvLicenseSigningKey());
+        // The program's own licence check; an unpinned install (no clinic id bound yet).
+        services.AddSingleton<ILicenseState>(_ => new LicenseEvaluator());
+        services.AddSingleton<IPasswordHasher, Pbkdf2PasswordHasher>();
 
         RegisterPersistence(services);
         RegisterApplicationServices(services);
+        RegisterRuntime(services);
     }
 
     /// <summary>
-    /// 005 spot: the EF Core context on <see cref="AppPaths.ConnectionString"/>, the clinic context it
-    /// filters by, and DbContext itself (SchemaGuard and Program.ApplyDatabaseMigrations resolve that):
-    /// <code>
-    /// services.AddSingleton&lt;IClinicContext, ...&gt;();
-    /// services.AddDbContext&lt;PelviTroDbContext&gt;(o =&gt; o.UseSqlite(AppPaths.ConnectionString));
-    /// services.AddScoped&lt;DbContext&gt;(sp =&gt; sp.GetRequiredService&lt;PelviTroDbContext&gt;());
-    /// services.AddSingleton&lt;IBackupService&gt;(sp =&gt; new SqliteBackupService(AppPaths.DatabasePath, AppPaths.BackupsDirectory, TimeProvider.System));
-    /// </code>
+    /// The runtime classes of issue 5 (DesktopServices.Runtime.cs): setup, sign-in, accounts,
+    /// clinic settings and state, read-only mode, secrets.
+    /// </summary>
+    static partial void RegisterRuntime(IServiceCollection services);
+
+    /// <summary>
+    /// The EF Core context on <see cref="AppPaths.ConnectionString"/> (one per scope: the app opens one
+    /// scope per window session), the clinic context it filters by (set at sign-in), DbContext itself
+    /// (SchemaGuard and Program.ApplyDatabaseMigrations resolve that) and the backups.
     /// </summary>
     private static void RegisterPersistence(IServiceCollection services)
     {
+        services.AddSingleton<ClinicContext>();
+        services.AddSingleton<IClinicContext>(sp => sp.GetRequiredService<ClinicContext>());
+        services.AddDbContext<PelviTroDbContext>(o => o.UseSqlite(AppPaths.ConnectionString),
+            optionsLifetime: ServiceLifetime.Singleton);
+        services.AddScoped<DbContext>(sp => sp.GetRequiredService<PelviTroDbContext>());
+        services.AddSingleton<IBackupService>(sp =>
+            new SqliteBackupService(AppPaths.DatabasePath, AppPaths.BackupsDirectory, sp.GetRequiredService<TimeProvider>()));
     }
 
     /// <summary>
-    /// 005 spot: the services the start needs (ISetupService, IUserAuthenticator, IUserAccountService,
-    /// ILicenseService, ILicenseState (LicenseEvaluator), IClinicSettingsService, ILocationService,
-    /// IFileOpenService), then the Ef* services the screens call.
+    /// The Ef* services of 005 in the build, with the arguments their constructors take. Optional
+    /// arguments left unregistered (IPatientMergeService, ICommsService, ...) keep their defaults.
     /// </summary>
     private static void RegisterApplicationServices(IServiceCollection services)
     {
+        services.AddScoped<IAuditWriter>(sp => new EfAuditWriter(sp.GetRequiredService<PelviTroDbContext>(),
+            sp.GetRequiredService<TimeProvider>(), sp.GetRequiredService<AuditActor>()));
+        services.AddScoped<IPlatformAudit, EfPlatformAudit>();
+        services.AddScoped<IAuditQueries, EfAuditQueries>();
+        services.AddScoped<IAppointmentRepository, EfAppointmentRepository>();
+        services.AddScoped<IBillOfMaterialsService, EfBillOfMaterialsService>();
+        services.AddScoped<IBillToCompanyService, EfBillToCompanyService>();
+        services.AddScoped<ICalendarQueries, EfCalendarQueries>();
+        services.AddScoped<ICashboxQueries, EfCashboxQueries>();
+        services.AddScoped<ICashboxService, EfCashboxService>();
+        services.AddScoped<IChangeLog, EfChangeLog>();
+        services.AddScoped<IChartRepository, EfChartRepository>();
+        services.AddScoped<ICommsQueries, EfCommsQueries>();
+        services.AddScoped<ICreditNoteQueries, EfCreditNoteQueries>();
+        services.AddScoped<ICreditNoteService, EfCreditNoteService>();
+        services.AddSingleton<CustomRolePermissionCache>(sp =>
+            new CustomRolePermissionCache(() => new PelviTroDbContext(
+                sp.GetRequiredService<DbContextOptions<PelviTroDbContext>>(), sp.GetRequiredService<IClinicContext>())));
+        services.AddSingleton<ICustomRolePermissions>(sp => sp.GetRequiredService<CustomRolePermissionCache>());
+        services.AddScoped<ICustomRoleService, EfCustomRoleService>();
+        services.AddScoped<IExpenseQueries, EfExpenseQueries>();
+        services.AddScoped<IGdprService, EfGdprService>();
+        services.AddScoped<IIdempotencyStore, EfIdempotencyStore>();
+        services.AddScoped<IInventoryQueries, EfInventoryQueries>();
+        services.AddScoped<IInventoryService, EfInventoryService>();
+        services.AddScoped<IInvoiceNumberAllocator, EfInvoiceNumberAllocator>();
+        services.AddScoped<IInvoiceQueries, EfInvoiceQueries>();
+        services.AddScoped<IInvoiceService, EfInvoiceService>();
+        services.AddScoped<IInvoiceTemplateService, EfInvoiceTemplateService>();
+        services.AddScoped<ILabQueries, EfLabQueries>();
+        services.AddScoped<ILabService, EfLabService>();
+        services.AddScoped<ILicenseService, EfLicenseService>();
+        services.AddScoped<ILocationService, EfLocationService>();
+        services.AddScoped<IMedicalHistoryService, EfMedicalHistoryService>();
+        services.AddScoped<IMessageTemplateService, EfMessageTemplateService>();
+        services.AddScoped<INoteTemplateService, EfNoteTemplateService>();
+        services.AddScoped<IPatientFileService>(sp => new EfPatientFileService(sp.GetRequiredService<PelviTroDbContext>(),
+            AppPaths.FilesDirectory, sp.GetRequiredService<TimeProvider>()));
+        services.AddScoped<IPatientProfileQueries, EfPatientProfileQueries>();
+        services.AddScoped<IPatientRepository, EfPatientRepository>();
+        services.AddScoped<IPaymentService, EfPaymentService>();
+        services.AddScoped<IPerioExamService, EfPerioExamService>();
+        services.AddScoped<IPeriodLockService, EfPeriodLockService>();
+        services.AddScoped<IPlatformService, EfPlatformService>();
+        services.AddScoped<IPrescriptionQueries, EfPrescriptionQueries>();
+        services.AddScoped<IPrescriptionService, EfPrescriptionService>();
+        services.AddScoped<IRecallRuleService, EfRecallRuleService>();
+        // Resolves once an ICommsService is registered (none exists yet).
+        services.AddScoped<IRecallService, EfRecallService>();
+        services.AddScoped<IRefreshTokenStore, EfRefreshTokenStore>();
+        services.AddScoped<IScheduleBlockService, EfScheduleBlockService>();
+        services.AddScoped<IServiceCatalogQueries, EfServiceCatalogQueries>();
+        services.AddScoped<ISyncApplier, SyncApplier>();
+        services.AddScoped<ITenantGate, EfTenantGate>();
+        services.AddScoped<ITodayQueries, EfTodayQueries>();
+        services.AddScoped<IUserQueries, EfUserQueries>();
+        services.AddScoped<IVisitDraftService, EfVisitDraftService>();
+        services.AddScoped<IWaitlistService, EfWaitlistService>();
     }
 }

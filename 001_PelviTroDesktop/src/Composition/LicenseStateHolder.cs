@@ -1,3 +1,4 @@
+using PelviTro.Application.Abstractions;
 using PelviTro.Shared.Contracts;
 
 namespace PelviTro.Desktop.Composition;
@@ -12,12 +13,20 @@ public sealed class LicenseStateHolder
 
     public event Action? Changed;
 
-    /// <summary>No licence, one expired past its grace, or one that failed verification.</summary>
-    public bool BlocksWrites => Status is LicenseStatus.Unlicensed or LicenseStatus.Expired or LicenseStatus.Invalid;
+    /// <summary>A licence expired past its grace: the program is read-only ("Lic.state.expired").</summary>
+    public bool BlocksWrites => Status is LicenseStatus.Expired;
 
     public void Set(LicenseSnapshot snapshot)
     {
         Snapshot = snapshot;
         Changed?.Invoke();
+    }
+
+    /// <summary>Evaluates the stored licence with the program's own check and holds the result.</summary>
+    public async Task RefreshAsync(IClinicSettingsService settings, ILicenseState evaluator, DateTimeOffset now,
+        CancellationToken ct = default)
+    {
+        var blob = await settings.GetLicenseBlobAsync(ct);
+        Set(evaluator.Evaluate(blob ?? string.Empty, now));
     }
 }

@@ -1,0 +1,134 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
+using Microsoft.Extensions.DependencyInjection;
+using PelviTro.Application.Abstractions;
+using PelviTro.Desktop;
+using PelviTro.Desktop.Composition;
+using PelviTro.Desktop.Localization;
+using PelviTro.Desktop.ViewModels;
+using PelviTro.Desktop.Views;
+using PelviTro.Shared.Contracts;
+using Xunit;
+
+namespace PelviTro.Tests.Desktop;
+
+/// <summary>One headless Avalonia session (App with its resources) for every UI test.</summary>
+internal static class HeadlessUi
+{
+    private static readonly Lazy<HeadlessUnitTestSession> Session = new(() => HeadlessUnitTestSession.StartNew(typeof(App)));
+
+    public static void Run(Action action) => Session.Value.Dispatch(action, CancellationToken.None);
+}
+
+public class StartScreensTests
+{
+    private static AuthenticatedUser User(string role = "owner", bool mustChange = false) =>
+        new(Guid.NewGuid(), "drita", "Drita Hoxha", role, Guid.NewGuid(), mustChange);
+
+    [Fact]
+    public async Task Setup_wizard_does_not_pass_the_licence_step_without_an_accepted_licence()
+    {
+        using var t = new TestDb();
+        using var sp = DesktopTestServices.On(t.Path);
+        using var scope = sp.CreateScope();
+        var loc = new LocalizationService();
+        // Setup and settings are reached only after the licence step.
+        var vm = new SetupWizardViewModel(null!, scope.ServiceProvider.GetRequiredService<ILicenseService>(),
+            scope.ServiceProvider.GetRequiredService<ILicenseState>(), null!, loc, TimeProvider.System);
+
+        await vm.NextCommand.ExecuteAsync(null);
+        await vm.NextCommand.ExecuteAsync(null);
+        Assert.True(vm.IsLicenseStep);
+        await vm.NextCommand.ExecuteAsync(null);
+        Assert.Equal(loc["Setup.lic.required"], vm.Error);
+
+        vm.ActivationCode = "ABCD-EFGH-JKMN-PQRS";
+        await vm.ActivateCommand.ExecuteAsync(null);
+        Assert.False(vm.LicenseAccepted);
+        Assert.Equal(loc["Setup.lic.invalid"], vm.LicenseMessage);
+        await vm.NextCommand.ExecuteAsync(null);
+        Assert.True(vm.IsLicenseStep);
+    }
+
+    [Fact]
+    public void Shell_lists_its_sections_opens_a_row_and_follows_the_language()
+    {
+        var loc = new LocalizationService();
+        var shell = new ShellViewModel(User(), loc, null!, new LocationContext());
+
+        Assert.Equal(new[] { "Section.clinical", "Section.finance", "Section.growth", "Section.workspace", "Section.addons" }
+            .Select(k => loc[k]), shell.Sections.Select(s => s.Header));
+        var lab = shell.Sections.SelectMany(s => s.Items).Single(i => i.Id == "lab");
+        lab.SelectCommand.Execute(null);
+        Assert.True(lab.IsActive);
+        Assert.Equal(loc["Nav.lab"], Assert.IsType<PlaceholderScreenViewModel>(shell.ActivePage).Title);
+
+        var albanian = lab.Label;
+        shell.SetLanguageCommand.Execute(LocalizationService.English);
+        Assert.Equal(loc["Nav.lab"], lab.Label);
+        Assert.NotEqual(albanian, lab.Label);
+    }
+
+    [Fact]
+    public void Password_gate_keeps_pages_closed_and_only_the_owner_gets_all_locations()
+    {
+        var loc = new LocalizationService();
+        var gated = new ShellViewModel(User(mustChange: true), loc, null!, new LocationContext());
+        Assert.Null(gated.ActivePage);
+        gated.Sections[0].Items[1].SelectCommand.Execute(null);
+        Assert.Null(gated.ActivePage);
+
+        var locations = new LocationContext();
+        locations.SetLocations([new LocationItem(Guid.NewGuid(), "Tirana", null, 3, null), new LocationItem(Guid.NewGuid(), "Durrës", null, 2, null)]);
+        var owner = new ShellViewModel(User(), loc, null!, locations);
+        var staff = new ShellViewModel(User("assistant"), loc, null!, locations);
+        Assert.Equal([null, locations.Locations[0].Id, locations.Locations[1].Id], owner.LocationMenu.Select(m => m.LocationId));
+        Assert.Equal(2, staff.LocationMenu.Count);
+        owner.LocationMenu[2].SelectCommand.Execute(null);
+        Assert.Equal(locations.Locations[1].Id, locations.CurrentLocationId);
+        Assert.Equal("Durrës", staff.CurrentLocationName);
+    }
+
+    [Fact]
+    public void Only_an_expired_licence_makes_the_program_read_only()
+    {
+        var holder = new LicenseStateHolder();
+        Assert.False(holder.BlocksWrites);
+        holder.Set(new LicenseSnapshot(LicenseStatus.Expired, null, null, null));
+        Assert.True(holder.BlocksWrites);
+        holder.Set(new LicenseSnapshot(LicenseStatus.Grace, null, null, null));
+        Assert.False(holder.BlocksWrites);
+    }
+
+    [Fact]
+    public void App_and_the_start_windows_open_with_their_resources()
+    {
+        HeadlessUi.Run(() =>
+        {
+            var app = Assert.IsType<App>(Avalonia.Application.Current);
+            Assert.True(app.TryGetResource("Brush.Canvas", null, out var canvas));
+            var loc = new LocalizationService();
+
+            var login = new LoginWindow { DataContext = new LoginViewModel(null!, loc) };
+            var wizard = new SetupWizardWindow
+            {
+                DataContext = new SetupWizardViewModel(null!, null!, null!, null!, loc, TimeProvider.System),
+            };
+            var shell = new CompactShellWindow { DataContext = new ShellViewModel(User(), loc, null!, new LocationContext()) };
+            foreach (var (window, text) in new (Window, string)[]
+                     { (login, loc["Login.username"]), (wizard, loc["Setup.s0"]), (shell, loc["Nav.today"]) })
+            {
+                window.Show();
+                Dispatcher.UIThread.RunJobs();
+                Assert.Same(canvas, window.Background);
+                Assert.Contains(window.GetVisualDescendants().OfType<TextBlock>(), tb => tb.Text == text);
+                // The shell's page host shows the opened row's screen.
+                if (window == shell) Assert.NotEmpty(shell.GetVisualDescendants().OfType<PlaceholderScreenView>());
+                window.Close();
+            }
+        });
+    }
+}
