@@ -11,9 +11,5 @@ using PelviTro.Application.Abstractions;
 using PelviTro.Infrastructure.Persistence;
 using PelviTro.Stubs.ClinicServer;
 
-// The user authenticator is the project's EfUserAuthenticator(PelviTroDbContext, IPasswordHasher),
-// looked up by name so this stand-in builds before that class is merged in.
-var authenticatorType = Type.GetType("PelviTro.Infrastructure.Persistence.EfUserAuthenticator, PelviTro.Infrastructure")
-    ?? throw new InvalidOperationException("EfUserAuthenticator is not in this build of PelviTro.Infrastructure.");
-await ClinicServerStandIn.Build(args,
-    db => (IUserAuthenticator)Activator.CreateInstance(authenticatorType, db, new Pbkdf2PasswordHasher())!).RunAsync();
+// The user authenticator is the project's EfUserAuthenticator.
+await ClinicServerStandIn.Build(args, db => new EfUserAuthenticator(db, new Pbkdf2PasswordHasher())).RunAsync();

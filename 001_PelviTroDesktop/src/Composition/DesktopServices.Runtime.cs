@@ -5,20 +5,21 @@ using PelviTro.Infrastructure.Persistence;
 namespace PelviTro.Desktop.Composition;
 
 /// <summary>
-/// Registrations of the issue 5 runtime classes (005 Persistence). Kept apart so the rest of the
-/// composition root compiles before those classes are merged.
+/// Registrations of the runtime classes that setup and sign-in need (005 Persistence).
 /// </summary>
 public static partial class DesktopServices
 {
     static partial void RegisterRuntime(IServiceCollection services)
     {
-        services.AddSingleton<IReadOnlyModeState, ReadOnlyModeState>();
-        services.AddSingleton<ISecretStore, FileSecretStore>();
-        services.AddSingleton<ISecretProtector, DataProtector>();
+        services.AddSingleton<ReadOnlyModeState>();
+        services.AddSingleton<IReadOnlyModeState>(sp => sp.GetRequiredService<ReadOnlyModeState>());
+        services.AddSingleton<ISecretStore>(_ => new FileSecretStore(AppPaths.DataDirectory));
+        services.AddSingleton<ISecretProtector>(_ => new DataProtector(AppPaths.DataDirectory));
         services.AddScoped<IClinicSettingsService, EfClinicSettingsService>();
         services.AddScoped<IClinicStateStore, EfClinicStateStore>();
         services.AddScoped<IUserAuthenticator, EfUserAuthenticator>();
         services.AddScoped<IUserAccountService, EfUserAccountService>();
-        services.AddScoped<ISetupService, EfSetupService>();
+        services.AddScoped<ISetupService>(sp => new EfSetupService(sp.GetRequiredService<PelviTroDbContext>(),
+            sp.GetRequiredService<IPasswordHasher>(), sp.GetRequiredService<ClinicContext>(), AppPaths.FilesDirectory));
     }
 }

@@ -32,7 +32,7 @@ public class StartupTests
         {
             using (var sp = DesktopTestServices.On(Path.Combine(dir, "local.db")))
             {
-                Program.ApplyDatabaseMigrations(sp);
+                PelviTro.Desktop.Program.ApplyDatabaseMigrations(sp);
                 using var scope = sp.CreateScope();
                 var db = scope.ServiceProvider.GetRequiredService<DbContext>();
                 Assert.Empty(db.Database.GetPendingMigrations());

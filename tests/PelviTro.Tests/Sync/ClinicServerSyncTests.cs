@@ -17,17 +17,6 @@ public class ClinicServerSyncTests
     private const string Password = "owner-pass-1";
     private static readonly HttpSyncPusher Pusher = new();
 
-    /// <summary>Checks a seeded clinic user; stands in for EfUserAuthenticator until that is merged.</summary>
-    private sealed class SeededUsers(PelviTroDbContext db) : IUserAuthenticator
-    {
-        public async Task<AuthenticatedUser?> AuthenticateAsync(string username, string password, CancellationToken ct = default)
-        {
-            var u = await db.Users.AsNoTracking().FirstOrDefaultAsync(x => x.Username == username && x.IsActive, ct);
-            return u is not null && new Pbkdf2PasswordHasher().Verify(password, u.PasswordHash)
-                ? new AuthenticatedUser(u.Id, u.Username, u.DisplayName, u.RoleKey, u.ClinicId, false) : null;
-        }
-    }
-
     /// <summary>The workstation's sync connection and cursor, in memory.</summary>
     private sealed class MemoryState : IClinicStateStore
     {
@@ -65,7 +54,7 @@ public class ClinicServerSyncTests
             db.ClinicSettings.Add(new ClinicSettings { DisplayName = "Klinika", LegalName = "Klinika Dentare SHPK", Currency = "ALL" });
             db.SaveChanges();
         }
-        await using var s = await ClinicServerStandIn.StartAsync(server.Path, clinicId, db => new SeededUsers(db), seats: 2);
+        await using var s = await ClinicServerStandIn.StartAsync(server.Path, clinicId, db => new EfUserAuthenticator(db, new Pbkdf2PasswordHasher()), seats: 2);
 
         // Workstation A joins (seat, first pull), then pushes a patient it created.
         using var a = Workstation(clinicId);
@@ -116,7 +105,7 @@ public class ClinicServerSyncTests
         var clinicId = Guid.NewGuid();
         using var server = Workstation(clinicId);
         var newer = new SyncVersionInfo("9.0.0", SyncProtocol.SchemaVersion + 1, SyncProtocol.ProtocolVersion);
-        await using var s = await ClinicServerStandIn.StartAsync(server.Path, clinicId, db => new SeededUsers(db), newer);
+        await using var s = await ClinicServerStandIn.StartAsync(server.Path, clinicId, db => new EfUserAuthenticator(db, new Pbkdf2PasswordHasher()), newer);
 
         using var a = Workstation(clinicId);
         using var applyA = a.Open();
