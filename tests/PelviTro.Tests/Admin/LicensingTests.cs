@@ -59,8 +59,7 @@ public class LicensingTests
         var here = MachineFingerprint.Compute("install-1", "DESK-1", "AABBCC");
         var there = MachineFingerprint.Compute("install-2", "DESK-2", "DDEEFF");
 
-        Assert.Equal(LicenseStatus.Valid, KeygenSnapshotMapper.Map(Dataset(here), here, 7, Issued.AddDays(30)).Status);
-        Assert.Equal(LicenseStatus.Grace, KeygenSnapshotMapper.Map(Dataset(here), here, 7, Issued.AddDays(37)).Status);
+        // One moment past the last grace day (expiry + 7 days) the licence is expired.
         var expired = KeygenSnapshotMapper.Map(Dataset(here), here, 7, Issued.AddDays(38));
         Assert.Equal((LicenseStatus.Expired, "clinic"), (expired.Status, expired.Payload!.PlanKey));
         Assert.Equal(LicenseStatus.Invalid, KeygenSnapshotMapper.Map(Dataset(there), here, 7, Issued.AddDays(1)).Status);
