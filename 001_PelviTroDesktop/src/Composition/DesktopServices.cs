@@ -1,8 +1,12 @@
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
+using PelviTro.Application;
 using PelviTro.Application.Abstractions;
 using PelviTro.Application.Licensing;
 using PelviTro.Desktop.Localization;
+using PelviTro.Domain.Access;
+using PelviTro.Infrastructure.Http;
+using PelviTro.Infrastructure.Licensing;
 using PelviTro.Infrastructure.Messaging;
 using PelviTro.Infrastructure.Persistence;
 
@@ -127,7 +131,6 @@ public static partial class DesktopServices
         services.AddScoped<IPrescriptionQueries, EfPrescriptionQueries>();
         services.AddScoped<IPrescriptionService, EfPrescriptionService>();
         services.AddScoped<IRecallRuleService, EfRecallRuleService>();
-        // Resolves once an ICommsService is registered (none exists yet).
         services.AddScoped<IRecallService, EfRecallService>();
         services.AddScoped<IRefreshTokenStore, EfRefreshTokenStore>();
         services.AddScoped<IScheduleBlockService, EfScheduleBlockService>();
@@ -138,5 +141,55 @@ public static partial class DesktopServices
         services.AddScoped<IUserQueries, EfUserQueries>();
         services.AddScoped<IVisitDraftService, EfVisitDraftService>();
         services.AddScoped<IWaitlistService, EfWaitlistService>();
+        services.AddScoped<IExpenseService, EfExpenseService>();
+        services.AddScoped<IReportingService, EfReportingService>();
+        services.AddScoped<ICashflowQueries, EfCashflowQueries>();
+        services.AddScoped<IDashboardQueries, EfDashboardQueries>();
+        services.AddScoped<IServiceCatalogService, EfServiceCatalogService>();
+        services.AddScoped<IPatientMergeService, EfPatientMergeService>();
+        services.AddScoped<ILicenseQueries, EfLicenseQueries>();
+        services.AddScoped<IPlatformQueries, EfPlatformQueries>();
+        services.AddScoped<IPlatformProvisioning, EfPlatformProvisioning>();
+        services.AddScoped<IPlatformAuthenticator, EfPlatformAuthenticator>();
+        services.AddScoped<IUserManagementService, EfUserManagementService>();
+        services.AddScoped<INotificationQueries, EfNotificationQueries>();
+        // The modules the stored licence allows, as the signed-in window's scope sees it.
+        services.AddScoped(sp => new MutableModuleEntitlement(
+            ModuleCeiling.For(sp.GetRequiredService<LicenseStateHolder>().Snapshot), null, null, null));
+        services.AddScoped<IModuleSettingsService, EfModuleSettingsService>();
+        RegisterMessaging(services);
+        RegisterSync(services);
+    }
+
+    /// <summary>
+    /// Email, SMS and WhatsApp routed by channel. PELVITRO_TWILIO_BASE_URL and
+    /// PELVITRO_WHATSAPP_BASE_URL point the providers' base address elsewhere (a stand-in on this
+    /// machine); unset, the senders use the providers' own hosts.
+    /// </summary>
+    private static void RegisterMessaging(IServiceCollection services)
+    {
+        services.AddScoped<ICommsProviderConfig>(sp => new EfCommsProviderConfig(sp.GetRequiredService<PelviTroDbContext>(),
+            sp.GetService<ISecretStore>(), Environment.GetEnvironmentVariable("PELVITRO_TWILIO_BASE_URL"),
+            Environment.GetEnvironmentVariable("PELVITRO_WHATSAPP_BASE_URL")));
+        services.AddScoped<IMessageSender>(sp =>
+        {
+            var config = sp.GetRequiredService<ICommsProviderConfig>();
+            var http = sp.GetRequiredService<IHttpMessageTransport>();
+            return new ChannelRouterMessageSender(new SmtpMessageSender(config, sp.GetRequiredService<ISmtpTransport>()),
+                new TwilioSmsSender(config, http), new WhatsAppCloudSender(config, http), new RecordOnlyMessageSender(), config);
+        });
+        services.AddScoped<ICommsService, EfCommsService>();
+        services.AddScoped<ICommsDeliveryService, EfCommsDeliveryService>();
+    }
+
+    /// <summary>Joining and syncing with a clinic server.</summary>
+    private static void RegisterSync(IServiceCollection services)
+    {
+        services.AddSingleton<ISyncPusher>(_ => new HttpSyncPusher());
+        services.AddScoped<IRemoteJoinService>(sp => new RemoteJoinService(sp.GetRequiredService<ISyncPusher>(),
+            sp.GetRequiredService<IClinicStateStore>(), sp.GetRequiredService<ISyncApplier>(),
+            typeof(DesktopServices).Assembly.GetName().Version?.ToString() ?? "0.0.0",
+            MachineFingerprint.Compute(sp.GetRequiredService<ISecretStore>()), MachineFingerprint.DeviceName(),
+            sp.GetService<ISecretStore>(), sp.GetService<IClinicSettingsService>(), sp.GetService<IUserManagementService>()));
     }
 }

@@ -25,6 +25,15 @@ public class StartupTests
     private static string TempDir() => Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), $"pelvitro-start-{Guid.NewGuid():N}")).FullName;
 
     [Fact]
+    public void Every_service_of_the_composition_root_has_what_it_needs()
+    {
+        var services = new ServiceCollection();
+        DesktopServices.Register(services);
+        using var provider = services.BuildServiceProvider(new ServiceProviderOptions { ValidateOnBuild = true, ValidateScopes = true });
+        Assert.Contains(services, d => d.ServiceType == typeof(PelviTro.Application.Abstractions.IMessageSender));
+    }
+
+    [Fact]
     public void Migrations_bring_a_fresh_file_to_the_schema_and_the_guard_refuses_a_newer_one()
     {
         var dir = TempDir();
