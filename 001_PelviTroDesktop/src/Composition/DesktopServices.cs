@@ -4,6 +4,7 @@ using PelviTro.Application;
 using PelviTro.Application.Abstractions;
 using PelviTro.Application.Licensing;
 using PelviTro.Desktop.Localization;
+using PelviTro.Desktop.Services;
 using PelviTro.Domain.Access;
 using PelviTro.Infrastructure.Http;
 using PelviTro.Infrastructure.Licensing;
@@ -39,6 +40,9 @@ public static partial class DesktopServices
         services.AddSingleton<LicenseStateHolder>();
         services.AddSingleton<LocationContext>();
         services.AddSingleton<DensityContext>();
+        services.AddSingleton<FileDialogs>();
+        services.AddSingleton<IFileOpenService>(sp => sp.GetRequiredService<FileDialogs>());
+        services.AddSingleton<IFileSaveService>(sp => sp.GetRequiredService<FileDialogs>());
         // The signed-in user: audit entries and invoices name them.
         services.AddSingleton<AuditActor>();
         services.AddSingleton<CurrentUser>();
