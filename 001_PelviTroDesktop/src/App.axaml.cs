@@ -10,6 +10,8 @@ using PelviTro.Desktop.Composition;
 using PelviTro.Desktop.Localization;
 using PelviTro.Desktop.ViewModels;
 using PelviTro.Desktop.Views;
+using PelviTro.Domain.Access;
+using PelviTro.Domain.Identity;
 using PelviTro.Infrastructure.Persistence;
 using PelviTro.Shared.Contracts;
 
@@ -23,6 +25,8 @@ public partial class App : Avalonia.Application
 {
     private IClassicDesktopStyleApplicationLifetime? _desktop;
     private IServiceScope? _session;
+    private AuthenticatedUser? _user;
+    private ShellViewModel? _shell;
 
     public override void Initialize() => AvaloniaXamlLoader.Load(this);
 
@@ -86,6 +90,7 @@ public partial class App : Avalonia.Application
         DesktopServices.Provider.GetRequiredService<AuditActor>().Set(user.DisplayName);
         DesktopServices.Provider.GetRequiredService<CurrentUser>().Set(user.UserId);
         NewSession();
+        _user = user;
         var settings = Services.GetRequiredService<IClinicSettingsService>();
         await Services.GetRequiredService<LicenseStateHolder>().RefreshAsync(settings,
             Services.GetRequiredService<ILicenseState>(), Services.GetRequiredService<TimeProvider>().GetUtcNow());
@@ -95,6 +100,7 @@ public partial class App : Avalonia.Application
         var vm = new ShellViewModel(user, Services.GetRequiredService<ILocalizationService>(),
             Services.GetRequiredService<IUserAccountService>(), locations, CreateScreen);
         vm.SignedOut += ShowLogin;
+        _shell = vm;
         SwitchTo(new CompactShellWindow { DataContext = vm });
     }
 
@@ -104,8 +110,64 @@ public partial class App : Avalonia.Application
     /// </summary>
     private object? CreateScreen(NavItemViewModel item) => item.Id switch
     {
+        "patients" => CreatePatients(Services, _user!, ShowPage),
         _ => null,
     };
+
+    /// <summary>Shows a sub-screen (edit form, profile, back to a list) in the shell's page host.</summary>
+    private void ShowPage(object page)
+    {
+        if (_shell != null) _shell.ActivePage = page;
+    }
+
+    /// <summary>
+    /// The signed-in user's access: their role at the clinic, through <see cref="AccessPolicy"/> and the
+    /// licence's module ceiling. Custom roles resolve through ICustomRolePermissions; no permission
+    /// table exists for the built-in roles, so they hold every desk permission.
+    /// </summary>
+    internal static (IAccessPolicy Policy, AccessSubject Subject, AccessScope Scope) SessionAccess(
+        IServiceProvider services, AuthenticatedUser user)
+    {
+        var scope = new AccessScope(ScopeKind.Clinic, ClinicId: user.ClinicId);
+        var custom = services.GetRequiredService<ICustomRolePermissions>();
+        var policy = new AccessPolicy(services.GetRequiredService<MutableModuleEntitlement>(),
+            role => CustomRole.IsCustomKey(role) ? custom.PermissionsFor(role) : Permissions.All.ToHashSet(),
+            services.GetRequiredService<TimeProvider>());
+        return (policy, new AccessSubject([], [new RoleAssignment(user.RoleKey, scope)]), scope);
+    }
+
+    /// <summary>The patients list; a new patient opens the form, a row opens the profile.</summary>
+    /// <param name="show">Puts a sub-screen into the shell's page host.</param>
+    internal static PatientsViewModel CreatePatients(IServiceProvider services, AuthenticatedUser user, Action<object> show)
+    {
+        var (policy, subject, scope) = SessionAccess(services, user);
+        var list = new PatientsViewModel(services.GetRequiredService<IPatientRepository>(), policy, subject, scope,
+            services.GetRequiredService<ILocalizationService>(), services.GetService<IPatientMergeService>(),
+            services.GetService<IFileOpenService>());
+        list.OnNewPatient = () => show(CreatePatientEdit(services, list, null, show));
+        list.OnOpenPatient = id => OpenPatient(services, list, id, show);
+        return list;
+    }
+
+    /// <summary>The add / edit form; saving or cancelling returns to the list.</summary>
+    internal static PatientEditViewModel CreatePatientEdit(IServiceProvider services, PatientsViewModel list,
+        Guid? patientId, Action<object> show) =>
+        new(list, services.GetRequiredService<IPatientRepository>(), services.GetRequiredService<IBillToCompanyService>(),
+            services.GetRequiredService<ILocalizationService>(), patientId)
+        {
+            OnSaved = _ => show(list),
+            OnCancel = () => show(list),
+        };
+
+    /// <summary>Opens a patient from the list.</summary>
+    private static void OpenPatient(IServiceProvider services, PatientsViewModel list, Guid patientId, Action<object> show)
+    {
+        // >>> PATIENT PROFILE (lead joins): create PatientProfileViewModel for patientId here and show it with
+        // >>> show(profile); wire profile.OnBack = () => show(list) and
+        // >>> profile.OnEdit = () => show(CreatePatientEdit(services, list, patientId, show)).
+        // Until then a row opens the patient's edit form.
+        show(CreatePatientEdit(services, list, patientId, show));
+    }
 
     /// <summary>Forgets the signed-in user: no clinic rows are visible until the next sign-in.</summary>
     private static void SignOutSession()

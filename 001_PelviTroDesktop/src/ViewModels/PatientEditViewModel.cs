@@ -4,7 +4,7 @@ using System.Linq;
 using System.Windows.Input;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using PelviTro.Application.UseCases.Patients;
+using PelviTro.Domain.Patients;
 
 namespace PelviTro.Desktop.ViewModels;
 

@@ -166,7 +166,7 @@ namespace PelviTro.Desktop.Views
 			title.LetterSpacing = -0.4;
 
 			var subtitle = new TextBlock();
-			subtitle[!TextBlock.TextProperty] = new Binding("Subtitle");
+			subtitle[!TextBlock.TextProperty] = new Binding("RecordsText");
 			SetStaticResource(subtitle, TextBlock.FontSizeProperty, "Font.Size.N12_5");
 			SetDynamicResource(subtitle, TextBlock.ForegroundProperty, "Brush.Muted");
 			subtitle.VerticalAlignment = VerticalAlignment.Center;
@@ -182,15 +182,15 @@ namespace PelviTro.Desktop.Views
 
 			// Import and New patient are both shown through CanEdit, while the merge toggle
 			// follows CanMerge, so edit rights and merge rights can differ.
-			var importButton = CreateOutlineButton("ImportCommand", "ImportLabel", "CanEdit");
-			importButton[!ToolTip.TipProperty] = new Binding("ImportTip");
+			var importButton = CreateOutlineButton("ImportCsvCommand", "ImportLabel", "CanCreate");
+			importButton[!ToolTip.TipProperty] = new Binding("ImportHint");
 
-			var mergeToggleButton = CreateOutlineButton("ToggleMergeCommand", "MergeToggleLabel", "CanMerge");
+			var mergeToggleButton = CreateOutlineButton("FindDuplicatesCommand", "DedupeLabel", "CanMerge");
 
 			var newPatientButton = new Button();
 			newPatientButton[!Button.CommandProperty] = new Binding("NewPatientCommand");
-			newPatientButton[!ContentControl.ContentProperty] = new Binding("NewPatientLabel");
-			newPatientButton[!Visual.IsVisibleProperty] = new Binding("CanEdit");
+			newPatientButton[!ContentControl.ContentProperty] = new Binding("NewButtonLabel");
+			newPatientButton[!Visual.IsVisibleProperty] = new Binding("CanCreate");
 			newPatientButton.Padding = new Thickness(14, 8, 14, 8);
 			newPatientButton.CornerRadius = new CornerRadius(9);
 			newPatientButton.FontWeight = FontWeight.SemiBold;
@@ -221,7 +221,7 @@ namespace PelviTro.Desktop.Views
 			var search = new TextBox();
 			// Two-way, so typing goes back to SearchText and a reset from the view model clears
 			// the box.
-			search[!!TextBox.TextProperty] = new Binding("SearchText") { Mode = BindingMode.TwoWay };
+			search[!!TextBox.TextProperty] = new Binding("Query") { Mode = BindingMode.TwoWay };
 			search[!TextBox.PlaceholderTextProperty] = new Binding("SearchPlaceholder");
 			search.Background = Brushes.Transparent;
 			search.BorderThickness = new Thickness(0);
@@ -247,8 +247,8 @@ namespace PelviTro.Desktop.Views
 		private Control BuildSearchHint()
 		{
 			var hint = new TextBlock();
-			hint[!TextBlock.TextProperty] = new Binding("SearchHint");
-			hint[!Visual.IsVisibleProperty] = new Binding("ShowSearchHint");
+			hint[!TextBlock.TextProperty] = new Binding("ListCappedHint");
+			hint[!Visual.IsVisibleProperty] = new Binding("IsListCapped");
 			SetStaticResource(hint, TextBlock.FontSizeProperty, "Font.Size.N12");
 			SetDynamicResource(hint, TextBlock.ForegroundProperty, "Brush.Muted");
 			// The negative top margin pulls the hint up against the search box, offsetting part of
@@ -260,12 +260,12 @@ namespace PelviTro.Desktop.Views
 		private Control BuildStatusLine()
 		{
 			var status = new TextBlock();
-			status[!TextBlock.TextProperty] = new Binding("StatusMessage");
+			status[!TextBlock.TextProperty] = new Binding("ImportStatusLabel");
 			SetStaticResource(status, TextBlock.FontSizeProperty, "Font.Size.N12");
 			SetDynamicResource(status, TextBlock.ForegroundProperty, "Brush.TealDeep");
 			// Hidden when StatusMessage is null or empty, so an empty line takes no space in the
 			// stack.
-			status[!Visual.IsVisibleProperty] = new Binding("StatusMessage") { Converter = StringConverters.IsNotNullOrEmpty };
+			status[!Visual.IsVisibleProperty] = new Binding("ImportStatusLabel") { Converter = StringConverters.IsNotNullOrEmpty };
 			return status;
 		}
 
@@ -277,12 +277,12 @@ namespace PelviTro.Desktop.Views
 			var keepCombo = CreatePatientCombo("MergeKeep");
 			keepCombo.ItemTemplate = new FuncDataTemplate<PatientRowViewModel>((row, _) => BuildMergeKeepItem(row));
 
-			var removeLabel = CreateMergeLabel("MergeRemoveLabel");
-			var removeCombo = CreatePatientCombo("MergeRemove");
+			var removeLabel = CreateMergeLabel("MergeDupLabel");
+			var removeCombo = CreatePatientCombo("MergeDuplicate");
 			removeCombo.ItemTemplate = new FuncDataTemplate<PatientRowViewModel>((row, _) => BuildMergeRemoveItem(row));
 
 			var mergeButton = new Button();
-			mergeButton[!Button.CommandProperty] = new Binding("MergeCommand");
+			mergeButton[!Button.CommandProperty] = new Binding("MergeSelectedCommand");
 			mergeButton[!ContentControl.ContentProperty] = new Binding("MergeLabel");
 			mergeButton.Padding = new Thickness(14, 7, 14, 7);
 			mergeButton.CornerRadius = new CornerRadius(9);
@@ -301,14 +301,14 @@ namespace PelviTro.Desktop.Views
 			};
 
 			var message = new TextBlock();
-			message[!TextBlock.TextProperty] = new Binding("MergeMessage");
+			message[!TextBlock.TextProperty] = new Binding("MergeStatus");
 			SetStaticResource(message, TextBlock.FontSizeProperty, "Font.Size.N11_5");
 			SetDynamicResource(message, TextBlock.ForegroundProperty, "Brush.TealDeep");
-			message[!Visual.IsVisibleProperty] = new Binding("MergeMessage") { Converter = StringConverters.IsNotNullOrEmpty };
+			message[!Visual.IsVisibleProperty] = new Binding("MergeStatus") { Converter = StringConverters.IsNotNullOrEmpty };
 
 			var panel = new Border();
 			// The whole merge panel, message included, is only shown while IsMergeOpen is true.
-			panel[!Visual.IsVisibleProperty] = new Binding("IsMergeOpen");
+			panel[!Visual.IsVisibleProperty] = new Binding("IsDupesMode");
 			panel.CornerRadius = new CornerRadius(10);
 			SetDynamicResource(panel, Border.BackgroundProperty, "Brush.Surface");
 			SetDynamicResource(panel, Border.BorderBrushProperty, "Brush.TealTintBorder");
@@ -333,16 +333,16 @@ namespace PelviTro.Desktop.Views
 			};
 			// The sort key strings go to SortCommand as its parameter and must match what that
 			// command expects; only name, last visit and balance are sortable.
-			headerGrid.Children.Add(CreateSortHeader(0, "name", "NameHeader", "NameSortIndicator"));
-			headerGrid.Children.Add(CreateHeaderText(1, "PhoneHeader"));
-			headerGrid.Children.Add(CreateHeaderText(2, "BirthDateHeader"));
-			headerGrid.Children.Add(CreateSortHeader(3, "lastVisit", "LastVisitHeader", "LastVisitSortIndicator"));
-			var balanceHeader = CreateSortHeader(4, "balance", "BalanceHeader", "BalanceSortIndicator");
+			headerGrid.Children.Add(CreateSortHeader(0, "name", "ColPatient", "NameSortIndicator"));
+			headerGrid.Children.Add(CreateHeaderText(1, "ColPhone"));
+			headerGrid.Children.Add(CreateHeaderText(2, "ColNationalId"));
+			headerGrid.Children.Add(CreateSortHeader(3, "lastVisit", "ColLastVisit", "LastVisitSortIndicator"));
+			var balanceHeader = CreateSortHeader(4, "balance", "ColBalance", "BalanceSortIndicator");
 			// Hiding the balance header keeps its fixed 120-unit column, so the columns after it
 			// do not shift.
-			balanceHeader[!Visual.IsVisibleProperty] = new Binding("ShowBalance");
+			balanceHeader[!Visual.IsVisibleProperty] = new Binding("CanSeeFinancial");
 			headerGrid.Children.Add(balanceHeader);
-			headerGrid.Children.Add(CreateHeaderText(5, "ActionsHeader"));
+			headerGrid.Children.Add(CreateHeaderText(5, "ColAllergies"));
 
 			var headerBorder = new Border();
 			SetDynamicResource(headerBorder, Border.BackgroundProperty, "Brush.Well");
@@ -363,7 +363,7 @@ namespace PelviTro.Desktop.Views
 			list.ItemTemplate = new FuncDataTemplate<PatientRowViewModel>((row, _) => BuildPatientRow(row));
 
 			var emptyText = new TextBlock();
-			emptyText[!TextBlock.TextProperty] = new Binding("EmptyMessage");
+			emptyText[!TextBlock.TextProperty] = new Binding("EmptyText");
 			SetStaticResource(emptyText, TextBlock.FontSizeProperty, "Font.Size.N12_5");
 			SetDynamicResource(emptyText, TextBlock.ForegroundProperty, "Brush.Muted2");
 			emptyText.HorizontalAlignment = HorizontalAlignment.Center;
@@ -441,7 +441,7 @@ namespace PelviTro.Desktop.Views
 			// grid.
 			Grid.SetColumn(button, column);
 			button.Classes.Add("sorth");
-			button[!Button.CommandProperty] = new Binding("SortCommand");
+			button[!Button.CommandProperty] = new Binding("SortByCommand");
 			// The parameter is a fixed string, not bound, so each header always sends the same
 			// key.
 			button.CommandParameter = sortKey;
@@ -479,5 +479,57 @@ namespace PelviTro.Desktop.Views
 				target.SetValue(property, value);
 			}
 		}
+
+		/// <summary>The list screen; its DataContext is a PatientsViewModel.</summary>
+		public PatientsView() => InitializeComponent();
+
+		/// <summary>
+		/// One patient row in the header's six columns; a click opens the patient. The template is also
+		/// called with no row while the list recycles its containers.
+		/// </summary>
+		private Control BuildPatientRow(PatientRowViewModel? row)
+		{
+			if (row is null) return new Panel();
+			var grid = new Grid { ColumnDefinitions = new ColumnDefinitions("*,150,150,120,110,190") };
+			var name = new StackPanel { VerticalAlignment = VerticalAlignment.Center };
+			name.Children.Add(new TextBlock { Text = row.FullName, Classes = { "td" }, FontWeight = FontWeight.SemiBold });
+			name.Children.Add(new TextBlock { Text = row.Code, Classes = { "td", "muted" }, FontSize = 11 });
+			grid.Children.Add(name);
+			AddCell(grid, 1, row.Phone ?? "");
+			AddCell(grid, 2, row.NationalIdDisplay);
+			AddCell(grid, 3, row.LastVisitDisplay);
+			var balance = AddCell(grid, 4, row.BalanceDisplay);
+			balance.IsVisible = row.ShowBalance;
+			if (row.BalanceOwed) SetDynamicResource(balance, TextBlock.ForegroundProperty, "Brush.Danger");
+			AddCell(grid, 5, row.Allergies ?? "").TextTrimming = TextTrimming.CharacterEllipsis;
+
+			var button = new Button
+			{
+				Content = grid,
+				Background = Brushes.Transparent,
+				BorderThickness = new Thickness(0, 0, 0, 1),
+				Padding = new Thickness(16, 10, 16, 10),
+				HorizontalAlignment = HorizontalAlignment.Stretch,
+				HorizontalContentAlignment = HorizontalAlignment.Stretch,
+				CornerRadius = new CornerRadius(0),
+			};
+			SetDynamicResource(button, TemplatedControl.BorderBrushProperty, "Brush.Line");
+			button.Click += (_, _) => (DataContext as PatientsViewModel)?.Open(row.Id);
+			return button;
+		}
+
+		private static TextBlock AddCell(Grid grid, int column, string text)
+		{
+			var cell = new TextBlock { Text = text, Classes = { "td" } };
+			Grid.SetColumn(cell, column);
+			grid.Children.Add(cell);
+			return cell;
+		}
+
+		private static Control BuildMergeKeepItem(PatientRowViewModel? row) =>
+			new TextBlock { Text = row is null ? "" : row.FullName + " · " + row.Code };
+
+		private static Control BuildMergeRemoveItem(PatientRowViewModel? row) =>
+			new TextBlock { Text = row is null ? "" : row.FullName + " · " + row.Code + " · " + (row.Phone ?? "") };
 	}
 }
