@@ -104,8 +104,22 @@ public partial class App : Avalonia.Application
     /// </summary>
     private object? CreateScreen(NavItemViewModel item) => item.Id switch
     {
+        "reports" => CreateReports(),
         _ => null,
     };
+
+    /// <summary>The Reports screen, opened on the current month.</summary>
+    private ReportsViewModel CreateReports()
+    {
+        var vm = new ReportsViewModel(Services.GetRequiredService<IReportingService>(),
+            Services.GetRequiredService<ICashflowQueries>(), Services.GetRequiredService<IPeriodLockService>(),
+            Services.GetRequiredService<IInvoiceService>(), Services.GetRequiredService<ICreditNoteService>(),
+            Services.GetRequiredService<IFileSaveService>(), Services.GetRequiredService<IClinicSettingsService>(),
+            Services.GetRequiredService<ILocalizationService>(), Services.GetRequiredService<TimeProvider>(),
+            Services.GetRequiredService<LocationContext>(), canVoidInvoice: true);
+        _ = vm.GenerateCommand.ExecuteAsync(null);
+        return vm;
+    }
 
     /// <summary>Forgets the signed-in user: no clinic rows are visible until the next sign-in.</summary>
     private static void SignOutSession()

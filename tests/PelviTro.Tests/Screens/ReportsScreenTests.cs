@@ -1,0 +1,162 @@
+using System.Text;
+using Avalonia.Controls;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.DependencyInjection;
+using PelviTro.Application.Abstractions;
+using PelviTro.Desktop.Composition;
+using PelviTro.Desktop.Localization;
+using PelviTro.Desktop.ViewModels;
+using PelviTro.Desktop.Views;
+using PelviTro.Domain.Billing;
+using PelviTro.Infrastructure.Persistence;
+using PelviTro.Shared.Contracts;
+using PelviTro.Tests.Desktop;
+using PelviTro.Tests.Money;
+using Xunit;
+
+namespace PelviTro.Tests.Screens;
+
+public class ReportsScreenTests
+{
+    /// <summary>Keeps what the view model saves instead of showing a dialog.</summary>
+    private sealed class SavedFiles : IFileSaveService
+    {
+        public Dictionary<string, byte[]> Files { get; } = new();
+        public Task<string?> SaveAsync(string name, string extension, string type, byte[] content, CancellationToken ct = default)
+        {
+            Files[extension] = content;
+            return Task.FromResult<string?>($"/tmp/{name}.{extension}");
+        }
+    }
+
+    /// <summary>The program's services on the world's file and clock, signed in to its clinic.</summary>
+    private static ServiceProvider Services(MoneyWorld w)
+    {
+        var services = new ServiceCollection();
+        DesktopServices.Register(services);
+        services.AddSingleton(new DbContextOptionsBuilder<PelviTroDbContext>().UseSqlite($"Data Source={w.T.Path}").Options);
+        services.AddSingleton<TimeProvider>(w.Clock);
+        var sp = services.BuildServiceProvider();
+        sp.GetRequiredService<ClinicContext>().CurrentClinicId = w.T.Clinic.CurrentClinicId;
+        return sp;
+    }
+
+    /// <summary>The screen as App.CreateReports builds it.</summary>
+    private static ReportsViewModel Screen(MoneyWorld w, IServiceScope scope, LocalizationService loc, SavedFiles files)
+    {
+        var s = scope.ServiceProvider;
+        return new ReportsViewModel(s.GetRequiredService<IReportingService>(), s.GetRequiredService<ICashflowQueries>(),
+            s.GetRequiredService<IPeriodLockService>(), s.GetRequiredService<IInvoiceService>(),
+            s.GetRequiredService<ICreditNoteService>(), files, s.GetRequiredService<IClinicSettingsService>(), loc,
+            w.Clock, new LocationContext(), canVoidInvoice: true)
+        { From = new DateTime(2026, 3, 1), To = new DateTime(2026, 3, 31) };
+    }
+
+    [Fact]
+    public async Task Sales_book_lists_the_range_and_shows_in_the_shell()
+    {
+        using var w = new MoneyWorld();
+        var ana = w.Patient("Ana", "Krasniqi");
+        await w.IssueAsync(ana, 40m, at: new DateTimeOffset(2026, 2, 20, 10, 0, 0, TimeSpan.Zero));
+        await w.IssueAsync(ana, 50m, at: new DateTimeOffset(2026, 3, 5, 10, 0, 0, TimeSpan.Zero));
+        using var sp = Services(w);
+        using var scope = sp.CreateScope();
+        var loc = new LocalizationService();
+        var vm = Screen(w, scope, loc, new SavedFiles());
+
+        await vm.GenerateCommand.ExecuteAsync(null);
+
+        Assert.Equal(new[] { ("INV-PR-2026-0002", "Ana Krasniqi") }, vm.SalesBook.Select(r => (r.Number, r.PatientName)));
+        // Aging runs as of the range's last day, so it holds both invoices.
+        var aged = Assert.Single(vm.ArAging);
+        Assert.Equal("Ana Krasniqi", aged.PatientName);
+        Assert.EndsWith("90.00", aged.OutstandingDisplay);
+        HeadlessUi.Run(() =>
+        {
+            var shell = new ShellViewModel(new AuthenticatedUser(Guid.NewGuid(), "o", "Owner", "owner", Guid.NewGuid(), false),
+                loc, null!, new LocationContext(), item => item.Id == "reports" ? vm : null);
+            shell.Sections.SelectMany(s => s.Items).Single(i => i.Id == "reports").SelectCommand.Execute(null);
+            var window = new CompactShellWindow { DataContext = shell };
+            window.Show();
+            Dispatcher.UIThread.RunJobs();
+            var view = Assert.Single(window.GetVisualDescendants().OfType<ReportsView>());
+            Assert.Contains(view.GetVisualDescendants().OfType<TextBlock>(), tb => tb.Text == "INV-PR-2026-0002");
+            window.Close();
+        });
+    }
+
+    [Fact]
+    public async Task Void_is_refused_on_a_paid_invoice_and_a_credit_note_joins_the_book()
+    {
+        using var w = new MoneyWorld();
+        var ana = w.Patient("Ana", "Krasniqi");
+        var paid = await w.IssueAsync(ana, 50m, at: new DateTimeOffset(2026, 3, 5, 10, 0, 0, TimeSpan.Zero));
+        await w.IssueAsync(ana, 30m, at: new DateTimeOffset(2026, 3, 6, 10, 0, 0, TimeSpan.Zero));
+        await w.Payments.PayAsync(paid.Id, 50m, PaymentMethod.Cash);
+        using var sp = Services(w);
+        using var scope = sp.CreateScope();
+        var loc = new LocalizationService();
+        var vm = Screen(w, scope, loc, new SavedFiles());
+        await vm.GenerateCommand.ExecuteAsync(null);
+
+        vm.SalesBook[0].VoidReason = "gabim";
+        await vm.SalesBook[0].ConfirmVoidCommand.ExecuteAsync(null);
+        Assert.Equal(loc["Invoice.voidBlockedPaid"], vm.ExportMessage);
+        Assert.Equal(2, vm.SalesBook.Count);
+
+        vm.SalesBook[1].VoidReason = "gabim";
+        await vm.SalesBook[1].ConfirmVoidCommand.ExecuteAsync(null);
+        Assert.Equal((loc["Invoice.voided"], 1), (vm.ExportMessage, vm.SalesBook.Count));
+
+        vm.SalesBook[0].CreditAmount = "20";
+        await vm.SalesBook[0].ConfirmCreditCommand.ExecuteAsync(null);
+        Assert.Equal(loc["Credit.issued"], vm.ExportMessage);
+        Assert.Equal(new[] { false, true }, vm.SalesBook.Select(r => r.IsCreditNote));
+        Assert.False(vm.SalesBook[1].CanCorrect);
+    }
+
+    [Fact]
+    public async Task Exports_save_a_pdf_and_a_csv_of_the_range()
+    {
+        using var w = new MoneyWorld();
+        await w.IssueAsync(w.Patient("Besa", "Gashi"), 50m, at: new DateTimeOffset(2026, 3, 5, 10, 0, 0, TimeSpan.Zero));
+        using var sp = Services(w);
+        using var scope = sp.CreateScope();
+        var loc = new LocalizationService();
+        var files = new SavedFiles();
+        var vm = Screen(w, scope, loc, files);
+
+        await vm.ExportPdfCommand.ExecuteAsync(null);
+        await vm.ExportCsvCommand.ExecuteAsync(null);
+
+        Assert.StartsWith("%PDF", Encoding.ASCII.GetString(files.Files["pdf"], 0, 4));
+        var csv = Encoding.UTF8.GetString(files.Files["csv"]);
+        Assert.Contains("INV-PR-2026-0001,05 Mar 2026,Besa Gashi", csv);
+        Assert.Equal(string.Format(loc["Reports.exportSaved"], "Report-20260301-20260331.csv"), vm.ExportMessage);
+    }
+
+    [Fact]
+    public async Task A_month_closes_with_its_note_and_reopens()
+    {
+        using var w = new MoneyWorld();
+        using var sp = Services(w);
+        using var scope = sp.CreateScope();
+        var loc = new LocalizationService();
+        var vm = Screen(w, scope, loc, new SavedFiles());
+        await vm.GenerateCommand.ExecuteAsync(null);
+        Assert.Equal(12, vm.PeriodMonths.Count);
+
+        vm.PeriodMonths[0].Note = "  deklaruar  ";
+        await vm.PeriodMonths[0].CloseCommand.ExecuteAsync(null);
+        Assert.True(vm.PeriodMonths[0].IsLocked);
+        Assert.Equal(loc["Period.closedOk"], vm.PeriodMessage);
+        var locked = Assert.Single(await scope.ServiceProvider.GetRequiredService<IPeriodLockService>().ListAsync());
+        Assert.Equal("deklaruar", locked.Note);
+
+        await vm.PeriodMonths[0].ReopenCommand.ExecuteAsync(null);
+        Assert.True(vm.PeriodMonths[0].IsOpen);
+        Assert.Equal(loc["Period.reopenedOk"], vm.PeriodMessage);
+    }
+}
