@@ -111,8 +111,22 @@ public partial class App : Avalonia.Application
     private object? CreateScreen(NavItemViewModel item) => item.Id switch
     {
         "patients" => CreatePatients(Services, _user!, ShowPage),
+        "reports" => CreateReports(),
         _ => null,
     };
+
+    /// <summary>The Reports screen, opened on the current month.</summary>
+    private ReportsViewModel CreateReports()
+    {
+        var vm = new ReportsViewModel(Services.GetRequiredService<IReportingService>(),
+            Services.GetRequiredService<ICashflowQueries>(), Services.GetRequiredService<IPeriodLockService>(),
+            Services.GetRequiredService<IInvoiceService>(), Services.GetRequiredService<ICreditNoteService>(),
+            Services.GetRequiredService<IFileSaveService>(), Services.GetRequiredService<IClinicSettingsService>(),
+            Services.GetRequiredService<ILocalizationService>(), Services.GetRequiredService<TimeProvider>(),
+            Services.GetRequiredService<LocationContext>(), canVoidInvoice: true);
+        _ = vm.GenerateCommand.ExecuteAsync(null);
+        return vm;
+    }
 
     /// <summary>Shows a sub-screen (edit form, profile, back to a list) in the shell's page host.</summary>
     private void ShowPage(object page)
