@@ -104,8 +104,21 @@ public partial class App : Avalonia.Application
     /// </summary>
     private object? CreateScreen(NavItemViewModel item) => item.Id switch
     {
+        "inventory" => OpenInventory(),
         _ => null,
     };
+
+    /// <summary>The Inventory tab on the session's services; it loads as it opens.</summary>
+    private InventoryViewModel OpenInventory()
+    {
+        var vm = new InventoryViewModel(Services.GetRequiredService<IInventoryService>(),
+            Services.GetRequiredService<IInventoryQueries>(), Services.GetRequiredService<IBillOfMaterialsService>(),
+            Services.GetRequiredService<IServiceCatalogQueries>(), Services.GetRequiredService<ILocalizationService>(),
+            Services.GetRequiredService<LocationContext>(), Services.GetService<IFileOpenService>(),
+            Services.GetRequiredService<TimeProvider>());
+        _ = vm.LoadAsync();
+        return vm;
+    }
 
     /// <summary>Forgets the signed-in user: no clinic rows are visible until the next sign-in.</summary>
     private static void SignOutSession()

@@ -5,8 +5,15 @@ using System.Linq;
 using System.Threading.Tasks;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
+using System.Globalization;
+using System.Text;
+using PelviTro.Application;
+using PelviTro.Application.Abstractions;
+using PelviTro.Application.Imports;
+using PelviTro.Desktop.Composition;
+using PelviTro.Desktop.Localization;
 using PelviTro.Domain.Inventory;
-using PelviTro.Infrastructure.Persistence.Clinic;
+using PelviTro.Shared.Contracts;
 
 namespace PelviTro.Desktop.ViewModels;
 
@@ -310,16 +317,16 @@ public partial class InventoryViewModel : ViewModelBase
     /// Reloads the list and summary. Renders an empty state when the
     /// database isn't ready or there are no materials at all.
     /// </summary>
-    public Task LoadAsync()
+    public async Task LoadAsync()
     {
-        return LoadCoreAsync(
-            InventoryReadQueries.ListAsync,
+        await LoadCoreAsync(
+            () => _queries.ListAsync(_locations?.CurrentLocationId),
             rows =>
             {
                 // The old rows are dropped together with the handlers attached to them. New rows
                 // are built and subscribed below.
                 Materials.Clear();
-                foreach (var row in rows)
+                foreach (var row in rows.Where(Matches))
                 {
                     // A missing SKU shows a dash. Out wins over Low, so a row flagged both shows
                     // "Out", while the pill's red and amber classes still bind to each flag
@@ -328,16 +335,16 @@ public partial class InventoryViewModel : ViewModelBase
                         row.Id,
                         row.Name,
                         row.Sku ?? "—",
-                        row.StockDisplay,
+                        Qty(row.QtyOnHand),
                         row.Unit,
-                        MoneyOrDash(row.CostMinorUnits),
-                        "Reorder at " + row.ReorderThreshold,
-                        row.IsLow,
-                        row.IsOut,
-                        row.IsOut ? "Out" : row.IsLow ? "Low" : "Healthy",
-                        row.CanReceive,
-                        row.CanAdjust,
-                        row.CanEdit);
+                        MoneyOrDash(row.AvgCost),
+                        "Reorder at " + Qty(row.ReorderLevel),
+                        row.IsLowStock,
+                        row.QtyOnHand <= 0,
+                        row.QtyOnHand <= 0 ? "Out" : row.IsLowStock ? "Low" : "Healthy",
+                        true,
+                        true,
+                        false);
                     // Each iteration declares a fresh material, so each handler acts on its own
                     // row. Sender and argument are ignored.
                     material.ReceiveRequested += (_, _) => SelectForReceive(material);
@@ -361,7 +368,10 @@ public partial class InventoryViewModel : ViewModelBase
                         ? "No materials yet"
                         : "No materials match this filter"
                     : null;
+                StockValueDisplay = MoneyOrDash(rows.Sum(r => r.QtyOnHand * r.AvgCost));
+                _costs = rows.ToDictionary(r => r.Id, r => r.AvgCost);
             });
+        await LoadStockAsync();
     }
 
     private void SelectForReceive(MaterialRowViewModel material)
@@ -396,4 +406,362 @@ public partial class InventoryViewModel : ViewModelBase
         ShowReceiveForm = false;
         ShowAdjustForm = true;
     }
+
+    private void SelectForEdit(MaterialRowViewModel material)
+    {
+        // No service changes a material's details, so rows are built with CanEdit false and this
+        // only selects the material.
+        if (!material.CanEdit)
+        {
+            return;
+        }
+
+        SelectedMaterial = material;
+    }
+}
+
+/// <summary>The services behind the Inventory tab: stock lots (FEFO), cost of goods, bill of materials, CSV import.</summary>
+public partial class InventoryViewModel
+{
+    private readonly IInventoryService _inventory = null!;
+    private readonly IInventoryQueries _queries = null!;
+    private readonly IBillOfMaterialsService _bom = null!;
+    private readonly IServiceCatalogQueries _catalog = null!;
+    private readonly ILocalizationService _loc = null!;
+    private readonly LocationContext? _locations;
+    private readonly IFileOpenService? _fileOpen;
+    private readonly TimeProvider _clock = TimeProvider.System;
+    private Dictionary<Guid, decimal> _costs = new();
+
+    /// <summary>Creates the Inventory view model on the session's services.</summary>
+    public InventoryViewModel(IInventoryService inventory, IInventoryQueries queries, IBillOfMaterialsService bom,
+        IServiceCatalogQueries catalog, ILocalizationService loc, LocationContext? locations = null,
+        IFileOpenService? fileOpen = null, TimeProvider? clock = null)
+        : this()
+    {
+        _inventory = inventory;
+        _queries = queries;
+        _bom = bom;
+        _catalog = catalog;
+        _loc = loc;
+        _locations = locations;
+        _fileOpen = fileOpen;
+        _clock = clock ?? TimeProvider.System;
+        Title = loc["Inventory.title"];
+        Subtitle = loc["Inventory.subtitle"];
+        AddTitle = loc["Inventory.add.title"];
+        ReceiveTitle = loc["Inventory.receive.title"];
+        AdjustTitle = loc["Inventory.adjust.title"];
+        ConfirmLabel = loc["Inventory.confirm"];
+        CancelLabel = loc["Inventory.cancel"];
+        NamePh = loc["Inventory.ph.name"];
+        SkuPh = loc["Inventory.ph.sku"];
+        UnitPh = loc["Inventory.ph.unit"];
+        ReorderPh = loc["Inventory.ph.reorder"];
+        QtyPh = loc["Inventory.ph.qty"];
+        SignedQtyPh = loc["Inventory.ph.signed"];
+        CostPh = loc["Inventory.ph.cost"];
+        LotPh = loc["Inventory.ph.lot"];
+        ExpiryPh = loc["Inventory.ph.expiry"];
+        SupplierPh = loc["Inventory.ph.supplier"];
+        MaterialPh = loc["Inventory.ph.material"];
+        _cogsMonthLabel = loc["Inventory.kpi.cogs"];
+        _expiringFilterLabel = _selectedExpiring;
+        ImportCsvCommand = new AsyncRelayCommand(ImportCsvAsync);
+        ConfirmAddCommand = new AsyncRelayCommand(ConfirmAddAsync);
+        ConfirmReceiveCommand = new AsyncRelayCommand(ConfirmReceiveAsync);
+        ConfirmAdjustCommand = new AsyncRelayCommand(ConfirmAdjustAsync);
+    }
+
+    /// <summary>Lots on hand, earliest expiry first (FEFO), narrowed by the expiry filter.</summary>
+    public ObservableCollection<StockLotRowViewModel> Lots { get; } = new();
+
+    /// <summary>Production vs cost of goods per service this month.</summary>
+    public ObservableCollection<ServiceCogsRowViewModel> CogsRows { get; } = new();
+
+    /// <summary>The active catalogue services a bill of materials can be set for.</summary>
+    public ObservableCollection<ServiceCatalogRow> BomServices { get; } = new();
+
+    /// <summary>The bill of materials of <see cref="SelectedBomService"/> being edited.</summary>
+    public ObservableCollection<BomEditorLineViewModel> BomLines { get; } = new();
+
+    [ObservableProperty] private ServiceCatalogRow? _selectedBomService;
+
+    [ObservableProperty] private MaterialRowViewModel? _bomMaterial;
+
+    [ObservableProperty] private string? _bomQty;
+
+    public string LotsTitle => _loc["Inventory.lots.title"];
+    public string CogsTitle => _loc["Inventory.cogs.title"];
+    public string BomTitle => _loc["Inventory.bom.title"];
+    public string BomHint => _loc["Inventory.bom.hint"];
+    public string BomServicePh => _loc["Inventory.bom.pickService"];
+    public string BomAddLabel => _loc["Inventory.bom.add"];
+    public string BomSaveLabel => _loc["Inventory.bom.save"];
+
+    partial void OnSearchTextChanged(string? value) => _ = LoadAsync();
+
+    partial void OnSelectedStatusChanged(string? value) => _ = LoadAsync();
+
+    partial void OnSelectedExpiringChanged(string? value) => _ = LoadAsync();
+
+    partial void OnSelectedBomServiceChanged(ServiceCatalogRow? value) => _ = LoadBomAsync();
+
+    /// <summary>Search over name and SKU, then the stock-status filter.</summary>
+    private bool Matches(MaterialListItem r) =>
+        (string.IsNullOrWhiteSpace(SearchText)
+            || r.Name.Contains(SearchText.Trim(), StringComparison.OrdinalIgnoreCase)
+            || r.Sku.Contains(SearchText.Trim(), StringComparison.OrdinalIgnoreCase))
+        && SelectedStatus switch
+        {
+            "Healthy" => !r.IsLowStock && r.QtyOnHand > 0,
+            "Low" => r.IsLowStock && r.QtyOnHand > 0,
+            "Out" => r.QtyOnHand <= 0,
+            _ => true,
+        };
+
+    private bool MatchesExpiry(StockLotItem l) => SelectedExpiring switch
+    {
+        "Expired" => l.IsExpired,
+        "Within 30 days" => l.DaysToExpiry is <= 30,
+        "Within 90 days" => l.DaysToExpiry is <= 90,
+        _ => true,
+    };
+
+    /// <summary>Lots, expiring count, month COGS, COGS per service and the service list.</summary>
+    private async Task LoadStockAsync()
+    {
+        var today = DateOnly.FromDateTime(_clock.GetLocalNow().DateTime);
+        await LoadCoreAsync(() => _queries.ListLotsAsync(), lots =>
+        {
+            Lots.Clear();
+            foreach (var lot in lots.Where(MatchesExpiry))
+                Lots.Add(new StockLotRowViewModel(lot, _loc));
+            SoonExpiringCount = lots.Count(l => l.IsExpired || l.IsExpiringSoon);
+            HasExpiring = SoonExpiringCount > 0;
+            ExpiringFilterLabel = SelectedExpiring;
+        });
+        await LoadCoreAsync(() => _queries.MonthCogsAsync(today, _locations?.CurrentLocationId),
+            cogs => CogsMonthDisplay = MoneyOrDash(cogs));
+        await LoadCoreAsync(() => _queries.CogsByServiceAsync(today), rows =>
+        {
+            CogsRows.Clear();
+            foreach (var row in rows)
+                CogsRows.Add(new ServiceCogsRowViewModel(row, _loc));
+        });
+        // The service list is read once, so a reload keeps the service picked in the editor.
+        if (BomServices.Count == 0)
+            await LoadCoreAsync(() => _catalog.ListAsync(activeOnly: true), rows =>
+            {
+                foreach (var row in rows)
+                    BomServices.Add(row);
+            });
+    }
+
+    private Task LoadBomAsync() => SelectedBomService is not { } service
+        ? Task.CompletedTask
+        : LoadCoreAsync(() => _bom.GetForServiceAsync(service.Id), lines =>
+        {
+            BomLines.Clear();
+            foreach (var line in lines)
+                BomLines.Add(new BomEditorLineViewModel(line, l => BomLines.Remove(l)));
+        });
+
+    /// <summary>Adds the picked material with the typed quantity per service to the edited bill.</summary>
+    [RelayCommand]
+    private void AddBomLine()
+    {
+        if (BomMaterial is not { } m || !TryDec(BomQty, out var qty))
+        {
+            StatusMessage = _loc["Inventory.actionFailed"];
+            return;
+        }
+
+        BomLines.Add(new BomEditorLineViewModel(
+            new BomLineItem(m.Id, m.Name, m.Unit, qty, _costs.GetValueOrDefault(m.Id)), l => BomLines.Remove(l)));
+        BomQty = null;
+    }
+
+    /// <summary>Saves the edited bill as the service's whole bill of materials.</summary>
+    [RelayCommand]
+    private async Task SaveBomAsync()
+    {
+        if (SelectedBomService is not { } service)
+        {
+            return;
+        }
+
+        var lines = BomLines.Select(l => new BomLineInput(l.MaterialId, l.QtyValue)).ToList();
+        if (await TryRunAsync(() => _bom.SetForServiceAsync(service.Id, lines)))
+        {
+            StatusMessage = string.Format(_loc["Inventory.bom.saved"], service.Name);
+            await LoadBomAsync();
+            await LoadStockAsync();
+        }
+    }
+
+    private async Task ConfirmAddAsync()
+    {
+        var name = NewName ?? string.Empty;
+        if (!TryDec(NewQty, out var qty) || !TryDec(NewCost, out var cost) || !TryDec(NewReorder, out var reorder))
+        {
+            StatusMessage = _loc["Inventory.actionFailed"];
+            return;
+        }
+
+        if (await TryRunAsync(() => _inventory.CreateMaterialAsync(name, NewSku ?? string.Empty, NewUnit ?? string.Empty,
+                reorder, qty, cost, _locations?.CurrentLocationId)))
+        {
+            StatusMessage = string.Format(_loc["Inventory.added"], name);
+            NewName = NewSku = NewUnit = NewQty = NewCost = NewReorder = null;
+            ShowAddForm = false;
+            await LoadAsync();
+        }
+    }
+
+    private async Task ConfirmReceiveAsync()
+    {
+        if ((SelectedMaterial ?? Materials.FirstOrDefault()) is not { } m)
+        {
+            StatusMessage = _loc["Inventory.pickMaterial"];
+            return;
+        }
+
+        DateOnly? expiry = null;
+        if (!string.IsNullOrWhiteSpace(FormExpiry))
+        {
+            if (!DateOnly.TryParseExact(FormExpiry.Trim(), "yyyy-MM-dd", CultureInfo.InvariantCulture, DateTimeStyles.None, out var e))
+            {
+                StatusMessage = _loc["Inventory.badExpiry"];
+                return;
+            }
+
+            expiry = e;
+        }
+
+        if (!TryDec(FormQty, out var qty) || !TryDec(FormCost, out var cost))
+        {
+            StatusMessage = _loc["Inventory.actionFailed"];
+            return;
+        }
+
+        if (await TryRunAsync(() => _inventory.ReceiveAsync(m.Id, qty, cost, FormLotNumber, expiry, FormSupplier,
+                _locations?.CurrentLocationId)))
+        {
+            StatusMessage = string.Format(_loc["Inventory.received"], m.Name);
+            FormQty = FormCost = FormLotNumber = FormExpiry = FormSupplier = null;
+            ShowReceiveForm = false;
+            await LoadAsync();
+        }
+    }
+
+    private async Task ConfirmAdjustAsync()
+    {
+        if (SelectedMaterial is not { } m)
+        {
+            StatusMessage = _loc["Inventory.pickMaterial"];
+            return;
+        }
+
+        // The service takes the signed change only; the reason and expiry impact are not stored.
+        if (!TryDec(FormQty, out var qty))
+        {
+            StatusMessage = _loc["Inventory.actionFailed"];
+            return;
+        }
+
+        if (await TryRunAsync(() => _inventory.AdjustAsync(m.Id, qty, _locations?.CurrentLocationId)))
+        {
+            StatusMessage = string.Format(_loc["Inventory.adjusted"], m.Name);
+            FormQty = FormLotNumber = FormExpiry = null;
+            ShowAdjustForm = false;
+            await LoadAsync();
+        }
+    }
+
+    /// <summary>Creates a material (with its opening stock) for every parsed CSV row; failing rows are skipped.</summary>
+    private async Task ImportCsvAsync()
+    {
+        if (_fileOpen is null)
+        {
+            return;
+        }
+
+        try
+        {
+            var file = await _fileOpen.OpenAsync("CSV", ["csv"]);
+            if (file is null)
+            {
+                return;
+            }
+
+            var rows = MaterialCsvParser.Parse(Encoding.UTF8.GetString(file.Bytes));
+            var imported = 0;
+            foreach (var r in rows)
+            {
+                try
+                {
+                    await _inventory.CreateMaterialAsync(r.Name, r.Sku, r.Unit ?? string.Empty, r.ReorderLevel, r.Qty,
+                        r.UnitCost, _locations?.CurrentLocationId);
+                    imported++;
+                }
+                catch (Exception)
+                {
+                    // Skip the row, keep going.
+                }
+            }
+
+            StatusMessage = string.Format(_loc["Inv.imported"], imported, rows.Count);
+        }
+        catch (Exception)
+        {
+            StatusMessage = _loc["Inv.importFailed"];
+        }
+
+        await LoadAsync();
+    }
+
+    /// <summary>Runs a service call; a refused one shows the action-failed status.</summary>
+    private async Task<bool> TryRunAsync(Func<Task> action)
+    {
+        try
+        {
+            await action();
+            return true;
+        }
+        catch (Exception)
+        {
+            StatusMessage = _loc["Inventory.actionFailed"];
+            return false;
+        }
+    }
+
+    /// <summary>Runs a query and applies its result; a query that fails (no database yet) leaves the empty state.</summary>
+    private async Task LoadCoreAsync<T>(Func<Task<T>> query, Action<T> apply)
+    {
+        T result;
+        try
+        {
+            result = await query();
+        }
+        catch (Exception)
+        {
+            IsEmpty = Materials.Count == 0;
+            return;
+        }
+
+        apply(result);
+    }
+
+    /// <summary>A blank field reads as zero; otherwise an invariant number ("1,234.5").</summary>
+    private static bool TryDec(string? s, out decimal value)
+    {
+        value = 0m;
+        return string.IsNullOrWhiteSpace(s)
+            || decimal.TryParse(s.Trim(), NumberStyles.Number, CultureInfo.InvariantCulture, out value);
+    }
+
+    private static string Qty(decimal value) => value.ToString("#,##0.##", CultureInfo.InvariantCulture);
+
+    private static string MoneyOrDash(decimal value) => value == 0m ? "—" : MoneyFormatter.Current.Format(value);
 }

@@ -3,38 +3,8 @@ using System.Globalization;
 using CommunityToolkit.Mvvm.Input;
 using PelviTro.Application.Abstractions;
 using PelviTro.Desktop.Localization;
-using PelviTro.Desktop.Navigation;
 using PelviTro.Shared.Contracts;
 namespace PelviTro.Desktop.ViewModels;
-
-/// <summary>One inventory (material) item card.</summary>
-public sealed class MaterialRowViewModel
-{
-    private readonly MaterialListItem _m;
-    public MaterialRowViewModel(MaterialListItem m) => _m = m;
-    public Guid Id => _m.Id;
-    public string Sku => _m.Sku;
-    public string Name => _m.Name;
-    public string Uom => _m.Unit;
-    /// <summary>
-    /// Invariant "#,##0.##" keeps the separators the same in every UI language and drops trailing
-    /// zeros: 1234.5 shows as "1,234.5", and 3.456 shows as "3.46".
-    /// </summary>
-    public string QtyDisplay => _m.QtyOnHand.ToString("#,##0.##", CultureInfo.InvariantCulture);
-    /// <summary>
-    /// A reorder level of zero or less shows a dash instead of a number.
-    /// </summary>
-    public string ReorderDisplay =>
-        _m.ReorderLevel > 0 ? _m.ReorderLevel.ToString("#,##0.##", CultureInfo.InvariantCulture) : "—";
-    public decimal AvgCostValue => _m.AvgCost;
-    public string AvgCostDisplay => "€" + _m.AvgCost.ToString("#,##0.00", CultureInfo.InvariantCulture);
-    public bool IsLowStock => _m.IsLowStock;
-    /// <summary>
-    /// This is only the negation of IsLowStock, not a quantity check, so exactly one of the two is
-    /// true.
-    /// </summary>
-    public bool IsInStock => !_m.IsLowStock;
-}
 
 /// <summary>One FEFO lot card in the expiry board.</summary>
 public sealed class StockLotRowViewModel
