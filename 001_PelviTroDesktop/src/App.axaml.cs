@@ -112,8 +112,21 @@ public partial class App : Avalonia.Application
     {
         "patients" => CreatePatients(Services, _user!, ShowPage),
         "reports" => CreateReports(),
+        "inventory" => OpenInventory(),
         _ => null,
     };
+
+    /// <summary>The Inventory tab on the session's services; it loads as it opens.</summary>
+    private InventoryViewModel OpenInventory()
+    {
+        var vm = new InventoryViewModel(Services.GetRequiredService<IInventoryService>(),
+            Services.GetRequiredService<IInventoryQueries>(), Services.GetRequiredService<IBillOfMaterialsService>(),
+            Services.GetRequiredService<IServiceCatalogQueries>(), Services.GetRequiredService<ILocalizationService>(),
+            Services.GetRequiredService<LocationContext>(), Services.GetService<IFileOpenService>(),
+            Services.GetRequiredService<TimeProvider>());
+        _ = vm.LoadAsync();
+        return vm;
+    }
 
     /// <summary>The Reports screen, opened on the current month.</summary>
     private ReportsViewModel CreateReports()
