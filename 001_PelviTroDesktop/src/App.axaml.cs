@@ -104,6 +104,8 @@ public partial class App : Avalonia.Application
     /// </summary>
     private object? CreateScreen(NavItemViewModel item) => item.Id switch
     {
+        "today" => CreateBooking(Services, () => item.SelectCommand.Execute(null)),
+        "lab" => CreateLabCaseForm(Services, () => item.SelectCommand.Execute(null)),
         _ => null,
     };
 

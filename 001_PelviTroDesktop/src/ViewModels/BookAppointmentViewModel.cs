@@ -212,7 +212,7 @@ public partial class BookAppointmentViewModel : ViewModelBase
     }
 
     [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(CanSave), nameof(HasSelection), nameof(ShowSearch))]
+    [NotifyPropertyChangedFor(nameof(CanSave), nameof(HasSelection), nameof(ShowSearch), nameof(SelectedName))]
     [NotifyCanExecuteChangedFor(nameof(SaveCommand))]
     private Shared.Contracts.PatientListItem? _selectedPatient;
     [ObservableProperty] private string _patientQuery = "";
@@ -497,7 +497,7 @@ public partial class BookAppointmentViewModel : ViewModelBase
             if (IsNewPatient)
             {
                 pid = await _patients.CreateAsync(new CreatePatientInput(
-                    NewFirstName.Trim(), NewLastName.Trim(), NewPhone.Trim(), null, null));
+                    NewFirstName.Trim(), NewLastName.Trim(), NewPhone.Trim(), null, null, null));
             }
             else if (SelectedPatient is not null)
             {

@@ -8,7 +8,6 @@ using CommunityToolkit.Mvvm.Input;
 using Avalonia.Threading;
 using PelviTro.Application.Abstractions;
 using PelviTro.Desktop.Localization;
-using PelviTro.Desktop.Navigation;
 using PelviTro.Shared.Contracts;
 
 namespace PelviTro.Desktop.ViewModels;

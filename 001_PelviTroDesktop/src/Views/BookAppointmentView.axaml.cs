@@ -23,6 +23,15 @@ public partial class BookAppointmentView : UserControl
     /// </summary>
     private static readonly IBrush TransparentBrush = new ImmutableSolidColorBrush(0x00FFFFFFu);
 
+    public BookAppointmentView() => InitializeComponent0(NoServices.Instance, this);
+
+    /// <summary>The tree is built in code; the markup extensions used here ask nothing of the provider.</summary>
+    private sealed class NoServices : IServiceProvider
+    {
+        public static readonly NoServices Instance = new();
+        public object? GetService(Type serviceType) => null;
+    }
+
     /// <summary>
     /// Builds the whole visual tree in code. It runs once per view, and all the bindings below
     /// resolve against the DataContext set later.
@@ -118,9 +127,9 @@ public partial class BookAppointmentView : UserControl
 
         column.Children.Add(BuildPatientSection());
         column.Children.Add(LabeledField("ProcedureLabel",
-            BoundComboBox("Procedures", "SelectedProcedure",
+            BoundComboBox("ProcedureOptions", "SelectedProcedure",
                 new FuncDataTemplate<ProcedureOption>((_, _) => BuildProcedureItem()))));
-        column.Children.Add(LabeledField("NoteLabel", BoundTextBox("Note")));
+        column.Children.Add(LabeledField("ReasonLabel", BoundTextBox("Reason")));
         column.Children.Add(BuildPossibleDuplicatesSection());
 
         return column;
@@ -140,7 +149,7 @@ public partial class BookAppointmentView : UserControl
             BorderThickness = new Thickness(1),
             Padding = new Thickness(11, 8),
         };
-        BindPath(selected, Visual.IsVisibleProperty, "HasSelectedPatient");
+        BindPath(selected, Visual.IsVisibleProperty, "HasSelection");
         BindResource(selected, Border.BackgroundProperty, "Brush.TealTint");
         BindResource(selected, Border.BorderBrushProperty, "Brush.TealTintBorder");
 
@@ -148,7 +157,7 @@ public partial class BookAppointmentView : UserControl
         selected.Child = selectedGrid;
 
         var selectedName = new TextBlock { FontWeight = FontWeight.SemiBold, VerticalAlignment = VerticalAlignment.Center };
-        BindPath(selectedName, TextBlock.TextProperty, "SelectedPatientDisplay");
+        BindPath(selectedName, TextBlock.TextProperty, "SelectedName");
         SetStaticResource(selectedName, TextBlock.FontSizeProperty, "Font.Size.N13");
         BindResource(selectedName, TextBlock.ForegroundProperty, "Brush.TealDeep");
         selectedGrid.Children.Add(selectedName);
@@ -160,10 +169,10 @@ public partial class BookAppointmentView : UserControl
             Padding = new Thickness(6, 2),
         };
         Grid.SetColumn(changePatient, 1);
-        BindPath(changePatient, ContentControl.ContentProperty, "ChangePatientLabel");
+        BindPath(changePatient, ContentControl.ContentProperty, "ChangeLabel");
         // "Change" clears the current patient rather than opening a dialog, which returns the
         // section to the picker.
-        BindPath(changePatient, Button.CommandProperty, "ClearPatientCommand");
+        BindPath(changePatient, Button.CommandProperty, "ClearSelectionCommand");
         SetStaticResource(changePatient, Button.FontSizeProperty, "Font.Size.N12");
         BindResource(changePatient, Button.ForegroundProperty, "Brush.TealDeep");
         selectedGrid.Children.Add(changePatient);
@@ -171,49 +180,49 @@ public partial class BookAppointmentView : UserControl
         section.Children.Add(selected);
 
         var picker = new StackPanel { Spacing = 6 };
-        BindPath(picker, Visual.IsVisibleProperty, "IsPatientPickerVisible");
+        BindPath(picker, Visual.IsVisibleProperty, "ShowSearch");
 
-        var search = BoundTextBox("PatientSearchText");
-        BindPath(search, TextBox.PlaceholderTextProperty, "PatientSearchPlaceholder");
+        var search = BoundTextBox("PatientQuery");
+        BindPath(search, TextBox.PlaceholderTextProperty, "SearchPlaceholder");
         picker.Children.Add(Field(search));
 
         var hits = new ItemsControl
         {
             ItemTemplate = new FuncDataTemplate<PatientListItem>((_, _) => BuildPatientSearchHitItem()),
         };
-        BindPath(hits, ItemsControl.ItemsSourceProperty, "PatientSearchResults");
+        BindPath(hits, ItemsControl.ItemsSourceProperty, "Results");
         picker.Children.Add(hits);
 
         // Hint shown when a search returns nothing. Its visibility comes from its own flag, not
         // from the list being empty.
         var emptyHint = new TextBlock { Margin = new Thickness(2, 2, 0, 0) };
-        BindPath(emptyHint, Visual.IsVisibleProperty, "IsPatientSearchEmptyVisible");
-        BindPath(emptyHint, TextBlock.TextProperty, "PatientSearchEmptyHint");
+        BindPath(emptyHint, Visual.IsVisibleProperty, "IsPickerEmpty");
+        BindPath(emptyHint, TextBlock.TextProperty, "PickEmptyLabel");
         SetStaticResource(emptyHint, TextBlock.FontSizeProperty, "Font.Size.N12");
         BindResource(emptyHint, TextBlock.ForegroundProperty, "Brush.Muted2");
         picker.Children.Add(emptyHint);
 
-        var newPatient = LinkButton("NewPatientLabel", "ShowNewPatientFormCommand", "Brush.TealDeep", new Thickness(2, 4));
+        var newPatient = LinkButton("NewPatientLabel", "StartNewPatientCommand", "Brush.TealDeep", new Thickness(2, 4));
         newPatient.FontWeight = FontWeight.SemiBold;
         picker.Children.Add(newPatient);
 
         section.Children.Add(picker);
 
         var form = new StackPanel { Spacing = 8 };
-        BindPath(form, Visual.IsVisibleProperty, "IsNewPatientFormVisible");
+        BindPath(form, Visual.IsVisibleProperty, "IsNewPatient");
 
         // First and last name sit side by side with a 10-unit gap in the middle column.
         var names = new Grid { ColumnDefinitions = new ColumnDefinitions("*,10,*") };
-        var firstName = LabeledField("FirstNameLabel", BoundTextBox("NewPatientFirstName"), 4);
+        var firstName = LabeledField("FirstNameLabel", BoundTextBox("NewFirstName"), 4);
         Grid.SetColumn(firstName, 0);
         names.Children.Add(firstName);
-        var lastName = LabeledField("LastNameLabel", BoundTextBox("NewPatientLastName"), 4);
+        var lastName = LabeledField("LastNameLabel", BoundTextBox("NewLastName"), 4);
         Grid.SetColumn(lastName, 2);
         names.Children.Add(lastName);
         form.Children.Add(names);
 
-        form.Children.Add(LabeledField("PhoneLabel", BoundTextBox("NewPatientPhone"), 4));
-        form.Children.Add(LinkButton("CancelNewPatientLabel", "CancelNewPatientCommand", "Brush.Muted", new Thickness(2)));
+        form.Children.Add(LabeledField("PhoneLabel", BoundTextBox("NewPhone"), 4));
+        form.Children.Add(LinkButton("BackToSearchLabel", "BackToSearchCommand", "Brush.Muted", new Thickness(2)));
 
         section.Children.Add(form);
         return section;
@@ -226,10 +235,10 @@ public partial class BookAppointmentView : UserControl
     private static StackPanel BuildPossibleDuplicatesSection()
     {
         var section = new StackPanel { Spacing = 6 };
-        BindPath(section, Visual.IsVisibleProperty, "HasPossibleDuplicates");
+        BindPath(section, Visual.IsVisibleProperty, "HasDuplicateMatches");
 
         var header = new TextBlock { FontWeight = FontWeight.SemiBold };
-        BindPath(header, TextBlock.TextProperty, "PossibleDuplicatesHeader");
+        BindPath(header, TextBlock.TextProperty, "DuplicateTitle");
         SetStaticResource(header, TextBlock.FontSizeProperty, "Font.Size.N12_5");
         BindResource(header, TextBlock.ForegroundProperty, "Brush.Danger");
         section.Children.Add(header);
@@ -238,7 +247,7 @@ public partial class BookAppointmentView : UserControl
         {
             ItemTemplate = new FuncDataTemplate<PatientListItem>((_, _) => BuildPossibleDuplicateItem()),
         };
-        BindPath(list, ItemsControl.ItemsSourceProperty, "PossibleDuplicates");
+        BindPath(list, ItemsControl.ItemsSourceProperty, "DuplicateMatches");
         section.Children.Add(list);
 
         return section;
@@ -251,7 +260,7 @@ public partial class BookAppointmentView : UserControl
 
         var dateTime = new Grid { ColumnDefinitions = new ColumnDefinitions("*,14,*") };
 
-        var dateBox = BoundTextBox("DateText");
+        var dateBox = BoundTextBox("Date");
         // The placeholders show the expected text format, such as 2024-03-05 and 14:30. Parsing
         // happens in the view model, which receives the raw text.
         dateBox.PlaceholderText = "yyyy-MM-dd";
@@ -260,7 +269,7 @@ public partial class BookAppointmentView : UserControl
         Grid.SetColumn(date, 0);
         dateTime.Children.Add(date);
 
-        var timeBox = BoundTextBox("TimeText");
+        var timeBox = BoundTextBox("Time");
         timeBox.PlaceholderText = "HH:mm";
         SetStaticResource(timeBox, TextBox.FontFamilyProperty, "Font.Mono");
         var time = LabeledField("TimeLabel", timeBox);
@@ -270,32 +279,32 @@ public partial class BookAppointmentView : UserControl
         column.Children.Add(dateTime);
         column.Children.Add(BuildDurationSection(serviceProvider));
         column.Children.Add(LabeledField("ProviderLabel",
-            BoundComboBox("Providers", "SelectedProvider",
+            BoundComboBox("ProviderOptions", "SelectedProvider",
                 new FuncDataTemplate<ProviderOption>((_, _) => BuildProviderItem()))));
         column.Children.Add(BuildSuggestedTimesSection());
 
         // The location picker is hidden when only one location exists. In that case the selection
         // is left to the view model.
         var location = LabeledField("LocationLabel",
-            BoundComboBox("Locations", "SelectedLocation",
+            BoundComboBox("LocationOptions", "SelectedLocation",
                 new FuncDataTemplate<LocationItem>((_, _) => BuildLocationItem())));
-        BindPath(location, Visual.IsVisibleProperty, "HasMultipleLocations");
+        BindPath(location, Visual.IsVisibleProperty, "ShowLocationPicker");
         column.Children.Add(location);
 
         // Validation and conflict messages are separate lines, each shown only when its flag is
         // true.
         var validation = new TextBlock();
-        BindPath(validation, TextBlock.TextProperty, "ValidationMessage");
+        BindPath(validation, TextBlock.TextProperty, "OutsideHoursLabel");
         SetStaticResource(validation, TextBlock.FontSizeProperty, "Font.Size.N12");
         BindResource(validation, TextBlock.ForegroundProperty, "Brush.Danger");
-        BindPath(validation, Visual.IsVisibleProperty, "HasValidationMessage");
+        BindPath(validation, Visual.IsVisibleProperty, "IsOutsideHours");
         column.Children.Add(validation);
 
         var conflict = new TextBlock { FontWeight = FontWeight.SemiBold, TextWrapping = TextWrapping.Wrap };
-        BindPath(conflict, TextBlock.TextProperty, "ConflictMessage");
+        BindPath(conflict, TextBlock.TextProperty, "ConflictWarning");
         SetStaticResource(conflict, TextBlock.FontSizeProperty, "Font.Size.N12_5");
         BindResource(conflict, TextBlock.ForegroundProperty, "Brush.Danger");
-        BindPath(conflict, Visual.IsVisibleProperty, "HasConflictMessage");
+        BindPath(conflict, Visual.IsVisibleProperty, "HasConflictWarning");
         column.Children.Add(conflict);
 
         return column;
@@ -316,7 +325,7 @@ public partial class BookAppointmentView : UserControl
         Grid.SetColumn(decrease, 0);
         stepper.Children.Add(decrease);
 
-        var durationBox = BoundTextBox("DurationText");
+        var durationBox = BoundTextBox("Duration");
         SetStaticResource(durationBox, TextBox.FontFamilyProperty, "Font.Mono");
         durationBox.TextAlignment = TextAlignment.Center;
         var durationField = Field(durationBox);
@@ -336,8 +345,8 @@ public partial class BookAppointmentView : UserControl
     {
         var section = new StackPanel { Spacing = 6 };
 
-        var label = FieldLabel("SuggestedTimesLabel");
-        BindPath(label, Visual.IsVisibleProperty, "HasSuggestedTimes");
+        var label = FieldLabel("FreeSlotsLabel");
+        BindPath(label, Visual.IsVisibleProperty, "HasFreeSlots");
         section.Children.Add(label);
 
         // Suggested times are plain strings. Both the label and the list hide together when there
@@ -347,13 +356,13 @@ public partial class BookAppointmentView : UserControl
             ItemsPanel = new FuncTemplate<Panel>(BuildSuggestedTimesPanel),
             ItemTemplate = new FuncDataTemplate<string>((_, _) => BuildSuggestedTimeItem()),
         };
-        BindPath(times, ItemsControl.ItemsSourceProperty, "SuggestedTimes");
-        BindPath(times, Visual.IsVisibleProperty, "HasSuggestedTimes");
+        BindPath(times, ItemsControl.ItemsSourceProperty, "FreeSlots");
+        BindPath(times, Visual.IsVisibleProperty, "HasFreeSlots");
         section.Children.Add(times);
 
         var none = new TextBlock();
-        BindPath(none, Visual.IsVisibleProperty, "IsNoSuggestedTimesVisible");
-        BindPath(none, TextBlock.TextProperty, "NoSuggestedTimesText");
+        BindPath(none, Visual.IsVisibleProperty, "ShowNoFreeSlots");
+        BindPath(none, TextBlock.TextProperty, "NoFreeSlotsLabel");
         SetStaticResource(none, TextBlock.FontSizeProperty, "Font.Size.N12");
         BindResource(none, TextBlock.ForegroundProperty, "Brush.Muted2");
         section.Children.Add(none);
@@ -401,6 +410,82 @@ public partial class BookAppointmentView : UserControl
         actions.Children.Add(cancel);
 
         return actions;
+    }
+
+    private static TextBlock NameItem()
+    {
+        var text = new TextBlock();
+        BindPath(text, TextBlock.TextProperty, "Name");
+        return text;
+    }
+
+    private static Control BuildProcedureItem() => NameItem();
+    private static Control BuildProviderItem() => NameItem();
+    private static Control BuildLocationItem() => NameItem();
+
+    /// <summary>A row button whose command lives on the view model (the list's DataContext), with the item as parameter.</summary>
+    private static Button RowButton(string commandPath)
+    {
+        var button = new Button
+        {
+            Background = TransparentBrush,
+            BorderThickness = new Thickness(0),
+            HorizontalAlignment = HorizontalAlignment.Stretch,
+            HorizontalContentAlignment = HorizontalAlignment.Left,
+            Padding = new Thickness(6, 4),
+        };
+        button.Bind(Button.CommandProperty, new Binding("DataContext." + commandPath)
+        {
+            RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(ItemsControl) },
+        });
+        button.Bind(Button.CommandParameterProperty, new Binding("."));
+        return button;
+    }
+
+    private static Control BuildPatientSearchHitItem()
+    {
+        var button = RowButton("PickPatientCommand");
+        var line = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 };
+        var name = new TextBlock { FontWeight = FontWeight.SemiBold };
+        BindPath(name, TextBlock.TextProperty, "FullName");
+        line.Children.Add(name);
+        var phone = new TextBlock();
+        BindPath(phone, TextBlock.TextProperty, "Phone");
+        BindResource(phone, TextBlock.ForegroundProperty, "Brush.Muted");
+        line.Children.Add(phone);
+        button.Content = line;
+        return button;
+    }
+
+    private static Control BuildPossibleDuplicateItem()
+    {
+        var row = new Grid { ColumnDefinitions = new ColumnDefinitions("*,Auto") };
+        var name = new TextBlock { VerticalAlignment = VerticalAlignment.Center };
+        BindPath(name, TextBlock.TextProperty, "FullName");
+        row.Children.Add(name);
+        var use = RowButton("UseExistingPatientCommand");
+        use.Bind(ContentControl.ContentProperty, new Binding("DataContext.UseExistingLabel")
+        {
+            RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(ItemsControl) },
+        });
+        BindResource(use, Button.ForegroundProperty, "Brush.TealDeep");
+        Grid.SetColumn(use, 1);
+        row.Children.Add(use);
+        return row;
+    }
+
+    private static Panel BuildSuggestedTimesPanel() => new WrapPanel();
+
+    private static Control BuildSuggestedTimeItem()
+    {
+        var button = RowButton("PickSlotCommand");
+        button.HorizontalAlignment = HorizontalAlignment.Left;
+        button.Margin = new Thickness(0, 0, 6, 6);
+        button.BorderThickness = new Thickness(1);
+        BindResource(button, Button.BorderBrushProperty, "Brush.Line2");
+        BindPath(button, ContentControl.ContentProperty, ".");
+        SetStaticResource(button, Button.FontFamilyProperty, "Font.Mono");
+        return button;
     }
 
     private static TextBlock FieldLabel(string textPath)
@@ -518,7 +603,7 @@ public partial class BookAppointmentView : UserControl
     /// </summary>
     private static void SetStaticResource(AvaloniaObject target, AvaloniaProperty property, string key)
     {
-        if (Application.Current is { } application && application.TryFindResource(key, out var value))
+        if (Avalonia.Application.Current is { } application && application.TryFindResource(key, out var value))
             SetValueOrBinding(target, property, value);
     }
 
