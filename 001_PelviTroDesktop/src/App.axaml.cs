@@ -113,6 +113,8 @@ public partial class App : Avalonia.Application
         "patients" => CreatePatients(Services, _user!, ShowPage),
         "reports" => CreateReports(),
         "inventory" => OpenInventory(),
+        "today" => CreateBooking(Services, () => item.SelectCommand.Execute(null)),
+        "lab" => CreateLabCaseForm(Services, () => item.SelectCommand.Execute(null)),
         _ => null,
     };
 
