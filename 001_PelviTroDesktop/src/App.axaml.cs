@@ -104,8 +104,30 @@ public partial class App : Avalonia.Application
     /// </summary>
     private object? CreateScreen(NavItemViewModel item) => item.Id switch
     {
+        "cashbox" => CashboxScreen(),
+        "expenses" => ExpensesScreen(),
         _ => null,
     };
+
+    /// <summary>The till of the session's location, loaded.</summary>
+    private CashboxViewModel CashboxScreen()
+    {
+        var vm = new CashboxViewModel(Services.GetRequiredService<ICashboxService>(),
+            Services.GetRequiredService<ICashboxQueries>(), Services.GetRequiredService<IClinicSettingsService>(),
+            Services.GetRequiredService<IFileSaveService>(), Services.GetRequiredService<ILocalizationService>(),
+            Services.GetRequiredService<TimeProvider>(), Services.GetRequiredService<LocationContext>().CurrentLocationId);
+        _ = vm.LoadAsync();
+        return vm;
+    }
+
+    /// <summary>Expenses of the current month, loaded.</summary>
+    private ExpensesViewModel ExpensesScreen()
+    {
+        var vm = new ExpensesViewModel(Services.GetRequiredService<IExpenseService>(), Services.GetRequiredService<IExpenseQueries>());
+        var today = DateOnly.FromDateTime(Services.GetRequiredService<TimeProvider>().GetLocalNow().DateTime);
+        _ = vm.LoadAsync(new ReportingFilter(DateRange.MonthOf(today)));
+        return vm;
+    }
 
     /// <summary>Forgets the signed-in user: no clinic rows are visible until the next sign-in.</summary>
     private static void SignOutSession()

@@ -15,7 +15,7 @@ public interface IExpenseService
     /// defaults to <see cref="PaymentMethod.Cash"/>.
     /// </summary>
     Task<Guid> RecordAsync(DateOnly date, ExpenseCategory category, string description, decimal amount,
-        string vendorName = null, CancellationToken cancellationToken = default, PaymentMethod method = PaymentMethod.Cash);
+        string? vendorName = null, CancellationToken cancellationToken = default, PaymentMethod method = PaymentMethod.Cash);
 
     /// <summary>
     /// Totals expenses per category over the date range.

@@ -2,8 +2,12 @@ using System.Collections.ObjectModel;
 using System.Threading.Tasks;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
+using System.Globalization;
+using PelviTro.Application;
+using PelviTro.Application.Abstractions;
+using PelviTro.Desktop.Localization;
 using PelviTro.Domain.Expenses;
-using PelviTro.Infrastructure.Persistence.Expenses;
+using PelviTro.Shared.Contracts;
 
 namespace PelviTro.Desktop.ViewModels;
 
@@ -68,13 +72,33 @@ public sealed class ExpenseRowViewModel
     public bool HasVendor => !string.IsNullOrWhiteSpace(Vendor);
 }
 
+/// <summary>A category the new-expense form offers.</summary>
+public sealed record ExpenseCategoryOption(ExpenseCategory Value, string Label);
+
+/// <summary>Display labels of <see cref="ExpenseCategory"/> (the Expense.cat.N texts).</summary>
+public static class ExpenseCategoryLabels
+{
+    /// <summary>The localized label; the member name where no text exists.</summary>
+    public static string ToLabel(this ExpenseCategory category)
+    {
+        var key = $"Expense.cat.{(int)category}";
+        var text = LocalizationService.Instance[key];
+        return text == key ? category.ToString() : text;
+    }
+}
+
 /// <summary>
-/// View model for the Expenses tab. Read-only: per-category totals for
-/// the active filter's range and a newest-first list of recent expenses.
+/// View model for the Expenses tab: per-category totals for
+/// the active filter's range and a newest-first list of recent expenses,
+/// and the form that records a new one.
 /// Empty state when no expenses exist in the range.
 /// </summary>
 public partial class ExpensesViewModel : ViewModelBase
 {
+    private readonly IExpenseService _expenses;
+    private readonly IExpenseQueries _queries;
+    private ReportingFilter? _filter;
+
     [ObservableProperty] private bool _isEmpty;
 
     private string? _recentLabel;
@@ -85,8 +109,12 @@ public partial class ExpensesViewModel : ViewModelBase
     /// Creates the Expenses view model with empty collections; real data
     /// arrives via <see cref="LoadAsync"/>.
     /// </summary>
-    public ExpensesViewModel()
+    public ExpensesViewModel(IExpenseService expenses, IExpenseQueries queries)
     {
+        _expenses = expenses;
+        _queries = queries;
+        CategoryOptions = Enum.GetValues<ExpenseCategory>().Select(c => new ExpenseCategoryOption(c, c.ToLabel())).ToList();
+        _newCategory = CategoryOptions[0];
         Categories = new ObservableCollection<ExpenseCategoryCardViewModel>();
         Recent = new ObservableCollection<ExpenseRowViewModel>();
         // IsEmpty starts false, so this text is not shown until a load finds no rows.
@@ -120,11 +148,12 @@ public partial class ExpensesViewModel : ViewModelBase
     /// </summary>
     public Task LoadAsync(ReportingFilter filter)
     {
+        _filter = filter;
         // Each query is paired with the callback that applies its result. Only the list callback
         // sets IsEmpty, the header and the empty text, so those follow the recent list, not the
         // category totals.
         return LoadCoreAsync(
-            () => ExpenseReadQueries.ByCategoryAsync(filter),
+            () => _expenses.TotalsByCategoryAsync(filter.Range.From, filter.Range.To),
             groups =>
             {
                 // Clearing first makes a reload for a new filter replace the cards instead of
@@ -134,10 +163,10 @@ public partial class ExpensesViewModel : ViewModelBase
                 {
                     // Amounts stay in minor units until Money formats them for display.
                     Categories.Add(new ExpenseCategoryCardViewModel(
-                        group.Category.ToLabel(), Money(group.TotalMinorUnits)));
+                        ((ExpenseCategory)group.Category).ToLabel(), Money(group.Total)));
                 }
             },
-            () => ExpenseReadQueries.ListAsync(filter),
+            () => ListAsync(filter),
             rows =>
             {
                 Recent.Clear();
@@ -146,11 +175,11 @@ public partial class ExpensesViewModel : ViewModelBase
                     // Vendor is passed through as-is, null included. The row shows a dash for
                     // null, and HasVendor also hides a whitespace-only vendor.
                     Recent.Add(new ExpenseRowViewModel(
-                        row.On.ToString("yyyy-MM-dd"),
+                        row.Date.ToString("yyyy-MM-dd"),
                         row.Description,
-                        row.Category.ToLabel(),
-                        row.Vendor,
-                        Money(row.AmountMinorUnits)));
+                        ((ExpenseCategory)row.Category).ToLabel(),
+                        row.VendorName,
+                        Money(row.Amount)));
                 }
 
                 // Both the column headers and the empty panel bind to this, so they always switch
@@ -168,5 +197,63 @@ public partial class ExpensesViewModel : ViewModelBase
                         : "No expenses match this filter"
                     : null;
             });
+    }
+
+    /// <summary>The recent expenses inside the filter's range (and matching its search text).</summary>
+    private async Task<IReadOnlyList<ExpenseItem>> ListAsync(ReportingFilter filter) =>
+        (await _queries.RecentAsync())
+            .Where(e => e.Date >= filter.Range.From && e.Date <= filter.Range.To)
+            .Where(e => string.IsNullOrWhiteSpace(filter.Search)
+                        || e.Description.Contains(filter.Search, StringComparison.OrdinalIgnoreCase)
+                        || (e.VendorName?.Contains(filter.Search, StringComparison.OrdinalIgnoreCase) ?? false))
+            .ToList();
+
+    /// <summary>Runs both queries, then applies each result; an unready database leaves the empty state.</summary>
+    private static async Task LoadCoreAsync<TA, TB>(Func<Task<TA>> queryA, Action<TA> applyA, Func<Task<TB>> queryB, Action<TB> applyB)
+    {
+        TA a;
+        TB b;
+        try
+        {
+            a = await queryA();
+            b = await queryB();
+        }
+        catch (Microsoft.Data.Sqlite.SqliteException)
+        {
+            return;
+        }
+        applyA(a);
+        applyB(b);
+    }
+
+    private static string Money(decimal amount) => MoneyFormatter.Current.Format(amount);
+
+    /// <summary>The categories the form offers.</summary>
+    public IReadOnlyList<ExpenseCategoryOption> CategoryOptions { get; }
+
+    /// <summary>True while the new-expense form shows.</summary>
+    [ObservableProperty] private bool _isFormOpen;
+
+    [ObservableProperty] private DateTime? _newDate = DateTime.Today;
+    [ObservableProperty] private ExpenseCategoryOption _newCategory;
+    [ObservableProperty] private string _newDescription = string.Empty;
+    [ObservableProperty] private string _newAmount = string.Empty;
+    [ObservableProperty] private string? _newVendor;
+
+    [RelayCommand]
+    private void ToggleForm() => IsFormOpen = !IsFormOpen;
+
+    /// <summary>Records the form's expense (cash, so it leaves the till) and reloads the cards and list.</summary>
+    [RelayCommand]
+    private async Task SaveExpenseAsync()
+    {
+        if (!decimal.TryParse(NewAmount.Trim().Replace(',', '.'), NumberStyles.Number, CultureInfo.InvariantCulture, out var amount)) return;
+        await _expenses.RecordAsync(DateOnly.FromDateTime(NewDate ?? DateTime.Today), NewCategory.Value,
+            NewDescription.Trim(), amount, string.IsNullOrWhiteSpace(NewVendor) ? null : NewVendor.Trim());
+        NewDescription = string.Empty;
+        NewAmount = string.Empty;
+        NewVendor = null;
+        IsFormOpen = false;
+        if (_filter is not null) await LoadAsync(_filter);
     }
 }

@@ -7,7 +7,7 @@ namespace PelviTro.Desktop.Views;
 
 /// <summary>
 /// F-CX-5: Cashbox view with keyboard shortcuts.
-/// Ctrl+S=Redeem, Ctrl+N=New Plan, Ctrl+P=Print, Enter=Submit, Esc=Back.
+/// Ctrl+P=Print (the X-read).
 /// </summary>
 public partial class CashboxView : UserControl
 {
@@ -25,69 +25,12 @@ public partial class CashboxView : UserControl
             return;
         }
 
-        // Ctrl+S = "Redeem" — context-aware: either ProcessScan (if scan text available) or RedeemVoucher
-        if (e.Key == Key.S && e.KeyModifiers == KeyModifiers.Control)
+        // Ctrl+P = Print the X-read
+        if (e.Key == Key.P && e.KeyModifiers == KeyModifiers.Control)
         {
-            // A null or empty scan text falls through to redeeming, as does scan text when
-            // ProcessScan can't run.
-            if (vm.ScanVoucherText?.Length > 0 && vm.ProcessScanCommand.CanExecute(null))
+            if (vm.XReadCommand.CanExecute(null))
             {
-                vm.ProcessScanCommand.Execute(null);
-                e.Handled = true;
-            }
-            else if (vm.RedeemVoucherCommand.CanExecute(null))
-            {
-                vm.RedeemVoucherCommand.Execute(null);
-                e.Handled = true;
-            }
-        }
-        // Ctrl+N = New plan (prefill from current scan)
-        else if (e.Key == Key.N && e.KeyModifiers == KeyModifiers.Control)
-        {
-            if (vm.PrefillPlanFromScanCommand.CanExecute(null))
-            {
-                vm.PrefillPlanFromScanCommand.Execute(null);
-                e.Handled = true;
-            }
-        }
-        // Ctrl+P = Print receipt
-        else if (e.Key == Key.P && e.KeyModifiers == KeyModifiers.Control)
-        {
-            if (vm.PrintReceiptCommand.CanExecute(null))
-            {
-                vm.PrintReceiptCommand.Execute(null);
-                e.Handled = true;
-            }
-        }
-        // Enter = Submit (context-aware: RedeemVoucher > ProcessScan)
-        else if (e.Key == Key.Enter && e.KeyModifiers == KeyModifiers.None)
-        {
-            // Enter acts only while a TextBox has focus, so Enter on a focused button keeps its
-            // own behaviour.
-            var focusedControl = TopLevel.GetTopLevel(this)?.FocusManager?.GetFocusedElement();
-            if (focusedControl is TextBox)
-            {
-                // Redeem is tried before ProcessScan here, the reverse of Ctrl+S.
-                if (vm.RedeemVoucherCommand.CanExecute(null))
-                {
-                    vm.RedeemVoucherCommand.Execute(null);
-                    e.Handled = true;
-                }
-                else if (vm.ProcessScanCommand.CanExecute(null))
-                {
-                    vm.ProcessScanCommand.Execute(null);
-                    e.Handled = true;
-                }
-            }
-        }
-        // Escape = Back
-        else if (e.Key == Key.Escape)
-        {
-            // Escape matches with any modifiers held, while the other shortcuts need exactly
-            // theirs, so Ctrl+Shift+S does nothing.
-            if (vm.GoBackCommand.CanExecute(null))
-            {
-                vm.GoBackCommand.Execute(null);
+                vm.XReadCommand.Execute(null);
                 e.Handled = true;
             }
         }

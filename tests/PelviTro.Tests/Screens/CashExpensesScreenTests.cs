@@ -1,0 +1,149 @@
+using System.Text;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
+using Microsoft.Extensions.DependencyInjection;
+using PelviTro.Application.Abstractions;
+using PelviTro.Desktop.Composition;
+using PelviTro.Desktop.Localization;
+using PelviTro.Desktop.ViewModels;
+using PelviTro.Desktop.Views;
+using PelviTro.Domain.Expenses;
+using PelviTro.Infrastructure.Persistence;
+using PelviTro.Shared.Contracts;
+using PelviTro.Tests.Desktop;
+using Xunit;
+
+namespace PelviTro.Tests.Screens;
+
+public class CashExpensesScreenTests
+{
+    /// <summary>Keeps the saved file instead of showing a dialog.</summary>
+    private sealed class SavedFile : IFileSaveService
+    {
+        public byte[]? Content;
+        public Task<string?> SaveAsync(string name, string ext, string type, byte[] content, CancellationToken ct = default)
+        {
+            Content = content;
+            return Task.FromResult<string?>(name);
+        }
+    }
+
+    /// <summary>The scope of one signed-in clinic on a real SQLite file.</summary>
+    private static IServiceScope Clinic(TestDb t, out ServiceProvider sp)
+    {
+        sp = DesktopTestServices.On(t.Path);
+        sp.GetRequiredService<ClinicContext>().CurrentClinicId = Guid.NewGuid();
+        return sp.CreateScope();
+    }
+
+    private static CashboxViewModel Cashbox(IServiceProvider s, IFileSaveService files) =>
+        new(s.GetRequiredService<ICashboxService>(), s.GetRequiredService<ICashboxQueries>(),
+            s.GetRequiredService<IClinicSettingsService>(), files, s.GetRequiredService<ILocalizationService>(),
+            s.GetRequiredService<TimeProvider>());
+
+    private static ExpensesViewModel Expenses(IServiceProvider s) =>
+        new(s.GetRequiredService<IExpenseService>(), s.GetRequiredService<IExpenseQueries>());
+
+    [Fact]
+    public async Task Cashbox_opens_takes_cash_in_and_out_prints_the_x_read_and_z_closes()
+    {
+        using var t = new TestDb();
+        using var scope = Clinic(t, out var sp);
+        using var _ = sp;
+        var files = new SavedFile();
+        var vm = Cashbox(scope.ServiceProvider, files);
+        await vm.LoadAsync();
+        Assert.False(vm.HasOpenSession);
+
+        vm.OpeningFloatText = "100";
+        await vm.OpenTillCommand.ExecuteAsync(null);
+        (vm.AmountText, vm.ReasonText) = ("50", "kusur");
+        await vm.CashInCommand.ExecuteAsync(null);
+        (vm.AmountText, vm.ReasonText) = ("20,00", "furnizime");
+        await vm.CashOutCommand.ExecuteAsync(null);
+        Assert.Equal(("€130.00", 2), (vm.ExpectedDisplay, vm.Movements.Count));
+
+        await vm.XReadCommand.ExecuteAsync(null);
+        var pdf = Encoding.Latin1.GetString(files.Content!);
+        foreach (var shown in new[] { "(\\200100.00) Tj", "(\\200130.00) Tj", "(kusur) Tj", "(furnizime) Tj" })
+            Assert.Contains(shown, pdf);
+
+        vm.CountedText = "125";
+        await vm.ZCloseCommand.ExecuteAsync(null);
+        Assert.False(vm.HasOpenSession);
+        Assert.Matches(@"^Z-\d{4}-0001 · .*-€5\.00$", vm.Message);
+    }
+
+    [Fact]
+    public async Task Cashbox_refuses_a_z_close_without_count_and_a_movement_without_amount()
+    {
+        using var t = new TestDb();
+        using var scope = Clinic(t, out var sp);
+        using var _ = sp;
+        var loc = scope.ServiceProvider.GetRequiredService<ILocalizationService>();
+        var vm = Cashbox(scope.ServiceProvider, new SavedFile());
+        await vm.OpenTillCommand.ExecuteAsync(null);
+
+        vm.AmountText = "abc";
+        await vm.CashInCommand.ExecuteAsync(null);
+        Assert.Equal((loc["Cashbox.actionFailed"], 0), (vm.Message, vm.Movements.Count));
+        await vm.ZCloseCommand.ExecuteAsync(null);
+        Assert.Equal(loc["Cashbox.countRequired"], vm.Message);
+        Assert.True(vm.HasOpenSession);
+    }
+
+    [Fact]
+    public async Task Expenses_records_one_and_totals_only_the_month_per_category()
+    {
+        using var t = new TestDb();
+        using var scope = Clinic(t, out var sp);
+        using var _ = sp;
+        var march = new DateOnly(2026, 3, 10);
+        await scope.ServiceProvider.GetRequiredService<IExpenseService>()
+            .RecordAsync(march.AddMonths(-1), ExpenseCategory.Supplies, "Shkurt", 99m);
+        var vm = Expenses(scope.ServiceProvider);
+        await vm.LoadAsync(new ReportingFilter(DateRange.MonthOf(march)));
+        Assert.True(vm.IsEmpty);
+
+        vm.NewDate = march.ToDateTime(TimeOnly.MinValue);
+        vm.NewCategory = vm.CategoryOptions.Single(o => o.Value == ExpenseCategory.Supplies);
+        (vm.NewDescription, vm.NewAmount, vm.NewVendor) = ("Doreza", "12.50", "Depo");
+        await vm.SaveExpenseCommand.ExecuteAsync(null);
+
+        var card = Assert.Single(vm.Categories);
+        Assert.Equal((ExpenseCategory.Supplies.ToLabel(), "€12.50"), (card.CategoryName, card.TotalDisplay));
+        var row = Assert.Single(vm.Recent);
+        Assert.Equal(("2026-03-10", "Doreza", "Depo"), (row.DateDisplay, row.Description, row.VendorDisplay));
+        Assert.Equal("1 expense(s) in 2026-03-01 – 2026-03-31", vm.RecentLabel);
+    }
+
+    [Fact]
+    public void Shell_rows_show_the_cashbox_and_expenses_views()
+    {
+        HeadlessUi.Run(() =>
+        {
+            using var t = new TestDb();
+            using var scope = Clinic(t, out var sp);
+            using var _ = sp;
+            var loc = new LocalizationService();
+            object? Screen(NavItemViewModel item) => item.Id switch
+            {
+                "cashbox" => Cashbox(scope.ServiceProvider, new SavedFile()),
+                "expenses" => Expenses(scope.ServiceProvider),
+                _ => null,
+            };
+            var shell = new ShellViewModel(new AuthenticatedUser(Guid.NewGuid(), "o", "Owner", "owner", Guid.NewGuid(), false),
+                loc, null!, new LocationContext(), Screen);
+            var window = new CompactShellWindow { DataContext = shell };
+            window.Show();
+            var rows = shell.Sections.SelectMany(s => s.Items).ToList();
+            rows.Single(i => i.Id == "cashbox").SelectCommand.Execute(null);
+            Dispatcher.UIThread.RunJobs();
+            Assert.NotEmpty(window.GetVisualDescendants().OfType<CashboxView>());
+            rows.Single(i => i.Id == "expenses").SelectCommand.Execute(null);
+            Dispatcher.UIThread.RunJobs();
+            Assert.NotEmpty(window.GetVisualDescendants().OfType<ExpensesView>());
+            window.Close();
+        });
+    }
+}
