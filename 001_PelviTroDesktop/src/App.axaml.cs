@@ -115,8 +115,30 @@ public partial class App : Avalonia.Application
         "inventory" => OpenInventory(),
         "today" => CreateBooking(Services, () => item.SelectCommand.Execute(null)),
         "lab" => CreateLabCaseForm(Services, () => item.SelectCommand.Execute(null)),
+        "cashbox" => CashboxScreen(),
+        "expenses" => ExpensesScreen(),
         _ => null,
     };
+
+    /// <summary>The till of the session's location, loaded.</summary>
+    private CashboxViewModel CashboxScreen()
+    {
+        var vm = new CashboxViewModel(Services.GetRequiredService<ICashboxService>(),
+            Services.GetRequiredService<ICashboxQueries>(), Services.GetRequiredService<IClinicSettingsService>(),
+            Services.GetRequiredService<IFileSaveService>(), Services.GetRequiredService<ILocalizationService>(),
+            Services.GetRequiredService<TimeProvider>(), Services.GetRequiredService<LocationContext>().CurrentLocationId);
+        _ = vm.LoadAsync();
+        return vm;
+    }
+
+    /// <summary>Expenses of the current month, loaded.</summary>
+    private ExpensesViewModel ExpensesScreen()
+    {
+        var vm = new ExpensesViewModel(Services.GetRequiredService<IExpenseService>(), Services.GetRequiredService<IExpenseQueries>());
+        var today = DateOnly.FromDateTime(Services.GetRequiredService<TimeProvider>().GetLocalNow().DateTime);
+        _ = vm.LoadAsync(new ReportingFilter(DateRange.MonthOf(today)));
+        return vm;
+    }
 
     /// <summary>The Inventory tab on the session's services; it loads as it opens.</summary>
     private InventoryViewModel OpenInventory()
