@@ -94,6 +94,7 @@ public partial class App : Avalonia.Application
         locations.SetLocations(await Services.GetRequiredService<ILocationService>().ListAsync());
         var vm = new ShellViewModel(user, Services.GetRequiredService<ILocalizationService>(),
             Services.GetRequiredService<IUserAccountService>(), locations, CreateScreen);
+        _shell = vm;
         vm.SignedOut += ShowLogin;
         SwitchTo(new CompactShellWindow { DataContext = vm });
     }
@@ -106,6 +107,45 @@ public partial class App : Avalonia.Application
     {
         _ => null,
     };
+
+    private ShellViewModel? _shell;
+
+    /// <summary>
+    /// The patient profile, from the session's services. Back reopens the shell's current row (the
+    /// list it was opened from); family links open the member's profile.
+    /// </summary>
+    internal object CreatePatientProfile(Guid patientId) => CreatePatientProfile(Services, patientId, _shell);
+
+    internal static PatientProfileViewModel CreatePatientProfile(IServiceProvider services, Guid patientId, ShellViewModel? shell)
+    {
+        var vm = new PatientProfileViewModel(
+            services.GetRequiredService<IPatientProfileQueries>(),
+            services.GetRequiredService<IInvoiceQueries>(),
+            services.GetRequiredService<IFileSaveService>(),
+            services.GetRequiredService<IClinicSettingsService>(),
+            patientId,
+            services.GetRequiredService<ILocalizationService>(),
+            patientFiles: services.GetService<IPatientFileService>(),
+            fileOpen: services.GetService<IFileOpenService>(),
+            prescriptions: services.GetService<IPrescriptionQueries>(),
+            visitDrafts: services.GetService<IVisitDraftService>(),
+            patients: services.GetService<IPatientRepository>(),
+            chart: services.GetService<IChartRepository>(),
+            payments: services.GetService<IPaymentService>(),
+            invoices: services.GetService<IInvoiceService>(),
+            invoiceTemplate: services.GetService<IInvoiceTemplateService>(),
+            creditNotes: services.GetService<ICreditNoteService>(),
+            creditNoteQueries: services.GetService<ICreditNoteQueries>(),
+            perioExams: services.GetService<IPerioExamService>(),
+            medicalHistory: services.GetService<IMedicalHistoryService>(),
+            reviewerName: services.GetService<AuditActor>()?.Name ?? "—");
+        if (shell is not null)
+        {
+            vm.OnBack = () => { if (shell.ActiveItem is { } item) shell.Navigate(item); };
+            vm.OnOpenMember = id => shell.ActivePage = CreatePatientProfile(services, id, shell);
+        }
+        return vm;
+    }
 
     /// <summary>Forgets the signed-in user: no clinic rows are visible until the next sign-in.</summary>
     private static void SignOutSession()

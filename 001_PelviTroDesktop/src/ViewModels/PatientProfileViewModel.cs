@@ -270,7 +270,7 @@ public partial class PatientProfileViewModel : ViewModelBase
                              : Day(iv.IssuedAt.ToLocalTime().DateTime);
                 if (!groups.TryGetValue(dayKey, out var g))
                     g = groups[dayKey] = new VisitTimelineGroupViewModel(DateTime.Parse(dayKey, System.Globalization.CultureInfo.InvariantCulture), _loc, OpenVisitDetail);
-                g.Invoices.Add(new PatientInvoiceRowViewModel(iv, ExportReceipt));
+                g.Invoices.Add(new PatientInvoiceRowViewModel(iv, ExportReceipt, _loc));
             }
 
             foreach (var prx in rx)

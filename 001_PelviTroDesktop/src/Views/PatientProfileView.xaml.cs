@@ -3,18 +3,22 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
 using Avalonia.Data;
-using Avalonia.Data.Core;
+using Avalonia.Input;
 using Avalonia.Layout;
-using Avalonia.Markup.Xaml.MarkupExtensions;
-using Avalonia.Markup.Xaml.MarkupExtensions.CompiledBindings;
 using Avalonia.Media;
 using Avalonia.Media.Immutable;
-using CompiledAvaloniaXaml;
+using PelviTro.Desktop.ViewModels;
 
 namespace PelviTro.Desktop.Views;
 
 public partial class PatientProfileView : UserControl
 {
+    public PatientProfileView()
+    {
+        InitializeComponent();
+        HeaderHost.Content = XamlClosure_18.Build_15(this);
+    }
+
     private partial class XamlClosure_18
     {
         /// <summary>
@@ -22,15 +26,13 @@ public partial class PatientProfileView : UserControl
         /// its root Border. Binding paths read the current data context, while brushes and font
         /// sizes come from resources looked up through the same context.
         /// </summary>
-        public static object Build_15(IServiceProvider isp)
+        public static object Build_15(PatientProfileView context)
         {
-            XamlIlContext.Context<PatientProfileView> context = CreateContext(isp);
             var root = new Border
             {
                 Padding = new Thickness(16, 10, 16, 10),
                 BorderThickness = new Thickness(0, 0, 0, 1)
             };
-            context.IntermediateRoot = root;
             BindResource(context, root, Border.BorderBrushProperty, "Brush.Line");
 
             var grid = new Grid
@@ -54,14 +56,14 @@ public partial class PatientProfileView : UserControl
             // The photo frame and the badge both sit in column 0 and bind visibility to the same
             // source, the badge negated, so exactly one of them shows. The Auto column then takes
             // the width of whichever is visible.
-            BindProperty(context, photoFrame, Visual.IsVisibleProperty, XamlIlHelpers.knr());
+            // The view model holds no patient photo: the frame stays hidden and the badge shows.
+            photoFrame.IsVisible = false;
 
             // UniformToFill fills the 52x40 frame and lets the overflow spill past it, which the
             // frame's ClipToBounds cuts off. For example, a 400x400 photo scales by max(52/400,
             // 40/400) = 0.13 to 52x52, so 12 px of height is clipped.
             var photo = new Image { Stretch = Stretch.UniformToFill };
             photoFrame.Child = photo;
-            BindProperty(context, photo, Image.SourceProperty, XamlIlHelpers.knt());
 
             var badge = new Border
             {
@@ -72,9 +74,8 @@ public partial class PatientProfileView : UserControl
                 BorderThickness = new Thickness(1)
             };
             grid.Children.Add(badge);
-            BindProperty(context, badge, Border.BackgroundProperty, XamlIlHelpers.knv());
-            BindProperty(context, badge, Border.BorderBrushProperty, XamlIlHelpers.knx());
-            BindProperty(context, badge, Visual.IsVisibleProperty, XamlIlHelpers.knr(), negate: true);
+            BindResource(context, badge, Border.BackgroundProperty, "Brush.TealTint");
+            BindResource(context, badge, Border.BorderBrushProperty, "Brush.TealTintBorder");
 
             var badgeText = new TextBlock
             {
@@ -83,9 +84,9 @@ public partial class PatientProfileView : UserControl
                 VerticalAlignment = VerticalAlignment.Center
             };
             badge.Child = badgeText;
-            BindProperty(context, badgeText, TextBlock.TextProperty, XamlIlHelpers.knz());
+            BindProperty(context, badgeText, TextBlock.TextProperty, "Initials");
             SetResource(context, badgeText, TextBlock.FontSizeProperty, "Font.Size.N9_5");
-            BindProperty(context, badgeText, TextBlock.ForegroundProperty, XamlIlHelpers.kob());
+            BindResource(context, badgeText, TextBlock.ForegroundProperty, "Brush.TealDeep");
 
             var details = new StackPanel
             {
@@ -103,7 +104,7 @@ public partial class PatientProfileView : UserControl
                 TextTrimming = TextTrimming.CharacterEllipsis
             };
             details.Children.Add(nameText);
-            BindProperty(context, nameText, TextBlock.TextProperty, XamlIlHelpers.kod());
+            BindProperty(context, nameText, TextBlock.TextProperty, "FullName");
             SetResource(context, nameText, TextBlock.FontSizeProperty, "Font.Size.N12_5");
             BindResource(context, nameText, TextBlock.ForegroundProperty, "Brush.Ink");
 
@@ -123,7 +124,7 @@ public partial class PatientProfileView : UserControl
             infoRow.Children.Add(tag);
             BindResource(context, tag, Border.BackgroundProperty, "Brush.TealTint");
             // The tag hides on its own, while the id beside it always stays in the row.
-            BindProperty(context, tag, Visual.IsVisibleProperty, XamlIlHelpers.kof());
+            BindProperty(context, tag, Visual.IsVisibleProperty, "HasHousehold");
 
             var tagText = new TextBlock
             {
@@ -131,13 +132,13 @@ public partial class PatientProfileView : UserControl
                 VerticalAlignment = VerticalAlignment.Center
             };
             tag.Child = tagText;
-            BindProperty(context, tagText, TextBlock.TextProperty, XamlIlHelpers.koh());
+            BindProperty(context, tagText, TextBlock.TextProperty, "HouseholdName");
             SetResource(context, tagText, TextBlock.FontSizeProperty, "Font.Size.N9_5");
             BindResource(context, tagText, TextBlock.ForegroundProperty, "Brush.TealDeep");
 
             var idText = new TextBlock { VerticalAlignment = VerticalAlignment.Center };
             infoRow.Children.Add(idText);
-            BindProperty(context, idText, TextBlock.TextProperty, XamlIlHelpers.koj());
+            BindProperty(context, idText, TextBlock.TextProperty, "Code");
             SetResource(context, idText, TextBlock.FontFamilyProperty, "Font.Mono");
             SetResource(context, idText, TextBlock.FontSizeProperty, "Font.Size.N10_5");
             BindResource(context, idText, TextBlock.ForegroundProperty, "Brush.Muted2");
@@ -155,9 +156,9 @@ public partial class PatientProfileView : UserControl
             // Columns 2 and 3 are Auto and hold one button each. Hiding the first button collapses
             // its column, so the second moves up against the details.
             Grid.SetColumn(firstButton, 2);
-            BindProperty(context, firstButton, ContentControl.ContentProperty, XamlIlHelpers.kol());
-            BindProperty(context, firstButton, Button.CommandProperty, XamlIlHelpers.kon());
-            BindProperty(context, firstButton, Visual.IsVisibleProperty, XamlIlHelpers.kop());
+            BindProperty(context, firstButton, ContentControl.ContentProperty, "EditLabel");
+            BindProperty(context, firstButton, Button.CommandProperty, "EditCommand");
+            BindProperty(context, firstButton, Visual.IsVisibleProperty, "CanEdit");
             // Font sizes are set once from static resources and do not follow later changes to
             // those resources. Brushes use dynamic resources and keep updating.
             SetResource(context, firstButton, TemplatedControl.FontSizeProperty, "Font.Size.N11");
@@ -175,8 +176,8 @@ public partial class PatientProfileView : UserControl
             };
             grid.Children.Add(secondButton);
             Grid.SetColumn(secondButton, 3);
-            BindProperty(context, secondButton, ContentControl.ContentProperty, XamlIlHelpers.kor());
-            BindProperty(context, secondButton, Button.CommandProperty, XamlIlHelpers.kot());
+            BindProperty(context, secondButton, ContentControl.ContentProperty, "BackLabel");
+            BindProperty(context, secondButton, Button.CommandProperty, "BackCommand");
             SetResource(context, secondButton, TemplatedControl.FontSizeProperty, "Font.Size.N11");
             BindResource(context, secondButton, TemplatedControl.BackgroundProperty, "Brush.Well");
             BindResource(context, secondButton, TemplatedControl.ForegroundProperty, "Brush.TealDeep");
@@ -185,54 +186,36 @@ public partial class PatientProfileView : UserControl
         }
 
         private static void BindProperty(
-            XamlIlContext.Context<PatientProfileView> context,
+            PatientProfileView context,
             AvaloniaObject target,
             AvaloniaProperty property,
-            IPropertyInfo source,
+            string source,
             bool negate = false)
         {
-            // Not() goes in ahead of the property step, so the property's value is read first and
-            // then inverted before it reaches the target.
-            var path = new CompiledBindingPathBuilder();
-            if (negate)
-                path = path.Not();
-            var extension = new CompiledBindingExtension(
-                path.Property(source, PropertyInfoAccessorFactory.CreateInpcPropertyAccessor).Build());
-            // The extension takes its target property from the shared context. The context is
-            // cleared right after, so the next call cannot pick up this property.
-            context.ProvideTargetProperty = property;
-            CompiledBinding binding = extension.ProvideValue(context);
-            context.ProvideTargetProperty = null;
-            target.Bind(property, (BindingBase)binding);
+            // "!" ahead of the path reads the property's value first and then inverts it.
+            target.Bind(property, new Binding(negate ? "!" + source : source));
         }
 
         private static void BindResource(
-            XamlIlContext.Context<PatientProfileView> context,
+            PatientProfileView context,
             AvaloniaObject target,
             AvaloniaProperty property,
             string key)
         {
-            // A dynamic resource yields a binding that re-resolves whenever the resource with this
-            // key changes or appears later, so it is bound rather than set.
-            var extension = new DynamicResourceExtension(key);
-            context.ProvideTargetProperty = property;
-            BindingBase binding = extension.ProvideValue(context);
-            context.ProvideTargetProperty = null;
-            target.Bind(property, binding);
+            // A dynamic resource re-resolves whenever the resource with this key changes or
+            // appears later (once the header is in the tree), so it is bound rather than set.
+            target.Bind(property, ((StyledElement)target).GetResourceObservable(key));
         }
 
         private static void SetResource(
-            XamlIlContext.Context<PatientProfileView> context,
+            PatientProfileView context,
             AvaloniaObject target,
             AvaloniaProperty property,
             string key)
         {
-            var extension = new StaticResourceExtension(key);
-            context.ProvideTargetProperty = property;
-            object value = extension.ProvideValue(context);
-            context.ProvideTargetProperty = null;
             // This value is written once as a local value, with no binding left behind.
-            target.SetValue(property, value);
+            if (Avalonia.Application.Current!.TryGetResource(key, null, out var value))
+                target.SetValue(property, value);
         }
     }
 }

@@ -1,0 +1,148 @@
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.DependencyInjection;
+using PelviTro.Application.Abstractions;
+using PelviTro.Desktop;
+using PelviTro.Desktop.Composition;
+using PelviTro.Desktop.ViewModels;
+using PelviTro.Infrastructure.Persistence;
+using PelviTro.Shared.Contracts;
+using Xunit;
+
+namespace PelviTro.Tests.Screens;
+
+/// <summary>The patient profile as the program builds it, on a demo-seeded SQLite file.</summary>
+public sealed class PatientProfileScreenTests : IDisposable
+{
+    private readonly TestDb _t = new();
+    private readonly string _files = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), $"pelvitro-files-{Guid.NewGuid():N}")).FullName;
+    private readonly SavedFiles _saved = new();
+    private readonly ServiceProvider _sp;
+    private readonly IServiceScope _scope;
+
+    private sealed class SavedFiles : IFileSaveService
+    {
+        public List<(string Name, byte[] Bytes)> Files { get; } = [];
+        public Task<string?> SaveAsync(string suggestedFileName, string extension, string fileTypeName, byte[] content, CancellationToken ct = default)
+        {
+            Files.Add((suggestedFileName, content));
+            return Task.FromResult<string?>(suggestedFileName + "." + extension);
+        }
+    }
+
+    public PatientProfileScreenTests()
+    {
+        var services = new ServiceCollection();
+        DesktopServices.Register(services);
+        services.AddSingleton(new DbContextOptionsBuilder<PelviTroDbContext>().UseSqlite($"Data Source={_t.Path}").Options);
+        services.AddSingleton<IFileSaveService>(_saved);
+        services.AddScoped<IPatientFileService>(sp => new EfPatientFileService(sp.GetRequiredService<PelviTroDbContext>(), _files, TimeProvider.System));
+        _sp = services.BuildServiceProvider();
+        _sp.GetRequiredService<ClinicContext>().CurrentClinicId = Guid.NewGuid();
+        _scope = _sp.CreateScope();
+        DemoSeed.SeedClinicalDemo(Db, new Pbkdf2PasswordHasher(), _files);
+    }
+
+    public void Dispose()
+    {
+        _scope.Dispose();
+        _sp.Dispose();
+        _t.Dispose();
+        Directory.Delete(_files, true);
+    }
+
+    private PelviTroDbContext Db => _scope.ServiceProvider.GetRequiredService<PelviTroDbContext>();
+
+    private PatientProfileViewModel Open(Guid patientId) => App.CreatePatientProfile(_scope.ServiceProvider, patientId, null);
+
+    private static async Task Until(Func<bool> done)
+    {
+        for (var i = 0; i < 200 && !done(); i++) await Task.Delay(20);
+        Assert.True(done());
+    }
+
+    [Fact]
+    public async Task Profile_loads_a_seeded_patients_timeline()
+    {
+        var vlora = Db.Patients.Single(p => p.FirstName == "Vlora");
+        var vm = Open(vlora.Id);
+
+        await Until(() => vm.HasData && vm.HasTimeline && vm.HasDocuments);
+        Assert.Contains("Vlora", vm.FullName);
+        Assert.Contains(vm.Timeline.SelectMany(g => g.Files), f => f.FileName == "rtg-periapikale-36.png");
+        Assert.Equal(vm.Timeline.Select(g => g.Day).OrderByDescending(d => d), vm.Timeline.Select(g => g.Day));
+    }
+
+    [Fact]
+    public async Task Medical_history_edit_with_an_allergy_raises_an_alert()
+    {
+        var patient = Db.Patients.AsEnumerable().First(p => (p.Allergies ?? "").Contains("Penicilin", StringComparison.OrdinalIgnoreCase)
+            || (p.Allergies ?? "").Contains("Penicillin", StringComparison.OrdinalIgnoreCase));
+        var vm = Open(patient.Id);
+        await Until(() => vm.HasData);
+
+        vm.OpenMedicalEditorCommand.Execute(null);
+        var editor = Assert.IsType<MedicalHistoryEditorViewModel>(vm.MedicalEditor);
+        editor.AddMedicationCommand.Execute(null);
+        editor.Medications[^1].Name = "Amoxicillin 500 mg";
+        await vm.SaveMedicalHistoryCommand.ExecuteAsync(null);
+
+        Assert.False(vm.IsMedicalEditorOpen);
+        var alert = Assert.Single(vm.MedicalAlerts, a => a.Code == "allergy");
+        Assert.True(alert.IsCritical);
+        Assert.Contains("Amoxicillin 500 mg", vm.CurrentMedications);
+    }
+
+    [Fact]
+    public void Condition_alerts_fire_only_for_a_procedure_that_needs_them()
+    {
+        var h = new PelviTro.Domain.Patients.MedicalHistory
+        {
+            Conditions = PelviTro.Domain.Patients.MedicalConditions.Anticoagulated | PelviTro.Domain.Patients.MedicalConditions.Antiresorptive,
+        };
+        h.Medications.Add(new PelviTro.Domain.Patients.PatientMedication { Name = "Warfarin" });
+        Assert.Empty(PelviTro.Domain.Prescriptions.MedicalAlertEngine.Evaluate(h, null, default, null));
+        Assert.Equal(["interaction", "bleeding", "mronj"], PelviTro.Domain.Prescriptions.MedicalAlertEngine
+            .Evaluate(h, null, PelviTro.Domain.Prescriptions.PlannedProcedure.Extraction, ["Ibuprofen 400 mg"]).Select(a => a.Code));
+    }
+
+    [Fact]
+    public async Task A_receipt_pdf_is_produced_for_an_invoice()
+    {
+        var invoice = Db.Invoices.AsEnumerable().First();
+        var vm = Open(invoice.PatientId);
+        await Until(() => vm.HasInvoices);
+
+        var row = vm.Invoices.Single(i => i.Id == invoice.Id);
+        await row.ReceiptCommand.ExecuteAsync(null);
+
+        var (name, bytes) = Assert.Single(_saved.Files);
+        Assert.Equal($"Receipt-{invoice.Number}", name);
+        Assert.StartsWith("%PDF", System.Text.Encoding.ASCII.GetString(bytes, 0, 4));
+        Assert.Contains(invoice.Number, System.Text.Encoding.Latin1.GetString(bytes));
+        Assert.Contains(name, vm.ExportMessage);
+    }
+
+    [Fact]
+    public async Task File_viewer_annotations_round_trip()
+    {
+        var vlora = Db.Patients.Single(p => p.FirstName == "Vlora");
+        var vm = Open(vlora.Id);
+        await Until(() => vm.HasDocuments);
+
+        vm.Documents.Single(d => d.FileName == "rtg-periapikale-36.png").PrimaryCommand.Execute(null);
+        var viewer = Assert.IsType<PatientFileViewerViewModel>(vm.SelectedFileViewer);
+        Assert.Equal("Lezion periapikal", Assert.Single(viewer.Markers).Label);
+        viewer.MarkerLabel = "Karies";
+        viewer.AddBox(0.1, 0.2, 0.15, 0.1);
+        viewer.Fdi = "37";
+        await viewer.SaveCommand.ExecuteAsync(null);
+
+        var stored = (await _scope.ServiceProvider.GetRequiredService<IPatientFileService>().ListAsync(vlora.Id))
+            .Single(f => f.FileName == "rtg-periapikale-36.png");
+        Assert.Equal(viewer.Annotations, FileAnnotationCodec.Decode(stored.Annotations));
+        Assert.Equal(["Lezion periapikal", "Karies"], FileAnnotationCodec.Decode(stored.Annotations).Select(a => a.Label));
+        Assert.Equal("37", stored.Fdi);
+        viewer.CloseCommand.Execute(null);
+        Assert.False(vm.IsFileViewerOpen);
+    }
+}
