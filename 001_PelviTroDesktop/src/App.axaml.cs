@@ -99,8 +99,8 @@ public partial class App : Avalonia.Application
         locations.SetLocations(await Services.GetRequiredService<ILocationService>().ListAsync());
         var vm = new ShellViewModel(user, Services.GetRequiredService<ILocalizationService>(),
             Services.GetRequiredService<IUserAccountService>(), locations, CreateScreen);
-        vm.SignedOut += ShowLogin;
         _shell = vm;
+        vm.SignedOut += ShowLogin;
         SwitchTo(new CompactShellWindow { DataContext = vm });
     }
 
@@ -119,6 +119,35 @@ public partial class App : Avalonia.Application
         "expenses" => ExpensesScreen(),
         _ => null,
     };
+
+    /// <summary>
+    /// The patient profile, from the session's services; the list that opens it wires its callbacks.
+    /// </summary>
+    internal static PatientProfileViewModel CreatePatientProfile(IServiceProvider services, Guid patientId)
+    {
+        var vm = new PatientProfileViewModel(
+            services.GetRequiredService<IPatientProfileQueries>(),
+            services.GetRequiredService<IInvoiceQueries>(),
+            services.GetRequiredService<IFileSaveService>(),
+            services.GetRequiredService<IClinicSettingsService>(),
+            patientId,
+            services.GetRequiredService<ILocalizationService>(),
+            patientFiles: services.GetService<IPatientFileService>(),
+            fileOpen: services.GetService<IFileOpenService>(),
+            prescriptions: services.GetService<IPrescriptionQueries>(),
+            visitDrafts: services.GetService<IVisitDraftService>(),
+            patients: services.GetService<IPatientRepository>(),
+            chart: services.GetService<IChartRepository>(),
+            payments: services.GetService<IPaymentService>(),
+            invoices: services.GetService<IInvoiceService>(),
+            invoiceTemplate: services.GetService<IInvoiceTemplateService>(),
+            creditNotes: services.GetService<ICreditNoteService>(),
+            creditNoteQueries: services.GetService<ICreditNoteQueries>(),
+            perioExams: services.GetService<IPerioExamService>(),
+            medicalHistory: services.GetService<IMedicalHistoryService>(),
+            reviewerName: services.GetService<AuditActor>()?.Name ?? "—");
+        return vm;
+    }
 
     /// <summary>The till of the session's location, loaded.</summary>
     private CashboxViewModel CashboxScreen()
@@ -213,11 +242,11 @@ public partial class App : Avalonia.Application
     /// <summary>Opens a patient from the list.</summary>
     private static void OpenPatient(IServiceProvider services, PatientsViewModel list, Guid patientId, Action<object> show)
     {
-        // >>> PATIENT PROFILE (lead joins): create PatientProfileViewModel for patientId here and show it with
-        // >>> show(profile); wire profile.OnBack = () => show(list) and
-        // >>> profile.OnEdit = () => show(CreatePatientEdit(services, list, patientId, show)).
-        // Until then a row opens the patient's edit form.
-        show(CreatePatientEdit(services, list, patientId, show));
+        var profile = CreatePatientProfile(services, patientId);
+        profile.OnBack = () => show(list);
+        profile.OnEdit = () => show(CreatePatientEdit(services, list, patientId, show));
+        profile.OnOpenMember = id => OpenPatient(services, list, id, show);
+        show(profile);
     }
 
     /// <summary>Forgets the signed-in user: no clinic rows are visible until the next sign-in.</summary>
