@@ -104,8 +104,40 @@ public partial class App : Avalonia.Application
     /// </summary>
     private object? CreateScreen(NavItemViewModel item) => item.Id switch
     {
+        "settings" => OpenSettings(),
         _ => null,
     };
+
+    private SettingsViewModel OpenSettings()
+    {
+        // No shell part follows module switches yet, so nothing needs telling.
+        var vm = CreateSettings(Services, () => { });
+        vm.LoadCommand.Execute(null);
+        return vm;
+    }
+
+    /// <summary>
+    /// The settings screen on <paramref name="services"/>. Keygen activation uses a registered
+    /// <see cref="KeygenLicenseCoordinator"/>; without one (no verify key) it refuses.
+    /// </summary>
+    internal static SettingsViewModel CreateSettings(IServiceProvider services, Action onModulesChanged) => new(
+        services.GetRequiredService<IClinicSettingsService>(), services.GetRequiredService<IInvoiceTemplateService>(),
+        services.GetRequiredService<IUserQueries>(), services.GetRequiredService<IUserManagementService>(),
+        services.GetRequiredService<ICustomRoleService>(), services.GetRequiredService<IServiceCatalogQueries>(),
+        services.GetRequiredService<IServiceCatalogService>(), services.GetRequiredService<IModuleSettingsService>(),
+        onModulesChanged, services.GetRequiredService<ILocalizationService>(), services.GetRequiredService<IBackupService>(),
+        services.GetRequiredService<IGdprService>(), services.GetRequiredService<ILocationService>(),
+        services.GetRequiredService<INoteTemplateService>(), services.GetRequiredService<IRecallRuleService>(),
+        services.GetRequiredService<IClinicStateStore>(), services.GetRequiredService<ISyncPusher>(),
+        services.GetService<IUpdateService>(), services.GetRequiredService<IPatientRepository>(),
+        services.GetRequiredService<IFileSaveService>(), services.GetRequiredService<IFileOpenService>(),
+        services.GetRequiredService<ILicenseService>(), services.GetRequiredService<ILicenseState>(),
+        services.GetRequiredService<LicenseStateHolder>(),
+        services.GetService<KeygenLicenseCoordinator>() ?? new KeygenLicenseCoordinator(
+            services.GetRequiredService<ISecretStore>(), null, 0, services.GetRequiredService<TimeProvider>()),
+        services.GetRequiredService<DensityContext>(), services.GetRequiredService<IMessageSender>(),
+        services.GetRequiredService<ClinicContext>().CurrentClinicId ?? Guid.Empty,
+        services.GetRequiredService<CurrentUser>().UserId ?? Guid.Empty);
 
     /// <summary>Forgets the signed-in user: no clinic rows are visible until the next sign-in.</summary>
     private static void SignOutSession()

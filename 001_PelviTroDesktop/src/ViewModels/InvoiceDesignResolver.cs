@@ -6,7 +6,6 @@ using Avalonia.Media.Imaging;
 using Avalonia.Platform.Storage;
 using PelviTro.Application.Abstractions;
 using PelviTro.Desktop.Localization;
-using PelviTro.Desktop.Navigation;
 using PelviTro.Desktop.Services;
 using PelviTro.Export;
 using PelviTro.Shared.Contracts;

@@ -110,10 +110,14 @@ public class RoleOption : ViewModelBase
 {
     private readonly ILocalizationService _loc;
 
-    public RoleOption(string key, ILocalizationService loc)
+    private readonly string? _name;
+
+    /// <summary><paramref name="name"/>: a custom role's own name, shown as is.</summary>
+    public RoleOption(string key, ILocalizationService loc, string? name = null)
     {
         Key = key;
         _loc = loc;
+        _name = name;
         _loc.CultureChanged += (_, _) => OnPropertyChanged(nameof(Label));
     }
 
@@ -122,7 +126,7 @@ public class RoleOption : ViewModelBase
     /// <summary>
     /// Composes the lookup key from the role key, so Key "Owner" resolves "Role.Owner".
     /// </summary>
-    public string Label => _loc[$"Role.{Key}"];
+    public string Label => _name ?? _loc[$"Role.{Key}"];
 }
 
 /// Single row in the shell-header location dropdown. Shared by

@@ -2,19 +2,14 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
-using PelviTro.Application.Interfaces;
+using PelviTro.Application.Abstractions;
 using PelviTro.Shared.Contracts;
 using PelviTro.Desktop.Services;
-using PelviTro.Desktop.Services.Export;
-using PelviTro.Desktop.Services.Setup;
 
 namespace PelviTro.Desktop.ViewModels;
 
 public partial class SettingsViewModel : ViewModelBase
 {
-    [ObservableProperty]
-    private bool whatsAppEnabled = false;
-
     [ObservableProperty]
     private string whatsAppPhoneId = "";
 
@@ -29,23 +24,13 @@ public partial class SettingsViewModel : ViewModelBase
 
     // ISSUE #60: User Management & Access block.
     [ObservableProperty]
-    private int count;
-    [ObservableProperty]
-    private bool showRoleEditor;
-    [ObservableProperty]
     private string roleEditorName = "";
     [ObservableProperty]
     private string roleActionStatus = "";
     [ObservableProperty]
-    private RoleCloneOption? selectedClone;
-    [ObservableProperty]
-    private bool showAddUserForm;
-    [ObservableProperty]
     private string newUserName = "";
     [ObservableProperty]
     private string newUserUsername = "";
-    [ObservableProperty]
-    private UserRoleOption? selectedRole;
     [ObservableProperty]
     private string userStatus = "";
     /// <summary>
@@ -60,11 +45,7 @@ public partial class SettingsViewModel : ViewModelBase
     /// Re-evaluate whether CloneFromCommand can run whenever the clone source changes, so the bound
     /// button's enabled state never stays stale after a pick.
     /// </summary>
-    partial void OnSelectedCloneChanged(RoleCloneOption? value) => CloneFromCommand.NotifyCanExecuteChanged();
-
-    // ISSUE #27 MINOR-4 addendum: Branches toggle.
-    [ObservableProperty]
-    private bool hasBranches;
+    partial void OnSelectedCloneChanged(RoleOption? value) => CloneFromCommand.NotifyCanExecuteChanged();
 
     // ISSUE #14: Service Catalog block.
     [ObservableProperty]
@@ -75,19 +56,10 @@ public partial class SettingsViewModel : ViewModelBase
     /// </summary>
     partial void OnCatalogSearchChanged(string value) => RefreshServiceCatalog();
 
-    [ObservableProperty]
-    private int catalogDeptIndex;
-
     /// <summary>
     /// Changing the department filter re-runs the same catalog refresh as the search box.
     /// </summary>
     partial void OnCatalogDeptIndexChanged(int value) => RefreshServiceCatalog();
-
-    [ObservableProperty]
-    private bool isCatalogEmpty;
-
-    [ObservableProperty]
-    private bool isCatalogNoMatch;
 
     // ISSUE #14: service ADD/EDIT inline form.
     [ObservableProperty] private string newServiceName = "";
@@ -99,28 +71,9 @@ public partial class SettingsViewModel : ViewModelBase
     [ObservableProperty] private string newServiceCategory = "";
     [ObservableProperty] private int newServiceTaxIndex = 3;
     [ObservableProperty] private string newServiceDuration = "";
-    [ObservableProperty] private bool newServiceToothScoped;
 
     // ISSUE #14: edit-mode state. EditingServiceId non-null means the form is editing an existing row.
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(ServiceFormTitle))]
-    private bool isServiceFormOpen;
-
-    /// <summary>
-    /// IsEditingService, AddServiceLabel and ServiceFormTitle derive from this id; any further
-    /// property that reads it needs its own NotifyPropertyChangedFor, or the screen keeps the old
-    /// value.
-    /// </summary>
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(IsEditingService))]
-    [NotifyPropertyChangedFor(nameof(AddServiceLabel))]
-    [NotifyPropertyChangedFor(nameof(ServiceFormTitle))]
-    private Guid? editingServiceId;
-
     // ISSUE #13: inline bank-account add form.
-    [ObservableProperty]
-    private bool isBankOpen;
-
     [ObservableProperty]
     private string bankLabel = "";
 

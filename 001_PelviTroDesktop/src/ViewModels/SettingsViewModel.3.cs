@@ -2,8 +2,6 @@ using Avalonia.Media.Imaging;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using PelviTro.Desktop.Services;
-using PelviTro.Domain.Entities;
-using PelviTro.Domain.Enums;
 
 namespace PelviTro.Desktop.ViewModels
 {
@@ -51,7 +49,6 @@ namespace PelviTro.Desktop.ViewModels
 
         // ── Fakture — opcije ──────────────────────────────────────────────────
         [ObservableProperty] [NotifyPropertyChangedFor(nameof(InvAccentBrush))] private string _invAccentHex       = "#374151";
-        [ObservableProperty] [NotifyPropertyChangedFor(nameof(InvHasLogo))] private bool   _invShowLogo        = true;
         partial void OnInvShowLogoChanged(bool value) => OnPropertyChanged(nameof(InvHasLogo));
         [ObservableProperty] [NotifyPropertyChangedFor(nameof(InvHasFooter))] private string _invFooterText      = "Hvala vam na poverenju!";
 
@@ -63,7 +60,6 @@ namespace PelviTro.Desktop.ViewModels
 
         [ObservableProperty] private bool   _invShowQty         = true;
         [ObservableProperty] private bool   _invShowUnitPrice   = true;
-        [ObservableProperty] [NotifyPropertyChangedFor(nameof(InvVatColumnEffective))] private bool   _invShowVatColumn   = true;
         /// <summary>
         /// The VAT column needs both the user's option and registration; deregistering hides it but
         /// keeps the option for later.
@@ -77,16 +73,11 @@ namespace PelviTro.Desktop.ViewModels
         /// </summary>
         public bool InvVatBreakdownEffective => InvShowVatBreakdown && IsVatRegistered; // PDV breakdown je samo za regisrovane
 
-        [ObservableProperty] private bool   _invShowBankAccounts = true;
         [ObservableProperty] private string _bankIban            = string.Empty;
-        [ObservableProperty] private int    _invPaperIndex       = 0;
-        [ObservableProperty] private bool   _invShowPaidStamp    = true;
         [ObservableProperty] private bool   _invAccentBold       = true;
         [ObservableProperty] private string _invSaveMessage      = string.Empty;
-        [ObservableProperty] [NotifyPropertyChangedFor(nameof(InvHasLogo))] private Bitmap? _invLogoBitmap;
         partial void OnInvLogoBitmapChanged(Bitmap? value) => OnPropertyChanged(nameof(InvHasLogo));
 
-        [ObservableProperty] private bool _isLocationOpen;
         [ObservableProperty] private string _newLocationName = string.Empty;
         [ObservableProperty] private string _newLocationAddress = string.Empty;
 

@@ -2,9 +2,9 @@ using Avalonia.Controls;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.EntityFrameworkCore;
-using PelviTro.Application.Interfaces;
+using PelviTro.Application.Abstractions;
 using PelviTro.Desktop.Services;
-using Data = PelviTro.Infrastructure.Data;
+using Data = PelviTro.Infrastructure.Persistence;
 
 namespace PelviTro.Desktop.ViewModels;
 
@@ -42,9 +42,6 @@ public partial class SettingsViewModel : ViewModelBase
 
 
     [ObservableProperty]
-    private bool _isTemplateOpen;
-
-    [ObservableProperty]
     private string _tplName;
 
     [ObservableProperty]
@@ -62,46 +59,16 @@ public partial class SettingsViewModel : ViewModelBase
     private string _backupStatus;
 
     [ObservableProperty]
-    private bool _hasPendingRestore;
-
-    [ObservableProperty]
-    private PrefOptionViewModel _selectedBackupFreq;
-
-    [ObservableProperty]
-    private bool _isRestoreOpen;
-
-    [ObservableProperty]
-    private SnapshotOptionViewModel _selectedSnapshot;
-
-    [ObservableProperty]
     private string _restoreConfirmText;
 
 
 
-    [ObservableProperty]
-    private bool _isExportOpen;
 
-    [ObservableProperty]
-    private PatientOptionViewModel _selectedExportPatient;
-
-
-
-    [ObservableProperty]
-    private bool _isEraseOpen;
-
-    [ObservableProperty]
-    private PatientOptionViewModel _selectedErasePatient;
-
-    [ObservableProperty]
-    private PrefOptionViewModel _selectedEraseMode;
 
     [ObservableProperty]
     private string _eraseReason;
 
 
-
-    [ObservableProperty]
-    private bool _isCloudMode;
 
     [ObservableProperty]
     private string _syncUrl;
@@ -113,21 +80,12 @@ public partial class SettingsViewModel : ViewModelBase
     private string _syncPassword;
 
     [ObservableProperty]
-    private bool _syncConnected;
-
-    [ObservableProperty]
     private string _syncConnectStatus;
 
 
 
     [ObservableProperty]
     private string _updateStatus;
-
-    [ObservableProperty]
-    private bool _updateBusy;
-
-    [ObservableProperty]
-    private bool _updateReady;
 
 
 
@@ -137,12 +95,4 @@ public partial class SettingsViewModel : ViewModelBase
     [ObservableProperty]
     private string _licStateDetail;
 
-    [ObservableProperty]
-    private bool _licShowActivate;
-
-    [ObservableProperty]
-    private bool _licShowRenew;
-
-    [ObservableProperty]
-    private bool _licIsGrace;
 }

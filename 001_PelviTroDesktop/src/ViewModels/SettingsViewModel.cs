@@ -65,7 +65,7 @@ public partial class SettingsViewModel : ViewModelBase
     private string? _editingRoleKey;
 
     /// <summary>Starting point for a new role; null = blank (receptionist defaults).</summary>
-    [ObservableProperty] private RoleCloneOption? _selectedClone;
+    [ObservableProperty] private RoleOption? _selectedClone;
 
     // ---- Users & access (add-user form) -----------------------------
     /// <summary>"Add a user" form is open; "+ Add user" toggles it.</summary>
@@ -73,7 +73,7 @@ public partial class SettingsViewModel : ViewModelBase
     /// <summary>
     /// Null until a role is picked in the add-user form.
     /// </summary>
-    [ObservableProperty] private UserRoleOption? _selectedRole;
+    [ObservableProperty] private RoleOption? _selectedRole;
     /// <summary>No branches yet → the add-user form offers inline branch creation.</summary>
     [ObservableProperty] private bool _hasBranches;
 
@@ -88,7 +88,6 @@ public partial class SettingsViewModel : ViewModelBase
     [ObservableProperty] private bool _isCatalogNoMatch;
 
     // ---- Pricing: Add/Edit-service form (shared bound fields) -------
-    [ObservableProperty] private int _newServiceTaxIndex;
     /// <summary>Tax remembered from branch defaults.</summary>
     private int _defaultServiceTaxIndex;
     [ObservableProperty] private bool _newServiceToothScoped;
@@ -116,10 +115,10 @@ public partial class SettingsViewModel : ViewModelBase
     /// either changes. Dropping either NotifyPropertyChangedFor leaves a stale logo state in the
     /// view.
     /// </summary>
-    [ObservableProperty, NotifyPropertyChangedFor(nameof(InvHasLogo))] private bool _invShowLogo;
-    [ObservableProperty, NotifyPropertyChangedFor(nameof(InvVatColumnEffective))] private bool _invShowVatColumn;
-    [ObservableProperty] private bool _invShowBankAccounts;
-    [ObservableProperty] private bool _invShowPaidStamp;
+    [ObservableProperty, NotifyPropertyChangedFor(nameof(InvHasLogo))] private bool _invShowLogo = true;
+    [ObservableProperty, NotifyPropertyChangedFor(nameof(InvVatColumnEffective))] private bool _invShowVatColumn = true;
+    [ObservableProperty] private bool _invShowBankAccounts = true;
+    [ObservableProperty] private bool _invShowPaidStamp = true;
     /// <summary>Paper size: 0 A5 (default), 1 A4.</summary>
     [ObservableProperty] private int _invPaperIndex;
     /// <summary>
@@ -131,7 +130,6 @@ public partial class SettingsViewModel : ViewModelBase
     private byte[]? _invLogoBytes;
 
     // ---- Taxation & VAT ---------------------------------------------
-    [ObservableProperty] private bool _pricesIncludeVat;
     /// <summary>"Default tax" index — items without a per-item choice inherit this.</summary>
     private int _defaultTaxIndex;
 

@@ -1,0 +1,26 @@
+using PelviTro.Shared.Contracts;
+
+namespace PelviTro.Desktop.ViewModels;
+
+/// <summary>A choice in a settings picker (backup frequency, erase mode): stored key and shown text.</summary>
+public sealed record PrefOptionViewModel(string Key, string Label)
+{
+    public override string ToString() => Label;
+}
+
+/// <summary>A backup snapshot offered as a recovery point.</summary>
+public sealed record SnapshotOptionViewModel(BackupSnapshot Snapshot)
+{
+    public string Label => $"{Snapshot.At.LocalDateTime:yyyy-MM-dd HH:mm} · {Snapshot.SizeBytes / 1024} KB{(Snapshot.Manual ? "" : " · auto")}";
+
+    public override string ToString() => Label;
+}
+
+/// <summary>A patient to export or erase; a null id stands for every patient (export only).</summary>
+public sealed record PatientOptionViewModel(Guid? Id, string Name)
+{
+    public override string ToString() => Name;
+}
+
+/// <summary>A module row: its switch state as the module settings report it, name and state text.</summary>
+public sealed record ModuleRowViewModel(ModuleToggle Toggle, string Name, string State);
