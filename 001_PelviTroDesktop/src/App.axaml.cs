@@ -10,6 +10,8 @@ using PelviTro.Desktop.Composition;
 using PelviTro.Desktop.Localization;
 using PelviTro.Desktop.ViewModels;
 using PelviTro.Desktop.Views;
+using PelviTro.Domain.Access;
+using PelviTro.Domain.Identity;
 using PelviTro.Infrastructure.Persistence;
 using PelviTro.Shared.Contracts;
 
@@ -23,6 +25,7 @@ public partial class App : Avalonia.Application
 {
     private IClassicDesktopStyleApplicationLifetime? _desktop;
     private IServiceScope? _session;
+    private AuthenticatedUser? _user;
 
     public override void Initialize() => AvaloniaXamlLoader.Load(this);
 
@@ -86,6 +89,7 @@ public partial class App : Avalonia.Application
         DesktopServices.Provider.GetRequiredService<AuditActor>().Set(user.DisplayName);
         DesktopServices.Provider.GetRequiredService<CurrentUser>().Set(user.UserId);
         NewSession();
+        _user = user;
         var settings = Services.GetRequiredService<IClinicSettingsService>();
         await Services.GetRequiredService<LicenseStateHolder>().RefreshAsync(settings,
             Services.GetRequiredService<ILicenseState>(), Services.GetRequiredService<TimeProvider>().GetUtcNow());
@@ -104,8 +108,47 @@ public partial class App : Avalonia.Application
     /// </summary>
     private object? CreateScreen(NavItemViewModel item) => item.Id switch
     {
+        "visit" => CreateVisit(Services, _user!, null),
         _ => null,
     };
+
+    /// <summary>The visit workspace, for a patient when one is given, else with the patient picker.</summary>
+    internal static VisitViewModel CreateVisit(IServiceProvider sp, AuthenticatedUser user, Guid? patientId)
+    {
+        var (policy, subject, scope) = Access(sp, user);
+        return new VisitViewModel(
+            sp.GetRequiredService<IPatientRepository>(), sp.GetRequiredService<IInvoiceService>(),
+            sp.GetRequiredService<IPaymentService>(), sp.GetRequiredService<IChartRepository>(),
+            sp.GetRequiredService<IVisitDraftService>(), sp.GetRequiredService<IServiceCatalogQueries>(),
+            sp.GetRequiredService<INoteTemplateService>(), sp.GetRequiredService<IPatientFileService>(),
+            sp.GetRequiredService<IFileOpenService>(), policy, subject, scope,
+            sp.GetRequiredService<ILocalizationService>(),
+            sp.GetService<IInvoiceQueries>(), sp.GetService<IClinicSettingsService>(),
+            sp.GetService<IFileSaveService>(), sp.GetService<ILabService>(), patientId,
+            sp.GetService<LicenseStateHolder>(), sp.GetService<IInvoiceTemplateService>(),
+            sp.GetService<IPerioExamService>(), sp.GetService<IMedicalHistoryService>(),
+            sp.GetService<IBillOfMaterialsService>(), null,
+            sp.GetRequiredService<LocationContext>().CurrentLocationId, sp.GetService<DensityContext>());
+    }
+
+    /// <summary>
+    /// The signed-in user's access: their role at their clinic, the role's permissions from the
+    /// custom roles (the owner holds every desk permission), capped by the licensed modules.
+    /// </summary>
+    internal static (IAccessPolicy, AccessSubject, AccessScope) Access(IServiceProvider sp, AuthenticatedUser user)
+    {
+        var roles = sp.GetRequiredService<ICustomRolePermissions>();
+        var policy = new AccessPolicy(sp.GetRequiredService<MutableModuleEntitlement>(),
+            role => role == EfSetupService.OwnerRole ? Permissions.All.ToHashSet() : roles.PermissionsFor(role),
+            sp.GetRequiredService<TimeProvider>());
+        var scope = new AccessScope(ScopeKind.Clinic, null, user.ClinicId);
+        return (policy, new AccessSubject([], [new RoleAssignment(user.RoleKey, scope)]), scope);
+    }
+
+    /// <summary>Offers a generated PDF to the user: saved where they choose.</summary>
+    public async Task PrintPreviewAsync(string fileName, byte[] pdf)
+        => await Services.GetRequiredService<IFileSaveService>()
+            .SaveAsync(Path.GetFileNameWithoutExtension(fileName), "pdf", "PDF", pdf);
 
     /// <summary>Forgets the signed-in user: no clinic rows are visible until the next sign-in.</summary>
     private static void SignOutSession()

@@ -3,40 +3,16 @@ using Avalonia.Media.Imaging;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using PelviTro.Domain.Charting;
-using PelviTro.Domain.Entities;
-using PelviTro.Domain.Printing;
+using PelviTro.Domain.Patients;
+using PelviTro.Export;
 using PelviTro.Shared.Contracts;
-using PelviTro.Application.Services;
+using PelviTro.Application.Abstractions;
 using PelviTro.Desktop.Services;
-using PelviTro.Desktop.Odontogram.WinUi3;
-using Odg = PelviTro.Desktop.Odontogram.WinUi3;
 
 namespace PelviTro.Desktop.ViewModels;
 
 public partial class VisitViewModel : ViewModelBase
 {
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(SheetSurfaceIsMesial))]
-    [NotifyPropertyChangedFor(nameof(SheetSurfaceIsDistal))]
-    [NotifyPropertyChangedFor(nameof(SheetSurfaceIsBuccal))]
-    [NotifyPropertyChangedFor(nameof(SheetSurfaceIsLingual))]
-    [NotifyPropertyChangedFor(nameof(SheetSurfaceIsOcclusal))]
-    private ToothSurface _sheetSurface;
-
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(IsCurrentMode))]
-    private bool _isHistoryMode;
-
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(ZoomText))]
-    private double _zoomFactor = 1.0;
-
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(CanAddProcedure))]
-    private string _priceText = "";
-
-    [ObservableProperty] private string _qtyText = "1";
-
     partial void OnPatientSearchTextChanged(string value)
     {
         LoadPickerAsync(value);
@@ -92,24 +68,27 @@ public partial class VisitViewModel : ViewModelBase
     [RelayCommand] private async Task PrintPerio()
     {
         // With no matching patient, nothing is printed and no message is shown.
-        var patient = _patients.GetById(_visit.PatientId);
+        var patient = await _patients.GetAsync(_patientId);
         if (patient is null) return;
-        // Report row order follows these concatenations: left-upper then right-upper, right-lower
-        // then left-lower.
-        var model = new PerioChartPdfModel
-        {
-            HospitalName = _settings.HospitalName,
-            PatientName = $"{patient.TitlePrefix}{patient.FirstName} {patient.LastName}",
-            Hn = patient.Hn,
-            VisitDate = _visit.Date,
-            IsChild = patient.IsChild,
-            RecordedAt = System.DateTime.Now,
-            Upper = _perioLeftUpper.Select(ToPerioRow).Concat(_perioRightUpper.Select(ToPerioRow)).ToList(),
-            Lower = _perioRightLower.Select(ToPerioRow).Concat(_perioLeftLower.Select(ToPerioRow)).ToList(),
-        };
+        // Rows print in chart order: the upper arch 18..28, the lower arch 48..38.
+        var model = new PerioExamPrint(
+            patient.FullName,
+            new PerioExamSummary(PerioMeanPpd, PerioBop, PerioDeep, PerioMob, PerioFurc),
+            PerioUpper.Select(ToPerioRow).ToList(),
+            PerioLower.Select(ToPerioRow).ToList());
+        var settings = _clinicSettings is null ? null : await _clinicSettings.GetAsync();
+        var labels = new PerioChartLabels(
+            _loc["Visit.perio.docTitle"], _loc["Receipt.date"],
+            _loc["Visit.perio.col.tooth"], _loc["Visit.perio.col.buccal"], _loc["Visit.perio.col.lingual"],
+            _loc["Visit.perio.col.rec"], "CAL", _loc["Visit.perio.col.mob"], _loc["Visit.perio.col.furc"],
+            _loc["Visit.perio.upper"], _loc["Visit.perio.lower"], _loc["Visit.perio.mean"],
+            _loc["Visit.perio.bop"], _loc["Visit.perio.deep"], _loc["Visit.perio.mob"], _loc["Visit.perio.furc"],
+            _loc["Visit.perio.notProbed"]);
         // Assumes the running application object is App.
         await ((App)Avalonia.Application.Current!).PrintPreviewAsync(
-            "บันทึกเหงือกและปริทันต์.pdf", new PerioChartPdfService().Generate(model));
+            $"Perio-{patient.FullName.Replace(" ", "-")}.pdf",
+            PerioChartDocument.BuildPdf(model, settings?.DisplayName ?? "", settings?.Address ?? "", labels,
+                System.DateTimeOffset.Now));
     }
 
     /// <summary>

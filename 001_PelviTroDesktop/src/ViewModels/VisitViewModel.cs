@@ -365,8 +365,8 @@ public partial class VisitViewModel : ViewModelBase
             // number falls back to Exempt.
             _defaultTax = settings.DefaultTaxTreatment switch
             {
-                8 => TaxTreatment.Vat8,
-                18 => TaxTreatment.Vat18,
+                8 => TaxTreatment.Reduced8,
+                18 => TaxTreatment.Standard18,
                 _ => TaxTreatment.Exempt,
             };
             // This recalculates so the totals use the loaded regime, price basis and default tax

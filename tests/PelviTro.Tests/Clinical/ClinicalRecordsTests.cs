@@ -24,8 +24,8 @@ public class ClinicalRecordsTests
             await chart.AppendAsync(new ToothChartEntry("36", ToothCondition.Filling, ChartLayer.Completed, ToothSurface.Occlusal, DateTimeOffset.UtcNow, 2) { PatientId = p });
             await chart.AppendAsync(new ToothChartEntry("11", ToothCondition.Caries, ChartLayer.Existing, ToothSurface.Mesial, DateTimeOffset.UtcNow, 1) { PatientId = p });
             var drafts = new EfVisitDraftService(db, TimeProvider.System);
-            await drafts.SaveAsync(p, new VisitDraftData("Dhimbje 36", [new()], 7, "{\"36\":1}", DiscountKind.Amount, 5m));
-            await drafts.SaveAsync(p, new VisitDraftData("Dhimbje 36, mbushje", [new(), new()], 99, "{\"36\":2}", DiscountKind.Percent, 10m));
+            await drafts.SaveAsync(p, new VisitDraftData("Dhimbje 36", [new("Konsultë", 20m, 1, 0)], 7, "{\"36\":1}", DiscountKind.Amount, 5m));
+            await drafts.SaveAsync(p, new VisitDraftData("Dhimbje 36, mbushje", [new("Konsultë", 20m, 1, 0), new("Mbushje", 35m, 1, 0, "36")], 99, "{\"36\":2}", DiscountKind.Percent, 10m));
         }
 
         using (var db = t.Open())
