@@ -12,6 +12,8 @@ using PelviTro.Desktop.ViewModels;
 using PelviTro.Desktop.Views;
 using PelviTro.Domain.Access;
 using PelviTro.Domain.Identity;
+using PelviTro.Domain.Access;
+using PelviTro.Domain.Identity;
 using PelviTro.Infrastructure.Persistence;
 using PelviTro.Shared.Contracts;
 
@@ -118,8 +120,33 @@ public partial class App : Avalonia.Application
         "cashbox" => CashboxScreen(),
         "expenses" => ExpensesScreen(),
         "settings" => OpenSettings(),
+        "visit" => CreateVisit(Services, _user!, null),
         _ => null,
     };
+
+    /// <summary>The visit workspace, for a patient when one is given, else with the patient picker.</summary>
+    internal static VisitViewModel CreateVisit(IServiceProvider sp, AuthenticatedUser user, Guid? patientId)
+    {
+        var (policy, subject, scope) = SessionAccess(sp, user);
+        return new VisitViewModel(
+            sp.GetRequiredService<IPatientRepository>(), sp.GetRequiredService<IInvoiceService>(),
+            sp.GetRequiredService<IPaymentService>(), sp.GetRequiredService<IChartRepository>(),
+            sp.GetRequiredService<IVisitDraftService>(), sp.GetRequiredService<IServiceCatalogQueries>(),
+            sp.GetRequiredService<INoteTemplateService>(), sp.GetRequiredService<IPatientFileService>(),
+            sp.GetRequiredService<IFileOpenService>(), policy, subject, scope,
+            sp.GetRequiredService<ILocalizationService>(),
+            sp.GetService<IInvoiceQueries>(), sp.GetService<IClinicSettingsService>(),
+            sp.GetService<IFileSaveService>(), sp.GetService<ILabService>(), patientId,
+            sp.GetService<LicenseStateHolder>(), sp.GetService<IInvoiceTemplateService>(),
+            sp.GetService<IPerioExamService>(), sp.GetService<IMedicalHistoryService>(),
+            sp.GetService<IBillOfMaterialsService>(), null,
+            sp.GetRequiredService<LocationContext>().CurrentLocationId, sp.GetService<DensityContext>());
+    }
+
+    /// <summary>Offers a generated PDF to the user: saved where they choose.</summary>
+    public async Task PrintPreviewAsync(string fileName, byte[] pdf)
+        => await Services.GetRequiredService<IFileSaveService>()
+            .SaveAsync(Path.GetFileNameWithoutExtension(fileName), "pdf", "PDF", pdf);
 
     private SettingsViewModel OpenSettings()
     {
