@@ -284,7 +284,7 @@ public partial class App : Avalonia.Application
             services.GetRequiredService<ILocalizationService>(), services.GetService<IPatientMergeService>(),
             services.GetService<IFileOpenService>());
         list.OnNewPatient = () => show(CreatePatientEdit(services, list, null, show));
-        list.OnOpenPatient = id => OpenPatient(services, list, id, show);
+        list.OnOpenPatient = id => OpenPatient(services, user, list, id, show);
         return list;
     }
 
@@ -299,12 +299,13 @@ public partial class App : Avalonia.Application
         };
 
     /// <summary>Opens a patient from the list.</summary>
-    private static void OpenPatient(IServiceProvider services, PatientsViewModel list, Guid patientId, Action<object> show)
+    private static void OpenPatient(IServiceProvider services, AuthenticatedUser user, PatientsViewModel list, Guid patientId, Action<object> show)
     {
         var profile = CreatePatientProfile(services, patientId);
         profile.OnBack = () => show(list);
         profile.OnEdit = () => show(CreatePatientEdit(services, list, patientId, show));
-        profile.OnOpenMember = id => OpenPatient(services, list, id, show);
+        profile.OnOpenMember = id => OpenPatient(services, user, list, id, show);
+        profile.OnStartVisit = () => show(CreateVisit(services, user, patientId));
         show(profile);
     }
 
