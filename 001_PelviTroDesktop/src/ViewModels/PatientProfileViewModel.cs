@@ -896,7 +896,7 @@ public partial class PatientProfileViewModel : ViewModelBase
     /// This maps the stored numbers straight onto the domain enums and copies medications. Notes
     /// and review fields are not carried over.
     /// </summary>
-    static PelviTro.Domain.Patients.MedicalHistory ToDomain(PelviTro.Shared.Contracts.MedicalHistoryData data)
+    internal static PelviTro.Domain.Patients.MedicalHistory ToDomain(PelviTro.Shared.Contracts.MedicalHistoryData data)
     {
         var h = new PelviTro.Domain.Patients.MedicalHistory
         {

@@ -132,8 +132,14 @@ public partial class VisitViewModel
         PatientMeta = p.Code + (string.IsNullOrWhiteSpace(p.Phone) ? "" : " · " + p.Phone);
         PatientAllergies = string.IsNullOrWhiteSpace(p.Allergies) ? null : p.Allergies;
         BalanceChip = p.Balance > 0 ? _money.Format(p.Balance) + " " + _loc["Visit.balance"] : "";
-        HasAlerts = PatientAllergies is not null;
-        HasCriticalAlert = HasAlerts;
+        // Red flags from the medical history (conditions, medications, allergies), as the profile shows them.
+        Alerts.Clear();
+        if (_medHistory is not null && await _medHistory.GetAsync(patientId) is { } history)
+            foreach (var alert in PelviTro.Domain.Prescriptions.MedicalAlertEngine.Evaluate(
+                         PatientProfileViewModel.ToDomain(history), PatientAllergies, default, null))
+                Alerts.Add(new ClinicalAlertRowViewModel(alert));
+        HasAlerts = PatientAllergies is not null || Alerts.Count > 0;
+        HasCriticalAlert = PatientAllergies is not null || Alerts.Any(a => a.IsCritical);
         _visitId = await _visitDrafts.EnsureOpenAsync(patientId, appointmentId, _sessionLocationId);
 
         _chartEntries.Clear();
@@ -179,6 +185,7 @@ public partial class VisitViewModel
         PatientMeta = "";
         BalanceChip = "";
         PatientAllergies = null;
+        Alerts.Clear();
         HasAlerts = false;
         HasCriticalAlert = false;
         IsCompleted = false;

@@ -140,4 +140,23 @@ public class VisitScreenTests
         Assert.Equal(("4.5", "50%", "1", "1"), (vm.PerioMeanPpd, vm.PerioBop, vm.PerioDeep, vm.PerioMob));
         Assert.Equal("6", tooth.Cal);
     }
+
+    [Fact]
+    public async Task A_medication_the_patient_is_allergic_to_raises_a_critical_alert_on_the_visit()
+    {
+        using var c = new Clinic();
+        using (var db = c.Db())
+        {
+            db.Patients.Single(p => p.Id == c.PatientId).Allergies = "Penicillin";
+            db.SaveChanges();
+        }
+        using (var scope = c.Db())
+            await new EfMedicalHistoryService(scope, TimeProvider.System).SaveAsync(new MedicalHistoryData(c.PatientId, 0, 0, 0, null,
+                [new PatientMedicationData("Amoxicillin", "500 mg", null)], null, null), "Owner");
+
+        var vm = await c.Visit();
+
+        Assert.Contains(vm.Alerts, a => a.IsCritical && a.Code == "allergy");
+        Assert.True(vm.HasCriticalAlert);
+    }
 }
