@@ -121,8 +121,34 @@ public partial class App : Avalonia.Application
         "expenses" => ExpensesScreen(),
         "settings" => OpenSettings(),
         "visit" => CreateVisit(Services, _user!, null),
+        "audit" => Loaded(CreateAudit(Services), vm => vm.ReloadCommand.Execute(null)),
+        "notifications" => Loaded(CreateNotifications(Services, _shell!), vm => _ = vm.RefreshAsync()),
         _ => null,
     };
+
+    /// <summary>Starts <paramref name="load"/> on a new screen and returns the screen.</summary>
+    private static T Loaded<T>(T screen, Action<T> load)
+    {
+        load(screen);
+        return screen;
+    }
+
+    /// <summary>The audit log (not loaded yet).</summary>
+    internal static AuditViewModel CreateAudit(IServiceProvider services) =>
+        new(services.GetRequiredService<IAuditQueries>(), services.GetRequiredService<ILocalizationService>());
+
+    /// <summary>The notification inbox (not loaded yet); a row with a patient opens the profile, whose back returns here.</summary>
+    internal static NotificationsViewModel CreateNotifications(IServiceProvider services, ShellViewModel shell)
+    {
+        NotificationsViewModel? inbox = null;
+        inbox = new NotificationsViewModel(services.GetRequiredService<INotificationQueries>(), shell, id =>
+        {
+            var profile = CreatePatientProfile(services, id);
+            profile.OnBack = () => shell.ActivePage = inbox;
+            return profile;
+        });
+        return inbox;
+    }
 
     /// <summary>The visit workspace, for a patient when one is given, else with the patient picker.</summary>
     internal static VisitViewModel CreateVisit(IServiceProvider sp, AuthenticatedUser user, Guid? patientId)

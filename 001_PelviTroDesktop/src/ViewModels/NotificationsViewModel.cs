@@ -6,8 +6,9 @@ using System.Linq;
 using Avalonia.Media;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using PelviTro.Application.Abstractions.Notifications;
-using PelviTro.Application.UseCases.Notifications;
+using PelviTro.Application.Abstractions;
+using PelviTro.Desktop.Localization;
+using PelviTro.Shared.Contracts;
 
 namespace PelviTro.Desktop.ViewModels;
 
@@ -17,6 +18,22 @@ namespace PelviTro.Desktop.ViewModels;
 /// </summary>
 public partial class NotificationsViewModel : ObservableObject, IRefreshable
 {
+    private readonly INotificationQueries notificationBell;
+    private readonly ShellViewModel shell;
+    private readonly Func<Guid, object> patientPage;
+    // Read state is not stored anywhere: "Mark all" holds for this inbox only.
+    private bool allRead;
+
+    /// <param name="patientPage">The page a row with a patient opens in the shell.</param>
+    public NotificationsViewModel(INotificationQueries notifications, ShellViewModel shell, Func<Guid, object> patientPage)
+    {
+        notificationBell = notifications;
+        this.shell = shell;
+        this.patientPage = patientPage;
+        CloseCommand = new RelayCommand(() => IsOpen = false);
+        MarkAllCommand = new AsyncRelayCommand(async () => { allRead = true; await RefreshAsync(); });
+    }
+
     [ObservableProperty] private bool isOpen;
     public IRelayCommand CloseCommand { get; }
 
@@ -31,28 +48,15 @@ public partial class NotificationsViewModel : ObservableObject, IRefreshable
     public string EmptySubLabel => UiStrings.Tr("You'll see reminders from Morning import and the team here.", "You'll see reminders from Morning import and the team here.");
 
     /// <summary>
-    /// Order is the bell count, then the unread-today lists, then the full inbox. Groups is cleared
+    /// One read gives the bell count and the full inbox. Groups is cleared
     /// before the empty check, so an empty inbox also removes stale rows.
     /// </summary>
     public async Task RefreshAsync()
     {
-        // Live count + loads the unread-Today lists for the bell's today popup (so opening needs no DB hit).
-        NewCountText = await notificationBell.RefreshAsync();
-        // Caps each today list at 8. The counts are fetched separately, so they can exceed 8 for
-        // the "+N more" text.
-        const int kTodayMax = 8;                          // shown in the popup; "+N more" beyond
-        // Cleared before refilling so that repeated refreshes don't duplicate items.
-        bell.MorningList.Clear();
-        MorningCount = await System.Threading.Tasks.Task.Run(() => bell.CountUnreadTodayByKindKey(NotificationKeys.KindRetention));
-        foreach (var l in bell.ListUnreadTodayByKindKey(NotificationKeys.KindRetention, kTodayMax))
-            bell.MorningList.Add(new BellPendingAppointmentItem { Title = l.title, Message = l.message });
-        bell.StockList.Clear();
-        StockCount = await System.Threading.Tasks.Task.Run(() => bell.CountUnreadTodayByKindKey(NotificationKeys.KindLowStock));
-        foreach (var l in bell.ListUnreadTodayByKindKey(NotificationKeys.KindLowStock, kTodayMax))
-            bell.StockList.Add(new BellStockAlertItem { Title = l.title, Message = l.message });
-
-        // Full inbox.
-        var rows = await notificationBell.ListAsync(30);
+        // Full inbox; the live count comes from the same rows. (The bell's today popup lists have
+        // no source in this build.)
+        var rows = await notificationBell.ListAsync(DateOnly.FromDateTime(DateTime.Now));
+        NewCountText = string.Format(LocalizationService.Instance["Ntf.new"], rows.Count(r => r.IsUnread && !allRead));
         Groups.Clear();
         HasAny = rows.Count > 0;
         if (rows.Count == 0) return;
@@ -82,10 +86,10 @@ public partial class NotificationsViewModel : ObservableObject, IRefreshable
                 return new NotificationRowViewModel
                 {
                     IconBg = Hex(bg), IconFg = Hex(fg), IconData = Glyph(r.Icon),
-                    Text = r.Message, IsUnread = r.IsUnread, TimeText = notificationBell.RelativeTime(r),
-                    // a row with real mm-patient messages navigates to the Messages inbox when clicked
+                    Text = r.Message, IsUnread = r.IsUnread && !allRead, TimeText = r.Date,
+                    // a row with a patient opens that patient's page when clicked
                     OpenCommand = !string.IsNullOrEmpty(r.NavPatientId)
-                        ? new RelayCommand(() => ((MainWindowViewModel)shell).ActivePage = new MessagesViewModel(appService) { OpenPatientId = r.NavPatientId })
+                        ? new RelayCommand(() => shell.ActivePage = patientPage(Guid.Parse(r.NavPatientId)))
                         : null,
                 };
             }).ToArray();
@@ -96,6 +100,20 @@ public partial class NotificationsViewModel : ObservableObject, IRefreshable
         Add(UiStrings.Tr("Today", "Today"), d => d == today);
         Add(UiStrings.Tr("Earlier", "Earlier"), d => d != today);
     }
+
+    private static IBrush Hex(string hex) => new SolidColorBrush(Color.Parse(hex));
+
+    /// <summary>Icon geometries by name (24x24 outlines).</summary>
+    private static readonly Dictionary<string, string> NotifIconData = new()
+    {
+        ["CalendarDays"] = "M4 6h16v14H4z M4 10h16 M8 3v5 M16 3v5 M8 14h2 M14 14h2 M8 17h2",
+        ["User"] = "M12 12a4 4 0 1 0 0-8 4 4 0 0 0 0 8z M4 21c0-4 3.5-7 8-7s8 3 8 7",
+        ["ReceiptText"] = "M6 3h12v18l-3-2-3 2-3-2-3 2z M9 8h6 M9 12h6 M9 16h4",
+        ["TriangleAlert"] = "M12 3l10 18H2z M12 9v5 M12 17v1",
+        ["PackageOpen"] = "M3 7l9-4 9 4v10l-9 4-9-4z M3 7l9 4 9-4 M12 11v10",
+        ["RefreshCw"] = "M20 11a8 8 0 0 0-14-5l-2 2 M4 4v4h4 M4 13a8 8 0 0 0 14 5l2-2 M20 20v-4h-4",
+        ["Bell"] = "M6 16V11a6 6 0 0 1 12 0v5l2 2H4z M10 21h4",
+    };
 }   // NotificationsViewModel
 
 /// <summary>One inbox row presented for the bell panel (icon → brushes/glyph, text, time, unread dot).</summary>

@@ -96,6 +96,12 @@ public partial class ShellViewModel : ObservableObject
         ActivePage = _screens(item) ?? new PlaceholderScreenViewModel("Nav." + item.Id, _loc);
     }
 
+    /// <summary>The header's bell: opens the notification inbox as a page (no nav row of its own).</summary>
+    [RelayCommand]
+    private void OpenNotifications() => Navigate(new NavItemViewModel("notifications", "Ntf.title", Icons.Bell, "", _loc, Navigate));
+
+    public string NotificationsLabel => _loc["A11y.notifications"];
+
     private NavSectionViewModel Section(string headerKey, params (string Id, string Icon)[] rows) =>
         new(headerKey, _loc, rows.Select(r => new NavItemViewModel(r.Id, "Nav." + r.Id, r.Icon, headerKey, _loc, Navigate)));
 
@@ -182,6 +188,7 @@ public partial class ShellViewModel : ObservableObject
         OnPropertyChanged(nameof(SaveLabel));
         OnPropertyChanged(nameof(AlbanianLabel));
         OnPropertyChanged(nameof(EnglishLabel));
+        OnPropertyChanged(nameof(NotificationsLabel));
     }
 
     /// <summary>Sidebar icon geometries (24x24 outlines).</summary>

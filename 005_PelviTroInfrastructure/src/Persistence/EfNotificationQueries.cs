@@ -28,7 +28,7 @@ public sealed class EfNotificationQueries(PelviTroDbContext db) : INotificationQ
             items.Add(new NotificationItem(
                 Day(r.DueOn), "calendar", overdue ? "warning" : "info",
                 $"{(overdue ? "Recall overdue" : "Recall due")}: {names.GetValueOrDefault(r.PatientId, "")}",
-                IsUnread: true));
+                IsUnread: true, NavPatientId: r.PatientId.ToString()));
         }
 
         // Decimals are compared in memory: SQLite cannot order or compare them in SQL.
