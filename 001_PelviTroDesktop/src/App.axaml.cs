@@ -110,7 +110,14 @@ public partial class App : Avalonia.Application
     /// The screen a nav row opens, from the session's services; null (the placeholder screen) where
     /// the row's screen is not in the build yet.
     /// </summary>
-    private object? CreateScreen(NavItemViewModel item) => item.Id switch
+    private object? CreateScreen(NavItemViewModel item)
+    {
+        // A platform sign-in lends the audit actor to the platform user; every other row acts as the clinic user.
+        if (item.Id != "platform") DesktopServices.Provider.GetRequiredService<AuditActor>().Set(_user!.DisplayName);
+        return CreateClinicScreen(item);
+    }
+
+    private object? CreateClinicScreen(NavItemViewModel item) => item.Id switch
     {
         "patients" => CreatePatients(Services, _user!, ShowPage),
         "reports" => CreateReports(),
@@ -121,6 +128,7 @@ public partial class App : Avalonia.Application
         "expenses" => ExpensesScreen(),
         "settings" => OpenSettings(),
         "visit" => CreateVisit(Services, _user!, null),
+        "platform" => CreatePlatformSignIn(Services, ShowPage),
         _ => null,
     };
 

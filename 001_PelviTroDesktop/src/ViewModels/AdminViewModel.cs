@@ -96,8 +96,8 @@ public sealed partial class TenantClinicRowViewModel : ObservableObject
 {
     private readonly TenantClinicItem _item;
     private readonly ILocalizationService _loc;
-    private readonly Func<Guid, Task<string>> _issue;
-    private readonly Func<Guid, Task<string>> _reset;
+    private readonly Func<Guid, Task<string?>> _issue;
+    private readonly Func<Guid, Task<string?>> _reset;
 
     [ObservableProperty] [NotifyPropertyChangedFor(nameof(HasActivationCode))]
     private string _activationCode = "";
@@ -106,7 +106,7 @@ public sealed partial class TenantClinicRowViewModel : ObservableObject
     [ObservableProperty] private bool _isBusy;
 
     public TenantClinicRowViewModel(TenantClinicItem item, ILocalizationService loc,
-        Func<Guid, Task<string>> issue, Func<Guid, Task<string>> reset)
+        Func<Guid, Task<string?>> issue, Func<Guid, Task<string?>> reset)
     {
         _item = item;
         _loc = loc;

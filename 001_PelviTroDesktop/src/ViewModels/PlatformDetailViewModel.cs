@@ -9,6 +9,7 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using PelviTro.Application.Abstractions;
 using PelviTro.Desktop.Localization;
+using PelviTro.Domain.Identity;
 using PelviTro.Shared.Contracts;
 
 namespace PelviTro.Desktop.ViewModels;
@@ -282,9 +283,9 @@ public partial class PlatformDetailViewModel : ViewModelBase
         Error = "";
         try
         {
-            // Sends the full set of enabled keys, not a change. The toggled row's current Enabled
-            // value decides its own key, and every other module keeps its state.
-            var keys = Modules.Where(m => m.Key == row.Key ? row.Enabled : m.Enabled)
+            // Sends the full set of disabled keys, not a change. The toggled row flips its own key,
+            // and every other module keeps its state.
+            var keys = Modules.Where(m => m.Key == row.Key ? row.Enabled : !m.Enabled)
                 .Select(m => m.Key).ToList();
             await _service.SetEntitlementsAsync(_tenantId, keys);
             await LoadDetailAsync();
@@ -380,9 +381,10 @@ public partial class PlatformDetailViewModel : ViewModelBase
             : "";
         // When no reason is stored, a localised placeholder is shown, even if the account is not
         // suspended.
-        SuspendReasonText = d.SuspendedReason ?? _loc["Psf.noReason"];
+        SuspendReasonText = d.SuspendReason ?? _loc["Psf.noReason"];
         IsSuspended = d.Status == TenantStatus.Suspended;
         UserCount = d.UserCount;
+        CurrentPlanName = d.Subscriptions.FirstOrDefault(s => !s.EndedOn.HasValue)?.PlanName ?? "";
 
         Plans.Clear();
         foreach (var p in await _queries.PlansAsync())
@@ -393,21 +395,19 @@ public partial class PlatformDetailViewModel : ViewModelBase
         foreach (var c in d.Clinics)
             ClinicNames.Add(c.Name);
         Clinics.Clear();
-        // ToDictionary throws if the catalogue holds a duplicate key.
-        var displayNameByKey = (await _queries.EntitlementCatalogueAsync()).ToDictionary(e => e.Key, e => e.DisplayName);
         foreach (var clinic in d.Clinics)
-            Clinics.Add(new TenantClinicRowViewModel(clinic, displayNameByKey, _loc, IssueCodeAsync, ResetPasswordAsync));
+            Clinics.Add(new TenantClinicRowViewModel(clinic, _loc, IssueCodeAsync, ResetPasswordAsync));
 
-        // A module counts as enabled for the account when any one of its clinics lists it. Keys
+        // A module counts as enabled for the account unless the platform disabled it. Keys
         // are compared ordinally, so a difference in case gives a different key.
-        var enabledKeys = d.Clinics.SelectMany(c => SplitCsv(c.EntitlementsCsv)).ToHashSet(StringComparer.Ordinal);
+        var disabledKeys = SplitCsv(d.PlatformDisabledModules);
         Modules.Clear();
-        foreach (var e in await _queries.EntitlementCatalogueAsync())
-            Modules.Add(new ModuleEntitlementRowViewModel(e, enabledKeys.Contains(e.Key), _loc, ToggleModule));
+        foreach (var e in PermissionModules.All)
+            Modules.Add(new ModuleEntitlementRowViewModel(e, !disabledKeys.Contains(e), _loc, ToggleModule));
 
         // The current price comes from the first subscription with no end date. It is 0 when every
         // subscription has ended or there are none.
-        _currentPrice = d.Subscriptions.FirstOrDefault(s => !s.EndedOn.HasValue)?.MonthlyPrice ?? 0m;
+        _currentPrice = d.Subscriptions.FirstOrDefault(s => !s.EndedOn.HasValue)?.Price ?? 0m;
         // The price text stays blank unless a plan name is set and the price is above zero, so a
         // free plan shows no amount.
         CurrentPriceText = CurrentPlanName.Length > 0 && _currentPrice > 0 ? Money(_currentPrice) : "";
@@ -416,8 +416,7 @@ public partial class PlatformDetailViewModel : ViewModelBase
         foreach (var s in d.Subscriptions)
             Subscriptions.Add(new SubscriptionRowViewModel(s, _loc));
 
-        var history = await _audit.HistoryAsync(
-            NotificationSubjectType.PlatformTenant, _tenantId, 100);
+        var history = await _audit.ReadRecentAsync(100, _tenantId);
         AuditRows.Clear();
         foreach (var e in history)
             AuditRows.Add(new PlatformAuditRowViewModel(e, _loc));
@@ -447,7 +446,7 @@ public partial class PlatformDetailViewModel : ViewModelBase
             OnPropertyChanged(name);
     }
 
-    private static HashSet<string> SplitCsv(string csv) =>
+    private static HashSet<string> SplitCsv(string? csv) =>
         string.IsNullOrWhiteSpace(csv)
             ? new HashSet<string>(StringComparer.Ordinal)
             : new HashSet<string>(csv.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries), StringComparer.Ordinal);

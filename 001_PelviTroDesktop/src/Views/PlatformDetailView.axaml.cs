@@ -12,6 +12,7 @@ using Avalonia.Media;
 using Avalonia.Styling;
 using PelviTro.Desktop.Localization;
 using PelviTro.Desktop.ViewModels;
+using Path = Avalonia.Controls.Shapes.Path;
 
 namespace PelviTro.Desktop.Views;
 
@@ -176,7 +177,7 @@ public partial class PlatformDetailView : UserControl
             VerticalAlignment = VerticalAlignment.Center,
         };
         Grid.SetColumn(title, 0);
-        BindPath(title, TextBlock.TextProperty, "Title");
+        BindPath(title, TextBlock.TextProperty, "TenantName");
         SetStatic(title, TextBlock.FontFamilyProperty, "Font.Display");
         SetStatic(title, TextBlock.FontSizeProperty, "Font.Size.N22");
         SetDynamic(title, TextBlock.ForegroundProperty, "Brush.Ink");
@@ -192,8 +193,8 @@ public partial class PlatformDetailView : UserControl
         Grid.SetColumn(chip, 1);
         // The chip colours come from the view model, not from resources, so each status can pick
         // its own brushes.
-        BindPath(chip, Border.BackgroundProperty, "StatusChipBackground");
-        BindPath(chip, Border.BorderBrushProperty, "StatusChipBorder");
+        BindPath(chip, Border.BackgroundProperty, "StatusBg");
+        BindPath(chip, Border.BorderBrushProperty, "StatusBorder");
 
         var chipText = new TextBlock
         {
@@ -202,7 +203,7 @@ public partial class PlatformDetailView : UserControl
         };
         BindPath(chipText, TextBlock.TextProperty, "StatusLabel");
         SetStatic(chipText, TextBlock.FontSizeProperty, "Font.Size.N11_5");
-        BindPath(chipText, TextBlock.ForegroundProperty, "StatusChipForeground");
+        BindPath(chipText, TextBlock.ForegroundProperty, "StatusFg");
         chip.Child = chipText;
         row.Children.Add(chip);
 
@@ -245,17 +246,17 @@ public partial class PlatformDetailView : UserControl
     {
         var facts = new StackPanel { Spacing = 9 };
 
-        facts.Children.Add(FieldRow("Pdt.owner", "OwnerText", "Brush.Ink"));
+        facts.Children.Add(FieldRow("Pdt.owner", "OwnerName", "Brush.Ink"));
         facts.Children.Add(FieldRow("Pdt.created", "CreatedText", "Brush.Ink"));
 
         // The trial end row and the extend block are both tied to IsTrial, so they appear and
         // disappear together.
         var trialRow = FieldRow("Pdt.trialEnds", "TrialEndsText", "Brush.Ink");
-        BindPath(trialRow, Visual.IsVisibleProperty, "IsTrial");
+        BindPath(trialRow, Visual.IsVisibleProperty, "HasTrial");
         facts.Children.Add(trialRow);
 
         var extend = new StackPanel { Spacing = 6 };
-        BindPath(extend, Visual.IsVisibleProperty, "IsTrial");
+        BindPath(extend, Visual.IsVisibleProperty, "HasTrial");
         extend.Children.Add(FieldLabel("Pdt.extendTrial"));
 
         var extendRow = new StackPanel
@@ -268,7 +269,7 @@ public partial class PlatformDetailView : UserControl
         // and validating it is up to the view model.
         var days = new TextBox { Width = 80 };
         days.Classes.Add("wz");
-        BindPath(days, TextBox.TextProperty, "ExtendDaysText");
+        BindPath(days, TextBox.TextProperty, "ExtendDays");
         SetStatic(days, TemplatedControl.FontFamilyProperty, "Font.Mono");
         SetText(days, TextBox.PlaceholderTextProperty, "Pdt.extendDays");
         extendRow.Children.Add(days);
@@ -284,7 +285,7 @@ public partial class PlatformDetailView : UserControl
             FontWeight = FontWeight.SemiBold,
             VerticalAlignment = VerticalAlignment.Center,
         };
-        BindPath(extendMessage, TextBlock.TextProperty, "ExtendMessage");
+        BindPath(extendMessage, TextBlock.TextProperty, "ExtendStatus");
         SetStatic(extendMessage, TextBlock.FontSizeProperty, "Font.Size.N12");
         SetDynamic(extendMessage, TextBlock.ForegroundProperty, "Brush.TealDeep");
         extendRow.Children.Add(extendMessage);
@@ -296,7 +297,7 @@ public partial class PlatformDetailView : UserControl
         // The suspension time and reason are shown only while IsSuspended is true. The reason text
         // wraps because it is free text of any length.
         BindPath(suspended, Visual.IsVisibleProperty, "IsSuspended");
-        suspended.Children.Add(FieldRow("Pdt.suspendedAt", "SuspendedAtText", "Chip.Alert.Fg"));
+        suspended.Children.Add(FieldRow("Pdt.suspendedAt", "SuspendedText", "Chip.Alert.Fg"));
 
         var reason = new TextBlock { TextWrapping = TextWrapping.Wrap };
         BindPath(reason, TextBlock.TextProperty, "SuspendReasonText");
@@ -317,7 +318,7 @@ public partial class PlatformDetailView : UserControl
 
         var count = new TextBlock { VerticalAlignment = VerticalAlignment.Center };
         Grid.SetColumn(count, 1);
-        BindPath(count, TextBlock.TextProperty, "ClinicCountText");
+        BindPath(count, TextBlock.TextProperty, "UserCountText");
         SetStatic(count, TextBlock.FontSizeProperty, "Font.Size.N11_5");
         SetDynamic(count, TextBlock.ForegroundProperty, "Brush.Muted");
         header.Children.Add(count);
@@ -335,7 +336,7 @@ public partial class PlatformDetailView : UserControl
         var section = new StackPanel { Spacing = 8 };
         section.Children.Add(SectionTitle("Pdt.clinicLicenses"));
         section.Children.Add(Hint("Pdt.clinicLicHint"));
-        section.Children.Add(ItemsList("ClinicRows",
+        section.Children.Add(ItemsList("Clinics",
             new FuncDataTemplate<TenantClinicRowViewModel>((_, _) => BuildClinicLicenseItem())));
         return section;
     }
@@ -358,7 +359,7 @@ public partial class PlatformDetailView : UserControl
             FontWeight = FontWeight.SemiBold,
             VerticalAlignment = VerticalAlignment.Center,
         };
-        BindPath(planName, TextBlock.TextProperty, "PlanName");
+        BindPath(planName, TextBlock.TextProperty, "CurrentPlanName");
         SetStatic(planName, TextBlock.FontSizeProperty, "Font.Size.N13_5");
         SetDynamic(planName, TextBlock.ForegroundProperty, "Brush.Ink");
         currentRow.Children.Add(planName);
@@ -369,7 +370,7 @@ public partial class PlatformDetailView : UserControl
             FontWeight = FontWeight.SemiBold,
         };
         Grid.SetColumn(planPrice, 1);
-        BindPath(planPrice, TextBlock.TextProperty, "PlanPriceText");
+        BindPath(planPrice, TextBlock.TextProperty, "CurrentPriceText");
         SetStatic(planPrice, TextBlock.FontFamilyProperty, "Font.Mono");
         SetStatic(planPrice, TextBlock.FontSizeProperty, "Font.Size.N12_5");
         SetDynamic(planPrice, TextBlock.ForegroundProperty, "Brush.TealDeep");
@@ -378,15 +379,15 @@ public partial class PlatformDetailView : UserControl
         current.Child = currentRow;
         section.Children.Add(current);
 
-        var change = ActionButton("ghost", "Pdt.changePlan", "ChangePlanCommand");
+        var change = ActionButton("ghost", "Pdt.changePlan", "TogglePlanPickerCommand");
         change.HorizontalAlignment = HorizontalAlignment.Left;
         section.Children.Add(change);
 
         var picker = new StackPanel { Spacing = 8 };
         // The plan picker and the pending confirmation live inside one panel. Hiding
         // IsChangingPlan therefore also hides a pending change, whatever HasPendingPlan says.
-        BindPath(picker, Visual.IsVisibleProperty, "IsChangingPlan");
-        picker.Children.Add(ItemsList("PlanOptions",
+        BindPath(picker, Visual.IsVisibleProperty, "ShowPlanPicker");
+        picker.Children.Add(ItemsList("Plans",
             new FuncDataTemplate<PlanRowViewModel>((_, _) => BuildPlanOptionItem())));
 
         var pending = new Border
@@ -405,7 +406,7 @@ public partial class PlatformDetailView : UserControl
             FontWeight = FontWeight.SemiBold,
             TextWrapping = TextWrapping.Wrap,
         };
-        BindPath(pendingText, TextBlock.TextProperty, "PendingPlanText");
+        BindPath(pendingText, TextBlock.TextProperty, "ConfirmText");
         SetStatic(pendingText, TextBlock.FontSizeProperty, "Font.Size.N12_5");
         SetDynamic(pendingText, TextBlock.ForegroundProperty, "Brush.Ink");
         pendingBody.Children.Add(pendingText);
@@ -428,7 +429,7 @@ public partial class PlatformDetailView : UserControl
     {
         var section = new StackPanel { Spacing = 8 };
         section.Children.Add(SectionTitle("Pdt.history"));
-        section.Children.Add(ItemsList("SubscriptionHistory",
+        section.Children.Add(ItemsList("Subscriptions",
             new FuncDataTemplate<SubscriptionRowViewModel>((_, _) => BuildSubscriptionItem())));
         return section;
     }
@@ -438,7 +439,7 @@ public partial class PlatformDetailView : UserControl
         var section = new StackPanel { Spacing = 8 };
         section.Children.Add(SectionTitle("Pdt.modules"));
         section.Children.Add(Hint("Pdt.modulesHint"));
-        section.Children.Add(ItemsList("ModuleRows",
+        section.Children.Add(ItemsList("Modules",
             new FuncDataTemplate<ModuleEntitlementRowViewModel>((_, _) => BuildModuleItem())));
         return section;
     }
@@ -451,7 +452,7 @@ public partial class PlatformDetailView : UserControl
         var reason = new TextBox();
         reason.Classes.Add("wz");
         // One shared reason box feeds all three status commands: suspend, activate and churn.
-        BindPath(reason, TextBox.TextProperty, "StatusReason");
+        BindPath(reason, TextBox.TextProperty, "SuspendReasonInput");
         SetText(reason, TextBox.PlaceholderTextProperty, "Pdt.reasonPh");
         section.Children.Add(reason);
 
@@ -473,12 +474,12 @@ public partial class PlatformDetailView : UserControl
             Padding = new Thickness(10, 8),
         };
         // The banner is visible only while HasStatusError is true. StatusError supplies its text.
-        BindPath(banner, Visual.IsVisibleProperty, "HasStatusError");
+        BindPath(banner, Visual.IsVisibleProperty, "HasError");
         SetDynamic(banner, Border.BackgroundProperty, "Chip.Alert.Bg");
         SetDynamic(banner, Border.BorderBrushProperty, "Chip.Alert.Border");
 
         var text = new TextBlock { TextWrapping = TextWrapping.Wrap };
-        BindPath(text, TextBlock.TextProperty, "StatusError");
+        BindPath(text, TextBlock.TextProperty, "Error");
         SetStatic(text, TextBlock.FontSizeProperty, "Font.Size.N12");
         SetDynamic(text, TextBlock.ForegroundProperty, "Chip.Alert.Fg");
         banner.Child = text;
@@ -580,7 +581,7 @@ public partial class PlatformDetailView : UserControl
     /// Resolves from application resources only, not from this control's tree. It returns null when
     /// no application is running or the key is absent, and the property then gets null.
     /// </summary>
-    private static object? StaticResource(string key) => Application.Current?.FindResource(key);
+    private static object? StaticResource(string key) => Avalonia.Application.Current?.FindResource(key);
 
     /// <summary>
     /// A one-time lookup at build time. A later change to the resource does not reach the control;

@@ -1,0 +1,186 @@
+using Avalonia.Controls;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.DependencyInjection;
+using PelviTro.Application.Abstractions;
+using PelviTro.Desktop;
+using PelviTro.Desktop.Composition;
+using PelviTro.Desktop.Localization;
+using PelviTro.Desktop.ViewModels;
+using PelviTro.Desktop.Views;
+using PelviTro.Infrastructure.Persistence;
+using PelviTro.Shared.Contracts;
+using PelviTro.Tests.Desktop;
+using Xunit;
+
+namespace PelviTro.Tests.Screens;
+
+public class PlatformScreenTests
+{
+    /// <summary>The window scope's services on a real file with the plan catalogue and the demo platform user.</summary>
+    private static (ServiceProvider Root, IServiceProvider Services) Open(TestDb t)
+    {
+        using (var db = t.Open())
+        {
+            PlanCatalogSeed.Seed(db);
+            PlatformUserSeed.Seed(db, new Pbkdf2PasswordHasher());
+        }
+        var root = DesktopTestServices.On(t.Path);
+        return (root, root.CreateScope().ServiceProvider);
+    }
+
+    /// <summary>Signs in on the platform row's form; returns the page shown after it, if any.</summary>
+    private static async Task<(LoginViewModel Form, object? Shown)> SignIn(IServiceProvider sp, string password)
+    {
+        object? shown = null;
+        var form = App.CreatePlatformSignIn(sp, page => shown = page);
+        form.Username = PlatformUserSeed.DemoUsername;
+        form.Password = password;
+        await form.LoginCommand.ExecuteAsync(null);
+        return (form, shown);
+    }
+
+    /// <summary>A tenant started on a trial through provisioning, opened from the tenant list.</summary>
+    private static async Task<(PlatformDetailViewModel Detail, Guid TenantId)> OpenTrialTenant(IServiceProvider sp)
+    {
+        var created = await sp.GetRequiredService<IPlatformProvisioning>().ProvisionAsync(new ProvisionTenantInput(
+            "Drin Kolaj", "Dental Ks", "Dental Ks Prishtina", "", "solo", StartAsTrial: true, TrialDays: 14, "monthly",
+            "drin", "Drin Kolaj"), "Ops");
+        object? shown = null;
+        var list = App.CreatePlatformTenants(sp, page => shown = page);
+        await list.LoadAsync();
+        list.OpenCommand.Execute(Assert.Single(list.Tenants));
+        var detail = Assert.IsType<PlatformDetailViewModel>(shown);
+        await WaitFor(() => detail.TenantName == "Dental Ks");
+        detail.OnBack!();
+        Assert.Same(list, shown);
+        return (detail, created.TenantId);
+    }
+
+    private static async Task WaitFor(Func<bool> done)
+    {
+        for (var i = 0; i < 200 && !done(); i++) await Task.Delay(10);
+        Assert.True(done());
+    }
+
+    [Fact]
+    public async Task Platform_row_signs_in_a_platform_user_and_refuses_a_wrong_password()
+    {
+        using var t = new TestDb();
+        var (root, sp) = Open(t);
+        using var _ = root;
+
+        var (wrong, none) = await SignIn(sp, "wrong-pass");
+        Assert.Null(none);
+        Assert.Equal(sp.GetRequiredService<ILocalizationService>()["Login.error"], wrong.LoginError);
+
+        var (_, shown) = await SignIn(sp, PlatformUserSeed.DemoPassword);
+        Assert.IsType<PlatformTenantsViewModel>(shown);
+        Assert.Equal("PelviTro Provider", sp.GetRequiredService<AuditActor>().Name);
+    }
+
+    [Fact]
+    public async Task Tenant_detail_extends_the_trial_suspends_reactivates_changes_plan_and_audits_each()
+    {
+        using var t = new TestDb();
+        var (root, sp) = Open(t);
+        using var _ = root;
+        var (vm, _) = await OpenTrialTenant(sp);
+        Assert.True(vm.HasTrial);
+        Assert.Equal("Solo", vm.CurrentPlanName);
+
+        vm.ExtendDays = 10;
+        await vm.ExtendTrialCommand.ExecuteAsync(null);
+        Assert.Equal(sp.GetRequiredService<ILocalizationService>()["Pdt.extended"], vm.ExtendStatus);
+        Assert.StartsWith("+10d", vm.AuditRows[0].Detail);
+
+        await vm.SuspendCommand.ExecuteAsync(null);
+        Assert.Equal(vm.Error, sp.GetRequiredService<ILocalizationService>()["Pdt.err.reason"]);
+        vm.SuspendReasonInput = " unpaid ";
+        await vm.SuspendCommand.ExecuteAsync(null);
+        Assert.Equal((TenantStatus.Suspended, "unpaid"), (vm.Status, vm.SuspendReasonText));
+        await vm.ActivateCommand.ExecuteAsync(null);
+        Assert.Equal(TenantStatus.Active, vm.Status);
+
+        await vm.TogglePlanPickerCommand.ExecuteAsync(null);
+        vm.PickPlanCommand.Execute(vm.Plans.Single(p => p.Key == "solo"));
+        Assert.False(vm.HasPendingPlan);
+        vm.PickPlanCommand.Execute(vm.Plans.Single(p => p.Key == "clinic"));
+        await vm.ConfirmPlanChangeCommand.ExecuteAsync(null);
+        Assert.Equal(("Clinic", 2), (vm.CurrentPlanName, vm.Subscriptions.Count));
+
+        Assert.Equal(["tenant.created", "tenant.trial-extended", "tenant.suspend", "tenant.activate", "tenant.plan-changed"],
+            vm.AuditRows.Select(r => r.Action).Reverse());
+    }
+
+    [Fact]
+    public async Task A_module_toggled_off_is_disabled_for_the_tenant_and_back_on_clears_the_override()
+    {
+        using var t = new TestDb();
+        var (root, sp) = Open(t);
+        using var _ = root;
+        var (vm, tenantId) = await OpenTrialTenant(sp);
+        Assert.All(vm.Modules, m => Assert.True(m.Enabled));
+
+        await vm.Modules.Single(m => m.Key == "lab").ToggleCommand.ExecuteAsync(null);
+        Assert.False(vm.Modules.Single(m => m.Key == "lab").Enabled);
+        Assert.Equal(4, vm.Modules.Count(m => m.Enabled));
+        using (var db = t.Open())
+            Assert.Equal("lab", db.Tenants.Single(x => x.Id == tenantId).PlatformDisabledModules);
+
+        await vm.Modules.Single(m => m.Key == "lab").ToggleCommand.ExecuteAsync(null);
+        Assert.All(vm.Modules, m => Assert.True(m.Enabled));
+        Assert.Equal("tenant.entitlements", vm.AuditRows[0].Action);
+    }
+
+    [Fact]
+    public async Task Clinic_row_issues_an_activation_code_and_resets_the_admin_password_once_each()
+    {
+        using var t = new TestDb();
+        var (root, sp) = Open(t);
+        using var _ = root;
+        var (vm, _) = await OpenTrialTenant(sp);
+        var clinic = Assert.Single(vm.Clinics);
+
+        await clinic.IssueCodeCommand.ExecuteAsync(null);
+        await clinic.ResetPasswordCommand.ExecuteAsync(null);
+        Assert.Matches("^[A-Z2-9]{4}(-[A-Z2-9]{4}){3}$", clinic.ActivationCode);
+        Assert.True(clinic.HasTempPassword);
+        using var db = t.Open();
+        Assert.True(new Pbkdf2PasswordHasher().Verify(clinic.TempPassword,
+            db.Users.IgnoreQueryFilters().Single(u => u.Username == "drin").PasswordHash));
+    }
+
+    [Fact]
+    public async Task Shell_platform_row_shows_the_sign_in_and_the_list_and_detail_views_render_the_tenant()
+    {
+        using var t = new TestDb();
+        var (root, sp) = Open(t);
+        using var _ = root;
+        var (detail, _) = await OpenTrialTenant(sp);
+        var list = App.CreatePlatformTenants(sp, _ => { });
+        await list.LoadAsync();
+        HeadlessUi.Run(() =>
+        {
+            var shell = new ShellViewModel(new AuthenticatedUser(Guid.NewGuid(), "o", "Owner", "owner", Guid.NewGuid(), false),
+                new LocalizationService(), null!, new LocationContext(),
+                item => item.Id == "platform" ? App.CreatePlatformSignIn(sp, _ => { }) : null);
+            var window = new CompactShellWindow { DataContext = shell };
+            window.Show();
+            shell.Sections.SelectMany(s => s.Items).Single(i => i.Id == "platform").SelectCommand.Execute(null);
+            Dispatcher.UIThread.RunJobs();
+            Assert.NotEmpty(window.GetVisualDescendants().OfType<LoginView>());
+            shell.ActivePage = list;
+            Dispatcher.UIThread.RunJobs();
+            Assert.Contains("Dental Ks", window.GetVisualDescendants().OfType<TextBlock>().Select(b => b.Text));
+            shell.ActivePage = detail;
+            Dispatcher.UIThread.RunJobs();
+            var texts = window.GetVisualDescendants().OfType<TextBlock>().Select(b => b.Text).ToList();
+            Assert.Contains("Dental Ks", texts);
+            Assert.Contains("Dental Ks Prishtina", texts);
+            Assert.Contains("tenant.created", texts);
+            window.Close();
+        });
+    }
+}
