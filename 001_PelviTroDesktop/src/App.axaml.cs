@@ -103,6 +103,7 @@ public partial class App : Avalonia.Application
             Services.GetRequiredService<IUserAccountService>(), locations, CreateScreen);
         _shell = vm;
         vm.SignedOut += ShowLogin;
+        await OpenOnboardingIfDueAsync(vm, user);
         SwitchTo(new CompactShellWindow { DataContext = vm });
     }
 

@@ -2,11 +2,6 @@ using System.Collections.ObjectModel;
 using System.Linq;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using PelviTro.Application.Abstractions.Identity;
-using PelviTro.Application.UseCases.Tenants;
-using PelviTro.Domain.Constants;
-using PelviTro.Domain.Enums;
-using PelviTro.Domain.Security;
 using PelviTro.Export;
 
 namespace PelviTro.Desktop.ViewModels;

@@ -8,6 +8,7 @@ namespace PelviTro.Infrastructure.Persistence;
 /// <summary>
 /// First run (no users yet, see <see cref="SetupState"/>): creates the clinic, its settings and the
 /// owner login, then optionally the demo data. The session continues in the new clinic.
+/// Onboarding stays due: the owner's first sign-in opens the onboarding wizard.
 /// </summary>
 public sealed class EfSetupService(PelviTroDbContext db, IPasswordHasher hasher, ClinicContext clinic, string filesDir)
     : ISetupService
@@ -33,7 +34,6 @@ public sealed class EfSetupService(PelviTroDbContext db, IPasswordHasher hasher,
             Address = string.IsNullOrWhiteSpace(request.Address) ? null : request.Address,
             VatNumber = string.IsNullOrWhiteSpace(request.VatNumber) ? null : request.VatNumber,
             Currency = request.Currency,
-            OnboardingComplete = true,
         });
         db.Users.Add(new ClinicUser
         {
