@@ -443,13 +443,7 @@ public partial class PatientProfileViewModel : ViewModelBase
             var exam = await _perioExams.GetAsync(examId);
             if (exam is null) return;
             var (clinicName, clinicLine) = await ClinicHeader.ResolveAsync(_clinicSettings);
-            var labels = new PelviTro.Export.PerioChartLabels(
-                _loc["Visit.perio.docTitle"], _loc["Receipt.date"],
-                _loc["Visit.perio.col.tooth"], _loc["Visit.perio.col.buccal"], _loc["Visit.perio.col.lingual"],
-                _loc["Visit.perio.col.rec"], "CAL", _loc["Visit.perio.col.mob"], _loc["Visit.perio.col.furc"],
-                _loc["Visit.perio.upper"], _loc["Visit.perio.lower"], _loc["Visit.perio.mean"],
-                _loc["Visit.perio.bop"], _loc["Visit.perio.deep"], _loc["Visit.perio.mob"], _loc["Visit.perio.furc"],
-                _loc["Visit.perio.notProbed"]);
+            var labels = PerioLabels(_loc);
             var pdf = PelviTro.Export.PerioChartDocument.BuildPdf(
                 PerioExamPrintMapper.Build(exam.Payload, FullName), clinicName, clinicLine, labels, exam.RecordedAt);
             // Spaces in the name become hyphens for the file name. For example, "Ana Lopez" saves
@@ -896,6 +890,16 @@ public partial class PatientProfileViewModel : ViewModelBase
     /// This maps the stored numbers straight onto the domain enums and copies medications. Notes
     /// and review fields are not carried over.
     /// </summary>
+    /// <summary>The perio chart's captions, shared by the profile's and the visit's printouts.</summary>
+    internal static PelviTro.Export.PerioChartLabels PerioLabels(ILocalizationService loc) =>
+        new PelviTro.Export.PerioChartLabels(
+            loc["Visit.perio.docTitle"], loc["Receipt.date"],
+            loc["Visit.perio.col.tooth"], loc["Visit.perio.col.buccal"], loc["Visit.perio.col.lingual"],
+            loc["Visit.perio.col.rec"], "CAL", loc["Visit.perio.col.mob"], loc["Visit.perio.col.furc"],
+            loc["Visit.perio.upper"], loc["Visit.perio.lower"], loc["Visit.perio.mean"],
+            loc["Visit.perio.bop"], loc["Visit.perio.deep"], loc["Visit.perio.mob"], loc["Visit.perio.furc"],
+            loc["Visit.perio.notProbed"]);
+
     internal static PelviTro.Domain.Patients.MedicalHistory ToDomain(PelviTro.Shared.Contracts.MedicalHistoryData data)
     {
         var h = new PelviTro.Domain.Patients.MedicalHistory

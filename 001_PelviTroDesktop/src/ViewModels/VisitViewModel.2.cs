@@ -76,18 +76,12 @@ public partial class VisitViewModel : ViewModelBase
             new PerioExamSummary(PerioMeanPpd, PerioBop, PerioDeep, PerioMob, PerioFurc),
             PerioUpper.Select(ToPerioRow).ToList(),
             PerioLower.Select(ToPerioRow).ToList());
-        var settings = _clinicSettings is null ? null : await _clinicSettings.GetAsync();
-        var labels = new PerioChartLabels(
-            _loc["Visit.perio.docTitle"], _loc["Receipt.date"],
-            _loc["Visit.perio.col.tooth"], _loc["Visit.perio.col.buccal"], _loc["Visit.perio.col.lingual"],
-            _loc["Visit.perio.col.rec"], "CAL", _loc["Visit.perio.col.mob"], _loc["Visit.perio.col.furc"],
-            _loc["Visit.perio.upper"], _loc["Visit.perio.lower"], _loc["Visit.perio.mean"],
-            _loc["Visit.perio.bop"], _loc["Visit.perio.deep"], _loc["Visit.perio.mob"], _loc["Visit.perio.furc"],
-            _loc["Visit.perio.notProbed"]);
+        var (clinicName, clinicLine) = await ClinicHeader.ResolveAsync(_clinicSettings);
+        var labels = PatientProfileViewModel.PerioLabels(_loc);
         // Assumes the running application object is App.
         await ((App)Avalonia.Application.Current!).PrintPreviewAsync(
             $"Perio-{patient.FullName.Replace(" ", "-")}.pdf",
-            PerioChartDocument.BuildPdf(model, settings?.DisplayName ?? "", settings?.Address ?? "", labels,
+            PerioChartDocument.BuildPdf(model, clinicName, clinicLine, labels,
                 System.DateTimeOffset.Now));
     }
 
