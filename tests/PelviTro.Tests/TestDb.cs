@@ -1,3 +1,4 @@
+using System.Runtime.CompilerServices;
 using Microsoft.Data.Sqlite;
 using Microsoft.EntityFrameworkCore;
 using PelviTro.Infrastructure.Persistence;
@@ -24,5 +25,17 @@ public sealed class TestDb : IDisposable
         SqliteConnection.ClearAllPools();
         foreach (var f in new[] { Path, Path + "-wal", Path + "-shm" })
             if (File.Exists(f)) File.Delete(f);
+    }
+}
+
+/// <summary>The program's data folder (AppPaths) points at a temporary folder for the whole test run.</summary>
+internal static class TestDataHome
+{
+    [ModuleInitializer]
+    internal static void UseTemporaryDataHome()
+    {
+        var home = Directory.CreateTempSubdirectory("pelvitro-data-").FullName;
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", home);
+        AppDomain.CurrentDomain.ProcessExit += (_, _) => { try { Directory.Delete(home, true); } catch (IOException) { } };
     }
 }
