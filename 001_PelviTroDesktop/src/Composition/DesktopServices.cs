@@ -173,7 +173,7 @@ public static partial class DesktopServices
     private static void RegisterMessaging(IServiceCollection services)
     {
         services.AddScoped<ICommsProviderConfig>(sp => new EfCommsProviderConfig(sp.GetRequiredService<PelviTroDbContext>(),
-            sp.GetService<ISecretStore>(), Environment.GetEnvironmentVariable("PELVITRO_TWILIO_BASE_URL"),
+            sp.GetService<ISecretStore>(), sp.GetService<ISecretProtector>(), Environment.GetEnvironmentVariable("PELVITRO_TWILIO_BASE_URL"),
             Environment.GetEnvironmentVariable("PELVITRO_WHATSAPP_BASE_URL")));
         services.AddScoped<IMessageSender>(sp =>
         {

@@ -6,11 +6,12 @@ namespace PelviTro.Infrastructure.Persistence;
 /// <summary>
 /// <see cref="ICommsProviderConfig"/> from the current clinic's <c>ClinicSettings</c> row: a channel
 /// that is switched off or lacks a required field gives null (inert). Credentials come from the
-/// protected secrets when stored there, else from the row. The two HTTP providers' base addresses
-/// default to their own hosts; a caller may point them elsewhere (a local stand-in).
+/// protected secrets when stored there (read back through the protector), else from the row. The two
+/// HTTP providers' base addresses default to their own hosts; a caller may point them elsewhere (a
+/// local stand-in).
 /// </summary>
 public sealed class EfCommsProviderConfig(PelviTroDbContext db, ISecretStore? secrets = null,
-    string? twilioBaseUrl = null, string? whatsAppBaseUrl = null) : ICommsProviderConfig
+    ISecretProtector? protector = null, string? twilioBaseUrl = null, string? whatsAppBaseUrl = null) : ICommsProviderConfig
 {
     public async Task<SmtpConfig?> EmailSmtpAsync(CancellationToken ct = default)
     {
@@ -44,5 +45,5 @@ public sealed class EfCommsProviderConfig(PelviTroDbContext db, ISecretStore? se
             : new WhatsAppConfig(s.WhatsAppPhoneNumberId, token, whatsAppBaseUrl);
     }
 
-    private string? Secret(string key) => secrets?.Get(key) is { Length: > 0 } v ? v : null;
+    private string? Secret(string key) => secrets?.Get(key) is { Length: > 0 } v ? protector?.Unprotect(v) ?? v : null;
 }

@@ -15,7 +15,7 @@ namespace PelviTro.Infrastructure.Persistence;
 public sealed class EfRecallService(PelviTroDbContext db, ICommsService comms, TimeProvider clock) : IRecallService
 {
     // Seeded communications template the reminder dispatches through; its tokens
-    // are the resolved patient's name and the due date.
+    // are the resolved patient's name, the due date and the clinic's phone.
     private const string RecallTemplateKey = "recall-6m";
 
     public async Task<IReadOnlyList<DueRecall>> DueAsync(DateOnly asOf, CancellationToken cancellationToken = default)
@@ -87,6 +87,7 @@ public sealed class EfRecallService(PelviTroDbContext db, ICommsService comms, T
 
         var patients = await db.Patients.AsNoTracking().ToListAsync(cancellationToken);
         var names = patients.ToDictionary(p => p.Id, p => p.FullName);
+        var phone = (await db.ClinicSettings.AsNoTracking().FirstOrDefaultAsync(cancellationToken))?.Phone ?? "";
 
         var sent = 0;
         foreach (var recall in due)
@@ -95,7 +96,7 @@ public sealed class EfRecallService(PelviTroDbContext db, ICommsService comms, T
             var date = recall.DueOn.ToString("dd/MM/yyyy");
             var tokens = new Dictionary<string, string>(StringComparer.Ordinal)
             {
-                ["name"] = name, ["emri"] = name, ["due"] = date, ["data"] = date,
+                ["name"] = name, ["emri"] = name, ["due"] = date, ["data"] = date, ["phone"] = phone, ["telefoni"] = phone,
             };
 
             var result = await comms.SendAsync(recall.PatientId, RecallTemplateKey, tokens, cancellationToken);

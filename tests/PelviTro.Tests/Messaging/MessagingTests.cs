@@ -1,12 +1,16 @@
 using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.DependencyInjection;
 using PelviTro.Application.Abstractions;
+using PelviTro.Desktop.Composition;
 using PelviTro.Domain.Comms;
 using PelviTro.Domain.Patients;
 using PelviTro.Domain.Tenancy;
 using PelviTro.Infrastructure.Messaging;
 using PelviTro.Infrastructure.Persistence;
+using PelviTro.Shared.Contracts;
 using PelviTro.Stubs.ProviderStandIn;
 using Xunit;
 
@@ -63,33 +67,68 @@ public class MessagingTests
         Assert.StartsWith("smtp-", logged.ProviderMessageId);
     }
 
+    /// <summary>
+    /// The program's composition root on a clinic with demo data made through ISetupService, in one
+    /// window session's scope, with its own secret store.
+    /// </summary>
+    private sealed class DemoClinic : IDisposable
+    {
+        private readonly TestDb _db = new();
+        private readonly DirectoryInfo _secrets = Directory.CreateTempSubdirectory("pelvitro-msg-");
+        private readonly ServiceProvider _root;
+        private readonly IServiceScope _scope;
+
+        public DemoClinic()
+        {
+            var services = new ServiceCollection();
+            DesktopServices.Register(services);
+            services.AddSingleton(new DbContextOptionsBuilder<PelviTroDbContext>().UseSqlite($"Data Source={_db.Path}").Options);
+            services.AddSingleton<ISecretStore>(new FileSecretStore(_secrets.FullName));
+            _root = services.BuildServiceProvider();
+            _scope = _root.CreateScope();
+            Get<ISetupService>().CompleteAsync(new SetupRequest(Guid.Empty, "Klinika", "Klinika SHPK", "Adresa", "", "EUR",
+                "Owner", "owner", "owner-pass-1", true)).GetAwaiter().GetResult();
+        }
+
+        public T Get<T>() where T : notnull => _scope.ServiceProvider.GetRequiredService<T>();
+
+        public void Dispose()
+        {
+            _scope.Dispose();
+            _root.Dispose();
+            _db.Dispose();
+            _secrets.Delete(true);
+        }
+    }
+
     [Fact]
-    public async Task Sms_and_WhatsApp_reach_the_provider_stand_in_and_return_its_ids()
+    public async Task Recall_reminders_and_templates_reach_the_stand_in_with_the_settings_saved_as_the_settings_screen_saves_them()
     {
         await using var s = await ProviderStandInServer.StartAsync();
-        using var t = new TestDb();
-        using var db = OpenClinic(t);
-        Seed(db, new ClinicSettings
-        {
-            SmsEnabled = true, TwilioAccountSid = ProviderStandInServer.DefaultTwilioAccountSid,
-            TwilioAuthToken = ProviderStandInServer.DefaultTwilioAuthToken, TwilioFromNumber = "+15005550006",
-            WhatsAppEnabled = true, WhatsAppPhoneNumberId = "106540352242922",
-            WhatsAppAccessToken = ProviderStandInServer.DefaultWhatsAppAccessToken,
-        }, MessageChannel.Sms, "unused");
-        var config = new EfCommsProviderConfig(db, twilioBaseUrl: s.BaseAddress.ToString(), whatsAppBaseUrl: s.BaseAddress.ToString());
+        Environment.SetEnvironmentVariable("PELVITRO_TWILIO_BASE_URL", s.BaseAddress.ToString());
+        Environment.SetEnvironmentVariable("PELVITRO_WHATSAPP_BASE_URL", s.BaseAddress.ToString());
+        using var clinic = new DemoClinic();
+        var settings = clinic.Get<IClinicSettingsService>();
+        await settings.SaveAsync((await settings.GetAsync()) with { Phone = "+383 44 123 456" });
+        // The screen turns one channel on at a time.
+        await settings.SaveCommsProviderAsync(new CommsProviderData(false, "", 587, true, "", "", "", SmsEnabled: true,
+            TwilioAccountSid: ProviderStandInServer.DefaultTwilioAccountSid, TwilioAuthToken: ProviderStandInServer.DefaultTwilioAuthToken,
+            TwilioFromNumber: "+15005550006"));
+        var reminded = await clinic.Get<IRecallService>().SendRemindersAsync(DateOnly.FromDateTime(DateTime.UtcNow));
+        await settings.SaveCommsProviderAsync(new CommsProviderData(false, "", 587, true, "", "", "", WhatsAppEnabled: true,
+            WhatsAppPhoneNumberId: "106540352242922", WhatsAppAccessToken: ProviderStandInServer.DefaultWhatsAppAccessToken));
+        var patient = clinic.Get<PelviTroDbContext>().Patients.First(p => p.Phone != "");
+        var birthday = await clinic.Get<ICommsService>().SendAsync(patient.Id, "birthday", Tokens);
 
-        var sms = await new TwilioSmsSender(config, new HttpMessageTransport()).SendAsync(MessageChannel.Sms, Phone, "Your visit is tomorrow");
-        var wa = await new WhatsAppCloudSender(config, new HttpMessageTransport()).SendAsync(MessageChannel.WhatsApp, Phone, "Happy birthday");
-
-        Assert.Equal((true, MessageStatus.Queued), (sms.Accepted, sms.Status));
-        Assert.Equal((true, MessageStatus.Queued), (wa.Accepted, wa.Status));
-        Assert.Collection(s.Received,
-            r => Assert.Equal(("twilio", 201, sms.ProviderMessageId, "ACstandin", Phone, "+15005550006", "Your visit is tomorrow"),
-                (r.Provider, r.Status, r.Id, r.Account, r.To, r.From, r.Body)),
-            r => Assert.Equal(("whatsapp", 200, wa.ProviderMessageId, "106540352242922", Phone, "Happy birthday"),
-                (r.Provider, r.Status, r.Id, r.Account, r.To, r.Body)));
-        Assert.NotNull(sms.ProviderMessageId);
-        Assert.NotNull(wa.ProviderMessageId);
+        Assert.True(reminded > 0);
+        Assert.True(birthday.Sent, birthday.Reason);
+        var sms = s.Received.Where(r => r.Provider == "twilio").ToList();
+        Assert.Equal(reminded, sms.Count);
+        Assert.All(sms, r => Assert.Equal((201, "+15005550006"), (r.Status, r.From)));
+        Assert.All(sms, r => Assert.EndsWith("Rezervoni kontrollin: +383 44 123 456.", r.Body));
+        var wa = Assert.Single(s.Received, r => r.Provider == "whatsapp");
+        Assert.Equal((200, patient.Phone, "Gëzuar ditëlindjen Ana! Ju urojmë shëndet dhe buzëqeshje të bukura nga ekipi i PelviTro."),
+            (wa.Status, wa.To, wa.Body));
     }
 
     [Fact]
