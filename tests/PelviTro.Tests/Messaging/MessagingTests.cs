@@ -160,7 +160,7 @@ public class MessagingTests
     /// Debian's aiosmtpd (apt package python3-aiosmtpd) on a free loopback port, keeping each mail
     /// in a Maildir. A missing package fails the test.
     /// </summary>
-    private sealed class SmtpSink : IDisposable
+    internal sealed class SmtpSink : IDisposable
     {
         private readonly Process _process;
         private readonly string _maildir;

@@ -11,6 +11,7 @@ using PelviTro.Desktop.Views;
 using PelviTro.Infrastructure.Persistence;
 using PelviTro.Shared.Contracts;
 using PelviTro.Tests.Desktop;
+using PelviTro.Tests.Messaging;
 using Xunit;
 
 namespace PelviTro.Tests.Screens;
@@ -203,6 +204,22 @@ public sealed class SettingsScreenTests : IDisposable
         Assert.Equal(Loc["Lic.keygen.err.generic"], vm.LicMessage);
         Assert.Equal(LicenseStatus.Unlicensed, _sp.GetRequiredService<LicenseStateHolder>().Status);
         Assert.Null(await _sp.CreateScope().ServiceProvider.GetRequiredService<IClinicSettingsService>().GetLicenseBlobAsync());
+    }
+
+    [Fact]
+    public async Task The_test_email_reaches_the_SMTP_server_through_the_saved_provider()
+    {
+        using var smtp = MessagingTests.SmtpSink.Start();
+        var vm = await OpenAsync();
+        (vm.SmtpEnabled, vm.SmtpHost, vm.SmtpPort, vm.SmtpUseTls, vm.SmtpFrom) = (true, "127.0.0.1", smtp.Port.ToString(), false, "clinic@example.com");
+        await vm.SaveCommsCommand.ExecuteAsync(null);
+        await vm.SendTestEmailCommand.ExecuteAsync(null);
+        Assert.Equal(Loc["Settings.msg.testNoAddr"], vm.CommsStatus);
+
+        vm.SmtpTestRecipient = "owner@example.com";
+        await vm.SendTestEmailCommand.ExecuteAsync(null);
+        Assert.Equal(string.Format(Loc["Settings.msg.testOk"], "owner@example.com"), vm.CommsStatus);
+        Assert.Contains("X-RcptTo: owner@example.com", smtp.WaitForMessage());
     }
 
     [Fact]
