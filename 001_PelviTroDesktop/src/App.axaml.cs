@@ -96,6 +96,7 @@ public partial class App : Avalonia.Application
         var settings = Services.GetRequiredService<IClinicSettingsService>();
         await Services.GetRequiredService<LicenseStateHolder>().RefreshAsync(settings,
             Services.GetRequiredService<ILicenseState>(), Services.GetRequiredService<TimeProvider>().GetUtcNow());
+        await BackupIfDueAsync(Services);
         _ = new MoneyFormatter((await settings.GetAsync()).Currency);
         var locations = Services.GetRequiredService<LocationContext>();
         locations.SetLocations(await Services.GetRequiredService<ILocationService>().ListAsync());

@@ -1,4 +1,7 @@
 namespace PelviTro.Shared.Contracts;
 
-/// <summary>The clinic's preferences, read and saved apart from the main settings data.</summary>
-public sealed record ClinicPrefs;
+/// <summary>
+/// The clinic's preferences, read and saved apart from the main settings data: the automatic backup
+/// frequency ("off", "daily", "weekly" or "monthly").
+/// </summary>
+public sealed record ClinicPrefs(string BackupFrequency = "daily");

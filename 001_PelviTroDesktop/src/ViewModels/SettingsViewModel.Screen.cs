@@ -159,6 +159,7 @@ public partial class SettingsViewModel
             Reset(Locations, await _locations.ListAsync());
             HasBranches = Locations.Count > 0;
             await LoadBackupsAsync();
+            await LoadMaintenanceAsync();
             var patients = await _patients.SearchAsync(null);
             Reset(ExportPatients, new[] { new PatientOptionViewModel(null, string.Format(_loc["Bkp.allPatients"], patients.Count)) }
                 .Concat(patients.Select(p => new PatientOptionViewModel(p.Id, $"{p.FullName} · {p.Code}"))));

@@ -53,10 +53,15 @@ public sealed class EfClinicSettingsService(PelviTroDbContext db, ISecretStore s
         await db.SaveChangesAsync(ct);
     }
 
-    /// <summary><see cref="ClinicPrefs"/> carries no values yet, so there is nothing to store.</summary>
-    public Task<ClinicPrefs> GetPrefsAsync(CancellationToken ct = default) => Task.FromResult(new ClinicPrefs());
+    public async Task<ClinicPrefs> GetPrefsAsync(CancellationToken ct = default) =>
+        new((await db.ClinicSettings.AsNoTracking().FirstOrDefaultAsync(ct) ?? new ClinicSettings()).BackupFrequency);
 
-    public Task SavePrefsAsync(ClinicPrefs prefs, CancellationToken ct = default) => Task.CompletedTask;
+    public async Task SavePrefsAsync(ClinicPrefs prefs, CancellationToken ct = default)
+    {
+        var s = await RowOrNewAsync(db, ct);
+        s.BackupFrequency = prefs.BackupFrequency;
+        await db.SaveChangesAsync(ct);
+    }
 
     public async Task<string?> GetLicenseBlobAsync(CancellationToken ct = default) =>
         (await db.ClinicSettings.AsNoTracking().FirstOrDefaultAsync(ct))?.LicenseBlob;

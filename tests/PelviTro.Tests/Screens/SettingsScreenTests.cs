@@ -223,6 +223,25 @@ public sealed class SettingsScreenTests : IDisposable
     }
 
     [Fact]
+    public async Task An_automatic_backup_is_taken_at_start_only_once_the_chosen_period_has_passed()
+    {
+        var vm = await OpenAsync();
+        Assert.Equal("daily", vm.SelectedBackupFreq?.Key);
+        vm.SelectedBackupFreq = vm.BackupFreqOptions.Single(o => o.Key == "weekly");
+        Assert.Equal("weekly", (await OpenAsync()).SelectedBackupFreq?.Key);
+
+        // The newest automatic snapshot is three days old: a weekly one is not due, a daily one is.
+        File.WriteAllText(Path.Combine(_dir, "backups", $"auto-{DateTimeOffset.UtcNow.AddDays(-3):yyyyMMdd-HHmm}.db"), "");
+        var backups = _sp.GetRequiredService<IBackupService>();
+        await App.BackupIfDueAsync(_sp.CreateScope().ServiceProvider);
+        Assert.Single(await backups.ListAsync());
+
+        vm.SelectedBackupFreq = vm.BackupFreqOptions.Single(o => o.Key == "daily");
+        await App.BackupIfDueAsync(_sp.CreateScope().ServiceProvider);
+        Assert.Equal(2, (await backups.ListAsync()).Count(s => !s.Manual));
+    }
+
+    [Fact]
     public async Task The_view_shows_the_screen_from_the_shell_template()
     {
         var vm = await OpenAsync();
