@@ -43,6 +43,8 @@ public static partial class DesktopServices
         services.AddSingleton<FileDialogs>();
         services.AddSingleton<IFileOpenService>(sp => sp.GetRequiredService<FileDialogs>());
         services.AddSingleton<IFileSaveService>(sp => sp.GetRequiredService<FileDialogs>());
+        // App updates from the Velopack feed named by PELVITRO_UPDATE_URL.
+        services.AddSingleton<IUpdateService>(_ => new VelopackUpdateService(Environment.GetEnvironmentVariable(VelopackUpdateService.FeedVariable)));
         // The signed-in user: audit entries and invoices name them.
         services.AddSingleton<AuditActor>();
         services.AddSingleton<CurrentUser>();

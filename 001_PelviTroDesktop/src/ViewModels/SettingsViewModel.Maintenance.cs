@@ -5,7 +5,7 @@ using PelviTro.Shared.Contracts;
 
 namespace PelviTro.Desktop.ViewModels;
 
-/// <summary>The settings screen's test email and automatic backup frequency.</summary>
+/// <summary>The settings screen's test email, automatic backup frequency and app updates.</summary>
 public partial class SettingsViewModel
 {
     // ---- Messaging: test email ---------------------------------------------
@@ -23,11 +23,12 @@ public partial class SettingsViewModel
 
     // ---- Data: automatic backup ----------------------------------------------
 
-    /// <summary>Shows the saved backup frequency.</summary>
+    /// <summary>Shows the saved backup frequency and whether updates can be checked.</summary>
     private async Task LoadMaintenanceAsync()
     {
         var frequency = (await _settings.GetPrefsAsync()).BackupFrequency;
         SelectedBackupFreq = BackupFreqOptions.FirstOrDefault(o => o.Key == frequency) ?? BackupFreqOptions[0];
+        if (_updates is not { IsConfigured: true }) UpdateStatus = _loc["Upd.notConfigured"];
     }
 
     /// <summary>A frequency the user picks is saved at once.</summary>
@@ -35,5 +36,38 @@ public partial class SettingsViewModel
     {
         if (_prefsLoading || value is null) return;
         _ = TryAsync(() => _settings.SavePrefsAsync(new ClinicPrefs(value.Key)), m => BackupStatus = m, "Settings.saved");
+    }
+
+    // ---- App updates -----------------------------------------------------------
+
+    [RelayCommand]
+    private async Task CheckForUpdatesAsync()
+    {
+        if (_updates is not { IsConfigured: true }) { UpdateStatus = _loc["Upd.notConfigured"]; return; }
+        UpdateBusy = true; UpdateReady = false;
+        UpdateStatus = _loc["Upd.checking"];
+        try
+        {
+            var result = await _updates.CheckForUpdatesAsync();
+            UpdateReady = result.AvailableVersion is not null;
+            UpdateStatus = UpdateReady ? string.Format(_loc["Upd.available"], result.AvailableVersion) : _loc["Upd.upToDate"];
+        }
+        catch (Exception ex) { UpdateStatus = string.Format(_loc["Upd.failed"], ex.Message); }
+        finally { UpdateBusy = false; }
+    }
+
+    /// <summary>Downloads the newer build; the program then restarts into it.</summary>
+    [RelayCommand]
+    private async Task ApplyUpdateAsync()
+    {
+        if (_updates is not { IsConfigured: true }) { UpdateStatus = _loc["Upd.notConfigured"]; return; }
+        UpdateBusy = true;
+        UpdateStatus = _loc["Upd.applying"];
+        try
+        {
+            if (!await _updates.DownloadAndApplyAsync()) { UpdateReady = false; UpdateStatus = _loc["Upd.upToDate"]; }
+        }
+        catch (Exception ex) { UpdateStatus = string.Format(_loc["Upd.failed"], ex.Message); }
+        finally { UpdateBusy = false; }
     }
 }

@@ -186,7 +186,7 @@ public partial class SettingsViewModel : ViewModelBase
     // ---- Updates (Velopack) ---------------------------------------------
     /// <summary>Busy flag for [Check for updates].</summary>
     [ObservableProperty] private bool _updateBusy;
-    /// <summary>A downloaded build awaits restart (update-ready line + [Update now]).</summary>
+    /// <summary>The feed holds a newer build ([Download &amp; restart] is shown).</summary>
     [ObservableProperty] private bool _updateReady;
 
     // ---- License ---------------------------------------------------------

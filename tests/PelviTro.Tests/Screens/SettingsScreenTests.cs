@@ -242,6 +242,16 @@ public sealed class SettingsScreenTests : IDisposable
     }
 
     [Fact]
+    public async Task Without_an_update_feed_the_screen_says_updates_are_not_configured()
+    {
+        Assert.False(_sp.GetRequiredService<IUpdateService>().IsConfigured);
+        var vm = await OpenAsync();
+        Assert.Equal(Loc["Upd.notConfigured"], vm.UpdateStatus);
+        await vm.CheckForUpdatesCommand.ExecuteAsync(null);
+        Assert.Equal(Loc["Upd.notConfigured"], vm.UpdateStatus);
+    }
+
+    [Fact]
     public async Task The_view_shows_the_screen_from_the_shell_template()
     {
         var vm = await OpenAsync();
