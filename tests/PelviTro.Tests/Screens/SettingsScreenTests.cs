@@ -11,6 +11,7 @@ using PelviTro.Desktop.Views;
 using PelviTro.Infrastructure.Persistence;
 using PelviTro.Shared.Contracts;
 using PelviTro.Tests.Desktop;
+using PelviTro.Tests.Messaging;
 using Xunit;
 
 namespace PelviTro.Tests.Screens;
@@ -203,6 +204,51 @@ public sealed class SettingsScreenTests : IDisposable
         Assert.Equal(Loc["Lic.keygen.err.generic"], vm.LicMessage);
         Assert.Equal(LicenseStatus.Unlicensed, _sp.GetRequiredService<LicenseStateHolder>().Status);
         Assert.Null(await _sp.CreateScope().ServiceProvider.GetRequiredService<IClinicSettingsService>().GetLicenseBlobAsync());
+    }
+
+    [Fact]
+    public async Task The_test_email_reaches_the_SMTP_server_through_the_saved_provider()
+    {
+        using var smtp = MessagingTests.SmtpSink.Start();
+        var vm = await OpenAsync();
+        (vm.SmtpEnabled, vm.SmtpHost, vm.SmtpPort, vm.SmtpUseTls, vm.SmtpFrom) = (true, "127.0.0.1", smtp.Port.ToString(), false, "clinic@example.com");
+        await vm.SaveCommsCommand.ExecuteAsync(null);
+        await vm.SendTestEmailCommand.ExecuteAsync(null);
+        Assert.Equal(Loc["Settings.msg.testNoAddr"], vm.CommsStatus);
+
+        vm.SmtpTestRecipient = "owner@example.com";
+        await vm.SendTestEmailCommand.ExecuteAsync(null);
+        Assert.Equal(string.Format(Loc["Settings.msg.testOk"], "owner@example.com"), vm.CommsStatus);
+        Assert.Contains("X-RcptTo: owner@example.com", smtp.WaitForMessage());
+    }
+
+    [Fact]
+    public async Task An_automatic_backup_is_taken_at_start_only_once_the_chosen_period_has_passed()
+    {
+        var vm = await OpenAsync();
+        Assert.Equal("daily", vm.SelectedBackupFreq?.Key);
+        vm.SelectedBackupFreq = vm.BackupFreqOptions.Single(o => o.Key == "weekly");
+        Assert.Equal("weekly", (await OpenAsync()).SelectedBackupFreq?.Key);
+
+        // The newest automatic snapshot is three days old: a weekly one is not due, a daily one is.
+        File.WriteAllText(Path.Combine(_dir, "backups", $"auto-{DateTimeOffset.UtcNow.AddDays(-3):yyyyMMdd-HHmm}.db"), "");
+        var backups = _sp.GetRequiredService<IBackupService>();
+        await App.BackupIfDueAsync(_sp.CreateScope().ServiceProvider);
+        Assert.Single(await backups.ListAsync());
+
+        vm.SelectedBackupFreq = vm.BackupFreqOptions.Single(o => o.Key == "daily");
+        await App.BackupIfDueAsync(_sp.CreateScope().ServiceProvider);
+        Assert.Equal(2, (await backups.ListAsync()).Count(s => !s.Manual));
+    }
+
+    [Fact]
+    public async Task Without_an_update_feed_the_screen_says_updates_are_not_configured()
+    {
+        Assert.False(_sp.GetRequiredService<IUpdateService>().IsConfigured);
+        var vm = await OpenAsync();
+        Assert.Equal(Loc["Upd.notConfigured"], vm.UpdateStatus);
+        await vm.CheckForUpdatesCommand.ExecuteAsync(null);
+        Assert.Equal(Loc["Upd.notConfigured"], vm.UpdateStatus);
     }
 
     [Fact]
