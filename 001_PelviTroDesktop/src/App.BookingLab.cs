@@ -9,7 +9,7 @@ namespace PelviTro.Desktop;
 public partial class App
 {
     /// <summary>
-    /// The "today" row's screen: the booking form (the row's own day board is not in the build).
+    /// The "today" row's screen: the booking form (the program has no day board).
     /// Saving or cancelling calls <paramref name="reopen"/>, which opens a fresh form.
     /// </summary>
     internal static BookAppointmentViewModel CreateBooking(IServiceProvider services, Action reopen, BookingPrefill? prefill = null)
@@ -30,7 +30,7 @@ public partial class App
     }
 
     /// <summary>
-    /// The "lab" row's screen: the new lab case form (the row's own case board is not in the build).
+    /// The "lab" row's screen: the new lab case form (the program has no case board).
     /// Saving or cancelling calls <paramref name="reopen"/>, which opens a fresh form.
     /// </summary>
     internal static LabCaseFormViewModel CreateLabCaseForm(IServiceProvider services, Action reopen)

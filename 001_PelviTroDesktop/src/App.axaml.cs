@@ -109,7 +109,7 @@ public partial class App : Avalonia.Application
 
     /// <summary>
     /// The screen a nav row opens, from the session's services; null (the placeholder screen) where
-    /// the row's screen is not in the build yet.
+    /// the row has no screen of its own.
     /// </summary>
     private object? CreateScreen(NavItemViewModel item)
     {
@@ -142,11 +142,11 @@ public partial class App : Avalonia.Application
         return screen;
     }
 
-    /// <summary>The audit log (not loaded yet).</summary>
+    /// <summary>The audit log, unloaded: the caller loads it.</summary>
     internal static AuditViewModel CreateAudit(IServiceProvider services) =>
         new(services.GetRequiredService<IAuditQueries>(), services.GetRequiredService<ILocalizationService>());
 
-    /// <summary>The notification inbox (not loaded yet); a row with a patient opens the profile, whose back returns here.</summary>
+    /// <summary>The notification inbox, unloaded: the caller loads it; a row with a patient opens the profile, whose back returns here.</summary>
     internal static NotificationsViewModel CreateNotifications(IServiceProvider services, ShellViewModel shell)
     {
         NotificationsViewModel? inbox = null;
@@ -185,7 +185,7 @@ public partial class App : Avalonia.Application
 
     private SettingsViewModel OpenSettings()
     {
-        // No shell part follows module switches yet, so nothing needs telling.
+        // No shell part follows module switches, so nothing needs telling.
         var vm = CreateSettings(Services, () => { });
         vm.LoadCommand.Execute(null);
         return vm;

@@ -22,7 +22,7 @@ public interface IClinicSettingsService
     Task<string?> GetLicenseBlobAsync(CancellationToken ct = default);
     Task SaveLicenseBlobAsync(string blob, CancellationToken ct = default);
 
-    // Named bank accounts (#39) for bank-transfer reconciliation
+    // Named bank accounts for bank-transfer reconciliation
 
     /// <summary>The clinic's 0..N named bank accounts for the Settings → Billing list.</summary>
     Task<IReadOnlyList<ClinicBankAccountData>> ListBankAccountsAsync(CancellationToken ct = default);

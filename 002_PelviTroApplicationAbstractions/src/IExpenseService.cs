@@ -11,7 +11,7 @@ public interface IExpenseService
 {
     /// <summary>
     /// Records an itemised expense in the caller's clinic. <paramref name="method"/> (Bar /
-    /// EC-Karte / Überweisung) attributes the outflow to the correct cash-or-bank pool (#39);
+    /// EC-Karte / Überweisung) attributes the outflow to the correct cash-or-bank pool;
     /// defaults to <see cref="PaymentMethod.Cash"/>.
     /// </summary>
     Task<Guid> RecordAsync(DateOnly date, ExpenseCategory category, string description, decimal amount,

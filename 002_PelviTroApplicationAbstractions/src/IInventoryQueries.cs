@@ -13,7 +13,7 @@ public interface IInventoryQueries
     /// </summary>
     Task<IReadOnlyList<MaterialListItem>> ListAsync(Guid? locationId = null, CancellationToken cancellationToken = default);
 
-    /// <summary>The current month's COGS (#41): the INFLOW price of a consumption — the buy
+    /// <summary>The current month's COGS: the INFLOW price of a consumption — the buy
     /// price of the lot(s) CONSTITUTING the outflow, summed.
     /// </summary>
     Task<decimal> MonthCogsAsync(DateOnly anchor, Guid? locationId = null, CancellationToken cancellationToken = default);

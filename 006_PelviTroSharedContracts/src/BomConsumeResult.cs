@@ -2,7 +2,7 @@ namespace PelviTro.Shared.Contracts;
 
 /// <summary>
 /// Result of deducting a service record's BOM from stock (<see cref="PelviTro.Shared.Contracts.IPatientRepository.ConsumeBomOnCompleteAsync"/>) —
-/// the C1 consume-on-complete guard. Slice 4.6 (phase-2a C1).
+/// the consume-on-complete guard.
 /// </summary>
 /// <remarks>
 /// <para>

@@ -4,6 +4,6 @@ namespace PelviTro.Shared.Contracts;
 /// A service line for BOM costing. Carries the service id and how many of that service will be
 /// performed — the BOM is scaled by this so the preview's totals match what the consume-on-complete
 /// guard will actually deduct. One entry per patient service record (the repository aggregates the
-/// cost across records). Slice 4.6 (phase-2a C1).
+/// cost across records).
 /// </summary>
 public sealed record BomServiceQty(Guid ServiceCatalogItemId, int Qty);

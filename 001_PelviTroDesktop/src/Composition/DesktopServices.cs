@@ -47,7 +47,7 @@ public static partial class DesktopServices
         services.AddSingleton<AuditActor>();
         services.AddSingleton<CurrentUser>();
 
-        // Infrastructure that compiles today.
+        // Infrastructure: transports, licence signing and checking, passwords.
         services.AddSingleton<IHttpMessageTransport>(_ => new HttpMessageTransport());
         services.AddSingleton<ISmtpTransport, SystemNetSmtpTransport>();
         services.AddSingleton<ILicenseSigningKey>(_ => new EnvLicenseSigningKey());
@@ -61,7 +61,7 @@ public static partial class DesktopServices
     }
 
     /// <summary>
-    /// The runtime classes of issue 5 (DesktopServices.Runtime.cs): setup, sign-in, accounts,
+    /// The runtime classes (DesktopServices.Runtime.cs): setup, sign-in, accounts,
     /// clinic settings and state, read-only mode, secrets.
     /// </summary>
     static partial void RegisterRuntime(IServiceCollection services);
@@ -83,7 +83,7 @@ public static partial class DesktopServices
     }
 
     /// <summary>
-    /// The Ef* services of 005 in the build, with the arguments their constructors take. Optional
+    /// The Ef* services of 005, with the arguments their constructors take. Optional
     /// arguments left unregistered (IPatientMergeService, ICommsService, ...) keep their defaults.
     /// </summary>
     private static void RegisterApplicationServices(IServiceCollection services)

@@ -53,8 +53,7 @@ public partial class NotificationsViewModel : ObservableObject, IRefreshable
     /// </summary>
     public async Task RefreshAsync()
     {
-        // Full inbox; the live count comes from the same rows. (The bell's today popup lists have
-        // no source in this build.)
+        // Full inbox; the live count comes from the same rows.
         var rows = await notificationBell.ListAsync(DateOnly.FromDateTime(DateTime.Now));
         NewCountText = string.Format(LocalizationService.Instance["Ntf.new"], rows.Count(r => r.IsUnread && !allRead));
         Groups.Clear();

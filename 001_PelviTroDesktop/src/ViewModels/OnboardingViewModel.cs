@@ -52,7 +52,7 @@ public partial class OnboardingViewModel : ObservableObject
     [ObservableProperty] private string? loginError;
     [ObservableProperty] private string finishLabel = "Done — go to Home";
 
-    /// <summary>No tax registration step anymore — tax is set up later. Kept for bindings; always false.</summary>
+    /// <summary>The wizard has no tax registration step: tax is set up afterwards. Kept for bindings; always false.</summary>
     public bool IsTaxNone => false;
 
     /// <summary>A clinic name is required to advance past Step 1.</summary>

@@ -2,7 +2,7 @@ using PelviTro.Desktop.Localization;
 
 namespace PelviTro.Desktop.ViewModels;
 
-/// <summary>Stub view for screens not yet implemented.</summary>
+/// <summary>Placeholder page for a row that has no screen of its own.</summary>
 public sealed class PlaceholderScreenViewModel : ViewModelBase
 {
     private readonly ILocalizationService _loc;

@@ -22,7 +22,7 @@ public partial class SettingsViewModel : ViewModelBase
     [ObservableProperty]
     private string whatsAppStatus = "";
 
-    // ISSUE #60: User Management & Access block.
+    // User Management & Access block.
     [ObservableProperty]
     private string roleEditorName = "";
     [ObservableProperty]
@@ -47,7 +47,7 @@ public partial class SettingsViewModel : ViewModelBase
     /// </summary>
     partial void OnSelectedCloneChanged(RoleOption? value) => CloneFromCommand.NotifyCanExecuteChanged();
 
-    // ISSUE #14: Service Catalog block.
+    // Service Catalog block.
     [ObservableProperty]
     private string catalogSearch = "";
 
@@ -61,7 +61,7 @@ public partial class SettingsViewModel : ViewModelBase
     /// </summary>
     partial void OnCatalogDeptIndexChanged(int value) => RefreshServiceCatalog();
 
-    // ISSUE #14: service ADD/EDIT inline form.
+    // Service ADD/EDIT inline form.
     [ObservableProperty] private string newServiceName = "";
     [ObservableProperty] private string newServiceCode = "";
     /// <summary>
@@ -72,8 +72,8 @@ public partial class SettingsViewModel : ViewModelBase
     [ObservableProperty] private int newServiceTaxIndex = 3;
     [ObservableProperty] private string newServiceDuration = "";
 
-    // ISSUE #14: edit-mode state. EditingServiceId non-null means the form is editing an existing row.
-    // ISSUE #13: inline bank-account add form.
+    // Edit-mode state. EditingServiceId non-null means the form is editing an existing row.
+    // Inline bank-account add form.
     [ObservableProperty]
     private string bankLabel = "";
 

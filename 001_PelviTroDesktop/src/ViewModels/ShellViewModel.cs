@@ -85,7 +85,7 @@ public partial class ShellViewModel : ObservableObject
     public string UserDisplayName => _user.DisplayName;
     public string RoleLabel => _loc[$"Role.{_user.RoleKey}"];
 
-    /// <summary>Opens the row's screen, or the placeholder screen where none is built yet.</summary>
+    /// <summary>Opens the row's screen, or the placeholder screen where the row has none.</summary>
     public void Navigate(NavItemViewModel item)
     {
         // The gate keeps every page closed until the password is changed.

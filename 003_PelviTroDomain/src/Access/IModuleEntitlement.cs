@@ -3,7 +3,7 @@ namespace PelviTro.Domain.Access;
 /// <summary>
 /// The dashboard's module-entitlement simulator — <see cref="IsEntitled"/> is the single place
 /// the disable-switch semantics (entitled AND NOT OverrideDisabled) are applied. Scope is fixed
-/// by the simulated clinic; the parameter stays so switches can be per-clinic later.
+/// by the simulated clinic; the parameter leaves room for per-clinic switches.
 /// </summary>
 public interface IModuleEntitlement
 {

@@ -13,8 +13,8 @@ namespace PelviTro.Domain.Licensing;
 public static class LicenseCodec
 {
     /// <summary>
-    /// The issuer's RSA public key (SPKI PEM) that blobs are checked against. The first commit
-    /// does not hold it, so while it is empty every blob is refused.
+    /// The issuer's RSA public key (SPKI PEM) that blobs are checked against. The program holds
+    /// none, so while it is empty every blob is refused.
     /// </summary>
     private const string IssuerPublicKeyPem = "";
 

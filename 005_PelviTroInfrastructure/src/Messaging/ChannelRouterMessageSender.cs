@@ -9,7 +9,7 @@ namespace PelviTro.Infrastructure.Messaging;
 /// when configured (D-64); WhatsApp routes to the WhatsApp Cloud API when
 /// configured (D-76); an active-but-unconfigured channel (or any other
 /// channel) falls back to recording the send as sent (D-53: no external
-/// provider wired yet — the record still proves the dispatch happened).
+/// provider wired — the record still proves the dispatch happened).
 /// </summary>
 public sealed class ChannelRouterMessageSender : IMessageSender
 {

@@ -53,7 +53,7 @@ public sealed class EfClinicSettingsService(PelviTroDbContext db, ISecretStore s
         await db.SaveChangesAsync(ct);
     }
 
-    /// <summary><see cref="ClinicPrefs"/> carries no values yet, so there is nothing to store.</summary>
+    /// <summary><see cref="ClinicPrefs"/> carries no values, so there is nothing to store.</summary>
     public Task<ClinicPrefs> GetPrefsAsync(CancellationToken ct = default) => Task.FromResult(new ClinicPrefs());
 
     public Task SavePrefsAsync(ClinicPrefs prefs, CancellationToken ct = default) => Task.CompletedTask;

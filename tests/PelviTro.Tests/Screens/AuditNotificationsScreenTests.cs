@@ -12,7 +12,7 @@ using Xunit;
 
 namespace PelviTro.Tests.Screens;
 
-/// <summary>Audit log (job 16) and notifications (job 17), created as App creates them.</summary>
+/// <summary>Audit log and notifications, created as App creates them.</summary>
 public sealed class AuditNotificationsScreenTests : IDisposable
 {
     private readonly TestDb _db = new();

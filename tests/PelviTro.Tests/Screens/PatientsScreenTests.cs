@@ -17,7 +17,7 @@ using Xunit;
 
 namespace PelviTro.Tests.Screens;
 
-/// <summary>Patients list (job 5) and the add / edit form (job 6), created as App creates them.</summary>
+/// <summary>Patients list and the add / edit form, created as App creates them.</summary>
 public sealed class PatientsScreenTests : IDisposable
 {
     private sealed class CsvPick(string csv) : IFileOpenService
