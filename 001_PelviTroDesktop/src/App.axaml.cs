@@ -12,8 +12,6 @@ using PelviTro.Desktop.ViewModels;
 using PelviTro.Desktop.Views;
 using PelviTro.Domain.Access;
 using PelviTro.Domain.Identity;
-using PelviTro.Domain.Access;
-using PelviTro.Domain.Identity;
 using PelviTro.Infrastructure.Persistence;
 using PelviTro.Shared.Contracts;
 
