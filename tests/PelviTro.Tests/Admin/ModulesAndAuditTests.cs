@@ -1,8 +1,5 @@
-using System.Text.Json;
 using PelviTro.Application.Abstractions;
 using PelviTro.Domain.Access;
-using PelviTro.Domain.Patients;
-using PelviTro.Domain.Scheduling;
 using PelviTro.Domain.Tenancy;
 using PelviTro.Infrastructure.Persistence;
 using PelviTro.Shared.Contracts;
@@ -84,30 +81,5 @@ public class ModulesAndAuditTests
         Assert.Equal((2, "Mira"), (auth.Total, auth.Items[0].Actor));
         Assert.Equal("gdpr.export", (await queries.PagedAsync(0, 10, "clinical")).Items.Single().Action);
         Assert.Equal("gdpr.export", (await queries.RecentAsync(1)).Single().Action);
-    }
-
-    [Fact]
-    public async Task A_gdpr_export_of_one_patient_holds_that_patients_records_only()
-    {
-        using var t = new TestDb();
-        t.Clinic.CurrentClinicId = Guid.NewGuid();
-        using var db = t.Open();
-        var arta = new Patient { Code = "P-1", FirstName = "Arta", LastName = "Gashi", Phone = "044111222" };
-        var blerim = new Patient { Code = "P-2", FirstName = "Blerim", LastName = "Krasniqi", Phone = "044333444" };
-        db.Patients.AddRange(arta, blerim);
-        db.Appointments.AddRange(
-            new Appointment { PatientId = arta.Id, Start = AdminKit.Now, DurationMinutes = 30, Reason = "check-up" },
-            new Appointment { PatientId = blerim.Id, Start = AdminKit.Now, DurationMinutes = 45, Reason = "extraction" });
-        db.SaveChanges();
-
-        var json = await new EfGdprService(db, AdminKit.Audit(db)).ExportJsonAsync(arta.Id);
-
-        using var doc = JsonDocument.Parse(json);
-        var root = doc.RootElement;
-        Assert.Equal(arta.Id.ToString(), root.GetProperty("subject").GetString());
-        Assert.Equal("Gashi", root.GetProperty("patients").EnumerateArray().Single().GetProperty("LastName").GetString());
-        Assert.Equal("check-up", root.GetProperty("appointments").EnumerateArray().Single().GetProperty("Reason").GetString());
-        Assert.DoesNotContain("Krasniqi", json);
-        Assert.DoesNotContain("extraction", json);
     }
 }

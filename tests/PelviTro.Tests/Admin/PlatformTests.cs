@@ -37,29 +37,6 @@ public class PlatformTests
     }
 
     [Fact]
-    public async Task A_tenant_is_created_on_trial_extended_suspended_reactivated_and_moved_to_another_plan()
-    {
-        using var p = new Platform();
-        var r = await p.TrialAsync();
-        await p.Service.ExtendTrialAsync(r.TenantId, 10);
-        await p.Service.SetStatusAsync([r.TenantId], TenantStatus.Suspended, "unpaid");
-        Assert.Equal(TenantStatus.Suspended, (await new EfTenantGate(p.Db).CheckClinicAsync(r.ClinicId)).Status);
-        await p.Service.SetStatusAsync([r.TenantId], TenantStatus.Active);
-        await p.Service.ChangePlanAsync(r.TenantId, "clinic");
-
-        using var db = p.T.Open();
-        var d = await new EfPlatformQueries(db).TenantDetailAsync(r.TenantId);
-        Assert.Equal((TenantStatus.Active, new DateOnly(2026, 3, 26), null, "Drin Kolaj", 1),
-            (d.Status, d.TrialEndsOn, d.SuspendReason, d.OwnerName, d.UserCount));
-        Assert.Equal(["clinic", "solo"], d.Subscriptions.Select(s => s.PlanKey));
-        var metrics = await new EfPlatformQueries(db).MetricsAsync();
-        Assert.Equal((99m, 1, 1), (metrics.Mrr, metrics.Active, metrics.Total));
-        Assert.True(p.Hasher.Verify(r.TempPassword, db.Users.IgnoreQueryFilters().Single(u => u.Username == r.AdminUsername).PasswordHash));
-        Assert.Equal(["tenant.created", "tenant.trial-extended", "tenant.suspend", "tenant.activate", "tenant.plan-changed"],
-            (await new EfPlatformAudit(db, p.Clock).ReadRecentAsync(tenantId: r.TenantId)).Select(a => a.Action).Reverse());
-    }
-
-    [Fact]
     public async Task Platform_rules_refuse_unknown_plans_repeat_plans_and_trial_extensions_off_trial()
     {
         using var p = new Platform();

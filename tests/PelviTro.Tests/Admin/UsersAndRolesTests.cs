@@ -7,30 +7,6 @@ namespace PelviTro.Tests.Admin;
 public class UsersAndRolesTests
 {
     [Fact]
-    public async Task A_user_is_added_with_a_role_moved_to_another_and_deactivated()
-    {
-        using var t = new TestDb();
-        t.Clinic.CurrentClinicId = Guid.NewGuid();
-        using var db = t.Open();
-        var hasher = new Pbkdf2PasswordHasher();
-        var users = new EfUserManagementService(db, hasher, AdminKit.Audit(db));
-
-        var password = await users.AddAsync("Dr. Arta Gashi", " arta ", "dentist");
-        var id = (await new EfUserQueries(db).ListAsync()).Single().Id;
-        await users.SetRoleAsync(id, "nurse");
-        var branch = await new EfLocationService(db).AddAsync("Prishtina", null, 3, null);
-        await users.SetHomeLocationAsync(id, branch);
-        await users.SetActiveAsync(id, false);
-
-        using var check = t.Open();
-        var row = (await new EfUserQueries(check).ListAsync()).Single();
-        Assert.Equal(("arta", "nurse", false), (row.Username, row.RoleKey, row.IsActive));
-        Assert.Equal(branch, await new EfUserQueries(check).HomeLocationAsync(id));
-        Assert.True(hasher.Verify(password, check.Users.Single().PasswordHash));
-        Assert.Equal(["user.created", "user.deactivated", "user.role-changed"], check.AuditLog.Select(a => a.Action).Order());
-    }
-
-    [Fact]
     public async Task A_reset_password_replaces_the_old_one_and_an_unknown_user_is_refused()
     {
         using var t = new TestDb();

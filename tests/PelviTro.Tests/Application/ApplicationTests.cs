@@ -16,15 +16,6 @@ public class ImportParserTests
     }
 
     [Fact]
-    public void MaterialCsv_FieldsLandUnderTheirHeaders_BadRowsAreNotImported()
-    {
-        var rows = MaterialCsvParser.Parse(
-            "sku,name,unit,qty,reorderLevel,cost\r\nGL-1,\"Gloves, nitrile\",box,12,5,3.50\r\nNO-NAME,,box,1,1,1\r\nX-2,Burs,pcs,lots,1,1\r\n");
-
-        Assert.Equal([new MaterialCsvRow("GL-1", "Gloves, nitrile", "box", 12m, 5m, 3.50m)], rows);
-    }
-
-    [Fact]
     public void PatientCsv_FieldsLandUnderTheirHeaders_BadRowsAreNotImported()
     {
         var rows = PatientCsvParser.Parse(

@@ -13,47 +13,30 @@ namespace PelviTro.Tests.Clinical;
 public class ClinicalRecordsTests
 {
     [Fact]
-    public async Task Chart_entries_read_back_in_sequence_and_a_visit_draft_survives_a_reload()
+    public async Task A_completed_visit_is_listed_and_reopening_voids_the_latest_invoice()
     {
         using var t = Clinic.Db();
-        Guid p;
-        using (var db = t.Open())
-        {
-            p = await Clinic.PatientAsync(db, "Dua", "Lipa");
-            var chart = new EfChartRepository(db);
-            await chart.AppendAsync(new ToothChartEntry("36", ToothCondition.Filling, ChartLayer.Completed, ToothSurface.Occlusal, DateTimeOffset.UtcNow, 2) { PatientId = p });
-            await chart.AppendAsync(new ToothChartEntry("11", ToothCondition.Caries, ChartLayer.Existing, ToothSurface.Mesial, DateTimeOffset.UtcNow, 1) { PatientId = p });
-            var drafts = new EfVisitDraftService(db, TimeProvider.System);
-            await drafts.SaveAsync(p, new VisitDraftData("Dhimbje 36", [new("Konsultë", 20m, 1, 0)], 7, "{\"36\":1}", DiscountKind.Amount, 5m));
-            await drafts.SaveAsync(p, new VisitDraftData("Dhimbje 36, mbushje", [new("Konsultë", 20m, 1, 0), new("Mbushje", 35m, 1, 0, "36")], 99, "{\"36\":2}", DiscountKind.Percent, 10m));
-        }
+        using var db = t.Open();
+        var p = await Clinic.PatientAsync(db, "Dua", "Lipa");
+        var drafts = new EfVisitDraftService(db, TimeProvider.System);
+        await drafts.SaveAsync(p, new VisitDraftData("Dhimbje 36", [new("Konsultë", 20m, 1, 0)], 7, null, DiscountKind.Amount, 0m));
+        Assert.Equal(await drafts.EnsureOpenAsync(p), await drafts.EnsureOpenAsync(p));
 
-        using (var db = t.Open())
-        {
-            var entries = await new EfChartRepository(db).GetForPatientAsync(p);
-            Assert.Equal([("11", ToothCondition.Caries), ("36", ToothCondition.Filling)], entries.Select(e => (e.Fdi, e.Condition)));
-            var drafts = new EfVisitDraftService(db, TimeProvider.System);
-            var open = (await drafts.GetOpenAsync(p))!;
-            Assert.Equal(("Dhimbje 36, mbushje", 2, 7L, "{\"36\":2}", DiscountKind.Percent, 10m),
-                (open.Notes, open.Cart.Count, open.BaselineSeq, open.PerioJson, open.DiscountKind, open.DiscountValue));
-            Assert.Equal(await drafts.EnsureOpenAsync(p), await drafts.EnsureOpenAsync(p));
+        await drafts.CompleteAsync(p, Guid.NewGuid());
+        Assert.Null(await drafts.GetOpenAsync(p));
+        Assert.Equal("Dhimbje 36", Assert.Single(await drafts.ListCompletedAsync(p)).Notes);
+        Assert.NotNull(db.Patients.Single(x => x.Id == p).LastVisit);
 
-            await drafts.CompleteAsync(p, Guid.NewGuid());
-            Assert.Null(await drafts.GetOpenAsync(p));
-            Assert.Equal("Dhimbje 36, mbushje", Assert.Single(await drafts.ListCompletedAsync(p)).Notes);
-            Assert.NotNull(db.Patients.Single(x => x.Id == p).LastVisit);
-
-            // Reopen takes the most recent completed visit and voids its invoice.
-            var invoices = new VoidRecorder();
-            drafts = new EfVisitDraftService(db, TimeProvider.System, invoices);
-            var latest = Guid.NewGuid();
-            await drafts.EnsureOpenAsync(p);
-            await Task.Delay(5);
-            await drafts.CompleteAsync(p, latest);
-            await drafts.ReopenAsync(p);
-            Assert.Equal(latest, Assert.Single(invoices.Voided));
-            Assert.NotNull(await drafts.GetOpenAsync(p));
-        }
+        // Reopen takes the most recent completed visit and voids its invoice.
+        var invoices = new VoidRecorder();
+        drafts = new EfVisitDraftService(db, TimeProvider.System, invoices);
+        var latest = Guid.NewGuid();
+        await drafts.EnsureOpenAsync(p);
+        await Task.Delay(5);
+        await drafts.CompleteAsync(p, latest);
+        await drafts.ReopenAsync(p);
+        Assert.Equal(latest, Assert.Single(invoices.Voided));
+        Assert.NotNull(await drafts.GetOpenAsync(p));
     }
 
     private sealed class VoidRecorder : IInvoiceService
@@ -64,7 +47,7 @@ public class ClinicalRecordsTests
     }
 
     [Fact]
-    public async Task Perio_exams_are_kept_as_history_and_their_stats_computed()
+    public async Task Perio_exams_are_kept_as_history()
     {
         using var t = Clinic.Db();
         using var db = t.Open();
@@ -75,7 +58,6 @@ public class ClinicalRecordsTests
         await perio.SaveAsync(p, JsonSerializer.Serialize(new PerioSite[] { new(3, true), new(4, false), new(6, false) }), null);
 
         var latest = (await perio.GetLatestAsync(p))!;
-        Assert.Equal(new PerioStats(3, 4.33m, 33.33m, 1), PerioCalculator.Stats(JsonSerializer.Deserialize<PerioSite[]>(latest.Payload)!));
         var history = await perio.HistoryAsync(p);
         Assert.Equal(2, history.Count);
         Assert.Equal(latest.Id, history[0].Id);

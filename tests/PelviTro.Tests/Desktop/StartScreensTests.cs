@@ -93,17 +93,6 @@ public class StartScreensTests
     }
 
     [Fact]
-    public void Only_an_expired_licence_makes_the_program_read_only()
-    {
-        var holder = new LicenseStateHolder();
-        Assert.False(holder.BlocksWrites);
-        holder.Set(new LicenseSnapshot(LicenseStatus.Expired, null, null, null));
-        Assert.True(holder.BlocksWrites);
-        holder.Set(new LicenseSnapshot(LicenseStatus.Grace, null, null, null));
-        Assert.False(holder.BlocksWrites);
-    }
-
-    [Fact]
     public void App_and_the_start_windows_open_with_their_resources()
     {
         HeadlessUi.Run(() =>

@@ -45,6 +45,7 @@ public class StartupTests
                 using var scope = sp.CreateScope();
                 var db = scope.ServiceProvider.GetRequiredService<DbContext>();
                 Assert.Empty(db.Database.GetPendingMigrations());
+                Assert.False(db.Database.HasPendingModelChanges());
                 SchemaGuard.EnsureCompatible(db);
 
                 // A migration this build does not know: the database came from a newer version.

@@ -10,18 +10,6 @@ namespace PelviTro.Tests.Domain;
 
 public class DomainRulesTests
 {
-    [Fact]
-    public void PerioStats_MeanDepthBleedingShareDeepSites_AndEmptyExam()
-    {
-        // 5 mm is below the deep threshold, 6 mm is deep.
-        Assert.Equal(new PerioStats(4, 4.5m, 25m, 1),
-            PerioCalculator.Stats([new(3, true), new(4, false), new(6, false), new(5, false)]));
-        // Decimal division, rounded to two places.
-        Assert.Equal(new PerioStats(3, 4.33m, 33.33m, 1),
-            PerioCalculator.Stats([new(3, true), new(4, false), new(6, false)]));
-        Assert.Equal(new PerioStats(0, 0m, 0m, 0), PerioCalculator.Stats([]));
-    }
-
     [Theory]
     [InlineData("crown after checkup", AppointmentKind.Recall, 45)] // first group wins
     [InlineData("Root canal #36", AppointmentKind.Endo, 75)]

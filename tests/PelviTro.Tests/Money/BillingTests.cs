@@ -85,19 +85,4 @@ public class BillingTests
         Assert.Equal((1, 1), (activity.CreditNotes.Count, activity.Refunds.Count));
         Assert.Empty(await new EfReportingService(w.Db).ArAgingAsync(DateOnly.FromDateTime(MoneyWorld.Today.UtcDateTime)));
     }
-
-    [Fact]
-    public async Task Closed_period_refuses_an_invoice_until_reopened()
-    {
-        using var w = new MoneyWorld();
-        var p = w.Patient("Ana", "Krasniqi");
-        await w.Locks.CloseAsync(2026, 3, "mbyllur");
-        await Assert.ThrowsAsync<InvalidOperationException>(() => w.IssueAsync(p, 10m));
-        await Assert.ThrowsAsync<InvalidOperationException>(() => w.Locks.CloseAsync(2026, 3, null));
-
-        await w.Locks.ReopenAsync(2026, 3);
-        var inv = await w.IssueAsync(p, 10m);
-        // The refused invoice consumed no number.
-        Assert.Equal("INV-PR-2026-0001", inv.Number);
-    }
 }

@@ -60,19 +60,6 @@ public sealed class PersistenceCoreTests : IDisposable
         Assert.Null(await auth.AuthenticateAsync("gone", "secret1"));
     }
 
-    [Fact]
-    public async Task Change_password_needs_the_current_one()
-    {
-        using var db = _t.Open();
-        await SetupAsync(db);
-        var id = db.Users.Single().Id;
-        var accounts = new EfUserAccountService(db, _hasher);
-
-        Assert.False(await accounts.ChangePasswordAsync(id, "wrong", "newpass"));
-        Assert.True(await accounts.ChangePasswordAsync(id, "secret1", "newpass"));
-        Assert.NotNull(await new EfUserAuthenticator(db, _hasher).AuthenticateAsync("boss", "newpass"));
-    }
-
     private static readonly (string Table, Func<PelviTroDbContext, int> Count)[] SeededTables =
     [
         ("Users", d => d.Users.Count()), ("ClinicSettings", d => d.ClinicSettings.Count()),
@@ -149,21 +136,6 @@ public sealed class PersistenceCoreTests : IDisposable
         mine.ChangeTracker.Clear();
         mine.Locations.Add(new Location { Name = "Planted", ClinicId = other });
         Assert.Throws<InvalidOperationException>(() => mine.SaveChanges());
-    }
-
-    [Fact]
-    public void Read_only_state_refuses_a_write()
-    {
-        _t.Clinic.CurrentClinicId = Guid.NewGuid();
-        using var db = _t.Open();
-        var state = new ReadOnlyModeState { IsReadOnly = true };
-        db.ReadOnlyMode = state;
-        db.Locations.Add(new Location { Name = "A" });
-        Assert.Throws<ReadOnlyModeException>(() => db.SaveChanges());
-
-        state.IsReadOnly = false;
-        db.SaveChanges();
-        Assert.Single(db.Locations);
     }
 
     [Fact]

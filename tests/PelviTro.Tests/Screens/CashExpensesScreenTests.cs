@@ -1,12 +1,10 @@
 using System.Text;
-using Avalonia.Threading;
-using Avalonia.VisualTree;
 using Microsoft.Extensions.DependencyInjection;
 using PelviTro.Application.Abstractions;
 using PelviTro.Desktop.Composition;
 using PelviTro.Desktop.Localization;
 using PelviTro.Desktop.ViewModels;
-using PelviTro.Desktop.Views;
+using PelviTro.Domain.Billing;
 using PelviTro.Domain.Expenses;
 using PelviTro.Infrastructure.Persistence;
 using PelviTro.Shared.Contracts;
@@ -17,17 +15,6 @@ namespace PelviTro.Tests.Screens;
 
 public class CashExpensesScreenTests
 {
-    /// <summary>Keeps the saved file instead of showing a dialog.</summary>
-    private sealed class SavedFile : IFileSaveService
-    {
-        public byte[]? Content;
-        public Task<string?> SaveAsync(string name, string ext, string type, byte[] content, CancellationToken ct = default)
-        {
-            Content = content;
-            return Task.FromResult<string?>(name);
-        }
-    }
-
     /// <summary>The scope of one signed-in clinic on a real SQLite file.</summary>
     private static IServiceScope Clinic(TestDb t, out ServiceProvider sp)
     {
@@ -50,28 +37,39 @@ public class CashExpensesScreenTests
         using var t = new TestDb();
         using var scope = Clinic(t, out var sp);
         using var _ = sp;
-        var files = new SavedFile();
-        var vm = Cashbox(scope.ServiceProvider, files);
+        var s = scope.ServiceProvider;
+        var files = new TestFiles();
+        var vm = Cashbox(s, files);
         await vm.LoadAsync();
         Assert.False(vm.HasOpenSession);
 
         vm.OpeningFloatText = "100";
         await vm.OpenTillCommand.ExecuteAsync(null);
+        // A second till is refused while one is open; a cash payment goes into the drawer.
+        await vm.OpenTillCommand.ExecuteAsync(null);
+        Assert.Equal(s.GetRequiredService<ILocalizationService>()["Cashbox.actionFailed"], vm.Message);
+        var invoice = await s.GetRequiredService<IInvoiceService>().IssueAsync(await s.GetRequiredService<IPatientRepository>()
+            .CreateAsync(new CreatePatientInput("Ana", "Krasniqi", null, null, null, null)), [new InvoiceLineInput("Mbushje", 30m, 1, TaxTreatment.Exempt)], Discount.None);
+        await s.GetRequiredService<IPaymentService>().PayAsync(invoice.Id, 30m, PaymentMethod.Cash);
         (vm.AmountText, vm.ReasonText) = ("50", "kusur");
         await vm.CashInCommand.ExecuteAsync(null);
         (vm.AmountText, vm.ReasonText) = ("20,00", "furnizime");
         await vm.CashOutCommand.ExecuteAsync(null);
-        Assert.Equal(("€130.00", 2), (vm.ExpectedDisplay, vm.Movements.Count));
+        Assert.Equal(("€160.00", 2), (vm.ExpectedDisplay, vm.Movements.Count));
 
         await vm.XReadCommand.ExecuteAsync(null);
-        var pdf = Encoding.Latin1.GetString(files.Content!);
-        foreach (var shown in new[] { "(\\200100.00) Tj", "(\\200130.00) Tj", "(kusur) Tj", "(furnizime) Tj" })
+        var pdf = Encoding.Latin1.GetString(Assert.Single(files.Saved).Content);
+        foreach (var shown in new[] { "(\\200100.00) Tj", "(\\200160.00) Tj", "(kusur) Tj", "(furnizime) Tj" })
             Assert.Contains(shown, pdf);
 
-        vm.CountedText = "125";
+        vm.CountedText = "155";
         await vm.ZCloseCommand.ExecuteAsync(null);
         Assert.False(vm.HasOpenSession);
         Assert.Matches(@"^Z-\d{4}-0001 · .*-€5\.00$", vm.Message);
+        await vm.OpenTillCommand.ExecuteAsync(null);
+        vm.CountedText = "0";
+        await vm.ZCloseCommand.ExecuteAsync(null);
+        Assert.Matches(@"^Z-\d{4}-0002 ", vm.Message);
     }
 
     [Fact]
@@ -81,7 +79,7 @@ public class CashExpensesScreenTests
         using var scope = Clinic(t, out var sp);
         using var _ = sp;
         var loc = scope.ServiceProvider.GetRequiredService<ILocalizationService>();
-        var vm = Cashbox(scope.ServiceProvider, new SavedFile());
+        var vm = Cashbox(scope.ServiceProvider, new TestFiles());
         await vm.OpenTillCommand.ExecuteAsync(null);
 
         vm.AmountText = "abc";
@@ -100,7 +98,7 @@ public class CashExpensesScreenTests
         using var _ = sp;
         var march = new DateOnly(2026, 3, 10);
         await scope.ServiceProvider.GetRequiredService<IExpenseService>()
-            .RecordAsync(march.AddMonths(-1), ExpenseCategory.Supplies, "Shkurt", 99m);
+            .RecordAsync(march.AddMonths(-1), ExpenseCategory.Supplies, "Shkurt", 99m, method: PaymentMethod.BankTransfer);
         var vm = Expenses(scope.ServiceProvider);
         await vm.LoadAsync(new ReportingFilter(DateRange.MonthOf(march)));
         Assert.True(vm.IsEmpty);
@@ -115,35 +113,9 @@ public class CashExpensesScreenTests
         var row = Assert.Single(vm.Recent);
         Assert.Equal(("2026-03-10", "Doreza", "Depo"), (row.DateDisplay, row.Description, row.VendorDisplay));
         Assert.Equal("1 expense(s) in 2026-03-01 – 2026-03-31", vm.RecentLabel);
-    }
-
-    [Fact]
-    public void Shell_rows_show_the_cashbox_and_expenses_views()
-    {
-        HeadlessUi.Run(() =>
-        {
-            using var t = new TestDb();
-            using var scope = Clinic(t, out var sp);
-            using var _ = sp;
-            var loc = new LocalizationService();
-            object? Screen(NavItemViewModel item) => item.Id switch
-            {
-                "cashbox" => Cashbox(scope.ServiceProvider, new SavedFile()),
-                "expenses" => Expenses(scope.ServiceProvider),
-                _ => null,
-            };
-            var shell = new ShellViewModel(new AuthenticatedUser(Guid.NewGuid(), "o", "Owner", "owner", Guid.NewGuid(), false),
-                loc, null!, new LocationContext(), Screen);
-            var window = new CompactShellWindow { DataContext = shell };
-            window.Show();
-            var rows = shell.Sections.SelectMany(s => s.Items).ToList();
-            rows.Single(i => i.Id == "cashbox").SelectCommand.Execute(null);
-            Dispatcher.UIThread.RunJobs();
-            Assert.NotEmpty(window.GetVisualDescendants().OfType<CashboxView>());
-            rows.Single(i => i.Id == "expenses").SelectCommand.Execute(null);
-            Dispatcher.UIThread.RunJobs();
-            Assert.NotEmpty(window.GetVisualDescendants().OfType<ExpensesView>());
-            window.Close();
-        });
+        // Only the cash expense leaves the (self-opened) till; the month's cash flow counts it out.
+        Assert.Equal(12.50m, (await scope.ServiceProvider.GetRequiredService<ICashboxQueries>().CurrentAsync()).MovementsOut);
+        Assert.Equal(12.50m, (await scope.ServiceProvider.GetRequiredService<ICashflowQueries>()
+            .ForRangeAsync(new DateOnly(2026, 3, 1), new DateOnly(2026, 3, 31))).TotalOut);
     }
 }

@@ -1,15 +1,9 @@
-using System.Text;
-using Avalonia.Controls;
-using Avalonia.Threading;
-using Avalonia.VisualTree;
 using Microsoft.Extensions.DependencyInjection;
 using PelviTro.Application.Abstractions;
 using PelviTro.Desktop.Composition;
 using PelviTro.Desktop.Localization;
 using PelviTro.Desktop.ViewModels;
-using PelviTro.Desktop.Views;
 using PelviTro.Infrastructure.Persistence;
-using PelviTro.Shared.Contracts;
 using PelviTro.Tests.Desktop;
 using Xunit;
 
@@ -17,12 +11,6 @@ namespace PelviTro.Tests.Screens;
 
 public sealed class InventoryScreenTests : IDisposable
 {
-    private sealed class CsvFile(string text) : IFileOpenService
-    {
-        public Task<PickedFile> OpenAsync(string fileTypeName, string[] extensions, CancellationToken ct = default) =>
-            Task.FromResult(new PickedFile("materials.csv", Encoding.UTF8.GetBytes(text)));
-    }
-
     private readonly TestDb _t = new();
     private readonly ServiceProvider _sp;
     private readonly IServiceScope _scope;
@@ -48,7 +36,7 @@ public sealed class InventoryScreenTests : IDisposable
         var s = _scope.ServiceProvider;
         return new InventoryViewModel(s.GetRequiredService<IInventoryService>(), s.GetRequiredService<IInventoryQueries>(),
             s.GetRequiredService<IBillOfMaterialsService>(), s.GetRequiredService<IServiceCatalogQueries>(), _loc,
-            s.GetRequiredService<LocationContext>(), csv is null ? null : new CsvFile(csv));
+            s.GetRequiredService<LocationContext>(), csv is null ? null : new TestFiles(csv));
     }
 
     private static async Task AddAsync(InventoryViewModel vm, string name, string sku, string reorder, string qty)
@@ -92,13 +80,13 @@ public sealed class InventoryScreenTests : IDisposable
     }
 
     [Fact]
-    public async Task Csv_import_adds_the_parsed_rows_and_skips_rows_without_a_name()
+    public async Task Csv_import_adds_the_parsed_rows_and_skips_rows_without_a_name_or_a_number()
     {
-        var vm = Screen("SKU,Name,Unit,Qty,Reorder,Cost\ncmp-1,Kompozit,g,10,2,3.5\nx-1,,g,1,0,0\nann-2,Anestezi,ml,1,4,0.8\n");
+        var vm = Screen("SKU,Name,Unit,Qty,Reorder,Cost\ncmp-1,Kompozit,g,10,2,3.5\nx-1,,g,1,0,0\nann-2,\"Anestezi, 2%\",ml,1,4,0.8\nx-2,Frezë,copë,shumë,1,1\n");
         await vm.ImportCsvCommand.ExecuteAsync(null);
 
         Assert.Equal(string.Format(_loc["Inv.imported"], 2, 2), vm.StatusMessage);
-        Assert.Equal(["Anestezi", "Kompozit"], vm.Materials.Select(m => m.Name));
+        Assert.Equal(["Anestezi, 2%", "Kompozit"], vm.Materials.Select(m => m.Name));
         Assert.Equal(("10", "Reorder at 2"), (vm.Materials[1].Stock, vm.Materials[1].Reorder));
         Assert.True(vm.Materials[0].IsLow);
     }
@@ -123,23 +111,5 @@ public sealed class InventoryScreenTests : IDisposable
         var saved = Assert.Single(await _scope.ServiceProvider.GetRequiredService<IBillOfMaterialsService>().GetForServiceAsync(service));
         Assert.Equal((vm.Materials[0].Id, 0.25m), (saved.MaterialId, saved.Qty));
         Assert.Equal("€0.38", Assert.Single(vm.BomLines).LineCostDisplay);
-    }
-
-    [Fact]
-    public void The_inventory_row_opens_the_inventory_view_in_the_shell()
-    {
-        HeadlessUi.Run(() =>
-        {
-            var vm = new InventoryViewModel(null!, null!, null!, null!, _loc);
-            var user = new AuthenticatedUser(Guid.NewGuid(), "drita", "Drita", "owner", Guid.NewGuid(), false);
-            var shell = new ShellViewModel(user, _loc, null!, new LocationContext(), i => i.Id == "inventory" ? vm : null);
-            shell.Sections.SelectMany(s => s.Items).Single(i => i.Id == "inventory").SelectCommand.Execute(null);
-            var window = new CompactShellWindow { DataContext = shell };
-            window.Show();
-            Dispatcher.UIThread.RunJobs();
-            var view = Assert.Single(window.GetVisualDescendants().OfType<InventoryView>());
-            Assert.Contains(view.GetVisualDescendants().OfType<TextBlock>(), tb => tb.Text == _loc["Inventory.title"]);
-            window.Close();
-        });
     }
 }

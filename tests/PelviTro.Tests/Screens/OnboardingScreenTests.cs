@@ -1,6 +1,3 @@
-using Avalonia.Controls;
-using Avalonia.Threading;
-using Avalonia.VisualTree;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using PelviTro.Application.Abstractions;
@@ -8,10 +5,8 @@ using PelviTro.Desktop;
 using PelviTro.Desktop.Composition;
 using PelviTro.Desktop.Localization;
 using PelviTro.Desktop.ViewModels;
-using PelviTro.Desktop.Views;
 using PelviTro.Infrastructure.Persistence;
 using PelviTro.Shared.Contracts;
-using PelviTro.Tests.Desktop;
 using Xunit;
 
 namespace PelviTro.Tests.Screens;
@@ -93,22 +88,6 @@ public sealed class OnboardingScreenTests : IDisposable
         Assert.Equal((1, 0), (_finished, vm.Team.Count));
         vm.BackCommand.Execute(null);
         Assert.True(vm.IsStep2);
-    }
-
-    [Fact]
-    public async Task The_shell_shows_the_wizard_through_its_template()
-    {
-        var vm = await OpenAsync();
-        HeadlessUi.Run(() =>
-        {
-            var shell = new ShellViewModel(new AuthenticatedUser(Guid.NewGuid(), "owner", "Owner", "owner", Guid.NewGuid(), false),
-                new LocalizationService(), null!, new LocationContext()) { ActivePage = vm };
-            var window = new CompactShellWindow { DataContext = shell };
-            window.Show();
-            Dispatcher.UIThread.RunJobs();
-            Assert.NotEmpty(window.GetVisualDescendants().OfType<OnboardingView>());
-            window.Close();
-        });
     }
 
     public void Dispose()

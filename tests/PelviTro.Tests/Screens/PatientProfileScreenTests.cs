@@ -15,19 +15,9 @@ public sealed class PatientProfileScreenTests : IDisposable
 {
     private readonly TestDb _t = new();
     private readonly string _files = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), $"pelvitro-files-{Guid.NewGuid():N}")).FullName;
-    private readonly SavedFiles _saved = new();
+    private readonly TestFiles _saved = new();
     private readonly ServiceProvider _sp;
     private readonly IServiceScope _scope;
-
-    private sealed class SavedFiles : IFileSaveService
-    {
-        public List<(string Name, byte[] Bytes)> Files { get; } = [];
-        public Task<string?> SaveAsync(string suggestedFileName, string extension, string fileTypeName, byte[] content, CancellationToken ct = default)
-        {
-            Files.Add((suggestedFileName, content));
-            return Task.FromResult<string?>(suggestedFileName + "." + extension);
-        }
-    }
 
     public PatientProfileScreenTests()
     {
@@ -115,7 +105,7 @@ public sealed class PatientProfileScreenTests : IDisposable
         var row = vm.Invoices.Single(i => i.Id == invoice.Id);
         await row.ReceiptCommand.ExecuteAsync(null);
 
-        var (name, bytes) = Assert.Single(_saved.Files);
+        var (name, _, bytes) = Assert.Single(_saved.Saved);
         Assert.Equal($"Receipt-{invoice.Number}", name);
         Assert.StartsWith("%PDF", System.Text.Encoding.ASCII.GetString(bytes, 0, 4));
         Assert.Contains(invoice.Number, System.Text.Encoding.Latin1.GetString(bytes));

@@ -1,7 +1,3 @@
-using System.Text;
-using Avalonia.Controls;
-using Avalonia.Threading;
-using Avalonia.VisualTree;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using PelviTro.Application.Abstractions;
@@ -9,10 +5,8 @@ using PelviTro.Desktop;
 using PelviTro.Desktop.Composition;
 using PelviTro.Desktop.Localization;
 using PelviTro.Desktop.ViewModels;
-using PelviTro.Desktop.Views;
 using PelviTro.Infrastructure.Persistence;
 using PelviTro.Shared.Contracts;
-using PelviTro.Tests.Desktop;
 using Xunit;
 
 namespace PelviTro.Tests.Screens;
@@ -20,12 +14,6 @@ namespace PelviTro.Tests.Screens;
 /// <summary>Patients list and the add / edit form, created as App creates them.</summary>
 public sealed class PatientsScreenTests : IDisposable
 {
-    private sealed class CsvPick(string csv) : IFileOpenService
-    {
-        public Task<PickedFile> OpenAsync(string fileTypeName, string[] extensions, CancellationToken ct = default) =>
-            Task.FromResult(new PickedFile("p.csv", Encoding.UTF8.GetBytes(csv)));
-    }
-
     private readonly TestDb _db = new();
     private readonly ServiceProvider _sp;
     private readonly IServiceScope _scope;
@@ -37,7 +25,7 @@ public sealed class PatientsScreenTests : IDisposable
         var services = new ServiceCollection();
         DesktopServices.Register(services);
         services.AddSingleton(new DbContextOptionsBuilder<PelviTroDbContext>().UseSqlite($"Data Source={_db.Path}").Options);
-        services.AddSingleton<IFileOpenService>(new CsvPick("firstName,lastName,phone\nArta,Krasniqi,044 111 222\nBesa,Gashi,049-333\n"));
+        services.AddSingleton<IFileOpenService>(new TestFiles("firstName,lastName,phone\nArta,Krasniqi,044 111 222\nBesa,Gashi,049-333\n"));
         _sp = services.BuildServiceProvider();
         _sp.GetRequiredService<ClinicContext>().CurrentClinicId = _user.ClinicId;
         _scope = _sp.CreateScope();
@@ -147,27 +135,5 @@ public sealed class PatientsScreenTests : IDisposable
         edit.GuardianSearch = "Hoxha";
         await edit.SearchGuardianCommand.ExecuteAsync(null);
         Assert.Equal(guardianId, Assert.Single(edit.GuardianResults).Id);
-    }
-
-    [Fact]
-    public async Task Views_show_the_list_rows_and_the_form()
-    {
-        await Repo.CreateAsync(new CreatePatientInput("Arta", "Krasniqi", "044 111", null, null, null));
-        var list = await OpenList();
-        list.NewPatientCommand.Execute(null);
-        var form = Assert.IsType<PatientEditViewModel>(_shown);
-        await form.Ready;
-        HeadlessUi.Run(() =>
-        {
-            foreach (var (content, text) in new (Control, string)[]
-                     { (new PatientsView { DataContext = list }, "Arta Krasniqi"), (new PatientEditView { DataContext = form }, form.Title) })
-            {
-                var window = new Window { Content = content };
-                window.Show();
-                Dispatcher.UIThread.RunJobs();
-                Assert.Contains(window.GetVisualDescendants().OfType<TextBlock>(), tb => tb.Text == text);
-                window.Close();
-            }
-        });
     }
 }

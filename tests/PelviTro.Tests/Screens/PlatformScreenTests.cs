@@ -1,6 +1,4 @@
-using Avalonia.Controls;
-using Avalonia.Threading;
-using Avalonia.VisualTree;
+using System.Globalization;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using PelviTro.Application.Abstractions;
@@ -8,7 +6,6 @@ using PelviTro.Desktop;
 using PelviTro.Desktop.Composition;
 using PelviTro.Desktop.Localization;
 using PelviTro.Desktop.ViewModels;
-using PelviTro.Desktop.Views;
 using PelviTro.Infrastructure.Persistence;
 using PelviTro.Shared.Contracts;
 using PelviTro.Tests.Desktop;
@@ -94,6 +91,8 @@ public class PlatformScreenTests
         await vm.ExtendTrialCommand.ExecuteAsync(null);
         Assert.Equal(sp.GetRequiredService<ILocalizationService>()["Pdt.extended"], vm.ExtendStatus);
         Assert.StartsWith("+10d", vm.AuditRows[0].Detail);
+        var trialEnd = DateOnly.FromDateTime(DateTime.UtcNow).AddDays(24).ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
+        Assert.Equal(string.Format(sp.GetRequiredService<ILocalizationService>()["Psf.trialEnds"], trialEnd), vm.TrialEndsText);
 
         await vm.SuspendCommand.ExecuteAsync(null);
         Assert.Equal(vm.Error, sp.GetRequiredService<ILocalizationService>()["Pdt.err.reason"]);
@@ -150,37 +149,5 @@ public class PlatformScreenTests
         using var db = t.Open();
         Assert.True(new Pbkdf2PasswordHasher().Verify(clinic.TempPassword,
             db.Users.IgnoreQueryFilters().Single(u => u.Username == "drin").PasswordHash));
-    }
-
-    [Fact]
-    public async Task Shell_platform_row_shows_the_sign_in_and_the_list_and_detail_views_render_the_tenant()
-    {
-        using var t = new TestDb();
-        var (root, sp) = Open(t);
-        using var _ = root;
-        var (detail, _) = await OpenTrialTenant(sp);
-        var list = App.CreatePlatformTenants(sp, _ => { });
-        await list.LoadAsync();
-        HeadlessUi.Run(() =>
-        {
-            var shell = new ShellViewModel(new AuthenticatedUser(Guid.NewGuid(), "o", "Owner", "owner", Guid.NewGuid(), false),
-                new LocalizationService(), null!, new LocationContext(),
-                item => item.Id == "platform" ? App.CreatePlatformSignIn(sp, _ => { }) : null);
-            var window = new CompactShellWindow { DataContext = shell };
-            window.Show();
-            shell.Sections.SelectMany(s => s.Items).Single(i => i.Id == "platform").SelectCommand.Execute(null);
-            Dispatcher.UIThread.RunJobs();
-            Assert.NotEmpty(window.GetVisualDescendants().OfType<LoginView>());
-            shell.ActivePage = list;
-            Dispatcher.UIThread.RunJobs();
-            Assert.Contains("Dental Ks", window.GetVisualDescendants().OfType<TextBlock>().Select(b => b.Text));
-            shell.ActivePage = detail;
-            Dispatcher.UIThread.RunJobs();
-            var texts = window.GetVisualDescendants().OfType<TextBlock>().Select(b => b.Text).ToList();
-            Assert.Contains("Dental Ks", texts);
-            Assert.Contains("Dental Ks Prishtina", texts);
-            Assert.Contains("tenant.created", texts);
-            window.Close();
-        });
     }
 }

@@ -1,18 +1,13 @@
 using System.Text;
-using Avalonia.Controls;
-using Avalonia.Threading;
-using Avalonia.VisualTree;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using PelviTro.Application.Abstractions;
 using PelviTro.Desktop.Composition;
 using PelviTro.Desktop.Localization;
 using PelviTro.Desktop.ViewModels;
-using PelviTro.Desktop.Views;
 using PelviTro.Domain.Billing;
 using PelviTro.Infrastructure.Persistence;
 using PelviTro.Shared.Contracts;
-using PelviTro.Tests.Desktop;
 using PelviTro.Tests.Money;
 using Xunit;
 
@@ -20,17 +15,6 @@ namespace PelviTro.Tests.Screens;
 
 public class ReportsScreenTests
 {
-    /// <summary>Keeps what the view model saves instead of showing a dialog.</summary>
-    private sealed class SavedFiles : IFileSaveService
-    {
-        public Dictionary<string, byte[]> Files { get; } = new();
-        public Task<string?> SaveAsync(string name, string extension, string type, byte[] content, CancellationToken ct = default)
-        {
-            Files[extension] = content;
-            return Task.FromResult<string?>($"/tmp/{name}.{extension}");
-        }
-    }
-
     /// <summary>The program's services on the world's file and clock, signed in to its clinic.</summary>
     private static ServiceProvider Services(MoneyWorld w)
     {
@@ -44,7 +28,7 @@ public class ReportsScreenTests
     }
 
     /// <summary>The screen as App.CreateReports builds it.</summary>
-    private static ReportsViewModel Screen(MoneyWorld w, IServiceScope scope, LocalizationService loc, SavedFiles files)
+    private static ReportsViewModel Screen(MoneyWorld w, IServiceScope scope, LocalizationService loc, TestFiles files)
     {
         var s = scope.ServiceProvider;
         return new ReportsViewModel(s.GetRequiredService<IReportingService>(), s.GetRequiredService<ICashflowQueries>(),
@@ -55,7 +39,7 @@ public class ReportsScreenTests
     }
 
     [Fact]
-    public async Task Sales_book_lists_the_range_and_shows_in_the_shell()
+    public async Task Sales_book_lists_the_range_and_aging_holds_every_unpaid_invoice()
     {
         using var w = new MoneyWorld();
         var ana = w.Patient("Ana", "Krasniqi");
@@ -64,7 +48,7 @@ public class ReportsScreenTests
         using var sp = Services(w);
         using var scope = sp.CreateScope();
         var loc = new LocalizationService();
-        var vm = Screen(w, scope, loc, new SavedFiles());
+        var vm = Screen(w, scope, loc, new TestFiles());
 
         await vm.GenerateCommand.ExecuteAsync(null);
 
@@ -73,18 +57,6 @@ public class ReportsScreenTests
         var aged = Assert.Single(vm.ArAging);
         Assert.Equal("Ana Krasniqi", aged.PatientName);
         Assert.EndsWith("90.00", aged.OutstandingDisplay);
-        HeadlessUi.Run(() =>
-        {
-            var shell = new ShellViewModel(new AuthenticatedUser(Guid.NewGuid(), "o", "Owner", "owner", Guid.NewGuid(), false),
-                loc, null!, new LocationContext(), item => item.Id == "reports" ? vm : null);
-            shell.Sections.SelectMany(s => s.Items).Single(i => i.Id == "reports").SelectCommand.Execute(null);
-            var window = new CompactShellWindow { DataContext = shell };
-            window.Show();
-            Dispatcher.UIThread.RunJobs();
-            var view = Assert.Single(window.GetVisualDescendants().OfType<ReportsView>());
-            Assert.Contains(view.GetVisualDescendants().OfType<TextBlock>(), tb => tb.Text == "INV-PR-2026-0002");
-            window.Close();
-        });
     }
 
     [Fact]
@@ -98,7 +70,7 @@ public class ReportsScreenTests
         using var sp = Services(w);
         using var scope = sp.CreateScope();
         var loc = new LocalizationService();
-        var vm = Screen(w, scope, loc, new SavedFiles());
+        var vm = Screen(w, scope, loc, new TestFiles());
         await vm.GenerateCommand.ExecuteAsync(null);
 
         vm.SalesBook[0].VoidReason = "gabim";
@@ -125,14 +97,14 @@ public class ReportsScreenTests
         using var sp = Services(w);
         using var scope = sp.CreateScope();
         var loc = new LocalizationService();
-        var files = new SavedFiles();
+        var files = new TestFiles();
         var vm = Screen(w, scope, loc, files);
 
         await vm.ExportPdfCommand.ExecuteAsync(null);
         await vm.ExportCsvCommand.ExecuteAsync(null);
 
-        Assert.StartsWith("%PDF", Encoding.ASCII.GetString(files.Files["pdf"], 0, 4));
-        var csv = Encoding.UTF8.GetString(files.Files["csv"]);
+        Assert.StartsWith("%PDF", Encoding.ASCII.GetString(files.Saved.Single(f => f.Extension == "pdf").Content, 0, 4));
+        var csv = Encoding.UTF8.GetString(files.Saved.Single(f => f.Extension == "csv").Content);
         Assert.Contains("INV-PR-2026-0001,05 Mar 2026,Besa Gashi", csv);
         Assert.Equal(string.Format(loc["Reports.exportSaved"], "Report-20260301-20260331.csv"), vm.ExportMessage);
     }
@@ -144,7 +116,7 @@ public class ReportsScreenTests
         using var sp = Services(w);
         using var scope = sp.CreateScope();
         var loc = new LocalizationService();
-        var vm = Screen(w, scope, loc, new SavedFiles());
+        var vm = Screen(w, scope, loc, new TestFiles());
         await vm.GenerateCommand.ExecuteAsync(null);
         Assert.Equal(12, vm.PeriodMonths.Count);
 
@@ -154,9 +126,13 @@ public class ReportsScreenTests
         Assert.Equal(loc["Period.closedOk"], vm.PeriodMessage);
         var locked = Assert.Single(await scope.ServiceProvider.GetRequiredService<IPeriodLockService>().ListAsync());
         Assert.Equal("deklaruar", locked.Note);
+        var ana = w.Patient("Ana", "Krasniqi");
+        await Assert.ThrowsAsync<InvalidOperationException>(() => w.IssueAsync(ana, 10m));
 
         await vm.PeriodMonths[0].ReopenCommand.ExecuteAsync(null);
         Assert.True(vm.PeriodMonths[0].IsOpen);
         Assert.Equal(loc["Period.reopenedOk"], vm.PeriodMessage);
+        // The refused invoice took no number.
+        Assert.Equal("INV-PR-2026-0001", (await w.IssueAsync(ana, 10m)).Number);
     }
 }

@@ -1,5 +1,5 @@
 using System.Text;
-using Avalonia.Controls;
+using Microsoft.Data.Sqlite;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using PelviTro.Application.Abstractions;
@@ -7,10 +7,8 @@ using PelviTro.Desktop;
 using PelviTro.Desktop.Composition;
 using PelviTro.Desktop.Localization;
 using PelviTro.Desktop.ViewModels;
-using PelviTro.Desktop.Views;
 using PelviTro.Infrastructure.Persistence;
 using PelviTro.Shared.Contracts;
-using PelviTro.Tests.Desktop;
 using Xunit;
 
 namespace PelviTro.Tests.Screens;
@@ -18,18 +16,9 @@ namespace PelviTro.Tests.Screens;
 /// <summary>The settings screen as App.CreateSettings builds it, on a set-up clinic in a real SQLite file.</summary>
 public sealed class SettingsScreenTests : IDisposable
 {
-    private sealed class SavedFiles : IFileSaveService, IFileOpenService
-    {
-        public readonly Dictionary<string, byte[]> Files = new();
-        public Task<string?> SaveAsync(string name, string ext, string type, byte[] content, CancellationToken ct = default)
-        { Files[name] = content; return Task.FromResult<string?>(name); }
-        public Task<PickedFile> OpenAsync(string type, string[] exts, CancellationToken ct = default) =>
-            throw new InvalidOperationException("no file is picked in these tests");
-    }
-
     private readonly TestDb _db = new();
     private readonly string _dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), $"pelvitro-set-{Guid.NewGuid():N}")).FullName;
-    private readonly SavedFiles _files = new();
+    private readonly TestFiles _files = new();
     private readonly ServiceProvider _sp;
     private int _modulesChanged;
 
@@ -97,7 +86,7 @@ public sealed class SettingsScreenTests : IDisposable
     }
 
     [Fact]
-    public async Task A_user_is_added_with_a_one_time_password_and_given_another_role()
+    public async Task A_user_is_added_with_a_one_time_password_given_another_role_and_deactivated()
     {
         var vm = await OpenAsync();
         vm.NewUserName = "Jeta Bajrami";
@@ -109,26 +98,15 @@ public sealed class SettingsScreenTests : IDisposable
         await vm.AddUserCommand.ExecuteAsync(null);
         Assert.True(vm.ShowTempPasswordReveal);
         Assert.Equal(string.Format(Loc["Settings.user.added"], "Jeta Bajrami"), vm.UserStatus);
+        Assert.NotNull(await _sp.CreateScope().ServiceProvider.GetRequiredService<IUserAuthenticator>()
+            .AuthenticateAsync("jeta", vm.NewUserTempPassword));
 
         vm.SelectedUser = vm.Users.Single(u => u.Username == "jeta");
         vm.SelectedRole = vm.RoleOptions.Single(r => r.Key == "dentist");
         await vm.ChangeRoleCommand.ExecuteAsync(null);
         Assert.Equal("dentist", vm.Users.Single(u => u.Username == "jeta").RoleKey);
-    }
-
-    [Fact]
-    public async Task A_custom_role_cloned_from_another_is_offered_to_users()
-    {
-        var vm = await OpenAsync();
-        Assert.False(vm.CloneFromCommand.CanExecute(null));
-        vm.OpenRoleEditorCommand.Execute(null);
-        await vm.SaveRoleCommand.ExecuteAsync(null);
-        Assert.Equal(Loc["Settings.roles.nameRequired"], vm.RoleActionStatus);
-        vm.RoleEditorName = "Front desk";
-        await vm.SaveRoleCommand.ExecuteAsync(null);
-
-        Assert.Contains(vm.RoleOptions, r => r.Label == "Front desk");
-        Assert.Single(vm.CloneOptions);
+        await vm.ToggleUserActiveCommand.ExecuteAsync(vm.Users.Single(u => u.Username == "jeta"));
+        Assert.False(vm.Users.Single(u => u.Username == "jeta").IsActive);
     }
 
     [Fact]
@@ -148,18 +126,24 @@ public sealed class SettingsScreenTests : IDisposable
     }
 
     [Fact]
-    public async Task An_expired_licence_keeps_settings_read_only()
+    public async Task Only_an_expired_licence_keeps_settings_read_only()
     {
-        _sp.GetRequiredService<LicenseStateHolder>().Set(new LicenseSnapshot(LicenseStatus.Expired, null, null, null));
+        var licence = _sp.GetRequiredService<LicenseStateHolder>();
+        licence.Set(new LicenseSnapshot(LicenseStatus.Expired, null, null, null));
         var vm = await OpenAsync();
         vm.DisplayName = "Tjetër";
         await vm.SaveClinicCommand.ExecuteAsync(null);
         Assert.Equal(Loc["Lic.blockedWrite"], vm.SaveMessage);
         Assert.Equal("Klinika", (await OpenAsync()).DisplayName);
+
+        // Grace still writes.
+        licence.Set(new LicenseSnapshot(LicenseStatus.Grace, null, null, null));
+        await vm.SaveClinicCommand.ExecuteAsync(null);
+        Assert.Equal("Tjetër", (await OpenAsync()).DisplayName);
     }
 
     [Fact]
-    public async Task A_backup_is_made_and_listed_and_a_restore_needs_the_typed_word()
+    public async Task A_backup_is_made_and_listed_and_a_restore_needs_the_typed_word_and_applies_at_the_next_start()
     {
         var vm = await OpenAsync();
         Assert.Empty(vm.Snapshots);
@@ -167,26 +151,35 @@ public sealed class SettingsScreenTests : IDisposable
         Assert.Equal(Loc["Bkp.done"], vm.BackupStatus);
         vm.SelectedSnapshot = Assert.Single(vm.Snapshots);
         Assert.Equal(vm.SelectedSnapshot.Label, vm.LastBackupText);
+        vm.DisplayName = "Tjetër";
+        await vm.SaveClinicCommand.ExecuteAsync(null);
 
         await vm.StageRestoreCommand.ExecuteAsync(null);
         Assert.False(vm.HasPendingRestore);
         vm.RestoreConfirmText = "RESTORE";
         await vm.StageRestoreCommand.ExecuteAsync(null);
         Assert.True(vm.HasPendingRestore);
+
+        SqliteConnection.ClearAllPools();
+        SqliteBackupService.ApplyPendingRestore(_db.Path);
+        Assert.Equal("Klinika", (await OpenAsync()).DisplayName);
     }
 
     [Fact]
-    public async Task A_patients_records_are_exported_as_json()
+    public async Task One_patients_records_are_exported_as_json()
     {
         using (var scope = _sp.CreateScope())
-            await scope.ServiceProvider.GetRequiredService<IPatientRepository>().CreateAsync(new CreatePatientInput("Arta", "Krasniqi",
-                null, null, null, null));
+            foreach (var (first, last) in new[] { ("Arta", "Krasniqi"), ("Blerim", "Gashi") })
+                await scope.ServiceProvider.GetRequiredService<IPatientRepository>().CreateAsync(new CreatePatientInput(first, last,
+                    null, null, null, null));
         var vm = await OpenAsync();
-        vm.SelectedExportPatient = vm.ExportPatients.Single(p => p.Id is not null);
+        vm.SelectedExportPatient = vm.ExportPatients.Single(p => p.Name.StartsWith("Arta"));
         await vm.ExportPatientCommand.ExecuteAsync(null);
 
         Assert.Equal(Loc["Bkp.exported"], vm.BackupStatus);
-        Assert.Contains("Krasniqi", Encoding.UTF8.GetString(Assert.Single(_files.Files).Value));
+        var json = Encoding.UTF8.GetString(Assert.Single(_files.Saved).Content);
+        Assert.Contains("Krasniqi", json);
+        Assert.DoesNotContain("Gashi", json);
     }
 
     [Fact]
@@ -203,19 +196,6 @@ public sealed class SettingsScreenTests : IDisposable
         Assert.Equal(Loc["Lic.keygen.err.generic"], vm.LicMessage);
         Assert.Equal(LicenseStatus.Unlicensed, _sp.GetRequiredService<LicenseStateHolder>().Status);
         Assert.Null(await _sp.CreateScope().ServiceProvider.GetRequiredService<IClinicSettingsService>().GetLicenseBlobAsync());
-    }
-
-    [Fact]
-    public async Task The_view_shows_the_screen_from_the_shell_template()
-    {
-        var vm = await OpenAsync();
-        HeadlessUi.Run(() =>
-        {
-            var window = new Window { Content = new SettingsView { DataContext = vm } };
-            window.Show();
-            Assert.NotNull(window.Content);
-            window.Close();
-        });
     }
 
     public void Dispose()

@@ -1,3 +1,4 @@
+using System.Globalization;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using PelviTro.Application;
@@ -90,11 +91,12 @@ public class VisitScreenTests
         vm.PriceText = "20";
         vm.AddProcedureCommand.Execute(null);
         vm.Notes = "Dhimbje";
+        vm.DiscountText = "10";
         await vm.SaveVisitCommand.ExecuteAsync(null);
 
         var again = await clinic.Visit();
         Assert.Equal(ToothCondition.Caries, again.UpperTeeth.Single(t => t.Fdi == fdi).Condition);
-        Assert.Equal("Dhimbje", again.Notes);
+        Assert.Equal(("Dhimbje", 10m, true), (again.Notes, decimal.Parse(again.DiscountText, CultureInfo.InvariantCulture), again.DiscountIsPercent));
         var line = Assert.Single(again.Cart);
         Assert.Equal(("Konsultë", 20m, fdi), (line.Label, line.Price, line.Teeth));
         Assert.False(again.CanUndoChart);
@@ -130,14 +132,17 @@ public class VisitScreenTests
         using var clinic = new Clinic();
         var vm = await clinic.Visit();
         vm.ShowPerioCommand.Execute(null);
+        Assert.Equal(("0.0", "0%", "0"), (vm.PerioMeanPpd, vm.PerioBop, vm.PerioDeep));
         var tooth = vm.PerioUpper[0];
         tooth.Buccal[0].SetDepth(6);
         tooth.Buccal[1].SetDepth(3);
+        tooth.Buccal[2].SetDepth(5);
         vm.SetPerioBopModeCommand.Execute(null);
         tooth.Buccal[1].TapCommand.Execute(null);
         tooth.CycleMobilityCommand.Execute(null);
 
-        Assert.Equal(("4.5", "50%", "1", "1"), (vm.PerioMeanPpd, vm.PerioBop, vm.PerioDeep, vm.PerioMob));
+        // 5 mm is below the deep threshold, 6 mm is deep.
+        Assert.Equal(("4.7", "33%", "1", "1"), (vm.PerioMeanPpd, vm.PerioBop, vm.PerioDeep, vm.PerioMob));
         Assert.Equal("6", tooth.Cal);
     }
 
