@@ -6,7 +6,7 @@ using PelviTro.Shared.Contracts;
 namespace PelviTro.Infrastructure.Http;
 
 /// <summary>
-/// Issue #889 — production <see cref="ISyncPusher"/>. Does REST to the gateway: login (returns the
+/// The production <see cref="ISyncPusher"/>. Does REST to the gateway: login (returns the
 /// refresh token), then an authed push (refresh → access) or authed changes pull (refresh →
 /// access → GET /api/sync/changes). Per-call <see cref="HttpClient"/>.
 /// </summary>
@@ -293,7 +293,7 @@ public sealed class HttpSyncPusher : ISyncPusher
         }
     }
 
-    // Issue #889 follow-up — fetch the accounting-identity preconfig profile (refresh → read →
+    // Fetches the accounting-identity preconfig profile (refresh → read →
     // return). See ISyncPusher.GetPreconfigProfileAsync.
     private sealed record PreconfigProfileBody(bool Available, string? ClinicLegalName,
         string? VatNumber, string? FiscalNumber, int? VatRegime, string? Currency);
@@ -350,7 +350,7 @@ public sealed class HttpSyncPusher : ISyncPusher
         }
     }
 
-    // Issue #889 follow-up — mark the profile applied on THIS clinic.
+    // Marks the profile applied on THIS clinic.
     // refresh→POST. See ISyncPusher.MarkPreconfigProfileAppliedAsync.
     /// <inheritdoc />
     public async Task<bool> MarkPreconfigProfileAppliedAsync(
