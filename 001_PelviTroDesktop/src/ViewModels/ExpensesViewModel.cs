@@ -240,16 +240,28 @@ public partial class ExpensesViewModel : ViewModelBase
     [ObservableProperty] private string _newAmount = string.Empty;
     [ObservableProperty] private string? _newVendor;
 
+    /// <summary>The reason the last expense was refused; hidden while null.</summary>
+    [ObservableProperty] private string? _message;
+
     [RelayCommand]
     private void ToggleForm() => IsFormOpen = !IsFormOpen;
 
-    /// <summary>Records the form's expense (cash, so it leaves the till) and reloads the cards and list.</summary>
+    /// <summary>Records the form's expense (cash, so it leaves the till) and reloads the cards and list; a refused one shows its reason.</summary>
     [RelayCommand]
     private async Task SaveExpenseAsync()
     {
         if (!decimal.TryParse(NewAmount.Trim().Replace(',', '.'), NumberStyles.Number, CultureInfo.InvariantCulture, out var amount)) return;
-        await _expenses.RecordAsync(DateOnly.FromDateTime(NewDate ?? DateTime.Today), NewCategory.Value,
-            NewDescription.Trim(), amount, string.IsNullOrWhiteSpace(NewVendor) ? null : NewVendor.Trim());
+        Message = null;
+        try
+        {
+            await _expenses.RecordAsync(DateOnly.FromDateTime(NewDate ?? DateTime.Today), NewCategory.Value,
+                NewDescription.Trim(), amount, string.IsNullOrWhiteSpace(NewVendor) ? null : NewVendor.Trim());
+        }
+        catch (Exception ex) when (ex is InvalidOperationException or Microsoft.EntityFrameworkCore.DbUpdateException)
+        {
+            Message = ex.GetBaseException().Message;
+            return;
+        }
         NewDescription = string.Empty;
         NewAmount = string.Empty;
         NewVendor = null;

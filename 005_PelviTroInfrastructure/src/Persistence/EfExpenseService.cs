@@ -45,7 +45,6 @@ public sealed class EfExpenseService : IExpenseService
             VendorName = vendorName,
             PaymentMethod = method,
         };
-        _db.Expenses.Add(expense);
         if (method == PaymentMethod.Cash)
         {
             if (_periodLocks is not null)
@@ -72,7 +71,9 @@ public sealed class EfExpenseService : IExpenseService
         }
 
         // A single save stores the expense and its cash movement together. The audit runs only
-        // after the save succeeds, because it needs the saved id.
+        // after the save succeeds, because it needs the saved id. The expense joins the context
+        // only here, after the period check, so a refused expense leaves nothing pending.
+        _db.Expenses.Add(expense);
         await _db.SaveChangesAsync(cancellationToken);
         if (_audit is not null && method == PaymentMethod.Cash)
         {

@@ -93,6 +93,26 @@ public class CashExpensesScreenTests
     }
 
     [Fact]
+    public async Task Expenses_shows_the_refusal_of_a_closed_month_and_leaves_nothing_pending()
+    {
+        using var t = new TestDb();
+        using var scope = Clinic(t, out var sp);
+        using var _ = sp;
+        var now = scope.ServiceProvider.GetRequiredService<TimeProvider>().GetUtcNow();
+        var periods = scope.ServiceProvider.GetRequiredService<IPeriodLockService>();
+        await periods.CloseAsync(now.Year, now.Month, null);
+        var vm = Expenses(scope.ServiceProvider);
+
+        (vm.NewDescription, vm.NewAmount) = ("Doreza", "12.50");
+        await vm.SaveExpenseCommand.ExecuteAsync(null);
+        Assert.Equal($"Period {now:yyyy-MM} is closed.", vm.Message);
+
+        // The next save of the session (reopening the month) writes no expense.
+        await periods.ReopenAsync(now.Year, now.Month);
+        Assert.Empty(await scope.ServiceProvider.GetRequiredService<IExpenseQueries>().RecentAsync());
+    }
+
+    [Fact]
     public async Task Expenses_records_one_and_totals_only_the_month_per_category()
     {
         using var t = new TestDb();
