@@ -138,7 +138,7 @@ public partial class CashboxViewModel : ViewModelBase
         Message = z.ZNumber + " · " + string.Format(_loc["Cashbox.variance"], MoneyFormatter.Current.FormatSigned(z.Variance));
     });
 
-    /// <summary>Runs an action, shows a refused one as the action-failed text, and reloads.</summary>
+    /// <summary>Runs an action, shows a refused one with the service's reason, and reloads.</summary>
     private async Task RunAsync(Func<Task> action)
     {
         Message = null;
@@ -146,9 +146,9 @@ public partial class CashboxViewModel : ViewModelBase
         {
             await action();
         }
-        catch (InvalidOperationException)
+        catch (InvalidOperationException ex)
         {
-            Message = _loc["Cashbox.actionFailed"];
+            Message = ex.Message;
         }
         await LoadAsync();
     }

@@ -721,7 +721,7 @@ public partial class InventoryViewModel
         await LoadAsync();
     }
 
-    /// <summary>Runs a service call; a refused one shows the action-failed status.</summary>
+    /// <summary>Runs a service call; a refused amount shows the action-failed status, any other refusal its reason.</summary>
     private async Task<bool> TryRunAsync(Func<Task> action)
     {
         try
@@ -729,9 +729,9 @@ public partial class InventoryViewModel
             await action();
             return true;
         }
-        catch (Exception)
+        catch (Exception ex)
         {
-            StatusMessage = _loc["Inventory.actionFailed"];
+            StatusMessage = ex is ArgumentException ? _loc["Inventory.actionFailed"] : ex.GetBaseException().Message;
             return false;
         }
     }

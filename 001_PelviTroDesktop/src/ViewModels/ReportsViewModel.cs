@@ -219,9 +219,9 @@ public sealed partial class ReportsViewModel : ViewModelBase
             await GenerateAsync();
             ExportMessage = _loc["Invoice.voided"];
         }
-        catch (InvalidOperationException)
+        catch (InvalidOperationException ex)
         {
-            ExportMessage = _loc["Invoice.voidBlockedPaid"];
+            ExportMessage = ex.Message;
         }
         catch
         {
@@ -237,6 +237,10 @@ public sealed partial class ReportsViewModel : ViewModelBase
             await GenerateAsync();
             ExportMessage = _loc["Credit.issued"];
         }
+        catch (InvalidOperationException ex)
+        {
+            ExportMessage = ex.Message;
+        }
         catch
         {
             ExportMessage = _loc["Credit.failed"];
@@ -250,6 +254,10 @@ public sealed partial class ReportsViewModel : ViewModelBase
             await _creditNotes.RefundAsync(invoiceId, amount, method, reason);
             await GenerateAsync();
             ExportMessage = _loc["Refund.issued"];
+        }
+        catch (InvalidOperationException ex)
+        {
+            ExportMessage = ex.Message;
         }
         catch
         {

@@ -93,6 +93,22 @@ public class CashExpensesScreenTests
     }
 
     [Fact]
+    public async Task Cashbox_shows_the_reason_a_cash_in_is_refused_in_a_closed_month()
+    {
+        using var t = new TestDb();
+        using var scope = Clinic(t, out var sp);
+        using var _ = sp;
+        var vm = Cashbox(scope.ServiceProvider, new SavedFile());
+        await vm.OpenTillCommand.ExecuteAsync(null);
+        var now = scope.ServiceProvider.GetRequiredService<TimeProvider>().GetUtcNow();
+        await scope.ServiceProvider.GetRequiredService<IPeriodLockService>().CloseAsync(now.Year, now.Month, null);
+
+        (vm.AmountText, vm.ReasonText) = ("50", "kusur");
+        await vm.CashInCommand.ExecuteAsync(null);
+        Assert.Equal(($"Period {now:yyyy-MM} is closed.", 0), (vm.Message, vm.Movements.Count));
+    }
+
+    [Fact]
     public async Task Expenses_shows_the_refusal_of_a_closed_month_and_leaves_nothing_pending()
     {
         using var t = new TestDb();

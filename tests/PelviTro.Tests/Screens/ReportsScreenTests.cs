@@ -103,7 +103,7 @@ public class ReportsScreenTests
 
         vm.SalesBook[0].VoidReason = "gabim";
         await vm.SalesBook[0].ConfirmVoidCommand.ExecuteAsync(null);
-        Assert.Equal(loc["Invoice.voidBlockedPaid"], vm.ExportMessage);
+        Assert.Contains("has payments recorded and cannot be voided", vm.ExportMessage);
         Assert.Equal(2, vm.SalesBook.Count);
 
         vm.SalesBook[1].VoidReason = "gabim";
@@ -115,6 +115,25 @@ public class ReportsScreenTests
         Assert.Equal(loc["Credit.issued"], vm.ExportMessage);
         Assert.Equal(new[] { false, true }, vm.SalesBook.Select(r => r.IsCreditNote));
         Assert.False(vm.SalesBook[1].CanCorrect);
+    }
+
+    [Fact]
+    public async Task Void_and_credit_note_in_a_closed_month_show_the_service_reason()
+    {
+        using var w = new MoneyWorld();
+        await w.IssueAsync(w.Patient("Ana", "Krasniqi"), 50m, at: new DateTimeOffset(2026, 3, 5, 10, 0, 0, TimeSpan.Zero));
+        using var sp = Services(w);
+        using var scope = sp.CreateScope();
+        var vm = Screen(w, scope, new LocalizationService(), new SavedFiles());
+        await vm.GenerateCommand.ExecuteAsync(null);
+        await vm.PeriodMonths[0].CloseCommand.ExecuteAsync(null);
+
+        vm.SalesBook[0].VoidReason = "gabim";
+        await vm.SalesBook[0].ConfirmVoidCommand.ExecuteAsync(null);
+        Assert.Equal("Period 2026-03 is closed.", vm.ExportMessage);
+        vm.SalesBook[0].CreditAmount = "20";
+        await vm.SalesBook[0].ConfirmCreditCommand.ExecuteAsync(null);
+        Assert.Equal("Period 2026-03 is closed.", vm.ExportMessage);
     }
 
     [Fact]
