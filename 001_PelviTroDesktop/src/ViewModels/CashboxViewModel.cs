@@ -2,6 +2,7 @@ using System.Collections.ObjectModel;
 using System.Globalization;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
+using Microsoft.EntityFrameworkCore;
 using PelviTro.Application;
 using PelviTro.Application.Abstractions;
 using PelviTro.Desktop.Localization;
@@ -146,9 +147,9 @@ public partial class CashboxViewModel : ViewModelBase
         {
             await action();
         }
-        catch (InvalidOperationException ex)
+        catch (Exception ex) when (ex is InvalidOperationException or DbUpdateException)
         {
-            Message = ex.Message;
+            Message = ex.GetBaseException().Message;
         }
         await LoadAsync();
     }

@@ -567,17 +567,21 @@ public sealed class PelviTroDbContext(DbContextOptions<PelviTroDbContext> option
         }
     }
 
+    // A save the database refuses leaves nothing tracked, so none of it is sent again by a later
+    // save on the same context.
     public override int SaveChanges()
     {
         StampAndGuard();
-        return base.SaveChanges();
+        try { return base.SaveChanges(); }
+        catch (DbUpdateException) { ChangeTracker.Clear(); throw; }
     }
 
-    public override System.Threading.Tasks.Task<int> SaveChangesAsync(bool acceptAllChangesOnSuccess,
+    public override async System.Threading.Tasks.Task<int> SaveChangesAsync(bool acceptAllChangesOnSuccess,
         System.Threading.CancellationToken cancellationToken = default)
     {
         StampAndGuard();
-        return base.SaveChangesAsync(acceptAllChangesOnSuccess, cancellationToken);
+        try { return await base.SaveChangesAsync(acceptAllChangesOnSuccess, cancellationToken); }
+        catch (DbUpdateException) { ChangeTracker.Clear(); throw; }
     }
 
     private void StampAndGuard()

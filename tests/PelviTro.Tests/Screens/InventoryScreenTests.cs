@@ -92,6 +92,24 @@ public sealed class InventoryScreenTests : IDisposable
     }
 
     [Fact]
+    public async Task A_refused_duplicate_sku_shows_its_reason_and_leaves_nothing_pending_for_the_till()
+    {
+        var vm = Screen();
+        await AddAsync(vm, "Doreza", "gl-1", "5", "2");
+        await AddAsync(vm, "Doreza M", "GL-1", "5", "2");
+        Assert.Contains("UNIQUE constraint failed: Materials.ClinicId, Materials.Sku", vm.StatusMessage);
+
+        var s = _scope.ServiceProvider;
+        var till = new CashboxViewModel(s.GetRequiredService<ICashboxService>(), s.GetRequiredService<ICashboxQueries>(),
+            s.GetRequiredService<IClinicSettingsService>(), s.GetRequiredService<IFileSaveService>(), _loc,
+            s.GetRequiredService<TimeProvider>());
+        await till.OpenTillCommand.ExecuteAsync(null);
+        (till.AmountText, till.ReasonText) = ("50", "kusur");
+        await till.CashInCommand.ExecuteAsync(null);
+        Assert.Equal((null, 1), (till.Message, till.Movements.Count));
+    }
+
+    [Fact]
     public async Task Csv_import_adds_the_parsed_rows_and_skips_rows_without_a_name()
     {
         var vm = Screen("SKU,Name,Unit,Qty,Reorder,Cost\ncmp-1,Kompozit,g,10,2,3.5\nx-1,,g,1,0,0\nann-2,Anestezi,ml,1,4,0.8\n");
