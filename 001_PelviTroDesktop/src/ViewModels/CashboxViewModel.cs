@@ -2,6 +2,7 @@ using System.Collections.ObjectModel;
 using System.Globalization;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
+using Microsoft.EntityFrameworkCore;
 using PelviTro.Application;
 using PelviTro.Application.Abstractions;
 using PelviTro.Desktop.Localization;
@@ -138,7 +139,7 @@ public partial class CashboxViewModel : ViewModelBase
         Message = z.ZNumber + " · " + string.Format(_loc["Cashbox.variance"], MoneyFormatter.Current.FormatSigned(z.Variance));
     });
 
-    /// <summary>Runs an action, shows a refused one as the action-failed text, and reloads.</summary>
+    /// <summary>Runs an action, shows a refused one with the service's reason, and reloads.</summary>
     private async Task RunAsync(Func<Task> action)
     {
         Message = null;
@@ -146,9 +147,9 @@ public partial class CashboxViewModel : ViewModelBase
         {
             await action();
         }
-        catch (InvalidOperationException)
+        catch (Exception ex) when (ex is InvalidOperationException or DbUpdateException)
         {
-            Message = _loc["Cashbox.actionFailed"];
+            Message = ex.GetBaseException().Message;
         }
         await LoadAsync();
     }
