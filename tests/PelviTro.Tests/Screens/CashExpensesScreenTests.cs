@@ -47,7 +47,7 @@ public class CashExpensesScreenTests
         await vm.OpenTillCommand.ExecuteAsync(null);
         // A second till is refused while one is open; a cash payment goes into the drawer.
         await vm.OpenTillCommand.ExecuteAsync(null);
-        Assert.Equal(s.GetRequiredService<ILocalizationService>()["Cashbox.actionFailed"], vm.Message);
+        Assert.StartsWith("A cashbox session is already open", vm.Message);
         var invoice = await s.GetRequiredService<IInvoiceService>().IssueAsync(await s.GetRequiredService<IPatientRepository>()
             .CreateAsync(new CreatePatientInput("Ana", "Krasniqi", null, null, null, null)), [new InvoiceLineInput("Mbushje", 30m, 1, TaxTreatment.Exempt)], Discount.None);
         await s.GetRequiredService<IPaymentService>().PayAsync(invoice.Id, 30m, PaymentMethod.Cash);
@@ -96,7 +96,7 @@ public class CashExpensesScreenTests
         using var t = new TestDb();
         using var scope = Clinic(t, out var sp);
         using var _ = sp;
-        var vm = Cashbox(scope.ServiceProvider, new SavedFile());
+        var vm = Cashbox(scope.ServiceProvider, new TestFiles());
         await vm.OpenTillCommand.ExecuteAsync(null);
         var now = scope.ServiceProvider.GetRequiredService<TimeProvider>().GetUtcNow();
         await scope.ServiceProvider.GetRequiredService<IPeriodLockService>().CloseAsync(now.Year, now.Month, null);

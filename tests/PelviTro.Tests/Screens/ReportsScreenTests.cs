@@ -96,7 +96,7 @@ public class ReportsScreenTests
         await w.IssueAsync(w.Patient("Ana", "Krasniqi"), 50m, at: new DateTimeOffset(2026, 3, 5, 10, 0, 0, TimeSpan.Zero));
         using var sp = Services(w);
         using var scope = sp.CreateScope();
-        var vm = Screen(w, scope, new LocalizationService(), new SavedFiles());
+        var vm = Screen(w, scope, new LocalizationService(), new TestFiles());
         await vm.GenerateCommand.ExecuteAsync(null);
         await vm.PeriodMonths[0].CloseCommand.ExecuteAsync(null);
 
