@@ -42,6 +42,7 @@ public partial class App : Avalonia.Application
             desktop.ShutdownMode = ShutdownMode.OnMainWindowClose;
             desktop.Exit += (_, _) => _session?.Dispose();
             SingleInstance.Activated += () => Dispatcher.UIThread.Post(BringForward);
+            StartAutoSync(desktop);
             NewSession();
             if (IsFirstRun()) ShowSetup();
             else ShowLogin();
@@ -212,7 +213,7 @@ public partial class App : Avalonia.Application
             services.GetRequiredService<ISecretStore>(), null, 0, services.GetRequiredService<TimeProvider>()),
         services.GetRequiredService<DensityContext>(), services.GetRequiredService<IMessageSender>(),
         services.GetRequiredService<ClinicContext>().CurrentClinicId ?? Guid.Empty,
-        services.GetRequiredService<CurrentUser>().UserId ?? Guid.Empty);
+        services.GetRequiredService<CurrentUser>().UserId ?? Guid.Empty) { Sync = services.GetRequiredService<ClinicSync>() };
 
     /// <summary>
     /// The patient profile, from the session's services; the list that opens it wires its callbacks.

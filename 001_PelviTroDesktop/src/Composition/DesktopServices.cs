@@ -75,8 +75,11 @@ public static partial class DesktopServices
     {
         services.AddSingleton<ClinicContext>();
         services.AddSingleton<IClinicContext>(sp => sp.GetRequiredService<ClinicContext>());
-        services.AddDbContext<PelviTroDbContext>(o => o.UseSqlite(AppPaths.ConnectionString),
-            optionsLifetime: ServiceLifetime.Singleton);
+        services.AddSingleton(_ => new DbContextOptionsBuilder<PelviTroDbContext>().UseSqlite(AppPaths.ConnectionString).Options);
+        // A context opened while a clinic is signed in journals its changes for sync; the first-run setup
+        // opens its context before any clinic is current, so the clinic it creates and its seeding are not.
+        services.AddScoped(sp => new PelviTroDbContext(sp.GetRequiredService<DbContextOptions<PelviTroDbContext>>(),
+            sp.GetRequiredService<IClinicContext>()) { JournalChanges = sp.GetRequiredService<IClinicContext>().CurrentClinicId is not null });
         services.AddScoped<DbContext>(sp => sp.GetRequiredService<PelviTroDbContext>());
         services.AddSingleton<IBackupService>(sp =>
             new SqliteBackupService(AppPaths.DatabasePath, AppPaths.BackupsDirectory, sp.GetRequiredService<TimeProvider>()));
@@ -139,7 +142,6 @@ public static partial class DesktopServices
         services.AddScoped<IRefreshTokenStore, EfRefreshTokenStore>();
         services.AddScoped<IScheduleBlockService, EfScheduleBlockService>();
         services.AddScoped<IServiceCatalogQueries, EfServiceCatalogQueries>();
-        services.AddScoped<ISyncApplier, SyncApplier>();
         services.AddScoped<ITenantGate, EfTenantGate>();
         services.AddScoped<ITodayQueries, EfTodayQueries>();
         services.AddScoped<IUserQueries, EfUserQueries>();
@@ -190,10 +192,17 @@ public static partial class DesktopServices
     private static void RegisterSync(IServiceCollection services)
     {
         services.AddSingleton<ISyncPusher>(_ => new HttpSyncPusher());
+        // The applier stores pulled rows with the server's versions on the context it is given, so it gets a
+        // context of its own rather than the scope's; pulled rows are not journaled to be pushed back.
+        services.AddKeyedScoped(nameof(ISyncApplier), (sp, _) => new PelviTroDbContext(
+            sp.GetRequiredService<DbContextOptions<PelviTroDbContext>>(), sp.GetRequiredService<IClinicContext>()));
+        services.AddScoped<ISyncApplier>(sp => new SyncApplier(sp.GetRequiredKeyedService<PelviTroDbContext>(nameof(ISyncApplier)),
+            sp.GetRequiredService<IClinicContext>(), journalApplied: false));
         services.AddScoped<IRemoteJoinService>(sp => new RemoteJoinService(sp.GetRequiredService<ISyncPusher>(),
             sp.GetRequiredService<IClinicStateStore>(), sp.GetRequiredService<ISyncApplier>(),
             typeof(DesktopServices).Assembly.GetName().Version?.ToString() ?? "0.0.0",
             MachineFingerprint.Compute(sp.GetRequiredService<ISecretStore>()), MachineFingerprint.DeviceName(),
             sp.GetService<ISecretStore>(), sp.GetService<IClinicSettingsService>(), sp.GetService<IUserManagementService>()));
+        services.AddSingleton<ClinicSync>();
     }
 }

@@ -164,6 +164,7 @@ public partial class SettingsViewModel
                 .Concat(patients.Select(p => new PatientOptionViewModel(p.Id, $"{p.FullName} · {p.Code}"))));
             Reset(ErasePatients, patients.Select(p => new PatientOptionViewModel(p.Id, $"{p.FullName} · {p.Code}")));
             SelectedExportPatient = ExportPatients[0];
+            await LoadSyncAsync();
             RefreshLicense();
         }
         finally { _prefsLoading = false; }

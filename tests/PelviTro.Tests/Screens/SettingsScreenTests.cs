@@ -1,4 +1,5 @@
 using System.Text;
+using System.Text.Json;
 using Avalonia.Controls;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
@@ -9,7 +10,11 @@ using PelviTro.Desktop.Localization;
 using PelviTro.Desktop.ViewModels;
 using PelviTro.Desktop.Views;
 using PelviTro.Infrastructure.Persistence;
+using PelviTro.Domain.Identity;
+using PelviTro.Domain.Patients;
+using PelviTro.Infrastructure.Http;
 using PelviTro.Shared.Contracts;
+using PelviTro.Stubs.ClinicServer;
 using PelviTro.Tests.Desktop;
 using Xunit;
 
@@ -216,6 +221,46 @@ public sealed class SettingsScreenTests : IDisposable
             Assert.NotNull(window.Content);
             window.Close();
         });
+    }
+
+    [Fact]
+    public async Task Cloud_sync_connects_to_the_clinic_server_pushes_a_new_patient_and_pulls_another_clients_rows()
+    {
+        using var server = new TestDb();
+        var serverClinic = server.Clinic.CurrentClinicId = Guid.NewGuid();
+        using (var db = server.Open())
+        {
+            db.Users.Add(new ClinicUser { Username = "owner", DisplayName = "Owner", RoleKey = "owner", PasswordHash = new Pbkdf2PasswordHasher().Hash("server-pass-1") });
+            db.SaveChanges();
+        }
+        await using var stand = await ClinicServerStandIn.StartAsync(server.Path, serverClinic.Value, db => new EfUserAuthenticator(db, new Pbkdf2PasswordHasher()));
+        var vm = await OpenAsync();
+        vm.SyncUrl = stand.BaseAddress.ToString();
+        vm.SyncUsername = "owner";
+        vm.SyncPassword = "wrong-pass";
+        await vm.ConnectSyncCommand.ExecuteAsync(null);
+        Assert.Equal((false, string.Format(Loc["Lic.syncFailed"], "login: 401")), (vm.SyncConnected, vm.SyncConnectStatus));
+        vm.SyncPassword = "server-pass-1";
+        await vm.ConnectSyncCommand.ExecuteAsync(null);
+        Assert.Equal(string.Format(Loc["Sync.connected"], vm.SyncUrl), vm.SyncConnectStatus);
+
+        // A patient added in the program arrives at the server.
+        await _sp.CreateScope().ServiceProvider.GetRequiredService<IPatientRepository>()
+            .CreateAsync(new CreatePatientInput("Ana", "Hoxha", "+355691234567", null, null, null));
+        await vm.SyncNowCommand.ExecuteAsync(null);
+        Assert.Equal(string.Format(Loc["Sync.result"], 0, 1), vm.SyncConnectStatus);
+        using (var db = server.Open()) Assert.Equal("Ana Hoxha", db.Patients.Single().FullName);
+
+        // Another client's patient arrives at the next sync.
+        var other = new Patient { Code = "P-900", FirstName = "Besa", LastName = "Kola", Version = 1 };
+        var pusher = new HttpSyncPusher();
+        var token = (await pusher.ConnectAsync(vm.SyncUrl, "owner", "server-pass-1")).RefreshToken!;
+        Assert.True((await pusher.PushAsync(vm.SyncUrl, token, [new ChangeRow(1, "Patient", other.Id.ToString(), "create",
+            DateTimeOffset.UtcNow, JsonSerializer.Serialize(other))])).Ok);
+        await vm.SyncNowCommand.ExecuteAsync(null);
+        Assert.Equal(string.Format(Loc["Sync.result"], 1, 0), vm.SyncConnectStatus);
+        Assert.Contains(await _sp.CreateScope().ServiceProvider.GetRequiredService<IPatientRepository>().SearchAsync(null),
+            p => p.Id == other.Id);
     }
 
     public void Dispose()
