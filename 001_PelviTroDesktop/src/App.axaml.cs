@@ -63,14 +63,7 @@ public partial class App : Avalonia.Application
 
     private void ShowSetup()
     {
-        var vm = new SetupWizardViewModel(
-            Services.GetRequiredService<ISetupService>(),
-            Services.GetRequiredService<ILicenseService>(),
-            Services.GetRequiredService<ILicenseState>(),
-            Services.GetRequiredService<IClinicSettingsService>(),
-            Services.GetRequiredService<ILocalizationService>(),
-            Services.GetRequiredService<TimeProvider>(),
-            Services.GetService<IFileOpenService>());
+        var vm = CreateSetupWizard(Services);
         var window = new SetupWizardWindow { DataContext = vm };
         vm.Completed += _ => ShowLogin();
         SwitchTo(window);

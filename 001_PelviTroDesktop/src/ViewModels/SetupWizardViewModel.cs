@@ -3,14 +3,16 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using PelviTro.Application.Abstractions;
 using PelviTro.Desktop.Localization;
+using PelviTro.Infrastructure.Persistence;
 using PelviTro.Shared.Contracts;
 
 namespace PelviTro.Desktop.ViewModels;
 
 /// <summary>
 /// First-run setup: language, deployment mode, licence, owner account, starting data, clinic
-/// profile; finishes through <see cref="ISetupService"/>. The licence step does not let the wizard
-/// continue until the program's own licence check accepts a licence.
+/// profile; finishes through <see cref="ISetupService"/>. The join modes follow the licence step
+/// with one step that joins a clinic server instead (SetupWizardViewModel.Join.cs). The licence
+/// step does not let the wizard continue until the program's own licence check accepts a licence.
 /// </summary>
 public partial class SetupWizardViewModel : ViewModelBase
 {
@@ -24,11 +26,14 @@ public partial class SetupWizardViewModel : ViewModelBase
     private readonly ILocalizationService _loc;
     private readonly TimeProvider _clock;
     private readonly IFileOpenService? _files;
+    private readonly IRemoteJoinService? _join;
+    private readonly ClinicContext? _clinic;
     private string? _licenseBlob;
     private Guid _licensedClinicId;
 
     public SetupWizardViewModel(ISetupService setup, ILicenseService licenses, ILicenseState licenseState,
-        IClinicSettingsService settings, ILocalizationService loc, TimeProvider clock, IFileOpenService? files = null)
+        IClinicSettingsService settings, ILocalizationService loc, TimeProvider clock, IFileOpenService? files = null,
+        IRemoteJoinService? join = null, ClinicContext? clinic = null)
     {
         _setup = setup;
         _licenses = licenses;
@@ -37,6 +42,8 @@ public partial class SetupWizardViewModel : ViewModelBase
         _loc = loc;
         _clock = clock;
         _files = files;
+        _join = join;
+        _clinic = clinic;
         // Every text is read through the indexer, so one refresh of all properties follows the culture.
         _loc.CultureChanged += (_, _) =>
         {
@@ -52,23 +59,23 @@ public partial class SetupWizardViewModel : ViewModelBase
     public string this[string key] => _loc[key];
 
     public string Title => _loc["Setup.title"];
-    public string StepText => string.Format(_loc["Setup.stepOf"], Step + 1, StepCount);
+    public string StepText => string.Format(_loc["Setup.stepOf"], Step + 1, IsJoinMode ? JoinStep + 1 : StepCount);
 
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(StepText), nameof(CanGoBack), nameof(IsLastStep), nameof(NextLabel),
         nameof(IsLanguageStep), nameof(IsModeStep), nameof(IsLicenseStep), nameof(IsOwnerStep),
-        nameof(IsSeedStep), nameof(IsProfileStep))]
+        nameof(IsSeedStep), nameof(IsProfileStep), nameof(IsJoinStep))]
     private int _step;
 
     public bool IsLanguageStep => Step == 0;
     public bool IsModeStep => Step == 1;
     public bool IsLicenseStep => Step == LicenseStep;
-    public bool IsOwnerStep => Step == 3;
+    public bool IsOwnerStep => Step == 3 && !IsJoinMode;
     public bool IsSeedStep => Step == 4;
     public bool IsProfileStep => Step == 5;
     public bool CanGoBack => Step > 0;
     public bool IsLastStep => Step == StepCount - 1;
-    public string NextLabel => _loc[IsLastStep ? "Setup.finish" : "Setup.next"];
+    public string NextLabel => IsJoinStep ? ModeText("Setup.lan.join", "Setup.cloud.connect") : _loc[IsLastStep ? "Setup.finish" : "Setup.next"];
 
     /// <summary>The current step's refusal, or null.</summary>
     [ObservableProperty] private string? _error;
@@ -154,6 +161,11 @@ public partial class SetupWizardViewModel : ViewModelBase
     {
         Error = StepError();
         if (Error is not null) return;
+        if (IsJoinStep)
+        {
+            await JoinAsync();
+            return;
+        }
         if (!IsLastStep)
         {
             Step++;
@@ -182,6 +194,7 @@ public partial class SetupWizardViewModel : ViewModelBase
     private string? StepError() => Step switch
     {
         LicenseStep when !LicenseAccepted => _loc["Setup.lic.required"],
+        JoinStep when IsJoinMode => LicenseAccepted ? null : _loc["Setup.lic.required"],
         3 when OwnerName.Trim().Length == 0 => _loc["Setup.owner.errName"],
         3 when OwnerUsername.Trim().Length < 3 => _loc["Setup.owner.errUser"],
         3 when OwnerPassword.Length < 6 => _loc["Setup.owner.errPass"],

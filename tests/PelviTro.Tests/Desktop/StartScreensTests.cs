@@ -10,7 +10,10 @@ using PelviTro.Desktop.Composition;
 using PelviTro.Desktop.Localization;
 using PelviTro.Desktop.ViewModels;
 using PelviTro.Desktop.Views;
+using PelviTro.Domain.Identity;
+using PelviTro.Infrastructure.Persistence;
 using PelviTro.Shared.Contracts;
+using PelviTro.Stubs.ClinicServer;
 using Xunit;
 
 namespace PelviTro.Tests.Desktop;
@@ -51,6 +54,42 @@ public class StartScreensTests
         Assert.Equal(loc["Setup.lic.invalid"], vm.LicenseMessage);
         await vm.NextCommand.ExecuteAsync(null);
         Assert.True(vm.IsLicenseStep);
+    }
+
+    [Fact]
+    public async Task Setup_wizard_join_mode_tests_the_clinic_server_and_joins_only_after_the_licence_step()
+    {
+        using var server = new TestDb();
+        var clinicId = server.Clinic.CurrentClinicId = Guid.NewGuid();
+        using (var db = server.Open())
+        {
+            db.Users.Add(new ClinicUser { Username = "owner", DisplayName = "Owner", RoleKey = "owner", PasswordHash = new Pbkdf2PasswordHasher().Hash("owner-pass-1") });
+            db.SaveChanges();
+        }
+        await using var stand = await ClinicServerStandIn.StartAsync(server.Path, clinicId.Value, db => new EfUserAuthenticator(db, new Pbkdf2PasswordHasher()));
+        using var t = new TestDb();
+        using var sp = DesktopTestServices.On(t.Path);
+        using var scope = sp.CreateScope();
+        var loc = scope.ServiceProvider.GetRequiredService<ILocalizationService>();
+        var vm = App.CreateSetupWizard(scope.ServiceProvider);
+
+        await vm.NextCommand.ExecuteAsync(null);
+        vm.IsLanMode = true;
+        vm.JoinAddress = stand.BaseAddress.ToString();
+        vm.JoinUsername = "owner";
+        vm.JoinPassword = "wrong-pass";
+        await vm.TestConnectionCommand.ExecuteAsync(null);
+        Assert.Equal(loc["Setup.lan.badCreds"], vm.JoinMessage);
+        vm.JoinPassword = "owner-pass-1";
+        await vm.TestConnectionCommand.ExecuteAsync(null);
+        Assert.Equal(loc["Setup.lan.okReady"], vm.JoinMessage);
+
+        // The join step follows the licence step, which no licence made here passes: nothing is joined.
+        await vm.NextCommand.ExecuteAsync(null);
+        await vm.NextCommand.ExecuteAsync(null);
+        Assert.Equal((true, false, loc["Setup.lic.required"]), (vm.IsLicenseStep, vm.IsJoinStep, vm.Error));
+        Assert.True(SetupState.IsFirstRun(scope.ServiceProvider.GetRequiredService<PelviTroDbContext>()));
+        Assert.Equal("", (await scope.ServiceProvider.GetRequiredService<IClinicStateStore>().GetSyncConnectionAsync()).Url);
     }
 
     [Fact]
