@@ -40,6 +40,7 @@ public partial class App : Avalonia.Application
             desktop.ShutdownMode = ShutdownMode.OnMainWindowClose;
             desktop.Exit += (_, _) => _session?.Dispose();
             SingleInstance.Activated += () => Dispatcher.UIThread.Post(BringForward);
+            StartAutoSync(desktop);
             NewSession();
             if (IsFirstRun()) ShowSetup();
             else ShowLogin();
@@ -60,14 +61,7 @@ public partial class App : Avalonia.Application
 
     private void ShowSetup()
     {
-        var vm = new SetupWizardViewModel(
-            Services.GetRequiredService<ISetupService>(),
-            Services.GetRequiredService<ILicenseService>(),
-            Services.GetRequiredService<ILicenseState>(),
-            Services.GetRequiredService<IClinicSettingsService>(),
-            Services.GetRequiredService<ILocalizationService>(),
-            Services.GetRequiredService<TimeProvider>(),
-            Services.GetService<IFileOpenService>());
+        var vm = CreateSetupWizard(Services);
         var window = new SetupWizardWindow { DataContext = vm };
         vm.Completed += _ => ShowLogin();
         SwitchTo(window);
@@ -211,7 +205,7 @@ public partial class App : Avalonia.Application
             services.GetRequiredService<ISecretStore>(), null, 0, services.GetRequiredService<TimeProvider>()),
         services.GetRequiredService<DensityContext>(), services.GetRequiredService<IMessageSender>(),
         services.GetRequiredService<ClinicContext>().CurrentClinicId ?? Guid.Empty,
-        services.GetRequiredService<CurrentUser>().UserId ?? Guid.Empty);
+        services.GetRequiredService<CurrentUser>().UserId ?? Guid.Empty) { Sync = services.GetRequiredService<ClinicSync>() };
 
     /// <summary>
     /// The patient profile, from the session's services; the list that opens it wires its callbacks.
