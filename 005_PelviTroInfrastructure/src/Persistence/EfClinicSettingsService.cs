@@ -155,11 +155,10 @@ public sealed class EfClinicSettingsService(PelviTroDbContext db, ISecretStore s
 
     private string? Secret(string key) => protector.Unprotect(secrets.Get(key));
 
-    /// <summary>A blank value removes the secret.</summary>
+    /// <summary>A blank value keeps the stored secret.</summary>
     private void SetSecret(string key, string? value)
     {
-        if (string.IsNullOrEmpty(value)) secrets.Delete(key);
-        else secrets.Set(key, protector.Protect(value));
+        if (!string.IsNullOrEmpty(value)) secrets.Set(key, protector.Protect(value));
     }
 
     private static string? Blank(string? value) => string.IsNullOrWhiteSpace(value) ? null : value;

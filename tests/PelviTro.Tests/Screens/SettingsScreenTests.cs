@@ -206,6 +206,20 @@ public sealed class SettingsScreenTests : IDisposable
     }
 
     [Fact]
+    public async Task Saving_the_messaging_settings_again_with_blank_secrets_keeps_the_stored_ones()
+    {
+        var vm = await OpenAsync();
+        (vm.SmtpHost, vm.SmtpPassword, vm.TwilioToken) = ("smtp.example", "p4ss", "tok");
+        await vm.SaveCommsCommand.ExecuteAsync(null);
+
+        var again = await OpenAsync();
+        Assert.Equal("", again.SmtpPassword);
+        await again.SaveCommsCommand.ExecuteAsync(null);
+        var stored = await _sp.CreateScope().ServiceProvider.GetRequiredService<IClinicSettingsService>().GetCommsProviderAsync();
+        Assert.Equal(("p4ss", "tok"), (stored.SmtpPassword, stored.TwilioAuthToken));
+    }
+
+    [Fact]
     public async Task The_view_shows_the_screen_from_the_shell_template()
     {
         var vm = await OpenAsync();
