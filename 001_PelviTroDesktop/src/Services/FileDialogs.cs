@@ -22,7 +22,7 @@ public sealed class FileDialogs : IFileOpenService, IFileSaveService
         var picked = await Storage.OpenFilePickerAsync(new FilePickerOpenOptions
         {
             AllowMultiple = false,
-            FileTypeFilter = [new FilePickerFileType(fileTypeName) { Patterns = extensions.Select(e => "*." + e).ToArray() }],
+            FileTypeFilter = [new FilePickerFileType(fileTypeName) { Patterns = extensions.Select(e => "*." + e.TrimStart('.')).ToArray() }],
         });
         if (picked.Count == 0) return null!;
         await using var stream = await picked[0].OpenReadAsync();
@@ -37,8 +37,8 @@ public sealed class FileDialogs : IFileOpenService, IFileSaveService
         var file = await Storage.SaveFilePickerAsync(new FilePickerSaveOptions
         {
             SuggestedFileName = suggestedFileName,
-            DefaultExtension = extension,
-            FileTypeChoices = [new FilePickerFileType(fileTypeName) { Patterns = ["*." + extension] }],
+            DefaultExtension = extension.TrimStart('.'),
+            FileTypeChoices = [new FilePickerFileType(fileTypeName) { Patterns = ["*." + extension.TrimStart('.')] }],
         });
         if (file is null) return null;
         await using var stream = await file.OpenWriteAsync();
