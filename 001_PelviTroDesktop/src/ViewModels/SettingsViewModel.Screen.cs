@@ -560,6 +560,8 @@ public partial class SettingsViewModel
             var blob = string.IsNullOrWhiteSpace(LicCode) ? null : await _licenseService.ActivateAsync(LicCode.Trim());
             LicMessage = _loc[await AcceptLicenseAsync(blob) ? "Lic.activated" : "Lic.activateFailed"];
         }
+        // Without a signing key the licence service refuses to sign.
+        catch (InvalidOperationException) { LicMessage = _loc["Lic.activateFailed"]; }
         finally { LicBusy = false; }
     }
 

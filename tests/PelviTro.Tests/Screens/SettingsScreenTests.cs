@@ -220,6 +220,22 @@ public sealed class SettingsScreenTests : IDisposable
     }
 
     [Fact]
+    public async Task An_issued_code_is_refused_on_the_screen_when_no_signing_key_is_set()
+    {
+        string code;
+        using (var scope = _sp.CreateScope())
+        {
+            PlatformSeed.Seed(scope.ServiceProvider.GetRequiredService<PelviTroDbContext>());
+            code = await scope.ServiceProvider.GetRequiredService<ILicenseService>().IssueAsync(PlatformSeed.DemoClinic, "Ops");
+        }
+        var vm = await OpenAsync();
+        vm.LicCode = code;
+        await vm.ActivateLicenseCommand.ExecuteAsync(null);
+        Assert.Equal(Loc["Lic.activateFailed"], vm.LicMessage);
+        Assert.Equal(LicenseStatus.Unlicensed, _sp.GetRequiredService<LicenseStateHolder>().Status);
+    }
+
+    [Fact]
     public async Task The_view_shows_the_screen_from_the_shell_template()
     {
         var vm = await OpenAsync();
