@@ -54,6 +54,33 @@ public class StartScreensTests
     }
 
     [Fact]
+    public async Task Setup_wizard_shows_a_refused_licence_as_an_error()
+    {
+        using var t = new TestDb();
+        using var sp = DesktopTestServices.On(t.Path);
+        using var scope = sp.CreateScope();
+        var loc = new LocalizationService();
+        var vm = new SetupWizardViewModel(null!, scope.ServiceProvider.GetRequiredService<ILicenseService>(),
+            scope.ServiceProvider.GetRequiredService<ILicenseState>(), null!, loc, TimeProvider.System);
+        await vm.NextCommand.ExecuteAsync(null);
+        await vm.NextCommand.ExecuteAsync(null);
+        vm.ActivationCode = "ABCD-EFGH-JKMN-PQRS";
+        await vm.ActivateCommand.ExecuteAsync(null);
+
+        HeadlessUi.Run(() =>
+        {
+            var window = new SetupWizardWindow { DataContext = vm };
+            window.Show();
+            Dispatcher.UIThread.RunJobs();
+            Assert.True(Avalonia.Application.Current!.TryGetResource("Brush.Danger", null, out var danger));
+            var shown = Assert.Single(window.GetVisualDescendants().OfType<TextBlock>(),
+                tb => tb.IsEffectivelyVisible && tb.Text == loc["Setup.lic.invalid"]);
+            Assert.Same(danger, shown.Foreground);
+            window.Close();
+        });
+    }
+
+    [Fact]
     public void Shell_lists_its_sections_opens_a_row_and_follows_the_language()
     {
         var loc = new LocalizationService();
