@@ -38,7 +38,7 @@ public sealed class EfInvoiceTemplateService : IInvoiceTemplateService
         }
 
         // Normalise paper size to one of the two supported values; anything else falls back to A4.
-        var paper = data.PaperSize == "Letter" ? "Letter" : "A4";
+        var paper = data.PaperSize == "A5" ? "A5" : "A4";
 
         // Accent colour is stored uppercase with a leading '#'; for example "1a2b3c" becomes
         // "#1A2B3C", while "#12345" falls back to the default.

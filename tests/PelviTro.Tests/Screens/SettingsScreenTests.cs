@@ -236,6 +236,15 @@ public sealed class SettingsScreenTests : IDisposable
     }
 
     [Fact]
+    public async Task The_invoice_design_keeps_A5()
+    {
+        var vm = await OpenAsync();
+        vm.InvPaperIndex = 0;
+        await vm.SaveInvoiceDesignCommand.ExecuteAsync(null);
+        Assert.Equal(0, (await OpenAsync()).InvPaperIndex);
+    }
+
+    [Fact]
     public async Task The_view_shows_the_screen_from_the_shell_template()
     {
         var vm = await OpenAsync();
