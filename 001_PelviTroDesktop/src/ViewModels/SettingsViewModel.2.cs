@@ -79,4 +79,7 @@ public partial class SettingsViewModel : ViewModelBase
 
     [ObservableProperty]
     private string bankName = "";
+
+    [ObservableProperty]
+    private string bankAccountIban = "";
 }

@@ -193,9 +193,9 @@ public partial class SettingsViewModel
     [RelayCommand]
     private Task AddBankAsync() => TryAsync(async () =>
     {
-        await _settings.AddBankAccountAsync(BankLabel.Trim(), BankName.Trim(), BankIban.Trim());
+        await _settings.AddBankAccountAsync(BankLabel.Trim(), BankName.Trim(), BankAccountIban.Trim());
         Reset(BankAccounts, await _settings.ListBankAccountsAsync());
-        BankLabel = BankName = ""; IsBankOpen = false;
+        BankLabel = BankName = BankAccountIban = ""; IsBankOpen = false;
     }, m => SaveMessage = m, "Settings.saved");
 
     [RelayCommand]

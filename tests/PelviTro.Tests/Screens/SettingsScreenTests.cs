@@ -1,5 +1,7 @@
 using System.Text;
 using Avalonia.Controls;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using PelviTro.Application.Abstractions;
@@ -242,6 +244,23 @@ public sealed class SettingsScreenTests : IDisposable
         vm.InvPaperIndex = 0;
         await vm.SaveInvoiceDesignCommand.ExecuteAsync(null);
         Assert.Equal(0, (await OpenAsync()).InvPaperIndex);
+    }
+
+    [Fact]
+    public async Task The_new_bank_accounts_iban_is_its_own_field_beside_the_clinics()
+    {
+        var vm = await OpenAsync();
+        vm.BankIban = "XK05 1212 0123 4567 8906";
+        HeadlessUi.Run(() =>
+        {
+            var window = new Window { Content = new SettingsView { DataContext = vm } };
+            window.Show();
+            Dispatcher.UIThread.RunJobs();
+            window.GetVisualDescendants().OfType<TextBox>().Single(b => b.PlaceholderText == Loc["Settings.bank.iban"])
+                .Text = "AL47 2121 1009 0000 0002 3569 8741";
+            window.Close();
+        });
+        Assert.Equal("XK05 1212 0123 4567 8906", vm.BankIban);
     }
 
     [Fact]
