@@ -99,12 +99,20 @@ public partial class App : Avalonia.Application
         _ = new MoneyFormatter((await settings.GetAsync()).Currency);
         var locations = Services.GetRequiredService<LocationContext>();
         locations.SetLocations(await Services.GetRequiredService<ILocationService>().ListAsync());
-        var vm = new ShellViewModel(user, Services.GetRequiredService<ILocalizationService>(),
-            Services.GetRequiredService<IUserAccountService>(), locations, CreateScreen);
+        var vm = await CreateShellAsync(Services, user, CreateScreen);
         _shell = vm;
         vm.SignedOut += ShowLogin;
         await OpenOnboardingIfDueAsync(vm, user);
         SwitchTo(new CompactShellWindow { DataContext = vm });
+    }
+
+    /// <summary>The shell for the signed-in user; a custom role shows under its own name.</summary>
+    internal static async Task<ShellViewModel> CreateShellAsync(IServiceProvider services, AuthenticatedUser user,
+        Func<NavItemViewModel, object?> screens)
+    {
+        var custom = (await services.GetRequiredService<ICustomRoleService>().ListAsync()).FirstOrDefault(r => r.RoleKey == user.RoleKey);
+        return new ShellViewModel(user, services.GetRequiredService<ILocalizationService>(),
+            services.GetRequiredService<IUserAccountService>(), services.GetRequiredService<LocationContext>(), screens, custom?.Name);
     }
 
     /// <summary>

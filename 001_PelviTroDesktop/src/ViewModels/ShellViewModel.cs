@@ -33,12 +33,15 @@ public partial class ShellViewModel : ObservableObject
     private readonly IUserAccountService _accounts;
     private readonly LocationContext _locations;
     private readonly Func<NavItemViewModel, object?> _screens;
+    private readonly string? _roleName;
 
     /// <param name="screens">Builds the screen for a nav row; null opens the placeholder screen.</param>
+    /// <param name="roleName">A custom role's own name, shown as is.</param>
     public ShellViewModel(AuthenticatedUser user, ILocalizationService loc, IUserAccountService accounts,
-        LocationContext locations, Func<NavItemViewModel, object?>? screens = null)
+        LocationContext locations, Func<NavItemViewModel, object?>? screens = null, string? roleName = null)
     {
         _user = user;
+        _roleName = roleName;
         _loc = loc;
         _accounts = accounts;
         _locations = locations;
@@ -83,7 +86,7 @@ public partial class ShellViewModel : ObservableObject
     [ObservableProperty] private NavItemViewModel? _activeItem;
 
     public string UserDisplayName => _user.DisplayName;
-    public string RoleLabel => _loc[$"Role.{_user.RoleKey}"];
+    public string RoleLabel => _roleName ?? _loc[$"Role.{_user.RoleKey}"];
 
     /// <summary>Opens the row's screen, or the placeholder screen where none is built yet.</summary>
     public void Navigate(NavItemViewModel item)

@@ -81,6 +81,20 @@ public class StartScreensTests
     }
 
     [Fact]
+    public async Task Shell_shows_a_custom_roles_own_name()
+    {
+        using var t = new TestDb();
+        using var sp = DesktopTestServices.On(t.Path);
+        using var scope = sp.CreateScope();
+        var setup = await scope.ServiceProvider.GetRequiredService<ISetupService>().CompleteAsync(new SetupRequest(Guid.Empty,
+            "Klinika", "", "", "", "EUR", "Owner", "owner", "owner-pass-1", false));
+        var key = await scope.ServiceProvider.GetRequiredService<ICustomRoleService>().CreateAsync("Front desk", [], null!);
+
+        var shell = await App.CreateShellAsync(scope.ServiceProvider, User(key) with { ClinicId = setup.ClinicId }, _ => null);
+        Assert.Equal("Front desk", shell.RoleLabel);
+    }
+
+    [Fact]
     public void Shell_lists_its_sections_opens_a_row_and_follows_the_language()
     {
         var loc = new LocalizationService();
