@@ -46,7 +46,7 @@ public sealed class EfSetupService(PelviTroDbContext db, IPasswordHasher hasher,
         await db.SaveChangesAsync(ct);
 
         if (request.SeedDemo)
-            DemoSeed.SeedClinicalDemo(db, hasher, filesDir);
+            DemoSeed.SeedAll(db, hasher, filesDir);
         return new SetupResult(clinicId, request.OwnerUsername);
     }
 }

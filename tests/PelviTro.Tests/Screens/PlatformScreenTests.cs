@@ -81,6 +81,20 @@ public class PlatformScreenTests
     }
 
     [Fact]
+    public async Task A_clinic_set_up_with_demo_data_signs_in_the_demo_platform_login_and_lists_the_seeded_tenants()
+    {
+        using var t = new TestDb();
+        using var root = DesktopTestServices.On(t.Path);
+        var sp = root.CreateScope().ServiceProvider;
+        await sp.GetRequiredService<ISetupService>().CompleteAsync(new SetupRequest(Guid.Empty,
+            "Klinika", "", "", "", "EUR", "Owner", "owner", "owner-pass-1", true));
+
+        var (_, shown) = await SignIn(sp, PlatformUserSeed.DemoPassword);
+        var list = Assert.IsType<PlatformTenantsViewModel>(shown);
+        await WaitFor(() => list.Tenants.Any(r => r.Item.Name == "Prime Dental Group"));
+    }
+
+    [Fact]
     public async Task Tenant_detail_extends_the_trial_suspends_reactivates_changes_plan_and_audits_each()
     {
         using var t = new TestDb();
