@@ -195,9 +195,9 @@ public partial class SettingsViewModel
     [RelayCommand]
     private Task AddBankAsync() => TryAsync(async () =>
     {
-        await _settings.AddBankAccountAsync(BankLabel.Trim(), BankName.Trim(), BankIban.Trim());
+        await _settings.AddBankAccountAsync(BankLabel.Trim(), BankName.Trim(), BankAccountIban.Trim());
         Reset(BankAccounts, await _settings.ListBankAccountsAsync());
-        BankLabel = BankName = ""; IsBankOpen = false;
+        BankLabel = BankName = BankAccountIban = ""; IsBankOpen = false;
     }, m => SaveMessage = m, "Settings.saved");
 
     [RelayCommand]
@@ -562,6 +562,8 @@ public partial class SettingsViewModel
             var blob = string.IsNullOrWhiteSpace(LicCode) ? null : await _licenseService.ActivateAsync(LicCode.Trim());
             LicMessage = _loc[await AcceptLicenseAsync(blob) ? "Lic.activated" : "Lic.activateFailed"];
         }
+        // Without a signing key the licence service refuses to sign.
+        catch (InvalidOperationException) { LicMessage = _loc["Lic.activateFailed"]; }
         finally { LicBusy = false; }
     }
 

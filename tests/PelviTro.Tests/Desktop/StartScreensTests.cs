@@ -23,7 +23,7 @@ internal static class HeadlessUi
 {
     private static readonly Lazy<HeadlessUnitTestSession> Session = new(() => HeadlessUnitTestSession.StartNew(typeof(App)));
 
-    public static void Run(Action action) => Session.Value.Dispatch(action, CancellationToken.None);
+    public static void Run(Action action) => Session.Value.Dispatch(action, CancellationToken.None).GetAwaiter().GetResult();
 }
 
 public class StartScreensTests
@@ -90,6 +90,47 @@ public class StartScreensTests
         Assert.Equal((true, false, loc["Setup.lic.required"]), (vm.IsLicenseStep, vm.IsJoinStep, vm.Error));
         Assert.True(SetupState.IsFirstRun(scope.ServiceProvider.GetRequiredService<PelviTroDbContext>()));
         Assert.Equal("", (await scope.ServiceProvider.GetRequiredService<IClinicStateStore>().GetSyncConnectionAsync()).Url);
+    }
+
+    [Fact]
+    public async Task Setup_wizard_shows_a_refused_licence_as_an_error()
+    {
+        using var t = new TestDb();
+        using var sp = DesktopTestServices.On(t.Path);
+        using var scope = sp.CreateScope();
+        var loc = new LocalizationService();
+        var vm = new SetupWizardViewModel(null!, scope.ServiceProvider.GetRequiredService<ILicenseService>(),
+            scope.ServiceProvider.GetRequiredService<ILicenseState>(), null!, loc, TimeProvider.System);
+        await vm.NextCommand.ExecuteAsync(null);
+        await vm.NextCommand.ExecuteAsync(null);
+        vm.ActivationCode = "ABCD-EFGH-JKMN-PQRS";
+        await vm.ActivateCommand.ExecuteAsync(null);
+
+        HeadlessUi.Run(() =>
+        {
+            var window = new SetupWizardWindow { DataContext = vm };
+            window.Show();
+            Dispatcher.UIThread.RunJobs();
+            Assert.True(Avalonia.Application.Current!.TryGetResource("Brush.Danger", null, out var danger));
+            var shown = Assert.Single(window.GetVisualDescendants().OfType<TextBlock>(),
+                tb => tb.IsEffectivelyVisible && tb.Text == loc["Setup.lic.invalid"]);
+            Assert.Same(danger, shown.Foreground);
+            window.Close();
+        });
+    }
+
+    [Fact]
+    public async Task Shell_shows_a_custom_roles_own_name()
+    {
+        using var t = new TestDb();
+        using var sp = DesktopTestServices.On(t.Path);
+        using var scope = sp.CreateScope();
+        var setup = await scope.ServiceProvider.GetRequiredService<ISetupService>().CompleteAsync(new SetupRequest(Guid.Empty,
+            "Klinika", "", "", "", "EUR", "Owner", "owner", "owner-pass-1", false));
+        var key = await scope.ServiceProvider.GetRequiredService<ICustomRoleService>().CreateAsync("Front desk", [], null!);
+
+        var shell = await App.CreateShellAsync(scope.ServiceProvider, User(key) with { ClinicId = setup.ClinicId }, _ => null);
+        Assert.Equal("Front desk", shell.RoleLabel);
     }
 
     [Fact]

@@ -1,6 +1,9 @@
 using System.Text;
 using System.Text.Json;
 using Microsoft.Data.Sqlite;
+using Avalonia.Controls;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using PelviTro.Application.Abstractions;
@@ -8,12 +11,14 @@ using PelviTro.Desktop;
 using PelviTro.Desktop.Composition;
 using PelviTro.Desktop.Localization;
 using PelviTro.Desktop.ViewModels;
+using PelviTro.Desktop.Views;
 using PelviTro.Infrastructure.Persistence;
 using PelviTro.Domain.Identity;
 using PelviTro.Domain.Patients;
 using PelviTro.Infrastructure.Http;
 using PelviTro.Shared.Contracts;
 using PelviTro.Stubs.ClinicServer;
+using PelviTro.Tests.Desktop;
 using PelviTro.Tests.Messaging;
 using Xunit;
 
@@ -218,6 +223,62 @@ public sealed class SettingsScreenTests : IDisposable
         await vm.SendTestEmailCommand.ExecuteAsync(null);
         Assert.Equal(string.Format(Loc["Settings.msg.testOk"], "owner@example.com"), vm.CommsStatus);
         Assert.Contains("X-RcptTo: owner@example.com", smtp.WaitForMessage());
+    }
+
+    [Fact]
+    public async Task Saving_the_messaging_settings_again_with_blank_secrets_keeps_the_stored_ones()
+    {
+        var vm = await OpenAsync();
+        (vm.SmtpHost, vm.SmtpPassword, vm.TwilioToken) = ("smtp.example", "p4ss", "tok");
+        await vm.SaveCommsCommand.ExecuteAsync(null);
+
+        var again = await OpenAsync();
+        Assert.Equal("", again.SmtpPassword);
+        await again.SaveCommsCommand.ExecuteAsync(null);
+        var stored = await _sp.CreateScope().ServiceProvider.GetRequiredService<IClinicSettingsService>().GetCommsProviderAsync();
+        Assert.Equal(("p4ss", "tok"), (stored.SmtpPassword, stored.TwilioAuthToken));
+    }
+
+    [Fact]
+    public async Task An_issued_code_is_refused_on_the_screen_when_no_signing_key_is_set()
+    {
+        string code;
+        using (var scope = _sp.CreateScope())
+        {
+            PlatformSeed.Seed(scope.ServiceProvider.GetRequiredService<PelviTroDbContext>());
+            code = await scope.ServiceProvider.GetRequiredService<ILicenseService>().IssueAsync(PlatformSeed.DemoClinic, "Ops");
+        }
+        var vm = await OpenAsync();
+        vm.LicCode = code;
+        await vm.ActivateLicenseCommand.ExecuteAsync(null);
+        Assert.Equal(Loc["Lic.activateFailed"], vm.LicMessage);
+        Assert.Equal(LicenseStatus.Unlicensed, _sp.GetRequiredService<LicenseStateHolder>().Status);
+    }
+
+    [Fact]
+    public async Task The_invoice_design_keeps_A5()
+    {
+        var vm = await OpenAsync();
+        vm.InvPaperIndex = 0;
+        await vm.SaveInvoiceDesignCommand.ExecuteAsync(null);
+        Assert.Equal(0, (await OpenAsync()).InvPaperIndex);
+    }
+
+    [Fact]
+    public async Task The_new_bank_accounts_iban_is_its_own_field_beside_the_clinics()
+    {
+        var vm = await OpenAsync();
+        vm.BankIban = "XK05 1212 0123 4567 8906";
+        HeadlessUi.Run(() =>
+        {
+            var window = new Window { Content = new SettingsView { DataContext = vm } };
+            window.Show();
+            Dispatcher.UIThread.RunJobs();
+            window.GetVisualDescendants().OfType<TextBox>().Single(b => b.PlaceholderText == Loc["Settings.bank.iban"])
+                .Text = "AL47 2121 1009 0000 0002 3569 8741";
+            window.Close();
+        });
+        Assert.Equal("XK05 1212 0123 4567 8906", vm.BankIban);
     }
 
     [Fact]
