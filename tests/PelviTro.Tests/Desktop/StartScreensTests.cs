@@ -20,7 +20,7 @@ internal static class HeadlessUi
 {
     private static readonly Lazy<HeadlessUnitTestSession> Session = new(() => HeadlessUnitTestSession.StartNew(typeof(App)));
 
-    public static void Run(Action action) => Session.Value.Dispatch(action, CancellationToken.None);
+    public static void Run(Action action) => Session.Value.Dispatch(action, CancellationToken.None).GetAwaiter().GetResult();
 }
 
 public class StartScreensTests

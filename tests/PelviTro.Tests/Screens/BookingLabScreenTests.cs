@@ -1,9 +1,12 @@
+using Avalonia.Threading;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using PelviTro.Application.Abstractions;
 using PelviTro.Desktop;
 using PelviTro.Desktop.Composition;
+using PelviTro.Desktop.Localization;
 using PelviTro.Desktop.ViewModels;
+using PelviTro.Desktop.Views;
 using PelviTro.Infrastructure.Persistence;
 using PelviTro.Shared.Contracts;
 using PelviTro.Tests.Desktop;
@@ -86,6 +89,33 @@ public class BookingLabScreenTests
         var booked = Assert.Single(await services.GetRequiredService<IAppointmentRepository>().GetDayAsync(Day));
         Assert.Equal("Dua Maria Lipa", booked.PatientName);
         Assert.Equal(2, (await services.GetRequiredService<IPatientRepository>().SearchAsync("lipa")).Count);
+    }
+
+    [Fact]
+    public async Task The_shells_next_fresh_booking_form_starts_with_no_procedure()
+    {
+        using var t = new TestDb();
+        var (root, services, _) = await OpenAsync(t);
+        using var _r = root;
+        await services.GetRequiredService<IServiceCatalogService>().AddAsync("Nxjerrje", "EX", 25m, durationMinutes: 90);
+        var user = new AuthenticatedUser(Guid.NewGuid(), "owner", "Owner", "owner", Guid.NewGuid(), false);
+
+        HeadlessUi.Run(() =>
+        {
+            var shell = new ShellViewModel(user, services.GetRequiredService<ILocalizationService>(), null!, new LocationContext(),
+                item => App.CreateBooking(services, () => item.SelectCommand.Execute(null)));
+            var window = new CompactShellWindow { DataContext = shell };
+            window.Show();
+            var first = Assert.IsType<BookAppointmentViewModel>(shell.ActivePage);
+            first.SelectedProcedure = first.ProcedureOptions.Single(o => o.Name == "Nxjerrje");
+            Dispatcher.UIThread.RunJobs();
+            first.CancelCommand.Execute(null);
+            Dispatcher.UIThread.RunJobs();
+
+            var next = Assert.IsType<BookAppointmentViewModel>(shell.ActivePage);
+            Assert.Equal((null, "", App.CreateBooking(services, () => { }).Duration), (next.SelectedProcedure?.Id, next.Reason, next.Duration));
+            window.Close();
+        });
     }
 
     [Fact]
