@@ -192,9 +192,11 @@ public partial class PatientsViewModel : ViewModelBase
         {
             await _merge.MergeAsync(MergeKeep.Id, MergeDuplicate.Id);
             // Names are read before the rescan below replaces the rows and the selections.
-            MergeStatus = string.Format(_loc["Merge.done"], MergeDuplicate.FullName, MergeKeep.FullName);
-            // Rescanning refreshes the list and picks a new default pair.
+            var done = string.Format(_loc["Merge.done"], MergeDuplicate.FullName, MergeKeep.FullName);
+            // Rescanning refreshes the list and picks a new default pair; it clears the status, so
+            // the message is set after it.
             await FindDuplicates();
+            MergeStatus = done;
         }
         catch
         {

@@ -36,6 +36,7 @@ namespace PelviTro.Desktop.Views
 			root.Children.Add(BuildSearchHint());
 			root.Children.Add(BuildStatusLine());
 			root.Children.Add(BuildMergePanel());
+			root.Children.Add(BuildMergeMessage());
 			root.Children.Add(BuildTable());
 
 			Content = new ScrollViewer { Content = root };
@@ -300,14 +301,8 @@ namespace PelviTro.Desktop.Views
 				Children = { keepLabel, keepCombo, removeLabel, removeCombo, mergeButton }
 			};
 
-			var message = new TextBlock();
-			message[!TextBlock.TextProperty] = new Binding("MergeStatus");
-			SetStaticResource(message, TextBlock.FontSizeProperty, "Font.Size.N11_5");
-			SetDynamicResource(message, TextBlock.ForegroundProperty, "Brush.TealDeep");
-			message[!Visual.IsVisibleProperty] = new Binding("MergeStatus") { Converter = StringConverters.IsNotNullOrEmpty };
-
 			var panel = new Border();
-			// The whole merge panel, message included, is only shown while IsMergeOpen is true.
+			// The merge panel is only shown while IsDupesMode is true.
 			panel[!Visual.IsVisibleProperty] = new Binding("IsDupesMode");
 			panel.CornerRadius = new CornerRadius(10);
 			SetDynamicResource(panel, Border.BackgroundProperty, "Brush.Surface");
@@ -315,12 +310,22 @@ namespace PelviTro.Desktop.Views
 			panel.BorderThickness = new Thickness(1);
 			SetStaticResource(panel, Border.BoxShadowProperty, "Shadow.Sm");
 			panel.Padding = new Thickness(14, 10, 14, 10);
-			panel.Child = new StackPanel
-			{
-				Spacing = 8,
-				Children = { selectors, message }
-			};
+			panel.Child = selectors;
 			return panel;
+		}
+
+		/// <summary>
+		/// The merge message sits under the panel rather than in it: merging the last pair ends the
+		/// duplicate scan and hides the panel, while the message still has to show.
+		/// </summary>
+		private Control BuildMergeMessage()
+		{
+			var message = new TextBlock();
+			message[!TextBlock.TextProperty] = new Binding("MergeStatus");
+			SetStaticResource(message, TextBlock.FontSizeProperty, "Font.Size.N11_5");
+			SetDynamicResource(message, TextBlock.ForegroundProperty, "Brush.TealDeep");
+			message[!Visual.IsVisibleProperty] = new Binding("MergeStatus") { Converter = StringConverters.IsNotNullOrEmpty };
+			return message;
 		}
 
 		private Control BuildTable()

@@ -85,7 +85,7 @@ public sealed class PatientsScreenTests : IDisposable
     }
 
     [Fact]
-    public async Task Duplicate_scan_groups_phone_digits_and_merge_refuses_the_same_record()
+    public async Task Duplicate_scan_groups_phone_digits_and_merge_refuses_the_same_record_and_reports_a_merge()
     {
         var keep = await Repo.CreateAsync(new CreatePatientInput("Arta", "Krasniqi", "044-111", null, null, null));
         await Repo.CreateAsync(new CreatePatientInput("Arta", "Krasniqi", "044111", null, null, null));
@@ -105,6 +105,7 @@ public sealed class PatientsScreenTests : IDisposable
         await list.MergeSelectedCommand.ExecuteAsync(null);
         Assert.False(list.IsDupesMode);
         Assert.Equal(2, await Repo.CountAsync());
+        Assert.Equal(string.Format(LocalizationService.Instance["Merge.done"], "Arta Krasniqi", "Arta Krasniqi"), list.MergeStatus);
     }
 
     [Fact]
