@@ -69,7 +69,7 @@ public static class CashboxXReadDocument
                 new PdfCell(m.At.ToString("HH:mm", CultureInfo.InvariantCulture), x1, timeW, PdfAlign.Left),
                 new PdfCell(paidIn ? t.In : t.Out,  x2, typeW, PdfAlign.Left),
                 new PdfCell(m.Reason,                      x3, textW, PdfAlign.Left),
-                new PdfCell((paidIn ? "+€" : "−€") + m.Amount.ToString("#,##0.00", CultureInfo.InvariantCulture),
+                new PdfCell((paidIn ? "+€" : "-€") + m.Amount.ToString("#,##0.00", CultureInfo.InvariantCulture),
                             amtX, amtW, PdfAlign.Right),
             }, 10.5);
         }

@@ -1851,7 +1851,7 @@ public sealed partial class LocalizationService : ILocalizationService, INotifyP
         ["Visit.tab.perio"] = "Perio",
         ["Visit.perio.mean"] = "Mean PPD",
         ["Visit.perio.bop"] = "BoP",
-        ["Visit.perio.deep"] = "Deep (≥6mm)",
+        ["Visit.perio.deep"] = "Deep (6+ mm)",
 
         // Patient profile — Perio history (separate from the Visit Perio tab above)
         ["Perio.history"] = "Periodontal history",
@@ -3575,7 +3575,7 @@ public sealed partial class LocalizationService : ILocalizationService, INotifyP
         ["Visit.tab.perio"] = "Perio",
         ["Visit.perio.mean"] = "PPD mesatar",
         ["Visit.perio.bop"] = "BoP",
-        ["Visit.perio.deep"] = "Thellë (≥6mm)",
+        ["Visit.perio.deep"] = "Thellë (6+ mm)",
         ["Perio.history"] = "Historiku periodontal",
         ["Perio.historyEmpty"] = "Ende pa ekzaminime periodontale.",
         ["Perio.print"] = "PDF",

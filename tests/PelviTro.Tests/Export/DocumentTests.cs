@@ -1,4 +1,6 @@
 using System.Text;
+using PelviTro.Desktop.Localization;
+using PelviTro.Desktop.ViewModels;
 using PelviTro.Export;
 using PelviTro.Shared.Contracts;
 using Xunit;
@@ -90,6 +92,26 @@ public class DocumentTests
 
         Shows(pdf, "Arta Krasniqi", "16", "3 2 5", "36");
         Assert.Contains("2.8 mm", pdf);
+    }
+
+    [Fact]
+    public void X_read_out_rows_and_the_perio_chart_captions_hold_only_characters_the_pdf_font_carries()
+    {
+        var s = new CashboxSummary(Guid.NewGuid(), true, At, 50m, 0m, 20m, 0m, 30m,
+            new[] { new CashMovementItem(At.AddHours(1), 1, 20m, "Supplies") });
+        var t = new CashboxXReadLabels("X-Read", "Opened", "Float", "Cash", "Out", "Expected", "Movements",
+            "Time", "Type", "Reason", "Amount", "IN", "OUT");
+        var exam = new PerioExamPrint("Arta Krasniqi", new PerioExamSummary("2.8 mm", "17%", "3", "1", "0"), [], []);
+        var loc = new LocalizationService();
+
+        var pdfs = new[] { LocalizationService.Albanian, LocalizationService.English }.Select(c =>
+        {
+            loc.SetCulture(c);
+            return Pdf(PerioChartDocument.BuildPdf(exam, "Klinika Dentare", "Prishtine", PatientProfileViewModel.PerioLabels(loc), At));
+        }).Append(Pdf(CashboxXReadDocument.BuildPdf(s, "Klinika Dentare", "Prishtine", t, At.AddHours(3))));
+
+        // A character outside WinAnsi is written as "?", escaped as \077.
+        Assert.All(pdfs, pdf => Assert.DoesNotContain("\\077", pdf));
     }
 
     [Fact]
