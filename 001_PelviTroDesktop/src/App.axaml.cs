@@ -152,7 +152,7 @@ public partial class App : Avalonia.Application
         NotificationsViewModel? inbox = null;
         inbox = new NotificationsViewModel(services.GetRequiredService<INotificationQueries>(), shell, id =>
         {
-            var profile = CreatePatientProfile(services, id);
+            var profile = CreatePatientProfile(services, shell.User, id);
             profile.OnBack = () => shell.ActivePage = inbox;
             return profile;
         });
@@ -217,8 +217,9 @@ public partial class App : Avalonia.Application
     /// <summary>
     /// The patient profile, from the session's services; the list that opens it wires its callbacks.
     /// </summary>
-    internal static PatientProfileViewModel CreatePatientProfile(IServiceProvider services, Guid patientId)
+    internal static PatientProfileViewModel CreatePatientProfile(IServiceProvider services, AuthenticatedUser user, Guid patientId)
     {
+        var (policy, subject, scope) = SessionAccess(services, user);
         var vm = new PatientProfileViewModel(
             services.GetRequiredService<IPatientProfileQueries>(),
             services.GetRequiredService<IInvoiceQueries>(),
@@ -233,7 +234,9 @@ public partial class App : Avalonia.Application
             patients: services.GetService<IPatientRepository>(),
             chart: services.GetService<IChartRepository>(),
             payments: services.GetService<IPaymentService>(),
+            canTakePayment: policy.Can(subject, "payment.take", scope),
             invoices: services.GetService<IInvoiceService>(),
+            canVoidInvoice: policy.Can(subject, "invoice.void", scope),
             invoiceTemplate: services.GetService<IInvoiceTemplateService>(),
             creditNotes: services.GetService<ICreditNoteService>(),
             creditNoteQueries: services.GetService<ICreditNoteQueries>(),
@@ -336,7 +339,7 @@ public partial class App : Avalonia.Application
     /// <summary>Opens a patient from the list.</summary>
     private static void OpenPatient(IServiceProvider services, AuthenticatedUser user, PatientsViewModel list, Guid patientId, Action<object> show)
     {
-        var profile = CreatePatientProfile(services, patientId);
+        var profile = CreatePatientProfile(services, user, patientId);
         profile.OnBack = () => show(list);
         profile.OnEdit = () => show(CreatePatientEdit(services, list, patientId, show));
         profile.OnOpenMember = id => OpenPatient(services, user, list, id, show);

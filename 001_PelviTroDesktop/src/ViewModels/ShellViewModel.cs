@@ -82,6 +82,8 @@ public partial class ShellViewModel : ObservableObject
 
     [ObservableProperty] private NavItemViewModel? _activeItem;
 
+    /// <summary>The signed-in user, whose permissions the screens opened from the shell follow.</summary>
+    internal AuthenticatedUser User => _user;
     public string UserDisplayName => _user.DisplayName;
     public string RoleLabel => _loc[$"Role.{_user.RoleKey}"];
 

@@ -52,7 +52,8 @@ public sealed class PatientProfileScreenTests : IDisposable
 
     private PelviTroDbContext Db => _scope.ServiceProvider.GetRequiredService<PelviTroDbContext>();
 
-    private PatientProfileViewModel Open(Guid patientId) => App.CreatePatientProfile(_scope.ServiceProvider, patientId);
+    private PatientProfileViewModel Open(Guid patientId) => App.CreatePatientProfile(_scope.ServiceProvider,
+        new AuthenticatedUser(Guid.NewGuid(), "owner", "Owner", "owner", Guid.NewGuid(), false), patientId);
 
     private static async Task Until(Func<bool> done)
     {
@@ -120,6 +121,17 @@ public sealed class PatientProfileScreenTests : IDisposable
         Assert.StartsWith("%PDF", System.Text.Encoding.ASCII.GetString(bytes, 0, 4));
         Assert.Contains(invoice.Number, System.Text.Encoding.Latin1.GetString(bytes));
         Assert.Contains(name, vm.ExportMessage);
+    }
+
+    [Fact]
+    public async Task The_owner_is_offered_pay_void_and_correction_on_an_outstanding_invoice()
+    {
+        var invoice = Db.Invoices.AsEnumerable().First(i => i.Status is PelviTro.Domain.Billing.InvoiceStatus.Issued or PelviTro.Domain.Billing.InvoiceStatus.PartiallyPaid);
+        var vm = Open(invoice.PatientId);
+        await Until(() => vm.HasInvoices);
+
+        var row = vm.Invoices.Single(i => i.Id == invoice.Id);
+        Assert.Equal((true, true, true), (row.CanPay, row.CanVoid, row.CanCorrect));
     }
 
     [Fact]
