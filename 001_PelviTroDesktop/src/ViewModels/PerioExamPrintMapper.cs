@@ -7,8 +7,9 @@ namespace PelviTro.Desktop.ViewModels;
 
 /// <summary>
 /// Turns a stored perio-exam payload into the printable sheet. The payload is a JSON object keyed
-/// by FDI, one entry per tooth: B and L (three depths each), BopB, BopL, Rec, Mob, Furc; a tooth
-/// with no depths is printed as not probed.
+/// by FDI, one entry per tooth: B and L (three depths each), BopB, BopL, Rec, Mob, Furc. The figures
+/// are the visit's perio tab's: a depth of 0 is not probed, and a tooth without a probed site is
+/// printed as not probed.
 /// </summary>
 public static class PerioExamPrintMapper
 {
@@ -29,7 +30,7 @@ public static class PerioExamPrintMapper
         foreach (var (fdi, t) in teeth)
         {
             var b = t.B ?? []; var l = t.L ?? [];
-            if (b.Length + l.Length == 0)
+            if (!b.Concat(l).Any(p => p > 0))
             {
                 rows.Add(new PerioToothRow(fdi, "", "", "", "", "", "", false, "X"));
                 continue;
@@ -42,7 +43,7 @@ public static class PerioExamPrintMapper
                 "M" + Grades[Math.Clamp(t.Mob, 0, 3)], t.Furc > 0 ? "F" + Grades[Math.Clamp(t.Furc, 0, 3)] : "—", true));
         }
 
-        var stats = PerioCalculator.Stats(sites);
+        var stats = VisitViewModel.ProbedStats(sites);
         var probed = teeth.Values.ToList();
         var summary = new PerioExamSummary(
             stats.MeanPpd.ToString("0.0", CultureInfo.InvariantCulture) + " mm",

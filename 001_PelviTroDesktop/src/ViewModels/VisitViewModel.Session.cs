@@ -746,9 +746,7 @@ public partial class VisitViewModel
     private void RecalcPerio()
     {
         var teeth = PerioUpper.Concat(PerioLower).ToList();
-        var sites = teeth.SelectMany(t => t.Buccal.Concat(t.Lingual)).Where(c => c.Ppd > 0)
-            .Select(c => new PerioSite(c.Ppd, c.Bop)).ToList();
-        var stats = PerioCalculator.Stats(sites);
+        var stats = ProbedStats(teeth.SelectMany(t => t.Buccal.Concat(t.Lingual)).Select(c => new PerioSite(c.Ppd, c.Bop)));
         PerioMeanPpd = stats.MeanPpd.ToString("0.0", Inv);
         PerioBop = stats.BopPercent.ToString("0", Inv) + "%";
         PerioDeep = stats.DeepSites.ToString(Inv);
@@ -756,6 +754,10 @@ public partial class VisitViewModel
         PerioFurc = teeth.Count(t => t.Furcation > 0).ToString(Inv);
         foreach (var t in teeth) t.RaiseCal();
     }
+
+    /// <summary>The perio figures over the probed sites; the profile's printout of a stored exam uses them too.</summary>
+    internal static PerioStats ProbedStats(IEnumerable<PerioSite> sites)
+        => PerioCalculator.Stats(sites.Where(s => s.Ppd > 0).ToList());
 
     private bool HasPerioData => PerioUpper.Concat(PerioLower)
         .Any(t => t.Recession > 0 || t.Mobility > 0 || t.Furcation > 0 || t.Buccal.Concat(t.Lingual).Any(c => c.Ppd > 0));

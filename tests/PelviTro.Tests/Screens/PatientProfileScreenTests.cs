@@ -3,6 +3,7 @@ using Microsoft.Extensions.DependencyInjection;
 using PelviTro.Application.Abstractions;
 using PelviTro.Desktop;
 using PelviTro.Desktop.Composition;
+using PelviTro.Desktop.Localization;
 using PelviTro.Desktop.ViewModels;
 using PelviTro.Infrastructure.Persistence;
 using PelviTro.Shared.Contracts;
@@ -132,6 +133,27 @@ public sealed class PatientProfileScreenTests : IDisposable
 
         var row = vm.Invoices.Single(i => i.Id == invoice.Id);
         Assert.Equal((true, true, true), (row.CanPay, row.CanVoid, row.CanCorrect));
+    }
+
+    [Fact]
+    public async Task A_stored_perio_exam_prints_the_figures_of_its_probed_sites()
+    {
+        // Stored as the visit stores it: every tooth, unprobed sites at 0.
+        var patient = Db.Patients.First();
+        await _scope.ServiceProvider.GetRequiredService<IPerioExamService>().SaveAsync(patient.Id, """
+            {"16":{"B":[6,3,0],"L":[0,0,0],"BopB":[false,true,false],"BopL":[false,false,false],"Rec":0,"Mob":0,"Furc":0},
+             "17":{"B":[0,0,0],"L":[0,0,0],"BopB":[false,false,false],"BopL":[false,false,false],"Rec":0,"Mob":0,"Furc":0}}
+            """, null);
+        var vm = Open(patient.Id);
+        await Until(() => vm.HasPerioHistory);
+
+        await Assert.Single(vm.PerioHistory).PrintCommand.ExecuteAsync(null);
+
+        var pdf = System.Text.Encoding.Latin1.GetString(Assert.Single(_saved.Files).Bytes);
+        Assert.Contains("(4.5 mm) Tj", pdf);
+        Assert.Contains("(50%) Tj", pdf);
+        var notProbed = _scope.ServiceProvider.GetRequiredService<ILocalizationService>()["Visit.perio.notProbed"];
+        Assert.Single(System.Text.RegularExpressions.Regex.Matches(pdf, System.Text.RegularExpressions.Regex.Escape($"({notProbed}) Tj")));
     }
 
     [Fact]
