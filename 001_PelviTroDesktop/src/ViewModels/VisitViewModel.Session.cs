@@ -6,6 +6,7 @@ using CommunityToolkit.Mvvm.Input;
 using PelviTro.Application.Abstractions;
 using PelviTro.Domain.Billing;
 using PelviTro.Domain.Charting;
+using PelviTro.Domain.Prescriptions;
 using PelviTro.Shared.Contracts;
 
 namespace PelviTro.Desktop.ViewModels;
@@ -15,6 +16,7 @@ public partial class VisitViewModel
 {
     private Guid? _visitId;
     private ToothTileViewModel? _selectedTile;
+    private PelviTro.Domain.Patients.MedicalHistory? _history;
     private static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
 
     // ── Permissions, modes and readouts ───────────────────────────────
@@ -133,13 +135,9 @@ public partial class VisitViewModel
         PatientAllergies = string.IsNullOrWhiteSpace(p.Allergies) ? null : p.Allergies;
         BalanceChip = p.Balance > 0 ? _money.Format(p.Balance) + " " + _loc["Visit.balance"] : "";
         // Red flags from the medical history (conditions, medications, allergies), as the profile shows them.
-        Alerts.Clear();
-        if (_medHistory is not null && await _medHistory.GetAsync(patientId) is { } history)
-            foreach (var alert in PelviTro.Domain.Prescriptions.MedicalAlertEngine.Evaluate(
-                         PatientProfileViewModel.ToDomain(history), PatientAllergies, default, null))
-                Alerts.Add(new ClinicalAlertRowViewModel(alert));
-        HasAlerts = PatientAllergies is not null || Alerts.Count > 0;
-        HasCriticalAlert = PatientAllergies is not null || Alerts.Any(a => a.IsCritical);
+        _history = _medHistory is not null && await _medHistory.GetAsync(patientId) is { } history
+            ? PatientProfileViewModel.ToDomain(history) : null;
+        RefreshAlerts();
         _visitId = await _visitDrafts.EnsureOpenAsync(patientId, appointmentId, _sessionLocationId);
 
         _chartEntries.Clear();
@@ -168,6 +166,37 @@ public partial class VisitViewModel
         await LoadTemplatesAsync();
     }
 
+    /// <summary>The medical history's alerts, weighed against each procedure planned on the chart or in the cart.</summary>
+    private void RefreshAlerts()
+    {
+        Alerts.Clear();
+        if (_history is not null)
+            foreach (var alert in PlannedProcedures().DefaultIfEmpty(PlannedProcedure.None)
+                         .SelectMany(p => MedicalAlertEngine.Evaluate(_history, PatientAllergies, p, null)).Distinct())
+                Alerts.Add(new ClinicalAlertRowViewModel(alert));
+        HasAlerts = PatientAllergies is not null || Alerts.Count > 0;
+        HasCriticalAlert = PatientAllergies is not null || Alerts.Any(a => a.IsCritical);
+    }
+
+    /// <summary>The chart's standing plan and the cart's lines, each by its charted treatment or its service's category.</summary>
+    private IEnumerable<PlannedProcedure> PlannedProcedures()
+        => OdontogramProjection.ProjectDetailed(_chartEntries).Values.SelectMany(t => t.Planned)
+            .Concat(_chartEntries.Where(e => Cart.Any(l => l.ChartSeq == e.Sequence)))
+            .Select(e => e.Condition switch
+            {
+                ToothCondition.Extracted => PlannedProcedure.Extraction,
+                ToothCondition.Implant => PlannedProcedure.Implant,
+                _ => PlannedProcedure.Restorative,
+            })
+            .Concat(Cart.Select(l => _allServices.FirstOrDefault(s => s.Id == l.ServiceCatalogItemId)?.Category switch
+            {
+                "Surgery" => PlannedProcedure.Surgery,
+                "Implant" => PlannedProcedure.Implant,
+                "Perio" => PlannedProcedure.Scaling,
+                _ => PlannedProcedure.None,
+            }))
+            .Distinct();
+
     private Task AbandonSessionAsync()
     {
         _patientId = Guid.Empty;
@@ -185,6 +214,7 @@ public partial class VisitViewModel
         PatientMeta = "";
         BalanceChip = "";
         PatientAllergies = null;
+        _history = null;
         Alerts.Clear();
         HasAlerts = false;
         HasCriticalAlert = false;
@@ -229,6 +259,7 @@ public partial class VisitViewModel
         foreach (var cat in _allServices.Select(s => s.Category).Where(c => c.Length > 0).Distinct())
             Categories.Add(new CategoryChipViewModel(cat, cat, c => SelectedCategory = c));
         ApplyCategory("");
+        RefreshAlerts();
     }
 
     private void ApplyCategory(string key)
@@ -357,6 +388,7 @@ public partial class VisitViewModel
     {
         var states = OdontogramProjection.ProjectDetailed(VisibleEntries());
         foreach (var t in UpperTeeth.Concat(LowerTeeth)) t.Apply(states.GetValueOrDefault(t.Fdi));
+        RefreshAlerts();
         OnPropertyChanged(nameof(CanUndoChart));
         OnPropertyChanged(nameof(SheetDetail));
         OnPropertyChanged(nameof(SheetHasPlan));

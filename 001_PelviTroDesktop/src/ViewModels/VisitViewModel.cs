@@ -330,6 +330,8 @@ public partial class VisitViewModel : ViewModelBase
         // The labels are computed from _loc, so they must be raised again when the culture
         // changes.
         _loc.CultureChanged += (_, _) => RaiseLabels();
+        // The alerts weigh the carted procedures, so a cart change checks them again.
+        Cart.CollectionChanged += (_, _) => RefreshAlerts();
 
         // These loads start without being awaited and may finish in any order after the
         // constructor returns.

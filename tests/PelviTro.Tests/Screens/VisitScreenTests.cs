@@ -159,4 +159,24 @@ public class VisitScreenTests
         Assert.Contains(vm.Alerts, a => a.IsCritical && a.Code == "allergy");
         Assert.True(vm.HasCriticalAlert);
     }
+
+    [Fact]
+    public async Task An_extraction_in_the_cart_raises_the_bleeding_alert_of_an_anticoagulated_patient()
+    {
+        using var c = new Clinic();
+        using (var scope = c.Db())
+            await new EfMedicalHistoryService(scope, TimeProvider.System).SaveAsync(new MedicalHistoryData(c.PatientId,
+                (int)PelviTro.Domain.Patients.MedicalConditions.Anticoagulated, 0, 0, null,
+                [new PatientMedicationData("Warfarin", "5 mg", null)], null, null), "Owner");
+        var vm = await c.Visit();
+        Assert.DoesNotContain(vm.Alerts, a => a.Code == "bleeding");
+
+        vm.LowerTeeth[0].ClickCommand.Execute(null);
+        vm.SelectedService = vm.Services.First(s => s.Category == "Surgery" && s.ToothScoped);
+        vm.AddProcedureCommand.Execute(null);
+        Assert.Contains(vm.Alerts, a => a.Code == "bleeding");
+
+        Assert.Single(vm.Cart).RemoveCommand.Execute(null);
+        Assert.DoesNotContain(vm.Alerts, a => a.Code == "bleeding");
+    }
 }
