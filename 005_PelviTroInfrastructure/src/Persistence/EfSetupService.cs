@@ -6,8 +6,8 @@ using PelviTro.Shared.Contracts;
 namespace PelviTro.Infrastructure.Persistence;
 
 /// <summary>
-/// First run (no users yet, see <see cref="SetupState"/>): creates the clinic, its settings and the
-/// owner login, then optionally the demo data. The session continues in the new clinic.
+/// First run (no users yet, see <see cref="SetupState"/>): creates the clinic, its settings,
+/// optionally the demo data, and the owner login. The session continues in the new clinic.
 /// Onboarding stays due: the owner's first sign-in opens the onboarding wizard.
 /// </summary>
 public sealed class EfSetupService(PelviTroDbContext db, IPasswordHasher hasher, ClinicContext clinic, string filesDir)
@@ -35,6 +35,11 @@ public sealed class EfSetupService(PelviTroDbContext db, IPasswordHasher hasher,
             VatNumber = string.IsNullOrWhiteSpace(request.VatNumber) ? null : request.VatNumber,
             Currency = request.Currency,
         });
+        // The demo world comes before the owner: its team (UserSeed) is seeded only into an empty
+        // Users table. One transaction, so a refused owner leaves nothing behind.
+        await using var tx = await db.Database.BeginTransactionAsync(ct);
+        if (request.SeedDemo)
+            DemoSeed.SeedAll(db, hasher, filesDir);
         db.Users.Add(new ClinicUser
         {
             Username = request.OwnerUsername,
@@ -44,9 +49,7 @@ public sealed class EfSetupService(PelviTroDbContext db, IPasswordHasher hasher,
             IsActive = true,
         });
         await db.SaveChangesAsync(ct);
-
-        if (request.SeedDemo)
-            DemoSeed.SeedAll(db, hasher, filesDir);
+        await tx.CommitAsync(ct);
         return new SetupResult(clinicId, request.OwnerUsername);
     }
 }

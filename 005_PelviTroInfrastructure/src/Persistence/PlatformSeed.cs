@@ -10,8 +10,8 @@ public static class PlatformSeed
     public static readonly Guid DemoClinic = Guid.Parse("11111111-1111-1111-1111-111111111111");
 
     /// <summary>
-    /// Runs the full seed on a fresh database. If tenants already exist, it only repairs clinics
-    /// that have no tenant.
+    /// Runs the full seed on a fresh database, then repairs clinics that have no tenant; if tenants
+    /// already exist, it only repairs them.
     /// </summary>
     public static void Seed(PelviTroDbContext db)
     {
@@ -37,6 +37,8 @@ public static class PlatformSeed
 
         // One SaveChanges covers every owner, tenant, clinic and subscription.
         db.SaveChanges();
+        // A clinic made before the registry (the first-run setup's) joins Prime Dental Group.
+        BackfillOrphanClinics(db);
     }
 
     /// <summary>Creates a tenant (+ owner + N clinics + a home subscription). A pre-existing clinic with

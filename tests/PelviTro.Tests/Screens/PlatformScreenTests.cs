@@ -78,17 +78,27 @@ public class PlatformScreenTests
     }
 
     [Fact]
-    public async Task A_clinic_set_up_with_demo_data_signs_in_the_demo_platform_login_and_lists_the_seeded_tenants()
+    public async Task A_clinic_set_up_with_demo_data_signs_in_the_demo_platform_login_and_resets_its_admins_password()
     {
         using var t = new TestDb();
         using var root = DesktopTestServices.On(t.Path);
         var sp = root.CreateScope().ServiceProvider;
-        await sp.GetRequiredService<ISetupService>().CompleteAsync(new SetupRequest(Guid.Empty,
+        var setup = await sp.GetRequiredService<ISetupService>().CompleteAsync(new SetupRequest(Guid.Empty,
             "Klinika", "", "", "", "EUR", "Owner", "owner", "owner-pass-1", true));
 
-        var (_, shown) = await SignIn(sp, PlatformUserSeed.DemoPassword);
-        var list = Assert.IsType<PlatformTenantsViewModel>(shown);
+        Assert.IsType<PlatformTenantsViewModel>((await SignIn(sp, PlatformUserSeed.DemoPassword)).Shown);
+        object? shown = null;
+        var list = App.CreatePlatformTenants(sp, page => shown = page);
         await WaitFor(() => list.Tenants.Any(r => r.Item.Name == "Prime Dental Group"));
+        list.OpenCommand.Execute(list.Tenants.Single(r => r.Item.Name == "Prime Dental Group"));
+        var detail = Assert.IsType<PlatformDetailViewModel>(shown);
+        await WaitFor(() => detail.Clinics.Any(c => c.Id == setup.ClinicId));
+
+        var clinic = detail.Clinics.Single(c => c.Id == setup.ClinicId);
+        await clinic.ResetPasswordCommand.ExecuteAsync(null);
+        using var db = t.Open();
+        Assert.True(new Pbkdf2PasswordHasher().Verify(clinic.TempPassword,
+            db.Users.IgnoreQueryFilters().Single(u => u.Username == "admin").PasswordHash));
     }
 
     [Fact]
