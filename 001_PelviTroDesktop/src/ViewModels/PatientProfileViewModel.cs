@@ -940,9 +940,9 @@ public partial class PatientProfileViewModel : ViewModelBase
             await RebuildTimelineAsync();
             ExportMessage = _loc["Invoice.voided"];
         }
-        catch (InvalidOperationException)
+        catch (InvalidOperationException ex)
         {
-            ExportMessage = _loc["Invoice.voidBlockedPaid"];
+            ExportMessage = ex.Message;
         }
         catch
         {
@@ -987,6 +987,10 @@ public partial class PatientProfileViewModel : ViewModelBase
             await RebuildTimelineAsync();
             ExportMessage = _loc["Credit.issued"];
         }
+        catch (InvalidOperationException ex)
+        {
+            ExportMessage = ex.Message;
+        }
         catch
         {
             ExportMessage = _loc["Credit.failed"];
@@ -1004,6 +1008,10 @@ public partial class PatientProfileViewModel : ViewModelBase
             await ReloadCorrectionsAsync();
             await RebuildTimelineAsync();
             ExportMessage = _loc["Refund.issued"];
+        }
+        catch (InvalidOperationException ex)
+        {
+            ExportMessage = ex.Message;
         }
         catch
         {

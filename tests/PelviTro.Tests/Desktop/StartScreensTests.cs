@@ -32,7 +32,7 @@ public class StartScreensTests
         new(Guid.NewGuid(), "drita", "Drita Hoxha", role, Guid.NewGuid(), mustChange);
 
     [Fact]
-    public async Task Setup_wizard_does_not_pass_the_licence_step_without_an_accepted_licence()
+    public async Task Setup_wizard_does_not_pass_the_licence_step_without_an_accepted_licence_and_shows_the_refusal_as_an_error()
     {
         using var t = new TestDb();
         using var sp = DesktopTestServices.On(t.Path);
@@ -54,6 +54,18 @@ public class StartScreensTests
         Assert.Equal(loc["Setup.lic.invalid"], vm.LicenseMessage);
         await vm.NextCommand.ExecuteAsync(null);
         Assert.True(vm.IsLicenseStep);
+        // The refusal shows in the error colour.
+        HeadlessUi.Run(() =>
+        {
+            var window = new SetupWizardWindow { DataContext = vm };
+            window.Show();
+            Dispatcher.UIThread.RunJobs();
+            Assert.True(Avalonia.Application.Current!.TryGetResource("Brush.Danger", null, out var danger));
+            var shown = Assert.Single(window.GetVisualDescendants().OfType<TextBlock>(),
+                tb => tb.IsEffectivelyVisible && tb.Text == loc["Setup.lic.invalid"]);
+            Assert.Same(danger, shown.Foreground);
+            window.Close();
+        });
     }
 
     [Fact]
@@ -90,33 +102,6 @@ public class StartScreensTests
         Assert.Equal((true, false, loc["Setup.lic.required"]), (vm.IsLicenseStep, vm.IsJoinStep, vm.Error));
         Assert.True(SetupState.IsFirstRun(scope.ServiceProvider.GetRequiredService<PelviTroDbContext>()));
         Assert.Equal("", (await scope.ServiceProvider.GetRequiredService<IClinicStateStore>().GetSyncConnectionAsync()).Url);
-    }
-
-    [Fact]
-    public async Task Setup_wizard_shows_a_refused_licence_as_an_error()
-    {
-        using var t = new TestDb();
-        using var sp = DesktopTestServices.On(t.Path);
-        using var scope = sp.CreateScope();
-        var loc = new LocalizationService();
-        var vm = new SetupWizardViewModel(null!, scope.ServiceProvider.GetRequiredService<ILicenseService>(),
-            scope.ServiceProvider.GetRequiredService<ILicenseState>(), null!, loc, TimeProvider.System);
-        await vm.NextCommand.ExecuteAsync(null);
-        await vm.NextCommand.ExecuteAsync(null);
-        vm.ActivationCode = "ABCD-EFGH-JKMN-PQRS";
-        await vm.ActivateCommand.ExecuteAsync(null);
-
-        HeadlessUi.Run(() =>
-        {
-            var window = new SetupWizardWindow { DataContext = vm };
-            window.Show();
-            Dispatcher.UIThread.RunJobs();
-            Assert.True(Avalonia.Application.Current!.TryGetResource("Brush.Danger", null, out var danger));
-            var shown = Assert.Single(window.GetVisualDescendants().OfType<TextBlock>(),
-                tb => tb.IsEffectivelyVisible && tb.Text == loc["Setup.lic.invalid"]);
-            Assert.Same(danger, shown.Foreground);
-            window.Close();
-        });
     }
 
     [Fact]

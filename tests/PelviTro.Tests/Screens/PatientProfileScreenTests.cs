@@ -115,7 +115,7 @@ public sealed class PatientProfileScreenTests : IDisposable
     }
 
     [Fact]
-    public async Task The_owner_is_offered_pay_void_and_correction_on_an_outstanding_invoice()
+    public async Task The_owner_is_offered_pay_void_and_correction_and_a_refused_void_shows_its_reason()
     {
         var invoice = Db.Invoices.AsEnumerable().First(i => i.Status is PelviTro.Domain.Billing.InvoiceStatus.Issued or PelviTro.Domain.Billing.InvoiceStatus.PartiallyPaid);
         var vm = Open(invoice.PatientId);
@@ -123,6 +123,10 @@ public sealed class PatientProfileScreenTests : IDisposable
 
         var row = vm.Invoices.Single(i => i.Id == invoice.Id);
         Assert.Equal((true, true, true), (row.CanPay, row.CanVoid, row.CanCorrect));
+
+        await _scope.ServiceProvider.GetRequiredService<IPeriodLockService>().CloseAsync(invoice.IssuedAt.Year, invoice.IssuedAt.Month, null);
+        await row.VoidCommand.ExecuteAsync(null);
+        Assert.Equal($"Period {invoice.IssuedAt:yyyy-MM} is closed.", vm.ExportMessage);
     }
 
     [Fact]
