@@ -10,10 +10,9 @@ using PelviTro.Desktop.Composition;
 using PelviTro.Desktop.Localization;
 using PelviTro.Desktop.ViewModels;
 using PelviTro.Desktop.Views;
-using PelviTro.Domain.Identity;
 using PelviTro.Infrastructure.Persistence;
 using PelviTro.Shared.Contracts;
-using PelviTro.Stubs.ClinicServer;
+using PelviTro.Tests.Sync;
 using Xunit;
 
 namespace PelviTro.Tests.Desktop;
@@ -73,12 +72,7 @@ public class StartScreensTests
     {
         using var server = new TestDb();
         var clinicId = server.Clinic.CurrentClinicId = Guid.NewGuid();
-        using (var db = server.Open())
-        {
-            db.Users.Add(new ClinicUser { Username = "owner", DisplayName = "Owner", RoleKey = "owner", PasswordHash = new Pbkdf2PasswordHasher().Hash("owner-pass-1") });
-            db.SaveChanges();
-        }
-        await using var stand = await ClinicServerStandIn.StartAsync(server.Path, clinicId.Value, db => new EfUserAuthenticator(db, new Pbkdf2PasswordHasher()));
+        await using var stand = await ClinicServerSyncTests.StartWithOwnerAsync(server, clinicId.Value);
         using var t = new TestDb();
         using var sp = DesktopTestServices.On(t.Path);
         using var scope = sp.CreateScope();
@@ -92,7 +86,7 @@ public class StartScreensTests
         vm.JoinPassword = "wrong-pass";
         await vm.TestConnectionCommand.ExecuteAsync(null);
         Assert.Equal(loc["Setup.lan.badCreds"], vm.JoinMessage);
-        vm.JoinPassword = "owner-pass-1";
+        vm.JoinPassword = ClinicServerSyncTests.Password;
         await vm.TestConnectionCommand.ExecuteAsync(null);
         Assert.Equal(loc["Setup.lan.okReady"], vm.JoinMessage);
 

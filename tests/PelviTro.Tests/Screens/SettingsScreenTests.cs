@@ -13,13 +13,12 @@ using PelviTro.Desktop.Localization;
 using PelviTro.Desktop.ViewModels;
 using PelviTro.Desktop.Views;
 using PelviTro.Infrastructure.Persistence;
-using PelviTro.Domain.Identity;
 using PelviTro.Domain.Patients;
 using PelviTro.Infrastructure.Http;
 using PelviTro.Shared.Contracts;
-using PelviTro.Stubs.ClinicServer;
 using PelviTro.Tests.Desktop;
 using PelviTro.Tests.Messaging;
+using PelviTro.Tests.Sync;
 using Xunit;
 
 namespace PelviTro.Tests.Screens;
@@ -315,19 +314,14 @@ public sealed class SettingsScreenTests : IDisposable
     {
         using var server = new TestDb();
         var serverClinic = server.Clinic.CurrentClinicId = Guid.NewGuid();
-        using (var db = server.Open())
-        {
-            db.Users.Add(new ClinicUser { Username = "owner", DisplayName = "Owner", RoleKey = "owner", PasswordHash = new Pbkdf2PasswordHasher().Hash("server-pass-1") });
-            db.SaveChanges();
-        }
-        await using var stand = await ClinicServerStandIn.StartAsync(server.Path, serverClinic.Value, db => new EfUserAuthenticator(db, new Pbkdf2PasswordHasher()));
+        await using var stand = await ClinicServerSyncTests.StartWithOwnerAsync(server, serverClinic.Value);
         var vm = await OpenAsync();
         vm.SyncUrl = stand.BaseAddress.ToString();
         vm.SyncUsername = "owner";
         vm.SyncPassword = "wrong-pass";
         await vm.ConnectSyncCommand.ExecuteAsync(null);
         Assert.Equal((false, string.Format(Loc["Lic.syncFailed"], "login: 401")), (vm.SyncConnected, vm.SyncConnectStatus));
-        vm.SyncPassword = "server-pass-1";
+        vm.SyncPassword = ClinicServerSyncTests.Password;
         await vm.ConnectSyncCommand.ExecuteAsync(null);
         Assert.Equal(string.Format(Loc["Sync.connected"], vm.SyncUrl), vm.SyncConnectStatus);
 
@@ -341,7 +335,7 @@ public sealed class SettingsScreenTests : IDisposable
         // Another client's patient arrives at the next sync.
         var other = new Patient { Code = "P-900", FirstName = "Besa", LastName = "Kola", Version = 1 };
         var pusher = new HttpSyncPusher();
-        var token = (await pusher.ConnectAsync(vm.SyncUrl, "owner", "server-pass-1")).RefreshToken!;
+        var token = (await pusher.ConnectAsync(vm.SyncUrl, "owner", ClinicServerSyncTests.Password)).RefreshToken!;
         Assert.True((await pusher.PushAsync(vm.SyncUrl, token, [new ChangeRow(1, "Patient", other.Id.ToString(), "create",
             DateTimeOffset.UtcNow, JsonSerializer.Serialize(other))])).Ok);
         await vm.SyncNowCommand.ExecuteAsync(null);

@@ -14,7 +14,7 @@ namespace PelviTro.Tests.Sync;
 
 public class ClinicServerSyncTests
 {
-    private const string Password = "owner-pass-1";
+    internal const string Password = "owner-pass-1";
     private static readonly HttpSyncPusher Pusher = new();
 
     /// <summary>The workstation's sync connection and cursor, in memory.</summary>
@@ -39,6 +39,17 @@ public class ClinicServerSyncTests
         return t;
     }
 
+    /// <summary>A clinic server stand-in over <paramref name="server"/>'s file, whose clinic holds the owner account.</summary>
+    internal static Task<ClinicServerStandIn> StartWithOwnerAsync(TestDb server, Guid clinicId, int seats = 5)
+    {
+        using (var db = server.Open())
+        {
+            db.Users.Add(new ClinicUser { Username = "owner", DisplayName = "Owner", RoleKey = "owner", PasswordHash = new Pbkdf2PasswordHasher().Hash(Password) });
+            db.SaveChanges();
+        }
+        return ClinicServerStandIn.StartAsync(server.Path, clinicId, db => new EfUserAuthenticator(db, new Pbkdf2PasswordHasher()), seats: seats);
+    }
+
     private static Task<RemoteJoinResult> Join(TestDb t, PelviTroDbContext applyDb, MemoryState state, Uri server, string fingerprint) =>
         new RemoteJoinService(Pusher, state, new SyncApplier(applyDb, t.Clinic), "1.0.0", fingerprint, fingerprint)
             .JoinAsync(server.ToString(), "owner", Password);
@@ -50,11 +61,10 @@ public class ClinicServerSyncTests
         using var server = Workstation(clinicId);
         using (var db = server.Open())
         {
-            db.Users.Add(new ClinicUser { Username = "owner", DisplayName = "Owner", RoleKey = "owner", PasswordHash = new Pbkdf2PasswordHasher().Hash(Password) });
             db.ClinicSettings.Add(new ClinicSettings { DisplayName = "Klinika", LegalName = "Klinika Dentare SHPK", Currency = "ALL" });
             db.SaveChanges();
         }
-        await using var s = await ClinicServerStandIn.StartAsync(server.Path, clinicId, db => new EfUserAuthenticator(db, new Pbkdf2PasswordHasher()), seats: 2);
+        await using var s = await StartWithOwnerAsync(server, clinicId, seats: 2);
 
         // Workstation A joins (seat, first pull), then pushes a patient it created.
         using var a = Workstation(clinicId);
