@@ -30,8 +30,8 @@ public partial class App
     }
 
     /// <summary>
-    /// The "lab" row's screen: the new lab case form (the program has no case board).
-    /// Saving or cancelling calls <paramref name="reopen"/>, which opens a fresh form.
+    /// The new lab case form, opened from the lab case list.
+    /// Saving or cancelling calls <paramref name="reopen"/>, which returns to the list.
     /// </summary>
     internal static LabCaseFormViewModel CreateLabCaseForm(IServiceProvider services, Action reopen)
     {

@@ -125,7 +125,7 @@ public partial class App : Avalonia.Application
         "reports" => CreateReports(),
         "inventory" => OpenInventory(),
         "today" => CreateBooking(Services, () => item.SelectCommand.Execute(null)),
-        "lab" => CreateLabCaseForm(Services, () => item.SelectCommand.Execute(null)),
+        "lab" => CreateLab(Services, ShowPage),
         "cashbox" => CashboxScreen(),
         "expenses" => ExpensesScreen(),
         "settings" => OpenSettings(),
