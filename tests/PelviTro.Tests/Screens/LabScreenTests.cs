@@ -1,0 +1,74 @@
+using Microsoft.Extensions.DependencyInjection;
+using PelviTro.Application.Abstractions;
+using PelviTro.Desktop;
+using PelviTro.Desktop.Localization;
+using PelviTro.Desktop.ViewModels;
+using PelviTro.Infrastructure.Persistence;
+using PelviTro.Shared.Contracts;
+using PelviTro.Tests.Desktop;
+using Xunit;
+
+namespace PelviTro.Tests.Screens;
+
+public class LabScreenTests
+{
+    /// <summary>The window scope's services on a real file, signed in to a clinic with one patient.</summary>
+    private static async Task<(ServiceProvider Root, IServiceProvider Services)> OpenAsync(TestDb t)
+    {
+        var root = DesktopTestServices.On(t.Path);
+        root.GetRequiredService<ClinicContext>().CurrentClinicId = Guid.NewGuid();
+        var services = root.CreateScope().ServiceProvider;
+        await services.GetRequiredService<IPatientRepository>()
+            .CreateAsync(new CreatePatientInput("Dua", "Lipa", "044 111 222", null, null, null));
+        return (root, services);
+    }
+
+    [Fact]
+    public async Task A_case_made_from_the_list_is_listed_and_Advance_moves_it_from_Draft_to_Sent()
+    {
+        using var t = new TestDb();
+        var (root, services) = await OpenAsync(t);
+        using var _r = root;
+        var loc = services.GetRequiredService<ILocalizationService>();
+        object? shown = null;
+
+        var list = App.CreateLab(services, page => shown = page);
+        list.NewCaseCommand.Execute(null);
+        var form = Assert.IsType<LabCaseFormViewModel>(shown);
+        await form.InitialLoad;
+        form.PickPatientCommand.Execute(Assert.Single(form.Results));
+        form.Work = "Kurorë zirkoni 21";
+        await form.SaveCommand.ExecuteAsync(null);
+        Assert.Same(list, shown);
+
+        var row = Assert.Single(list.Rows);
+        Assert.Equal(("Dua Lipa", "Kurorë zirkoni 21", loc["Lab.status.0"]), (row.Patient, row.Description, row.StatusLabel));
+        await list.AdvanceCommand.ExecuteAsync(row);
+        Assert.Equal(loc["Lab.status.1"], row.StatusLabel);
+        await list.LoadAsync();
+        Assert.Equal(loc["Lab.status.1"], Assert.Single(list.Rows).StatusLabel);
+
+        await list.OpenScanCommand.ExecuteAsync(row);
+        Assert.Equal((list, loc["Lab.noScan"]), (shown, list.Message));
+    }
+
+    [Fact]
+    public async Task Advancing_a_cancelled_case_is_refused_with_the_services_reason()
+    {
+        using var t = new TestDb();
+        var (root, services) = await OpenAsync(t);
+        using var _r = root;
+        var loc = services.GetRequiredService<ILocalizationService>();
+        var patient = (await services.GetRequiredService<IPatientRepository>().SearchAsync("lipa")).Single();
+        var lab = services.GetRequiredService<ILabService>();
+        await lab.CancelAsync((await lab.CreateAsync(patient.Id, "Urë 34-36")).Id);
+
+        var list = App.CreateLab(services, _ => { });
+        await list.LoadAsync();
+        var row = Assert.Single(list.Rows);
+        await list.AdvanceCommand.ExecuteAsync(row);
+        Assert.StartsWith(loc["Lab.actionFailed"] + ": ", list.Message);
+        Assert.Contains("Cancelled", list.Message);
+        Assert.Equal(loc["Lab.status.5"], row.StatusLabel);
+    }
+}
