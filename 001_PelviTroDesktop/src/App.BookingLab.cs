@@ -9,8 +9,8 @@ namespace PelviTro.Desktop;
 public partial class App
 {
     /// <summary>
-    /// The "today" row's screen: the booking form (the program has no day board).
-    /// Saving or cancelling calls <paramref name="reopen"/>, which opens a fresh form.
+    /// The booking form, opened from the day board. Saving or cancelling calls <paramref name="reopen"/>,
+    /// which returns to the board.
     /// </summary>
     internal static BookAppointmentViewModel CreateBooking(IServiceProvider services, Action reopen, BookingPrefill? prefill = null)
     {

@@ -124,7 +124,7 @@ public partial class App : Avalonia.Application
         "patients" => CreatePatients(Services, _user!, ShowPage),
         "reports" => CreateReports(),
         "inventory" => OpenInventory(),
-        "today" => CreateBooking(Services, () => item.SelectCommand.Execute(null)),
+        "today" => Loaded(CreateToday(Services, _user!, ShowPage), vm => _ = vm.LoadAsync()),
         "lab" => CreateLabCaseForm(Services, () => item.SelectCommand.Execute(null)),
         "cashbox" => CashboxScreen(),
         "expenses" => ExpensesScreen(),
