@@ -28,7 +28,7 @@ public interface IAppointmentRepository
     Task<IReadOnlyList<TimeOnly>> FindFreeSlotsAsync(
         Guid? providerId, DateOnly day, int durationMinutes, CancellationToken ct = default);
 
-    /// <summary>Change an appointment's status (status is an int: 0 Scheduled, 1 Confirmed, 2 Arrived, 3 InProgress, 4 Completed, 5 Cancelled, 6 NoShow).</summary>
+    /// <summary>Change an appointment's status (status is an int: 0 Booked, 1 Confirmed, 2 CheckedIn, 3 InChair, 4 Completed, 5 NoShow, 6 Cancelled).</summary>
     Task SetStatusAsync(Guid appointmentId, int status, CancellationToken ct = default);
 
     /// <summary>Move an appointment to a new start time and (optionally) a new duration.</summary>
