@@ -99,10 +99,14 @@ public partial class App : Avalonia.Application
         SwitchTo(new CompactShellWindow { DataContext = vm });
     }
 
-    /// <summary>The shell for the signed-in user; a custom role shows under its own name.</summary>
+    /// <summary>
+    /// The shell for the signed-in user, working in the user's default branch (all locations when
+    /// none); a custom role shows under its own name.
+    /// </summary>
     internal static async Task<ShellViewModel> CreateShellAsync(IServiceProvider services, AuthenticatedUser user,
         Func<NavItemViewModel, object?> screens)
     {
+        services.GetRequiredService<LocationContext>().SetCurrent(await services.GetRequiredService<IUserQueries>().HomeLocationAsync(user.UserId));
         var custom = (await services.GetRequiredService<ICustomRoleService>().ListAsync()).FirstOrDefault(r => r.RoleKey == user.RoleKey);
         return new ShellViewModel(user, services.GetRequiredService<ILocalizationService>(),
             services.GetRequiredService<IUserAccountService>(), services.GetRequiredService<LocationContext>(), screens, custom?.Name);
