@@ -24,3 +24,12 @@ public sealed record PatientOptionViewModel(Guid? Id, string Name)
 
 /// <summary>A module row: its switch state as the module settings report it, name and state text.</summary>
 public sealed record ModuleRowViewModel(ModuleToggle Toggle, string Name, string State);
+
+/// <summary>A recall rule row: the rule and its interval text.</summary>
+public sealed record RecallRuleRowViewModel(RecallRuleItem Rule, string Interval);
+
+/// <summary>A branch to give a user as their default; a null id stands for none.</summary>
+public sealed record BranchOptionViewModel(Guid? Id, string Name)
+{
+    public override string ToString() => Name;
+}

@@ -67,6 +67,8 @@ public partial class SettingsViewModel
     public ObservableCollection<NoteTemplateItem> Templates { get; } = new();
     public ObservableCollection<LocationItem> Locations { get; } = new();
     public ObservableCollection<ClinicBankAccountData> BankAccounts { get; } = new();
+    public ObservableCollection<RecallRuleRowViewModel> RecallRules { get; } = new();
+    public ObservableCollection<BranchOptionViewModel> BranchOptions { get; } = new();
     public ObservableCollection<SnapshotOptionViewModel> Snapshots { get; } = new();
     public ObservableCollection<PatientOptionViewModel> ExportPatients { get; } = new();
     public ObservableCollection<PatientOptionViewModel> ErasePatients { get; } = new();
@@ -74,6 +76,7 @@ public partial class SettingsViewModel
     public IReadOnlyList<PrefOptionViewModel> EraseModeOptions { get; }
 
     [ObservableProperty] private UserListItem? _selectedUser;
+    [ObservableProperty] private BranchOptionViewModel? _selectedUserBranch;
     [ObservableProperty] private string _serviceStatus = "";
 
     // ---- Derived members the fields notify ------------------------------
@@ -85,6 +88,7 @@ public partial class SettingsViewModel
     public bool InvHasThankYou => !string.IsNullOrWhiteSpace(InvThankYou);
     public IBrush InvAccentBrush => Color.TryParse(InvAccentHex, out var c) ? new SolidColorBrush(c) : Brushes.Gray;
     public bool ShowTempPasswordReveal => !string.IsNullOrEmpty(NewUserTempPassword);
+    public string BankFormTitle => _loc[_editingBankId is null ? "Settings.bank.title" : "Settings.bank.editTitle"];
 
     // ---- Scheduling ------------------------------------------------------
     [ObservableProperty] private string _apptMinutes = "30";
@@ -156,8 +160,8 @@ public partial class SettingsViewModel
             await LoadUsersAsync();
             await LoadModulesAsync();
             Reset(Templates, await _noteTemplates.ListAsync());
-            Reset(Locations, await _locations.ListAsync());
-            HasBranches = Locations.Count > 0;
+            await LoadLocationsAsync();
+            await LoadRecallRulesAsync();
             await LoadBackupsAsync();
             await LoadMaintenanceAsync();
             var patients = await _patients.SearchAsync(null);
@@ -192,12 +196,47 @@ public partial class SettingsViewModel
         await _settings.SaveAsync(_loaded);
     }, m => SaveMessage = m, "Settings.saved");
 
+    /// <summary>Adds a bank account, or saves the one being edited.</summary>
     [RelayCommand]
     private Task AddBankAsync() => TryAsync(async () =>
     {
-        await _settings.AddBankAccountAsync(BankLabel.Trim(), BankName.Trim(), BankAccountIban.Trim());
+        if (_editingBankId is { } id) await _settings.UpdateBankAccountAsync(id, BankLabel.Trim(), BankName.Trim(), BankAccountIban.Trim());
+        else await _settings.AddBankAccountAsync(BankLabel.Trim(), BankName.Trim(), BankAccountIban.Trim());
         Reset(BankAccounts, await _settings.ListBankAccountsAsync());
         BankLabel = BankName = BankAccountIban = ""; IsBankOpen = false;
+    }, m => SaveMessage = m, "Settings.saved");
+
+    /// <summary>Opens the bank form on <paramref name="account"/>; its save updates that account.</summary>
+    [RelayCommand]
+    private void EditBank(ClinicBankAccountData account)
+    {
+        (BankLabel, BankName, BankAccountIban) = (account.Label, account.BankName, account.Iban);
+        _editingBankId = account.Id;
+        OnPropertyChanged(nameof(BankFormTitle));
+        IsBankOpen = true;
+    }
+
+    /// <summary>Closing the bank form ends an edit, so the next open adds.</summary>
+    partial void OnIsBankOpenChanged(bool value)
+    {
+        if (value || _editingBankId is null) return;
+        _editingBankId = null;
+        BankLabel = BankName = BankAccountIban = "";
+        OnPropertyChanged(nameof(BankFormTitle));
+    }
+
+    [RelayCommand]
+    private Task RemoveBankAsync(ClinicBankAccountData account) => TryAsync(async () =>
+    {
+        await _settings.DeleteBankAccountAsync(account.Id);
+        Reset(BankAccounts, await _settings.ListBankAccountsAsync());
+    }, m => SaveMessage = m, "Settings.saved");
+
+    [RelayCommand]
+    private Task SetPrimaryBankAsync(ClinicBankAccountData account) => TryAsync(async () =>
+    {
+        await _settings.SetPrimaryBankAsync(account.Id);
+        Reset(BankAccounts, await _settings.ListBankAccountsAsync());
     }, m => SaveMessage = m, "Settings.saved");
 
     [RelayCommand]
@@ -205,9 +244,47 @@ public partial class SettingsViewModel
     {
         await _locations.AddAsync(NewLocationName.Trim(), NewLocationAddress.Trim(),
             int.TryParse(NewLocationChairs, out var chairs) ? chairs : 1, NewLocationHours.Trim());
-        Reset(Locations, await _locations.ListAsync());
-        HasBranches = true; NewLocationName = NewLocationAddress = ""; IsLocationOpen = false;
+        await LoadLocationsAsync();
+        NewLocationName = NewLocationAddress = ""; IsLocationOpen = false;
     }, m => SaveMessage = m, "Settings.saved");
+
+    /// <summary>The branches, and the default-branch choices for users (none first).</summary>
+    private async Task LoadLocationsAsync()
+    {
+        Reset(Locations, await _locations.ListAsync());
+        HasBranches = Locations.Count > 0;
+        Reset(BranchOptions, new[] { new BranchOptionViewModel(null, _loc["Settings.user.noBranch"]) }
+            .Concat(Locations.Select(l => new BranchOptionViewModel(l.Id, l.Name))));
+    }
+
+    // ---- Recall rules --------------------------------------------------------
+
+    private async Task LoadRecallRulesAsync() => Reset(RecallRules, (await _recallRules.ListAsync())
+        .Select(r => new RecallRuleRowViewModel(r, string.Format(_loc["Recall.everyMonths"], r.IntervalMonths))));
+
+    /// <summary>Adds a rule from its name and interval in whole months.</summary>
+    [RelayCommand]
+    private async Task AddRecallRuleAsync()
+    {
+        var name = NewRecallName.Trim();
+        if (name.Length == 0 || !int.TryParse(NewRecallInterval.Trim(), out var months)) { RecallRuleStatus = _loc["Recall.addFailed"]; return; }
+        if (await TryAsync(async () =>
+            {
+                await _recallRules.AddAsync(name, months);
+                await LoadRecallRulesAsync();
+            }, m => RecallRuleStatus = m, null, "Recall.addFailed"))
+        {
+            RecallRuleStatus = string.Format(_loc["Recall.added"], name);
+            NewRecallName = NewRecallInterval = "";
+        }
+    }
+
+    [RelayCommand]
+    private Task ToggleRecallRuleAsync(RecallRuleRowViewModel row) => TryAsync(async () =>
+    {
+        await _recallRules.SetActiveAsync(row.Rule.Id, !row.Rule.Active);
+        await LoadRecallRulesAsync();
+    }, m => RecallRuleStatus = m, null);
 
     // ---- Invoice design --------------------------------------------------
 
@@ -350,6 +427,30 @@ public partial class SettingsViewModel
 
     [RelayCommand]
     private void DismissTempPassword() => NewUserTempPassword = "";
+
+    partial void OnSelectedUserChanged(UserListItem? value) =>
+        SelectedUserBranch = BranchOptions.FirstOrDefault(b => b.Id == value?.HomeLocationId);
+
+    /// <summary>Gives the selected user the branch picked for them; their sign-in starts on it.</summary>
+    [RelayCommand]
+    private async Task SetUserBranchAsync()
+    {
+        if (SelectedUser is not { } user || SelectedUserBranch is null) return;
+        await TryAsync(async () =>
+        {
+            await _userManagement.SetHomeLocationAsync(user.Id, SelectedUserBranch.Id);
+            await LoadUsersAsync();
+        }, m => UserStatus = m, "Settings.saved");
+    }
+
+    /// <summary>Gives the selected user a new temporary password, shown once as for a new user.</summary>
+    [RelayCommand]
+    private async Task ResetUserPasswordAsync()
+    {
+        if (SelectedUser is not { } user) return;
+        NewUserTempPassword = UserStatus = "";
+        await TryAsync(async () => NewUserTempPassword = await _userManagement.ResetPasswordAsync(user.Id), m => UserStatus = m, null);
+    }
 
     /// <summary>Gives the selected user the role picked in the role list.</summary>
     [RelayCommand]
@@ -611,6 +712,19 @@ public partial class SettingsViewModel
         _keygen.Deactivate();
         RefreshLicense();
         LicMessage = _loc["Lic.keygen.deactivated"];
+    }
+
+    /// <summary>Saves the clinic's current licence file, when the licence service holds one.</summary>
+    [RelayCommand]
+    private async Task ExportLicenseAsync()
+    {
+        try
+        {
+            if (await _licenseService.CurrentBlobFileAsync(_clinicId) is not { } blob) { LicMessage = _loc["Lic.exportNone"]; return; }
+            if (await _fileSave.SaveAsync("license", ".lic", _loc["Lic.fileType"], Encoding.UTF8.GetBytes(blob)) is not null)
+                LicMessage = _loc["Lic.exported"];
+        }
+        catch (Exception) { LicMessage = _loc["Lic.exportFailed"]; }
     }
 
     // ---- Helpers -------------------------------------------------------------

@@ -344,6 +344,78 @@ public sealed class SettingsScreenTests : IDisposable
             p => p.Id == other.Id);
     }
 
+    [Fact]
+    public async Task A_recall_rule_needs_whole_months_is_added_switched_off_and_labelled_in_the_audit_log()
+    {
+        var vm = await OpenAsync();
+        (vm.NewRecallName, vm.NewRecallInterval) = ("Higjienë", "6.5");
+        await vm.AddRecallRuleCommand.ExecuteAsync(null);
+        Assert.Equal(Loc["Recall.addFailed"], vm.RecallRuleStatus);
+        vm.NewRecallInterval = "6";
+        await vm.AddRecallRuleCommand.ExecuteAsync(null);
+        Assert.Equal(string.Format(Loc["Recall.added"], "Higjienë"), vm.RecallRuleStatus);
+        var row = Assert.Single(vm.RecallRules, r => r.Rule.Name == "Higjienë");
+        Assert.Equal(string.Format(Loc["Recall.everyMonths"], 6), row.Interval);
+        await vm.ToggleRecallRuleCommand.ExecuteAsync(row);
+        Assert.False((await OpenAsync()).RecallRules.Single(r => r.Rule.Name == "Higjienë").Rule.Active);
+
+        var audit = App.CreateAudit(_sp.CreateScope().ServiceProvider);
+        await audit.LoadAsync();
+        Assert.Contains(audit.Rows, r => r.ActionLabel == Loc["Audit.action.recall.rule.toggled"]);
+        Assert.All(audit.Rows, r => Assert.DoesNotContain("Audit.action.", r.ActionLabel));
+    }
+
+    [Fact]
+    public async Task A_bank_account_is_edited_made_primary_and_removed()
+    {
+        var vm = await OpenAsync();
+        foreach (var label in new[] { "Kryesore", "Tjetër" })
+        {
+            (vm.BankLabel, vm.BankName, vm.BankAccountIban) = (label, "Banka", "XK05 1212");
+            await vm.AddBankCommand.ExecuteAsync(null);
+        }
+        vm.EditBankCommand.Execute(vm.BankAccounts.Single(a => a.Label == "Tjetër"));
+        Assert.Equal((Loc["Settings.bank.editTitle"], "Banka"), (vm.BankFormTitle, vm.BankName));
+        vm.BankName = "Raiffeisen";
+        await vm.AddBankCommand.ExecuteAsync(null);
+        await vm.SetPrimaryBankCommand.ExecuteAsync(vm.BankAccounts.Single(a => a.Label == "Tjetër"));
+
+        var again = await OpenAsync();
+        Assert.Equal(("Tjetër", "Raiffeisen"), again.BankAccounts.Where(a => a.IsPrimary).Select(a => (a.Label, a.BankName)).Single());
+        await again.RemoveBankCommand.ExecuteAsync(again.BankAccounts.Single(a => a.Label == "Kryesore"));
+        Assert.Equal("Tjetër", Assert.Single((await OpenAsync()).BankAccounts).Label);
+    }
+
+    [Fact]
+    public async Task A_users_default_branch_opens_their_shell_there_and_a_reset_password_signs_in()
+    {
+        using (var scope = _sp.CreateScope())
+            await scope.ServiceProvider.GetRequiredService<ILocationService>().AddAsync("Prizren", "", 2, "");
+        var vm = await OpenAsync();
+        vm.SelectedUser = vm.Users.Single(u => u.Username == "owner");
+        Assert.Equal(Loc["Settings.user.noBranch"], vm.SelectedUserBranch?.Name);
+        vm.SelectedUserBranch = vm.BranchOptions.Single(b => b.Name == "Prizren");
+        await vm.SetUserBranchCommand.ExecuteAsync(null);
+        await vm.ResetUserPasswordCommand.ExecuteAsync(null);
+        Assert.True(vm.ShowTempPasswordReveal);
+
+        using var session = _sp.CreateScope();
+        var user = await session.ServiceProvider.GetRequiredService<IUserAuthenticator>().AuthenticateAsync("owner", vm.NewUserTempPassword);
+        session.ServiceProvider.GetRequiredService<LocationContext>().SetLocations(
+            await session.ServiceProvider.GetRequiredService<ILocationService>().ListAsync());
+        var shell = await App.CreateShellAsync(session.ServiceProvider, user!, _ => null);
+        Assert.Equal("Prizren", shell.CurrentLocationName);
+    }
+
+    [Fact]
+    public async Task With_no_licence_held_the_export_says_so_and_saves_nothing()
+    {
+        var vm = await OpenAsync();
+        await vm.ExportLicenseCommand.ExecuteAsync(null);
+        Assert.Equal(Loc["Lic.exportNone"], vm.LicMessage);
+        Assert.Empty(_files.Saved);
+    }
+
     public void Dispose()
     {
         _sp.Dispose();
