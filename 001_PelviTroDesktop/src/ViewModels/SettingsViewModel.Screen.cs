@@ -440,6 +440,7 @@ public partial class SettingsViewModel
         {
             await _userManagement.SetHomeLocationAsync(user.Id, SelectedUserBranch.Id);
             await LoadUsersAsync();
+            SelectedUser = Users.FirstOrDefault(u => u.Id == user.Id);
         }, m => UserStatus = m, "Settings.saved");
     }
 
