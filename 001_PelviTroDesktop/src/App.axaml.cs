@@ -133,6 +133,7 @@ public partial class App : Avalonia.Application
         "audit" => Loaded(CreateAudit(Services), vm => vm.ReloadCommand.Execute(null)),
         "notifications" => Loaded(CreateNotifications(Services, _shell!), vm => _ = vm.RefreshAsync()),
         "platform" => CreatePlatformSignIn(Services, ShowPage),
+        "dashboard" => Loaded(CreateDashboard(Services), vm => _ = vm.LoadAsync()),
         _ => null,
     };
 

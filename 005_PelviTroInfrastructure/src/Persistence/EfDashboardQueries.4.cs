@@ -82,13 +82,13 @@ public sealed partial class EfDashboardQueries : IDashboardQueries
                         names.TryGetValue(a.PatientId, out var patientName) ? patientName : "—",
                         Money(a.Balance))).ToList();
             }
-            // Busiest weekdays — completed appointments counted per day of the week.
+            // No-shows counted per day of the week.
             case DashboardDrill.NoShowsByWeekday:
             {
                 var appts = await _db.Appointments.AsNoTracking()
-                    .Where(a => a.Status == AppointmentStatus.Completed).ToListAsync(ct);
-                // The location filter and weekday grouping run in memory over every completed
-                // appointment, with no date range applied.
+                    .Where(a => a.Status == AppointmentStatus.NoShow).ToListAsync(ct);
+                // The location filter and weekday grouping run in memory over every no-show,
+                // with no date range applied.
                 return appts
                     .Where(a => locationId == null || a.LocationId == locationId)
                     .GroupBy(a => a.Start.UtcDateTime.DayOfWeek)
