@@ -22,7 +22,7 @@ public sealed record DashboardBarViewModel(string Label, string Value, double Wi
 public sealed partial class DashboardViewModel : ViewModelBase
 {
     /// <summary>The length of the longest bar.</summary>
-    public const double BarLength = 240;
+    private const double BarLength = 240;
 
     /// <summary>The height of the highest column of the 30-day trend.</summary>
     public const double ColumnHeight = 90;
@@ -93,8 +93,7 @@ public sealed partial class DashboardViewModel : ViewModelBase
     private static double Length(decimal value, decimal max, double length = BarLength) =>
         value <= 0 || max <= 0 ? 0 : (double)(value / max) * length;
 
-    private string MethodLabel(string method) =>
-        _loc[$"Drill.m.{method}"] is var label && label != $"Drill.m.{method}" ? label : method;
+    private string MethodLabel(string method) => _loc[$"Drill.m.{method}"];
 
     private void Show()
     {
