@@ -942,7 +942,8 @@ public partial class PatientProfileViewModel : ViewModelBase
         }
         catch (InvalidOperationException ex)
         {
-            ExportMessage = ex.Message;
+            // An invoice with payments has the program's own refusal; others keep the service's reason.
+            ExportMessage = ex.Message.Contains("has payments recorded") ? _loc["Invoice.voidBlockedPaid"] : ex.Message;
         }
         catch
         {

@@ -43,8 +43,8 @@ public sealed class PatientProfileScreenTests : IDisposable
 
     private PelviTroDbContext Db => _scope.ServiceProvider.GetRequiredService<PelviTroDbContext>();
 
-    private PatientProfileViewModel Open(Guid patientId) => App.CreatePatientProfile(_scope.ServiceProvider,
-        new AuthenticatedUser(Guid.NewGuid(), "owner", "Owner", "owner", Guid.NewGuid(), false), patientId);
+    private PatientProfileViewModel Open(Guid patientId, string role = "owner") => App.CreatePatientProfile(_scope.ServiceProvider,
+        new AuthenticatedUser(Guid.NewGuid(), "owner", "Owner", role, Guid.NewGuid(), false), patientId);
 
     private static async Task Until(Func<bool> done)
     {
@@ -118,11 +118,21 @@ public sealed class PatientProfileScreenTests : IDisposable
     public async Task The_owner_is_offered_pay_void_and_correction_and_a_refused_void_shows_its_reason()
     {
         var invoice = Db.Invoices.AsEnumerable().First(i => i.Status is PelviTro.Domain.Billing.InvoiceStatus.Issued or PelviTro.Domain.Billing.InvoiceStatus.PartiallyPaid);
+        await _scope.ServiceProvider.GetRequiredService<IPaymentService>().PayAsync(invoice.Id, 1m, PelviTro.Domain.Billing.PaymentMethod.Cash);
         var vm = Open(invoice.PatientId);
         await Until(() => vm.HasInvoices);
 
         var row = vm.Invoices.Single(i => i.Id == invoice.Id);
         Assert.Equal((true, true, true), (row.CanPay, row.CanVoid, row.CanCorrect));
+        await row.VoidCommand.ExecuteAsync(null);
+        Assert.Equal(_scope.ServiceProvider.GetRequiredService<ILocalizationService>()["Invoice.voidBlockedPaid"], vm.ExportMessage);
+
+        // A custom role without payment.take and invoice.void is offered none of them.
+        var role = await _scope.ServiceProvider.GetRequiredService<ICustomRoleService>().CreateAsync("Pritje", ["patients.read"], "reception");
+        var limited = Open(invoice.PatientId, role);
+        await Until(() => limited.HasInvoices);
+        var limitedRow = limited.Invoices.Single(i => i.Id == invoice.Id);
+        Assert.Equal((false, false, false), (limitedRow.CanPay, limitedRow.CanVoid, limitedRow.CanCorrect));
 
         await _scope.ServiceProvider.GetRequiredService<IPeriodLockService>().CloseAsync(invoice.IssuedAt.Year, invoice.IssuedAt.Month, null);
         await row.VoidCommand.ExecuteAsync(null);

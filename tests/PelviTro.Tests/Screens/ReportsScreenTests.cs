@@ -1,13 +1,18 @@
 using System.Text;
+using Avalonia.Controls;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using PelviTro.Application.Abstractions;
 using PelviTro.Desktop.Composition;
 using PelviTro.Desktop.Localization;
 using PelviTro.Desktop.ViewModels;
+using PelviTro.Desktop.Views;
 using PelviTro.Domain.Billing;
 using PelviTro.Infrastructure.Persistence;
 using PelviTro.Shared.Contracts;
+using PelviTro.Tests.Desktop;
 using PelviTro.Tests.Money;
 using Xunit;
 
@@ -75,7 +80,7 @@ public class ReportsScreenTests
 
         vm.SalesBook[0].VoidReason = "gabim";
         await vm.SalesBook[0].ConfirmVoidCommand.ExecuteAsync(null);
-        Assert.Contains("has payments recorded and cannot be voided", vm.ExportMessage);
+        Assert.Equal(loc["Invoice.voidBlockedPaid"], vm.ExportMessage);
         Assert.Equal(2, vm.SalesBook.Count);
 
         vm.SalesBook[1].VoidReason = "gabim";
@@ -87,6 +92,20 @@ public class ReportsScreenTests
         Assert.Equal(loc["Credit.issued"], vm.ExportMessage);
         Assert.Equal(new[] { false, true }, vm.SalesBook.Select(r => r.IsCreditNote));
         Assert.False(vm.SalesBook[1].CanCorrect);
+
+        // The refund is confirmed only with an amount.
+        vm.SalesBook[0].ToggleRefundCommand.Execute(null);
+        HeadlessUi.Run(() =>
+        {
+            var window = new Window { Content = new ReportsView { DataContext = vm } };
+            window.Show();
+            Dispatcher.UIThread.RunJobs();
+            var confirm = window.GetVisualDescendants().OfType<Button>().Single(b => b.Command == vm.SalesBook[0].ConfirmRefundCommand);
+            Assert.False(confirm.IsEnabled);
+            vm.SalesBook[0].RefundAmount = "10";
+            Assert.True(confirm.IsEnabled);
+            window.Close();
+        });
     }
 
     [Fact]
