@@ -1,9 +1,13 @@
 using System.Text;
+using Avalonia.Controls;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
 using Microsoft.Extensions.DependencyInjection;
 using PelviTro.Application.Abstractions;
 using PelviTro.Desktop.Composition;
 using PelviTro.Desktop.Localization;
 using PelviTro.Desktop.ViewModels;
+using PelviTro.Desktop.Views;
 using PelviTro.Domain.Billing;
 using PelviTro.Domain.Expenses;
 using PelviTro.Infrastructure.Persistence;
@@ -120,6 +124,15 @@ public class CashExpensesScreenTests
         (vm.NewDescription, vm.NewAmount) = ("Doreza", "12.50");
         await vm.SaveExpenseCommand.ExecuteAsync(null);
         Assert.Equal($"Period {now:yyyy-MM} is closed.", vm.Message);
+        HeadlessUi.Run(() =>
+        {
+            var window = new Window { Content = new ExpensesView { DataContext = vm } };
+            window.Show();
+            Dispatcher.UIThread.RunJobs();
+            Assert.True(Avalonia.Application.Current!.TryGetResource("Brush.Danger", null, out var danger));
+            Assert.Same(danger, window.GetVisualDescendants().OfType<TextBlock>().Single(tb => tb.Text == vm.Message).Foreground);
+            window.Close();
+        });
 
         // The next save of the session (reopening the month) writes no expense.
         await periods.ReopenAsync(now.Year, now.Month);
