@@ -12,6 +12,7 @@ using PelviTro.Desktop.ViewModels;
 using PelviTro.Desktop.Views;
 using PelviTro.Domain.Access;
 using PelviTro.Domain.Identity;
+using PelviTro.Infrastructure.Messaging;
 using PelviTro.Infrastructure.Persistence;
 using PelviTro.Shared.Contracts;
 
@@ -211,7 +212,8 @@ public partial class App : Avalonia.Application
         services.GetRequiredService<LicenseStateHolder>(),
         services.GetService<KeygenLicenseCoordinator>() ?? new KeygenLicenseCoordinator(
             services.GetRequiredService<ISecretStore>(), null, 0, services.GetRequiredService<TimeProvider>()),
-        services.GetRequiredService<DensityContext>(), services.GetRequiredService<IMessageSender>(),
+        services.GetRequiredService<DensityContext>(), new SmtpMessageSender(services.GetRequiredService<ICommsProviderConfig>(),
+            services.GetRequiredService<ISmtpTransport>()),
         services.GetRequiredService<ClinicContext>().CurrentClinicId ?? Guid.Empty,
         services.GetRequiredService<CurrentUser>().UserId ?? Guid.Empty) { Sync = services.GetRequiredService<ClinicSync>() };
 

@@ -11,7 +11,7 @@ public partial class SettingsViewModel
     // ---- Messaging: test email ---------------------------------------------
     [ObservableProperty] private string _smtpTestRecipient = "";
 
-    /// <summary>Sends the test text to the test recipient through the program's sender (the saved providers).</summary>
+    /// <summary>Sends the test text to the test recipient through the SMTP sender (the saved email provider).</summary>
     [RelayCommand]
     private async Task SendTestEmailAsync()
     {

@@ -572,6 +572,8 @@ public partial class SettingsViewModel
     {
         LicBusy = true;
         try { LicMessage = _loc[await AcceptLicenseAsync(await _licenseService.RenewAsync(_clinicId)) ? "Lic.renewed" : "Lic.renewFailed"]; }
+        // Without a signing key the licence service refuses to sign.
+        catch (InvalidOperationException) { LicMessage = _loc["Lic.renewFailed"]; }
         finally { LicBusy = false; }
     }
 

@@ -38,7 +38,9 @@ public sealed class SqliteBackupService : IBackupService
         var file = Path.Combine(_backupsDir, id + ".db");
 
         using var src = new SqliteConnection("Data Source=" + _dbPath);
-        using var dst = new SqliteConnection("Data Source=" + file);
+        // Unpooled, so closing it writes the copy's WAL into the file: a second backup in the same
+        // minute rewrites a WAL-mode file.
+        using var dst = new SqliteConnection("Data Source=" + file + ";Pooling=False");
         src.Open();
         dst.Open();
         // The online backup API copies a consistent image even while other connections have the

@@ -16,6 +16,7 @@ using PelviTro.Infrastructure.Persistence;
 using PelviTro.Domain.Patients;
 using PelviTro.Infrastructure.Http;
 using PelviTro.Shared.Contracts;
+using PelviTro.Tests.Admin;
 using PelviTro.Tests.Desktop;
 using PelviTro.Tests.Messaging;
 using PelviTro.Tests.Sync;
@@ -37,7 +38,7 @@ public sealed class SettingsScreenTests : IDisposable
         var services = new ServiceCollection();
         DesktopServices.Register(services);
         services.AddSingleton(new DbContextOptionsBuilder<PelviTroDbContext>().UseSqlite($"Data Source={_db.Path}").Options);
-        services.AddSingleton<IBackupService>(new SqliteBackupService(_db.Path, Path.Combine(_dir, "backups"), TimeProvider.System));
+        services.AddSingleton<IBackupService>(new SqliteBackupService(_db.Path, Path.Combine(_dir, "backups"), new FixedClock(DateTimeOffset.UtcNow)));
         services.AddSingleton<ISecretStore>(new FileSecretStore(_dir));
         services.AddSingleton<IFileSaveService>(_files);
         services.AddSingleton<IFileOpenService>(_files);
@@ -120,6 +121,21 @@ public sealed class SettingsScreenTests : IDisposable
     }
 
     [Fact]
+    public async Task A_custom_role_cloned_from_another_is_offered_to_users()
+    {
+        var vm = await OpenAsync();
+        Assert.False(vm.CloneFromCommand.CanExecute(null));
+        vm.OpenRoleEditorCommand.Execute(null);
+        await vm.SaveRoleCommand.ExecuteAsync(null);
+        Assert.Equal(Loc["Settings.roles.nameRequired"], vm.RoleActionStatus);
+        vm.RoleEditorName = "Front desk";
+        await vm.SaveRoleCommand.ExecuteAsync(null);
+
+        Assert.Contains(vm.RoleOptions, r => r.Label == "Front desk");
+        Assert.Single(vm.CloneOptions);
+    }
+
+    [Fact]
     public async Task Modules_toggle_only_within_the_licence()
     {
         var unlicensed = await OpenAsync();
@@ -159,9 +175,13 @@ public sealed class SettingsScreenTests : IDisposable
         Assert.Empty(vm.Snapshots);
         await vm.BackupNowCommand.ExecuteAsync(null);
         Assert.Equal(Loc["Bkp.done"], vm.BackupStatus);
-        vm.SelectedSnapshot = Assert.Single(vm.Snapshots);
-        Assert.Equal(vm.SelectedSnapshot.Label, vm.LastBackupText);
+        Assert.Equal(Assert.Single(vm.Snapshots).Label, vm.LastBackupText);
+        // A second backup in the same minute, after a change, takes the same name and the change.
         vm.DisplayName = "Tjetër";
+        await vm.SaveClinicCommand.ExecuteAsync(null);
+        await vm.BackupNowCommand.ExecuteAsync(null);
+        vm.SelectedSnapshot = Assert.Single(vm.Snapshots);
+        vm.DisplayName = "Tretë";
         await vm.SaveClinicCommand.ExecuteAsync(null);
 
         await vm.StageRestoreCommand.ExecuteAsync(null);
@@ -172,7 +192,7 @@ public sealed class SettingsScreenTests : IDisposable
 
         SqliteConnection.ClearAllPools();
         SqliteBackupService.ApplyPendingRestore(_db.Path);
-        Assert.Equal("Klinika", (await OpenAsync()).DisplayName);
+        Assert.Equal("Tjetër", (await OpenAsync()).DisplayName);
     }
 
     [Fact]
@@ -193,32 +213,18 @@ public sealed class SettingsScreenTests : IDisposable
     }
 
     [Fact]
-    public async Task Licence_activation_without_a_valid_key_is_refused()
-    {
-        var vm = await OpenAsync();
-        Assert.Equal(Loc["Lic.state.unlicensed"], vm.LicStateText);
-        vm.LicCode = "ABCD-EFGH-JKMN-PQRS";
-        await vm.ActivateLicenseCommand.ExecuteAsync(null);
-        Assert.Equal(Loc["Lic.activateFailed"], vm.LicMessage);
-
-        // No verify key is supplied: Keygen activation refuses before any file is read.
-        await vm.KeygenActivateCommand.ExecuteAsync(null);
-        Assert.Equal(Loc["Lic.keygen.err.generic"], vm.LicMessage);
-        Assert.Equal(LicenseStatus.Unlicensed, _sp.GetRequiredService<LicenseStateHolder>().Status);
-        Assert.Null(await _sp.CreateScope().ServiceProvider.GetRequiredService<IClinicSettingsService>().GetLicenseBlobAsync());
-    }
-
-    [Fact]
     public async Task The_test_email_reaches_the_SMTP_server_through_the_saved_provider()
     {
         using var smtp = MessagingTests.SmtpSink.Start();
         var vm = await OpenAsync();
-        (vm.SmtpEnabled, vm.SmtpHost, vm.SmtpPort, vm.SmtpUseTls, vm.SmtpFrom) = (true, "127.0.0.1", smtp.Port.ToString(), false, "clinic@example.com");
-        await vm.SaveCommsCommand.ExecuteAsync(null);
         await vm.SendTestEmailCommand.ExecuteAsync(null);
         Assert.Equal(Loc["Settings.msg.testNoAddr"], vm.CommsStatus);
-
         vm.SmtpTestRecipient = "owner@example.com";
+        await vm.SendTestEmailCommand.ExecuteAsync(null);
+        Assert.Equal(string.Format(Loc["Settings.msg.testFail"], "email-not-configured"), vm.CommsStatus);
+
+        (vm.SmtpEnabled, vm.SmtpHost, vm.SmtpPort, vm.SmtpUseTls, vm.SmtpFrom) = (true, "127.0.0.1", smtp.Port.ToString(), false, "clinic@example.com");
+        await vm.SaveCommsCommand.ExecuteAsync(null);
         await vm.SendTestEmailCommand.ExecuteAsync(null);
         Assert.Equal(string.Format(Loc["Settings.msg.testOk"], "owner@example.com"), vm.CommsStatus);
         Assert.Contains("X-RcptTo: owner@example.com", smtp.WaitForMessage());
@@ -239,19 +245,29 @@ public sealed class SettingsScreenTests : IDisposable
     }
 
     [Fact]
-    public async Task An_issued_code_is_refused_on_the_screen_when_no_signing_key_is_set()
+    public async Task An_issued_code_and_a_renewal_are_refused_on_the_screen_when_no_signing_key_is_set()
     {
         string code;
         using (var scope = _sp.CreateScope())
         {
+            // The registry takes in the set-up clinic, so a code is issued for it.
             PlatformSeed.Seed(scope.ServiceProvider.GetRequiredService<PelviTroDbContext>());
-            code = await scope.ServiceProvider.GetRequiredService<ILicenseService>().IssueAsync(PlatformSeed.DemoClinic, "Ops");
+            code = await scope.ServiceProvider.GetRequiredService<ILicenseService>()
+                .IssueAsync(_sp.GetRequiredService<ClinicContext>().CurrentClinicId!.Value, "Ops");
         }
         var vm = await OpenAsync();
+        Assert.Equal(Loc["Lic.state.unlicensed"], vm.LicStateText);
         vm.LicCode = code;
         await vm.ActivateLicenseCommand.ExecuteAsync(null);
         Assert.Equal(Loc["Lic.activateFailed"], vm.LicMessage);
+        await vm.RenewLicenseCommand.ExecuteAsync(null);
+        Assert.Equal(Loc["Lic.renewFailed"], vm.LicMessage);
+
+        // No verify key is supplied: Keygen activation refuses before any file is read.
+        await vm.KeygenActivateCommand.ExecuteAsync(null);
+        Assert.Equal(Loc["Lic.keygen.err.generic"], vm.LicMessage);
         Assert.Equal(LicenseStatus.Unlicensed, _sp.GetRequiredService<LicenseStateHolder>().Status);
+        Assert.Null(await _sp.CreateScope().ServiceProvider.GetRequiredService<IClinicSettingsService>().GetLicenseBlobAsync());
     }
 
     [Fact]
@@ -268,6 +284,7 @@ public sealed class SettingsScreenTests : IDisposable
     {
         var vm = await OpenAsync();
         vm.BankIban = "XK05 1212 0123 4567 8906";
+        await vm.SaveClinicCommand.ExecuteAsync(null);
         HeadlessUi.Run(() =>
         {
             var window = new Window { Content = new SettingsView { DataContext = vm } };
@@ -277,7 +294,12 @@ public sealed class SettingsScreenTests : IDisposable
                 .Text = "AL47 2121 1009 0000 0002 3569 8741";
             window.Close();
         });
-        Assert.Equal("XK05 1212 0123 4567 8906", vm.BankIban);
+        (vm.BankLabel, vm.BankName) = ("Kryesore", "Raiffeisen");
+        await vm.AddBankCommand.ExecuteAsync(null);
+
+        var settings = _sp.CreateScope().ServiceProvider.GetRequiredService<IClinicSettingsService>();
+        Assert.Equal("XK05 1212 0123 4567 8906", (await settings.GetAsync()).Iban);
+        Assert.Equal("AL47 2121 1009 0000 0002 3569 8741", Assert.Single(await settings.ListBankAccountsAsync()).Iban);
     }
 
     [Fact]
@@ -286,6 +308,7 @@ public sealed class SettingsScreenTests : IDisposable
         var vm = await OpenAsync();
         Assert.Equal("daily", vm.SelectedBackupFreq?.Key);
         vm.SelectedBackupFreq = vm.BackupFreqOptions.Single(o => o.Key == "weekly");
+        await FrequencySavedAsync("weekly");
         Assert.Equal("weekly", (await OpenAsync()).SelectedBackupFreq?.Key);
 
         // The newest automatic snapshot is three days old: a weekly one is not due, a daily one is.
@@ -295,8 +318,20 @@ public sealed class SettingsScreenTests : IDisposable
         Assert.Single(await backups.ListAsync());
 
         vm.SelectedBackupFreq = vm.BackupFreqOptions.Single(o => o.Key == "daily");
+        await FrequencySavedAsync("daily");
         await App.BackupIfDueAsync(_sp.CreateScope().ServiceProvider);
         Assert.Equal(2, (await backups.ListAsync()).Count(s => !s.Manual));
+    }
+
+    /// <summary>A picked frequency is saved without being awaited: waits until the stored one is <paramref name="key"/>.</summary>
+    private async Task FrequencySavedAsync(string key)
+    {
+        for (var i = 0; i < 200; i++, await Task.Delay(20))
+        {
+            using var scope = _sp.CreateScope();
+            if ((await scope.ServiceProvider.GetRequiredService<IClinicSettingsService>().GetPrefsAsync()).BackupFrequency == key) return;
+        }
+        Assert.Fail($"the backup frequency {key} was not saved");
     }
 
     [Fact]
