@@ -139,6 +139,21 @@ public sealed class PersistenceCoreTests : IDisposable
     }
 
     [Fact]
+    public void Read_only_state_refuses_a_write()
+    {
+        _t.Clinic.CurrentClinicId = Guid.NewGuid();
+        using var db = _t.Open();
+        var state = new ReadOnlyModeState { IsReadOnly = true };
+        db.ReadOnlyMode = state;
+        db.Locations.Add(new Location { Name = "A" });
+        Assert.Throws<ReadOnlyModeException>(() => db.SaveChanges());
+
+        state.IsReadOnly = false;
+        db.SaveChanges();
+        Assert.Single(db.Locations);
+    }
+
+    [Fact]
     public async Task Comms_credentials_are_kept_protected_in_the_secret_store_not_in_the_columns()
     {
         _t.Clinic.CurrentClinicId = Guid.NewGuid();

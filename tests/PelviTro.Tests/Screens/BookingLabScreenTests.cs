@@ -119,7 +119,7 @@ public class BookingLabScreenTests
     }
 
     [Fact]
-    public async Task Lab_case_form_saves_the_case_with_its_cost()
+    public async Task Lab_case_form_saves_the_case_with_its_cost_and_is_closed_while_the_licence_blocks_writes()
     {
         using var t = new TestDb();
         var (root, services, patient) = await OpenAsync(t);
@@ -136,5 +136,12 @@ public class BookingLabScreenTests
         Assert.Equal(1, reopened);
         var stored = Assert.Single(services.GetRequiredService<PelviTroDbContext>().LabCases.AsNoTracking());
         Assert.Equal((patient, "Kurorë zirkoni 21", "Lab Dental", 120.50m), (stored.PatientId, stored.Description, stored.Vendor, stored.Cost));
+
+        services.GetRequiredService<LicenseStateHolder>().Set(new LicenseSnapshot(LicenseStatus.Expired, null, null, null));
+        var closed = App.CreateLabCaseForm(services, () => reopened++);
+        await closed.InitialLoad;
+        closed.PickPatientCommand.Execute(closed.Results[0]);
+        closed.Work = "Urë";
+        Assert.False(closed.SaveCommand.CanExecute(null));
     }
 }
