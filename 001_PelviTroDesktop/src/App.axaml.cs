@@ -133,6 +133,8 @@ public partial class App : Avalonia.Application
         "audit" => Loaded(CreateAudit(Services), vm => vm.ReloadCommand.Execute(null)),
         "notifications" => Loaded(CreateNotifications(Services, _shell!), vm => _ = vm.RefreshAsync()),
         "platform" => CreatePlatformSignIn(Services, ShowPage),
+        "recalls" => Loaded(CreateRecalls(Services), vm => _ = vm.LoadAsync()),
+        "comms" => Loaded(CreateComms(Services), vm => _ = vm.LoadAsync()),
         _ => null,
     };
 

@@ -1,0 +1,84 @@
+using System.Collections.ObjectModel;
+using System.Globalization;
+using CommunityToolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.Input;
+using PelviTro.Application.Abstractions;
+using PelviTro.Desktop.Localization;
+using PelviTro.Shared.Contracts;
+
+namespace PelviTro.Desktop.ViewModels;
+
+/// <summary>One due recall: the patient, the due date and how many days it is overdue.</summary>
+public sealed record RecallRowViewModel(string PatientName, string DueDisplay, string OverdueDisplay);
+
+/// <summary>
+/// The recalls due today (RecallsView): generates the due ones from the recall rules, sends their
+/// reminders through the clinic's messaging, and shows the recall conversion.
+/// </summary>
+public partial class RecallsViewModel : ViewModelBase
+{
+    private readonly IRecallService _recalls;
+    private readonly ILocalizationService _loc;
+    private readonly TimeProvider _clock;
+    private IReadOnlyList<DueRecall> _due = [];
+    private RecallConversion _conversion = new(0, 0, 0, 0);
+
+    public RecallsViewModel(IRecallService recalls, ILocalizationService loc, TimeProvider clock)
+    {
+        _recalls = recalls;
+        _loc = loc;
+        _clock = clock;
+        _loc.CultureChanged += (_, _) => Show();
+    }
+
+    public ObservableCollection<RecallRowViewModel> Rows { get; } = new();
+
+    [ObservableProperty] private bool _isEmpty;
+    [ObservableProperty] private string _conversionDisplay = string.Empty;
+    [ObservableProperty] private string _conversionDetail = string.Empty;
+
+    /// <summary>The last action's outcome or failure; hidden while null.</summary>
+    [ObservableProperty] private string? _message;
+
+    private DateOnly Today => DateOnly.FromDateTime(_clock.GetLocalNow().DateTime);
+
+    /// <summary>Reads the due recalls and, once recalls met by later bookings or visits are reconciled, the conversion.</summary>
+    public async Task LoadAsync()
+    {
+        _due = await _recalls.DueAsync(Today);
+        await _recalls.ReconcileAsync(Today);
+        _conversion = await _recalls.ConversionAsync();
+        Show();
+    }
+
+    private void Show()
+    {
+        Rows.Clear();
+        foreach (var r in _due)
+            Rows.Add(new RecallRowViewModel(r.PatientName, r.DueOn.ToString("dd.MM.yyyy", CultureInfo.InvariantCulture),
+                r.DaysOverdue == 0 ? _loc["Recalls.today"] : $"{r.DaysOverdue} {_loc["Recalls.overdue"]}"));
+        IsEmpty = Rows.Count == 0;
+        ConversionDisplay = $"{_loc["Recalls.conversion"]}: {Math.Round(_conversion.Rate * 100)}%";
+        ConversionDetail = string.Format(_loc["Recalls.conversionDetail"], _conversion.Booked + _conversion.Converted, _conversion.Reminded);
+    }
+
+    [RelayCommand]
+    private Task GenerateAsync() => RunAsync(async () => string.Format(_loc["Recalls.generated"], await _recalls.GenerateDueAsync(Today)));
+
+    [RelayCommand]
+    private Task RemindAsync() => RunAsync(async () => string.Format(_loc["Recalls.reminded"], await _recalls.SendRemindersAsync(Today)));
+
+    /// <summary>Runs an action, shows its outcome and reloads; a failure shows why.</summary>
+    private async Task RunAsync(Func<Task<string>> action)
+    {
+        try
+        {
+            Message = await action();
+            await LoadAsync();
+        }
+        catch (Exception ex)
+        {
+            Message = $"{_loc["Recalls.actionFailed"]}: {ex.GetBaseException().Message}";
+        }
+    }
+}
