@@ -87,15 +87,15 @@ public partial class CommsViewModel : ViewModelBase
 
     private DateOnly Today => DateOnly.FromDateTime(_clock.GetLocalNow().DateTime);
 
-    /// <summary>Reads the audiences' sizes, the recent campaigns, the templates and the Recalls tab.</summary>
+    /// <summary>Reads the Recalls tab, then the audiences' sizes, the recent campaigns and the templates.</summary>
     public async Task LoadAsync()
     {
+        await Recalls.LoadAsync();
         _recallsDue = (await _recallService.DueAsync(Today)).Count;
         _counts = await _queries.AudienceCountsAsync(Today);
         _campaigns = await _queries.RecentCampaignsAsync();
         _templateRows = await _templates.ListAsync();
         Show();
-        await Recalls.LoadAsync();
     }
 
     private void Show()

@@ -42,11 +42,11 @@ public partial class RecallsViewModel : ViewModelBase
 
     private DateOnly Today => DateOnly.FromDateTime(_clock.GetLocalNow().DateTime);
 
-    /// <summary>Reads the due recalls and, once recalls met by later bookings or visits are reconciled, the conversion.</summary>
+    /// <summary>Reconciles the recalls met by later bookings or visits, then reads the due ones and the conversion.</summary>
     public async Task LoadAsync()
     {
-        _due = await _recalls.DueAsync(Today);
         await _recalls.ReconcileAsync(Today);
+        _due = await _recalls.DueAsync(Today);
         _conversion = await _recalls.ConversionAsync();
         Show();
     }

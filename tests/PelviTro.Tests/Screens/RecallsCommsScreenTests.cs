@@ -54,7 +54,8 @@ public sealed class RecallsCommsScreenTests : IDisposable
             var db = scope.ServiceProvider.GetRequiredService<PelviTroDbContext>();
             var vm = App.CreateRecalls(scope.ServiceProvider);
             await vm.LoadAsync();
-            Assert.Equal([$"3 {Loc["Recalls.overdue"]}", Loc["Recalls.today"]], vm.Rows.Select(r => r.OverdueDisplay));
+            // The reminded recall met by a later visit no longer shows as due.
+            Assert.Equal(Loc["Recalls.today"], Assert.Single(vm.Rows).OverdueDisplay);
 
             var before = db.PatientRecalls.Count();
             await vm.GenerateCommand.ExecuteAsync(null);
