@@ -62,6 +62,7 @@ public sealed class RecallsCommsScreenTests : IDisposable
             var generated = db.PatientRecalls.Count() - before;
             Assert.True(generated > 0);
             Assert.Equal(string.Format(Loc["Recalls.generated"], generated), vm.Message);
+            // Every pending recall shows but the demo's one due in four weeks.
             Assert.Equal(db.PatientRecalls.Count(r => r.Status == RecallStatus.Due || r.Status == RecallStatus.Reminded) - 1, vm.Rows.Count);
 
             await vm.RemindCommand.ExecuteAsync(null);
