@@ -139,6 +139,8 @@ public partial class App : Avalonia.Application
         "notifications" => Loaded(CreateNotifications(Services, _shell!), vm => _ = vm.RefreshAsync()),
         "platform" => CreatePlatformSignIn(Services, ShowPage),
         "dashboard" => Loaded(CreateDashboard(Services), vm => _ = vm.LoadAsync()),
+        "recalls" => Loaded(CreateRecalls(Services), vm => _ = vm.LoadAsync()),
+        "comms" => Loaded(CreateComms(Services), vm => _ = vm.LoadAsync()),
         _ => null,
     };
 
