@@ -129,10 +129,11 @@ public partial class App : Avalonia.Application
         "cashbox" => CashboxScreen(),
         "expenses" => ExpensesScreen(),
         "settings" => OpenSettings(),
-        "visit" => CreateVisit(Services, _user!, null),
+        "visit" => OfferPrescription(Services, _user!, CreateVisit(Services, _user!, null), ShowPage),
         "audit" => Loaded(CreateAudit(Services), vm => vm.ReloadCommand.Execute(null)),
         "notifications" => Loaded(CreateNotifications(Services, _shell!), vm => _ = vm.RefreshAsync()),
         "platform" => CreatePlatformSignIn(Services, ShowPage),
+        "prescriptions" => CreatePrescriptions(Services, _user!, ShowPage),
         _ => null,
     };
 
@@ -344,7 +345,8 @@ public partial class App : Avalonia.Application
         profile.OnBack = () => show(list);
         profile.OnEdit = () => show(CreatePatientEdit(services, list, patientId, show));
         profile.OnOpenMember = id => OpenPatient(services, user, list, id, show);
-        profile.OnStartVisit = () => show(CreateVisit(services, user, patientId));
+        profile.OnStartVisit = () => show(OfferPrescription(services, user, CreateVisit(services, user, patientId), show));
+        OfferPrescriptions(services, user, profile, patientId, () => OpenPatient(services, user, list, patientId, show), show);
         show(profile);
     }
 
