@@ -17,7 +17,6 @@ public partial class PrescriptionFormViewModel : ViewModelBase
     private readonly IPrescriptionService _service;
     private readonly IPatientRepository _patients;
     private readonly ILocalizationService _loc;
-    private Task _checks = Task.CompletedTask;
 
     public PrescriptionFormViewModel(IPrescriptionService service, IPatientRepository patients, ILocalizationService loc,
         string prescriber, DateOnly date, Guid? patientId)
@@ -117,7 +116,7 @@ public partial class PrescriptionFormViewModel : ViewModelBase
 
     partial void OnPatientQueryChanged(string value) => _ = SearchAsync(value);
 
-    partial void OnSelectedPatientChanged(PatientListItem? value) => _ = Recheck();
+    partial void OnSelectedPatientChanged(PatientListItem? value) => _ = CheckAsync();
 
     [RelayCommand]
     private void PickPatient(PatientListItem p) => SelectedPatient = p;
@@ -126,19 +125,10 @@ public partial class PrescriptionFormViewModel : ViewModelBase
     private void ClearSelection() => SelectedPatient = null;
 
     [RelayCommand]
-    private void AddItem() => Items.Add(new PrescriptionItemViewModel(() => _ = Recheck()));
+    private void AddItem() => Items.Add(new PrescriptionItemViewModel(() => _ = CheckAsync()));
 
     private List<string> DrugNames() =>
         Items.Select(i => i.Drug.Trim()).Where(d => d.Length > 0).ToList();
-
-    /// <summary>Runs the checks after the ones already started, so they never share the database at once.</summary>
-    private Task Recheck() => _checks = CheckAfterAsync(_checks);
-
-    private async Task CheckAfterAsync(Task previous)
-    {
-        await previous;
-        await CheckAsync();
-    }
 
     /// <summary>Shows the drugs that conflict with the patient's allergies or current medications.</summary>
     private async Task CheckAsync()
@@ -168,7 +158,7 @@ public partial class PrescriptionFormViewModel : ViewModelBase
         SaveFailed = false;
         try
         {
-            await Recheck();
+            await CheckAsync();
             await _service.CreateAsync(new CreatePrescriptionInput(SelectedPatient!.Id, Prescriber,
                 DateOnly.ParseExact(Date.Trim(), "yyyy-MM-dd", CultureInfo.InvariantCulture), Diagnosis, Notes, OverrideReason,
                 Items.Select(i => i.ToLine()).ToList()));
