@@ -26,7 +26,7 @@ public partial class PrescriptionViewModel : ViewModelBase
 
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(HasDetail), nameof(IssuedOn), nameof(PatientLine), nameof(HasAllergies),
-        nameof(HasDiagnosis), nameof(HasNotes), nameof(HasOverride))]
+        nameof(HasDiagnosis), nameof(HasNotes), nameof(HasOverride), nameof(Lines))]
     private PrescriptionDetail? detail;
     [ObservableProperty] private string exportMessage = "";
 
@@ -37,6 +37,11 @@ public partial class PrescriptionViewModel : ViewModelBase
     public bool HasDiagnosis => !string.IsNullOrWhiteSpace(Detail?.Diagnosis);
     public bool HasNotes => !string.IsNullOrWhiteSpace(Detail?.Notes);
     public bool HasOverride => !string.IsNullOrWhiteSpace(Detail?.AllergyOverrideReason);
+    /// <summary>Each drug with its filled details, as the PDF prints them.</summary>
+    public IEnumerable<PrescriptionLineRow> Lines => Detail?.Lines.Select(l => new PrescriptionLineRow(l.DrugName,
+        string.Join("  ·  ", new[] { l.Dosage, l.Frequency, l.Duration,
+            l.Quantity is int q ? string.Format(CultureInfo.InvariantCulture, _loc["PrescriptionDoc.qty"], q) : null, l.Instructions }
+            .Where(x => !string.IsNullOrWhiteSpace(x))))) ?? [];
 
     public string Title => _loc["PrescriptionDoc.title"];
     public string ForLabel => _loc["PrescriptionDoc.for"];
@@ -77,3 +82,6 @@ public partial class PrescriptionViewModel : ViewModelBase
         }
     }
 }
+
+/// <summary>A drug of the prescription and its details on one line.</summary>
+public sealed record PrescriptionLineRow(string Drug, string Details);
