@@ -40,12 +40,13 @@ public partial class App
             booking.OnSaved = () => _ = BookedAsync(item);
             show(booking);
         };
-        board.OnStartVisit = id => show(CreateVisit(services, user, id));
+        board.OnStartVisit = id => show(OfferPrescription(services, user, CreateVisit(services, user, id), show));
         board.OnOpenPatient = id =>
         {
             var profile = CreatePatientProfile(services, user, id);
             profile.OnBack = Back;
-            profile.OnStartVisit = () => show(CreateVisit(services, user, id));
+            profile.OnStartVisit = () => show(OfferPrescription(services, user, CreateVisit(services, user, id), show));
+            OfferPrescriptions(services, user, profile, id, () => board.OnOpenPatient!(id), show);
             show(profile);
         };
         return board;
