@@ -24,11 +24,16 @@ public partial class App
         return vm;
     }
 
-    /// <summary>The tenant list, loading; a row opens the tenant detail, whose back returns here.</summary>
+    /// <summary>
+    /// The console, loading; a tenant row opens the tenant detail and "+ Add tenant" the wizard, each
+    /// returning here.
+    /// </summary>
     internal static PlatformTenantsViewModel CreatePlatformTenants(IServiceProvider services, Action<object> show)
     {
         var list = new PlatformTenantsViewModel(services.GetRequiredService<IPlatformQueries>(),
-            services.GetRequiredService<ILocalizationService>());
+            services.GetRequiredService<IPlatformService>(), services.GetRequiredService<ILicenseQueries>(),
+            services.GetRequiredService<ILicenseService>(), services.GetRequiredService<IPlatformAudit>(),
+            services.GetRequiredService<AuditActor>(), services.GetRequiredService<ILocalizationService>());
         list.OnOpenTenant = id =>
         {
             var detail = CreatePlatformDetail(services, list.LoadAsync);
@@ -36,8 +41,28 @@ public partial class App
             _ = detail.OpenAsync(id);
             show(detail);
         };
+        list.OnAddTenant = () =>
+        {
+            var wizard = CreatePlatformWizard(services);
+            wizard.OnClose = () =>
+            {
+                _ = list.LoadAsync();
+                show(list);
+            };
+            show(wizard);
+        };
         _ = list.LoadAsync();
         return list;
+    }
+
+    /// <summary>The new-tenant wizard, its plans loading.</summary>
+    internal static PlatformWizardViewModel CreatePlatformWizard(IServiceProvider services)
+    {
+        var wizard = new PlatformWizardViewModel(services.GetRequiredService<IPlatformQueries>(),
+            services.GetRequiredService<IPlatformProvisioning>(), services.GetRequiredService<AuditActor>(),
+            services.GetRequiredService<ILocalizationService>());
+        _ = wizard.LoadAsync();
+        return wizard;
     }
 
     /// <summary>A tenant's detail page; <paramref name="reloadConsole"/> refreshes the list after a change.</summary>

@@ -13,4 +13,5 @@ public sealed record LicenseGrantItem(
     DateTimeOffset? ValidTo,
     int GraceDays,
     int? MaxSeats,
-    Guid? IssuedById);
+    Guid? IssuedById,
+    bool Revoked = false);

@@ -6,16 +6,31 @@ using PelviTro.Shared.Contracts;
 
 namespace PelviTro.Desktop.ViewModels;
 
-/// <summary>The platform's tenant list (IPlatformQueries.TenantsAsync); a row opens the tenant detail.</summary>
+/// <summary>
+/// The platform console: the tenant list (IPlatformQueries.TenantsAsync) under its overview, whose
+/// rows open the tenant detail, and the plans, licences and audit tabs.
+/// </summary>
 public partial class PlatformTenantsViewModel : ViewModelBase
 {
     private readonly IPlatformQueries _queries;
+    private readonly IPlatformService _service;
+    private readonly ILicenseQueries _grants;
+    private readonly ILicenseService _license;
+    private readonly IPlatformAudit _audit;
+    private readonly AuditActor _actor;
     private readonly ILocalizationService _loc;
 
-    public PlatformTenantsViewModel(IPlatformQueries queries, ILocalizationService loc)
+    public PlatformTenantsViewModel(IPlatformQueries queries, IPlatformService service, ILicenseQueries grants,
+        ILicenseService license, IPlatformAudit audit, AuditActor actor, ILocalizationService loc)
     {
         _queries = queries;
+        _service = service;
+        _grants = grants;
+        _license = license;
+        _audit = audit;
+        _actor = actor;
         _loc = loc;
+        _loc.CultureChanged += (_, _) => RefreshLabels();
     }
 
     public ObservableCollection<PlatformTenantRow> Tenants { get; } = new();
@@ -31,6 +46,7 @@ public partial class PlatformTenantsViewModel : ViewModelBase
         foreach (var t in tenants)
             Tenants.Add(new PlatformTenantRow(t, _loc["Psf.status." + t.Status.ToString().ToLowerInvariant()]));
         OnPropertyChanged(nameof(IsEmpty));
+        await LoadTabsAsync();
     }
 
     [RelayCommand]

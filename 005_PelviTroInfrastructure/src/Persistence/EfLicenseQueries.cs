@@ -43,7 +43,7 @@ public sealed class EfLicenseQueries : ILicenseQueries
                 g.IssuedAt,
                 g.LastRenewedAt, g.ValidUntil,
                 g.GraceDays, g.MaxSeats,
-                g.IssuedById))
+                g.IssuedById, g.Revoked))
             .ToList();
     }
 }
