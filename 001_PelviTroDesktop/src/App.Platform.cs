@@ -37,7 +37,11 @@ public partial class App
         list.OnOpenTenant = id =>
         {
             var detail = CreatePlatformDetail(services, list.LoadAsync);
-            detail.OnBack = () => show(list);
+            detail.OnBack = () =>
+            {
+                _ = list.LoadAsync();
+                show(list);
+            };
             _ = detail.OpenAsync(id);
             show(detail);
         };

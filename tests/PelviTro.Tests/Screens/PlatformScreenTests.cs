@@ -174,4 +174,91 @@ public class PlatformScreenTests
         Assert.True(new Pbkdf2PasswordHasher().Verify(clinic.TempPassword,
             db.Users.IgnoreQueryFilters().Single(u => u.Username == "drin").PasswordHash));
     }
+
+    [Fact]
+    public async Task Plans_tab_saves_a_plans_price_and_refuses_a_price_that_does_not_parse()
+    {
+        using var t = new TestDb();
+        var (root, sp) = Open(t);
+        using var _ = root;
+        var console = App.CreatePlatformTenants(sp, _ => { });
+        await console.LoadAsync();
+        var loc = sp.GetRequiredService<ILocalizationService>();
+        var solo = console.PlanRows.Single(p => p.Key == "solo");
+
+        solo.Price = "49,5x";
+        await solo.SaveCommand.ExecuteAsync(null);
+        Assert.Equal(loc["Pplan.err"], solo.Status);
+        solo.Price = "49.50";
+        await solo.SaveCommand.ExecuteAsync(null);
+        Assert.Equal(loc["Pplan.saved"], solo.Status);
+
+        await console.LoadAsync();
+        Assert.Equal(49.5m, (await sp.GetRequiredService<IPlatformQueries>().PlansAsync()).Single(p => p.Key == "solo").MonthlyPrice);
+        Assert.Equal("plan.updated", console.AuditRows[0].Action);
+    }
+
+    [Fact]
+    public async Task Add_tenant_wizard_provisions_a_tenant_and_shows_its_admins_temporary_password()
+    {
+        using var t = new TestDb();
+        var (root, sp) = Open(t);
+        using var _ = root;
+        object? shown = null;
+        var console = App.CreatePlatformTenants(sp, page => shown = page);
+        console.AddTenantCommand.Execute(null);
+        var wizard = Assert.IsType<PlatformWizardViewModel>(shown);
+        await WaitFor(() => wizard.SelectedPlan is not null);
+
+        (wizard.OwnerName, wizard.TenantName) = ("Vala Dent SH.P.K.", "Vala Dent");
+        wizard.NextCommand.Execute(null);
+        wizard.ClinicName = "Vala Dent Prishtinë";
+        wizard.NextCommand.Execute(null);
+        wizard.SelectedPlan = wizard.Plans.Single(p => p.Key == "clinic");
+        wizard.TrialDays = "two weeks";
+        wizard.NextCommand.Execute(null);
+        (wizard.AdminUsername, wizard.AdminDisplayName) = ("vala", "Dr. Vala Shala");
+        await wizard.ProvisionCommand.ExecuteAsync(null);
+        Assert.Equal(sp.GetRequiredService<ILocalizationService>()["Pwz.err.input"], wizard.Error);
+        wizard.TrialDays = "30";
+        await wizard.ProvisionCommand.ExecuteAsync(null);
+
+        Assert.True(wizard.IsDone);
+        using (var db = t.Open())
+            Assert.True(new Pbkdf2PasswordHasher().Verify(wizard.ResultPassword,
+                db.Users.IgnoreQueryFilters().Single(u => u.Username == wizard.ResultUsername).PasswordHash));
+        wizard.CloseCommand.Execute(null);
+        Assert.Same(console, shown);
+        await console.LoadAsync();
+        Assert.Equal(("Vala Dent", "Clinic", TenantStatus.Trial), (console.Tenants.Single().Item.Name,
+            console.Tenants.Single().Item.PlanName, console.Tenants.Single().Item.Status));
+        Assert.Contains("Clinic 1", console.PlanCountsText);
+    }
+
+    [Fact]
+    public async Task A_grant_issued_from_the_tenant_detail_is_revoked_on_the_licenses_tab_after_its_confirmation()
+    {
+        using var t = new TestDb();
+        var (root, sp) = Open(t);
+        using var _ = root;
+        var (detail, _) = await OpenTrialTenant(sp);
+        var clinic = Assert.Single(detail.Clinics);
+        await clinic.IssueCodeCommand.ExecuteAsync(null);
+        var console = App.CreatePlatformTenants(sp, _ => { });
+        await console.LoadAsync();
+        var loc = sp.GetRequiredService<ILocalizationService>();
+        var grant = Assert.Single(console.Grants);
+        Assert.Equal(("Dental Ks", clinic.Name, loc["Plic.pending"]), (grant.TenantName, grant.ClinicName, grant.StatusLabel));
+
+        console.RevokeCommand.Execute(grant);
+        console.CancelRevokeCommand.Execute(null);
+        Assert.False(Assert.Single(console.Grants).IsRevoked);
+        console.RevokeCommand.Execute(grant);
+        await console.ConfirmRevokeCommand.ExecuteAsync(null);
+
+        Assert.Equal(loc["Plic.revokedDone"], console.LicenseStatus);
+        Assert.Equal(loc["Plic.revoked"], Assert.Single(console.Grants).StatusLabel);
+        Assert.Equal("license.revoked", console.AuditRows[0].Action);
+        Assert.Null(await sp.GetRequiredService<ILicenseService>().ActivateAsync(clinic.ActivationCode));
+    }
 }
