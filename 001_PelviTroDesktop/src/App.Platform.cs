@@ -1,7 +1,9 @@
+using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using PelviTro.Application.Abstractions;
 using PelviTro.Desktop.Localization;
 using PelviTro.Desktop.ViewModels;
+using PelviTro.Infrastructure.Persistence;
 
 namespace PelviTro.Desktop;
 
@@ -63,16 +65,29 @@ public partial class App
     internal static PlatformWizardViewModel CreatePlatformWizard(IServiceProvider services)
     {
         var wizard = new PlatformWizardViewModel(services.GetRequiredService<IPlatformQueries>(),
-            services.GetRequiredService<IPlatformProvisioning>(), services.GetRequiredService<AuditActor>(),
+            PlatformProvisioning(services), services.GetRequiredService<AuditActor>(),
             services.GetRequiredService<ILocalizationService>());
         _ = wizard.LoadAsync();
         return wizard;
+    }
+
+    /// <summary>
+    /// Provisioning adds the first user of a new clinic and resets the admins of other clinics, which the
+    /// scope's context refuses while a clinic is signed in; so it saves on a context of its own with no
+    /// current clinic, as platform paths do.
+    /// </summary>
+    private static IPlatformProvisioning PlatformProvisioning(IServiceProvider services)
+    {
+        var db = new PelviTroDbContext(services.GetRequiredService<DbContextOptions<PelviTroDbContext>>(), new ClinicContext());
+        var clock = services.GetRequiredService<TimeProvider>();
+        return new EfPlatformProvisioning(db, clock, services.GetRequiredService<IPasswordHasher>(),
+            new EfPlatformAudit(db, clock), services.GetRequiredService<AuditActor>());
     }
 
     /// <summary>A tenant's detail page; <paramref name="reloadConsole"/> refreshes the list after a change.</summary>
     internal static PlatformDetailViewModel CreatePlatformDetail(IServiceProvider services, Func<Task> reloadConsole) => new(
         services.GetRequiredService<IPlatformQueries>(), services.GetRequiredService<IPlatformService>(),
         services.GetRequiredService<IPlatformAudit>(), services.GetRequiredService<ILicenseService>(),
-        services.GetRequiredService<IPlatformProvisioning>(), services.GetRequiredService<AuditActor>(),
+        PlatformProvisioning(services), services.GetRequiredService<AuditActor>(),
         services.GetRequiredService<ILocalizationService>(), reloadConsole);
 }

@@ -5,7 +5,7 @@ using PelviTro.Shared.Contracts;
 
 namespace PelviTro.Desktop.ViewModels;
 
-/// <summary>One plan in the tenant detail's plan picker.</summary>
+/// <summary>One plan in the tenant detail's plan picker and the new-tenant wizard.</summary>
 public sealed partial class PlanRowViewModel : ObservableObject
 {
     private readonly ILocalizationService _loc;
@@ -26,5 +26,11 @@ public sealed partial class PlanRowViewModel : ObservableObject
 
     public string PriceText => "€" + Item.MonthlyPrice.ToString("#,##0", CultureInfo.InvariantCulture) + " / " + _loc["Pwz.permonth"];
 
-    public void Refresh() => OnPropertyChanged(nameof(PriceText));
+    public string LimitsText => string.Format(_loc["Pwz.limits"], Item.MaxClinics, Item.MaxUsers);
+
+    public void Refresh()
+    {
+        OnPropertyChanged(nameof(PriceText));
+        OnPropertyChanged(nameof(LimitsText));
+    }
 }

@@ -39,14 +39,21 @@ public partial class PlatformTenantsViewModel
 
     private async Task LoadTabsAsync()
     {
-        _metrics = await _queries.MetricsAsync();
         PlanRows.Clear();
         foreach (var p in await _queries.PlansAsync())
-            PlanRows.Add(new PlanEditRowViewModel(p, _service, _loc));
+            PlanRows.Add(new PlanEditRowViewModel(p, _service, _loc, LoadOverviewAsync));
+        OnPropertyChanged(nameof(HasNoPlans));
         await LoadGrantsAsync();
-        await LoadAuditAsync();
-        foreach (var name in new[] { nameof(MrrText), nameof(StatusCountsText), nameof(PlanCountsText), nameof(HasNoPlans) })
+        await LoadOverviewAsync();
+    }
+
+    /// <summary>The overview and the audit, which a plan's save changes too.</summary>
+    private async Task LoadOverviewAsync()
+    {
+        _metrics = await _queries.MetricsAsync();
+        foreach (var name in new[] { nameof(MrrText), nameof(StatusCountsText), nameof(PlanCountsText) })
             OnPropertyChanged(name);
+        await LoadAuditAsync();
     }
 
     private async Task LoadGrantsAsync()
@@ -112,12 +119,15 @@ public sealed partial class PlanEditRowViewModel : ObservableObject
 {
     private readonly IPlatformService _service;
     private readonly ILocalizationService _loc;
+    /// <summary>Reloads what shows the plan elsewhere on the console after a save.</summary>
+    private readonly Func<Task> _saved;
 
-    public PlanEditRowViewModel(PlanItem item, IPlatformService service, ILocalizationService loc)
+    public PlanEditRowViewModel(PlanItem item, IPlatformService service, ILocalizationService loc, Func<Task> saved)
     {
         Key = item.Key;
         _service = service;
         _loc = loc;
+        _saved = saved;
         _displayName = item.DisplayName;
         _price = item.MonthlyPrice.ToString("0.##", CultureInfo.InvariantCulture);
         _maxClinics = item.MaxClinics.ToString(CultureInfo.InvariantCulture);
@@ -146,6 +156,7 @@ public sealed partial class PlanEditRowViewModel : ObservableObject
         {
             await _service.UpdatePlanAsync(Key, DisplayName, price, clinics, users);
             Status = _loc["Pplan.saved"];
+            await _saved();
         }
         catch
         {

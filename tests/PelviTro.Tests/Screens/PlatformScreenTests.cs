@@ -193,7 +193,6 @@ public class PlatformScreenTests
         await solo.SaveCommand.ExecuteAsync(null);
         Assert.Equal(loc["Pplan.saved"], solo.Status);
 
-        await console.LoadAsync();
         Assert.Equal(49.5m, (await sp.GetRequiredService<IPlatformQueries>().PlansAsync()).Single(p => p.Key == "solo").MonthlyPrice);
         Assert.Equal("plan.updated", console.AuditRows[0].Action);
     }
@@ -204,6 +203,8 @@ public class PlatformScreenTests
         using var t = new TestDb();
         var (root, sp) = Open(t);
         using var _ = root;
+        // The console opens from the Platform row of a signed-in clinic.
+        root.GetRequiredService<ClinicContext>().CurrentClinicId = Guid.NewGuid();
         object? shown = null;
         var console = App.CreatePlatformTenants(sp, page => shown = page);
         console.AddTenantCommand.Execute(null);
@@ -233,6 +234,13 @@ public class PlatformScreenTests
         Assert.Equal(("Vala Dent", "Clinic", TenantStatus.Trial), (console.Tenants.Single().Item.Name,
             console.Tenants.Single().Item.PlanName, console.Tenants.Single().Item.Status));
         Assert.Contains("Clinic 1", console.PlanCountsText);
+
+        // The tenant's detail resets that admin's password although another clinic is signed in.
+        console.OpenCommand.Execute(console.Tenants.Single());
+        var detail = Assert.IsType<PlatformDetailViewModel>(shown);
+        await WaitFor(() => detail.Clinics.Count == 1);
+        await detail.Clinics[0].ResetPasswordCommand.ExecuteAsync(null);
+        Assert.True(detail.Clinics[0].HasTempPassword);
     }
 
     [Fact]
