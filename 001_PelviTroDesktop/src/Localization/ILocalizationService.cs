@@ -14,4 +14,6 @@ public interface ILocalizationService
     void SetCulture(string culture);
 
     string ShortDate(DateTime date);
+
+    string ShortDay(DayOfWeek day);
 }

@@ -110,7 +110,7 @@ public sealed partial class DashboardViewModel : ViewModelBase
         ArOver90 = string.Format(CultureInfo.InvariantCulture, _loc["Dashboard.arOver90"], Money(s.ArOver90));
 
         var dayMax = s.Production7d.Select(d => d.Value).DefaultIfEmpty().Max();
-        Fill(Production7d, s.Production7d.Select(d => new DashboardBarViewModel(d.Label, Money(d.Value), Length(d.Value, dayMax))));
+        Fill(Production7d, s.Production7d.Select(d => new DashboardBarViewModel(_loc.ShortDay(d.Dow), Money(d.Value), Length(d.Value, dayMax))));
         var minutesMax = s.DoctorLoads.Select(d => d.Minutes).DefaultIfEmpty().Max();
         Fill(DoctorLoads, s.DoctorLoads.Select(d => new DashboardBarViewModel(d.Doctor,
             $"{d.Minutes} min · {d.Appointments} {_loc["Dashboard.appts"]}", Length(d.Minutes, minutesMax))));

@@ -43,7 +43,7 @@ public class DashboardScreenTests
 
         Assert.Equal((Money(100m), Money(60m), "50.0%"), (vm.Production, vm.Collected, vm.NoShowRate));
         Assert.Equal((Money(90m), string.Format(loc["Dashboard.arOver90"], Money(50m))), (vm.OutstandingAr, vm.ArOver90));
-        Assert.Equal(("Tue", Money(100m)), (vm.Production7d[^1].Label, vm.Production7d[^1].Value));
+        Assert.Equal((loc.ShortDay(DayOfWeek.Tuesday), Money(100m)), (vm.Production7d[^1].Label, vm.Production7d[^1].Value));
         Assert.Equal(("Dr. Ana Ruiz", $"60 min · 1 {loc["Dashboard.appts"]}"), (Assert.Single(vm.DoctorLoads).Label, vm.DoctorLoads[0].Value));
         Assert.Equal("Dr. Ana Ruiz", Assert.Single(vm.ProviderRevenues).Label);
         Assert.Equal((loc["Drill.m.Cash"], Money(60m)), (Assert.Single(vm.CollectedByMethod).Label, vm.CollectedByMethod[0].Value));
