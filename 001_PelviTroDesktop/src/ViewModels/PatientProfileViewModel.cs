@@ -393,13 +393,7 @@ public partial class PatientProfileViewModel : ViewModelBase
         {
             var detail = await _prescriptions.GetAsync(rxId);
             if (detail is null) return;
-            var (clinicName, clinicLine) = await ClinicHeader.ResolveAsync(_clinicSettings);
-            var labels = new PelviTro.Export.PrescriptionPdfLabels(
-                _loc["PrescriptionDoc.title"], _loc["PrescriptionDoc.for"],
-                _loc["PrescriptionDoc.allergy"], _loc["PrescriptionDoc.diagnosis"],
-                _loc["PrescriptionDoc.notes"], _loc["PrescriptionDoc.override"],
-                _loc["PrescriptionDoc.signature"], _loc["PrescriptionDoc.qty"]);
-            var pdf = PelviTro.Export.PrescriptionDocument.BuildPdf(detail, clinicName, clinicLine, labels);
+            var pdf = await PrescriptionViewModel.BuildPdfAsync(detail, _clinicSettings, _loc);
             // The suggested file name combines the patient code with the issue date in yyyyMMdd
             // form. Nothing is reported when the save dialog returns null.
             var saved = await _fileSave.SaveAsync($"Rx-{detail.PatientCode}-{detail.IssuedOn:yyyyMMdd}", "pdf", "PDF", pdf);

@@ -66,13 +66,7 @@ public partial class PrescriptionViewModel : ViewModelBase
         if (Detail is not { } d) return;
         try
         {
-            var (clinicName, clinicLine) = await ClinicHeader.ResolveAsync(_clinicSettings);
-            var labels = new PelviTro.Export.PrescriptionPdfLabels(
-                _loc["PrescriptionDoc.title"], _loc["PrescriptionDoc.for"],
-                _loc["PrescriptionDoc.allergy"], _loc["PrescriptionDoc.diagnosis"],
-                _loc["PrescriptionDoc.notes"], _loc["PrescriptionDoc.override"],
-                _loc["PrescriptionDoc.signature"], _loc["PrescriptionDoc.qty"]);
-            var pdf = PelviTro.Export.PrescriptionDocument.BuildPdf(d, clinicName, clinicLine, labels);
+            var pdf = await BuildPdfAsync(d, _clinicSettings, _loc);
             var saved = await _fileSave.SaveAsync($"Rx-{d.PatientCode}-{d.IssuedOn:yyyyMMdd}", "pdf", "PDF", pdf);
             if (saved is not null) ExportMessage = string.Format(CultureInfo.InvariantCulture, _loc["PrescriptionDoc.exportSaved"], Path.GetFileName(saved));
         }
@@ -80,6 +74,18 @@ public partial class PrescriptionViewModel : ViewModelBase
         {
             ExportMessage = _loc["PrescriptionDoc.exportFailed"];
         }
+    }
+
+    /// <summary>The prescription's PDF under the clinic's header, with the current language's labels.</summary>
+    internal static async Task<byte[]> BuildPdfAsync(PrescriptionDetail detail, IClinicSettingsService clinicSettings, ILocalizationService loc)
+    {
+        var (clinicName, clinicLine) = await ClinicHeader.ResolveAsync(clinicSettings);
+        var labels = new PelviTro.Export.PrescriptionPdfLabels(
+            loc["PrescriptionDoc.title"], loc["PrescriptionDoc.for"],
+            loc["PrescriptionDoc.allergy"], loc["PrescriptionDoc.diagnosis"],
+            loc["PrescriptionDoc.notes"], loc["PrescriptionDoc.override"],
+            loc["PrescriptionDoc.signature"], loc["PrescriptionDoc.qty"]);
+        return PelviTro.Export.PrescriptionDocument.BuildPdf(detail, clinicName, clinicLine, labels);
     }
 }
 

@@ -19,7 +19,7 @@ public class BookingLabScreenTests
     private static readonly DateOnly Day = new(2030, 3, 4);
 
     /// <summary>The window scope's services on a real file, signed in to a clinic with one patient.</summary>
-    private static async Task<(ServiceProvider Root, IServiceProvider Services, Guid Patient)> OpenAsync(TestDb t)
+    internal static async Task<(ServiceProvider Root, IServiceProvider Services, Guid Patient)> OpenAsync(TestDb t)
     {
         var root = DesktopTestServices.On(t.Path);
         root.GetRequiredService<ClinicContext>().CurrentClinicId = Guid.NewGuid();

@@ -12,22 +12,11 @@ namespace PelviTro.Tests.Screens;
 
 public class LabScreenTests
 {
-    /// <summary>The window scope's services on a real file, signed in to a clinic with one patient.</summary>
-    private static async Task<(ServiceProvider Root, IServiceProvider Services)> OpenAsync(TestDb t)
-    {
-        var root = DesktopTestServices.On(t.Path);
-        root.GetRequiredService<ClinicContext>().CurrentClinicId = Guid.NewGuid();
-        var services = root.CreateScope().ServiceProvider;
-        await services.GetRequiredService<IPatientRepository>()
-            .CreateAsync(new CreatePatientInput("Dua", "Lipa", "044 111 222", null, null, null));
-        return (root, services);
-    }
-
     [Fact]
     public async Task A_case_made_from_the_list_is_listed_and_Advance_moves_it_from_Draft_to_Sent()
     {
         using var t = new TestDb();
-        var (root, services) = await OpenAsync(t);
+        var (root, services, _) = await BookingLabScreenTests.OpenAsync(t);
         using var _r = root;
         var loc = services.GetRequiredService<ILocalizationService>();
         object? shown = null;
@@ -56,7 +45,7 @@ public class LabScreenTests
     public async Task Advancing_a_cancelled_case_is_refused_with_the_services_reason()
     {
         using var t = new TestDb();
-        var (root, services) = await OpenAsync(t);
+        var (root, services, _) = await BookingLabScreenTests.OpenAsync(t);
         using var _r = root;
         var loc = services.GetRequiredService<ILocalizationService>();
         var patient = (await services.GetRequiredService<IPatientRepository>().SearchAsync("lipa")).Single();

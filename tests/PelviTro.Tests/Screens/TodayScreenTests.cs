@@ -15,17 +15,6 @@ public class TodayScreenTests
 {
     private static readonly DateTimeOffset Today = new(DateTime.UtcNow.Date, TimeSpan.Zero);
 
-    /// <summary>The window scope's services on a real file, signed in to a clinic with one patient.</summary>
-    private static async Task<(ServiceProvider Root, IServiceProvider Services, Guid Patient)> OpenAsync(TestDb t)
-    {
-        var root = DesktopTestServices.On(t.Path);
-        root.GetRequiredService<ClinicContext>().CurrentClinicId = Guid.NewGuid();
-        var services = root.CreateScope().ServiceProvider;
-        var patient = await services.GetRequiredService<IPatientRepository>()
-            .CreateAsync(new CreatePatientInput("Dua", "Lipa", "044 111 222", null, null, null));
-        return (root, services, patient);
-    }
-
     private static TodayViewModel Board(IServiceProvider services, Action<object> show) =>
         App.CreateToday(services, new AuthenticatedUser(Guid.NewGuid(), "owner", "Owner", "owner", Guid.NewGuid(), false), show);
 
@@ -33,7 +22,7 @@ public class TodayScreenTests
     public async Task Board_books_through_the_booking_form_and_check_in_and_no_show_move_the_counts()
     {
         using var t = new TestDb();
-        var (root, services, patient) = await OpenAsync(t);
+        var (root, services, patient) = await BookingLabScreenTests.OpenAsync(t);
         using var _r = root;
         await services.GetRequiredService<IAppointmentRepository>().CreateAsync(patient, Today.AddHours(9), 30, "Kontroll");
         object? page = null;
@@ -62,7 +51,7 @@ public class TodayScreenTests
     public async Task Reschedule_into_the_doctors_booked_time_shows_the_clash_and_moves_only_on_reschedule_anyway()
     {
         using var t = new TestDb();
-        var (root, services, patient) = await OpenAsync(t);
+        var (root, services, patient) = await BookingLabScreenTests.OpenAsync(t);
         using var _r = root;
         var appointments = services.GetRequiredService<IAppointmentRepository>();
         var doctor = Guid.NewGuid();
@@ -91,7 +80,7 @@ public class TodayScreenTests
     public async Task Block_time_refuses_a_bad_start_and_shows_the_blocked_hour_on_the_board()
     {
         using var t = new TestDb();
-        var (root, services, _) = await OpenAsync(t);
+        var (root, services, _) = await BookingLabScreenTests.OpenAsync(t);
         using var _r = root;
         var board = Board(services, _ => { });
         await board.LoadAsync();
