@@ -47,6 +47,13 @@ public partial class App
             profile.OnBack = Back;
             profile.OnStartVisit = () => show(OfferPrescription(services, user, CreateVisit(services, user, id), show));
             OfferPrescriptions(services, user, profile, id, () => board.OnOpenPatient!(id), show);
+            profile.OnEdit = () =>
+            {
+                var edit = CreatePatientEdit(services, CreatePatients(services, user, show), id, show);
+                edit.OnSaved = _ => board.OnOpenPatient!(id);
+                edit.OnCancel = () => show(profile);
+                show(edit);
+            };
             show(profile);
         };
         return board;

@@ -45,6 +45,13 @@ public class TodayScreenTests
         await board.MarkNoShowCommand.ExecuteAsync(board.Schedule[1]);
         Assert.Equal((0, 1, 1), (board.Booked, board.WaitingCount, board.NoShow));
         Assert.Equal(services.GetRequiredService<ILocalizationService>()["Appt.status.5"], board.Schedule[1].StatusDisplay);
+
+        // The profile opened from the board edits the patient and comes back to the profile.
+        board.OpenPatientCommand.Execute(board.Schedule[0]);
+        Assert.IsType<PatientProfileViewModel>(page).EditCommand.Execute(null);
+        var edit = Assert.IsType<PatientEditViewModel>(page);
+        edit.CancelCommand.Execute(null);
+        Assert.IsType<PatientProfileViewModel>(page);
     }
 
     [Fact]
