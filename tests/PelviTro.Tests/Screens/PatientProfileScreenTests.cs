@@ -46,7 +46,7 @@ public sealed class PatientProfileScreenTests : IDisposable
     private PatientProfileViewModel Open(Guid patientId, string role = "owner") => App.CreatePatientProfile(_scope.ServiceProvider,
         new AuthenticatedUser(Guid.NewGuid(), "owner", "Owner", role, Guid.NewGuid(), false), patientId);
 
-    private static async Task Until(Func<bool> done)
+    internal static async Task Until(Func<bool> done)
     {
         for (var i = 0; i < 200 && !done(); i++) await Task.Delay(20);
         Assert.True(done());

@@ -24,12 +24,6 @@ public class PrescriptionsScreenTests
         return (root, services, patient);
     }
 
-    private static async Task Until(Func<bool> done)
-    {
-        for (var i = 0; i < 200 && !done(); i++) await Task.Delay(20);
-        Assert.True(done());
-    }
-
     [Fact]
     public async Task The_profiles_form_shows_the_allergy_conflict_saves_it_only_with_a_reason_and_the_profile_lists_it()
     {
@@ -56,7 +50,7 @@ public class PrescriptionsScreenTests
         form.OverrideReason = "No alternative tolerated";
         await form.SaveCommand.ExecuteAsync(null);
         var reopened = Assert.IsType<PatientProfileViewModel>(shown);
-        await Until(() => reopened.HasPrescriptions);
+        await PatientProfileScreenTests.Until(() => reopened.HasPrescriptions);
         var row = Assert.Single(reopened.Prescriptions);
         Assert.True(row.HadAllergyOverride);
         var stored = await services.GetRequiredService<IPrescriptionQueries>().GetAsync(row.Id);
@@ -74,10 +68,10 @@ public class PrescriptionsScreenTests
         object? shown = null;
 
         var list = App.CreatePrescriptions(services, Owner, page => shown = page);
-        await Until(() => list.Rows.Count == 1);
+        await PatientProfileScreenTests.Until(() => list.Rows.Count == 1);
         list.OpenCommand.Execute(list.Rows[0]);
         var view = Assert.IsType<PrescriptionViewModel>(shown);
-        await Until(() => view.HasDetail);
+        await PatientProfileScreenTests.Until(() => view.HasDetail);
         Assert.Equal(("Pulpitis", "Ibuprofen"), (view.Detail!.Diagnosis, view.Detail.Lines.Single().DrugName));
         view.BackCommand.Execute(null);
         Assert.Same(list, shown);
