@@ -36,25 +36,22 @@ public partial class App
             services.GetRequiredService<IPlatformService>(), services.GetRequiredService<ILicenseQueries>(),
             services.GetRequiredService<ILicenseService>(), services.GetRequiredService<IPlatformAudit>(),
             services.GetRequiredService<AuditActor>(), services.GetRequiredService<ILocalizationService>());
+        void Back()
+        {
+            _ = list.LoadAsync();
+            show(list);
+        }
         list.OnOpenTenant = id =>
         {
             var detail = CreatePlatformDetail(services, list.LoadAsync);
-            detail.OnBack = () =>
-            {
-                _ = list.LoadAsync();
-                show(list);
-            };
+            detail.OnBack = Back;
             _ = detail.OpenAsync(id);
             show(detail);
         };
         list.OnAddTenant = () =>
         {
             var wizard = CreatePlatformWizard(services);
-            wizard.OnClose = () =>
-            {
-                _ = list.LoadAsync();
-                show(list);
-            };
+            wizard.OnClose = Back;
             show(wizard);
         };
         _ = list.LoadAsync();

@@ -145,7 +145,7 @@ public sealed partial class PlanEditRowViewModel : ObservableObject
     private async Task Save()
     {
         // A price or limit that does not parse is refused before the service is asked.
-        if (!decimal.TryParse(Price.Trim(), NumberStyles.Number, CultureInfo.InvariantCulture, out var price)
+        if (!decimal.TryParse(Price.Trim().Replace(',', '.'), NumberStyles.Number, CultureInfo.InvariantCulture, out var price)
             || !int.TryParse(MaxClinics.Trim(), NumberStyles.Integer, CultureInfo.InvariantCulture, out var clinics)
             || !int.TryParse(MaxUsers.Trim(), NumberStyles.Integer, CultureInfo.InvariantCulture, out var users))
         {

@@ -17,16 +17,13 @@ public partial class ShellViewModel : ObservableObject
     // Force-password-change gate: when the initial setup flagged the boss's login, this
     // replaces the whole UI ("Change login password" page) and hides the nav; cleared on a successful change.
     [ObservableProperty] private bool mustChangePassword;
-    /// <summary>
-    /// Each gate text passes an English and an Arabic string to UiStrings.Tr; keep both wordings in
-    /// step.
-    /// </summary>
-    public string ForcePwTitle => UiStrings.Tr("Change login password", "تغيير كلمة سر الدخول");
+    /// <summary>The gate's texts, in the chosen language.</summary>
+    public string ForcePwTitle => _loc["Acct.forceTitle"];
     /// <summary>
     /// The body tells the user the change is required to continue, matching a gate that hides
     /// navigation until it succeeds.
     /// </summary>
-    public string ForcePwBody => UiStrings.Tr("The initial setup flagged your account for a password change (usually because the password is shared). Change it now to continue.", "شاشة الإعداد الأولي عَلِقَ حسابك لتغيير كلمة السر (لأن الكلمة على الأغلب مشتركة). غيّرها الآن لتكمل.");
+    public string ForcePwBody => _loc["Acct.forceBody"];
 
     private readonly AuthenticatedUser _user;
     private readonly ILocalizationService _loc;

@@ -105,39 +105,29 @@ public class MessagingTests
     public async Task Recall_reminders_and_templates_reach_the_stand_in_with_the_settings_saved_as_the_settings_screen_saves_them()
     {
         await using var s = await ProviderStandInServer.StartAsync();
-        var (twilio, whatsApp) = (Environment.GetEnvironmentVariable("PELVITRO_TWILIO_BASE_URL"), Environment.GetEnvironmentVariable("PELVITRO_WHATSAPP_BASE_URL"));
-        Environment.SetEnvironmentVariable("PELVITRO_TWILIO_BASE_URL", s.BaseAddress.ToString());
-        Environment.SetEnvironmentVariable("PELVITRO_WHATSAPP_BASE_URL", s.BaseAddress.ToString());
-        try
-        {
-            using var clinic = new DemoClinic();
-            var settings = clinic.Get<IClinicSettingsService>();
-            await settings.SaveAsync((await settings.GetAsync()) with { Phone = "+383 44 123 456" });
-            // The screen turns one channel on at a time.
-            await settings.SaveCommsProviderAsync(new CommsProviderData(false, "", 587, true, "", "", "", SmsEnabled: true,
-                TwilioAccountSid: ProviderStandInServer.DefaultTwilioAccountSid, TwilioAuthToken: ProviderStandInServer.DefaultTwilioAuthToken,
-                TwilioFromNumber: "+15005550006"));
-            var reminded = await clinic.Get<IRecallService>().SendRemindersAsync(DateOnly.FromDateTime(DateTime.UtcNow));
-            await settings.SaveCommsProviderAsync(new CommsProviderData(false, "", 587, true, "", "", "", WhatsAppEnabled: true,
-                WhatsAppPhoneNumberId: "106540352242922", WhatsAppAccessToken: ProviderStandInServer.DefaultWhatsAppAccessToken));
-            var patient = clinic.Get<PelviTroDbContext>().Patients.First(p => p.Phone != "");
-            var birthday = await clinic.Get<ICommsService>().SendAsync(patient.Id, "birthday", Tokens);
+        using var _addresses = new StandInAddresses(s.BaseAddress);
+        using var clinic = new DemoClinic();
+        var settings = clinic.Get<IClinicSettingsService>();
+        await settings.SaveAsync((await settings.GetAsync()) with { Phone = "+383 44 123 456" });
+        // The screen turns one channel on at a time.
+        await settings.SaveCommsProviderAsync(new CommsProviderData(false, "", 587, true, "", "", "", SmsEnabled: true,
+            TwilioAccountSid: ProviderStandInServer.DefaultTwilioAccountSid, TwilioAuthToken: ProviderStandInServer.DefaultTwilioAuthToken,
+            TwilioFromNumber: "+15005550006"));
+        var reminded = await clinic.Get<IRecallService>().SendRemindersAsync(DateOnly.FromDateTime(DateTime.UtcNow));
+        await settings.SaveCommsProviderAsync(new CommsProviderData(false, "", 587, true, "", "", "", WhatsAppEnabled: true,
+            WhatsAppPhoneNumberId: "106540352242922", WhatsAppAccessToken: ProviderStandInServer.DefaultWhatsAppAccessToken));
+        var patient = clinic.Get<PelviTroDbContext>().Patients.First(p => p.Phone != "");
+        var birthday = await clinic.Get<ICommsService>().SendAsync(patient.Id, "birthday", Tokens);
 
-            Assert.True(reminded > 0);
-            Assert.True(birthday.Sent, birthday.Reason);
-            var sms = s.Received.Where(r => r.Provider == "twilio").ToList();
-            Assert.Equal(reminded, sms.Count);
-            Assert.All(sms, r => Assert.Equal((201, "+15005550006"), (r.Status, r.From)));
-            Assert.All(sms, r => Assert.EndsWith("Rezervoni kontrollin: +383 44 123 456.", r.Body));
-            var wa = Assert.Single(s.Received, r => r.Provider == "whatsapp");
-            Assert.Equal((200, patient.Phone, "Gëzuar ditëlindjen Ana! Ju urojmë shëndet dhe buzëqeshje të bukura nga ekipi i PelviTro."),
-                (wa.Status, wa.To, wa.Body));
-        }
-        finally
-        {
-            Environment.SetEnvironmentVariable("PELVITRO_TWILIO_BASE_URL", twilio);
-            Environment.SetEnvironmentVariable("PELVITRO_WHATSAPP_BASE_URL", whatsApp);
-        }
+        Assert.True(reminded > 0);
+        Assert.True(birthday.Sent, birthday.Reason);
+        var sms = s.Received.Where(r => r.Provider == "twilio").ToList();
+        Assert.Equal(reminded, sms.Count);
+        Assert.All(sms, r => Assert.Equal((201, "+15005550006"), (r.Status, r.From)));
+        Assert.All(sms, r => Assert.EndsWith("Rezervoni kontrollin: +383 44 123 456.", r.Body));
+        var wa = Assert.Single(s.Received, r => r.Provider == "whatsapp");
+        Assert.Equal((200, patient.Phone, "Gëzuar ditëlindjen Ana! Ju urojmë shëndet dhe buzëqeshje të bukura nga ekipi i PelviTro."),
+            (wa.Status, wa.To, wa.Body));
     }
 
     [Fact]
@@ -202,6 +192,25 @@ public class MessagingTests
         settings.WhatsAppAccessToken = "x";
         db.SaveChanges();
         Assert.Equal("whatsapp", await Via(MessageChannel.WhatsApp));
+    }
+
+    /// <summary>Points the SMS and WhatsApp senders at the stand-in; disposing puts the addresses back.</summary>
+    internal sealed class StandInAddresses : IDisposable
+    {
+        private readonly string? _twilio = Environment.GetEnvironmentVariable("PELVITRO_TWILIO_BASE_URL");
+        private readonly string? _whatsApp = Environment.GetEnvironmentVariable("PELVITRO_WHATSAPP_BASE_URL");
+
+        public StandInAddresses(Uri address)
+        {
+            Environment.SetEnvironmentVariable("PELVITRO_TWILIO_BASE_URL", address.ToString());
+            Environment.SetEnvironmentVariable("PELVITRO_WHATSAPP_BASE_URL", address.ToString());
+        }
+
+        public void Dispose()
+        {
+            Environment.SetEnvironmentVariable("PELVITRO_TWILIO_BASE_URL", _twilio);
+            Environment.SetEnvironmentVariable("PELVITRO_WHATSAPP_BASE_URL", _whatsApp);
+        }
     }
 
     /// <summary>

@@ -19,13 +19,13 @@ public class BookingLabScreenTests
     private static readonly DateOnly Day = new(2030, 3, 4);
 
     /// <summary>The window scope's services on a real file, signed in to a clinic with one patient.</summary>
-    internal static async Task<(ServiceProvider Root, IServiceProvider Services, Guid Patient)> OpenAsync(TestDb t)
+    internal static async Task<(ServiceProvider Root, IServiceProvider Services, Guid Patient)> OpenAsync(TestDb t, string? allergies = null)
     {
         var root = DesktopTestServices.On(t.Path);
         root.GetRequiredService<ClinicContext>().CurrentClinicId = Guid.NewGuid();
         var services = root.CreateScope().ServiceProvider;
         var patient = await services.GetRequiredService<IPatientRepository>()
-            .CreateAsync(new CreatePatientInput("Dua", "Lipa", "044 111 222", null, null, null));
+            .CreateAsync(new CreatePatientInput("Dua", "Lipa", "044 111 222", null, null, allergies));
         return (root, services, patient);
     }
 

@@ -176,7 +176,7 @@ public class PlatformScreenTests
     }
 
     [Fact]
-    public async Task Plans_tab_saves_a_plans_price_and_refuses_a_price_that_does_not_parse()
+    public async Task Plans_tab_saves_a_plans_price_typed_with_a_decimal_comma_and_refuses_a_price_that_does_not_parse()
     {
         using var t = new TestDb();
         var (root, sp) = Open(t);
@@ -189,11 +189,11 @@ public class PlatformScreenTests
         solo.Price = "49,5x";
         await solo.SaveCommand.ExecuteAsync(null);
         Assert.Equal(loc["Pplan.err"], solo.Status);
-        solo.Price = "49.50";
+        solo.Price = "49,90";
         await solo.SaveCommand.ExecuteAsync(null);
         Assert.Equal(loc["Pplan.saved"], solo.Status);
 
-        Assert.Equal(49.5m, (await sp.GetRequiredService<IPlatformQueries>().PlansAsync()).Single(p => p.Key == "solo").MonthlyPrice);
+        Assert.Equal(49.90m, (await sp.GetRequiredService<IPlatformQueries>().PlansAsync()).Single(p => p.Key == "solo").MonthlyPrice);
         Assert.Equal("plan.updated", console.AuditRows[0].Action);
     }
 

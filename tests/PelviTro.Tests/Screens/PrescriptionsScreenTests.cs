@@ -13,22 +13,11 @@ public class PrescriptionsScreenTests
 {
     private static readonly AuthenticatedUser Owner = new(Guid.NewGuid(), "owner", "Drita Owner", "owner", Guid.NewGuid(), false);
 
-    /// <summary>The window scope's services on a real file, signed in to a clinic with one patient allergic to amoxicillin.</summary>
-    private static async Task<(ServiceProvider Root, IServiceProvider Services, Guid Patient)> OpenAsync(TestDb t)
-    {
-        var root = DesktopTestServices.On(t.Path);
-        root.GetRequiredService<ClinicContext>().CurrentClinicId = Owner.ClinicId;
-        var services = root.CreateScope().ServiceProvider;
-        var patient = await services.GetRequiredService<IPatientRepository>()
-            .CreateAsync(new CreatePatientInput("Dua", "Lipa", "044 111 222", null, null, "Amoxicillin"));
-        return (root, services, patient);
-    }
-
     [Fact]
     public async Task The_profiles_form_shows_the_allergy_conflict_saves_it_only_with_a_reason_and_the_profile_lists_it()
     {
         using var t = new TestDb();
-        var (root, services, patient) = await OpenAsync(t);
+        var (root, services, patient) = await BookingLabScreenTests.OpenAsync(t, "Amoxicillin");
         using var _r = root;
         object? shown = null;
         App.CreatePatients(services, Owner, page => shown = page).OnOpenPatient!(patient);
@@ -61,7 +50,7 @@ public class PrescriptionsScreenTests
     public async Task The_lists_row_opens_the_prescription_and_back_returns_to_the_list()
     {
         using var t = new TestDb();
-        var (root, services, patient) = await OpenAsync(t);
+        var (root, services, patient) = await BookingLabScreenTests.OpenAsync(t, "Amoxicillin");
         using var _r = root;
         await services.GetRequiredService<IPrescriptionService>().CreateAsync(new CreatePrescriptionInput(patient, "Dr. Arben",
             new DateOnly(2030, 3, 4), "Pulpitis", null, null, [new PrescriptionLine("Ibuprofen", "400 mg", null, null, 10, null)]));

@@ -6,6 +6,7 @@ using PelviTro.Domain.Recalls;
 using PelviTro.Infrastructure.Persistence;
 using PelviTro.Shared.Contracts;
 using PelviTro.Stubs.ProviderStandIn;
+using PelviTro.Tests.Messaging;
 using PelviTro.Tests.Desktop;
 using Xunit;
 
@@ -42,43 +43,33 @@ public sealed class RecallsCommsScreenTests : IDisposable
     public async Task Recalls_generate_the_due_ones_and_send_their_reminders_to_the_provider()
     {
         await using var standIn = await ProviderStandInServer.StartAsync();
-        var (twilio, whatsApp) = (Environment.GetEnvironmentVariable("PELVITRO_TWILIO_BASE_URL"), Environment.GetEnvironmentVariable("PELVITRO_WHATSAPP_BASE_URL"));
-        Environment.SetEnvironmentVariable("PELVITRO_TWILIO_BASE_URL", standIn.BaseAddress.ToString());
-        Environment.SetEnvironmentVariable("PELVITRO_WHATSAPP_BASE_URL", standIn.BaseAddress.ToString());
-        try
-        {
-            using var scope = _sp.CreateScope();
-            await scope.ServiceProvider.GetRequiredService<IClinicSettingsService>().SaveCommsProviderAsync(new CommsProviderData(false, "", 587, true,
-                "", "", "", SmsEnabled: true, TwilioAccountSid: ProviderStandInServer.DefaultTwilioAccountSid,
-                TwilioAuthToken: ProviderStandInServer.DefaultTwilioAuthToken, TwilioFromNumber: "+15005550006"));
-            var db = scope.ServiceProvider.GetRequiredService<PelviTroDbContext>();
-            var vm = App.CreateRecalls(scope.ServiceProvider);
-            await vm.LoadAsync();
-            // The reminded recall met by a later visit no longer shows as due.
-            Assert.Equal(Loc["Recalls.today"], Assert.Single(vm.Rows).OverdueDisplay);
+        using var _addresses = new MessagingTests.StandInAddresses(standIn.BaseAddress);
+        using var scope = _sp.CreateScope();
+        await scope.ServiceProvider.GetRequiredService<IClinicSettingsService>().SaveCommsProviderAsync(new CommsProviderData(false, "", 587, true,
+            "", "", "", SmsEnabled: true, TwilioAccountSid: ProviderStandInServer.DefaultTwilioAccountSid,
+            TwilioAuthToken: ProviderStandInServer.DefaultTwilioAuthToken, TwilioFromNumber: "+15005550006"));
+        var db = scope.ServiceProvider.GetRequiredService<PelviTroDbContext>();
+        var vm = App.CreateRecalls(scope.ServiceProvider);
+        await vm.LoadAsync();
+        // The reminded recall met by a later visit no longer shows as due.
+        Assert.Equal(Loc["Recalls.today"], Assert.Single(vm.Rows).OverdueDisplay);
 
-            var before = db.PatientRecalls.Count();
-            await vm.GenerateCommand.ExecuteAsync(null);
-            var generated = db.PatientRecalls.Count() - before;
-            Assert.True(generated > 0);
-            Assert.Equal(string.Format(Loc["Recalls.generated"], generated), vm.Message);
-            // Every pending recall shows but the demo's one due in four weeks.
-            Assert.Equal(db.PatientRecalls.Count(r => r.Status == RecallStatus.Due || r.Status == RecallStatus.Reminded) - 1, vm.Rows.Count);
+        var before = db.PatientRecalls.Count();
+        await vm.GenerateCommand.ExecuteAsync(null);
+        var generated = db.PatientRecalls.Count() - before;
+        Assert.True(generated > 0);
+        Assert.Equal(string.Format(Loc["Recalls.generated"], generated), vm.Message);
+        // Every pending recall shows but the demo's one due in four weeks.
+        Assert.Equal(db.PatientRecalls.Count(r => r.Status == RecallStatus.Due || r.Status == RecallStatus.Reminded) - 1, vm.Rows.Count);
 
-            await vm.RemindCommand.ExecuteAsync(null);
-            var sms = standIn.Received.Where(r => r.Provider == "twilio" && r.Status == 201).ToList();
-            Assert.NotEmpty(sms);
-            Assert.Equal(string.Format(Loc["Recalls.reminded"], sms.Count), vm.Message);
-            // The reminded patients' later bookings count once reconciled (the demo seeds two worked recalls).
-            var worked = db.PatientRecalls.Count(r => r.Status == RecallStatus.Booked || r.Status == RecallStatus.Converted);
-            Assert.True(worked > 2);
-            Assert.Equal(string.Format(Loc["Recalls.conversionDetail"], worked, db.PatientRecalls.Count(r => r.Status != RecallStatus.Due)), vm.ConversionDetail);
-        }
-        finally
-        {
-            Environment.SetEnvironmentVariable("PELVITRO_TWILIO_BASE_URL", twilio);
-            Environment.SetEnvironmentVariable("PELVITRO_WHATSAPP_BASE_URL", whatsApp);
-        }
+        await vm.RemindCommand.ExecuteAsync(null);
+        var sms = standIn.Received.Where(r => r.Provider == "twilio" && r.Status == 201).ToList();
+        Assert.NotEmpty(sms);
+        Assert.Equal(string.Format(Loc["Recalls.reminded"], sms.Count), vm.Message);
+        // The reminded patients' later bookings count once reconciled (the demo seeds two worked recalls).
+        var worked = db.PatientRecalls.Count(r => r.Status == RecallStatus.Booked || r.Status == RecallStatus.Converted);
+        Assert.True(worked > 2);
+        Assert.Equal(string.Format(Loc["Recalls.conversionDetail"], worked, db.PatientRecalls.Count(r => r.Status != RecallStatus.Due)), vm.ConversionDetail);
     }
 
     [Fact]
