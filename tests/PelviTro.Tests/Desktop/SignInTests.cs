@@ -74,6 +74,7 @@ public class SignInTests
         await shell.ChangePasswordCommand.ExecuteAsync(null);
         Assert.Equal(loc["Acct.pwWrong"], shell.PasswordMessage);
         Assert.True(shell.MustChangePassword);
+        Assert.Equal((loc["Acct.forceTitle"], loc["Acct.forceBody"]), (shell.ForcePwTitle, shell.ForcePwBody));
 
         shell.CurrentPassword = "sekret-1";
         shell.NewPassword = shell.ConfirmPassword = "sekret-3";
