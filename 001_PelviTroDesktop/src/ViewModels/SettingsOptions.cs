@@ -1,3 +1,4 @@
+using CommunityToolkit.Mvvm.ComponentModel;
 using PelviTro.Shared.Contracts;
 
 namespace PelviTro.Desktop.ViewModels;
@@ -24,6 +25,20 @@ public sealed record PatientOptionViewModel(Guid? Id, string Name)
 
 /// <summary>A module row: its switch state as the module settings report it, name and state text.</summary>
 public sealed record ModuleRowViewModel(ModuleToggle Toggle, string Name, string State);
+
+/// <summary>A user row: the user and the name of their role.</summary>
+public sealed record UserRowViewModel(UserListItem User, string Role);
+
+/// <summary>A desk permission in the role editor: its key, its text and whether the role holds it.</summary>
+public sealed partial class PermissionTickViewModel(string key, string label) : ViewModelBase
+{
+    public string Key { get; } = key;
+    public string Label { get; } = label;
+    [ObservableProperty] private bool _isTicked;
+}
+
+/// <summary>A heading of the role editor and the permissions under it.</summary>
+public sealed record PermissionGroupViewModel(string Header, IReadOnlyList<PermissionTickViewModel> Ticks);
 
 /// <summary>A recall rule row: the rule and its interval text.</summary>
 public sealed record RecallRuleRowViewModel(RecallRuleItem Rule, string Interval);

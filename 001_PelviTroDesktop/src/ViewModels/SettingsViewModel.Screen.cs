@@ -9,6 +9,7 @@ using PelviTro.Application.Abstractions;
 using PelviTro.Desktop.Composition;
 using PelviTro.Desktop.Localization;
 using PelviTro.Domain.Billing;
+using PelviTro.Domain.Identity;
 using PelviTro.Shared.Contracts;
 
 namespace PelviTro.Desktop.ViewModels;
@@ -28,7 +29,6 @@ public partial class SettingsViewModel
     private InvoiceTemplateData _template = InvoiceTemplateData.Default;
     private IReadOnlyList<ServiceCatalogRow> _allServices = [];
     private IReadOnlyList<CustomRoleItem> _customRoleItems = [];
-    private IReadOnlyCollection<string> _rolePermissions = [];
 
     public SettingsViewModel(IClinicSettingsService settings, IInvoiceTemplateService invoiceTemplate, IUserQueries users,
         IUserManagementService userManagement, ICustomRoleService customRoles, IServiceCatalogQueries catalog,
@@ -49,6 +49,8 @@ public partial class SettingsViewModel
         BackupFreqOptions = new[] { "off", "daily", "weekly", "monthly" }.Select(k => new PrefOptionViewModel(k, _loc[$"Bkp.freq.{k}"])).ToList();
         EraseModeOptions = [new("anonymize", _loc["Bkp.mode.anonymize"]), new("erase", _loc["Bkp.mode.erase"])];
         TaxOptions = [_loc["Settings.tax.treatment.label"], _loc["Settings.tag.exempt"], "8%", "18%"];
+        PermissionGroups = Permissions.All.GroupBy(k => k.Split('.')[0]).Select(g => new PermissionGroupViewModel(_loc[$"PermGroup.{g.Key}"],
+            g.Select(k => new PermissionTickViewModel(k, _loc[$"Perm.{k}"])).ToList())).ToList();
         _newLocationChairs = "1"; _newLocationHours = _newRecallName = _newRecallInterval = _recallRuleStatus = "";
         _tplName = _tplBodySq = _tplBodyEn = _lastBackupText = _backupStatus = _restoreConfirmText = _eraseReason = "";
         _syncUrl = _syncUsername = _syncPassword = _syncConnectStatus = _updateStatus = _licStateText = _licStateDetail = "";
@@ -59,9 +61,11 @@ public partial class SettingsViewModel
     public ObservableCollection<ServiceCatalogRow> Services { get; } = new();
     public ObservableCollection<string> DepartmentOptions { get; } = new();
     public IReadOnlyList<string> TaxOptions { get; }
-    public ObservableCollection<UserListItem> Users { get; } = new();
+    public ObservableCollection<UserRowViewModel> Users { get; } = new();
     public ObservableCollection<RoleOption> RoleOptions { get; } = new();
     public ObservableCollection<RoleOption> CloneOptions { get; } = new();
+    /// <summary>The role editor's ticks: each desk permission under its group's heading.</summary>
+    public IReadOnlyList<PermissionGroupViewModel> PermissionGroups { get; }
     public ObservableCollection<CustomRoleItem> CustomRoles { get; } = new();
     public ObservableCollection<ModuleRowViewModel> Modules { get; } = new();
     public ObservableCollection<NoteTemplateItem> Templates { get; } = new();
@@ -75,7 +79,7 @@ public partial class SettingsViewModel
     public IReadOnlyList<PrefOptionViewModel> BackupFreqOptions { get; }
     public IReadOnlyList<PrefOptionViewModel> EraseModeOptions { get; }
 
-    [ObservableProperty] private UserListItem? _selectedUser;
+    [ObservableProperty] private UserRowViewModel? _selectedUser;
     [ObservableProperty] private BranchOptionViewModel? _selectedUserBranch;
     [ObservableProperty] private string _serviceStatus = "";
 
@@ -396,12 +400,14 @@ public partial class SettingsViewModel
 
     private async Task LoadUsersAsync()
     {
-        Reset(Users, await _users.ListAsync());
+        var selected = SelectedUser?.User.Id;
         _customRoleItems = await _customRoles.ListAsync();
         Reset(CustomRoles, _customRoleItems);
         Reset(RoleOptions, SystemRoles.Select(k => new RoleOption(k, _loc))
             .Concat(_customRoleItems.Select(r => new RoleOption(r.RoleKey, _loc, r.Name))));
-        Reset(CloneOptions, _customRoleItems.Select(r => new RoleOption(r.RoleKey, _loc, r.Name)));
+        Reset(CloneOptions, RoleOptions.Prepend(new RoleOption("", _loc, _loc["Settings.roles.blank"])));
+        Reset(Users, (await _users.ListAsync()).Select(u => new UserRowViewModel(u, RoleOptions.FirstOrDefault(r => r.Key == u.RoleKey)?.Label ?? u.RoleKey)));
+        SelectedUser = Users.FirstOrDefault(u => u.User.Id == selected);
     }
 
     [RelayCommand]
@@ -428,19 +434,18 @@ public partial class SettingsViewModel
     [RelayCommand]
     private void DismissTempPassword() => NewUserTempPassword = "";
 
-    partial void OnSelectedUserChanged(UserListItem? value) =>
-        SelectedUserBranch = BranchOptions.FirstOrDefault(b => b.Id == value?.HomeLocationId);
+    partial void OnSelectedUserChanged(UserRowViewModel? value) =>
+        SelectedUserBranch = BranchOptions.FirstOrDefault(b => b.Id == value?.User.HomeLocationId);
 
     /// <summary>Gives the selected user the branch picked for them; their sign-in starts on it.</summary>
     [RelayCommand]
     private async Task SetUserBranchAsync()
     {
-        if (SelectedUser is not { } user || SelectedUserBranch is null) return;
+        if (SelectedUser?.User is not { } user || SelectedUserBranch is null) return;
         await TryAsync(async () =>
         {
             await _userManagement.SetHomeLocationAsync(user.Id, SelectedUserBranch.Id);
             await LoadUsersAsync();
-            SelectedUser = Users.FirstOrDefault(u => u.Id == user.Id);
         }, m => UserStatus = m, "Settings.saved");
     }
 
@@ -448,7 +453,7 @@ public partial class SettingsViewModel
     [RelayCommand]
     private async Task ResetUserPasswordAsync()
     {
-        if (SelectedUser is not { } user) return;
+        if (SelectedUser?.User is not { } user) return;
         NewUserTempPassword = UserStatus = "";
         await TryAsync(async () => NewUserTempPassword = await _userManagement.ResetPasswordAsync(user.Id), m => UserStatus = m, null);
     }
@@ -457,7 +462,7 @@ public partial class SettingsViewModel
     [RelayCommand]
     private async Task ChangeRoleAsync()
     {
-        if (SelectedUser is not { } user || SelectedRole is null) { UserStatus = _loc["Settings.user.invalid"]; return; }
+        if (SelectedUser?.User is not { } user || SelectedRole is null) { UserStatus = _loc["Settings.user.invalid"]; return; }
         await TryAsync(async () =>
         {
             await _userManagement.SetRoleAsync(user.Id, SelectedRole.Key);
@@ -466,9 +471,9 @@ public partial class SettingsViewModel
     }
 
     [RelayCommand]
-    private Task ToggleUserActiveAsync(UserListItem user) => TryAsync(async () =>
+    private Task ToggleUserActiveAsync(UserRowViewModel row) => TryAsync(async () =>
     {
-        await _userManagement.SetActiveAsync(user.Id, !user.IsActive);
+        await _userManagement.SetActiveAsync(row.User.Id, !row.User.IsActive);
         await LoadUsersAsync();
     }, m => UserStatus = m, "Settings.saved");
 
@@ -477,7 +482,7 @@ public partial class SettingsViewModel
     {
         _editingRoleKey = role?.RoleKey;
         RoleEditorName = role?.Name ?? "";
-        _rolePermissions = role?.Permissions ?? [];
+        Tick(role?.Permissions ?? []);
         SelectedClone = null; RoleActionStatus = "";
         ShowRoleEditor = true;
     }
@@ -487,20 +492,28 @@ public partial class SettingsViewModel
     private void CloneFrom()
     {
         if (SelectedClone is null) return;
-        _rolePermissions = _customRoleItems.FirstOrDefault(r => r.RoleKey == SelectedClone.Key)?.Permissions ?? [];
+        // A built-in holds every desk permission, as at sign-in.
+        var key = SelectedClone.Key;
+        Tick(key == "" ? [] : CustomRole.IsCustomKey(key) ? _customRoleItems.Single(r => r.RoleKey == key).Permissions : Permissions.All);
         RoleActionStatus = string.Format(_loc["Settings.roles.basedOn"], SelectedClone.Label);
     }
 
     private bool CanCloneFrom() => SelectedClone is not null;
 
+    private void Tick(IReadOnlyCollection<string> keys)
+    {
+        foreach (var tick in PermissionGroups.SelectMany(g => g.Ticks)) tick.IsTicked = keys.Contains(tick.Key);
+    }
+
     [RelayCommand]
     private async Task SaveRoleAsync()
     {
         if (string.IsNullOrWhiteSpace(RoleEditorName)) { RoleActionStatus = _loc["Settings.roles.nameRequired"]; return; }
+        var ticked = PermissionGroups.SelectMany(g => g.Ticks).Where(t => t.IsTicked).Select(t => t.Key).ToList();
         var saved = await TryAsync(async () =>
         {
-            if (_editingRoleKey is { } key) await _customRoles.UpdateAsync(key, RoleEditorName.Trim(), _rolePermissions);
-            else await _customRoles.CreateAsync(RoleEditorName.Trim(), _rolePermissions, SelectedClone?.Key ?? "");
+            if (_editingRoleKey is { } key) await _customRoles.UpdateAsync(key, RoleEditorName.Trim(), ticked);
+            else await _customRoles.CreateAsync(RoleEditorName.Trim(), ticked, SelectedClone?.Key ?? "");
             await LoadUsersAsync();
         }, m => RoleActionStatus = m, "Settings.saved", "Settings.roles.saveFailed");
         if (saved) ShowRoleEditor = false;

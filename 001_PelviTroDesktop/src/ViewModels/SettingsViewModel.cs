@@ -64,7 +64,7 @@ public partial class SettingsViewModel : ViewModelBase
     /// </summary>
     private string? _editingRoleKey;
 
-    /// <summary>Starting point for a new role; null = blank (receptionist defaults).</summary>
+    /// <summary>Starting point for a new role: blank, a built-in or a custom role; null = none picked.</summary>
     [ObservableProperty] private RoleOption? _selectedClone;
 
     // ---- Users & access (add-user form) -----------------------------

@@ -13,6 +13,7 @@ using PelviTro.Desktop.Localization;
 using PelviTro.Desktop.ViewModels;
 using PelviTro.Desktop.Views;
 using PelviTro.Infrastructure.Persistence;
+using PelviTro.Domain.Identity;
 using PelviTro.Domain.Patients;
 using PelviTro.Infrastructure.Http;
 using PelviTro.Shared.Contracts;
@@ -112,12 +113,12 @@ public sealed class SettingsScreenTests : IDisposable
         Assert.NotNull(await _sp.CreateScope().ServiceProvider.GetRequiredService<IUserAuthenticator>()
             .AuthenticateAsync("jeta", vm.NewUserTempPassword));
 
-        vm.SelectedUser = vm.Users.Single(u => u.Username == "jeta");
+        vm.SelectedUser = vm.Users.Single(u => u.User.Username == "jeta");
         vm.SelectedRole = vm.RoleOptions.Single(r => r.Key == "dentist");
         await vm.ChangeRoleCommand.ExecuteAsync(null);
-        Assert.Equal("dentist", vm.Users.Single(u => u.Username == "jeta").RoleKey);
-        await vm.ToggleUserActiveCommand.ExecuteAsync(vm.Users.Single(u => u.Username == "jeta"));
-        Assert.False(vm.Users.Single(u => u.Username == "jeta").IsActive);
+        Assert.Equal(("dentist", Loc["Role.dentist"]), vm.Users.Where(u => u.User.Username == "jeta").Select(u => (u.User.RoleKey, u.Role)).Single());
+        await vm.ToggleUserActiveCommand.ExecuteAsync(vm.Users.Single(u => u.User.Username == "jeta"));
+        Assert.False(vm.Users.Single(u => u.User.Username == "jeta").User.IsActive);
     }
 
     [Fact]
@@ -129,11 +130,50 @@ public sealed class SettingsScreenTests : IDisposable
         await vm.SaveRoleCommand.ExecuteAsync(null);
         Assert.Equal(Loc["Settings.roles.nameRequired"], vm.RoleActionStatus);
         vm.RoleEditorName = "Front desk";
+        vm.SelectedClone = vm.CloneOptions.Single(r => r.Key == "dentist");
+        vm.CloneFromCommand.Execute(null);
+        Assert.Equal(string.Format(Loc["Settings.roles.basedOn"], Loc["Role.dentist"]), vm.RoleActionStatus);
+        Ticks(vm).Single(t => t.Key == "payment.take").IsTicked = false;
         await vm.SaveRoleCommand.ExecuteAsync(null);
 
-        Assert.Contains(vm.RoleOptions, r => r.Label == "Front desk");
-        Assert.Single(vm.CloneOptions);
+        vm.OpenRoleEditorCommand.Execute(null);
+        vm.RoleEditorName = "Front desk 2";
+        vm.SelectedClone = vm.CloneOptions.Single(r => r.Label == "Front desk");
+        vm.CloneFromCommand.Execute(null);
+        await vm.SaveRoleCommand.ExecuteAsync(null);
+
+        Assert.Contains(vm.RoleOptions, r => r.Label == "Front desk 2");
+        var (original, copy) = (vm.CustomRoles.Single(r => r.Name == "Front desk"), vm.CustomRoles.Single(r => r.Name == "Front desk 2"));
+        Assert.Equal(Permissions.All.Where(p => p != "payment.take").Order(), copy.Permissions.Order());
+        Assert.Equal(original.RoleKey, copy.ClonedFrom);
     }
+
+    [Fact]
+    public async Task A_role_made_with_picked_permissions_lets_its_user_prescribe_and_not_take_payment()
+    {
+        var vm = await OpenAsync();
+        vm.OpenRoleEditorCommand.Execute(null);
+        vm.RoleEditorName = "Asistent";
+        foreach (var tick in Ticks(vm).Where(t => t.Key is "patients.read" or "prescription.write")) tick.IsTicked = true;
+        await vm.SaveRoleCommand.ExecuteAsync(null);
+        (vm.NewUserName, vm.NewUserUsername, vm.SelectedRole) = ("Jeta Bajrami", "jeta", vm.RoleOptions.Single(r => r.Label == "Asistent"));
+        await vm.AddUserCommand.ExecuteAsync(null);
+        Assert.Equal("Asistent", vm.Users.Single(u => u.User.Username == "jeta").Role);
+
+        var again = await OpenAsync();
+        again.OpenRoleEditorCommand.Execute(again.CustomRoles.Single());
+        Assert.Equal(["patients.read", "prescription.write"], Ticks(again).Where(t => t.IsTicked).Select(t => t.Key));
+
+        using var session = _sp.CreateScope();
+        var user = (await session.ServiceProvider.GetRequiredService<IUserAuthenticator>().AuthenticateAsync("jeta", vm.NewUserTempPassword))!;
+        var list = App.CreatePrescriptions(session.ServiceProvider, user, _ => { });
+        await PatientProfileScreenTests.Until(() => list.IsEmpty);
+        Assert.True(list.CanPrescribe);
+        var (policy, subject, scope) = App.SessionAccess(session.ServiceProvider, user);
+        Assert.False(policy.Can(subject, "payment.take", scope));
+    }
+
+    private static IEnumerable<PermissionTickViewModel> Ticks(SettingsViewModel vm) => vm.PermissionGroups.SelectMany(g => g.Ticks);
 
     [Fact]
     public async Task Modules_toggle_only_within_the_licence()
@@ -427,7 +467,7 @@ public sealed class SettingsScreenTests : IDisposable
         using (var scope = _sp.CreateScope())
             await scope.ServiceProvider.GetRequiredService<ILocationService>().AddAsync("Prizren", "", 2, "");
         var vm = await OpenAsync();
-        vm.SelectedUser = vm.Users.Single(u => u.Username == "owner");
+        vm.SelectedUser = vm.Users.Single(u => u.User.Username == "owner");
         Assert.Equal(Loc["Settings.user.noBranch"], vm.SelectedUserBranch?.Name);
         vm.SelectedUserBranch = vm.BranchOptions.Single(b => b.Name == "Prizren");
         await vm.SetUserBranchCommand.ExecuteAsync(null);
