@@ -44,7 +44,7 @@ namespace PelviTro.Desktop.ViewModels
         /// <summary>
         /// With VatRate "22" this reads "22%"; the rate text is shown as typed, not parsed.
         /// </summary>
-        public string  VatStatusText => IsVatRegistered ? $"{VatRate}%" : "Nije u sistemu PDV-a";
+        public string  VatStatusText => IsVatRegistered ? $"{VatRate}%" : _loc["Settings.tax.regime.notRegistered"];
         public bool    IsVatEnabled  => IsVatRegistered; // polje uvijek aktivno ako registrovan
 
         // ── Fakture — opcije ──────────────────────────────────────────────────

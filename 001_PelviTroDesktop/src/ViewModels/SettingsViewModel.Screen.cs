@@ -32,7 +32,7 @@ public partial class SettingsViewModel
 
     public SettingsViewModel(IClinicSettingsService settings, IInvoiceTemplateService invoiceTemplate, IUserQueries users,
         IUserManagementService userManagement, ICustomRoleService customRoles, IServiceCatalogQueries catalog,
-        IServiceCatalogService catalogService, IModuleSettingsService modules, Action onModulesChanged,
+        IServiceCatalogService catalogService, IBillToCompanyService companies, IModuleSettingsService modules, Action onModulesChanged,
         ILocalizationService loc, IBackupService backups, IGdprService gdpr, ILocationService locations,
         INoteTemplateService noteTemplates, IRecallRuleService recallRules, IClinicStateStore clinicState,
         ISyncPusher syncPusher, IUpdateService? updates, IPatientRepository patients, IFileSaveService fileSave,
@@ -40,7 +40,7 @@ public partial class SettingsViewModel
         KeygenLicenseCoordinator keygen, DensityContext density, IMessageSender messageSender, Guid clinicId, Guid currentUserId)
     {
         _settings = settings; _invoiceTemplate = invoiceTemplate; _users = users; _userManagement = userManagement;
-        _customRoles = customRoles; _catalog = catalog; _catalogService = catalogService; _modules = modules;
+        _customRoles = customRoles; _catalog = catalog; _catalogService = catalogService; _companies = companies; _modules = modules;
         _onModulesChanged = onModulesChanged; _loc = loc; _backups = backups; _gdpr = gdpr; _locations = locations;
         _noteTemplates = noteTemplates; _recallRules = recallRules; _clinicState = clinicState; _syncPusher = syncPusher;
         _updates = updates!; _patients = patients; _fileSave = fileSave; _fileOpen = fileOpen;
@@ -67,6 +67,7 @@ public partial class SettingsViewModel
     public ObservableCollection<NoteTemplateItem> Templates { get; } = new();
     public ObservableCollection<LocationItem> Locations { get; } = new();
     public ObservableCollection<ClinicBankAccountData> BankAccounts { get; } = new();
+    public ObservableCollection<BillToCompanyRow> Companies { get; } = new();
     public ObservableCollection<RecallRuleRowViewModel> RecallRules { get; } = new();
     public ObservableCollection<BranchOptionViewModel> BranchOptions { get; } = new();
     public ObservableCollection<SnapshotOptionViewModel> Snapshots { get; } = new();
@@ -117,6 +118,13 @@ public partial class SettingsViewModel
     [ObservableProperty] private string _licCode = "";
     [ObservableProperty] private string _licMessage = "";
 
+    /// <summary>This computer's device ID, which a Keygen licence file must list.</summary>
+    public string LicDevice => string.Format(_loc["Lic.keygen.device"], _keygen.DeviceId);
+
+    /// <summary>The grace banner, with the day the grace ends.</summary>
+    public string LicGraceBanner => string.Format(_loc["Lic.banner.grace"],
+        _license.Snapshot.GraceUntil is { } until ? _loc.ShortDate(until.ToDateTime(TimeOnly.MinValue)) : "");
+
     // ---- Preferences -------------------------------------------------------
     public bool IsTouch
     {
@@ -137,16 +145,19 @@ public partial class SettingsViewModel
             DisplayName = s.DisplayName; LegalName = s.LegalName; FiscalNumber = s.FiscalNumber; VatNumber = s.VatNumber;
             Nui = s.Nui ?? ""; Address = s.Address; Phone = s.Phone; Email = s.Email; Footer = s.InvoiceFooter;
             BankIban = s.Iban; VatRate = s.DefaultVatRate.ToString(CultureInfo.InvariantCulture); Currency = s.Currency;
-            IsVatRegistered = s.VatRegime == 1; PricesIncludeVat = s.PricesIncludeVat; _defaultTaxIndex = s.DefaultTaxTreatment;
+            IsVatRegistered = s.VatRegime == 1; PricesIncludeVat = s.PricesIncludeVat;
+            DefaultTaxIndex = Math.Max(0, Array.IndexOf(ServiceTaxes, (TaxTreatment?)(TaxTreatment)s.DefaultTaxTreatment) - 1);
             ApptMinutes = s.DefaultAppointmentMinutes.ToString(); SlotMinutes = s.SlotMinutes.ToString();
             DayStart = s.DayStart; DayEnd = s.DayEnd; AutoBill = s.AutoBillChartedTreatments;
             Reset(BankAccounts, await _settings.ListBankAccountsAsync());
+            Reset(Companies, await _companies.ListAsync());
 
             var t = _template = await _invoiceTemplate.GetAsync();
             InvAccentHex = t.AccentColorHex; InvShowLogo = t.ShowLogo; InvFooterText = t.FooterText ?? "";
             InvThankYou = t.ThankYouText ?? ""; InvShowQty = t.ShowQty; InvShowUnitPrice = t.ShowUnitPrice;
             InvShowVatColumn = t.ShowVatColumn; InvShowVatBreakdown = t.ShowVatBreakdown; InvShowBankAccounts = t.ShowBankAccounts;
             InvShowPaidStamp = t.ShowPaidStamp; InvPaperIndex = t.PaperSize == "A4" ? 1 : 0; InvAccentBold = t.AccentFontBold;
+            InvHeaderStyleIndex = t.HeaderStyle == "name" ? 1 : 0;
             _invLogoBytes = t.LogoPng;
             InvLogoBitmap = t.LogoPng is { Length: > 0 } png ? new Bitmap(new MemoryStream(png)) : null;
 
@@ -188,7 +199,7 @@ public partial class SettingsViewModel
             VatNumber = VatNumber.Trim(), Nui = Nui.Trim(), Address = Address.Trim(), Phone = Phone.Trim(), Email = Email.Trim(),
             Iban = BankIban.Trim(), InvoiceFooter = Footer,
             DefaultVatRate = int.TryParse(VatRate, out var rate) ? rate : s.DefaultVatRate, Currency = Currency.Trim(),
-            VatRegime = regime, PricesIncludeVat = PricesIncludeVat,
+            VatRegime = regime, PricesIncludeVat = PricesIncludeVat, DefaultTaxTreatment = (int)ServiceTaxes[DefaultTaxIndex + 1]!,
             DefaultAppointmentMinutes = int.TryParse(ApptMinutes, out var appt) ? appt : s.DefaultAppointmentMinutes,
             SlotMinutes = int.TryParse(SlotMinutes, out var slot) ? slot : s.SlotMinutes,
             DayStart = DayStart.Trim(), DayEnd = DayEnd.Trim(), AutoBillChartedTreatments = AutoBill,
@@ -237,6 +248,21 @@ public partial class SettingsViewModel
     {
         await _settings.SetPrimaryBankAsync(account.Id);
         Reset(BankAccounts, await _settings.ListBankAccountsAsync());
+    }, m => SaveMessage = m, "Settings.saved");
+
+    // ---- Companies an invoice can be billed to -------------------------------
+    [ObservableProperty] private string _newCompanyName = "";
+    [ObservableProperty] private string _newCompanyFiscal = "";
+    [ObservableProperty] private string _newCompanyVat = "";
+    [ObservableProperty] private string _newCompanyNui = "";
+
+    /// <summary>Adds a company with its fiscal and VAT numbers and NUI; the patient form's company picker offers it.</summary>
+    [RelayCommand]
+    private Task AddCompanyAsync() => TryAsync(async () =>
+    {
+        await _companies.AddAsync(NewCompanyName, NewCompanyFiscal, NewCompanyVat, NewCompanyNui);
+        Reset(Companies, await _companies.ListAsync());
+        NewCompanyName = NewCompanyFiscal = NewCompanyVat = NewCompanyNui = "";
     }, m => SaveMessage = m, "Settings.saved");
 
     [RelayCommand]
@@ -298,6 +324,7 @@ public partial class SettingsViewModel
             ShowQty = InvShowQty, ShowUnitPrice = InvShowUnitPrice, ShowVatColumn = InvShowVatColumn,
             ShowVatBreakdown = InvShowVatBreakdown, ShowBankAccounts = InvShowBankAccounts, ShowPaidStamp = InvShowPaidStamp,
             PaperSize = InvPaperIndex == 1 ? "A4" : "A5", AccentFontBold = InvAccentBold,
+            HeaderStyle = InvHeaderStyleIndex == 1 ? "name" : "nameaddress",
         };
         await _invoiceTemplate.SaveAsync(_template);
     }, m => InvSaveMessage = m, "Settings.invoice.saved", "Settings.invoice.saveFailed");
@@ -717,13 +744,13 @@ public partial class SettingsViewModel
         LicMessage = _loc["Lic.keygen.deactivated"];
     }
 
-    /// <summary>Saves the clinic's current licence file, when the licence service holds one.</summary>
+    /// <summary>Saves the licence file the clinic holds (as activation and import stored it), when there is one.</summary>
     [RelayCommand]
     private async Task ExportLicenseAsync()
     {
         try
         {
-            if (await _licenseService.CurrentBlobFileAsync(_clinicId) is not { } blob) { LicMessage = _loc["Lic.exportNone"]; return; }
+            if (await _settings.GetLicenseBlobAsync() is not { } blob) { LicMessage = _loc["Lic.exportNone"]; return; }
             if (await _fileSave.SaveAsync("license", ".lic", _loc["Lic.fileType"], Encoding.UTF8.GetBytes(blob)) is not null)
                 LicMessage = _loc["Lic.exported"];
         }

@@ -16,6 +16,7 @@ public partial class SettingsViewModel : ViewModelBase
     private readonly ICustomRoleService _customRoles;
     private readonly IServiceCatalogQueries _catalog;
     private readonly IServiceCatalogService _catalogService;
+    private readonly IBillToCompanyService _companies;
     private readonly IModuleSettingsService _modules;
     private readonly Action _onModulesChanged;
     private readonly ILocalizationService _loc;
@@ -108,8 +109,8 @@ public partial class SettingsViewModel : ViewModelBase
     private Guid? _editingBankId;
 
     // ---- Invoices & receipts ----------------------------------------
-    /// <summary>Header style: 0 centered classic (default), 1 logo-left.</summary>
-    private int _invHeaderStyleIndex;
+    /// <summary>Header style: 0 name and address line (default, "nameaddress"), 1 name only ("name").</summary>
+    [ObservableProperty] private int _invHeaderStyleIndex;
     /// <summary>
     /// InvHasLogo is raised from both this flag and the logo bitmap, so the preview updates when
     /// either changes. Dropping either NotifyPropertyChangedFor leaves a stale logo state in the
@@ -130,8 +131,8 @@ public partial class SettingsViewModel : ViewModelBase
     private byte[]? _invLogoBytes;
 
     // ---- Taxation & VAT ---------------------------------------------
-    /// <summary>"Default tax" index — items without a per-item choice inherit this.</summary>
-    private int _defaultTaxIndex;
+    /// <summary>"Default tax" index (0 Exempt, 1 8 %, 2 18 %) — items without a per-item choice inherit this.</summary>
+    [ObservableProperty] private int _defaultTaxIndex;
 
     // ---- Branches (add-branch form) ----------------------------------
     [ObservableProperty] private bool _isLocationOpen;
@@ -196,7 +197,7 @@ public partial class SettingsViewModel : ViewModelBase
     /// to be true.
     /// </summary>
     [ObservableProperty] private bool _licShowRenew;
-    [ObservableProperty] private bool _licIsGrace;
+    [ObservableProperty, NotifyPropertyChangedFor(nameof(LicGraceBanner))] private bool _licIsGrace;
     [ObservableProperty] private bool _licIsExpired;
     [ObservableProperty] private bool _licIsInvalid;
     [ObservableProperty] private bool _licKeygen;

@@ -15,6 +15,7 @@ using PelviTro.Desktop.Views;
 using PelviTro.Infrastructure.Persistence;
 using PelviTro.Domain.Patients;
 using PelviTro.Infrastructure.Http;
+using PelviTro.Infrastructure.Licensing;
 using PelviTro.Shared.Contracts;
 using PelviTro.Tests.Admin;
 using PelviTro.Tests.Desktop;
@@ -257,6 +258,7 @@ public sealed class SettingsScreenTests : IDisposable
         }
         var vm = await OpenAsync();
         Assert.Equal(Loc["Lic.state.unlicensed"], vm.LicStateText);
+        Assert.Equal(string.Format(Loc["Lic.keygen.device"], MachineFingerprint.Compute(_sp.GetRequiredService<ISecretStore>())), vm.LicDevice);
         vm.LicCode = code;
         await vm.ActivateLicenseCommand.ExecuteAsync(null);
         Assert.Equal(Loc["Lic.activateFailed"], vm.LicMessage);
@@ -271,12 +273,38 @@ public sealed class SettingsScreenTests : IDisposable
     }
 
     [Fact]
-    public async Task The_invoice_design_keeps_A5()
+    public async Task The_invoice_design_keeps_A5_and_the_name_only_header()
     {
         var vm = await OpenAsync();
-        vm.InvPaperIndex = 0;
+        (vm.InvPaperIndex, vm.InvHeaderStyleIndex) = (0, 1);
         await vm.SaveInvoiceDesignCommand.ExecuteAsync(null);
-        Assert.Equal(0, (await OpenAsync()).InvPaperIndex);
+        var again = await OpenAsync();
+        Assert.Equal((0, 1), (again.InvPaperIndex, again.InvHeaderStyleIndex));
+        Assert.Equal("name", (await _sp.CreateScope().ServiceProvider.GetRequiredService<IInvoiceTemplateService>().GetAsync()).HeaderStyle);
+    }
+
+    [Fact]
+    public async Task A_saved_default_tax_treatment_is_taken_by_a_service_on_the_default_tax()
+    {
+        var vm = await OpenAsync();
+        vm.DefaultTaxIndex = 1;
+        await vm.SaveClinicCommand.ExecuteAsync(null);
+        var again = await OpenAsync();
+        Assert.Equal(1, again.DefaultTaxIndex);
+        again.OpenServiceFormCommand.Execute(null);
+        (again.NewServiceName, again.NewServiceCode, again.NewServiceTaxIndex) = ("Kontroll", "K1", 0);
+        await again.SaveServiceCommand.ExecuteAsync(null);
+        Assert.Equal(8, Assert.Single(again.Services, s => s.Code == "K1").Tax);
+    }
+
+    [Fact]
+    public async Task A_company_is_added_with_its_numbers_and_listed()
+    {
+        var vm = await OpenAsync();
+        (vm.NewCompanyName, vm.NewCompanyFiscal, vm.NewCompanyVat, vm.NewCompanyNui) = ("Prime SHPK", "600555111", "330555111", "811");
+        await vm.AddCompanyCommand.ExecuteAsync(null);
+        var row = Assert.Single((await OpenAsync()).Companies);
+        Assert.Equal(("Prime SHPK", "600555111", "330555111", "811"), (row.Name, row.FiscalNumber, row.VatNumber, row.Nui));
     }
 
     [Fact]
@@ -443,12 +471,31 @@ public sealed class SettingsScreenTests : IDisposable
     }
 
     [Fact]
-    public async Task With_no_licence_held_the_export_says_so_and_saves_nothing()
+    public async Task Export_license_saves_the_stored_licence_text_and_changes_no_grant()
     {
         var vm = await OpenAsync();
         await vm.ExportLicenseCommand.ExecuteAsync(null);
         Assert.Equal(Loc["Lic.exportNone"], vm.LicMessage);
         Assert.Empty(_files.Saved);
+
+        using (var scope = _sp.CreateScope())
+        {
+            PlatformSeed.Seed(scope.ServiceProvider.GetRequiredService<PelviTroDbContext>());
+            await scope.ServiceProvider.GetRequiredService<ILicenseService>()
+                .IssueAsync(_sp.GetRequiredService<ClinicContext>().CurrentClinicId!.Value, "Ops");
+            await scope.ServiceProvider.GetRequiredService<IClinicSettingsService>().SaveLicenseBlobAsync("stored licence text");
+        }
+        var grant = Grant();
+        await vm.ExportLicenseCommand.ExecuteAsync(null);
+        Assert.Equal(Loc["Lic.exported"], vm.LicMessage);
+        Assert.Equal("stored licence text", Encoding.UTF8.GetString(Assert.Single(_files.Saved).Content));
+        Assert.Equal(grant, Grant());
+
+        object Grant()
+        {
+            using var db = _sp.CreateScope().ServiceProvider.GetRequiredService<PelviTroDbContext>();
+            return db.LicenseGrants.AsNoTracking().Select(g => new { g.Id, g.ValidUntil, g.LastRenewedAt, g.IssuedAt, g.Version }).Single();
+        }
     }
 
     public void Dispose()
