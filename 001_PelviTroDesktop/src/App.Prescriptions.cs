@@ -1,5 +1,6 @@
 using Microsoft.Extensions.DependencyInjection;
 using PelviTro.Application.Abstractions;
+using PelviTro.Desktop.Composition;
 using PelviTro.Desktop.Localization;
 using PelviTro.Desktop.ViewModels;
 using PelviTro.Shared.Contracts;
@@ -32,7 +33,8 @@ public partial class App
         Guid? patientId, Action saved, Action cancel) => new(
             services.GetRequiredService<IPrescriptionService>(), services.GetRequiredService<IPatientRepository>(),
             services.GetRequiredService<ILocalizationService>(), user.DisplayName,
-            DateOnly.FromDateTime(services.GetRequiredService<TimeProvider>().GetLocalNow().DateTime), patientId)
+            DateOnly.FromDateTime(services.GetRequiredService<TimeProvider>().GetLocalNow().DateTime), patientId,
+            services.GetRequiredService<LicenseStateHolder>().BlocksWrites)
         {
             OnSaved = saved,
             OnCancel = cancel,

@@ -38,6 +38,7 @@ public partial class CommsViewModel : ViewModelBase
     private readonly IRecallService _recallService;
     private readonly ILocalizationService _loc;
     private readonly TimeProvider _clock;
+    private readonly bool _readOnly;
     private int _recallsDue;
     private AudienceCounts _counts = new(0, 0, 0);
     private IReadOnlyList<CampaignHistoryItem> _campaigns = [];
@@ -45,7 +46,7 @@ public partial class CommsViewModel : ViewModelBase
     private Guid? _editingTemplateId;
 
     public CommsViewModel(ICommsQueries queries, IMessageTemplateService templates, IRecallService recallService,
-        RecallsViewModel recalls, ILocalizationService loc, TimeProvider clock)
+        RecallsViewModel recalls, ILocalizationService loc, TimeProvider clock, bool readOnly = false)
     {
         _queries = queries;
         _templates = templates;
@@ -53,6 +54,7 @@ public partial class CommsViewModel : ViewModelBase
         Recalls = recalls;
         _loc = loc;
         _clock = clock;
+        _readOnly = readOnly;
         ChannelOptions = Enum.GetValues<MessageChannel>().Select(c => new MessageChannelOption(c, ChannelLabel((int)c))).ToList();
         _templateChannel = ChannelOptions[0];
         _loc.CultureChanged += (_, _) =>
@@ -82,6 +84,9 @@ public partial class CommsViewModel : ViewModelBase
 
     /// <summary>Why the template form was refused; hidden while null.</summary>
     [ObservableProperty] private string? _templateError;
+
+    /// <summary>False under an expired licence: Create campaign and the templates' save and delete are not offered.</summary>
+    public bool CanWrite => !_readOnly;
 
     public string TemplateFormTitle => _loc[_editingTemplateId is null ? "Comms.tpl.new" : "Comms.tpl.editTitle"];
 
@@ -117,7 +122,7 @@ public partial class CommsViewModel : ViewModelBase
     private string ChannelLabel(int channel) => _loc[$"Comms.channel.{channel}"];
 
     /// <summary>The recalls audience sends the due recalls' reminders; the other audiences have no recipient list.</summary>
-    [RelayCommand]
+[RelayCommand(CanExecute = nameof(CanWrite))]
     private async Task CreateCampaignAsync(string key)
     {
         if (key != RecallAudience)
@@ -157,7 +162,7 @@ public partial class CommsViewModel : ViewModelBase
     private void CancelTemplate() => IsTemplateFormOpen = false;
 
     /// <summary>Creates or updates the form's template; a key already in use is refused.</summary>
-    [RelayCommand]
+[RelayCommand(CanExecute = nameof(CanWrite))]
     private async Task SaveTemplateAsync()
     {
         if (string.IsNullOrWhiteSpace(TemplateKey)) { TemplateError = _loc["Comms.tpl.errKey"]; return; }
@@ -176,7 +181,7 @@ public partial class CommsViewModel : ViewModelBase
         await ReloadTemplatesAsync();
     }
 
-    [RelayCommand]
+[RelayCommand(CanExecute = nameof(CanWrite))]
     private async Task DeleteTemplateAsync(MessageTemplateRowViewModel row)
     {
         await _templates.DeleteAsync(row.Template.Id);

@@ -17,11 +17,12 @@ public partial class PrescriptionFormViewModel : ViewModelBase
     private readonly IPrescriptionService _service;
     private readonly IPatientRepository _patients;
     private readonly ILocalizationService _loc;
+    private readonly bool _readOnly;
 
     public PrescriptionFormViewModel(IPrescriptionService service, IPatientRepository patients, ILocalizationService loc,
-        string prescriber, DateOnly date, Guid? patientId)
+        string prescriber, DateOnly date, Guid? patientId, bool readOnly = false)
     {
-        _service = service; _patients = patients; _loc = loc;
+        _service = service; _patients = patients; _loc = loc; _readOnly = readOnly;
         IsPatientFixed = patientId is not null;
         Prescriber = string.IsNullOrWhiteSpace(prescriber) ? loc["PrescriptionForm.prescriberFallback"] : prescriber;
         Date = date.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
@@ -66,6 +67,8 @@ public partial class PrescriptionFormViewModel : ViewModelBase
     public bool HasInteractionWarning => InteractionWarning.Length > 0;
     /// <summary>A conflict is saved only with a written reason.</summary>
     public bool NeedsReason => HasAllergyWarning || HasInteractionWarning;
+    /// <summary>False under an expired licence: Save is not offered.</summary>
+    public bool CanSave => !_readOnly;
 
     public string Title => _loc["PrescriptionForm.title"];
     public string PatientLabel => _loc["PrescriptionForm.patient"];
@@ -152,7 +155,7 @@ public partial class PrescriptionFormViewModel : ViewModelBase
         }
     }
 
-    [RelayCommand]
+    [RelayCommand(CanExecute = nameof(CanSave))]
     private async Task SaveAsync()
     {
         SaveFailed = false;

@@ -20,12 +20,14 @@ public partial class RecallsViewModel : ViewModelBase
     private readonly IRecallService _recalls;
     private readonly ILocalizationService _loc;
     private readonly TimeProvider _clock;
+    private readonly bool _readOnly;
     private IReadOnlyList<DueRecall> _due = [];
     private RecallConversion _conversion = new(0, 0, 0, 0);
 
-    public RecallsViewModel(IRecallService recalls, ILocalizationService loc, TimeProvider clock)
+    public RecallsViewModel(IRecallService recalls, ILocalizationService loc, TimeProvider clock, bool readOnly = false)
     {
         _recalls = recalls;
+        _readOnly = readOnly;
         _loc = loc;
         _clock = clock;
         _loc.CultureChanged += (_, _) => Show();
@@ -39,6 +41,9 @@ public partial class RecallsViewModel : ViewModelBase
 
     /// <summary>The last action's outcome or failure; hidden while null.</summary>
     [ObservableProperty] private string? _message;
+
+    /// <summary>False under an expired licence: Generate due and Send reminders are not offered.</summary>
+    public bool CanWrite => !_readOnly;
 
     private DateOnly Today => DateOnly.FromDateTime(_clock.GetLocalNow().DateTime);
 
@@ -62,10 +67,10 @@ public partial class RecallsViewModel : ViewModelBase
         ConversionDetail = string.Format(_loc["Recalls.conversionDetail"], _conversion.Booked + _conversion.Converted, _conversion.Reminded);
     }
 
-    [RelayCommand]
+[RelayCommand(CanExecute = nameof(CanWrite))]
     private Task GenerateAsync() => RunAsync(async () => string.Format(_loc["Recalls.generated"], await _recalls.GenerateDueAsync(Today)));
 
-    [RelayCommand]
+[RelayCommand(CanExecute = nameof(CanWrite))]
     private Task RemindAsync() => RunAsync(async () => string.Format(_loc["Recalls.reminded"], await _recalls.SendRemindersAsync(Today)));
 
     /// <summary>Runs an action, shows its outcome and reloads; a failure shows why.</summary>

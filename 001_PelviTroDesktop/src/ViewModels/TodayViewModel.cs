@@ -51,11 +51,12 @@ public partial class TodayViewModel : ViewModelBase
     private readonly ILocalizationService _loc;
     private readonly LocationContext _locations;
     private readonly DateOnly _day;
+    private readonly bool _readOnly;
     private IReadOnlyList<CalendarAppointment> _week = [];
 
     public TodayViewModel(ITodayQueries today, ICalendarQueries calendar, IWaitlistService waitlist,
         IScheduleBlockService blocks, IAppointmentRepository appointments, ILocalizationService loc,
-        LocationContext locations, TimeProvider clock)
+        LocationContext locations, TimeProvider clock, bool readOnly = false)
     {
         _today = today;
         _calendar = calendar;
@@ -64,6 +65,7 @@ public partial class TodayViewModel : ViewModelBase
         _appointments = appointments;
         _loc = loc;
         _locations = locations;
+        _readOnly = readOnly;
         _day = DateOnly.FromDateTime(clock.GetUtcNow().UtcDateTime);
         _calendarDay = _day;
         FillOptions();
@@ -83,6 +85,9 @@ public partial class TodayViewModel : ViewModelBase
     public Action<Guid>? OnOpenPatient { get; set; }
     /// <summary>The waitlist's Book: the host opens the booking form for the entry.</summary>
     public Action<WaitlistItem>? OnBookWaitlist { get; set; }
+
+    /// <summary>False under an expired licence: the board's and the waitlist's write actions are not offered.</summary>
+    public bool CanWrite => !_readOnly;
 
     // ---- day board ---------------------------------------------------------
 
@@ -123,24 +128,24 @@ public partial class TodayViewModel : ViewModelBase
     [RelayCommand]
     private void Book() => OnBook?.Invoke();
 
-    [RelayCommand]
+    [RelayCommand(CanExecute = nameof(CanWrite))]
     private Task CheckInAsync(TodayRowViewModel row) => SetStatusAsync(row, 2);
 
     /// <summary>Puts the patient in the chair and opens their visit.</summary>
-    [RelayCommand]
+    [RelayCommand(CanExecute = nameof(CanWrite))]
     private async Task StartVisitAsync(TodayRowViewModel row)
     {
         await _appointments.SetStatusAsync(row.Appointment.Id, 3);
         OnStartVisit?.Invoke(row.Appointment.PatientId);
     }
 
-    [RelayCommand]
+    [RelayCommand(CanExecute = nameof(CanWrite))]
     private Task MarkDoneAsync(TodayRowViewModel row) => SetStatusAsync(row, 4);
 
-    [RelayCommand]
+    [RelayCommand(CanExecute = nameof(CanWrite))]
     private Task MarkNoShowAsync(TodayRowViewModel row) => SetStatusAsync(row, 5);
 
-    [RelayCommand]
+    [RelayCommand(CanExecute = nameof(CanWrite))]
     private Task CancelAppointmentAsync(TodayRowViewModel row) => SetStatusAsync(row, 6);
 
     [RelayCommand]
@@ -168,7 +173,7 @@ public partial class TodayViewModel : ViewModelBase
     partial void OnRescheduleDateChanged(string value) => ConflictWarning = string.Empty;
     partial void OnRescheduleTimeChanged(string value) => ConflictWarning = string.Empty;
 
-    [RelayCommand]
+    [RelayCommand(CanExecute = nameof(CanWrite))]
     private void Reschedule(TodayRowViewModel row)
     {
         RescheduleRow = row;
@@ -284,14 +289,14 @@ public partial class TodayViewModel : ViewModelBase
         IsWaitlistEmpty = Waitlist.Count == 0;
     }
 
-    [RelayCommand]
+    [RelayCommand(CanExecute = nameof(CanWrite))]
     private async Task SeatAsync(WaitlistItem item)
     {
         await _waitlist.SeatAsync(item.Id);
         await LoadWaitlistAsync();
     }
 
-    [RelayCommand]
+    [RelayCommand(CanExecute = nameof(CanWrite))]
     private void BookWaitlist(WaitlistItem item) => OnBookWaitlist?.Invoke(item);
 
     // ---- block time --------------------------------------------------------
@@ -304,7 +309,7 @@ public partial class TodayViewModel : ViewModelBase
     [ObservableProperty] private string _blockNote = string.Empty;
     [ObservableProperty] private string? _blockError;
 
-    [RelayCommand]
+    [RelayCommand(CanExecute = nameof(CanWrite))]
     private void OpenBlockForm() => (IsBlockFormOpen, BlockError) = (true, null);
 
     [RelayCommand]

@@ -1,3 +1,4 @@
+using System.Windows.Input;
 using Microsoft.Extensions.DependencyInjection;
 using PelviTro.Application.Abstractions;
 using PelviTro.Desktop;
@@ -81,6 +82,27 @@ public class TodayScreenTests
         await board.SaveRescheduleCommand.ExecuteAsync(null);
         Assert.False(board.IsRescheduling);
         Assert.Equal(("09:15", "Rita Ora"), (board.Schedule[1].TimeDisplay, board.Schedule[1].Appointment.PatientName));
+    }
+
+    [Fact]
+    public async Task Under_an_expired_licence_the_board_offers_no_write_action_and_the_status_stays()
+    {
+        using var t = new TestDb();
+        var (root, services, patient) = await BookingLabScreenTests.OpenAsync(t);
+        using var _r = root;
+        await services.GetRequiredService<IAppointmentRepository>().CreateAsync(patient, Today.AddHours(9), 30, "Kontroll");
+        services.GetRequiredService<LicenseStateHolder>().Set(new LicenseSnapshot(LicenseStatus.Expired, null, null, null));
+        var board = Board(services, _ => { });
+        await board.LoadAsync();
+        var row = Assert.Single(board.Schedule);
+
+        Assert.All(new ICommand[] { board.CheckInCommand, board.StartVisitCommand, board.MarkDoneCommand, board.MarkNoShowCommand,
+            board.CancelAppointmentCommand, board.RescheduleCommand }, c => Assert.False(c.CanExecute(row)));
+        Assert.All(new ICommand[] { board.OpenBlockFormCommand, board.SeatCommand, board.BookWaitlistCommand },
+            c => Assert.False(c.CanExecute(null)));
+        Assert.True(board.OpenPatientCommand.CanExecute(row));
+        await board.LoadAsync();
+        Assert.Equal((1, 0), (board.Booked, board.WaitingCount));
     }
 
     [Fact]
