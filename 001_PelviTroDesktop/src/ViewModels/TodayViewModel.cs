@@ -164,6 +164,8 @@ public partial class TodayViewModel : ViewModelBase
     [ObservableProperty] private string _rescheduleTime = string.Empty;
     [ObservableProperty] [NotifyPropertyChangedFor(nameof(HasConflict), nameof(RescheduleSaveLabel))]
     private string _conflictWarning = string.Empty;
+    /// <summary>A date or time that doesn't parse; hidden while null.</summary>
+    [ObservableProperty] private string? _rescheduleError;
 
     public bool IsRescheduling => RescheduleRow is not null;
     public bool HasConflict => ConflictWarning.Length > 0;
@@ -179,21 +181,27 @@ public partial class TodayViewModel : ViewModelBase
         RescheduleRow = row;
         RescheduleDate = row.Appointment.Start.UtcDateTime.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
         RescheduleTime = Time(row.Appointment.Start);
+        (ConflictWarning, RescheduleError) = (string.Empty, null);
     }
 
     [RelayCommand]
-    private void CancelReschedule() => RescheduleRow = null;
+    private void CancelReschedule() => (RescheduleRow, ConflictWarning, RescheduleError) = (null, string.Empty, null);
 
     /// <summary>
     /// Moves the appointment; a clash with the same doctor is shown first, and a second save over
-    /// the shown clash moves it anyway.
+    /// the shown clash moves it anyway. A date or time that doesn't parse is refused.
     /// </summary>
     [RelayCommand]
     private async Task SaveRescheduleAsync()
     {
-        if (RescheduleRow is not { } row
-            || !DateOnly.TryParse(RescheduleDate, CultureInfo.InvariantCulture, DateTimeStyles.None, out var d)
-            || !TimeOnly.TryParse(RescheduleTime, CultureInfo.InvariantCulture, DateTimeStyles.None, out var t)) return;
+        if (RescheduleRow is not { } row) return;
+        if (!DateOnly.TryParse(RescheduleDate, CultureInfo.InvariantCulture, DateTimeStyles.None, out var d)
+            || !TimeOnly.TryParse(RescheduleTime, CultureInfo.InvariantCulture, DateTimeStyles.None, out var t))
+        {
+            RescheduleError = _loc["Block.badTime"];
+            return;
+        }
+        RescheduleError = null;
         var start = new DateTimeOffset(d.ToDateTime(t), TimeSpan.Zero);
         if (!HasConflict)
         {

@@ -73,6 +73,18 @@ public class TodayScreenTests
 
         board.RescheduleCommand.Execute(board.Schedule[1]);
         Assert.Equal((Today.ToString("yyyy-MM-dd"), "11:00"), (board.RescheduleDate, board.RescheduleTime));
+        board.RescheduleTime = "9h";
+        await board.SaveRescheduleCommand.ExecuteAsync(null);
+        Assert.Equal(loc["Block.badTime"], board.RescheduleError);
+        board.RescheduleTime = "09:00";
+        await board.SaveRescheduleCommand.ExecuteAsync(null);
+        Assert.True(board.HasConflict);
+        // Cancelled, the clash leaves no warning on the next row, though it starts at the typed time.
+        board.CancelRescheduleCommand.Execute(null);
+        board.RescheduleCommand.Execute(board.Schedule[0]);
+        Assert.Equal((string.Empty, loc["Resched.save"]), (board.ConflictWarning, board.RescheduleSaveLabel));
+
+        board.RescheduleCommand.Execute(board.Schedule[1]);
         board.RescheduleTime = "09:15";
         await board.SaveRescheduleCommand.ExecuteAsync(null);
         Assert.Equal(string.Format(loc["Resched.conflict"], "Dua Lipa", "09:00"), board.ConflictWarning);
