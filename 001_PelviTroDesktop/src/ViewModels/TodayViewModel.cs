@@ -278,7 +278,7 @@ public partial class TodayViewModel : ViewModelBase
             if (!IsWeek && DateOnly.FromDateTime(a.Start.UtcDateTime) != CalendarDay) continue;
             if (a.ProviderId is { } doctor && Doctors.Count > 0 && !chosen.ContainsKey(doctor)) continue;
             if (SelectedStatus?.Value is { } status && a.Status != status) continue;
-            CalendarRows.Add(new CalendarRowViewModel(a, a.Start.UtcDateTime.ToString("ddd dd.MM", CultureInfo.CurrentCulture),
+            CalendarRows.Add(new CalendarRowViewModel(a, $"{_loc.ShortDay(a.Start.UtcDateTime.DayOfWeek)} {a.Start.UtcDateTime:dd.MM}",
                 Time(a.Start), a.ProviderId is { } id ? chosen.GetValueOrDefault(id, "—") : "—", _loc[$"Appt.status.{a.Status}"]));
         }
     }

@@ -30,6 +30,7 @@ public class TodayScreenTests
         var board = Board(services, p => page = p);
         await board.LoadAsync();
         Assert.Equal(1, board.Booked);
+        Assert.Equal($"{services.GetRequiredService<ILocalizationService>().ShortDay(Today.DayOfWeek)} {Today:dd.MM}", board.CalendarRows[0].DayDisplay);
 
         board.BookCommand.Execute(null);
         var booking = Assert.IsType<BookAppointmentViewModel>(page);
