@@ -45,7 +45,8 @@ public partial class PrescriptionFormViewModel : ViewModelBase
     private PatientListItem? selectedPatient;
     [ObservableProperty] private string patientQuery = "";
     [ObservableProperty] private string date;
-    [ObservableProperty] private string prescriber;
+    /// <summary>The signed-in user, shown and not typed.</summary>
+    public string Prescriber { get; }
     [ObservableProperty] private string diagnosis = "";
     [ObservableProperty] private string notes = "";
     [ObservableProperty] private string overrideReason = "";
