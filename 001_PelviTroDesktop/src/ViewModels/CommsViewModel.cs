@@ -77,6 +77,9 @@ public partial class CommsViewModel : ViewModelBase
     /// <summary>The last campaign's outcome; hidden while null.</summary>
     [ObservableProperty] private string? _message;
 
+    /// <summary>Why the last campaign failed; hidden while null.</summary>
+    [ObservableProperty] private string? _error;
+
     [ObservableProperty] private bool _isTemplateFormOpen;
     [ObservableProperty] private string _templateKey = string.Empty;
     [ObservableProperty] private MessageChannelOption _templateChannel;
@@ -125,6 +128,7 @@ public partial class CommsViewModel : ViewModelBase
 [RelayCommand(CanExecute = nameof(CanWrite))]
     private async Task CreateCampaignAsync(string key)
     {
+        Error = null;
         if (key != RecallAudience)
         {
             Message = _loc["Comms.segmentSoon"];
@@ -137,7 +141,7 @@ public partial class CommsViewModel : ViewModelBase
         }
         catch (Exception ex)
         {
-            Message = $"{_loc["Comms.actionFailed"]}: {ex.GetBaseException().Message}";
+            (Message, Error) = (null, $"{_loc["Comms.actionFailed"]}: {ex.GetBaseException().Message}");
         }
     }
 

@@ -33,8 +33,11 @@ public sealed partial class LabViewModel : ViewModelBase
 
     public ObservableCollection<LabCaseRowViewModel> Rows { get; } = new();
 
-    /// <summary>The outcome of the last action: a refusal with its reason, the attached scan, or no scan.</summary>
+    /// <summary>The outcome of the last action: the attached scan, or no scan.</summary>
     [ObservableProperty] private string _message = "";
+
+    /// <summary>The last action's refusal with its reason.</summary>
+    [ObservableProperty] private string _error = "";
 
     /// <summary>Opens the new-case form; set by the composition.</summary>
     public Action? OnNewCase { get; set; }
@@ -58,14 +61,14 @@ public sealed partial class LabViewModel : ViewModelBase
     [RelayCommand(CanExecute = nameof(CanWrite))]
     private async Task AdvanceAsync(LabCaseRowViewModel row)
     {
-        Message = "";
+        Message = Error = "";
         try
         {
             row.Status = (int)(await _service.AdvanceAsync(row.Item.Id)).Status;
         }
         catch (Exception ex)
         {
-            Message = $"{_loc["Lab.actionFailed"]}: {ex.Message}";
+            Error = $"{_loc["Lab.actionFailed"]}: {ex.Message}";
         }
     }
 
@@ -73,7 +76,7 @@ public sealed partial class LabViewModel : ViewModelBase
     [RelayCommand(CanExecute = nameof(CanWrite))]
     private async Task AttachScanAsync(LabCaseRowViewModel row)
     {
-        Message = "";
+        Message = Error = "";
         try
         {
             var picked = await _fileOpen.OpenAsync(
@@ -85,7 +88,7 @@ public sealed partial class LabViewModel : ViewModelBase
         }
         catch (Exception ex)
         {
-            Message = $"{_loc["Lab.actionFailed"]}: {ex.Message}";
+            Error = $"{_loc["Lab.actionFailed"]}: {ex.Message}";
         }
     }
 
@@ -93,7 +96,7 @@ public sealed partial class LabViewModel : ViewModelBase
     [RelayCommand]
     private async Task OpenScanAsync(LabCaseRowViewModel row)
     {
-        Message = "";
+        Message = Error = "";
         var newest = (await _files.ListAsync(row.Item.PatientId)).FirstOrDefault();
         if (newest is null) Message = _loc["Lab.noScan"];
         else OnOpenFile?.Invoke(newest);

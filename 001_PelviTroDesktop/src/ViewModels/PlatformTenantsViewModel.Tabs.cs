@@ -36,6 +36,7 @@ public partial class PlatformTenantsViewModel
     private LicenseGrantRowViewModel? _pendingRevoke;
     public bool HasPendingRevoke => PendingRevoke is not null;
     [ObservableProperty] private string _licenseStatus = "";
+    [ObservableProperty] private string _licenseError = "";
 
     private async Task LoadTabsAsync()
     {
@@ -87,7 +88,7 @@ public partial class PlatformTenantsViewModel
     [RelayCommand]
     private void Revoke(LicenseGrantRowViewModel? row)
     {
-        LicenseStatus = "";
+        LicenseStatus = LicenseError = "";
         PendingRevoke = row is { IsRevoked: false } ? row : null;
     }
 
@@ -109,7 +110,7 @@ public partial class PlatformTenantsViewModel
         }
         catch
         {
-            LicenseStatus = _loc["Plic.err"];
+            LicenseError = _loc["Plic.err"];
         }
     }
 }
@@ -140,16 +141,18 @@ public sealed partial class PlanEditRowViewModel : ObservableObject
     [ObservableProperty] private string _maxClinics;
     [ObservableProperty] private string _maxUsers;
     [ObservableProperty] private string _status = "";
+    [ObservableProperty] private string _error = "";
 
     [RelayCommand]
     private async Task Save()
     {
+        Status = Error = "";
         // A price or limit that does not parse is refused before the service is asked.
         if (!decimal.TryParse(Price.Trim(), NumberStyles.Number, CultureInfo.InvariantCulture, out var price)
             || !int.TryParse(MaxClinics.Trim(), NumberStyles.Integer, CultureInfo.InvariantCulture, out var clinics)
             || !int.TryParse(MaxUsers.Trim(), NumberStyles.Integer, CultureInfo.InvariantCulture, out var users))
         {
-            Status = _loc["Pplan.err"];
+            Error = _loc["Pplan.err"];
             return;
         }
         try
@@ -160,7 +163,7 @@ public sealed partial class PlanEditRowViewModel : ObservableObject
         }
         catch
         {
-            Status = _loc["Pplan.err"];
+            Error = _loc["Pplan.err"];
         }
     }
 }

@@ -39,8 +39,11 @@ public partial class RecallsViewModel : ViewModelBase
     [ObservableProperty] private string _conversionDisplay = string.Empty;
     [ObservableProperty] private string _conversionDetail = string.Empty;
 
-    /// <summary>The last action's outcome or failure; hidden while null.</summary>
+    /// <summary>The last action's outcome; hidden while null.</summary>
     [ObservableProperty] private string? _message;
+
+    /// <summary>Why the last action failed; hidden while null.</summary>
+    [ObservableProperty] private string? _error;
 
     /// <summary>False under an expired licence: Generate due and Send reminders are not offered.</summary>
     public bool CanWrite => !_readOnly;
@@ -78,12 +81,12 @@ public partial class RecallsViewModel : ViewModelBase
     {
         try
         {
-            Message = await action();
+            (Message, Error) = (await action(), null);
             await LoadAsync();
         }
         catch (Exception ex)
         {
-            Message = $"{_loc["Recalls.actionFailed"]}: {ex.GetBaseException().Message}";
+            (Message, Error) = (null, $"{_loc["Recalls.actionFailed"]}: {ex.GetBaseException().Message}");
         }
     }
 }

@@ -56,8 +56,8 @@ public class LabScreenTests
         await list.LoadAsync();
         var row = Assert.Single(list.Rows);
         await list.AdvanceCommand.ExecuteAsync(row);
-        Assert.StartsWith(loc["Lab.actionFailed"] + ": ", list.Message);
-        Assert.Contains("Cancelled", list.Message);
+        Assert.StartsWith(loc["Lab.actionFailed"] + ": ", list.Error);
+        Assert.Contains("Cancelled", list.Error);
         Assert.Equal(loc["Lab.status.5"], row.StatusLabel);
     }
 }

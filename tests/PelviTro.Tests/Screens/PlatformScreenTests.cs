@@ -188,7 +188,7 @@ public class PlatformScreenTests
 
         solo.Price = "49,5x";
         await solo.SaveCommand.ExecuteAsync(null);
-        Assert.Equal(loc["Pplan.err"], solo.Status);
+        Assert.Equal(loc["Pplan.err"], solo.Error);
         solo.Price = "49.50";
         await solo.SaveCommand.ExecuteAsync(null);
         Assert.Equal(loc["Pplan.saved"], solo.Status);
