@@ -52,6 +52,7 @@ public partial class CommsViewModel : ViewModelBase
         _templates = templates;
         _recallService = recallService;
         Recalls = recalls;
+        Recalls.Reload = LoadAsync;
         _loc = loc;
         _clock = clock;
         _readOnly = readOnly;

@@ -45,6 +45,9 @@ public partial class RecallsViewModel : ViewModelBase
     /// <summary>Why the last action failed; hidden while null.</summary>
     [ObservableProperty] private string? _error;
 
+    /// <summary>What an action reloads: this screen, or the Comms screen that holds it as its Recalls tab.</summary>
+    public Func<Task>? Reload { get; set; }
+
     /// <summary>False under an expired licence: Generate due and Send reminders are not offered.</summary>
     public bool CanWrite => !_readOnly;
 
@@ -82,7 +85,7 @@ public partial class RecallsViewModel : ViewModelBase
         try
         {
             (Message, Error) = (await action(), null);
-            await LoadAsync();
+            await (Reload ?? LoadAsync)();
         }
         catch (Exception ex)
         {

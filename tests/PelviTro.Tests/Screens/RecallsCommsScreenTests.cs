@@ -130,5 +130,8 @@ public sealed class RecallsCommsScreenTests : IDisposable
         Assert.Equal(Loc["Comms.segmentSoon"], vm.Message);
         await vm.CreateCampaignCommand.ExecuteAsync("recalls");
         Assert.Equal(string.Format(Loc["Comms.queued"], 1), vm.Message);
+        // The Recalls tab's Generate due reloads the audiences.
+        await vm.Recalls.GenerateCommand.ExecuteAsync(null);
+        Assert.Equal($"{vm.Recalls.Rows.Count} {Loc["Comms.patients"]}", vm.Audiences[0].SizeDisplay);
     }
 }
