@@ -17,11 +17,12 @@ public partial class PrescriptionFormViewModel : ViewModelBase
     private readonly IPrescriptionService _service;
     private readonly IPatientRepository _patients;
     private readonly ILocalizationService _loc;
+    private readonly bool _readOnly;
 
     public PrescriptionFormViewModel(IPrescriptionService service, IPatientRepository patients, ILocalizationService loc,
-        string prescriber, DateOnly date, Guid? patientId)
+        string prescriber, DateOnly date, Guid? patientId, bool readOnly = false)
     {
-        _service = service; _patients = patients; _loc = loc;
+        _service = service; _patients = patients; _loc = loc; _readOnly = readOnly;
         IsPatientFixed = patientId is not null;
         Prescriber = string.IsNullOrWhiteSpace(prescriber) ? loc["PrescriptionForm.prescriberFallback"] : prescriber;
         Date = date.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
@@ -44,7 +45,8 @@ public partial class PrescriptionFormViewModel : ViewModelBase
     private PatientListItem? selectedPatient;
     [ObservableProperty] private string patientQuery = "";
     [ObservableProperty] private string date;
-    [ObservableProperty] private string prescriber;
+    /// <summary>The signed-in user, shown and not typed.</summary>
+    public string Prescriber { get; }
     [ObservableProperty] private string diagnosis = "";
     [ObservableProperty] private string notes = "";
     [ObservableProperty] private string overrideReason = "";
@@ -66,6 +68,8 @@ public partial class PrescriptionFormViewModel : ViewModelBase
     public bool HasInteractionWarning => InteractionWarning.Length > 0;
     /// <summary>A conflict is saved only with a written reason.</summary>
     public bool NeedsReason => HasAllergyWarning || HasInteractionWarning;
+    /// <summary>False under an expired licence: Save is not offered.</summary>
+    public bool CanSave => !_readOnly;
 
     public string Title => _loc["PrescriptionForm.title"];
     public string PatientLabel => _loc["PrescriptionForm.patient"];
@@ -152,7 +156,7 @@ public partial class PrescriptionFormViewModel : ViewModelBase
         }
     }
 
-    [RelayCommand]
+    [RelayCommand(CanExecute = nameof(CanSave))]
     private async Task SaveAsync()
     {
         SaveFailed = false;

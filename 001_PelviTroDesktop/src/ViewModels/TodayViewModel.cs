@@ -51,11 +51,12 @@ public partial class TodayViewModel : ViewModelBase
     private readonly ILocalizationService _loc;
     private readonly LocationContext _locations;
     private readonly DateOnly _day;
+    private readonly bool _readOnly;
     private IReadOnlyList<CalendarAppointment> _week = [];
 
     public TodayViewModel(ITodayQueries today, ICalendarQueries calendar, IWaitlistService waitlist,
         IScheduleBlockService blocks, IAppointmentRepository appointments, ILocalizationService loc,
-        LocationContext locations, TimeProvider clock)
+        LocationContext locations, TimeProvider clock, bool readOnly = false)
     {
         _today = today;
         _calendar = calendar;
@@ -64,6 +65,7 @@ public partial class TodayViewModel : ViewModelBase
         _appointments = appointments;
         _loc = loc;
         _locations = locations;
+        _readOnly = readOnly;
         _day = DateOnly.FromDateTime(clock.GetUtcNow().UtcDateTime);
         _calendarDay = _day;
         FillOptions();
@@ -83,6 +85,9 @@ public partial class TodayViewModel : ViewModelBase
     public Action<Guid>? OnOpenPatient { get; set; }
     /// <summary>The waitlist's Book: the host opens the booking form for the entry.</summary>
     public Action<WaitlistItem>? OnBookWaitlist { get; set; }
+
+    /// <summary>False under an expired licence: the board's and the waitlist's write actions are not offered.</summary>
+    public bool CanWrite => !_readOnly;
 
     // ---- day board ---------------------------------------------------------
 
@@ -123,24 +128,24 @@ public partial class TodayViewModel : ViewModelBase
     [RelayCommand]
     private void Book() => OnBook?.Invoke();
 
-    [RelayCommand]
+    [RelayCommand(CanExecute = nameof(CanWrite))]
     private Task CheckInAsync(TodayRowViewModel row) => SetStatusAsync(row, 2);
 
     /// <summary>Puts the patient in the chair and opens their visit.</summary>
-    [RelayCommand]
+    [RelayCommand(CanExecute = nameof(CanWrite))]
     private async Task StartVisitAsync(TodayRowViewModel row)
     {
         await _appointments.SetStatusAsync(row.Appointment.Id, 3);
         OnStartVisit?.Invoke(row.Appointment.PatientId);
     }
 
-    [RelayCommand]
+    [RelayCommand(CanExecute = nameof(CanWrite))]
     private Task MarkDoneAsync(TodayRowViewModel row) => SetStatusAsync(row, 4);
 
-    [RelayCommand]
+    [RelayCommand(CanExecute = nameof(CanWrite))]
     private Task MarkNoShowAsync(TodayRowViewModel row) => SetStatusAsync(row, 5);
 
-    [RelayCommand]
+    [RelayCommand(CanExecute = nameof(CanWrite))]
     private Task CancelAppointmentAsync(TodayRowViewModel row) => SetStatusAsync(row, 6);
 
     [RelayCommand]
@@ -159,6 +164,8 @@ public partial class TodayViewModel : ViewModelBase
     [ObservableProperty] private string _rescheduleTime = string.Empty;
     [ObservableProperty] [NotifyPropertyChangedFor(nameof(HasConflict), nameof(RescheduleSaveLabel))]
     private string _conflictWarning = string.Empty;
+    /// <summary>A date or time that doesn't parse; hidden while null.</summary>
+    [ObservableProperty] private string? _rescheduleError;
 
     public bool IsRescheduling => RescheduleRow is not null;
     public bool HasConflict => ConflictWarning.Length > 0;
@@ -168,27 +175,33 @@ public partial class TodayViewModel : ViewModelBase
     partial void OnRescheduleDateChanged(string value) => ConflictWarning = string.Empty;
     partial void OnRescheduleTimeChanged(string value) => ConflictWarning = string.Empty;
 
-    [RelayCommand]
+    [RelayCommand(CanExecute = nameof(CanWrite))]
     private void Reschedule(TodayRowViewModel row)
     {
         RescheduleRow = row;
         RescheduleDate = row.Appointment.Start.UtcDateTime.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
         RescheduleTime = Time(row.Appointment.Start);
+        (ConflictWarning, RescheduleError) = (string.Empty, null);
     }
 
     [RelayCommand]
-    private void CancelReschedule() => RescheduleRow = null;
+    private void CancelReschedule() => (RescheduleRow, ConflictWarning, RescheduleError) = (null, string.Empty, null);
 
     /// <summary>
     /// Moves the appointment; a clash with the same doctor is shown first, and a second save over
-    /// the shown clash moves it anyway.
+    /// the shown clash moves it anyway. A date or time that doesn't parse is refused.
     /// </summary>
     [RelayCommand]
     private async Task SaveRescheduleAsync()
     {
-        if (RescheduleRow is not { } row
-            || !DateOnly.TryParse(RescheduleDate, CultureInfo.InvariantCulture, DateTimeStyles.None, out var d)
-            || !TimeOnly.TryParse(RescheduleTime, CultureInfo.InvariantCulture, DateTimeStyles.None, out var t)) return;
+        if (RescheduleRow is not { } row) return;
+        if (!DateOnly.TryParse(RescheduleDate, CultureInfo.InvariantCulture, DateTimeStyles.None, out var d)
+            || !TimeOnly.TryParse(RescheduleTime, CultureInfo.InvariantCulture, DateTimeStyles.None, out var t))
+        {
+            RescheduleError = _loc["Block.badTime"];
+            return;
+        }
+        RescheduleError = null;
         var start = new DateTimeOffset(d.ToDateTime(t), TimeSpan.Zero);
         if (!HasConflict)
         {
@@ -265,7 +278,7 @@ public partial class TodayViewModel : ViewModelBase
             if (!IsWeek && DateOnly.FromDateTime(a.Start.UtcDateTime) != CalendarDay) continue;
             if (a.ProviderId is { } doctor && Doctors.Count > 0 && !chosen.ContainsKey(doctor)) continue;
             if (SelectedStatus?.Value is { } status && a.Status != status) continue;
-            CalendarRows.Add(new CalendarRowViewModel(a, a.Start.UtcDateTime.ToString("ddd dd.MM", CultureInfo.CurrentCulture),
+            CalendarRows.Add(new CalendarRowViewModel(a, $"{_loc.ShortDay(a.Start.UtcDateTime.DayOfWeek)} {a.Start.UtcDateTime:dd.MM}",
                 Time(a.Start), a.ProviderId is { } id ? chosen.GetValueOrDefault(id, "—") : "—", _loc[$"Appt.status.{a.Status}"]));
         }
     }
@@ -284,14 +297,14 @@ public partial class TodayViewModel : ViewModelBase
         IsWaitlistEmpty = Waitlist.Count == 0;
     }
 
-    [RelayCommand]
+    [RelayCommand(CanExecute = nameof(CanWrite))]
     private async Task SeatAsync(WaitlistItem item)
     {
         await _waitlist.SeatAsync(item.Id);
         await LoadWaitlistAsync();
     }
 
-    [RelayCommand]
+    [RelayCommand(CanExecute = nameof(CanWrite))]
     private void BookWaitlist(WaitlistItem item) => OnBookWaitlist?.Invoke(item);
 
     // ---- block time --------------------------------------------------------
@@ -304,7 +317,7 @@ public partial class TodayViewModel : ViewModelBase
     [ObservableProperty] private string _blockNote = string.Empty;
     [ObservableProperty] private string? _blockError;
 
-    [RelayCommand]
+    [RelayCommand(CanExecute = nameof(CanWrite))]
     private void OpenBlockForm() => (IsBlockFormOpen, BlockError) = (true, null);
 
     [RelayCommand]

@@ -1,3 +1,4 @@
+using System.Windows.Input;
 using Microsoft.Extensions.DependencyInjection;
 using PelviTro.Application.Abstractions;
 using PelviTro.Desktop;
@@ -29,6 +30,7 @@ public class TodayScreenTests
         var board = Board(services, p => page = p);
         await board.LoadAsync();
         Assert.Equal(1, board.Booked);
+        Assert.Equal($"{services.GetRequiredService<ILocalizationService>().ShortDay(Today.DayOfWeek)} {Today:dd.MM}", board.CalendarRows[0].DayDisplay);
 
         board.BookCommand.Execute(null);
         var booking = Assert.IsType<BookAppointmentViewModel>(page);
@@ -72,6 +74,18 @@ public class TodayScreenTests
 
         board.RescheduleCommand.Execute(board.Schedule[1]);
         Assert.Equal((Today.ToString("yyyy-MM-dd"), "11:00"), (board.RescheduleDate, board.RescheduleTime));
+        board.RescheduleTime = "9h";
+        await board.SaveRescheduleCommand.ExecuteAsync(null);
+        Assert.Equal(loc["Block.badTime"], board.RescheduleError);
+        board.RescheduleTime = "09:00";
+        await board.SaveRescheduleCommand.ExecuteAsync(null);
+        Assert.True(board.HasConflict);
+        // Cancelled, the clash leaves no warning on the next row, though it starts at the typed time.
+        board.CancelRescheduleCommand.Execute(null);
+        board.RescheduleCommand.Execute(board.Schedule[0]);
+        Assert.Equal((string.Empty, loc["Resched.save"]), (board.ConflictWarning, board.RescheduleSaveLabel));
+
+        board.RescheduleCommand.Execute(board.Schedule[1]);
         board.RescheduleTime = "09:15";
         await board.SaveRescheduleCommand.ExecuteAsync(null);
         Assert.Equal(string.Format(loc["Resched.conflict"], "Dua Lipa", "09:00"), board.ConflictWarning);
@@ -81,6 +95,27 @@ public class TodayScreenTests
         await board.SaveRescheduleCommand.ExecuteAsync(null);
         Assert.False(board.IsRescheduling);
         Assert.Equal(("09:15", "Rita Ora"), (board.Schedule[1].TimeDisplay, board.Schedule[1].Appointment.PatientName));
+    }
+
+    [Fact]
+    public async Task Under_an_expired_licence_the_board_offers_no_write_action_and_the_status_stays()
+    {
+        using var t = new TestDb();
+        var (root, services, patient) = await BookingLabScreenTests.OpenAsync(t);
+        using var _r = root;
+        await services.GetRequiredService<IAppointmentRepository>().CreateAsync(patient, Today.AddHours(9), 30, "Kontroll");
+        services.GetRequiredService<LicenseStateHolder>().Set(new LicenseSnapshot(LicenseStatus.Expired, null, null, null));
+        var board = Board(services, _ => { });
+        await board.LoadAsync();
+        var row = Assert.Single(board.Schedule);
+
+        Assert.All(new ICommand[] { board.CheckInCommand, board.StartVisitCommand, board.MarkDoneCommand, board.MarkNoShowCommand,
+            board.CancelAppointmentCommand, board.RescheduleCommand }, c => Assert.False(c.CanExecute(row)));
+        Assert.All(new ICommand[] { board.OpenBlockFormCommand, board.SeatCommand, board.BookWaitlistCommand },
+            c => Assert.False(c.CanExecute(null)));
+        Assert.True(board.OpenPatientCommand.CanExecute(row));
+        await board.LoadAsync();
+        Assert.Equal((1, 0), (board.Booked, board.WaitingCount));
     }
 
     [Fact]
