@@ -126,7 +126,7 @@ public partial class CommsViewModel : ViewModelBase
     private string ChannelLabel(int channel) => _loc[$"Comms.channel.{channel}"];
 
     /// <summary>The recalls audience sends the due recalls' reminders; the other audiences have no recipient list.</summary>
-[RelayCommand(CanExecute = nameof(CanWrite))]
+    [RelayCommand(CanExecute = nameof(CanWrite))]
     private async Task CreateCampaignAsync(string key)
     {
         Error = null;
@@ -167,7 +167,7 @@ public partial class CommsViewModel : ViewModelBase
     private void CancelTemplate() => IsTemplateFormOpen = false;
 
     /// <summary>Creates or updates the form's template; a key already in use is refused.</summary>
-[RelayCommand(CanExecute = nameof(CanWrite))]
+    [RelayCommand(CanExecute = nameof(CanWrite))]
     private async Task SaveTemplateAsync()
     {
         if (string.IsNullOrWhiteSpace(TemplateKey)) { TemplateError = _loc["Comms.tpl.errKey"]; return; }
@@ -186,7 +186,7 @@ public partial class CommsViewModel : ViewModelBase
         await ReloadTemplatesAsync();
     }
 
-[RelayCommand(CanExecute = nameof(CanWrite))]
+    [RelayCommand(CanExecute = nameof(CanWrite))]
     private async Task DeleteTemplateAsync(MessageTemplateRowViewModel row)
     {
         await _templates.DeleteAsync(row.Template.Id);

@@ -73,10 +73,10 @@ public partial class RecallsViewModel : ViewModelBase
         ConversionDetail = string.Format(_loc["Recalls.conversionDetail"], _conversion.Booked + _conversion.Converted, _conversion.Reminded);
     }
 
-[RelayCommand(CanExecute = nameof(CanWrite))]
+    [RelayCommand(CanExecute = nameof(CanWrite))]
     private Task GenerateAsync() => RunAsync(async () => string.Format(_loc["Recalls.generated"], await _recalls.GenerateDueAsync(Today)));
 
-[RelayCommand(CanExecute = nameof(CanWrite))]
+    [RelayCommand(CanExecute = nameof(CanWrite))]
     private Task RemindAsync() => RunAsync(async () => string.Format(_loc["Recalls.reminded"], await _recalls.SendRemindersAsync(Today)));
 
     /// <summary>Runs an action, shows its outcome and reloads; a failure shows why.</summary>
