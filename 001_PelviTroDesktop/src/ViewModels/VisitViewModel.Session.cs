@@ -59,7 +59,6 @@ public partial class VisitViewModel
     public bool IsFileViewerOpen => SelectedFileViewer is not null;
     public bool ShowChange => SelectedPaymentMethod == PaymentMethod.Cash && ParseMoney(PayAmount) > _grandAmount;
     public string ChangeDueDisplay => _money.Format(Math.Max(0m, (ParseMoney(PayAmount) ?? 0m) - _grandAmount));
-    public IReadOnlyList<PaymentMethod> PaymentMethods { get; } = Enum.GetValues<PaymentMethod>();
 
     [ObservableProperty] private string _confirmMessage = "";
     [ObservableProperty] private string _planMessage = "";

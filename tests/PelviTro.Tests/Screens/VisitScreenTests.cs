@@ -80,6 +80,23 @@ public class VisitScreenTests
     }
 
     [Fact]
+    public async Task A_quantity_raised_in_the_cart_is_invoiced_on_the_line_and_in_the_total()
+    {
+        using var clinic = new Clinic();
+        var vm = await clinic.Visit();
+        var service = vm.Services.First(s => !s.ToothScoped);
+        vm.SelectedService = service;
+        vm.AddProcedureCommand.Execute(null);
+        Assert.Single(vm.Cart).QtyUpCommand.Execute(null);
+        await vm.CompleteVisitCommand.ExecuteAsync(null);
+
+        var expected = CartCalculator.Compute([new CartLine(service.Price, 2, service.Tax)], Discount.None, PricingMode.ExcludesVat);
+        using var db = clinic.Db();
+        var invoice = await db.Invoices.Include(i => i.Lines).SingleAsync(i => i.Number == vm.InvoiceNumber);
+        Assert.Equal((2, expected.Grand), (Assert.Single(invoice.Lines).Quantity, invoice.Grand));
+    }
+
+    [Fact]
     public async Task A_charted_condition_and_the_draft_survive_a_reload()
     {
         using var clinic = new Clinic();
