@@ -116,7 +116,7 @@ public sealed partial class DashboardViewModel : ViewModelBase
             $"{d.Minutes} min · {d.Appointments} {_loc["Dashboard.appts"]}", Length(d.Minutes, minutesMax))));
         var providerMax = s.ProviderRevenues.Select(p => p.Production).DefaultIfEmpty().Max();
         Fill(ProviderRevenues, s.ProviderRevenues.Select(p => new DashboardBarViewModel(p.Provider,
-            $"{Money(p.Production)} · {_loc["Dashboard.collectedShort"]} {Money(p.Collected)} · {p.Visits} {_loc["Dashboard.visits"]}",
+            $"{Money(p.Production)} · {_loc["Dashboard.collectedShort"]} {Money(p.Collected)} · {_loc["Dashboard.margin"]} {Money(p.Margin)} · {p.Visits} {_loc["Dashboard.visits"]}",
             Length(p.Production, providerMax))));
         NoProviderRevenue = s.ProviderRevenues.Count == 0;
 

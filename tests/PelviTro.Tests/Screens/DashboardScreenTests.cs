@@ -46,6 +46,7 @@ public class DashboardScreenTests
         Assert.Equal((loc.ShortDay(DayOfWeek.Tuesday), Money(100m)), (vm.Production7d[^1].Label, vm.Production7d[^1].Value));
         Assert.Equal(("Dr. Ana Ruiz", $"60 min · 1 {loc["Dashboard.appts"]}"), (Assert.Single(vm.DoctorLoads).Label, vm.DoctorLoads[0].Value));
         Assert.Equal("Dr. Ana Ruiz", Assert.Single(vm.ProviderRevenues).Label);
+        Assert.Contains($"{loc["Dashboard.margin"]} {Money(100m)}", vm.ProviderRevenues[0].Value);
         Assert.Equal((loc["Drill.m.Cash"], Money(60m)), (Assert.Single(vm.CollectedByMethod).Label, vm.CollectedByMethod[0].Value));
         Assert.Equal(Money(100m), vm.DailyProduction[^1].Value);
         Assert.False(vm.NoRevenue || vm.NoProduction || vm.NoPayments);
