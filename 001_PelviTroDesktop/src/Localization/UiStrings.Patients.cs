@@ -19,6 +19,7 @@ public static partial class UiStrings
     public static string AllergiesLabel => L("PatientForm.allergies");
     public static string StreetLabel => L("PatientForm.addressStreet");
     public static string AreaCityLabel => L("PatientForm.addressCity");
+    public static string PostalLabel => L("PatientForm.addressPostal");
     public static string CountryLabel => Tr("Country", "Shteti");
     public static string GovernorateLabel => Tr("Region", "Rajoni");
     public static string HouseLabel => Tr("House no.", "Nr. i shtëpisë");

@@ -20,7 +20,6 @@ public partial class PatientEditViewModel
     private readonly ILocalizationService _loc = LocalizationService.Instance;
     /// <summary>The patient edited; null for a new patient.</summary>
     private readonly Guid? patientId;
-    private PatientEditData? _loaded;
     private IReadOnlyList<BillToCompanyRow> _allCompanies = [];
 
     /// <param name="patientId">The patient to edit, or null for a new one.</param>
@@ -189,7 +188,6 @@ public partial class PatientEditViewModel
         await LoadHouseholdsAsync();
         if (patientId is not { } id) return;
         var d = await _repo.GetForEditAsync(id);
-        _loaded = d;
         FirstName = d.FirstName;
         LastName = d.LastName;
         Phone = d.Phone ?? "";
@@ -198,6 +196,7 @@ public partial class PatientEditViewModel
         Allergies = d.Allergies ?? "";
         AddrStreet = d.AddressStreet;
         AddrAreaCity = d.AddressCity;
+        AddrPostal = d.AddressPostalCode;
         SelectedCompany = _allCompanies.Where(c => c.Id == d.BillToCompanyId)
             .Select(c => new CompanyOption(c, PickCompany)).FirstOrDefault();
         SelectedHousehold = Households.FirstOrDefault(h => h.Id == d.HouseholdId) ?? Households[0];
@@ -211,7 +210,7 @@ public partial class PatientEditViewModel
         if (!CanSave) return;
         var input = new CreatePatientInput(FirstName, LastName, Phone, NationalId, ParseBirthDate(BirthDate), Allergies,
             SelectedCompany?.Id, SelectedHousehold?.Id, SelectedGuardian?.Id, AddrStreet, AddrAreaCity,
-            _loaded?.AddressPostalCode);
+            AddrPostal);
         try
         {
             var id = patientId ?? await _repo.CreateAsync(input);

@@ -184,10 +184,12 @@ public partial class PatientEditViewModel(PatientsViewModel host) : ObservableOb
     public bool AddrCityIsCombo => AddrIsLebanon;
     public string AddrHouseLabel => UiStrings.HouseLabel;
     public string AddressStreetLabel => UiStrings.StreetLabel;
+    public string AddrPostalLabel => UiStrings.PostalLabel;
 
     [ObservableProperty] private string? addrHouse;
     [ObservableProperty] private string? addrStreet;
     [ObservableProperty] private string? addrAreaCity;
+    [ObservableProperty] private string? addrPostal;
     [ObservableProperty] private int addrGovIndex;
 
     /// <summary>Draft staging for the Region combo (bound to SelectedItem).</summary>

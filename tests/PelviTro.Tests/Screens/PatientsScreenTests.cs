@@ -109,6 +109,7 @@ public sealed class PatientsScreenTests : IDisposable
         form.FirstName = "Lira";
         form.LastName = "Hoxha";
         form.BirthDate = "05/03/2015";
+        form.AddrPostal = "10000";
         form.NewHouseholdName = "Hoxha";
         await form.CreateHouseholdCommand.ExecuteAsync(null);
         form.CompanySearch = "Telkos";
@@ -131,8 +132,8 @@ public sealed class PatientsScreenTests : IDisposable
         // Editing loads the record back; the patient is not offered as their own guardian.
         var edit = App.CreatePatientEdit(_scope.ServiceProvider, list, id, page => _shown = page);
         await edit.Ready;
-        Assert.Equal(("Lira", "05/03/2015", "Drita Hoxha", "Hoxha", "Telkos"),
-            (edit.FirstName, edit.BirthDate, edit.SelectedGuardianName, edit.SelectedHousehold!.Name, edit.SelectedCompanyName));
+        Assert.Equal(("Lira", "05/03/2015", "Drita Hoxha", "Hoxha", "Telkos", "10000"),
+            (edit.FirstName, edit.BirthDate, edit.SelectedGuardianName, edit.SelectedHousehold!.Name, edit.SelectedCompanyName, edit.AddrPostal));
         edit.GuardianSearch = "Hoxha";
         await edit.SearchGuardianCommand.ExecuteAsync(null);
         Assert.Equal(guardianId, Assert.Single(edit.GuardianResults).Id);
