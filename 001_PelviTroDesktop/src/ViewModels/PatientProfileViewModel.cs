@@ -936,8 +936,7 @@ public partial class PatientProfileViewModel : ViewModelBase
         }
         catch (InvalidOperationException ex)
         {
-            // An invoice with payments has the program's own refusal; others keep the service's reason.
-            ExportMessage = ex.Message.Contains("has payments recorded") ? _loc["Invoice.voidBlockedPaid"] : ex.Message;
+            ExportMessage = CorrectionsShared.VoidRefusal(ex, _loc);
         }
         catch
         {

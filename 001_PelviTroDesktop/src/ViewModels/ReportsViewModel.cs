@@ -221,8 +221,7 @@ public sealed partial class ReportsViewModel : ViewModelBase
         }
         catch (InvalidOperationException ex)
         {
-            // An invoice with payments has the program's own refusal; others keep the service's reason.
-            ExportMessage = ex.Message.Contains("has payments recorded") ? _loc["Invoice.voidBlockedPaid"] : ex.Message;
+            ExportMessage = CorrectionsShared.VoidRefusal(ex, _loc);
         }
         catch
         {

@@ -168,4 +168,8 @@ internal static class CorrectionsShared
         return decimal.TryParse(s, System.Globalization.NumberStyles.Number, CultureInfo.InvariantCulture, out var d) && d > 0m
             ? Math.Round(d, 2, MidpointRounding.AwayFromZero) : 0m;
     }
+
+    /// <summary>A refused void: an invoice with payments has the program's own refusal; others keep the service's reason.</summary>
+    public static string VoidRefusal(InvalidOperationException ex, ILocalizationService loc) =>
+        ex.Message.Contains("has payments recorded") ? loc["Invoice.voidBlockedPaid"] : ex.Message;
 }
