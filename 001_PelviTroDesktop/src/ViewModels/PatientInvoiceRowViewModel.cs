@@ -52,6 +52,7 @@ public sealed partial class PatientInvoiceRowViewModel : ObservableObject
     public string VoidLabel => L("Invoice.void");
     public string CreditLabel => L("Credit.confirm");
     public string RefundLabel => L("Refund.confirm");
+    public string RefundMethodLabel => L("Refund.method");
     public string AmountLabel => L("Credit.amount");
     public string ReasonLabel => L("Credit.reason");
     public string OutstandingLabel => L("PatientProfile.outstanding");
@@ -62,6 +63,8 @@ public sealed partial class PatientInvoiceRowViewModel : ObservableObject
     [ObservableProperty] string _payAmount;
     /// <summary>Index into <see cref="Methods"/>: cash, card, bank transfer.</summary>
     [ObservableProperty] int _methodIndex;
+    /// <summary>The refund's own index into <see cref="Methods"/>.</summary>
+    [ObservableProperty] int _refundMethodIndex;
     [ObservableProperty] string _reason = "";
     [ObservableProperty] string _correctionAmount = "";
 
@@ -79,7 +82,7 @@ public sealed partial class PatientInvoiceRowViewModel : ObservableObject
 
     [RelayCommand]
     Task Refund() => CanCorrect && TryAmount(CorrectionAmount, out var a)
-        ? _refund!(_line.Id, a, (PaymentMethod)MethodIndex, Reason) : Task.CompletedTask;
+        ? _refund!(_line.Id, a, (PaymentMethod)RefundMethodIndex, Reason) : Task.CompletedTask;
 
     static bool TryAmount(string text, out decimal amount) =>
         decimal.TryParse(text.Replace(',', '.'), NumberStyles.Number, CultureInfo.InvariantCulture, out amount) && amount > 0m;

@@ -140,6 +140,24 @@ public sealed class PatientProfileScreenTests : IDisposable
     }
 
     [Fact]
+    public async Task A_card_refund_from_a_paid_invoice_is_stored_as_card()
+    {
+        var invoice = Db.Invoices.AsEnumerable().First(i => i.Status == PelviTro.Domain.Billing.InvoiceStatus.FullyPaid);
+        var vm = Open(invoice.PatientId);
+        await Until(() => vm.HasInvoices);
+
+        // A credit note leaves the paid money over, which is refunded.
+        var row = vm.Invoices.Single(i => i.Id == invoice.Id);
+        row.CorrectionAmount = "5";
+        await row.CreditCommand.ExecuteAsync(null);
+        row = vm.Invoices.Single(i => i.Id == invoice.Id);
+        (row.CorrectionAmount, row.RefundMethodIndex) = ("5", 1);
+        await row.RefundCommand.ExecuteAsync(null);
+
+        Assert.Equal(PelviTro.Domain.Billing.PaymentMethod.Card, Db.Refunds.AsNoTracking().Single(r => r.InvoiceId == invoice.Id).Method);
+    }
+
+    [Fact]
     public async Task A_stored_perio_exam_prints_the_figures_of_its_probed_sites()
     {
         // Stored as the visit stores it: every tooth, unprobed sites at 0.
