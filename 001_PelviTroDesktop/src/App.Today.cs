@@ -41,21 +41,7 @@ public partial class App
             show(booking);
         };
         board.OnStartVisit = id => show(OfferPrescription(services, user, CreateVisit(services, user, id), show));
-        board.OnOpenPatient = id =>
-        {
-            var profile = CreatePatientProfile(services, user, id);
-            profile.OnBack = Back;
-            profile.OnStartVisit = () => show(OfferPrescription(services, user, CreateVisit(services, user, id), show));
-            OfferPrescriptions(services, user, profile, id, () => board.OnOpenPatient!(id), show);
-            profile.OnEdit = () =>
-            {
-                var edit = CreatePatientEdit(services, CreatePatients(services, user, show), id, show);
-                edit.OnSaved = _ => board.OnOpenPatient!(id);
-                edit.OnCancel = () => show(profile);
-                show(edit);
-            };
-            show(profile);
-        };
+        board.OnOpenPatient = id => show(OpenPatient(services, user, id, Back, show));
         return board;
     }
 }

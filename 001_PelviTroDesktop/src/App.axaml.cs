@@ -160,12 +160,8 @@ public partial class App : Avalonia.Application
     internal static NotificationsViewModel CreateNotifications(IServiceProvider services, ShellViewModel shell)
     {
         NotificationsViewModel? inbox = null;
-        inbox = new NotificationsViewModel(services.GetRequiredService<INotificationQueries>(), shell, id =>
-        {
-            var profile = CreatePatientProfile(services, shell.User, id);
-            profile.OnBack = () => shell.ActivePage = inbox;
-            return profile;
-        });
+        inbox = new NotificationsViewModel(services.GetRequiredService<INotificationQueries>(), shell,
+            id => OpenPatient(services, shell.User, id, () => shell.ActivePage = inbox, page => shell.ActivePage = page));
         return inbox;
     }
 
@@ -226,7 +222,7 @@ public partial class App : Avalonia.Application
         services.GetRequiredService<CurrentUser>().UserId ?? Guid.Empty) { Sync = services.GetRequiredService<ClinicSync>() };
 
     /// <summary>
-    /// The patient profile, from the session's services; the list that opens it wires its callbacks.
+    /// The patient profile, from the session's services; <see cref="OpenPatient"/> wires its callbacks.
     /// </summary>
     internal static PatientProfileViewModel CreatePatientProfile(IServiceProvider services, AuthenticatedUser user, Guid patientId)
     {
@@ -332,31 +328,36 @@ public partial class App : Avalonia.Application
         var list = new PatientsViewModel(services.GetRequiredService<IPatientRepository>(), policy, subject, scope,
             services.GetRequiredService<ILocalizationService>(), services.GetService<IPatientMergeService>(),
             services.GetService<IFileOpenService>());
-        list.OnNewPatient = () => show(CreatePatientEdit(services, list, null, show));
-        list.OnOpenPatient = id => OpenPatient(services, user, list, id, show);
+        list.OnNewPatient = () => show(CreatePatientEdit(services, list, null, () => show(list)));
+        list.OnOpenPatient = id => show(OpenPatient(services, user, id, () => show(list), show, list));
         return list;
     }
 
-    /// <summary>The add / edit form; saving or cancelling returns to the list.</summary>
-    internal static PatientEditViewModel CreatePatientEdit(IServiceProvider services, PatientsViewModel list,
-        Guid? patientId, Action<object> show) =>
+    /// <summary>The add / edit form; saving (which reloads <paramref name="list"/>, when given) or cancelling runs <paramref name="done"/>.</summary>
+    internal static PatientEditViewModel CreatePatientEdit(IServiceProvider services, PatientsViewModel? list,
+        Guid? patientId, Action done) =>
         new(list, services.GetRequiredService<IPatientRepository>(), services.GetRequiredService<IBillToCompanyService>(),
             services.GetRequiredService<ILocalizationService>(), patientId)
         {
-            OnSaved = _ => show(list),
-            OnCancel = () => show(list),
+            OnSaved = _ => done(),
+            OnCancel = done,
         };
 
-    /// <summary>Opens a patient from the list.</summary>
-    private static void OpenPatient(IServiceProvider services, AuthenticatedUser user, PatientsViewModel list, Guid patientId, Action<object> show)
+    /// <summary>
+    /// A patient's profile, from the patients list, the Today board or the notification bell alike: back runs
+    /// <paramref name="back"/>; edit returns to the profile, reloading <paramref name="list"/> where it came from one.
+    /// </summary>
+    private static PatientProfileViewModel OpenPatient(IServiceProvider services, AuthenticatedUser user, Guid patientId,
+        Action back, Action<object> show, PatientsViewModel? list = null)
     {
         var profile = CreatePatientProfile(services, user, patientId);
-        profile.OnBack = () => show(list);
-        profile.OnEdit = () => show(CreatePatientEdit(services, list, patientId, show));
-        profile.OnOpenMember = id => OpenPatient(services, user, list, id, show);
+        void Reopen() => show(OpenPatient(services, user, patientId, back, show, list));
+        profile.OnBack = back;
+        profile.OnEdit = () => show(CreatePatientEdit(services, list, patientId, Reopen));
+        profile.OnOpenMember = id => show(OpenPatient(services, user, id, back, show, list));
         profile.OnStartVisit = () => show(OfferPrescription(services, user, CreateVisit(services, user, patientId), show));
-        OfferPrescriptions(services, user, profile, patientId, () => OpenPatient(services, user, list, patientId, show), show);
-        show(profile);
+        OfferPrescriptions(services, user, profile, patientId, Reopen, show);
+        return profile;
     }
 
     /// <summary>Forgets the signed-in user: no clinic rows are visible until the next sign-in.</summary>

@@ -23,7 +23,7 @@ public partial class PatientEditViewModel
     private IReadOnlyList<BillToCompanyRow> _allCompanies = [];
 
     /// <param name="patientId">The patient to edit, or null for a new one.</param>
-    public PatientEditViewModel(PatientsViewModel host, IPatientRepository repo, IBillToCompanyService companies,
+    public PatientEditViewModel(PatientsViewModel? host, IPatientRepository repo, IBillToCompanyService companies,
         ILocalizationService loc, Guid? patientId = null) : this(host)
     {
         _host = host;

@@ -12,7 +12,7 @@ namespace PelviTro.Desktop.ViewModels;
 /// Add / edit patient form modal: first/last, phone, national ID, birth date (dd/mm/yyyy), allergies,
 /// and the home-address fields (country + governorate/city + area) via the shared <see cref="GeoRefData"/>.
 /// </summary>
-public partial class PatientEditViewModel(PatientsViewModel host) : ObservableObject
+public partial class PatientEditViewModel(PatientsViewModel? host) : ObservableObject
 {
     /// <summary>
     /// Picks the new or edit title, then always appends TermSuffix.

@@ -67,7 +67,7 @@ public sealed class AuditNotificationsScreenTests : IDisposable
     }
 
     [Fact]
-    public async Task Due_recall_and_low_stock_show_and_a_recall_opens_its_patient()
+    public async Task Due_recall_and_low_stock_show_and_a_recall_opens_its_patient_whose_prescription_and_visit_open()
     {
         var patientId = await Get<IPatientRepository>().CreateAsync(new CreatePatientInput("Arta", "Krasniqi", "044 111", null, null, null));
         var rule = await Get<IRecallRuleService>().AddAsync("Kontroll", 6);
@@ -76,6 +76,8 @@ public sealed class AuditNotificationsScreenTests : IDisposable
         db.PatientRecalls.Add(new PatientRecall { PatientId = patientId, RuleId = rule, LastVisit = today.AddMonths(-6), DueOn = today.AddDays(-3), Status = RecallStatus.Due });
         await db.SaveChangesAsync();
         await Get<IInventoryService>().CreateMaterialAsync("Kompozit A2", "K-A2", "copë", 5, 2, 10);
+        await Get<IPrescriptionService>().CreateAsync(new CreatePrescriptionInput(patientId, "Dr. Arben", today, "Pulpitis", null, null,
+            [new PrescriptionLine("Ibuprofen", "400 mg", null, null, 10, null)]));
 
         var shell = new ShellViewModel(_user, LocalizationService.Instance, null!, new LocationContext());
         var vm = App.CreateNotifications(_scope.ServiceProvider, shell);
@@ -91,7 +93,11 @@ public sealed class AuditNotificationsScreenTests : IDisposable
 
         recall.OpenCommand!.Execute(null);
         var profile = Assert.IsType<PatientProfileViewModel>(shell.ActivePage);
-        for (var i = 0; i < 200 && !profile.HasData; i++) await Task.Delay(20);
+        await PatientProfileScreenTests.Until(() => profile.HasData && profile.HasPrescriptions);
+        profile.Prescriptions[0].ViewCommand.Execute(null);
+        Assert.IsType<PrescriptionViewModel>(shell.ActivePage);
+        profile.StartVisitCommand.Execute(null);
+        Assert.IsType<VisitViewModel>(shell.ActivePage);
         profile.OnBack!();
         Assert.Same(vm, shell.ActivePage);
     }

@@ -130,7 +130,7 @@ public sealed class PatientsScreenTests : IDisposable
         Assert.NotNull(saved.BillToCompanyId);
 
         // Editing loads the record back; the patient is not offered as their own guardian.
-        var edit = App.CreatePatientEdit(_scope.ServiceProvider, list, id, page => _shown = page);
+        var edit = App.CreatePatientEdit(_scope.ServiceProvider, list, id, () => _shown = list);
         await edit.Ready;
         Assert.Equal(("Lira", "05/03/2015", "Drita Hoxha", "Hoxha", "Telkos", "10000"),
             (edit.FirstName, edit.BirthDate, edit.SelectedGuardianName, edit.SelectedHousehold!.Name, edit.SelectedCompanyName, edit.AddrPostal));
