@@ -12,7 +12,7 @@ namespace PelviTro.Desktop.ViewModels;
 /// Add / edit patient form modal: first/last, phone, national ID, birth date (dd/mm/yyyy), allergies,
 /// and the home-address fields (country + governorate/city + area) via the shared <see cref="GeoRefData"/>.
 /// </summary>
-public partial class PatientEditViewModel(PatientsViewModel host) : ObservableObject
+public partial class PatientEditViewModel(PatientsViewModel? host) : ObservableObject
 {
     /// <summary>
     /// Picks the new or edit title, then always appends TermSuffix.
@@ -184,10 +184,12 @@ public partial class PatientEditViewModel(PatientsViewModel host) : ObservableOb
     public bool AddrCityIsCombo => AddrIsLebanon;
     public string AddrHouseLabel => UiStrings.HouseLabel;
     public string AddressStreetLabel => UiStrings.StreetLabel;
+    public string AddrPostalLabel => UiStrings.PostalLabel;
 
     [ObservableProperty] private string? addrHouse;
     [ObservableProperty] private string? addrStreet;
     [ObservableProperty] private string? addrAreaCity;
+    [ObservableProperty] private string? addrPostal;
     [ObservableProperty] private int addrGovIndex;
 
     /// <summary>Draft staging for the Region combo (bound to SelectedItem).</summary>
