@@ -132,7 +132,7 @@ public partial class CommsViewModel : ViewModelBase
         Error = null;
         if (key != RecallAudience)
         {
-            Message = _loc["Comms.segmentSoon"];
+            (Message, Error) = (null, _loc["Comms.segmentSoon"]);
             return;
         }
         try

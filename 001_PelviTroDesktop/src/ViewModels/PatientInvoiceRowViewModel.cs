@@ -28,8 +28,10 @@ public sealed partial class PatientInvoiceRowViewModel : ObservableObject
     {
         _line = line; _receipt = receipt; _loc = loc; _pay = pay; _void = voidInvoice; _credit = credit; _refund = refund;
         ShowAmounts = canSeeFinancial;
-        CanPay = canPay && pay is not null && Outstanding > 0m;
-        CanVoid = canVoid && voidInvoice is not null;
+        // A voided invoice takes no payment and is not voided again.
+        var voided = line.Status == nameof(InvoiceStatus.Voided);
+        CanPay = canPay && pay is not null && Outstanding > 0m && !voided;
+        CanVoid = canVoid && voidInvoice is not null && !voided;
         CanCorrect = canCorrect && credit is not null && refund is not null;
         _payAmount = Outstanding.ToString("0.00", CultureInfo.InvariantCulture);
     }

@@ -427,14 +427,16 @@ public partial class SettingsViewModel
 
     private async Task LoadUsersAsync()
     {
-        var selected = SelectedUser?.User.Id;
+        var (selected, role) = (SelectedUser?.User.Id, SelectedRole?.Key);
         _customRoleItems = await _customRoles.ListAsync();
         Reset(CustomRoles, _customRoleItems);
         Reset(RoleOptions, SystemRoles.Select(k => new RoleOption(k, _loc))
             .Concat(_customRoleItems.Select(r => new RoleOption(r.RoleKey, _loc, r.Name))));
         Reset(CloneOptions, RoleOptions.Prepend(new RoleOption("", _loc, _loc["Settings.roles.blank"])));
-        Reset(Users, (await _users.ListAsync()).Select(u => new UserRowViewModel(u, RoleOptions.FirstOrDefault(r => r.Key == u.RoleKey)?.Label ?? u.RoleKey)));
+        Reset(Users, (await _users.ListAsync()).Select(u => new UserRowViewModel(u,
+            RoleOptions.FirstOrDefault(r => r.Key == u.RoleKey)?.Label ?? _loc[$"Role.{u.RoleKey}"])));
         SelectedUser = Users.FirstOrDefault(u => u.User.Id == selected);
+        SelectedRole = RoleOptions.FirstOrDefault(r => r.Key == role);
     }
 
     [RelayCommand]

@@ -140,6 +140,20 @@ public sealed class PatientProfileScreenTests : IDisposable
     }
 
     [Fact]
+    public async Task An_invoice_voided_from_the_profile_offers_neither_pay_nor_void()
+    {
+        var invoice = Db.Invoices.AsEnumerable().First(i => i.Status == PelviTro.Domain.Billing.InvoiceStatus.Issued);
+        var vm = Open(invoice.PatientId);
+        await Until(() => vm.HasInvoices);
+
+        var row = vm.Invoices.Single(i => i.Id == invoice.Id);
+        row.Reason = "Gabim";
+        await row.VoidCommand.ExecuteAsync(null);
+        var voided = vm.Invoices.Single(i => i.Id == invoice.Id);
+        Assert.Equal(("Voided", false, false), (voided.Status, voided.CanPay, voided.CanVoid));
+    }
+
+    [Fact]
     public async Task A_card_refund_from_a_paid_invoice_is_stored_as_card()
     {
         var invoice = Db.Invoices.AsEnumerable().First(i => i.Status == PelviTro.Domain.Billing.InvoiceStatus.FullyPaid);

@@ -118,7 +118,7 @@ public sealed class RecallsCommsScreenTests : IDisposable
         Assert.Equal($"{vm.Recalls.Rows.Count} {Loc["Comms.patients"]}", vm.Audiences[0].SizeDisplay);
 
         await vm.CreateCampaignCommand.ExecuteAsync("birthday");
-        Assert.Equal(Loc["Comms.segmentSoon"], vm.Message);
+        Assert.Equal(Loc["Comms.segmentSoon"], vm.Error);
         await vm.CreateCampaignCommand.ExecuteAsync("recalls");
         Assert.Equal(string.Format(Loc["Comms.queued"], 1), vm.Message);
         // The Recalls tab's Generate due reloads the audiences.

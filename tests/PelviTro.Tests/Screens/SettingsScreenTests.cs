@@ -118,6 +118,7 @@ public sealed class SettingsScreenTests : IDisposable
         vm.SelectedRole = vm.RoleOptions.Single(r => r.Key == "dentist");
         await vm.ChangeRoleCommand.ExecuteAsync(null);
         Assert.Equal(("dentist", Loc["Role.dentist"]), vm.Users.Where(u => u.User.Username == "jeta").Select(u => (u.User.RoleKey, u.Role)).Single());
+        Assert.Contains(vm.SelectedRole, vm.RoleOptions);
         await vm.ToggleUserActiveCommand.ExecuteAsync(vm.Users.Single(u => u.User.Username == "jeta"));
         Assert.False(vm.Users.Single(u => u.User.Username == "jeta").User.IsActive);
     }
