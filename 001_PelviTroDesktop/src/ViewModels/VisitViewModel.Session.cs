@@ -20,7 +20,7 @@ public partial class VisitViewModel
     private static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
 
     // ── Permissions, modes and readouts ───────────────────────────────
-    /// <summary>visit.write: the chart, cart and perio chart can be edited.</summary>
+    /// <summary>visit.write, and a licence that isn't expired: the chart, cart and perio chart can be edited.</summary>
     public bool CanBill { get; }
     public bool IsTouchMode => _density?.IsTouch ?? false;
     /// <summary>A perio cell tap toggles bleeding instead of stepping the depth.</summary>
@@ -528,7 +528,7 @@ public partial class VisitViewModel
     [RelayCommand]
     private void FlipPlan()
     {
-        if (SheetTooth?.State is not { Planned.Count: > 0 } state) return;
+        if (!CanEditCart || SheetTooth?.State is not { Planned.Count: > 0 } state) return;
         _autoBillDrawerEntry = null;
         var planned = state.Planned[^1];
         OpenPlanFlip(SheetTooth, planned, MatchService(planned.Condition));
@@ -604,7 +604,7 @@ public partial class VisitViewModel
     [RelayCommand]
     private async Task SaveVisitAsync()
     {
-        if (!IsPatientPicked || IsCompleted) return;
+        if (!IsPatientPicked || !CanEditCart) return;
         try
         {
             await PersistAsync();

@@ -302,15 +302,16 @@ public partial class VisitViewModel : ViewModelBase
         _fileOpen = fileOpen;
 
         // Permissions are read once here. A policy change made after construction is not seen
-        // until a new view model is built.
-        CanBill = policy.Can(subject, "visit.write", scope);
-        _canCompletePerm = policy.Can(subject, "visit.complete", scope);
-        _canIssuePerm = policy.Can(subject, "invoice.issue", scope);
-        _canTakePaymentPerm = policy.Can(subject, "payment.take", scope);
-        _canLabWritePerm = policy.Can(subject, "lab.write", scope);
+        // until a new view model is built. Under an expired licence the visit only reads.
+        bool Can(string permission) => license?.BlocksWrites != true && policy.Can(subject, permission, scope);
+        CanBill = Can("visit.write");
+        _canCompletePerm = Can("visit.complete");
+        _canIssuePerm = Can("invoice.issue");
+        _canTakePaymentPerm = Can("payment.take");
+        _canLabWritePerm = Can("lab.write");
         // Reopening a completed visit is gated by the invoice-void permission, not by a visit
         // permission.
-        _canReopenPerm = policy.Can(subject, "invoice.void", scope);
+        _canReopenPerm = Can("invoice.void");
 
         _chartEntries = new List<ToothChartEntry>();
         // The sequence starts at the entry count, which is 0 because the list was just created.

@@ -4,6 +4,7 @@ using Microsoft.Extensions.DependencyInjection;
 using PelviTro.Application;
 using PelviTro.Application.Abstractions;
 using PelviTro.Desktop;
+using PelviTro.Desktop.Composition;
 using PelviTro.Desktop.ViewModels;
 using PelviTro.Domain.Billing;
 using PelviTro.Domain.Charting;
@@ -47,6 +48,8 @@ public class VisitScreenTests
         }
 
         public PelviTroDbContext Db() => _sp.CreateScope().ServiceProvider.GetRequiredService<PelviTroDbContext>();
+
+        public LicenseStateHolder Licence => _sp.GetRequiredService<LicenseStateHolder>();
 
         public void Dispose()
         {
@@ -94,6 +97,25 @@ public class VisitScreenTests
         using var db = clinic.Db();
         var invoice = await db.Invoices.Include(i => i.Lines).SingleAsync(i => i.Number == vm.InvoiceNumber);
         Assert.Equal((2, expected.Grand), (Assert.Single(invoice.Lines).Quantity, invoice.Grand));
+    }
+
+    [Fact]
+    public async Task Under_an_expired_licence_the_visit_shows_its_cart_and_offers_no_save_and_invoice()
+    {
+        using var clinic = new Clinic();
+        var saved = await clinic.Visit();
+        saved.SelectedService = saved.Services.First(s => !s.ToothScoped);
+        saved.AddProcedureCommand.Execute(null);
+        await saved.SaveVisitCommand.ExecuteAsync(null);
+        int Invoices() { using var db = clinic.Db(); return db.Invoices.Count(); }
+        var before = Invoices();
+
+        clinic.Licence.Set(new LicenseSnapshot(LicenseStatus.Expired, null, null, null));
+        var vm = await clinic.Visit();
+        Assert.Single(vm.Cart);
+        Assert.False(vm.CanEditCart);
+        await vm.CompleteVisitCommand.ExecuteAsync(null);
+        Assert.Equal((false, before), (vm.IsCompleted, Invoices()));
     }
 
     [Fact]
