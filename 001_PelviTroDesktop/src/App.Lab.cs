@@ -1,8 +1,8 @@
 using Microsoft.Extensions.DependencyInjection;
 using PelviTro.Application.Abstractions;
-using PelviTro.Desktop.Composition;
 using PelviTro.Desktop.Localization;
 using PelviTro.Desktop.ViewModels;
+using PelviTro.Shared.Contracts;
 
 namespace PelviTro.Desktop;
 
@@ -13,11 +13,11 @@ public partial class App
     /// cancel returns to the reloaded list; a scan opens in the file viewer, whose close returns to the list.
     /// </summary>
     /// <param name="show">Puts a sub-screen into the shell's page host.</param>
-    internal static LabViewModel CreateLab(IServiceProvider services, Action<object> show)
+    internal static LabViewModel CreateLab(IServiceProvider services, AuthenticatedUser user, Action<object> show)
     {
         var loc = services.GetRequiredService<ILocalizationService>();
         var files = services.GetRequiredService<IPatientFileService>();
-        var readOnly = services.GetRequiredService<LicenseStateHolder>().BlocksWrites;
+        var readOnly = !SessionWrites(services, user)("lab.write");
         var list = new LabViewModel(services.GetRequiredService<ILabQueries>(), services.GetRequiredService<ILabService>(),
             files, services.GetRequiredService<IFileOpenService>(), loc, readOnly);
         list.OnNewCase = () => show(CreateLabCaseForm(services, () =>

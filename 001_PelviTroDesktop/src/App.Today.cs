@@ -22,7 +22,7 @@ public partial class App
             services.GetRequiredService<ICalendarQueries>(), waitlist,
             services.GetRequiredService<IScheduleBlockService>(), services.GetRequiredService<IAppointmentRepository>(),
             services.GetRequiredService<ILocalizationService>(), services.GetRequiredService<LocationContext>(),
-            services.GetRequiredService<TimeProvider>(), services.GetRequiredService<LicenseStateHolder>().BlocksWrites);
+            services.GetRequiredService<TimeProvider>(), !SessionWrites(services, user)("schedule.write"));
         void Back()
         {
             show(board);

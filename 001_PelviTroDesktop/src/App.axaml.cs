@@ -109,8 +109,10 @@ public partial class App : Avalonia.Application
     {
         services.GetRequiredService<LocationContext>().SetCurrent(await services.GetRequiredService<IUserQueries>().HomeLocationAsync(user.UserId));
         var custom = (await services.GetRequiredService<ICustomRoleService>().ListAsync()).FirstOrDefault(r => r.RoleKey == user.RoleKey);
+        var (policy, subject, scope) = SessionAccess(services, user);
         return new ShellViewModel(user, services.GetRequiredService<ILocalizationService>(),
-            services.GetRequiredService<IUserAccountService>(), services.GetRequiredService<LocationContext>(), screens, custom?.Name);
+            services.GetRequiredService<IUserAccountService>(), services.GetRequiredService<LocationContext>(), screens, custom?.Name,
+            permission => policy.Can(subject, permission, scope));
     }
 
     /// <summary>
@@ -130,7 +132,7 @@ public partial class App : Avalonia.Application
         "reports" => CreateReports(),
         "inventory" => OpenInventory(),
         "today" => Loaded(CreateToday(Services, _user!, ShowPage), vm => _ = vm.LoadAsync()),
-        "lab" => CreateLab(Services, ShowPage),
+        "lab" => CreateLab(Services, _user!, ShowPage),
         "cashbox" => CashboxScreen(),
         "expenses" => ExpensesScreen(),
         "settings" => OpenSettings(),
@@ -192,35 +194,45 @@ public partial class App : Avalonia.Application
     private SettingsViewModel OpenSettings()
     {
         // No shell part follows module switches, so nothing needs telling.
-        var vm = CreateSettings(Services, () => { });
+        var vm = CreateSettings(Services, () => { }, _user!);
         vm.LoadCommand.Execute(null);
         return vm;
     }
 
     /// <summary>
     /// The settings screen on <paramref name="services"/>. Keygen activation uses a registered
-    /// <see cref="KeygenLicenseCoordinator"/>; without one (no verify key) it refuses.
+    /// <see cref="KeygenLicenseCoordinator"/>; without one (no verify key) it refuses. Team &amp; Access
+    /// follows <paramref name="user"/>'s permissions.
     /// </summary>
-    internal static SettingsViewModel CreateSettings(IServiceProvider services, Action onModulesChanged) => new(
-        services.GetRequiredService<IClinicSettingsService>(), services.GetRequiredService<IInvoiceTemplateService>(),
-        services.GetRequiredService<IUserQueries>(), services.GetRequiredService<IUserManagementService>(),
-        services.GetRequiredService<ICustomRoleService>(), services.GetRequiredService<IServiceCatalogQueries>(),
-        services.GetRequiredService<IServiceCatalogService>(), services.GetRequiredService<IBillToCompanyService>(),
-        services.GetRequiredService<IModuleSettingsService>(),
-        onModulesChanged, services.GetRequiredService<ILocalizationService>(), services.GetRequiredService<IBackupService>(),
-        services.GetRequiredService<IGdprService>(), services.GetRequiredService<ILocationService>(),
-        services.GetRequiredService<INoteTemplateService>(), services.GetRequiredService<IRecallRuleService>(),
-        services.GetRequiredService<IClinicStateStore>(), services.GetRequiredService<ISyncPusher>(),
-        services.GetService<IUpdateService>(), services.GetRequiredService<IPatientRepository>(),
-        services.GetRequiredService<IFileSaveService>(), services.GetRequiredService<IFileOpenService>(),
-        services.GetRequiredService<ILicenseService>(), services.GetRequiredService<ILicenseState>(),
-        services.GetRequiredService<LicenseStateHolder>(),
-        services.GetService<KeygenLicenseCoordinator>() ?? new KeygenLicenseCoordinator(
-            services.GetRequiredService<ISecretStore>(), null, 0, services.GetRequiredService<TimeProvider>()),
-        services.GetRequiredService<DensityContext>(), new SmtpMessageSender(services.GetRequiredService<ICommsProviderConfig>(),
-            services.GetRequiredService<ISmtpTransport>()),
-        services.GetRequiredService<ClinicContext>().CurrentClinicId ?? Guid.Empty,
-        services.GetRequiredService<CurrentUser>().UserId ?? Guid.Empty) { Sync = services.GetRequiredService<ClinicSync>() };
+    internal static SettingsViewModel CreateSettings(IServiceProvider services, Action onModulesChanged, AuthenticatedUser user)
+    {
+        var (policy, subject, scope) = SessionAccess(services, user);
+        return new(
+            services.GetRequiredService<IClinicSettingsService>(), services.GetRequiredService<IInvoiceTemplateService>(),
+            services.GetRequiredService<IUserQueries>(), services.GetRequiredService<IUserManagementService>(),
+            services.GetRequiredService<ICustomRoleService>(), services.GetRequiredService<IServiceCatalogQueries>(),
+            services.GetRequiredService<IServiceCatalogService>(), services.GetRequiredService<IBillToCompanyService>(),
+            services.GetRequiredService<IModuleSettingsService>(),
+            onModulesChanged, services.GetRequiredService<ILocalizationService>(), services.GetRequiredService<IBackupService>(),
+            services.GetRequiredService<IGdprService>(), services.GetRequiredService<ILocationService>(),
+            services.GetRequiredService<INoteTemplateService>(), services.GetRequiredService<IRecallRuleService>(),
+            services.GetRequiredService<IClinicStateStore>(), services.GetRequiredService<ISyncPusher>(),
+            services.GetService<IUpdateService>(), services.GetRequiredService<IPatientRepository>(),
+            services.GetRequiredService<IFileSaveService>(), services.GetRequiredService<IFileOpenService>(),
+            services.GetRequiredService<ILicenseService>(), services.GetRequiredService<ILicenseState>(),
+            services.GetRequiredService<LicenseStateHolder>(),
+            services.GetService<KeygenLicenseCoordinator>() ?? new KeygenLicenseCoordinator(
+                services.GetRequiredService<ISecretStore>(), null, 0, services.GetRequiredService<TimeProvider>()),
+            services.GetRequiredService<DensityContext>(), new SmtpMessageSender(services.GetRequiredService<ICommsProviderConfig>(),
+                services.GetRequiredService<ISmtpTransport>()),
+            services.GetRequiredService<ClinicContext>().CurrentClinicId ?? Guid.Empty,
+            services.GetRequiredService<CurrentUser>().UserId ?? Guid.Empty)
+        {
+            Sync = services.GetRequiredService<ClinicSync>(),
+            CanManageUsers = policy.Can(subject, "settings.users", scope),
+            CanManageRoles = policy.Can(subject, "settings.roles.manage", scope),
+        };
+    }
 
     /// <summary>
     /// The patient profile, from the session's services; <see cref="OpenPatient"/> wires its callbacks.
@@ -254,13 +266,15 @@ public partial class App : Avalonia.Application
         return vm;
     }
 
-    /// <summary>The till of the session's location, loaded.</summary>
+    /// <summary>The till of the session's location, loaded; its actions follow the session's writes.</summary>
     private CashboxViewModel CashboxScreen()
     {
+        var writes = SessionWrites(Services, _user!);
         var vm = new CashboxViewModel(Services.GetRequiredService<ICashboxService>(),
             Services.GetRequiredService<ICashboxQueries>(), Services.GetRequiredService<IClinicSettingsService>(),
             Services.GetRequiredService<IFileSaveService>(), Services.GetRequiredService<ILocalizationService>(),
-            Services.GetRequiredService<TimeProvider>(), Services.GetRequiredService<LocationContext>().CurrentLocationId);
+            Services.GetRequiredService<TimeProvider>(), Services.GetRequiredService<LocationContext>().CurrentLocationId,
+            writes("cashbox.movement"), writes("cashbox.zclose"));
         _ = vm.LoadAsync();
         return vm;
     }
@@ -277,11 +291,12 @@ public partial class App : Avalonia.Application
     /// <summary>The Inventory tab on the session's services; it loads as it opens.</summary>
     private InventoryViewModel OpenInventory()
     {
+        var (policy, subject, scope) = SessionAccess(Services, _user!);
         var vm = new InventoryViewModel(Services.GetRequiredService<IInventoryService>(),
             Services.GetRequiredService<IInventoryQueries>(), Services.GetRequiredService<IBillOfMaterialsService>(),
             Services.GetRequiredService<IServiceCatalogQueries>(), Services.GetRequiredService<ILocalizationService>(),
             Services.GetRequiredService<LocationContext>(), Services.GetService<IFileOpenService>(),
-            Services.GetRequiredService<TimeProvider>());
+            Services.GetRequiredService<TimeProvider>(), policy.Can(subject, "inventory.write", scope));
         _ = vm.LoadAsync();
         return vm;
     }
@@ -319,6 +334,14 @@ public partial class App : Avalonia.Application
             role => CustomRole.IsCustomKey(role) ? custom.PermissionsFor(role) : Permissions.All.ToHashSet(),
             services.GetRequiredService<TimeProvider>());
         return (policy, new AccessSubject([], [new RoleAssignment(user.RoleKey, scope)]), scope);
+    }
+
+    /// <summary>Whether the signed-in user may write under a permission: never under an expired licence.</summary>
+    internal static Func<string, bool> SessionWrites(IServiceProvider services, AuthenticatedUser user)
+    {
+        var (policy, subject, scope) = SessionAccess(services, user);
+        var blocked = services.GetRequiredService<LicenseStateHolder>().BlocksWrites;
+        return permission => !blocked && policy.Can(subject, permission, scope);
     }
 
     /// <summary>The patients list; a new patient opens the form, a row opens the profile.</summary>

@@ -17,7 +17,8 @@ public sealed record CashMovementRowViewModel(string TimeDisplay, string TypeDis
 
 /// <summary>
 /// The till (CashboxView): open a session with its float, cash in / out, X-read as PDF, Z-close
-/// against the counted total.
+/// against the counted total. Opening and cash in / out are offered with <c>canMove</c>, Z-close with
+/// <c>canZClose</c>; the X-read and the lists always.
 /// </summary>
 public partial class CashboxViewModel : ViewModelBase
 {
@@ -31,7 +32,8 @@ public partial class CashboxViewModel : ViewModelBase
     private CashboxSummary? _summary;
 
     public CashboxViewModel(ICashboxService cashbox, ICashboxQueries queries, IClinicSettingsService settings,
-        IFileSaveService files, ILocalizationService loc, TimeProvider clock, Guid? locationId = null)
+        IFileSaveService files, ILocalizationService loc, TimeProvider clock, Guid? locationId = null,
+        bool canMove = true, bool canZClose = true)
     {
         _cashbox = cashbox;
         _queries = queries;
@@ -40,7 +42,12 @@ public partial class CashboxViewModel : ViewModelBase
         _loc = loc;
         _clock = clock;
         _locationId = locationId;
+        CanMove = canMove;
+        CanZClose = canZClose;
     }
+
+    public bool CanMove { get; }
+    public bool CanZClose { get; }
 
     public ObservableCollection<CashMovementRowViewModel> Movements { get; } = new();
 
@@ -81,17 +88,17 @@ public partial class CashboxViewModel : ViewModelBase
         }
     }
 
-    [RelayCommand]
+    [RelayCommand(CanExecute = nameof(CanMove))]
     private Task OpenTillAsync() => RunAsync(async () =>
     {
         await _cashbox.OpenAsync(Parse(OpeningFloatText) ?? 0m, _locationId);
         OpeningFloatText = string.Empty;
     });
 
-    [RelayCommand]
+    [RelayCommand(CanExecute = nameof(CanMove))]
     private Task CashInAsync() => MoveAsync(CashMovementKind.In);
 
-    [RelayCommand]
+    [RelayCommand(CanExecute = nameof(CanMove))]
     private Task CashOutAsync() => MoveAsync(CashMovementKind.Out);
 
     private Task MoveAsync(CashMovementKind kind) => RunAsync(async () =>
@@ -125,7 +132,7 @@ public partial class CashboxViewModel : ViewModelBase
     });
 
     /// <summary>Closes the open session against the counted total; shows the Z-number and variance.</summary>
-    [RelayCommand]
+    [RelayCommand(CanExecute = nameof(CanZClose))]
     private Task ZCloseAsync() => RunAsync(async () =>
     {
         if (Parse(CountedText) is not { } counted)

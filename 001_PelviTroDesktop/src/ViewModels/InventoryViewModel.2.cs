@@ -342,8 +342,8 @@ public partial class InventoryViewModel : ViewModelBase
                         row.IsLowStock,
                         row.QtyOnHand <= 0,
                         row.QtyOnHand <= 0 ? "Out" : row.IsLowStock ? "Low" : "Healthy",
-                        true,
-                        true,
+                        _canWrite,
+                        _canWrite,
                         false);
                     // Each iteration declares a fresh material, so each handler acts on its own
                     // row. Sender and argument are ignored.
@@ -431,14 +431,17 @@ public partial class InventoryViewModel
     private readonly LocationContext? _locations;
     private readonly IFileOpenService? _fileOpen;
     private readonly TimeProvider _clock = TimeProvider.System;
+    /// <summary>inventory.write: each material row offers Receive and Adjust.</summary>
+    private readonly bool _canWrite;
     private Dictionary<Guid, decimal> _costs = new();
 
     /// <summary>Creates the Inventory view model on the session's services.</summary>
     public InventoryViewModel(IInventoryService inventory, IInventoryQueries queries, IBillOfMaterialsService bom,
         IServiceCatalogQueries catalog, ILocalizationService loc, LocationContext? locations = null,
-        IFileOpenService? fileOpen = null, TimeProvider? clock = null)
+        IFileOpenService? fileOpen = null, TimeProvider? clock = null, bool canWrite = true)
         : this()
     {
+        _canWrite = canWrite;
         _inventory = inventory;
         _queries = queries;
         _bom = bom;

@@ -425,6 +425,12 @@ public partial class SettingsViewModel
 
     private static readonly string[] SystemRoles = ["owner", "admin", "dentist", "nurse", "reception", "accountant", "labtech"];
 
+    /// <summary>settings.users: adding users and changing their role, branch, password and active switch are offered.</summary>
+    public bool CanManageUsers { get; init; }
+
+    /// <summary>settings.roles.manage: the role editor's save, clone and delete are offered.</summary>
+    public bool CanManageRoles { get; init; }
+
     private async Task LoadUsersAsync()
     {
         var (selected, role) = (SelectedUser?.User.Id, SelectedRole?.Key);
@@ -439,7 +445,7 @@ public partial class SettingsViewModel
         SelectedRole = RoleOptions.FirstOrDefault(r => r.Key == role);
     }
 
-    [RelayCommand]
+    [RelayCommand(CanExecute = nameof(CanManageUsers))]
     private async Task AddUserAsync()
     {
         if (string.IsNullOrWhiteSpace(NewUserName) || string.IsNullOrWhiteSpace(NewUserUsername) || SelectedRole is null)
@@ -467,7 +473,7 @@ public partial class SettingsViewModel
         SelectedUserBranch = BranchOptions.FirstOrDefault(b => b.Id == value?.User.HomeLocationId);
 
     /// <summary>Gives the selected user the branch picked for them; their sign-in starts on it.</summary>
-    [RelayCommand]
+    [RelayCommand(CanExecute = nameof(CanManageUsers))]
     private async Task SetUserBranchAsync()
     {
         if (SelectedUser?.User is not { } user || SelectedUserBranch is null) return;
@@ -479,7 +485,7 @@ public partial class SettingsViewModel
     }
 
     /// <summary>Gives the selected user a new temporary password, shown once as for a new user.</summary>
-    [RelayCommand]
+    [RelayCommand(CanExecute = nameof(CanManageUsers))]
     private async Task ResetUserPasswordAsync()
     {
         if (SelectedUser?.User is not { } user) return;
@@ -488,7 +494,7 @@ public partial class SettingsViewModel
     }
 
     /// <summary>Gives the selected user the role picked in the role list.</summary>
-    [RelayCommand]
+    [RelayCommand(CanExecute = nameof(CanManageUsers))]
     private async Task ChangeRoleAsync()
     {
         if (SelectedUser?.User is not { } user || SelectedRole is null) { UserStatus = _loc["Settings.user.invalid"]; return; }
@@ -499,7 +505,7 @@ public partial class SettingsViewModel
         }, m => UserStatus = m, "Settings.saved");
     }
 
-    [RelayCommand]
+    [RelayCommand(CanExecute = nameof(CanManageUsers))]
     private Task ToggleUserActiveAsync(UserRowViewModel row) => TryAsync(async () =>
     {
         await _userManagement.SetActiveAsync(row.User.Id, !row.User.IsActive);
@@ -527,14 +533,14 @@ public partial class SettingsViewModel
         RoleActionStatus = string.Format(_loc["Settings.roles.basedOn"], SelectedClone.Label);
     }
 
-    private bool CanCloneFrom() => SelectedClone is not null;
+    private bool CanCloneFrom() => CanManageRoles && SelectedClone is not null;
 
     private void Tick(IReadOnlyCollection<string> keys)
     {
         foreach (var tick in PermissionGroups.SelectMany(g => g.Ticks)) tick.IsTicked = keys.Contains(tick.Key);
     }
 
-    [RelayCommand]
+    [RelayCommand(CanExecute = nameof(CanManageRoles))]
     private async Task SaveRoleAsync()
     {
         if (string.IsNullOrWhiteSpace(RoleEditorName)) { RoleActionStatus = _loc["Settings.roles.nameRequired"]; return; }
@@ -548,7 +554,7 @@ public partial class SettingsViewModel
         if (saved) ShowRoleEditor = false;
     }
 
-    [RelayCommand]
+    [RelayCommand(CanExecute = nameof(CanManageRoles))]
     private Task DeleteRoleAsync(CustomRoleItem role) => TryAsync(async () =>
     {
         if (!await _customRoles.DeleteAsync(role.RoleKey))

@@ -5,6 +5,7 @@ using CommunityToolkit.Mvvm.Input;
 using PelviTro.Application.Abstractions;
 using PelviTro.Desktop.Composition;
 using PelviTro.Desktop.Localization;
+using PelviTro.Domain.Identity;
 using PelviTro.Shared.Contracts;
 
 namespace PelviTro.Desktop.ViewModels;
@@ -34,8 +35,10 @@ public partial class ShellViewModel : ObservableObject
 
     /// <param name="screens">Builds the screen for a nav row; null opens the placeholder screen.</param>
     /// <param name="roleName">A custom role's own name, shown as is.</param>
+    /// <param name="can">Whether the session holds a permission; a row shows with any of <see cref="RowPermissions"/>.</param>
     public ShellViewModel(AuthenticatedUser user, ILocalizationService loc, IUserAccountService accounts,
-        LocationContext locations, Func<NavItemViewModel, object?>? screens = null, string? roleName = null)
+        LocationContext locations, Func<NavItemViewModel, object?>? screens = null, string? roleName = null,
+        Func<string, bool>? can = null)
     {
         _user = user;
         _roleName = roleName;
@@ -56,6 +59,12 @@ public partial class ShellViewModel : ObservableObject
             Section("Section.workspace", ("settings", Icons.Gear), ("audit", Icons.Shield)),
             Section("Section.addons", ("platform", Icons.Globe)),
         ];
+        foreach (var section in Sections)
+        {
+            foreach (var row in section.Items)
+                row.IsVisible = can is null || !RowPermissions.TryGetValue(row.Id, out var keys) || keys.Any(can);
+            section.IsVisible = section.Items.Any(r => r.IsVisible);
+        }
 
         _loc.CultureChanged += (_, _) =>
         {
@@ -69,8 +78,22 @@ public partial class ShellViewModel : ObservableObject
         };
         _locations.Changed += ReloadLocationMenu;
         ReloadLocationMenu();
-        Navigate(Sections[0].Items[0]);
+        Navigate(FirstRow);
     }
+
+    /// <summary>The permissions that show each row, any one of them; the platform row has its own sign-in.</summary>
+    private static readonly Dictionary<string, string[]> RowPermissions = new()
+    {
+        ["today"] = ["schedule.read"], ["visit"] = ["visit.read"], ["patients"] = ["patients.read"],
+        ["prescriptions"] = ["prescription.write", "visit.read"], ["lab"] = ["lab.read"], ["cashbox"] = ["cashbox.read"],
+        ["expenses"] = ["expense.read"], ["inventory"] = ["inventory.read"], ["reports"] = ["report.read"],
+        ["dashboard"] = ["report.financial"], ["recalls"] = ["patients.read"], ["comms"] = ["settings.comms"],
+        ["settings"] = [.. Permissions.All.Where(p => p.StartsWith("settings.", StringComparison.Ordinal))],
+        ["audit"] = ["audit.read"],
+    };
+
+    /// <summary>The first row the sidebar shows.</summary>
+    private NavItemViewModel FirstRow => Sections.SelectMany(s => s.Items).First(i => i.IsVisible);
 
     /// <summary>Raised by <see cref="SignOutCommand"/>; the host closes the shell and shows the login.</summary>
     public event Action? SignedOut;
@@ -178,7 +201,7 @@ public partial class ShellViewModel : ObservableObject
         CurrentPassword = NewPassword = ConfirmPassword = string.Empty;
         PasswordMessage = _loc["Acct.pwChanged"];
         MustChangePassword = false;
-        if (ActivePage is null && Sections[0].Items.Count > 0) Navigate(Sections[0].Items[0]);
+        if (ActivePage is null) Navigate(FirstRow);
     }
 
     private void RaiseAccountTexts()

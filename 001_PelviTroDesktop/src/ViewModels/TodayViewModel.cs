@@ -86,7 +86,7 @@ public partial class TodayViewModel : ViewModelBase
     /// <summary>The waitlist's Book: the host opens the booking form for the entry.</summary>
     public Action<WaitlistItem>? OnBookWaitlist { get; set; }
 
-    /// <summary>False under an expired licence: the board's and the waitlist's write actions are not offered.</summary>
+    /// <summary>False under an expired licence or without schedule.write: the board's and the waitlist's write actions are not offered.</summary>
     public bool CanWrite => !_readOnly;
 
     // ---- day board ---------------------------------------------------------
@@ -125,7 +125,7 @@ public partial class TodayViewModel : ViewModelBase
         await LoadCalendarAsync();
     }
 
-    [RelayCommand]
+    [RelayCommand(CanExecute = nameof(CanWrite))]
     private void Book() => OnBook?.Invoke();
 
     [RelayCommand(CanExecute = nameof(CanWrite))]

@@ -99,17 +99,25 @@ public class StartScreensTests
     }
 
     [Fact]
-    public async Task Shell_shows_a_custom_roles_own_name()
+    public async Task Shell_shows_a_custom_roles_own_name_and_the_rows_of_its_permissions_and_its_today_board_offers_no_check_in()
     {
         using var t = new TestDb();
         using var sp = DesktopTestServices.On(t.Path);
         using var scope = sp.CreateScope();
-        var setup = await scope.ServiceProvider.GetRequiredService<ISetupService>().CompleteAsync(new SetupRequest(Guid.Empty,
+        var services = scope.ServiceProvider;
+        var setup = await services.GetRequiredService<ISetupService>().CompleteAsync(new SetupRequest(Guid.Empty,
             "Klinika", "", "", "", "EUR", "Owner", "owner", "owner-pass-1", false));
-        var key = await scope.ServiceProvider.GetRequiredService<ICustomRoleService>().CreateAsync("Front desk", [], null!);
+        var key = await services.GetRequiredService<ICustomRoleService>()
+            .CreateAsync("Front desk", ["patients.read", "prescription.write", "schedule.read"], null!);
+        var user = User(key) with { ClinicId = setup.ClinicId };
 
-        var shell = await App.CreateShellAsync(scope.ServiceProvider, User(key) with { ClinicId = setup.ClinicId }, _ => null);
+        var shell = await App.CreateShellAsync(services, user, row => row.Id == "today" ? App.CreateToday(services, user, _ => { }) : null);
         Assert.Equal("Front desk", shell.RoleLabel);
+        Assert.Equal(["today", "patients", "prescriptions", "recalls", "platform"],
+            shell.Sections.Where(s => s.IsVisible).SelectMany(s => s.Items).Where(i => i.IsVisible).Select(i => i.Id));
+        Assert.False(shell.Sections.Single(s => s.Items.Any(i => i.Id == "cashbox")).IsVisible);
+        var board = Assert.IsType<TodayViewModel>(shell.ActivePage);
+        Assert.False(board.CheckInCommand.CanExecute(null));
     }
 
     [Fact]

@@ -12,6 +12,8 @@ namespace PelviTro.Tests.Screens;
 
 public class LabScreenTests
 {
+    private static readonly AuthenticatedUser Owner = new(Guid.NewGuid(), "owner", "Owner", "owner", Guid.NewGuid(), false);
+
     [Fact]
     public async Task A_case_made_from_the_list_is_listed_and_Advance_moves_it_from_Draft_to_Sent()
     {
@@ -21,7 +23,7 @@ public class LabScreenTests
         var loc = services.GetRequiredService<ILocalizationService>();
         object? shown = null;
 
-        var list = App.CreateLab(services, page => shown = page);
+        var list = App.CreateLab(services, Owner, page => shown = page);
         list.NewCaseCommand.Execute(null);
         var form = Assert.IsType<LabCaseFormViewModel>(shown);
         await form.InitialLoad;
@@ -52,7 +54,7 @@ public class LabScreenTests
         var lab = services.GetRequiredService<ILabService>();
         await lab.CancelAsync((await lab.CreateAsync(patient.Id, "Urë 34-36")).Id);
 
-        var list = App.CreateLab(services, _ => { });
+        var list = App.CreateLab(services, Owner, _ => { });
         await list.LoadAsync();
         var row = Assert.Single(list.Rows);
         await list.AdvanceCommand.ExecuteAsync(row);

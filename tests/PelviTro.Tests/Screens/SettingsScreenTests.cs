@@ -53,9 +53,10 @@ public sealed class SettingsScreenTests : IDisposable
 
     private ILocalizationService Loc => _sp.GetRequiredService<ILocalizationService>();
 
-    private async Task<SettingsViewModel> OpenAsync()
+    private async Task<SettingsViewModel> OpenAsync(string role = "owner")
     {
-        var vm = App.CreateSettings(_sp.CreateScope().ServiceProvider, () => _modulesChanged++);
+        var vm = App.CreateSettings(_sp.CreateScope().ServiceProvider, () => _modulesChanged++,
+            new AuthenticatedUser(Guid.NewGuid(), "owner", "Owner", role, Guid.NewGuid(), false));
         await vm.LoadAsync();
         return vm;
     }
@@ -173,6 +174,15 @@ public sealed class SettingsScreenTests : IDisposable
         Assert.True(list.CanPrescribe);
         var (policy, subject, scope) = App.SessionAccess(session.ServiceProvider, user);
         Assert.False(policy.Can(subject, "payment.take", scope));
+    }
+
+    [Fact]
+    public async Task A_custom_role_without_role_management_is_offered_users_and_no_role_save()
+    {
+        var key = await _sp.CreateScope().ServiceProvider.GetRequiredService<ICustomRoleService>().CreateAsync("Pritje", ["settings.users"], null!);
+        var vm = await OpenAsync(key);
+        vm.OpenRoleEditorCommand.Execute(null);
+        Assert.Equal((true, false), (vm.AddUserCommand.CanExecute(null), vm.SaveRoleCommand.CanExecute(null)));
     }
 
     private static IEnumerable<PermissionTickViewModel> Ticks(SettingsViewModel vm) => vm.PermissionGroups.SelectMany(g => g.Ticks);

@@ -111,7 +111,7 @@ public class TodayScreenTests
 
         Assert.All(new ICommand[] { board.CheckInCommand, board.StartVisitCommand, board.MarkDoneCommand, board.MarkNoShowCommand,
             board.CancelAppointmentCommand, board.RescheduleCommand }, c => Assert.False(c.CanExecute(row)));
-        Assert.All(new ICommand[] { board.OpenBlockFormCommand, board.SeatCommand, board.BookWaitlistCommand },
+        Assert.All(new ICommand[] { board.BookCommand, board.OpenBlockFormCommand, board.SeatCommand, board.BookWaitlistCommand },
             c => Assert.False(c.CanExecute(null)));
         Assert.True(board.OpenPatientCommand.CanExecute(row));
         await board.LoadAsync();
