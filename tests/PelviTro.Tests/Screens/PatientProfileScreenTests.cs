@@ -142,7 +142,9 @@ public sealed class PatientProfileScreenTests : IDisposable
     [Fact]
     public async Task An_invoice_voided_from_the_profile_offers_neither_pay_nor_void()
     {
-        var invoice = Db.Invoices.AsEnumerable().First(i => i.Status == PelviTro.Domain.Billing.InvoiceStatus.Issued);
+        // An invoice with a payment can't be voided; one without can.
+        var invoice = Db.Invoices.Where(i => !Db.Payments.Any(p => p.InvoiceId == i.Id)).AsEnumerable()
+            .First(i => i.Status == PelviTro.Domain.Billing.InvoiceStatus.Issued);
         var vm = Open(invoice.PatientId);
         await Until(() => vm.HasInvoices);
 
