@@ -109,10 +109,9 @@ public partial class App : Avalonia.Application
     {
         services.GetRequiredService<LocationContext>().SetCurrent(await services.GetRequiredService<IUserQueries>().HomeLocationAsync(user.UserId));
         var custom = (await services.GetRequiredService<ICustomRoleService>().ListAsync()).FirstOrDefault(r => r.RoleKey == user.RoleKey);
-        var (policy, subject, scope) = SessionAccess(services, user);
         return new ShellViewModel(user, services.GetRequiredService<ILocalizationService>(),
             services.GetRequiredService<IUserAccountService>(), services.GetRequiredService<LocationContext>(), screens, custom?.Name,
-            permission => policy.Can(subject, permission, scope));
+            SessionCan(services, user));
     }
 
     /// <summary>
@@ -206,7 +205,7 @@ public partial class App : Avalonia.Application
     /// </summary>
     internal static SettingsViewModel CreateSettings(IServiceProvider services, Action onModulesChanged, AuthenticatedUser user)
     {
-        var (policy, subject, scope) = SessionAccess(services, user);
+        var can = SessionCan(services, user);
         return new(
             services.GetRequiredService<IClinicSettingsService>(), services.GetRequiredService<IInvoiceTemplateService>(),
             services.GetRequiredService<IUserQueries>(), services.GetRequiredService<IUserManagementService>(),
@@ -229,8 +228,8 @@ public partial class App : Avalonia.Application
             services.GetRequiredService<CurrentUser>().UserId ?? Guid.Empty)
         {
             Sync = services.GetRequiredService<ClinicSync>(),
-            CanManageUsers = policy.Can(subject, "settings.users", scope),
-            CanManageRoles = policy.Can(subject, "settings.roles.manage", scope),
+            CanManageUsers = can("settings.users"),
+            CanManageRoles = can("settings.roles.manage"),
         };
     }
 
@@ -291,12 +290,11 @@ public partial class App : Avalonia.Application
     /// <summary>The Inventory tab on the session's services; it loads as it opens.</summary>
     private InventoryViewModel OpenInventory()
     {
-        var (policy, subject, scope) = SessionAccess(Services, _user!);
         var vm = new InventoryViewModel(Services.GetRequiredService<IInventoryService>(),
             Services.GetRequiredService<IInventoryQueries>(), Services.GetRequiredService<IBillOfMaterialsService>(),
             Services.GetRequiredService<IServiceCatalogQueries>(), Services.GetRequiredService<ILocalizationService>(),
             Services.GetRequiredService<LocationContext>(), Services.GetService<IFileOpenService>(),
-            Services.GetRequiredService<TimeProvider>(), policy.Can(subject, "inventory.write", scope));
+            Services.GetRequiredService<TimeProvider>(), SessionCan(Services, _user!)("inventory.write"));
         _ = vm.LoadAsync();
         return vm;
     }
@@ -336,12 +334,19 @@ public partial class App : Avalonia.Application
         return (policy, new AccessSubject([], [new RoleAssignment(user.RoleKey, scope)]), scope);
     }
 
+    /// <summary>Whether the signed-in user holds a permission, through <see cref="SessionAccess"/>.</summary>
+    internal static Func<string, bool> SessionCan(IServiceProvider services, AuthenticatedUser user)
+    {
+        var (policy, subject, scope) = SessionAccess(services, user);
+        return permission => policy.Can(subject, permission, scope);
+    }
+
     /// <summary>Whether the signed-in user may write under a permission: never under an expired licence.</summary>
     internal static Func<string, bool> SessionWrites(IServiceProvider services, AuthenticatedUser user)
     {
-        var (policy, subject, scope) = SessionAccess(services, user);
+        var can = SessionCan(services, user);
         var blocked = services.GetRequiredService<LicenseStateHolder>().BlocksWrites;
-        return permission => !blocked && policy.Can(subject, permission, scope);
+        return permission => !blocked && can(permission);
     }
 
     /// <summary>The patients list; a new patient opens the form, a row opens the profile.</summary>
