@@ -22,7 +22,10 @@ public partial class App
             services.GetRequiredService<ICalendarQueries>(), waitlist,
             services.GetRequiredService<IScheduleBlockService>(), services.GetRequiredService<IAppointmentRepository>(),
             services.GetRequiredService<ILocalizationService>(), services.GetRequiredService<LocationContext>(),
-            services.GetRequiredService<TimeProvider>(), !SessionWrites(services, user)("schedule.write"));
+            services.GetRequiredService<TimeProvider>(), !SessionWrites(services, user)("schedule.write"))
+        {
+            CanOpenVisit = SessionCan(services, user)("visit.read"),
+        };
         void Back()
         {
             show(board);

@@ -238,7 +238,7 @@ public partial class App : Avalonia.Application
     /// </summary>
     internal static PatientProfileViewModel CreatePatientProfile(IServiceProvider services, AuthenticatedUser user, Guid patientId)
     {
-        var (policy, subject, scope) = SessionAccess(services, user);
+        var writes = SessionWrites(services, user);
         var vm = new PatientProfileViewModel(
             services.GetRequiredService<IPatientProfileQueries>(),
             services.GetRequiredService<IInvoiceQueries>(),
@@ -253,9 +253,9 @@ public partial class App : Avalonia.Application
             patients: services.GetService<IPatientRepository>(),
             chart: services.GetService<IChartRepository>(),
             payments: services.GetService<IPaymentService>(),
-            canTakePayment: policy.Can(subject, "payment.take", scope),
+            canTakePayment: writes("payment.take"),
             invoices: services.GetService<IInvoiceService>(),
-            canVoidInvoice: policy.Can(subject, "invoice.void", scope),
+            canVoidInvoice: writes("invoice.void"),
             invoiceTemplate: services.GetService<IInvoiceTemplateService>(),
             creditNotes: services.GetService<ICreditNoteService>(),
             creditNoteQueries: services.GetService<ICreditNoteQueries>(),

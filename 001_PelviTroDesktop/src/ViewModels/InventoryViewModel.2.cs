@@ -433,6 +433,8 @@ public partial class InventoryViewModel
     private readonly TimeProvider _clock = TimeProvider.System;
     /// <summary>inventory.write: each material row offers Receive and Adjust.</summary>
     private readonly bool _canWrite;
+    /// <summary>inventory.write: the header's stock actions and the bill of materials' Add line and Save are offered.</summary>
+    public bool CanWrite => _canWrite;
     private Dictionary<Guid, decimal> _costs = new();
 
     /// <summary>Creates the Inventory view model on the session's services.</summary>

@@ -469,8 +469,11 @@ public partial class SettingsViewModel
     [RelayCommand]
     private void DismissTempPassword() => NewUserTempPassword = "";
 
-    partial void OnSelectedUserChanged(UserRowViewModel? value) =>
+    partial void OnSelectedUserChanged(UserRowViewModel? value)
+    {
         SelectedUserBranch = BranchOptions.FirstOrDefault(b => b.Id == value?.User.HomeLocationId);
+        SelectedRole = RoleOptions.FirstOrDefault(r => r.Key == value?.User.RoleKey);
+    }
 
     /// <summary>Gives the selected user the branch picked for them; their sign-in starts on it.</summary>
     [RelayCommand(CanExecute = nameof(CanManageUsers))]

@@ -243,7 +243,10 @@ public partial class TodayViewModel : ViewModelBase
     [RelayCommand] private Task PreviousAsync() => MoveCalendarAsync(IsWeek, CalendarDay.AddDays(IsWeek ? -7 : -1));
     [RelayCommand] private Task NextAsync() => MoveCalendarAsync(IsWeek, CalendarDay.AddDays(IsWeek ? 7 : 1));
 
-    [RelayCommand]
+    /// <summary>visit.read: the calendar's Open visit is offered.</summary>
+    public bool CanOpenVisit { get; init; }
+
+    [RelayCommand(CanExecute = nameof(CanOpenVisit))]
     private void OpenVisit(CalendarRowViewModel row) => OnStartVisit?.Invoke(row.Appointment.PatientId);
 
     private async Task MoveCalendarAsync(bool week, DateOnly day)

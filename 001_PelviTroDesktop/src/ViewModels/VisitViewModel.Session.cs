@@ -733,7 +733,7 @@ public partial class VisitViewModel
     [RelayCommand]
     private async Task AttachFileAsync()
     {
-        if (!IsPatientPicked) return;
+        if (!IsPatientPicked || !CanBill) return;
         var picked = await _fileOpen.OpenAsync("Files", ["png", "jpg", "jpeg", "pdf"]);
         if (picked is null) return;
         await _patientFiles.AttachAsync(_patientId, picked.Name, picked.Bytes, _visitId, _selectedTile?.Fdi);

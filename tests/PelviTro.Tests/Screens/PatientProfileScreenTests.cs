@@ -156,6 +156,19 @@ public sealed class PatientProfileScreenTests : IDisposable
     }
 
     [Fact]
+    public async Task Under_an_expired_licence_an_unpaid_invoice_offers_neither_pay_nor_void()
+    {
+        var invoice = Db.Invoices.Where(i => !Db.Payments.Any(p => p.InvoiceId == i.Id)).AsEnumerable()
+            .First(i => i.Status == PelviTro.Domain.Billing.InvoiceStatus.Issued);
+        _sp.GetRequiredService<LicenseStateHolder>().Set(new LicenseSnapshot(LicenseStatus.Expired, null, null, null));
+        var vm = Open(invoice.PatientId);
+        await Until(() => vm.HasInvoices);
+
+        var row = vm.Invoices.Single(i => i.Id == invoice.Id);
+        Assert.Equal((false, false), (row.CanPay, row.CanVoid));
+    }
+
+    [Fact]
     public async Task A_card_refund_from_a_paid_invoice_is_stored_as_card()
     {
         var invoice = Db.Invoices.AsEnumerable().First(i => i.Status == PelviTro.Domain.Billing.InvoiceStatus.FullyPaid);
