@@ -128,7 +128,7 @@ public partial class App : Avalonia.Application
     private object? CreateClinicScreen(NavItemViewModel item) => item.Id switch
     {
         "patients" => CreatePatients(Services, _user!, ShowPage),
-        "reports" => CreateReports(),
+        "reports" => CreateReports(Services, _user!),
         "inventory" => OpenInventory(),
         "today" => Loaded(CreateToday(Services, _user!, ShowPage), vm => _ = vm.LoadAsync()),
         "lab" => CreateLab(Services, _user!, ShowPage),
@@ -299,15 +299,16 @@ public partial class App : Avalonia.Application
         return vm;
     }
 
-    /// <summary>The Reports screen, opened on the current month.</summary>
-    private ReportsViewModel CreateReports()
+    /// <summary>The Reports screen, opened on the current month; its corrections and period close follow the session's writes.</summary>
+    internal static ReportsViewModel CreateReports(IServiceProvider services, AuthenticatedUser user)
     {
-        var vm = new ReportsViewModel(Services.GetRequiredService<IReportingService>(),
-            Services.GetRequiredService<ICashflowQueries>(), Services.GetRequiredService<IPeriodLockService>(),
-            Services.GetRequiredService<IInvoiceService>(), Services.GetRequiredService<ICreditNoteService>(),
-            Services.GetRequiredService<IFileSaveService>(), Services.GetRequiredService<IClinicSettingsService>(),
-            Services.GetRequiredService<ILocalizationService>(), Services.GetRequiredService<TimeProvider>(),
-            Services.GetRequiredService<LocationContext>(), canVoidInvoice: true);
+        var vm = new ReportsViewModel(services.GetRequiredService<IReportingService>(),
+            services.GetRequiredService<ICashflowQueries>(), services.GetRequiredService<IPeriodLockService>(),
+            services.GetRequiredService<IInvoiceService>(), services.GetRequiredService<ICreditNoteService>(),
+            services.GetRequiredService<IFileSaveService>(), services.GetRequiredService<IClinicSettingsService>(),
+            services.GetRequiredService<ILocalizationService>(), services.GetRequiredService<TimeProvider>(),
+            services.GetRequiredService<LocationContext>(), canVoidInvoice: SessionWrites(services, user)("invoice.void"),
+            canClosePeriod: !services.GetRequiredService<LicenseStateHolder>().BlocksWrites);
         _ = vm.GenerateCommand.ExecuteAsync(null);
         return vm;
     }

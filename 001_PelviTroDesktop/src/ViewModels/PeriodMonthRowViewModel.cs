@@ -16,20 +16,24 @@ public sealed partial class PeriodMonthRowViewModel : ObservableObject
     private readonly ILocalizationService _loc;
     private readonly Func<int, int, string?, Task> _close;
     private readonly Func<int, int, Task> _reopen;
+    private readonly bool _canClose;
 
     [ObservableProperty] private string _note = "";
     [ObservableProperty] private bool _busy;
 
     public PeriodMonthRowViewModel(PeriodMonthData m, ILocalizationService loc,
-        Func<int, int, string?, Task> close, Func<int, int, Task> reopen)
+        Func<int, int, string?, Task> close, Func<int, int, Task> reopen, bool canClose)
     {
-        _m = m; _loc = loc; _close = close; _reopen = reopen;
+        _m = m; _loc = loc; _close = close; _reopen = reopen; _canClose = canClose;
     }
 
     public int Year => _m.Year;
     public int Month => _m.Month;
     public bool IsLocked => _m.IsLocked;
     public bool IsOpen => !_m.IsLocked;
+    /// <summary>Close is offered on an open month and Reopen on a closed one, only when the screen may close periods.</summary>
+    public bool CanClose => IsOpen && _canClose;
+    public bool CanReopen => IsLocked && _canClose;
 
     /// <summary>
     /// First day of the month at offset zero, rendered in the localization culture as month name
@@ -55,9 +59,9 @@ public sealed partial class PeriodMonthRowViewModel : ObservableObject
     [RelayCommand]
     private async Task Close()
     {
-        // Skip when the month is already closed or a request is in flight, so a second click
-        // during the await cannot submit twice.
-        if (IsLocked || Busy) return;
+        // Skip when the month may not be closed (already closed, or closing not offered) or a
+        // request is in flight, so a second click during the await cannot submit twice.
+        if (!CanClose || Busy) return;
         // Busy is cleared in finally, so a failed close does not leave the row disabled.
         Busy = true;
         // A blank or whitespace-only note is sent as null, otherwise trimmed.
@@ -68,7 +72,7 @@ public sealed partial class PeriodMonthRowViewModel : ObservableObject
     [RelayCommand]
     private async Task Reopen()
     {
-        if (IsOpen || Busy) return;
+        if (!CanReopen || Busy) return;
         Busy = true;
         try { await _reopen(Year, Month); }
         finally { Busy = false; }

@@ -31,16 +31,18 @@ public sealed partial class ReportsViewModel : ViewModelBase
     private readonly TimeProvider _clock;
     private readonly LocationContext? _locations;
     private readonly bool _canVoidInvoice;
+    private readonly bool _canClosePeriod;
 
     /// <param name="canVoidInvoice">Void, credit note and refund on sales-book rows.</param>
+    /// <param name="canClosePeriod">Close and reopen on the period months.</param>
     public ReportsViewModel(IReportingService reports, ICashflowQueries cashflow, IPeriodLockService periods,
         IInvoiceService invoices, ICreditNoteService creditNotes, IFileSaveService fileSave,
         IClinicSettingsService settings, ILocalizationService loc, TimeProvider clock,
-        LocationContext? locations = null, bool canVoidInvoice = false)
+        LocationContext? locations = null, bool canVoidInvoice = false, bool canClosePeriod = false)
     {
         _reports = reports; _cashflow = cashflow; _periods = periods; _invoices = invoices;
         _creditNotes = creditNotes; _fileSave = fileSave; _settings = settings; _loc = loc;
-        _clock = clock; _locations = locations; _canVoidInvoice = canVoidInvoice;
+        _clock = clock; _locations = locations; _canVoidInvoice = canVoidInvoice; _canClosePeriod = canClosePeriod;
         // The range opens on the current month up to today.
         var today = clock.GetLocalNow().Date;
         _from = new DateTime(today.Year, today.Month, 1);
@@ -271,7 +273,7 @@ public sealed partial class ReportsViewModel : ViewModelBase
     {
         var months = await _periods.RecentMonthsAsync(12);
         PeriodMonths.Clear();
-        foreach (var m in months) PeriodMonths.Add(new PeriodMonthRowViewModel(m, _loc, CloseMonthAsync, ReopenMonthAsync));
+        foreach (var m in months) PeriodMonths.Add(new PeriodMonthRowViewModel(m, _loc, CloseMonthAsync, ReopenMonthAsync, _canClosePeriod));
     }
 
     private async Task CloseMonthAsync(int year, int month, string? note)

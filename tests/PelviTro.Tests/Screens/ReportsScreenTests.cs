@@ -5,6 +5,7 @@ using Avalonia.VisualTree;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using PelviTro.Application.Abstractions;
+using PelviTro.Desktop;
 using PelviTro.Desktop.Composition;
 using PelviTro.Desktop.Localization;
 using PelviTro.Desktop.ViewModels;
@@ -39,7 +40,7 @@ public class ReportsScreenTests
         return new ReportsViewModel(s.GetRequiredService<IReportingService>(), s.GetRequiredService<ICashflowQueries>(),
             s.GetRequiredService<IPeriodLockService>(), s.GetRequiredService<IInvoiceService>(),
             s.GetRequiredService<ICreditNoteService>(), files, s.GetRequiredService<IClinicSettingsService>(), loc,
-            w.Clock, new LocationContext(), canVoidInvoice: true)
+            w.Clock, new LocationContext(), canVoidInvoice: true, canClosePeriod: true)
         { From = new DateTime(2026, 3, 1), To = new DateTime(2026, 3, 31) };
     }
 
@@ -172,5 +173,20 @@ public class ReportsScreenTests
         Assert.Equal(loc["Period.reopenedOk"], vm.PeriodMessage);
         // The refused invoice took no number.
         Assert.Equal("INV-PR-2026-0001", (await w.IssueAsync(ana, 10m)).Number);
+    }
+
+    [Fact]
+    public async Task Under_an_expired_licence_a_sales_book_row_offers_no_correction_and_a_month_no_close()
+    {
+        using var w = new MoneyWorld();
+        await w.IssueAsync(w.Patient("Ana", "Krasniqi"), 50m, at: new DateTimeOffset(2026, 3, 5, 10, 0, 0, TimeSpan.Zero));
+        using var sp = Services(w);
+        using var scope = sp.CreateScope();
+        sp.GetRequiredService<LicenseStateHolder>().Set(new LicenseSnapshot(LicenseStatus.Expired, null, null, null));
+        var vm = App.CreateReports(scope.ServiceProvider,
+            new AuthenticatedUser(Guid.NewGuid(), "owner", "Owner", "owner", w.T.Clinic.CurrentClinicId!.Value, false));
+        await PatientProfileScreenTests.Until(() => vm.SalesBook.Count == 1 && vm.PeriodMonths.Count == 12);
+
+        Assert.Equal((false, false, false), (vm.SalesBook[0].CanVoid, vm.SalesBook[0].CanCorrect, vm.PeriodMonths[0].CanClose));
     }
 }
