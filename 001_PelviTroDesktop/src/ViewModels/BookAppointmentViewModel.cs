@@ -145,8 +145,11 @@ public partial class BookAppointmentViewModel : ViewModelBase
         if (!string.IsNullOrWhiteSpace(slot)) Time = slot;
     }
 
+    private int _freeSlotsVersion;
+
     private async Task RefreshFreeSlotsAsync()
     {
+        var version = ++_freeSlotsVersion;
         try
         {
             FreeSlots.Clear();
@@ -158,6 +161,7 @@ public partial class BookAppointmentViewModel : ViewModelBase
             if (!DateOnly.TryParse(Date, CultureInfo.InvariantCulture, DateTimeStyles.None, out var d) || Duration <= 0)
                 return;
             var slots = await _appointments.FindFreeSlotsAsync(SelectedProvider?.Id, d, Duration);
+            if (version != _freeSlotsVersion) return;
             foreach (var t in slots)
                 FreeSlots.Add(t.ToString("HH:mm", CultureInfo.InvariantCulture));
             HasFreeSlots = FreeSlots.Count > 0;
@@ -168,6 +172,7 @@ public partial class BookAppointmentViewModel : ViewModelBase
         {
             // A failed query also hides "no free slots", so an error is never shown as a fully
             // booked day.
+            if (version != _freeSlotsVersion) return;
             FreeSlotsChecked = false;
             OnPropertyChanged(nameof(ShowNoFreeSlots));
         }
