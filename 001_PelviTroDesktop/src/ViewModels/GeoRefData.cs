@@ -54,14 +54,14 @@ public sealed class AddressDraftState
         patientId is { } id ? _drafts.GetValueOrDefault(id, AddressDraft.Empty) : _new;
 
     /// <summary>
-    /// Stages (country, region, city, area): for Lebanon the region is the governorate and the city the
-    /// district; elsewhere a lone second ref is the region.
+    /// Stages (country, governorate, region, city): for Lebanon the governorate and the city as its
+    /// district; elsewhere the region and the city.
     /// </summary>
-    public void SetDraft(Guid? patientId, (string? iso, string? ref1, string? ref2, string? area) v)
+    public void SetDraft(Guid? patientId, (string? iso, string? governorate, string? region, string? city) v)
     {
         var d = v.iso == "LB"
-            ? new AddressDraft(v.iso, v.ref1, v.ref2, null, null, null, v.area)
-            : new AddressDraft(v.iso, null, null, null, v.ref1 ?? v.ref2, v.ref1 is null ? null : v.ref2, v.area);
+            ? new AddressDraft(v.iso, v.governorate, v.city, null, null, null, null)
+            : new AddressDraft(v.iso, null, null, null, v.region, v.city, null);
         if (patientId is { } id) _drafts[id] = d;
         else _new = d;
     }

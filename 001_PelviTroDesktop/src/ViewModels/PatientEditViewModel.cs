@@ -117,8 +117,8 @@ public partial class PatientEditViewModel(PatientsViewModel? host) : ObservableO
     private void LoadAddress(PatientAddress a, string? legacyNeighbourhood = null)
     {
         // AreaCity falls back to the legacy neighbourhood when it is null.
-        addressState.SetDraft(patientId, (ToCategoricalState(a.Country, a.GovernorateOrDistrictRef, a.CityRef,
-            a.AreaCity ?? legacyNeighbourhood)));
+        var c = ToCategoricalState(a.Country, a.GovernorateOrDistrictRef, a.CityRef, a.AreaCity ?? legacyNeighbourhood);
+        addressState.SetDraft(patientId, (a.Country, c.governorate, c.legacyRegion, c.legacyCity ?? c.dist0));
         addrGov = addressState.Draft(patientId).gov0;
         OnAddressStateChanged();
     }
@@ -240,13 +240,13 @@ public partial class PatientEditViewModel(PatientsViewModel? host) : ObservableO
             else switch (value)
             {
                 // Canton matches by Id, while FrGroup and PaLocalité match by Key; Parent fills
-                // the second slot in all three cases.
+                // the governorate slot for a Canton and the region slot for the other two.
                 case GeoRefData.Canton c:
-                    addressState.SetDraft(patientId, (iso, c.Parent, c.Id, null)); break;
+                    addressState.SetDraft(patientId, (iso, c.Parent, null, c.Id)); break;
                 case GeoRefData.FrGroup c:
-                    addressState.SetDraft(patientId, (iso, c.Parent, c.Key, null)); break;
+                    addressState.SetDraft(patientId, (iso, null, c.Parent, c.Key)); break;
                 case GeoRefData.PaLocalité c:
-                    addressState.SetDraft(patientId, (iso, c.Parent, c.Key, null)); break;
+                    addressState.SetDraft(patientId, (iso, null, c.Parent, c.Key)); break;
                 // Unrecognised types reset the draft to the country alone.
                 default:
                     addressState.SetDraft(patientId, (iso, null, null, null)); break;
