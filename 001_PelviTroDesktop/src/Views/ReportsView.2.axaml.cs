@@ -5,10 +5,10 @@ using Avalonia.Markup.Xaml;
 
 namespace PelviTro.Desktop.Views;
 
-public partial class ReportsView : Window
+public partial class ReportsView : UserControl
 {
     /// <summary>
-    /// Sets no DataContext, so whoever opens this window must assign a ReportsViewModel.
+    /// Sets no DataContext, so whoever opens this view must assign a ReportsViewModel.
     /// </summary>
     public ReportsView() { InitializeComponent(); }
 }
