@@ -109,7 +109,11 @@ public sealed class RemoteJoinService : IRemoteJoinService
                 var pre = await _pusher.GetPreconfigProfileAsync(normalized, durableAfter, ct);
                 // Keep the newest rotated token so the applied-marker call below authenticates
                 // with it.
-                if (!string.IsNullOrEmpty(pre.NewRefreshToken)) durableAfter = pre.NewRefreshToken!;
+                if (!string.IsNullOrEmpty(pre.NewRefreshToken))
+                {
+                    durableAfter = pre.NewRefreshToken!;
+                    await _state.SetSyncConnectionAsync(normalized, durableAfter, ct);
+                }
                 if (pre.Ok && pre.Available)
                 {
                     // Missing profile fields fall back to what the local clinic already has.
