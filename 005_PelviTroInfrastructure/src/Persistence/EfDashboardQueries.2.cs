@@ -356,7 +356,7 @@ public sealed partial class EfDashboardQueries : IDashboardQueries
         var itemRows = await items.Select(i => new DrillRow(
             (i.ProductName ?? "—"),
             i.Quantity <= (i.LowStockThreshold / 2m) ? "Critical" : i.Quantity <= i.LowStockThreshold ? "Low" : "OK"))
-            .OrderByDescending(x => x.Value).Take(50).ToListAsync(ct);
+            .OrderBy(x => x.Value).Take(50).ToListAsync(ct);
 
         // Expiry alerts cover all non-Out movements with an expiry date, with no month or location
         // bound. Soonest-expiring come first, capped at 50.
