@@ -90,9 +90,6 @@ public sealed class EfGdprService : IGdprService
     {
         var p = await _db.Patients.FirstOrDefaultAsync(x => x.Id == patientId, ct)
             ?? throw new InvalidOperationException("Unknown patient.");
-        // The real name is captured before it is overwritten so the audit message can still say
-        // who was anonymised.
-        var was = p.FullName;
         // Phone is set to an empty string while the other fields become null, presumably because
         // Phone does not accept null.
         p.FirstName = "Pacient"; p.LastName = "Anonimizuar";
@@ -105,7 +102,7 @@ public sealed class EfGdprService : IGdprService
         // The audit runs only after the save succeeds; if the save throws, nothing is audited and
         // no change is stored.
         await _audit.WriteAsync("gdpr.anonymize", "Patient", patientId.ToString(),
-            $"Anonymized \"{was}\" (GDPR Art. 17) — {reason}", ct);
+            $"Anonymized patient (GDPR Art. 17) — {reason}", ct);
     }
 
     /// <summary>Erase (Art. 17): treatment chart, prescriptions, appointments, recalls,
@@ -115,7 +112,6 @@ public sealed class EfGdprService : IGdprService
     {
         var p = await _db.Patients.FirstOrDefaultAsync(x => x.Id == patientId, ct)
             ?? throw new InvalidOperationException("Unknown patient.");
-        var was = p.FullName;
         // The removals are only queued here; they take effect in the single SaveChangesAsync
         // below, together with the identity blanking.
         _db.HardRemoveRange(_db.ChartEntries.Where(c => c.PatientId == patientId));
@@ -132,7 +128,7 @@ public sealed class EfGdprService : IGdprService
         p.RefreshSearchKey();
         await _db.SaveChangesAsync(ct);
         await _audit.WriteAsync("gdpr.erase", "Patient", patientId.ToString(),
-            $"Erased clinical record of \"{was}\" (GDPR Art. 17; fiscal documents retained) — {reason}", ct);
+            $"Erased clinical record (GDPR Art. 17; fiscal documents retained) — {reason}", ct);
     }
 
     private static readonly JsonSerializerOptions Json = new JsonSerializerOptions { WriteIndented = true };
