@@ -645,8 +645,14 @@ public sealed class PelviTroDbContext(DbContextOptions<PelviTroDbContext> option
 
         // Record the change-log from the now-stamped state (versions final above), so the
         // log carries exactly what a pull would send.
+        // New rows left without a clinic take the current one first, so the payload carries it.
         if (JournalChanges)
+        {
+            foreach (var owned in ChangeTracker.Entries<IClinicOwned>())
+                if (owned.State == EntityState.Added && owned.Entity.ClinicId == Guid.Empty && currentClinic is not null)
+                    owned.Entity.ClinicId = currentClinic.Value;
             AppendJournal();
+        }
 
         // Clinic-scoped inserts must land in the one clinic this request is bound to.
         // A request with NO current clinic (platform/owner paths) may only create a clinic-owned row
