@@ -26,7 +26,8 @@ public interface ISyncPusher
     Task<SyncSeatResult> CheckOutSeatAsync(string baseUrl, string refreshToken, string fingerprint, string machineName, CancellationToken ct = default);
     Task<SyncPreconfigResult> GetPreconfigProfileAsync(string baseUrl, string refreshToken, CancellationToken ct = default);
     /// <summary>
-    /// True when the server confirms the profile was applied.
+    /// Applied is true when the server confirms the profile was applied; NewRefreshToken is the token
+    /// the call's refresh rotated to, null when the refresh failed.
     /// </summary>
-    Task<bool> MarkPreconfigProfileAppliedAsync(string baseUrl, string refreshToken, CancellationToken ct = default);
+    Task<(bool Applied, string? NewRefreshToken)> MarkPreconfigProfileAppliedAsync(string baseUrl, string refreshToken, CancellationToken ct = default);
 }

@@ -353,7 +353,7 @@ public sealed class HttpSyncPusher : ISyncPusher
     // Marks the profile applied on THIS clinic.
     // refresh→POST. See ISyncPusher.MarkPreconfigProfileAppliedAsync.
     /// <inheritdoc />
-    public async Task<bool> MarkPreconfigProfileAppliedAsync(
+    public async Task<(bool Applied, string? NewRefreshToken)> MarkPreconfigProfileAppliedAsync(
         string baseUrl, string refreshToken, CancellationToken ct = default)
     {
         try
@@ -364,26 +364,26 @@ public sealed class HttpSyncPusher : ISyncPusher
                 U(baseUrl, "/auth/refresh"), new { refreshToken }, ct);
             if (!refreshResp.IsSuccessStatusCode)
             {
-                // All failures collapse to false with no reason and no token. The caller cannot
-                // tell a refresh failure from a rejected mark.
-                return false;
+                // All failures collapse to false with no reason. The caller cannot tell a refresh
+                // failure from a rejected mark.
+                return (false, null);
             }
             var tokens = await refreshResp.Content.ReadFromJsonAsync<TokenPair>(ct);
             if (tokens?.Token is not { Length: > 0 })
             {
-                return false;
+                return (false, tokens?.RefreshToken);
             }
 
             using var req = new HttpRequestMessage(HttpMethod.Post,
                 U(baseUrl, "/api/tenant/preconfig-profile/applied"));
             req.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", tokens.Token);
             var resp = await client.SendAsync(req, ct);
-            return resp.IsSuccessStatusCode;
+            return (resp.IsSuccessStatusCode, tokens.RefreshToken);
         }
         catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or UriFormatException
                                    or InvalidOperationException)
         {
-            return false;
+            return (false, null);
         }
     }
 

@@ -50,9 +50,14 @@ public class ClinicServerSyncTests
         return ClinicServerStandIn.StartAsync(server.Path, clinicId, db => new EfUserAuthenticator(db, new Pbkdf2PasswordHasher()), seats: seats);
     }
 
-    private static Task<RemoteJoinResult> Join(TestDb t, PelviTroDbContext applyDb, MemoryState state, Uri server, string fingerprint) =>
-        new RemoteJoinService(Pusher, state, new SyncApplier(applyDb, t.Clinic), "1.0.0", fingerprint, fingerprint)
+    /// <summary>Joins as the program does, applying the server's clinic profile to the workstation's settings.</summary>
+    private static Task<RemoteJoinResult> Join(TestDb t, PelviTroDbContext applyDb, MemoryState state, Uri server, string fingerprint)
+    {
+        var folder = Path.GetDirectoryName(t.Path)!;
+        return new RemoteJoinService(Pusher, state, new SyncApplier(applyDb, t.Clinic), "1.0.0", fingerprint, fingerprint,
+                settings: new EfClinicSettingsService(applyDb, new FileSecretStore(folder), new DataProtector(folder)))
             .JoinAsync(server.ToString(), "owner", Password);
+    }
 
     [Fact]
     public async Task Join_push_pull_and_token_rotation_through_the_clinic_server()
@@ -73,6 +78,8 @@ public class ClinicServerSyncTests
         var joinA = await Join(a, applyA, stateA, s.BaseAddress, "fp-a");
         Assert.True(joinA.Ok, joinA.Error);
         Assert.True(stateA.Onboarded);
+        using (var db = a.Open())
+            Assert.Equal("Klinika Dentare SHPK", db.ClinicSettings.Single().LegalName);
         using (var db = a.Open())
         {
             db.JournalChanges = true;

@@ -131,7 +131,9 @@ public sealed class RemoteJoinService : IRemoteJoinService
                     await _settings.SaveAsync(profile, ct);
                     // The server is told the profile was applied only after the local save
                     // succeeds.
-                    await _pusher.MarkPreconfigProfileAppliedAsync(normalized, durableAfter, ct);
+                    var marked = await _pusher.MarkPreconfigProfileAppliedAsync(normalized, durableAfter, ct);
+                    if (!string.IsNullOrEmpty(marked.NewRefreshToken))
+                        await _state.SetSyncConnectionAsync(normalized, marked.NewRefreshToken!, ct);
                 }
             }
             catch { /* optional profile: clinic/owner entry remains available locally */ }
