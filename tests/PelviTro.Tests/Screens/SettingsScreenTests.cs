@@ -265,6 +265,25 @@ public sealed class SettingsScreenTests : IDisposable
     }
 
     [Fact]
+    public async Task An_erased_patients_name_stays_neither_in_the_records_nor_in_the_audit_log()
+    {
+        using (var scope = _sp.CreateScope())
+            await scope.ServiceProvider.GetRequiredService<IPatientRepository>().CreateAsync(new CreatePatientInput("Arta", "Krasniqi",
+                null, null, null, null));
+        var vm = await OpenAsync();
+        vm.SelectedErasePatient = vm.ErasePatients.Single();
+        vm.SelectedEraseMode = vm.EraseModeOptions.Single(m => m.Key == "erase");
+        vm.EraseReason = "Kërkesa e pacientit";
+        await vm.ErasePatientCommand.ExecuteAsync(null);
+
+        Assert.Equal(Loc["Bkp.erased"], vm.BackupStatus);
+        using var db = _sp.CreateScope().ServiceProvider.GetRequiredService<PelviTroDbContext>();
+        Assert.DoesNotContain(db.Patients.IgnoreQueryFilters(), p => p.LastName == "Krasniqi");
+        Assert.Contains(db.AuditLog.IgnoreQueryFilters(), a => a.Action == "gdpr.erase");
+        Assert.DoesNotContain(db.AuditLog.IgnoreQueryFilters(), a => a.Summary!.Contains("Krasniqi"));
+    }
+
+    [Fact]
     public async Task The_test_email_reaches_the_SMTP_server_through_the_saved_provider()
     {
         using var smtp = MessagingTests.SmtpSink.Start();
