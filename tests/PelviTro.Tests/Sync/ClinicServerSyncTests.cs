@@ -87,7 +87,9 @@ public class ClinicServerSyncTests
             db.SaveChanges();
         }
         using var readA = a.Open();
-        var push = await Pusher.PushAsync(s.BaseAddress.ToString(), stateA.Token!, await new EfChangeLog(readA).SinceAsync(0));
+        var journal = await new EfChangeLog(readA).SinceAsync(0);
+        Assert.Contains(clinicId.ToString(), journal.Single().Payload);
+        var push = await Pusher.PushAsync(s.BaseAddress.ToString(), stateA.Token!, journal);
         Assert.True(push.Ok, push.Error);
         Assert.Equal(1, push.Applied);
 
