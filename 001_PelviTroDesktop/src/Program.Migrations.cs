@@ -6,7 +6,7 @@ namespace PelviTro.Desktop;
 
 internal partial class Program
 {
-    /// <summary>ADR-0007: brings local.db up to this build's schema before the UI starts.</summary>
+    /// <summary>Brings local.db up to this build's schema before the UI starts.</summary>
     internal static void ApplyDatabaseMigrations(IServiceProvider? services = null)
     {
         using var scope = (services ?? DesktopServices.Provider).CreateScope();

@@ -45,7 +45,7 @@ internal partial class Program
         // data is left untouched. See LegacyDataMigration.
         LegacyDataMigration.MigrateIfNeeded();
 
-        // ADR-0007: bring the local SQLite database up to the current
+        // Bring the local SQLite database up to the current
         // schema *before* the UI/host starts resolving repositories —
         // the UI doesn't silently migrate a database the persistence
         // layer owns. No-op on a fresh install / already up-to-date DB.

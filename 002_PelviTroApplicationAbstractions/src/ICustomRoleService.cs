@@ -3,7 +3,7 @@ using PelviTro.Shared.Contracts;
 namespace PelviTro.Application.Abstractions;
 
 /// <summary>
-/// Clinic-defined roles on top of the fixed four (D2): the editable permission catalog and
+/// Clinic-defined roles on top of the fixed four: the editable permission catalog and
 /// the recoverable delete. Built-in roles stay code constants; custom roles are data rows
 /// sharing the same permission-key vocabulary (<c>DeskPermissions</c>).
 /// </summary>

@@ -1,6 +1,6 @@
 namespace PelviTro.Application.Abstractions;
 
-/// <summary>Generic HTTP shim for provider gateways; implementations add client resilience (B2).</summary>
+/// <summary>Generic HTTP shim for provider gateways; implementations add client resilience.</summary>
 public interface IHttpMessageTransport
 {
     /// <summary>Execute one request. Non-success responses are RETURNED, not thrown.</summary>

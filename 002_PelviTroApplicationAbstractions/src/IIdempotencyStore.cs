@@ -1,6 +1,6 @@
 namespace PelviTro.Application.Abstractions;
 
-/// <summary>Idempotency across method/path/body; the middleware replays or conflicts (A1).</summary>
+/// <summary>Idempotency across method/path/body; the middleware replays or conflicts.</summary>
 public interface IIdempotencyStore
 {
     /// <summary>The stored response for <paramref name="key"/>, or null if none exists.</summary>

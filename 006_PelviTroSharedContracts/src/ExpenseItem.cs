@@ -1,7 +1,7 @@
 namespace PelviTro.Shared.Contracts;
 
 /// <summary>
-/// One line on the Expenses report (plan 09 P9.2). Mirrors
+/// One line on the Expenses report. Mirrors
 /// <c>Expense</c> minus the audit fields; the client renders one row per
 /// item and reduces over <see cref="Amount"/> per bucket. The
 /// <see cref="Category"/> int keeps the wire shape forward-compatible with

@@ -1,6 +1,6 @@
 namespace PelviTro.Shared.Contracts;
 
-/// <summary>TIFF/PACS sənədləri — brauzer önizləməsi yoxdur (spec-5 Part B).</summary>
+/// <summary>TIFF/PACS sənədləri — brauzer önizləməsi yoxdur.</summary>
 public static class ImageFormatGate
 {
     /// <summary>

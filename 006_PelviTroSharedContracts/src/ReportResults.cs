@@ -2,7 +2,7 @@ namespace PelviTro.Shared.Contracts;
 
 /// <summary>One sales-book row — the per-invoice slice carrying the taxable base and
 /// the two (or zero, on the exemption path) VAT lines, so the register can be totalled
-/// without re-deriving VAT at read time (R-MIG-04, I-4).</summary>
+/// without re-deriving VAT at read time.</summary>
 public sealed record SalesBookRow(
     string Number,
     DateTimeOffset IssuedAt,
@@ -17,10 +17,10 @@ public sealed record SalesBookRow(
     decimal Exempt = 0m);
 
 /// <summary>One patient's outstanding (unpaid, unwritten-off) balance with the issuance
-/// age of their oldest unpaid invoice (R-MIG-02).</summary>
+/// age of their oldest unpaid invoice.</summary>
 public sealed record ArAgingRow(Guid PatientId, string PatientName, decimal Outstanding, int DaysOldestUnpaid);
 
-/// <summary>One provider's production / collection / volume lens over a period (R-MIG-06).</summary>
+/// <summary>One provider's production / collection / volume lens over a period.</summary>
 /// <param name="ProviderId">Null = the "anyone" pool, surfaced as its own honest line.</param>
 public sealed record ProviderProductivityRow(
     Guid? ProviderId,
@@ -30,8 +30,7 @@ public sealed record ProviderProductivityRow(
     int Visits,
     decimal AvgPerVisit);
 
-/// <summary>An appointment that overlaps the requested start for the requested provider
-/// (R-SCHED-03).</summary>
+/// <summary>An appointment that overlaps the requested start for the requested provider.</summary>
 public sealed record AppointmentConflict(
     Guid AppointmentId,
     string PatientName,

@@ -26,7 +26,7 @@ public partial class BookAppointmentViewModel : ViewModelBase
     private TimeOnly? _dayStart;
     private TimeOnly? _dayEnd;
 
-    /// <summary>Multi-location (P3): which location this booking is for.</summary>
+    /// <summary>Multi-location: which location this booking is for.</summary>
     [ObservableProperty] private LocationItem? _selectedLocation;
     /// <summary>Shown only when there are ≥2 locations.</summary>
     public ObservableCollection<LocationItem> LocationOptions { get; } = new();
@@ -341,7 +341,7 @@ public partial class BookAppointmentViewModel : ViewModelBase
         catch { /* keep going */ }
     }
 
-    /// <summary>True when the chosen Time falls outside the clinic's configured day hours (P3 soft warn).</summary>
+    /// <summary>True when the chosen Time falls outside the clinic's configured day hours (soft warn).</summary>
     public bool IsOutsideHours
     {
         get
@@ -444,7 +444,7 @@ public partial class BookAppointmentViewModel : ViewModelBase
         // UtcDateTime, so its time matches what was typed.
         var start = new DateTimeOffset(d.ToDateTime(t), TimeSpan.Zero);
 
-        // ---- P2 duplicate-registration guard (registration only, never blocks selecting an existing patient) ----
+        // ---- duplicate-registration guard (registration only, never blocks selecting an existing patient) ----
         if (IsNewPatient && !_dupAck)
         {
             if (HasDuplicateWarning)

@@ -9,7 +9,7 @@ namespace PelviTro.Desktop.ViewModels;
 
 /// <summary>One month of the Accounting period calendar. Closing/reopening are
 /// explicit, guarded user actions (close takes an optional note) — never
-/// a silent toggle. Command implicit returns Task (ADR-0043).</summary>
+/// a silent toggle. Command implicit returns Task.</summary>
 public sealed partial class PeriodMonthRowViewModel : ObservableObject
 {
     private readonly PeriodMonthData _m;

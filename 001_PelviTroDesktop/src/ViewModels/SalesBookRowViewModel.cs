@@ -44,7 +44,7 @@ public sealed partial class SalesBookRowViewModel : ObservableObject
 
     public string GrandDisplay => MoneyFormatter.Current.FormatSigned(_r.Grand);
 
-    // ── Void (ADR-0045). Confirm-gated inline form that requires a reason.
+    // ── Void. Confirm-gated inline form that requires a reason.
     [ObservableProperty] private bool _voidOpen;
     [ObservableProperty, NotifyPropertyChangedFor(nameof(CanConfirmVoid))]
     private bool _voidBusy;
@@ -77,7 +77,7 @@ public sealed partial class SalesBookRowViewModel : ObservableObject
         finally { VoidBusy = false; VoidOpen = false; }
     }
 
-    // ── Corrections (ADR-0046): only on a non-credit invoice row when
+    // ── Corrections: only on a non-credit invoice row when
     // corrections are allowed. Independent confirm-gated forms.
     [ObservableProperty] private bool _creditOpen;
     [ObservableProperty, NotifyPropertyChangedFor(nameof(CanConfirmCredit))]

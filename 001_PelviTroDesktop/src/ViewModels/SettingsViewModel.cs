@@ -175,7 +175,7 @@ public partial class SettingsViewModel : ViewModelBase
     /// </summary>
     [ObservableProperty] private PrefOptionViewModel? _selectedEraseMode;
 
-    // ---- Cloud sync connection (option E2) ----------------------------
+    // ---- Cloud sync connection ----------------------------
     /// <summary>The mode radio switches pages AND applies; Load surfaces the stored mode on open.</summary>
     [ObservableProperty] private bool _isCloudMode;
     /// <summary>

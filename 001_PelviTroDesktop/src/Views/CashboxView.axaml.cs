@@ -6,7 +6,7 @@ using PelviTro.Desktop.ViewModels;
 namespace PelviTro.Desktop.Views;
 
 /// <summary>
-/// F-CX-5: Cashbox view with keyboard shortcuts.
+/// Cashbox view with keyboard shortcuts.
 /// Ctrl+P=Print (the X-read).
 /// </summary>
 public partial class CashboxView : UserControl
@@ -16,7 +16,7 @@ public partial class CashboxView : UserControl
         InitializeComponent();
     }
 
-    /// <summary>Keydown handler for F-CX-5 keyboard shortcuts.</summary>
+    /// <summary>Keydown handler for keyboard shortcuts.</summary>
     protected override void OnKeyDown(KeyEventArgs e)
     {
         if (DataContext is not CashboxViewModel vm)

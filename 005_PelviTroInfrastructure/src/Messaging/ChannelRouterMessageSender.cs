@@ -4,11 +4,11 @@ using PelviTro.Domain.Comms;
 namespace PelviTro.Infrastructure.Messaging;
 
 /// <summary>
-/// D-53 + D-64/D-70 + D-76/D-77 — routes a dispatch to the sender for its
-/// channel. Email routes to SMTP when configured (D-70); SMS routes to Twilio
-/// when configured (D-64); WhatsApp routes to the WhatsApp Cloud API when
-/// configured (D-76); an active-but-unconfigured channel (or any other
-/// channel) falls back to recording the send as sent (D-53: no external
+/// Routes a dispatch to the sender for its
+/// channel. Email routes to SMTP when configured; SMS routes to Twilio
+/// when configured; WhatsApp routes to the WhatsApp Cloud API when
+/// configured; an active-but-unconfigured channel (or any other
+/// channel) falls back to recording the send as sent (no external
 /// provider wired — the record still proves the dispatch happened).
 /// </summary>
 public sealed class ChannelRouterMessageSender : IMessageSender

@@ -5,7 +5,7 @@ using PelviTro.Application.Abstractions;
 namespace PelviTro.Infrastructure.Messaging;
 
 /// <summary>
-/// D-77 — the shipped <see cref="IHttpMessageTransport"/>.
+/// The shipped <see cref="IHttpMessageTransport"/>.
 /// <para>
 /// Uses a SHARED, long-lived <see cref="HttpClient"/> — never one per send
 /// (the socket-exhaustion footgun). The static constructor builds a
@@ -17,7 +17,7 @@ namespace PelviTro.Infrastructure.Messaging;
 /// </summary>
 public sealed class HttpMessageTransport : IHttpMessageTransport
 {
-    /// <summary>The SHARED client every send uses (D-77 — never per-send).</summary>
+    /// <summary>The SHARED client every send uses (never per-send).</summary>
     public static readonly HttpClient SharedClient = new(new SocketsHttpHandler
     {
         // 5-minute lifetime lets long-lived processes pick up DNS changes.

@@ -4,7 +4,7 @@ using PelviTro.Domain.Comms;
 namespace PelviTro.Infrastructure.Messaging;
 
 /// <summary>
-/// D-53 — the channel router's fallback: no external provider, the send is only recorded as
+/// The channel router's fallback: no external provider, the send is only recorded as
 /// sent (the stored record proves the dispatch happened) under a locally stamped id.
 /// </summary>
 public sealed class RecordOnlyMessageSender : IMessageSender

@@ -4,9 +4,9 @@ using PelviTro.Domain.Comms;
 namespace PelviTro.Infrastructure.Messaging;
 
 /// <summary>
-/// D-70 — the shipped EMAIL <see cref="IMessageSender"/>: renders the body
+/// The shipped EMAIL <see cref="IMessageSender"/>: renders the body
 /// through a transport and returns the transport's own provider message id
-/// (drives the merge lookup, D-52) on success, or a structured rejection
+/// (drives the merge lookup) on success, or a structured rejection
 /// (kept, not thrown) on any SMTP failure or missing config.
 /// </summary>
 public sealed class SmtpMessageSender : IMessageSender
@@ -88,7 +88,7 @@ public sealed class SystemNetSmtpTransport : ISmtpTransport
         await client.SendMailAsync(message, ct);
 
         // SMTP has no provider-assigned message id of its own, so PelviTro
-        // stamps one on the non-delivery-report channels (D-52).
+        // stamps one on the non-delivery-report channels.
         return $"smtp-{Guid.CreateVersion7():N}";
     }
 }

@@ -4,7 +4,7 @@ using PelviTro.Domain.Comms;
 namespace PelviTro.Infrastructure.Messaging;
 
 /// <summary>
-/// D-64 — the shipped SMS <see cref="IMessageSender"/>: renders the body
+/// The shipped SMS <see cref="IMessageSender"/>: renders the body
 /// through the Twilio Messages API (<see href="https://www.twilio.com/docs">Twilio
 /// Messages REST API</see>) and returns the provider's <c>sid</c> on success, or
 /// a structured rejection (kept, not thrown) on any transport failure, non-2xx

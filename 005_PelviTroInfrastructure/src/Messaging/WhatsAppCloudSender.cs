@@ -4,7 +4,7 @@ using PelviTro.Domain.Comms;
 namespace PelviTro.Infrastructure.Messaging;
 
 /// <summary>
-/// D-76 — the shipped WHATSAPP <see cref="IMessageSender"/>: renders the body
+/// The shipped WHATSAPP <see cref="IMessageSender"/>: renders the body
 /// through the WhatsApp Cloud API
 /// (<see href="https://developers.facebook.com/docs/whatsapp/cloud-api/reference/messages">
 /// WhatsApp Cloud API — Messages reference</see>) and returns the first

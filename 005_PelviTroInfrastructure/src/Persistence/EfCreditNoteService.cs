@@ -6,7 +6,7 @@ using PelviTro.Domain.Billing;
 namespace PelviTro.Infrastructure.Persistence;
 
 /// <summary>
-/// Credit notes (S4-03) and refunds (S4-04).
+/// Credit notes and refunds.
 ///
 /// A credit note lowers what the patient owes — it issues a number from its own PR series and no money
 /// changes hands (like the invoice itself). A refund returns money — it creates a Refund row and,
@@ -139,7 +139,7 @@ public sealed class EfCreditNoteService : ICreditNoteService
         };
         _db.Refunds.Add(refund);
 
-        // A cash refund leaves the till, so the drawer stays reconciled (S5-07). A card/SEPA refund
+        // A cash refund leaves the till, so the drawer stays reconciled. A card/SEPA refund
         // goes back through the provider and leaves no physical cash to count.
         if (method == PaymentMethod.Cash)
         {

@@ -6,7 +6,7 @@ using PelviTro.Shared.Contracts;
 namespace PelviTro.Infrastructure.Persistence;
 
 /// <summary>
-/// Reads and writes the admin-managed roles (S5-11). Talks to <see cref="PelviTroDbContext"/>
+/// Reads and writes the admin-managed roles. Talks to <see cref="PelviTroDbContext"/>
 /// directly rather than through a page service so the list, the editor and the user form all see
 /// the same rows; the thin role service in the UI page layer delegates here.
 ///

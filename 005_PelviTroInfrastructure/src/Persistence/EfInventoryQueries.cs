@@ -6,7 +6,7 @@ using PelviTro.Domain.Billing;
 using PelviTro.Domain.Inventory;
 using PelviTro.Shared.Contracts;
 
-/// <summary>Inventory read adapter (ADR-0004 §4.7).</summary>
+/// <summary>Inventory read adapter.</summary>
 public sealed class EfInventoryQueries : IInventoryQueries
 {
     private readonly PelviTroDbContext _db;
@@ -182,7 +182,7 @@ public sealed class EfInventoryQueries : IInventoryQueries
     }
 
     /// <summary>
-    /// Per-patient lot recall (ADR-0029). Driven by the append-only
+    /// Per-patient lot recall. Driven by the append-only
     /// <c>StockMovement</c> ledger (<c>StockLotId</c> set, <c>Kind == ConsumeMaterial</c>).
     /// Patient name is resolved from the patient's first and last name.
     /// </summary>
