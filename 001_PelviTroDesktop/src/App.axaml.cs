@@ -239,7 +239,7 @@ public partial class App : Avalonia.Application
     internal static PatientProfileViewModel CreatePatientProfile(IServiceProvider services, AuthenticatedUser user, Guid patientId)
     {
         var writes = SessionWrites(services, user);
-        var vm = new PatientProfileViewModel(
+        return new PatientProfileViewModel(
             services.GetRequiredService<IPatientProfileQueries>(),
             services.GetRequiredService<IInvoiceQueries>(),
             services.GetRequiredService<IFileSaveService>(),
@@ -262,7 +262,6 @@ public partial class App : Avalonia.Application
             perioExams: services.GetService<IPerioExamService>(),
             medicalHistory: services.GetService<IMedicalHistoryService>(),
             reviewerName: services.GetService<AuditActor>()?.Name ?? "—");
-        return vm;
     }
 
     /// <summary>The till of the session's location, loaded; its actions follow the session's writes.</summary>

@@ -210,11 +210,11 @@ public partial class PatientEditViewModel(PatientsViewModel? host) : ObservableO
             var iso = AddrCountryISO ?? "LB";
             // A pick goes to the governorate slot for Lebanon and the region slot otherwise; a
             // null or non-pick value clears both.
-            if ((object?)value is GeoRefData.GeoPick p)
+            if (value is GeoRefData.GeoPick p)
                 addressState.SetDraft(patientId, iso == "LB" ? (iso, p.Id, null, null) : (iso, null, p.Id, null));
             else
                 addressState.SetDraft(patientId, iso == "LB" ? (iso, null, null, null) : (iso, null, null, null));
-            addrGov = (object?)value is GeoRefData.GeoPick q ? q.Id : null;
+            addrGov = value is GeoRefData.GeoPick q ? q.Id : null;
             OnAddressStateChanged();
         }
     }

@@ -805,8 +805,7 @@ public partial class PatientProfileViewModel : ViewModelBase
                 p = await _patients.GetAsync(_patientId);
                 _patientAllergies = p?.Allergies;
             }
-            var data = await _medHistory.GetAsync(_patientId);
-            _medicalData = data;
+            _medicalData = await _medHistory.GetAsync(_patientId);
             var l = _loc;
 
             // The lists are emptied before the null check, so a patient without a history shows no
@@ -839,7 +838,7 @@ public partial class PatientProfileViewModel : ViewModelBase
 
             // The underlying numbers 1–3 map to never, former and current smoker. Any other value,
             // including 0, shows the "unknown" text.
-            SmokingText = l[(int)_medicalData.Smoking switch
+            SmokingText = l[_medicalData.Smoking switch
             {
                 1 => "Anamnesis.smoke.never",
                 2 => "Anamnesis.smoke.former",
@@ -848,7 +847,7 @@ public partial class PatientProfileViewModel : ViewModelBase
             }];
             // ASA 1–4 map to fixed roman-numeral text that is not localized. Any other value shows
             // "—".
-            AsaText = (int)_medicalData.Asa switch
+            AsaText = _medicalData.Asa switch
             {
                 1 => "ASA I", 2 => "ASA II", 3 => "ASA III", 4 => "ASA IV", _ => "—",
             };

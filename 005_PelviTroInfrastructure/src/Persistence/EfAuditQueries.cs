@@ -23,8 +23,7 @@ public sealed class EfAuditQueries : IAuditQueries
 	private async Task<List<AuditLogEntry>> ScopedAsync(CancellationToken ct)
 	{
 		var clinicId = _db.CurrentClinicId;
-		var query = _db.Set<AuditLogEntry>().AsNoTracking();
-		var all = await query.ToListAsync(ct);
+		var all = await _db.Set<AuditLogEntry>().AsNoTracking().ToListAsync(ct);
 		if (clinicId is { } id) all = all.Where(e => e.ClinicId == id).ToList();
 		return all;
 	}

@@ -34,8 +34,7 @@ public sealed class EfChangeLog : IChangeLog
     {
         // A single attempt: the next sequence number is the current
         // maximum plus one.
-        var current = await CurrentMax(ct);
-        var next = current + 1;
+        var next = await CurrentMax(ct) + 1;
 
         var entry = new ChangeLogEntry
         {

@@ -134,9 +134,7 @@ public sealed class EfPlatformService : IPlatformService
             .ToList();
         // Keys are not deduplicated or checked against known modules; duplicates are stored as
         // given.
-        var stored = normalised.Count == 0 ? null : string.Join(",", normalised);
-
-        tenant.PlatformDisabledModules = stored;
+        tenant.PlatformDisabledModules = normalised.Count == 0 ? null : string.Join(",", normalised);
 
         // One platform-audit row for the override change; detail is the new
         // forced-off module key list (or "—" when cleared to "no override").

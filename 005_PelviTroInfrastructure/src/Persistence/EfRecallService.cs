@@ -151,10 +151,9 @@ public sealed class EfRecallService(PelviTroDbContext db, ICommsService comms, T
             else if (booking is null && recall.Status == RecallStatus.Reminded)
             {
                 // A live working booking exists but it has not been visited yet.
-                var b = working[0];
                 recall.Status = RecallStatus.Booked;
                 recall.BookedAt = now;
-                recall.AppointmentId = b.Id;
+                recall.AppointmentId = working[0].Id;
                 advanced++;
             }
         }

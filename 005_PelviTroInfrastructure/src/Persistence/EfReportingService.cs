@@ -92,12 +92,11 @@ public sealed class EfReportingService : IReportingService
         var taxOfInvoice = notes.ToDictionary(i => i.Id,
             i => (i.Net, i.Vat8, i.Vat18, i.Grand, i.ExemptLines));
 
-        var loc = locationId.HasValue ? locationId.GetValueOrDefault() : (Guid?)null;
         // A null set means no branch filter. With a branch, a note whose invoice was not found is
         // dropped; without one it is kept.
         var branchInvoiceIds = locationId is null
             ? null
-            : notes.Where(i => i.LocationId == loc).Select(i => i.Id).ToHashSet();
+            : notes.Where(i => i.LocationId == locationId).Select(i => i.Id).ToHashSet();
 
         list.AddRange(creditNotes
             .Where(c => branchInvoiceIds == null || branchInvoiceIds.Contains(c.InvoiceId))
