@@ -363,10 +363,10 @@ public sealed class PdfBuilder
         // resources along with both fonts rather than on each page alone.
         var xobjects = new StringBuilder();
         for (var i = 0; i < _images.Count; i++) xobjects.Append($"/Im{i} {firstImageObject + i} 0 R ");
-        var textOnly = "<< /Font << /F1 3 0 R /F2 4 0 R >> ";
+        var fontResources = "<< /Font << /F1 3 0 R /F2 4 0 R >> ";
         var resources = _images.Count == 0
             ? "<< /Font << /F1 3 0 R /F2 4 0 R >> >>"
-            : textOnly + "/XObject << " + xobjects.ToString().Trim() + " >> >>";
+            : fontResources + "/XObject << " + xobjects.ToString().Trim() + " >> >>";
 
         for (var i = 0; i < pageCount; i++)
         {

@@ -85,10 +85,10 @@ public partial class BookAppointmentViewModel : ViewModelBase
                     if (u.IsActive && string.Equals(u.RoleKey, "dentist", StringComparison.OrdinalIgnoreCase))
                         ProviderOptions.Add(new ProviderOption(u.Id, u.DisplayName));
             }
-            Guid? pid = _prefill?.ProviderId;
+            Guid? providerId = _prefill?.ProviderId;
             // A prefilled provider that is not an active dentist falls back to the first option,
             // "Any provider".
-            var match = pid is null ? null : System.Linq.Enumerable.FirstOrDefault(ProviderOptions, o => o.Id == pid);
+            var match = providerId is null ? null : System.Linq.Enumerable.FirstOrDefault(ProviderOptions, o => o.Id == providerId);
             SelectedProvider = match ?? System.Linq.Enumerable.FirstOrDefault(ProviderOptions);
         }
         catch { /* keep just the "Any provider" option */ }

@@ -54,10 +54,10 @@ public partial class LoginViewModel : ViewModelBase
         LoginError = null;
         if (_platform is not null)
         {
-            var provider = await _platform.AuthenticateAsync(Username.Trim(), Password);
+            var platformUser = await _platform.AuthenticateAsync(Username.Trim(), Password);
             Password = string.Empty;
-            if (provider is null) LoginError = _loc["Login.error"];
-            else PlatformLoggedIn?.Invoke(provider);
+            if (platformUser is null) LoginError = _loc["Login.error"];
+            else PlatformLoggedIn?.Invoke(platformUser);
             return;
         }
         var user = await _auth.AuthenticateAsync(Username.Trim(), Password);

@@ -18,7 +18,7 @@ namespace PelviTro.Desktop.ViewModels;
 /// </summary>
 public partial class NotificationsViewModel : ObservableObject, IRefreshable
 {
-    private readonly INotificationQueries notificationBell;
+    private readonly INotificationQueries notifications;
     private readonly ShellViewModel shell;
     private readonly Func<Guid, object> patientPage;
     // Read state is not stored anywhere: "Mark all" holds for this inbox only.
@@ -27,7 +27,7 @@ public partial class NotificationsViewModel : ObservableObject, IRefreshable
     /// <param name="patientPage">The page a row with a patient opens in the shell.</param>
     public NotificationsViewModel(INotificationQueries notifications, ShellViewModel shell, Func<Guid, object> patientPage)
     {
-        notificationBell = notifications;
+        this.notifications = notifications;
         this.shell = shell;
         this.patientPage = patientPage;
         CloseCommand = new RelayCommand(() => IsOpen = false);
@@ -54,7 +54,7 @@ public partial class NotificationsViewModel : ObservableObject, IRefreshable
     public async Task RefreshAsync()
     {
         // Full inbox; the live count comes from the same rows.
-        var rows = await notificationBell.ListAsync(DateOnly.FromDateTime(DateTime.Now));
+        var rows = await notifications.ListAsync(DateOnly.FromDateTime(DateTime.Now));
         NewCountText = string.Format(LocalizationService.Instance["Ntf.new"], rows.Count(r => r.IsUnread && !allRead));
         Groups.Clear();
         HasAny = rows.Count > 0;

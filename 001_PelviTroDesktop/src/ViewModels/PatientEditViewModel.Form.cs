@@ -42,7 +42,7 @@ public partial class PatientEditViewModel
     public Action? OnCancel { get; set; }
 
     /// <summary>Allergy presets: none are configured by the clinic settings.</summary>
-    private readonly ClinicPresets clinicSettings = new([]);
+    private readonly ClinicPresets clinicPresets = new([]);
     private sealed record ClinicPresets(IReadOnlyList<string> AllergyPresets);
 
     // ---- address draft

@@ -36,7 +36,7 @@ public partial class PatientEditViewModel(PatientsViewModel? host) : ObservableO
 
     [ObservableProperty] private string allergies = "";
     public string AllergiesLabel => UiStrings.AllergiesLabel;
-    public IReadOnlyList<string> AllergyPresets => clinicSettings.AllergyPresets;
+    public IReadOnlyList<string> AllergyPresets => clinicPresets.AllergyPresets;
 
     // ───── Home address — cascading country → governorate / (Lebanon) district / city → area.
 

@@ -1066,8 +1066,8 @@ public partial class PatientProfileViewModel : ViewModelBase
                 _loc["Receipt.paid"], _loc["Receipt.balance"], _loc["Receipt.thanks"],
                 _loc["Receipt.col.vat"], _loc["Receipt.bank"], _loc["Receipt.stamp"],
                 "Credit", "Refund", _loc["Receipt.exempt"], "NUI", _loc["Receipt.exVatNote"]);
-            var (design, bank, svg) = await InvoiceDesignResolver.ResolveInvoiceDesignAsync(_invoiceTemplate, _clinicSettings);
-            var pdf = PelviTro.Export.InvoiceReceiptDocument.BuildPdf(data, clinicName, clinicLine, labels, design, bank, svg);
+            var (design, banks, vatEnabled) = await InvoiceDesignResolver.ResolveInvoiceDesignAsync(_invoiceTemplate, _clinicSettings);
+            var pdf = PelviTro.Export.InvoiceReceiptDocument.BuildPdf(data, clinicName, clinicLine, labels, design, banks, vatEnabled);
             var saved = await _fileSave.SaveAsync($"Receipt-{data.Number}", "pdf", "PDF", pdf);
             if (saved is not null)
                 ExportMessage = string.Format(System.Globalization.CultureInfo.InvariantCulture, _loc["Receipt.saved"], Path.GetFileName(saved));

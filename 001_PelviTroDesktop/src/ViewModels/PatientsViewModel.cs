@@ -144,21 +144,21 @@ public partial class PatientsViewModel : ViewModelBase
         {
             var all = await _repo.NamesForDuplicateScanAsync();
             // Group by NationalId (non-empty) and by Phone digits.
-            var group = new HashSet<Guid>();
+            var duplicateIds = new HashSet<Guid>();
             // Blank IDs are excluded so they do not form one large group. IDs compare trimmed and
             // case-insensitive.
             foreach (var g in all.Where(p => !string.IsNullOrWhiteSpace(p.NationalId))
                          .GroupBy(p => p.NationalId.Trim(), StringComparer.OrdinalIgnoreCase)
                          .Where(g => g.Count() > 1))
-                foreach (var p in g) group.Add(p.Id);
+                foreach (var p in g) duplicateIds.Add(p.Id);
             // Phones compare by digits only, so "12-34" and "1234" match. Phones with no digits
             // give an empty key, and that key is excluded.
             foreach (var g in all.Where(p => !string.IsNullOrWhiteSpace(p.Phone))
                          .GroupBy(p => NormalizePhone(p.Phone!))
                          .Where(g => g.Key.Length > 0 && g.Count() > 1))
-                foreach (var p in g) group.Add(p.Id);
+                foreach (var p in g) duplicateIds.Add(p.Id);
 
-            var candidates = await _repo.ByIdsAsync(group);
+            var candidates = await _repo.ByIdsAsync(duplicateIds);
             Patients.Clear();
             foreach (var p in candidates) Patients.Add(new PatientRowViewModel(p, CanSeePii, CanSeeFinancial));
             Count = Patients.Count;

@@ -44,13 +44,13 @@ public static class PerioExamPrintMapper
         }
 
         var stats = VisitViewModel.ProbedStats(sites);
-        var probed = teeth.Values.ToList();
+        var allTeeth = teeth.Values.ToList();
         var summary = new PerioExamSummary(
             stats.MeanPpd.ToString("0.0", CultureInfo.InvariantCulture) + " mm",
             stats.BopPercent.ToString("0", CultureInfo.InvariantCulture) + "%",
             stats.DeepSites.ToString(CultureInfo.InvariantCulture),
-            probed.Count(t => t.Mob > 0).ToString(CultureInfo.InvariantCulture),
-            probed.Count(t => t.Furc > 0).ToString(CultureInfo.InvariantCulture));
+            allTeeth.Count(t => t.Mob > 0).ToString(CultureInfo.InvariantCulture),
+            allTeeth.Count(t => t.Furc > 0).ToString(CultureInfo.InvariantCulture));
         // Quadrants 1-2 (and 5-6 primary) are upper, 3-4 (7-8) lower.
         static bool Upper(string fdi) => fdi.Length > 0 && fdi[0] is '1' or '2' or '5' or '6';
         return new PerioExamPrint(patientName, summary,

@@ -35,7 +35,7 @@ public partial class VisitViewModel : ViewModelBase
     /// </summary>
     private static readonly int[] MixedUpperFdi = { 16, 55, 54, 53, 12, 11, 21, 22, 63, 64, 65, 26 };
     private static readonly int[] MixedLowerFdi = { 46, 85, 84, 83, 42, 41, 31, 32, 73, 74, 75, 36 };
-    private static readonly string[] VColors = { "#14B8C4", "#E07B39", "#7C6BD6", "#C7D0DA", "#E0A96D", "#6FAE8F", "#8DA0C9" };
+    private static readonly string[] LineColors = { "#14B8C4", "#E07B39", "#7C6BD6", "#C7D0DA", "#E0A96D", "#6FAE8F", "#8DA0C9" };
 
     partial void OnSelectedCategoryChanged(CategoryChipViewModel? value)
     {
@@ -98,6 +98,6 @@ public partial class VisitViewModel : ViewModelBase
     /// <summary>
     /// Depths are joined by single spaces, e.g. 3, 2, 4 gives "3 2 4".
     /// </summary>
-    private static string FormatDepths(System.Collections.Generic.IReadOnlyList<PerioSiteCellViewModel> b)
-        => string.Join(" ", b.Select(c => c.Ppd.ToString(System.Globalization.CultureInfo.InvariantCulture)));
+    private static string FormatDepths(System.Collections.Generic.IReadOnlyList<PerioSiteCellViewModel> cells)
+        => string.Join(" ", cells.Select(c => c.Ppd.ToString(System.Globalization.CultureInfo.InvariantCulture)));
 }

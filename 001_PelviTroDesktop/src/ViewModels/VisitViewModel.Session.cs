@@ -292,7 +292,7 @@ public partial class VisitViewModel
     private CartLineViewModel NewLine(string label, decimal price, TaxTreatment tax, int qty, string teeth,
         string toothTag, bool isLab, bool sentToLab, Guid? serviceId, long? chartSeq)
         => new(label, price, tax, RemoveLine, qty, teeth, toothTag, Recalc, !IsCompleted,
-            VColors[_vColor++ % VColors.Length], isLab, SendLineToLab, sentToLab, _canLabWritePerm, serviceId, chartSeq);
+            LineColors[_nextLineColor++ % LineColors.Length], isLab, SendLineToLab, sentToLab, _canLabWritePerm, serviceId, chartSeq);
 
     private void RemoveLine(CartLineViewModel line)
     {

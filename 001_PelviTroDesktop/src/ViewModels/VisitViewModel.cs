@@ -104,7 +104,7 @@ public partial class VisitViewModel : ViewModelBase
     /// belongs to.
     /// </summary>
     private System.Guid? _perioPersistedForVisit;             // the visit id the stored exam was written for
-    private int _vColor;
+    private int _nextLineColor;
     private Guid? _completedInvoiceId;   // the committed visit's invoice
     // The session's recording location.
     private readonly Guid? _sessionLocationId;

@@ -23,7 +23,7 @@ public partial class BookAppointmentView : UserControl
     /// </summary>
     private static readonly IBrush TransparentBrush = new ImmutableSolidColorBrush(0x00FFFFFFu);
 
-    public BookAppointmentView() => InitializeComponent0(NoServices.Instance, this);
+    public BookAppointmentView() => BuildView(NoServices.Instance, this);
 
     /// <summary>The tree is built in code; the markup extensions used here ask nothing of the provider.</summary>
     private sealed class NoServices : IServiceProvider
@@ -36,15 +36,15 @@ public partial class BookAppointmentView : UserControl
     /// Builds the whole visual tree in code. It runs once per view, and all the bindings below
     /// resolve against the DataContext set later.
     /// </summary>
-    private static void InitializeComponent0(IServiceProvider serviceProvider, BookAppointmentView rootObject)
+    private static void BuildView(IServiceProvider serviceProvider, BookAppointmentView view)
     {
         // Styles must be added before children are created so that the "fl" and "field" classes
         // take effect when the controls first attach.
-        AddStyles(rootObject);
+        AddStyles(view);
 
         var screen = new StackPanel { Spacing = 14, HorizontalAlignment = HorizontalAlignment.Stretch };
         SetStaticResource(screen, Layoutable.MarginProperty, "Pad.Screen");
-        rootObject.Content = new ScrollViewer { Content = screen };
+        view.Content = new ScrollViewer { Content = screen };
 
         var title = new TextBlock { FontWeight = FontWeight.SemiBold, LetterSpacing = -0.4 };
         BindPath(title, TextBlock.TextProperty, "Title");

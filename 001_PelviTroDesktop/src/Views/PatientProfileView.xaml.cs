@@ -16,17 +16,17 @@ public partial class PatientProfileView : UserControl
     public PatientProfileView()
     {
         InitializeComponent();
-        HeaderHost.Content = XamlClosure_18.Build_15(this);
+        HeaderHost.Content = HeaderBuilder.Build(this);
     }
 
-    private partial class XamlClosure_18
+    private partial class HeaderBuilder
     {
         /// <summary>
         /// Builds the profile header as a bottom-bordered row over a four-column grid and returns
         /// its root Border. Binding paths read the current data context, while brushes and font
         /// sizes come from resources looked up through the same context.
         /// </summary>
-        public static object Build_15(PatientProfileView context)
+        public static object Build(PatientProfileView context)
         {
             var root = new Border
             {

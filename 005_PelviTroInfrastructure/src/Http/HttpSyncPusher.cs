@@ -113,13 +113,13 @@ public sealed class HttpSyncPusher : ISyncPusher
 
             // JWT segments use the URL-safe alphabet, so map '-' and '_' back to '+' and '/'
             // before standard Base64 decoding.
-            var json = parts[1].Replace('-', '+').Replace('_', '/');
+            var base64 = parts[1].Replace('-', '+').Replace('_', '/');
             // Base64url drops the trailing '=' padding, and Convert.FromBase64String rejects input
             // whose length is not a multiple of 4. This pads it out: a 22-char segment gets 2 '='
             // (22 % 4 = 2, (4 - 2) % 4 = 2), and a 24-char segment gets 0 because the outer % 4
             // maps 4 to 0.
-            json = json.PadRight(json.Length + ((4 - (json.Length % 4)) % 4), '=');
-            using var doc = JsonDocument.Parse(Convert.FromBase64String(json));
+            base64 = base64.PadRight(base64.Length + ((4 - (base64.Length % 4)) % 4), '=');
+            using var doc = JsonDocument.Parse(Convert.FromBase64String(base64));
             var root = doc.RootElement;
             // A missing claim, a non-string claim (GetString throws on numbers, caught below) or a
             // non-Guid value all yield null. One bad claim voids both only when it throws.

@@ -52,19 +52,19 @@ internal static class ArCalculator
             // Netting happens per invoice and then across the patient, so an overpaid invoice
             // offsets another invoice's debt. Example: 100 owed on one, 30 overpaid on another,
             // gives 70.
-            decimal inv = BillingBalance.Round(group.Sum(i => BillingBalance.Outstanding(
+            decimal balance = BillingBalance.Round(group.Sum(i => BillingBalance.Outstanding(
                 i.Grand,
                 Get(creditByInvoice, i.Id),
                 Get(paidByInvoice, i.Id),
                 Get(refundByInvoice, i.Id))));
             // Zero or negative totals are skipped so credit balances never appear as debt.
-            if (inv <= 0) continue;
+            if (balance <= 0) continue;
             // Age comes from the oldest non-voided invoice in the group, even if that invoice
             // itself is settled, using its UTC calendar date.
             var issued = group.Min(i => DateOnly.FromDateTime(i.IssuedAt.UtcDateTime));
             // Days is asOf minus issue date; an invoice issued on asOf gives 0, and an asOf before
             // issue gives a negative number.
-            rows.Add(new AgedBalance(group.Key, inv, asOf.DayNumber - issued.DayNumber));
+            rows.Add(new AgedBalance(group.Key, balance, asOf.DayNumber - issued.DayNumber));
         }
         return rows;
     }

@@ -56,14 +56,14 @@ public sealed partial class EfDashboardQueries : IDashboardQueries
         var appts = await _db.Appointments.AsNoTracking().ToListAsync(ct);
         // Appointments are loaded whole and filtered by location in memory.
         if (locationId is { } apptLoc) appts = appts.Where(a => a.LocationId == apptLoc).ToList();
-        var (noShowToday, bookedToday) = NoShowAndBooked(appts, monthStart, today);
+        var (noShowMtd, bookedMtd) = NoShowAndBooked(appts, monthStart, today);
         var (noShowPrev, bookedPrev) = NoShowAndBooked(appts, prevStart, prevEnd);
         // The dentist count ignores location and counts every active dentist.
         var dentists = await _db.Users.AsNoTracking().CountAsync(u => u.RoleKey == "dentist" && u.IsActive, ct);
 
         var clinicSettings = await _db.ClinicSettings.AsNoTracking().FirstOrDefaultAsync(ct);
         var dayMin = DayWindowMinutes(clinicSettings?.DayStart, clinicSettings?.DayEnd);
-        var utilMtd = Utilization(bookedToday, dentists, WorkingDays(monthStart, today), dayMin);
+        var utilMtd = Utilization(bookedMtd, dentists, WorkingDays(monthStart, today), dayMin);
         var utilPrev = Utilization(bookedPrev, dentists, WorkingDays(prevStart, prevEnd), dayMin);
 
         // 7-day revenue trend (oldest → today), charge − credit per day. (Pure revenue; collections are in the month card.)
@@ -91,7 +91,7 @@ public sealed partial class EfDashboardQueries : IDashboardQueries
         var arOver90 = aging.Where(a => a.Days > 90).Sum(a => a.Balance);
 
         return new DashboardStats(revMonth, DeltaPct(revMonth, revPrev), colMonth, DeltaPct(colMonth, colPrev),
-            noShowToday, PointsDelta(noShowToday, noShowPrev, HadAppointments(appts, prevStart, prevEnd)), utilMtd, PointsDelta(utilMtd, utilPrev),
+            noShowMtd, PointsDelta(noShowMtd, noShowPrev, HadAppointments(appts, prevStart, prevEnd)), utilMtd, PointsDelta(utilMtd, utilPrev),
             trend, doctorLoad, byProvider, arTotal, arOver90);
     }
 }

@@ -39,13 +39,13 @@ public sealed partial class EfDashboardQueries : IDashboardQueries
     /// no-show percentage of non-cancelled appointments, so 2 no-shows out of 8 gives 25.0. Only
     /// attended minutes count as booked.
     /// </summary>
-    private static (decimal NoShowRate, int CompletedMinutes) NoShowAndBooked(IReadOnlyList<Appointment> appts, DateOnly from, DateOnly to)
+    private static (decimal NoShowRate, int BookedMinutes) NoShowAndBooked(IReadOnlyList<Appointment> appts, DateOnly from, DateOnly to)
     {
         // Cancelled is excluded from the denominator so it isn't double-counted as a miss.
-        var completed = appts.Where(a => DateOnly.FromDateTime(a.Start.UtcDateTime.Date) is var d && d >= from && d <= to && a.Status != AppointmentStatus.Cancelled).ToList();
-        int noShows = completed.Count(a => a.Status == AppointmentStatus.NoShow);
-        decimal rate = completed.Count == 0 ? 0m : Math.Round((decimal)noShows / completed.Count * 100m, 1);
-        int minutes = completed.Where(a => a.Status != AppointmentStatus.NoShow).Sum(a => a.DurationMinutes);
+        var nonCancelled = appts.Where(a => DateOnly.FromDateTime(a.Start.UtcDateTime.Date) is var d && d >= from && d <= to && a.Status != AppointmentStatus.Cancelled).ToList();
+        int noShows = nonCancelled.Count(a => a.Status == AppointmentStatus.NoShow);
+        decimal rate = nonCancelled.Count == 0 ? 0m : Math.Round((decimal)noShows / nonCancelled.Count * 100m, 1);
+        int minutes = nonCancelled.Where(a => a.Status != AppointmentStatus.NoShow).Sum(a => a.DurationMinutes);
         return (rate, minutes);
     }
 

@@ -28,7 +28,7 @@ public sealed class EfInventoryQueries : IInventoryQueries
 
         // Branch view: qty is the SUM over lots at this location, not the
         // tenant-global material.QtyOnHand.
-        var materials2 = await _db.Materials.AsNoTracking().ToListAsync(cancellationToken);
+        var allMaterials = await _db.Materials.AsNoTracking().ToListAsync(cancellationToken);
         var lots = await _db.StockLots.AsNoTracking()
             .Where(l => l.LocationId == loc && l.QtyOnHand > 0)
             .ToListAsync(cancellationToken);
@@ -37,7 +37,7 @@ public sealed class EfInventoryQueries : IInventoryQueries
         var branchQty = lots.GroupBy(l => l.MaterialId)
             .ToDictionary(g => g.Key, g => g.Sum(l => l.QtyOnHand));
 
-        return materials2
+        return allMaterials
             .Where(m => branchQty.ContainsKey(m.Id))
             .Select(m =>
             {
@@ -168,11 +168,11 @@ public sealed class EfInventoryQueries : IInventoryQueries
             var margin = Round(revenue - cogs);
             // This is margin over revenue: revenue 200 and cost 50 give a margin of 150 and 75. It
             // is null when revenue is zero or negative.
-            decimal? cogsRatioPercent = revenue > 0m
+            decimal? marginPercent = revenue > 0m
                 ? Round(margin / revenue * 100m)
                 : null;
             rows.Add(new ServiceCogsItem(
-                id, name, revenue, cogs, margin, cogsRatioPercent,
+                id, name, revenue, cogs, margin, marginPercent,
                 bomCountByService.GetValueOrDefault(id)));
         }
         return rows

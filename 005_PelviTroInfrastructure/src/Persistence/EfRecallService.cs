@@ -128,12 +128,12 @@ public sealed class EfRecallService(PelviTroDbContext db, ICommsService comms, T
 
         foreach (var recall in candidates)
         {
-            var signalOn = DateOnly.FromDateTime(recall.RemindedAt!.Value.UtcDateTime.Date);
+            var remindedOn = DateOnly.FromDateTime(recall.RemindedAt!.Value.UtcDateTime.Date);
 
             var working = appointments
                 .Where(a => a.PatientId == recall.PatientId
                             && a.Status != AppointmentStatus.Cancelled
-                            && DateOnly.FromDateTime(a.Start.UtcDateTime.Date) >= signalOn)
+                            && DateOnly.FromDateTime(a.Start.UtcDateTime.Date) >= remindedOn)
                 .OrderBy(a => a.Start)
                 .ToList();
             if (working.Count == 0) continue;

@@ -189,7 +189,7 @@ public sealed class EfReportingService : IReportingService
         foreach (var group in invoices.GroupBy(i => i.ProviderId))
         {
             var production = Round(group.Sum(i => i.Grand));
-            var invoices_ = group.Count();
+            var invoiceCount = group.Count();
             var ids = group.Select(i => i.Id).ToHashSet();
             // Collected is payments minus refunds, rounded once after subtracting, and goes
             // negative when refunds exceed payments; for example 300.00 paid and 50.00 refunded
@@ -198,10 +198,10 @@ public sealed class EfReportingService : IReportingService
                 - refunds.Where(p => ids.Contains(p.InvoiceId)).Sum(p => p.Amount));
             // The average divides the already rounded production; for example 250.00 over 3
             // invoices gives 83.33.
-            var avg = invoices_ == 0 ? 0m : Round(production / invoices_);
+            var avg = invoiceCount == 0 ? 0m : Round(production / invoiceCount);
 
             rows.Add(new ProviderProductivityRow(group.Key, ProviderNameOf(names, group.Key),
-                production, collected, invoices_, avg));
+                production, collected, invoiceCount, avg));
         }
 
         // Highest production first; ties broken by name for stable output.

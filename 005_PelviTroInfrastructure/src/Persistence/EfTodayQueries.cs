@@ -19,13 +19,13 @@ public sealed class EfTodayQueries : ITodayQueries
         var appts = await _db.Appointments.AsNoTracking().ToListAsync(ct);
         // The day test uses the UTC calendar date of Start, so an appointment near local midnight
         // lands on its UTC day.
-        var appts0 = appts
+        var dayAppts = appts
             .Where(a => DateOnly.FromDateTime(a.Start.UtcDateTime) == day)
             .Where(a => locationId is null || a.LocationId == locationId)
             .OrderBy(a => a.Start)
             .ToList();
 
-        var patientIds = appts0.Select(a => a.PatientId).Distinct().ToList();
+        var patientIds = dayAppts.Select(a => a.PatientId).Distinct().ToList();
         // With no patients, this and the queries below are skipped and empty maps are used.
         var nameById = patientIds.Count == 0
             ? new Dictionary<Guid, string>()
@@ -62,12 +62,12 @@ public sealed class EfTodayQueries : ITodayQueries
         // Patients with no name record show "—", and their initials are "—" as well.
         string Name(Guid patientId) => nameById.GetValueOrDefault(patientId, "—");
 
-        var schedule = appts0.Select(a => new TodayAppointment(a.Id, a.PatientId, a.Start, Name(a.PatientId), a.Reason, (int)a.Status)).ToList();
-        var waiting = appts0.Where(a => a.Status == AppointmentStatus.CheckedIn)
+        var schedule = dayAppts.Select(a => new TodayAppointment(a.Id, a.PatientId, a.Start, Name(a.PatientId), a.Reason, (int)a.Status)).ToList();
+        var waiting = dayAppts.Where(a => a.Status == AppointmentStatus.CheckedIn)
             .Select(a => new TodayWaiting(a.PatientId, Name(a.PatientId), Initials(Name(a.PatientId)), a.Reason ?? string.Empty, Bal(a.PatientId)))
             .ToList();
 
-        int Count(params AppointmentStatus[] s) => appts0.Count(a => s.Contains(a.Status));
+        int Count(params AppointmentStatus[] s) => dayAppts.Count(a => s.Contains(a.Status));
         // Upcoming combines Scheduled and Confirmed.
         var upcoming = Count(AppointmentStatus.Booked, AppointmentStatus.Confirmed);
         var awaiting = Count(AppointmentStatus.CheckedIn);
@@ -76,9 +76,9 @@ public sealed class EfTodayQueries : ITodayQueries
         var noShow = Count(AppointmentStatus.NoShow);
         // Only positive balances are summed, so a patient in credit never lowers the total;
         // patientIds is distinct, so each patient counts once.
-        var areceivable = patientIds.Select(Bal).Where(b => b > 0m).Sum();
+        var receivable = patientIds.Select(Bal).Where(b => b > 0m).Sum();
 
-        return new TodayBoard(schedule, waiting, upcoming, inProgress, awaiting, completed, noShow, areceivable);
+        return new TodayBoard(schedule, waiting, upcoming, inProgress, awaiting, completed, noShow, receivable);
     }
 
     /// <summary>
@@ -89,9 +89,9 @@ public sealed class EfTodayQueries : ITodayQueries
     {
         var parts = name.Split(' ', StringSplitOptions.RemoveEmptyEntries);
         if (parts.Length == 0) return "";
-        var a = parts[0][0];
-        var b = parts.Length > 1 ? parts[^1][0] : ' ';
-        return $"{char.ToUpperInvariant(a)}{char.ToUpperInvariant(b)}".Trim();
+        var first = parts[0][0];
+        var last = parts.Length > 1 ? parts[^1][0] : ' ';
+        return $"{char.ToUpperInvariant(first)}{char.ToUpperInvariant(last)}".Trim();
     }
 
     internal static decimal GetAmountOrZero(IReadOnlyDictionary<Guid, decimal> d, Guid id)

@@ -25,11 +25,11 @@ public static class PatientFileSeed
 
         // The lookup matches on first name only. With duplicate first names, FirstOrDefault picks
         // whichever row the database returns first.
-        var arta = db.Patients.FirstOrDefault(p => p.FirstName == "Vlora");
+        var vlora = db.Patients.FirstOrDefault(p => p.FirstName == "Vlora");
         var driton = db.Patients.FirstOrDefault(p => p.FirstName == "Driton");
         // Only the first patient is required. The second patient's rows are added later only if
         // that patient exists.
-        if (arta is null) return;
+        if (vlora is null) return;
 
         var now = DateTimeOffset.UtcNow;
 
@@ -37,7 +37,7 @@ public static class PatientFileSeed
         var xray = DemoImageFactory.Radiograph(180, 140);
         // Annotation coordinates look like fractions of the image (0..1), not pixels. For example,
         // the rect starts at 36%/24% and spans 30%×34%.
-        var radiopaque = FileAnnotationCodec.Encode([
+        var lesionAnnotation = FileAnnotationCodec.Encode([
             new FileAnnotation("rect", 0.36, 0.24, 0.30, 0.34, "Lezion periapikal"),
         ]);
         // KB size passed to FileOf, floored at 1 so a tiny bitmap never shows as 0 KB.
@@ -45,10 +45,10 @@ public static class PatientFileSeed
 
         // FileOf sets SizeBytes to kb×1024. The next line replaces that with the exact byte count
         // so it matches the blob on disk.
-        var periapical = FileOf(arta.Id, "rtg-periapikale-36.png", PatientFileKind.XRay, xraySize, 21, "36", radiopaque, now);
+        var periapical = FileOf(vlora.Id, "rtg-periapikale-36.png", PatientFileKind.XRay, xraySize, 21, "36", lesionAnnotation, now);
         periapical.SizeBytes = xray.Length;
         // Both PNG rows share the same bitmap bytes, so they also share the same size.
-        var photo = FileOf(arta.Id, "foto-intraorale-11.png", PatientFileKind.Photo, xraySize, 21, "11", null, now);
+        var photo = FileOf(vlora.Id, "foto-intraorale-11.png", PatientFileKind.Photo, xraySize, 21, "11", null, now);
         photo.SizeBytes = xray.Length;
 
         // Only the two PNG rows are written to disk; the rest are listed without a blob.
@@ -64,10 +64,10 @@ public static class PatientFileSeed
         // endpoints have no file to serve.
         var rows = new List<PatientFile>
         {
-            FileOf(arta.Id, "opg-panoramike.dcm", PatientFileKind.XRay, 4200, 92, null, null, now),
-            FileOf(arta.Id, "foto-intraorale-para.jpg", PatientFileKind.Photo, 1830, 92, null, null, now),
-            FileOf(arta.Id, "plani-i-trajtimit.pdf", PatientFileKind.Document, 210, 92, null, null, now),
-            FileOf(arta.Id, "rvg-dhembi-36.rvg", PatientFileKind.XRay, 950, 21, "36", null, now),
+            FileOf(vlora.Id, "opg-panoramike.dcm", PatientFileKind.XRay, 4200, 92, null, null, now),
+            FileOf(vlora.Id, "foto-intraorale-para.jpg", PatientFileKind.Photo, 1830, 92, null, null, now),
+            FileOf(vlora.Id, "plani-i-trajtimit.pdf", PatientFileKind.Document, 210, 92, null, null, now),
+            FileOf(vlora.Id, "rvg-dhembi-36.rvg", PatientFileKind.XRay, 950, 21, "36", null, now),
             periapical,
             photo,
         };

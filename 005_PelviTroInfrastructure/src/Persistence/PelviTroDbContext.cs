@@ -534,13 +534,13 @@ public sealed class PelviTroDbContext(DbContextOptions<PelviTroDbContext> option
             if (!typeof(Entity).IsAssignableFrom(clr)) continue;
 
             // Base: a row exists (isn't soft-deleted).
-            var byId = System.Linq.Expressions.Expression.Parameter(clr, "e");
+            var entityParam = System.Linq.Expressions.Expression.Parameter(clr, "e");
             // The filter reads IsDeleted through EF.Property so it translates to SQL;
             // IgnoreQueryFilters() is the only way to see tombstones.
-            System.Linq.Expressions.Expression not =
+            System.Linq.Expressions.Expression filter =
                 System.Linq.Expressions.Expression.Not(System.Linq.Expressions.Expression.Call(
                     typeof(Microsoft.EntityFrameworkCore.EF), nameof(Microsoft.EntityFrameworkCore.EF.Property),
-                    [typeof(bool)], byId, System.Linq.Expressions.Expression.Constant(nameof(Entity.IsDeleted))));
+                    [typeof(bool)], entityParam, System.Linq.Expressions.Expression.Constant(nameof(Entity.IsDeleted))));
 
             // Clinic-owned data is also scoped to the selected clinic. A request with no current clinic
             // (platform-level) sees no clinic-owned rows at all — fail closed.
@@ -548,22 +548,22 @@ public sealed class PelviTroDbContext(DbContextOptions<PelviTroDbContext> option
             {
                 var clinicProp = System.Linq.Expressions.Expression.Call(
                     typeof(Microsoft.EntityFrameworkCore.EF), nameof(Microsoft.EntityFrameworkCore.EF.Property),
-                    [typeof(Guid)], byId, System.Linq.Expressions.Expression.Constant(nameof(IClinicOwned.ClinicId)));
+                    [typeof(Guid)], entityParam, System.Linq.Expressions.Expression.Constant(nameof(IClinicOwned.ClinicId)));
                 // The closure captures this context's _clinic, so EF re-evaluates CurrentClinicId
                 // per query rather than baking in the value at model build time. When it is null,
                 // a Guid column never equals null, so the filter returns no rows.
                 System.Linq.Expressions.Expression<Func<Guid?>> cur = () => _clinic.CurrentClinicId;
                 // The clinic test is placed ahead of the deleted test, so the combined filter
                 // reads "ClinicId == current AND NOT IsDeleted".
-                not = System.Linq.Expressions.Expression.AndAlso(
+                filter = System.Linq.Expressions.Expression.AndAlso(
                     System.Linq.Expressions.Expression.Equal(
                         System.Linq.Expressions.Expression.Convert(clinicProp, typeof(Guid?)), cur.Body),
-                    not);
+                    filter);
             }
 
             // Only one query filter applies to each entity type here, so this combined lambda is
             // the whole filter; any later HasQueryFilter call on the same type would replace it.
-            modelBuilder.Entity(clr).HasQueryFilter(System.Linq.Expressions.Expression.Lambda(not, byId));
+            modelBuilder.Entity(clr).HasQueryFilter(System.Linq.Expressions.Expression.Lambda(filter, entityParam));
         }
     }
 

@@ -14,7 +14,7 @@ public static class ServiceCatalogSeed
     /// initial display order. Codes must stay unique and stable, because re-seeding matches
     /// existing rows by Code only.
     /// </summary>
-    private static readonly (string Category, string Name, string Code, decimal Price, TaxTreatment Tax, int DurationMinutes, bool ToothScoped)[] Departments =
+    private static readonly (string Category, string Name, string Code, decimal Price, TaxTreatment Tax, int DurationMinutes, bool ToothScoped)[] Services =
     {
         ("Restoration", "Composite filling", "REST-CF", 45, TaxTreatment.Exempt, 30, true),
         ("Restoration", "Amalgam filling", "REST-AF", 35, TaxTreatment.Exempt, 30, true),
@@ -75,7 +75,7 @@ public static class ServiceCatalogSeed
             var order = 0;
             // order++ runs inside the Select lambda, so it counts up as AddRange enumerates the
             // rows.
-            db.ServiceCatalog.AddRange(Departments.Select(d => Item(d.Name, d.Code, d.Price, d.Tax, order++, d.Category, d.DurationMinutes, d.ToothScoped)));
+            db.ServiceCatalog.AddRange(Services.Select(d => Item(d.Name, d.Code, d.Price, d.Tax, order++, d.Category, d.DurationMinutes, d.ToothScoped)));
             db.SaveChanges();
             return;
         }
@@ -89,7 +89,7 @@ public static class ServiceCatalogSeed
         var nextOrder = existing.Count == 0 ? 0 : existing.Max(i => i.SortOrder) + 1;
         var dirty = false;
 
-        foreach (var (category, name, code, price, tax, duration, toothScoped) in Departments)
+        foreach (var (category, name, code, price, tax, duration, toothScoped) in Services)
         {
             // Price, tax and name of an existing service are never touched, so the clinic's
             // pricing edits survive re-seeding.
