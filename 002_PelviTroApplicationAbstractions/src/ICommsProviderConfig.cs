@@ -4,7 +4,7 @@ namespace PelviTro.Application.Abstractions;
 /// <summary>
 /// Composed live provider configuration: the stored per-clinic
 /// <see cref="CommsProviderData"/> routing by the provider flag (null provider = inert/null,
-/// matching today's ship default) with secrets resolved from <see cref="ISecureStore"/>
+/// matching today's ship default) with secrets resolved from <see cref="ISecretStore"/>
 /// (env fallbacks). Config problems are ALLOWED — the matching channel gateway preflights
 /// live via <c>IsConfigured</c>, with no throwing getters here, so Settings → Test Connection
 /// can explain what's missing. Consumers never reference a concrete provider class.

@@ -24,7 +24,7 @@ public static partial class UiStrings
 public static class SlideIntroTexts
 {
     /// <summary>"welcome", "bank" or "team"; any other step has no intro.</summary>
-    public static string Tuned(string step) => step switch
+    public static string For(string step) => step switch
     {
         "welcome" => LocalizationService.Instance["Onb.s0d"],
         "bank" => LocalizationService.Instance["Onb.s2d"],

@@ -31,5 +31,5 @@ public static class DoctorAvatar
 public static class DoctorName
 {
     /// <summary>Gives the "DR" badge of an unnamed member.</summary>
-    public const string Mine = "Dr";
+    public const string Placeholder = "Dr";
 }

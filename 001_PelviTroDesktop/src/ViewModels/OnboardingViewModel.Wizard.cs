@@ -119,7 +119,7 @@ public partial class OnboardingViewModel
 
     partial void OnActiveStepChanged(string value)
     {
-        Intro = SlideIntroTexts.Tuned(value);
+        Intro = SlideIntroTexts.For(value);
         OnPropertyChanged(nameof(IsStep1));
         OnPropertyChanged(nameof(IsStep2));
         OnPropertyChanged(nameof(IsStep3));

@@ -24,7 +24,7 @@ public partial class OnboardingViewModel : ObservableObject
     /// <summary>
     /// Seeded with the "welcome" intro so the first screen has copy before any step change.
     /// </summary>
-    [ObservableProperty] private string intro = SlideIntroTexts.Tuned("welcome");
+    [ObservableProperty] private string intro = SlideIntroTexts.For("welcome");
 
     // step1
     [ObservableProperty] private string clinicName = "Sunrise Dental";
@@ -114,7 +114,7 @@ public sealed partial class OnboardingTeamRow : ObservableObject
     [ObservableProperty] private string? rowError;
 
     /// <summary>"DR" badge — DoctorAvatar's initials → Latin-only font.</summary>
-    public string Initials => DoctorAvatar.Initials(string.IsNullOrWhiteSpace(DisplayName) ? DoctorName.Mine : DisplayName);
+    public string Initials => DoctorAvatar.Initials(string.IsNullOrWhiteSpace(DisplayName) ? DoctorName.Placeholder : DisplayName);
     /// <summary>Role shown as the label (resource keys).</summary>
     public string RoleName => Role switch
     {

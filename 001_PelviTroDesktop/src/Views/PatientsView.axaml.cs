@@ -181,7 +181,7 @@ namespace PelviTro.Desktop.Views
 				Children = { title, subtitle }
 			};
 
-			// Import and New patient are both shown through CanEdit, while the merge toggle
+			// Import and New patient are both shown through CanCreate, while the merge toggle
 			// follows CanMerge, so edit rights and merge rights can differ.
 			var importButton = CreateOutlineButton("ImportCsvCommand", "ImportLabel", "CanCreate");
 			importButton[!ToolTip.TipProperty] = new Binding("ImportHint");
@@ -220,7 +220,7 @@ namespace PelviTro.Desktop.Views
 		private Control BuildSearchBox()
 		{
 			var search = new TextBox();
-			// Two-way, so typing goes back to SearchText and a reset from the view model clears
+			// Two-way, so typing goes back to Query and a reset from the view model clears
 			// the box.
 			search[!!TextBox.TextProperty] = new Binding("Query") { Mode = BindingMode.TwoWay };
 			search[!TextBox.PlaceholderTextProperty] = new Binding("SearchPlaceholder");
@@ -264,7 +264,7 @@ namespace PelviTro.Desktop.Views
 			status[!TextBlock.TextProperty] = new Binding("ImportStatusLabel");
 			SetStaticResource(status, TextBlock.FontSizeProperty, "Font.Size.N12");
 			SetDynamicResource(status, TextBlock.ForegroundProperty, "Brush.TealDeep");
-			// Hidden when StatusMessage is null or empty, so an empty line takes no space in the
+			// Hidden when ImportStatusLabel is null or empty, so an empty line takes no space in the
 			// stack.
 			status[!Visual.IsVisibleProperty] = new Binding("ImportStatusLabel") { Converter = StringConverters.IsNotNullOrEmpty };
 			return status;
@@ -336,7 +336,7 @@ namespace PelviTro.Desktop.Views
 			{
 				ColumnDefinitions = new ColumnDefinitions("*,150,150,120,110,190")
 			};
-			// The sort key strings go to SortCommand as its parameter and must match what that
+			// The sort key strings go to SortByCommand as its parameter and must match what that
 			// command expects; only name, last visit and balance are sortable.
 			headerGrid.Children.Add(CreateSortHeader(0, "name", "ColPatient", "NameSortIndicator"));
 			headerGrid.Children.Add(CreateHeaderText(1, "ColPhone"));

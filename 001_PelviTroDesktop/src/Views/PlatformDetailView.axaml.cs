@@ -249,7 +249,7 @@ public partial class PlatformDetailView : UserControl
         facts.Children.Add(FieldRow("Pdt.owner", "OwnerName", "Brush.Ink"));
         facts.Children.Add(FieldRow("Pdt.created", "CreatedText", "Brush.Ink"));
 
-        // The trial end row and the extend block are both tied to IsTrial, so they appear and
+        // The trial end row and the extend block are both tied to HasTrial, so they appear and
         // disappear together.
         var trialRow = FieldRow("Pdt.trialEnds", "TrialEndsText", "Brush.Ink");
         BindPath(trialRow, Visual.IsVisibleProperty, "HasTrial");
@@ -385,7 +385,7 @@ public partial class PlatformDetailView : UserControl
 
         var picker = new StackPanel { Spacing = 8 };
         // The plan picker and the pending confirmation live inside one panel. Hiding
-        // IsChangingPlan therefore also hides a pending change, whatever HasPendingPlan says.
+        // ShowPlanPicker therefore also hides a pending change, whatever HasPendingPlan says.
         BindPath(picker, Visual.IsVisibleProperty, "ShowPlanPicker");
         picker.Children.Add(ItemsList("Plans",
             new FuncDataTemplate<PlanRowViewModel>((_, _) => BuildPlanOptionItem())));
@@ -473,7 +473,7 @@ public partial class PlatformDetailView : UserControl
             CornerRadius = new CornerRadius(8),
             Padding = new Thickness(10, 8),
         };
-        // The banner is visible only while HasStatusError is true. StatusError supplies its text.
+        // The banner is visible only while HasError is true. Error supplies its text.
         BindPath(banner, Visual.IsVisibleProperty, "HasError");
         SetDynamic(banner, Border.BackgroundProperty, "Chip.Alert.Bg");
         SetDynamic(banner, Border.BorderBrushProperty, "Chip.Alert.Border");

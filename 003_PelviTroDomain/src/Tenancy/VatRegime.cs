@@ -1,6 +1,6 @@
 namespace PelviTro.Domain.Tenancy;
 
-/// <summary>Whether a clinic charges tax. The single flag that gates all tax math (InvoiceTaxService.Compute).</summary>
+/// <summary>Whether a clinic charges tax. The single flag that gates all tax math (VatRegimePolicy.Effective).</summary>
 public enum VatRegime
 {
     /// <summary>Pre-registration: tax 0 everywhere, no tax lines, no disclaimer.</summary>

@@ -17,19 +17,19 @@ public static class HouseholdSeed
 
         // Codes 5 and 4 are the patients the patient seed creates; if either is missing the seed
         // quietly does nothing.
-        var arta = db.Patients.FirstOrDefault(p => p.Code == PatientCode.From(5));
-        var bekim = db.Patients.FirstOrDefault(p => p.Code == PatientCode.From(4));
-        if (arta is null || bekim is null) return;
+        var blerim = db.Patients.FirstOrDefault(p => p.Code == PatientCode.From(5));
+        var vlora = db.Patients.FirstOrDefault(p => p.Code == PatientCode.From(4));
+        if (blerim is null || vlora is null) return;
 
         var family = new Household { Name = "Familja Rama" };
         db.Households.Add(family);
         // Saving first makes sure family.Id is set before the patients are linked to it.
         db.SaveChanges();
 
-        arta.HouseholdId = family.Id;
-        bekim.HouseholdId = family.Id;
-        // Bekim is recorded as Arta's dependant through GuardianPatientId.
-        bekim.GuardianPatientId = arta.Id;
+        blerim.HouseholdId = family.Id;
+        vlora.HouseholdId = family.Id;
+        // Vlora is recorded as Blerim's dependant through GuardianPatientId.
+        vlora.GuardianPatientId = blerim.Id;
         db.SaveChanges();
     }
 }

@@ -28,10 +28,10 @@ public static class SchedulingSeed
     /// <summary>Point the demo appointments/invoices/users at the tenant's locations.</summary>
     static void AssignLocations(PelviTroDbContext db)
     {
-        // Sorting in memory makes the name order case-insensitive and stable, so clinics[0] is
+        // Sorting in memory makes the name order case-insensitive and stable, so locations[0] is
         // deterministic.
-        var clinics = db.Locations.ToList().OrderBy(l => l.Name, StringComparer.OrdinalIgnoreCase).ToList();
-        if (clinics.Count == 0) return;
+        var locations = db.Locations.ToList().OrderBy(l => l.Name, StringComparer.OrdinalIgnoreCase).ToList();
+        if (locations.Count == 0) return;
         var changed = false;
 
         // Spread appointments + invoices round-robin across the locations so each
@@ -40,16 +40,16 @@ public static class SchedulingSeed
             .AsEnumerable().OrderBy(a => a.Start).ToList();
         for (var i = 0; i < appts.Count; i++)
         {
-            // Example: with 2 clinics, appointments alternate between the first and second clinic
+            // Example: with 2 locations, appointments alternate between the first and second location
             // in start order.
-            appts[i].LocationId = clinics[i % clinics.Count].Id;
+            appts[i].LocationId = locations[i % locations.Count].Id;
             changed = true;
         }
         var inv = db.Invoices.Where(i0 => i0.LocationId == null)
             .AsEnumerable().OrderBy(i0 => i0.IssuedAt).ThenBy(i0 => i0.Number, StringComparer.Ordinal).ToList();
         for (var i = 0; i < inv.Count; i++)
         {
-            inv[i].LocationId = clinics[i % clinics.Count].Id;
+            inv[i].LocationId = locations[i % locations.Count].Id;
             changed = true;
         }
 
@@ -57,7 +57,7 @@ public static class SchedulingSeed
         foreach (var u in db.Users.Where(u => u.HomeLocationId == null).AsEnumerable())
         {
             // All staff without a home location go to the first clinic by name.
-            u.HomeLocationId = clinics[0].Id;
+            u.HomeLocationId = locations[0].Id;
             changed = true;
         }
 

@@ -48,7 +48,7 @@ public sealed class SyncApplier : ISyncApplier
     /// <summary>The synced entity types a client may push, by EntityType name. Only
     /// these are written: a pushed Users row or a ChangeLogEntry payload is never
     /// written directly by entity type, so a malicious or malformed push can't forge
-    /// accounts or alter the journal. PracticeProfile is deliberately absent — it is a
+    /// accounts or alter the journal. ClinicSettings is deliberately absent — it is a
     /// singleton both devices already seed, and disjoint GUIDs would mint a second row
     /// per device.</summary>
     private static readonly Dictionary<string, Type> Syncable = new(StringComparer.Ordinal)

@@ -78,7 +78,7 @@ public sealed class RemoteJoinService : IRemoteJoinService
                 SeatsUsed: seat.SeatsUsed, SeatsTotal: seat.SeatsTotal);
 
         // Stash the seat id so it can be returned later.
-        if (!string.IsNullOrEmpty(seat.MachineId)) _secrets?.Set("pelvitro.sync.seatMachineId", seat.MachineId);
+        if (!string.IsNullOrEmpty(seat.MachineId)) _secrets?.Set(ClinicSecretKeys.SeatMachineId, seat.MachineId);
 
         // ---- connection is good AND a seat is ours: remember it (durable, rotated token), pull the setup + data
         await _state.SetSyncConnectionAsync(normalized, durable, ct);
