@@ -2,6 +2,7 @@ using System.Globalization;
 using Avalonia.Media;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
+using PelviTro.Domain.Charting;
 
 namespace PelviTro.Desktop.ViewModels;
 
@@ -59,17 +60,17 @@ public sealed partial class PerioSiteCellViewModel : ViewModelBase
     public string Depth => Ppd.ToString(CultureInfo.InvariantCulture);
 
     // ≥4mm affected; ≥6mm deep
-    public IBrush Bg => Ppd < 4 ? BgNormal : Ppd < 6 ? BgMid : BgDeep;
-    public IBrush Fg => Ppd < 4 ? FgNormal : Ppd < 6 ? FgMid : FgDeep;
+    public IBrush Bg => Ppd < 4 ? BgNormal : Ppd < PerioCalculator.DeepThresholdMm ? BgMid : BgDeep;
+    public IBrush Fg => Ppd < 4 ? FgNormal : Ppd < PerioCalculator.DeepThresholdMm ? FgMid : FgDeep;
 
     /// <summary>True while the owning visit is in touch mode.</summary>
     public bool IsTouchMode => _owner?.IsTouchMode ?? false;
     /// <summary>
     /// Same tiers as the desktop brushes: 3 is low, 4 and 5 are mid, 6 or more is deep.
     /// </summary>
-    public IBrush TouchBg => Ppd < 4 ? TBgLow : Ppd < 6 ? TBgMid : TBgDeep;
-    public IBrush TouchFg => Ppd < 4 ? TFgLow : Ppd < 6 ? TFgMid : TFgDeep;
-    public IBrush TouchBorder => Ppd < 4 ? TBorderLow : Ppd < 6 ? TBorderMid : TBorderDeep;
+    public IBrush TouchBg => Ppd < 4 ? TBgLow : Ppd < PerioCalculator.DeepThresholdMm ? TBgMid : TBgDeep;
+    public IBrush TouchFg => Ppd < 4 ? TFgLow : Ppd < PerioCalculator.DeepThresholdMm ? TFgMid : TFgDeep;
+    public IBrush TouchBorder => Ppd < 4 ? TBorderLow : Ppd < PerioCalculator.DeepThresholdMm ? TBorderMid : TBorderDeep;
 
     /// <summary>Set a site explicitly to a given probing depth.</summary>
     public void SetDepth(int mm) => Ppd = Math.Clamp(mm, 0, 9);
