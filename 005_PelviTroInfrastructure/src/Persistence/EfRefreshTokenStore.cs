@@ -28,8 +28,7 @@ public sealed class EfRefreshTokenStore(PelviTroDbContext db, TimeProvider? cloc
             UserId = user.UserId,
             TokenHash = Hash(raw),
             ExpiresAt = _clock.GetUtcNow() + _lifetime,
-            // Snapshot identity so a later refresh does not depend on the user still
-            // being active, present or in the same role.
+            // Snapshot of the identity at issue; a refresh reads the user's current state.
             Username = user.Username,
             DisplayName = user.DisplayName,
             RoleKey = user.RoleKey,
@@ -56,8 +55,11 @@ public sealed class EfRefreshTokenStore(PelviTroDbContext db, TimeProvider? cloc
         token.RevokedAt = _clock.GetUtcNow();
         await db.SaveChangesAsync(ct);
 
-        return new AuthenticatedUser(token.UserId, token.Username, token.DisplayName,
-            token.RoleKey, token.ClinicId, MustChangePassword: false);
+        // A deactivated or removed user signs in again, and is refused; a changed role applies.
+        var user = await db.Users.IgnoreQueryFilters().AsNoTracking()
+            .FirstOrDefaultAsync(u => u.Id == token.UserId && u.IsActive && !u.IsDeleted, ct);
+        return user is null ? null : new AuthenticatedUser(token.UserId, user.Username, user.DisplayName,
+            user.RoleKey, token.ClinicId, MustChangePassword: false);
     }
 
     private static string Hash(string raw) =>

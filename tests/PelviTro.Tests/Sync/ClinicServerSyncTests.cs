@@ -116,6 +116,14 @@ public class ClinicServerSyncTests
         var joinC = await Join(c, applyC, stateC, s.BaseAddress, "fp-c");
         Assert.Equal((false, true, 2, 2), (joinC.Ok, joinC.SeatDenied, joinC.SeatsUsed, joinC.SeatsTotal));
         Assert.Null(stateC.Token);
+
+        // A deactivated account's refresh token no longer opens a session.
+        using (var db = server.Open())
+        {
+            db.Users.Single().IsActive = false;
+            db.SaveChanges();
+        }
+        Assert.Equal("refresh: 401", (await Pusher.PullAsync(s.BaseAddress.ToString(), profile.NewRefreshToken!, 0)).Error);
     }
 
     [Fact]
