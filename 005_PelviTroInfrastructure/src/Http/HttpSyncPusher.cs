@@ -84,7 +84,7 @@ public sealed class HttpSyncPusher : ISyncPusher
                 tokens.DisplayName, tokens.RoleKey, userId, clinicId);
         }
         catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or UriFormatException
-                                   or InvalidOperationException)
+                                   or InvalidOperationException or JsonException)
         {
             return new SyncConnectResult(false, null, ex.Message, null, null, null, null);
         }
@@ -140,6 +140,7 @@ public sealed class HttpSyncPusher : ISyncPusher
         string baseUrl, string refreshToken,
         IReadOnlyList<ChangeRow> changes, CancellationToken ct = default)
     {
+        TokenPair? tokens = null;
         try
         {
             using var client = _clientFactory();
@@ -154,7 +155,7 @@ public sealed class HttpSyncPusher : ISyncPusher
                 return new SyncPushResult(false, 0, 0, null, $"refresh: {(int)refreshResp.StatusCode}");
             }
 
-            var tokens = await refreshResp.Content.ReadFromJsonAsync<TokenPair>(ct);
+            tokens = await refreshResp.Content.ReadFromJsonAsync<TokenPair>(ct);
             if (tokens?.Token is not { Length: > 0 })
             {
                 return new SyncPushResult(false, 0, 0, null, "refresh: no access token in response");
@@ -181,11 +182,11 @@ public sealed class HttpSyncPusher : ISyncPusher
             return new SyncPushResult(true, result?.Applied ?? 0, result?.Skipped ?? 0, tokens.RefreshToken, null);
         }
         catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or UriFormatException
-                                   or InvalidOperationException)
+                                   or InvalidOperationException or JsonException)
         {
-            // The exception may occur after the rotation succeeded. The new token is then lost and
-            // null is returned, so the caller keeps whatever it had.
-            return new SyncPushResult(false, 0, 0, null, ex.Message);
+            // The exception may occur after the rotation succeeded. The new token is then returned,
+            // or the caller would be left holding a spent one.
+            return new SyncPushResult(false, 0, 0, tokens?.RefreshToken, ex.Message);
         }
     }
 
@@ -193,6 +194,7 @@ public sealed class HttpSyncPusher : ISyncPusher
     public async Task<SyncPullResult> PullAsync(
         string baseUrl, string refreshToken, long sinceSeq, CancellationToken ct = default)
     {
+        TokenPair? tokens = null;
         try
         {
             using var client = _clientFactory();
@@ -206,7 +208,7 @@ public sealed class HttpSyncPusher : ISyncPusher
                     $"refresh: {(int)refreshResp.StatusCode}");
             }
 
-            var tokens = await refreshResp.Content.ReadFromJsonAsync<TokenPair>(ct);
+            tokens = await refreshResp.Content.ReadFromJsonAsync<TokenPair>(ct);
             if (tokens?.Token is not { Length: > 0 })
             {
                 return new SyncPullResult(false, Array.Empty<ChangeRow>(), null,
@@ -230,9 +232,9 @@ public sealed class HttpSyncPusher : ISyncPusher
             return new SyncPullResult(true, rows ?? new List<ChangeRow>(), tokens.RefreshToken, null);
         }
         catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or UriFormatException
-                                   or InvalidOperationException)
+                                   or InvalidOperationException or JsonException)
         {
-            return new SyncPullResult(false, Array.Empty<ChangeRow>(), null, ex.Message);
+            return new SyncPullResult(false, Array.Empty<ChangeRow>(), tokens?.RefreshToken, ex.Message);
         }
     }
 
@@ -248,6 +250,7 @@ public sealed class HttpSyncPusher : ISyncPusher
         string baseUrl, string refreshToken, string fingerprint, string? machineName,
         CancellationToken ct = default)
     {
+        TokenPair? tokens = null;
         try
         {
             using var client = _clientFactory();
@@ -259,7 +262,7 @@ public sealed class HttpSyncPusher : ISyncPusher
                 return new SyncSeatResult(false, false, null, null, 0, 0, null,
                     $"refresh: {(int)refreshResp.StatusCode}");
             }
-            var tokens = await refreshResp.Content.ReadFromJsonAsync<TokenPair>(ct);
+            tokens = await refreshResp.Content.ReadFromJsonAsync<TokenPair>(ct);
             if (tokens?.Token is not { Length: > 0 })
             {
                 return new SyncSeatResult(false, false, null, null, 0, 0, null, "refresh: no access token in response");
@@ -287,9 +290,9 @@ public sealed class HttpSyncPusher : ISyncPusher
                 granted ? null : body?.Code ?? $"seat check: {(int)resp.StatusCode}");
         }
         catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or UriFormatException
-                                   or InvalidOperationException)
+                                   or InvalidOperationException or JsonException)
         {
-            return new SyncSeatResult(false, false, null, null, 0, 0, null, ex.Message);
+            return new SyncSeatResult(false, false, null, null, 0, 0, tokens?.RefreshToken, ex.Message);
         }
     }
 
@@ -302,6 +305,7 @@ public sealed class HttpSyncPusher : ISyncPusher
     public async Task<SyncPreconfigResult> GetPreconfigProfileAsync(
         string baseUrl, string refreshToken, CancellationToken ct = default)
     {
+        TokenPair? tokens = null;
         try
         {
             using var client = _clientFactory();
@@ -313,7 +317,7 @@ public sealed class HttpSyncPusher : ISyncPusher
                 return new SyncPreconfigResult(false, false, null, null, null, null, null, null,
                     $"refresh: {(int)refreshResp.StatusCode}");
             }
-            var tokens = await refreshResp.Content.ReadFromJsonAsync<TokenPair>(ct);
+            tokens = await refreshResp.Content.ReadFromJsonAsync<TokenPair>(ct);
             if (tokens?.Token is not { Length: > 0 })
             {
                 // Unlike the other methods, this returns whatever refresh token came back, so a
@@ -346,7 +350,7 @@ public sealed class HttpSyncPusher : ISyncPusher
         catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or UriFormatException
                                    or InvalidOperationException or JsonException)
         {
-            return new SyncPreconfigResult(false, false, null, null, null, null, null, null, ex.Message);
+            return new SyncPreconfigResult(false, false, null, null, null, null, null, tokens?.RefreshToken, ex.Message);
         }
     }
 
@@ -356,6 +360,7 @@ public sealed class HttpSyncPusher : ISyncPusher
     public async Task<(bool Applied, string? NewRefreshToken)> MarkPreconfigProfileAppliedAsync(
         string baseUrl, string refreshToken, CancellationToken ct = default)
     {
+        TokenPair? tokens = null;
         try
         {
             using var client = _clientFactory();
@@ -368,7 +373,7 @@ public sealed class HttpSyncPusher : ISyncPusher
                 // failure from a rejected mark.
                 return (false, null);
             }
-            var tokens = await refreshResp.Content.ReadFromJsonAsync<TokenPair>(ct);
+            tokens = await refreshResp.Content.ReadFromJsonAsync<TokenPair>(ct);
             if (tokens?.Token is not { Length: > 0 })
             {
                 return (false, tokens?.RefreshToken);
@@ -381,9 +386,9 @@ public sealed class HttpSyncPusher : ISyncPusher
             return (resp.IsSuccessStatusCode, tokens.RefreshToken);
         }
         catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or UriFormatException
-                                   or InvalidOperationException)
+                                   or InvalidOperationException or JsonException)
         {
-            return (false, null);
+            return (false, tokens?.RefreshToken);
         }
     }
 

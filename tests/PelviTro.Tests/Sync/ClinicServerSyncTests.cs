@@ -126,6 +126,34 @@ public class ClinicServerSyncTests
         Assert.Equal("refresh: 401", (await Pusher.PullAsync(s.BaseAddress.ToString(), profile.NewRefreshToken!, 0)).Error);
     }
 
+    /// <summary>Answers each request by its path; an answer may throw as a broken connection does.</summary>
+    private sealed class Answers(Func<string, HttpResponseMessage> answer) : HttpMessageHandler
+    {
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct) =>
+            Task.FromResult(answer(request.RequestUri!.AbsolutePath));
+    }
+
+    [Fact]
+    public async Task A_call_that_fails_after_the_refresh_reports_failure_and_keeps_the_rotated_token()
+    {
+        static HttpResponseMessage Json(string body, int status = 200) =>
+            new((System.Net.HttpStatusCode)status) { Content = new StringContent(body, System.Text.Encoding.UTF8, "application/json") };
+        var pusher = new HttpSyncPusher(() => new HttpClient(new Answers(path => path switch
+        {
+            "/auth/login" => Json("<html>"),
+            "/auth/refresh" => Json("""{"token":"access","refreshToken":"rotated"}"""),
+            "/api/sync/seat" => Json("", 500),
+            _ => throw new HttpRequestException("connection reset"),
+        })));
+        const string url = "http://server.test";
+
+        Assert.False((await pusher.ConnectAsync(url, "owner", Password)).Ok);
+        var push = await pusher.PushAsync(url, "spent", []);
+        Assert.Equal((false, "rotated"), (push.Ok, push.NewRefreshToken));
+        var seat = await pusher.CheckOutSeatAsync(url, "spent", "fp", "pc");
+        Assert.Equal((false, "rotated"), (seat.Granted, seat.NewRefreshToken));
+    }
+
     [Fact]
     public async Task A_server_on_another_schema_version_is_refused_before_sign_in()
     {
