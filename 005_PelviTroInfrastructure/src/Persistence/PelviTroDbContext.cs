@@ -571,16 +571,25 @@ public sealed class PelviTroDbContext(DbContextOptions<PelviTroDbContext> option
     // save on the same context.
     public override int SaveChanges()
     {
+        // A journaled save holds the write lock from reading the highest Seq to its commit.
+        using var journalLock = JournalChanges && Database.CurrentTransaction is null ? Database.BeginTransaction() : null;
         StampAndGuard();
-        try { return base.SaveChanges(); }
+        try { var saved = base.SaveChanges(); journalLock?.Commit(); return saved; }
         catch (DbUpdateException) { ChangeTracker.Clear(); throw; }
     }
 
     public override async System.Threading.Tasks.Task<int> SaveChangesAsync(bool acceptAllChangesOnSuccess,
         System.Threading.CancellationToken cancellationToken = default)
     {
+        await using var journalLock = JournalChanges && Database.CurrentTransaction is null
+            ? await Database.BeginTransactionAsync(cancellationToken) : null;
         StampAndGuard();
-        try { return await base.SaveChangesAsync(acceptAllChangesOnSuccess, cancellationToken); }
+        try
+        {
+            var saved = await base.SaveChangesAsync(acceptAllChangesOnSuccess, cancellationToken);
+            if (journalLock is not null) await journalLock.CommitAsync(cancellationToken);
+            return saved;
+        }
         catch (DbUpdateException) { ChangeTracker.Clear(); throw; }
     }
 
@@ -742,10 +751,9 @@ public sealed class PelviTroDbContext(DbContextOptions<PelviTroDbContext> option
             .ToList();
         if (pending.Count == 0) return;
 
-        // Seq is computed from the highest stored value, so two contexts saving at once can read
-        // the same maximum and hand out duplicate numbers. The (ClinicId, Seq) index is not unique
-        // and would not reject them. For example, if the max is 41, a save of three changes writes
-        // 42, 43 and 44.
+        // Seq is computed from the highest stored value, read inside the save's write transaction,
+        // so two contexts saving at once cannot hand out the same numbers. For example, if the max
+        // is 41, a save of three changes writes 42, 43 and 44.
         var seq = ChangeLog.Any() ? ChangeLog.Max(c => c.Seq) : 0L;
         // One timestamp for the whole save, so every entry from a single SaveChanges shares At.
         var at = DateTimeOffset.UtcNow;

@@ -155,6 +155,21 @@ public class ClinicServerSyncTests
     }
 
     [Fact]
+    public async Task Saves_from_several_contexts_at_once_get_distinct_journal_numbers()
+    {
+        using var t = Workstation(Guid.NewGuid());
+        await Task.WhenAll(Enumerable.Range(1, 8).Select(i => Task.Run(async () =>
+        {
+            await using var db = t.Open();
+            db.JournalChanges = true;
+            db.Patients.Add(new Patient { Code = $"P-{i:000}", FirstName = "Ana", LastName = $"Hoxha {i}", Phone = "+355691234567" });
+            await db.SaveChangesAsync();
+        })));
+        using var read = t.Open();
+        Assert.Equal(Enumerable.Range(1, 8).Select(i => (long)i), read.ChangeLog.Select(c => c.Seq).OrderBy(x => x).ToList());
+    }
+
+    [Fact]
     public async Task A_server_on_another_schema_version_is_refused_before_sign_in()
     {
         var clinicId = Guid.NewGuid();
